@@ -1,0 +1,627 @@
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace codelanguage;
+
+public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
+{
+    private readonly CraftIrModule _module = new();
+    private readonly Dictionary<string, int> _constantMap = new();
+    private readonly Stack<string> _breakLabels = new();
+    private readonly Stack<string> _continueLabels = new();
+    private int _labelCounter;
+
+    public static CraftIrModule Compile(IEnumerable<Stmt> statements)
+    {
+        var compiler = new CraftIrCompiler();
+        foreach (var statement in statements)
+            statement.Accept(compiler);
+
+        return compiler._module;
+    }
+
+    private void Emit(CraftIrOpCode opCode, string? operand = null, int argument = 0, List<string>? argumentNames = null)
+        => _module.Instructions.Add(new CraftIrInstruction { Offset = _module.Instructions.Count, OpCode = opCode, Operand = operand, Argument = argument, ArgumentNames = argumentNames });
+
+    private int AddConstant(object? value)
+    {
+        string key = value switch
+        {
+            null => "null",
+            bool b => b ? "1" : "0",
+            double d => d.ToString("R", CultureInfo.InvariantCulture),
+            float f => f.ToString("R", CultureInfo.InvariantCulture),
+            _ => value.ToString() ?? string.Empty
+        };
+
+        if (_constantMap.TryGetValue(key, out int existing))
+            return existing;
+
+        int index = _module.Constants.Count;
+        _module.Constants.Add(key);
+        _constantMap[key] = index;
+        return index;
+    }
+
+    private string NewLabel(string prefix) => $"{prefix}_{_labelCounter++}";
+
+    private void PatchJump(int instructionOffset, string label)
+    {
+        var existing = _module.Instructions[instructionOffset];
+        _module.Instructions[instructionOffset] = new CraftIrInstruction { Offset = existing.Offset, OpCode = existing.OpCode, Operand = label, Argument = existing.Argument, ArgumentNames = existing.ArgumentNames };
+    }
+
+    private void EmitLabel(string label) => Emit(CraftIrOpCode.Label, label);
+
+    public int VisitLiteralExpr(LiteralExpr expr)
+    {
+        Emit(CraftIrOpCode.LoadConst, null, AddConstant(expr.Value));
+        return 1;
+    }
+
+    public int VisitVariableExpr(VariableExpr expr)
+    {
+        Emit(CraftIrOpCode.LoadVar, expr.Name);
+        return 1;
+    }
+
+    public int VisitPathExpr(PathExpr expr)
+    {
+        Emit(CraftIrOpCode.LoadPath, expr.Path);
+        return 1;
+    }
+
+    public int VisitUnaryExpr(UnaryExpr expr)
+    {
+        expr.Right.Accept(this);
+        Emit(CraftIrOpCode.Unary, expr.Operator.Value);
+        return 1;
+    }
+
+    public int VisitBinaryExpr(BinaryExpr expr)
+    {
+        expr.Left.Accept(this);
+        expr.Right.Accept(this);
+        Emit(CraftIrOpCode.Binary, expr.Operator.Value);
+        return 1;
+    }
+
+    public int VisitAssignExpr(AssignExpr expr)
+    {
+        expr.Value.Accept(this);
+        EmitStoreTarget(expr.Target);
+        return 1;
+    }
+
+    public int VisitCompoundAssignExpr(CompoundAssignExpr expr)
+    {
+        EmitLoadTarget(expr.Target);
+        expr.Value.Accept(this);
+        Emit(CraftIrOpCode.Binary, expr.Operator.Value);
+        EmitStoreTarget(expr.Target);
+        return 1;
+    }
+
+    public int VisitPostfixExpr(PostfixExpr expr)
+    {
+        EmitLoadTarget(expr.Target);
+        Emit(CraftIrOpCode.Unary, expr.Operator.Value);
+        EmitStoreTarget(expr.Target);
+        return 1;
+    }
+
+    public int VisitPrefixExpr(PrefixExpr expr)
+    {
+        EmitLoadTarget(expr.Target);
+        Emit(CraftIrOpCode.Unary, expr.Operator.Value);
+        EmitStoreTarget(expr.Target);
+        return 1;
+    }
+
+    public int VisitMemberAccessExpr(MemberAccessExpr expr)
+    {
+        expr.Object.Accept(this);
+        Emit(CraftIrOpCode.LoadMember, expr.MemberName);
+        return 1;
+    }
+
+    public int VisitMethodCallExpr(MethodCallExpr expr)
+    {
+        expr.Object.Accept(this);
+        var names = new List<string>();
+        foreach (var argument in expr.Arguments)
+        {
+            if (argument is CallExpr { Callee: "arglist", Arguments.Count: 1 } arglist)
+            {
+                arglist.Arguments[0].Accept(this);
+                names.Add("\0arglist");
+            }
+            else if (argument is AssignExpr { Target: VariableExpr namedVariable } namedAssign)
+            {
+                namedAssign.Value.Accept(this);
+                names.Add(namedVariable.Name);
+            }
+            else
+            {
+                argument.Accept(this);
+                names.Add(null!);
+            }
+        }
+
+        Emit(CraftIrOpCode.CallMethod, expr.MethodName, expr.Arguments.Count, names);
+        return 1;
+    }
+
+    public int VisitIndexExpr(IndexExpr expr)
+    {
+        expr.Target.Accept(this);
+        expr.Index.Accept(this);
+        Emit(CraftIrOpCode.LoadIndex);
+        return 1;
+    }
+
+    public int VisitCallExpr(CallExpr expr)
+    {
+        var names = new List<string>();
+        foreach (var argument in expr.Arguments)
+        {
+            if (argument is CallExpr { Callee: "arglist", Arguments.Count: 1 } arglist)
+            {
+                arglist.Arguments[0].Accept(this);
+                names.Add("\0arglist");
+            }
+            else if (argument is AssignExpr { Target: VariableExpr namedVariable } namedAssign)
+            {
+                namedAssign.Value.Accept(this);
+                names.Add(namedVariable.Name);
+            }
+            else
+            {
+                argument.Accept(this);
+                names.Add(null!);
+            }
+        }
+
+        Emit(CraftIrOpCode.Call, expr.Callee, expr.Arguments.Count, names);
+        return 1;
+    }
+
+    public int VisitNewExpr(NewExpr expr)
+    {
+        foreach (var arg in expr.Arguments)
+            arg.Accept(this);
+        Emit(CraftIrOpCode.New, expr.TypePath, expr.Arguments.Count);
+        return 1;
+    }
+
+    public int VisitInterpolatedStringExpr(InterpolatedStringExpr expr)
+    {
+        foreach (var part in expr.Parts)
+            part.Accept(this);
+        Emit(CraftIrOpCode.Concat, argument: expr.Parts.Count);
+        return 1;
+    }
+
+    public int VisitAsExpr(AsExpr expr)
+    {
+        expr.Operand.Accept(this);
+        Emit(CraftIrOpCode.Cast, expr.TypePath);
+        return 1;
+    }
+
+    public int VisitTernaryExpr(TernaryExpr expr)
+    {
+        expr.Condition.Accept(this);
+        int jumpIfFalse = _module.Instructions.Count;
+        Emit(CraftIrOpCode.JumpIfFalse, "pending");
+        expr.ThenBranch.Accept(this);
+        int jumpToEnd = _module.Instructions.Count;
+        Emit(CraftIrOpCode.Jump, "pending");
+        string elseLabel = NewLabel("ternary_else");
+        EmitLabel(elseLabel);
+        expr.ElseBranch.Accept(this);
+        string endLabel = NewLabel("ternary_end");
+        EmitLabel(endLabel);
+        PatchJump(jumpIfFalse, elseLabel);
+        PatchJump(jumpToEnd, endLabel);
+        return 1;
+    }
+
+    public int VisitCoalesceExpr(CoalesceExpr expr)
+    {
+        expr.Left.Accept(this);
+        Emit(CraftIrOpCode.Dup);
+        int jumpIfFalse = _module.Instructions.Count;
+        Emit(CraftIrOpCode.JumpIfFalse, "pending");
+        int jumpToEnd = _module.Instructions.Count;
+        Emit(CraftIrOpCode.Jump, "pending");
+        string elseLabel = NewLabel("coalesce_else");
+        EmitLabel(elseLabel);
+        Emit(CraftIrOpCode.Pop);
+        expr.Right.Accept(this);
+        string endLabel = NewLabel("coalesce_end");
+        EmitLabel(endLabel);
+        PatchJump(jumpIfFalse, elseLabel);
+        PatchJump(jumpToEnd, endLabel);
+        return 1;
+    }
+
+    public int VisitThisExpr(ThisExpr expr)
+    {
+        Emit(CraftIrOpCode.LoadVar, "src");
+        return 1;
+    }
+
+    private void EmitLoadTarget(Expr target)
+    {
+        switch (target)
+        {
+            case VariableExpr variable:
+                Emit(CraftIrOpCode.LoadVar, variable.Name);
+                break;
+            case MemberAccessExpr member:
+                member.Object.Accept(this);
+                Emit(CraftIrOpCode.LoadMember, member.MemberName);
+                break;
+            case IndexExpr index:
+                index.Target.Accept(this);
+                index.Index.Accept(this);
+                Emit(CraftIrOpCode.LoadIndex);
+                break;
+            default:
+                Emit(CraftIrOpCode.LoadVar, "<invalid-target>");
+                break;
+        }
+    }
+
+    private void EmitStoreTarget(Expr target)
+    {
+        switch (target)
+        {
+            case VariableExpr variable:
+                Emit(CraftIrOpCode.StoreVar, variable.Name);
+                break;
+            case MemberAccessExpr member:
+                Emit(CraftIrOpCode.AssignMember, member.MemberName);
+                break;
+            case IndexExpr _:
+                Emit(CraftIrOpCode.AssignIndex);
+                break;
+            default:
+                Emit(CraftIrOpCode.StoreVar, "<invalid-target>");
+                break;
+        }
+    }
+
+    public object? VisitExpressionStmt(ExpressionStmt stmt)
+    {
+        stmt.Expression.Accept(this);
+        Emit(CraftIrOpCode.Pop);
+        return null;
+    }
+
+    public object? VisitVarStmt(VarStmt stmt)
+    {
+        Emit(CraftIrOpCode.DeclareVar, (stmt.TypePath + "/" + stmt.Name.Value).TrimStart('/'));
+        if (stmt.Initializer != null)
+        {
+            stmt.Initializer.Accept(this);
+            Emit(CraftIrOpCode.StoreVar, stmt.Name.Value);
+        }
+        return null;
+    }
+
+    public object? VisitProcStmt(ProcStmt stmt)
+    {
+        Emit(CraftIrOpCode.BeginProc, stmt.OwnerType == null ? stmt.Name.Value : stmt.OwnerType + "/" + stmt.Name.Value, stmt.Parameters.Count);
+        for (int i = 0; i < stmt.Parameters.Count; i++)
+        {
+            Emit(CraftIrOpCode.BindParameter, stmt.Parameters[i].Value, i);
+            if (i < stmt.ParameterDefaults.Count && stmt.ParameterDefaults[i] != null)
+            {
+                Expr defaultValue = stmt.ParameterDefaults[i]!;
+                string providedLabel = NewLabel("parameter_provided");
+                int jumpIndex = _module.Instructions.Count;
+                Emit(CraftIrOpCode.JumpIfArgumentBound, "pending", i);
+                defaultValue.Accept(this);
+                Emit(CraftIrOpCode.StoreVar, stmt.Parameters[i].Value);
+                PatchJump(jumpIndex, providedLabel);
+                EmitLabel(providedLabel);
+            }
+        }
+
+        foreach (var body in stmt.Body)
+            body.Accept(this);
+        Emit(CraftIrOpCode.EndProc, stmt.Name.Value);
+        return null;
+    }
+
+    public object? VisitClassStmt(ClassStmt stmt)
+    {
+        Emit(CraftIrOpCode.BeginType, stmt.Name.Value);
+        foreach (var method in stmt.Methods)
+            method.Accept(this);
+        Emit(CraftIrOpCode.EndType, stmt.Name.Value);
+        return null;
+    }
+
+    public object? VisitBlockStmt(BlockStmt stmt)
+    {
+        Emit(CraftIrOpCode.BeginBlock);
+        foreach (var inner in stmt.Statements)
+            inner.Accept(this);
+        Emit(CraftIrOpCode.EndBlock);
+        return null;
+    }
+
+    public object? VisitIfStmt(IfStmt stmt)
+    {
+        stmt.Condition.Accept(this);
+        int jumpIfFalse = _module.Instructions.Count;
+        Emit(CraftIrOpCode.JumpIfFalse, "pending");
+        stmt.Then.Accept(this);
+        string endLabel = NewLabel("if_end");
+        if (stmt.Else != null)
+        {
+            int jumpToEnd = _module.Instructions.Count;
+            Emit(CraftIrOpCode.Jump, "pending");
+            string elseLabel = NewLabel("if_else");
+            EmitLabel(elseLabel);
+            stmt.Else.Accept(this);
+            PatchJump(jumpIfFalse, elseLabel);
+            PatchJump(jumpToEnd, endLabel);
+        }
+        else
+        {
+            PatchJump(jumpIfFalse, endLabel);
+        }
+
+        EmitLabel(endLabel);
+        return null;
+    }
+
+    public object? VisitWhileStmt(WhileStmt stmt)
+    {
+        string start = NewLabel("while_start");
+        string end = NewLabel("while_end");
+        EmitLabel(start);
+        stmt.Condition.Accept(this);
+        Emit(CraftIrOpCode.JumpIfFalse, end);
+        _breakLabels.Push(end);
+        _continueLabels.Push(start);
+        stmt.Body.Accept(this);
+        _continueLabels.Pop();
+        _breakLabels.Pop();
+        Emit(CraftIrOpCode.Jump, start);
+        EmitLabel(end);
+        return null;
+    }
+
+    public object? VisitForStmt(ForStmt stmt)
+    {
+        stmt.Init?.Accept(this);
+        string start = NewLabel("for_start");
+        string increment = NewLabel("for_increment");
+        string end = NewLabel("for_end");
+        EmitLabel(start);
+        if (stmt.Condition != null)
+        {
+            stmt.Condition.Accept(this);
+            Emit(CraftIrOpCode.JumpIfFalse, end);
+        }
+        _breakLabels.Push(end);
+        _continueLabels.Push(increment);
+        stmt.Body.Accept(this);
+        _continueLabels.Pop();
+        _breakLabels.Pop();
+        EmitLabel(increment);
+        stmt.Increment?.Accept(this);
+        Emit(CraftIrOpCode.Jump, start);
+        EmitLabel(end);
+        return null;
+    }
+
+    public object? VisitForInStmt(ForInStmt stmt)
+    {
+        stmt.Collection.Accept(this);
+        string start = NewLabel("forin_start");
+        string body = NewLabel("forin_body");
+        string end = NewLabel("forin_end");
+
+        EmitLabel(start);
+        Emit(CraftIrOpCode.ForInInit, $"{stmt.VariableName.Value}|{stmt.VarType ?? ""}|{end}");
+        _breakLabels.Push(end);
+        _continueLabels.Push(body);
+
+        EmitLabel(body);
+        stmt.Body.Accept(this);
+        _continueLabels.Pop();
+        _breakLabels.Pop();
+
+        Emit(CraftIrOpCode.ForInNext, body);
+        EmitLabel(end);
+        return null;
+    }
+
+    public object? VisitReturnStmt(ReturnStmt stmt)
+    {
+        stmt.Value?.Accept(this);
+        Emit(CraftIrOpCode.Return);
+        return null;
+    }
+
+    public object? VisitBreakStmt(BreakStmt stmt)
+    {
+        Emit(CraftIrOpCode.Jump, _breakLabels.Count > 0 ? _breakLabels.Peek() : "<invalid-break>");
+        return null;
+    }
+
+    public object? VisitContinueStmt(ContinueStmt stmt)
+    {
+        Emit(CraftIrOpCode.Jump, _continueLabels.Count > 0 ? _continueLabels.Peek() : "<invalid-continue>");
+        return null;
+    }
+
+    public object? VisitSpawnStmt(SpawnStmt stmt)
+    {
+        stmt.Delay.Accept(this);
+        string bodyLabel = NewLabel("spawn_body");
+        string endLabel = NewLabel("spawn_end");
+        string afterLabel = NewLabel("spawn_after");
+        Emit(CraftIrOpCode.Spawn, bodyLabel + "|" + endLabel);
+        Emit(CraftIrOpCode.Jump, afterLabel);
+        EmitLabel(bodyLabel);
+        stmt.Body.Accept(this);
+        EmitLabel(endLabel);
+        EmitLabel(afterLabel);
+        return null;
+    }
+
+    public object? VisitDelStmt(DelStmt stmt)
+    {
+        stmt.Target.Accept(this);
+        Emit(CraftIrOpCode.Delete);
+        return null;
+    }
+
+    public object? VisitSwitchStmt(SwitchStmt stmt)
+    {
+        stmt.Discriminant.Accept(this);
+        Emit(CraftIrOpCode.Switch, argument: stmt.Cases.Count);
+        foreach (var clause in stmt.Cases)
+        {
+            foreach (var value in clause.Values)
+                value.Accept(this);
+            Emit(CraftIrOpCode.Case, argument: clause.Values.Count);
+            foreach (var bodyStmt in clause.Body)
+                bodyStmt.Accept(this);
+        }
+
+        if (stmt.Default != null)
+        {
+            foreach (var bodyStmt in stmt.Default)
+                bodyStmt.Accept(this);
+        }
+
+        return null;
+    }
+
+    public object? VisitSetStmt(SetStmt stmt)
+    {
+        stmt.Value?.Accept(this);
+        Emit(CraftIrOpCode.SetAttribute, stmt.Name.Value);
+        return null;
+    }
+
+    public object? VisitDoWhileStmt(DoWhileStmt stmt)
+    {
+        string start = NewLabel("do_start");
+        string condition = NewLabel("do_condition");
+        string end = NewLabel("do_end");
+        EmitLabel(start);
+        _breakLabels.Push(end);
+        _continueLabels.Push(condition);
+        stmt.Body.Accept(this);
+        _continueLabels.Pop();
+        _breakLabels.Pop();
+        EmitLabel(condition);
+        stmt.Condition.Accept(this);
+        Emit(CraftIrOpCode.JumpIfFalse, end);
+        Emit(CraftIrOpCode.Jump, start);
+        EmitLabel(end);
+        return null;
+    }
+
+    public object? VisitGotoStmt(GotoStmt stmt)
+    {
+        Emit(CraftIrOpCode.Goto, stmt.Label.Value);
+        return null;
+    }
+
+    public object? VisitLabelStmt(LabelStmt stmt)
+    {
+        EmitLabel(stmt.Name.Value);
+        return null;
+    }
+
+    public object? VisitTryStmt(TryStmt stmt)
+    {
+        Emit(CraftIrOpCode.TryBegin, stmt.CatchVarType == null ? stmt.CatchVarName : stmt.CatchVarType + "/" + stmt.CatchVarName);
+        foreach (var inner in stmt.TryBody)
+            inner.Accept(this);
+        Emit(CraftIrOpCode.TryEnd);
+
+        if (stmt.CatchBody.Count > 0)
+        {
+            Emit(CraftIrOpCode.CatchBegin, stmt.CatchVarName);
+            foreach (var inner in stmt.CatchBody)
+                inner.Accept(this);
+            Emit(CraftIrOpCode.CatchEnd);
+        }
+
+        return null;
+    }
+
+    public object? VisitThrowStmt(ThrowStmt stmt)
+    {
+        stmt.Value.Accept(this);
+        Emit(CraftIrOpCode.Throw);
+        return null;
+    }
+
+    public int VisitScopeAccessExpr(ScopeAccessExpr expr)
+    {
+        string qualifiedType = expr.TypePath.StartsWith("/") ? expr.TypePath : "/" + expr.TypePath;
+        Emit(CraftIrOpCode.LoadConst, null, AddConstant(qualifiedType));
+        Emit(CraftIrOpCode.LoadScopeMember, expr.MemberName);
+        return 1;
+    }
+
+    public int VisitNullConditionalMemberExpr(NullConditionalMemberExpr expr)
+    {
+        expr.Object.Accept(this);
+        Emit(CraftIrOpCode.LoadNullConditionalMember, expr.MemberName);
+        return 1;
+    }
+
+    public int VisitNullConditionalIndexExpr(NullConditionalIndexExpr expr)
+    {
+        expr.Object.Accept(this);
+        expr.Index.Accept(this);
+        Emit(CraftIrOpCode.LoadNullConditionalIndex);
+        return 1;
+    }
+
+    public int VisitLambdaExpr(LambdaExpr expr)
+    {
+        string key = $"lambda_{_module.RuntimeLambdas.Count}";
+        _module.RuntimeLambdas[key] = expr;
+        Emit(CraftIrOpCode.LoadLambda, key);
+        return 1;
+    }
+
+    public object? VisitForInKeyValueStmt(ForInKeyValueStmt stmt)
+    {
+        stmt.Collection.Accept(this);
+
+        string body = NewLabel("forinkv_body");
+        string end = NewLabel("forinkv_end");
+
+        Emit(CraftIrOpCode.ForInKeyValueBegin,
+             $"{stmt.KeyName.Value}|{stmt.ValueName.Value}|{end}");
+
+        _breakLabels.Push(end);
+        _continueLabels.Push(body);
+
+        EmitLabel(body);
+        stmt.Body.Accept(this);
+
+        _continueLabels.Pop();
+        _breakLabels.Pop();
+
+        Emit(CraftIrOpCode.ForInKeyValueNext, body);
+        EmitLabel(end);
+
+        return null;
+    }
+}

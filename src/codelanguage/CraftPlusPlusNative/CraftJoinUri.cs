@@ -1,0 +1,48 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace codelanguage;
+
+public sealed record CraftJoinTarget(string Host, int Port, string CertificateFingerprint, string GameName);
+
+public static class CraftJoinUri
+{
+    public static string Create(HubEntry entry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        if (!entry.IsLive)
+        {
+            throw new InvalidOperationException("An offline game does not have a join URI.");
+        }
+        var host = IPAddress.TryParse(entry.ServerAddress, out var address) &&
+                   address.AddressFamily == AddressFamily.InterNetworkV6
+            ? $"[{entry.ServerAddress}]"
+            : entry.ServerAddress;
+        var parameters = new List<string>
+        {
+            "tls=1",
+            "game=" + Uri.EscapeDataString(entry.HubPath)
+        };
+        if (!string.IsNullOrWhiteSpace(entry.CertificateFingerprint))
+        {
+            parameters.Add("pin=" + Uri.EscapeDataString(entry.CertificateFingerprint));
+        }
+        return $"craft://{host}:{entry.ServerPort}/?{string.Join("&", parameters)}";
+    }
+
+    private static Dictionary<string, string> ParseQuery(string query)
+    {
+        var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var part in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var separator = part.IndexOf('=');
+            var key = Uri.UnescapeDataString(separator < 0 ? part : part[..separator]);
+            var value = Uri.UnescapeDataString(separator < 0 ? "" : part[(separator + 1)..]);
+            if (key.Length <= 64 && value.Length <= 512)
+            {
+                result[key] = value;
+            }
+        }
+        return result;
+    }
+}

@@ -1,0 +1,4 @@
+namespace codelanguage
+{
+    public sealed record StagedUpdate(string TemporaryDirectory, string SourceDirectory);
+}
