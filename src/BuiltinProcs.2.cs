@@ -145,8 +145,8 @@ namespace codelanguage {
 						return true;
 					}
 
-					var (rot1, m1x, m1y, m1z) = matrixToOrientation(a1, b1, d1, e1, m1Mag);
-					var (rot2, m2x, m2y, m2z) = matrixToOrientation(a2, b2, d2, e2, m2Mag);
+					var (rot1, m1x, m1z, m1y) = DecomposeMatrix(a1, b1, d1, e1, m1Mag);
+					var (rot2, m2x, m2z, m2y) = DecomposeMatrix(a2, b2, d2, e2, m2Mag);
 
 					double deltaRot = rot2 - rot1;
 					deltaRot = (deltaRot + Math.PI) % (2 * Math.PI);
@@ -272,6 +272,7 @@ namespace codelanguage {
 
 			switch (method) {
 				case "Play": {
+					sound.SetVar("status", CraftValue.FromNumber(1));
 					var svc = SoundService;
 					if (svc == null) return true;
 					string file   = sound.GetVar("file")?.ToString() ?? "";
@@ -283,6 +284,7 @@ namespace codelanguage {
 					return true;
 				}
 				case "Stop": {
+					sound.SetVar("status", CraftValue.FromNumber(0));
 					var svc = SoundService;
 					if (svc == null) return true;
 					string file = sound.GetVar("file")?.ToString() ?? "";

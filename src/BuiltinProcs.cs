@@ -78,7 +78,7 @@ namespace codelanguage
             var sorted = new List<CraftValue>(target.ListItems);
             if (args.Count > 1 && args[1].Type == "/proc" && args[1].IsLambda) {
                 var comparator = args[1];
-                sorted.Sort((left, right) => Math.Sign(new Interpreter().ExecuteLambdaForVm(
+                sorted.Sort((left, right) => Math.Sign(CurrentContext!.Interpreter!.ExecuteLambdaForVm(
                     comparator,
                     [left, right],
                     comparator.LambdaEnv).ToNumber()));
@@ -804,7 +804,7 @@ namespace codelanguage
                                 string? path = sf.GetVar("path")?.ToString();
                                 string directory = string.IsNullOrWhiteSpace(path) ? "" : Path.GetFileNameWithoutExtension(path) ?? "";
                                 var data = string.IsNullOrWhiteSpace(directory) ? null : SavefileService.Current.Open(directory);
-                                var node = data == null ? null : GetSavefileDirectory(data, key, false);
+                                var node = data == null ? null : ResolveSavefileParent(data, key, false);
                                 result = node != null && node.Values.TryGetValue(Path.GetFileName(key), out var value)
                                     ? SavefileObjectToCraftValue(value) : CraftValue.Null();
                             }
@@ -820,7 +820,7 @@ namespace codelanguage
                             string directory = string.IsNullOrWhiteSpace(path) ? "" : Path.GetFileNameWithoutExtension(path) ?? "";
                             if (!string.IsNullOrWhiteSpace(directory)) {
                                 var data = SavefileService.Current.Open(directory);
-                                (GetSavefileDirectory(data, key, true) ?? data).Set(Path.GetFileName(key), SavefileSync.ToSavefileObject(args[1]));
+                                (ResolveSavefileParent(data, key, true) ?? data).Set(Path.GetFileName(key), SavefileSync.ToSavefileObject(args[1]));
                                 SavefileService.Current.Save(directory);
                             }
                         }

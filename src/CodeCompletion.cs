@@ -302,4 +302,44 @@ namespace codelanguage
             CurrentTypePath = null;
         }
     }
+
+    public enum CompletionItemKind { Variable, Procedure, Type, Keyword, BuiltinProc, Field, Parameter, Snippet }
+
+    public enum CompletionContext { All }
+
+    /// <summary>Completion lists for EnhancedCodeEditor, from DmLiveAnalyzer, the builtins, TypeRegistry and the DM keywords.</summary>
+    public class CodeCompletionService
+    {
+        private readonly DmLiveAnalyzer _analyzer = new();
+
+        public void AnalyzeCode(string code) => _analyzer.Analyze(code);
+
+        public List<CompletionItem> GetCompletions(string prefix, CompletionContext context)
+        {
+            var items = _analyzer.GetUserProcs().Values.Select(s => new CompletionItem(s.Name, s.Name, $"{s.OwnerType}/{(s.IsVerb ? "verb" : "proc")} {s.Name}({string.Join(", ", s.Parameters)})", CompletionItemKind.Procedure, 0))
+                .Concat(DmLiveAnalyzer.BuiltinSignatures.Select(kv => new CompletionItem(kv.Key, kv.Key, kv.Value.Documentation, CompletionItemKind.BuiltinProc, 1)))
+                .Concat(TypeRegistry.GetAllTypes().Select(t => new CompletionItem(t, t, $"Type path: {t}", CompletionItemKind.Type, 2)))
+                .Concat(DmCompletionHost.Keywords.Select(k => new CompletionItem(k, k, $"Keyword: {k}", CompletionItemKind.Keyword, 3)));
+            return Sorted(items.Where(i => i.Label.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || i.Label.TrimStart('/').StartsWith(prefix, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        public List<CompletionItem> GetMemberAccessCompletions(string objectName)
+        {
+            string? type = objectName switch
+            {
+                "world" => "/world",
+                "src" or "usr" => "/mob",
+                "client" => "/client",
+                _ => TypeRegistry.GetAllTypes().FirstOrDefault(t => t.EndsWith("/" + objectName, StringComparison.OrdinalIgnoreCase))
+            };
+            var td = type == null ? null : TypeRegistry.Get(type);
+            if (td == null) return new List<CompletionItem>();
+            return Sorted(td.DefaultVars.Keys.Select(v => new CompletionItem(v, v, $"var {v} — from {type}", CompletionItemKind.Field, 0))
+                .Concat(td.Procs.Keys.Select(p => new CompletionItem(p, p, $"proc {p}() — from {type}", CompletionItemKind.Procedure, 1))));
+        }
+
+        private static List<CompletionItem> Sorted(IEnumerable<CompletionItem> items) =>
+            items.GroupBy(i => i.Label, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
+                .OrderBy(i => i.SortOrder).ThenBy(i => i.Label, StringComparer.OrdinalIgnoreCase).ToList();
+    }
 }

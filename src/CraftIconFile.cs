@@ -3,13 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+#if WINDOWS
 using System.Windows.Media.Imaging;
 using System.Windows;
+#endif
 using System.Globalization;
 using System.IO.Compression;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using System.Windows.Controls;
 
 namespace codelanguage
 {
@@ -168,6 +169,7 @@ namespace codelanguage
 
                 DebugLog($"[RebuildPng] stripW={stripW} stripH={stripH}");
 
+#if WINDOWS
                 var bmp = new System.Drawing.Bitmap(stripW, stripH);
                 using var gfx = System.Drawing.Graphics.FromImage(bmp);
                 gfx.Clear(System.Drawing.Color.Transparent);
@@ -206,6 +208,26 @@ namespace codelanguage
                 using var stream = new System.IO.MemoryStream();
                 bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 var pngBytes = stream.ToArray();
+#else
+                // Headless: paste each frame's decoded pixels into one RGBA strip and encode it.
+                var strip = new byte[checked(stripW * stripH * 4)];
+                int rowY = 0;
+                foreach (var state in States)
+                {
+                    for (int dir = 0; dir < state.DirCount; dir++)
+                        for (int f = 0; f < state.FrameCount; f++)
+                        {
+                            var data = state.GetFrame(dir, f);
+                            if (data == null || data.Length <= 8 || !RuntimeRasterDecoder.TryDecode(data, out int fw, out int fh, out byte[] px, out _))
+                                continue;
+                            int sx = f * IconWidth, sy = rowY + dir * IconHeight;
+                            for (int row = 0; row < Math.Min(fh, IconHeight); row++)
+                                Buffer.BlockCopy(px, row * fw * 4, strip, ((sy + row) * stripW + sx) * 4, Math.Min(fw, IconWidth) * 4);
+                        }
+                    rowY += IconHeight * state.DirCount;
+                }
+                var pngBytes = EncodeRgbaPng(stripW, stripH, strip);
+#endif
                 DebugLog($"[RebuildPng] PNG saved: {pngBytes.Length} bytes");
 
                 // Rebuild description text
@@ -500,6 +522,30 @@ namespace codelanguage
         {
             if (_sourcePng == null || States.Count == 0) return;
 
+#if !WINDOWS
+            // Headless: crop each frame out of the decoded sheet and keep it as its own PNG, as the WPF path does.
+            if (!RuntimeRasterDecoder.TryDecode(_sourcePng, out int sheetWidth, out int sheetHeight, out byte[] sheet, out _)) return;
+            int sheetY = 0;
+            foreach (var state in States)
+            {
+                state.Frames.Clear();
+                for (int dir = 0; dir < state.DirCount; dir++)
+                    for (int frame = 0; frame < state.FrameCount; frame++)
+                    {
+                        int x = frame * state.Width, y = sheetY + dir * state.Height;
+                        if (x + state.Width > sheetWidth || y + state.Height > sheetHeight)
+                        {
+                            state.Frames.Add(Array.Empty<byte>());
+                            continue;
+                        }
+                        var rgba = new byte[checked(state.Width * state.Height * 4)];
+                        for (int row = 0; row < state.Height; row++)
+                            Buffer.BlockCopy(sheet, ((y + row) * sheetWidth + x) * 4, rgba, row * state.Width * 4, state.Width * 4);
+                        state.Frames.Add(EncodeRgbaPng(state.Width, state.Height, rgba));
+                    }
+                sheetY += state.Height * state.DirCount;
+            }
+#else
             BitmapSource source = null;
             try
             {
@@ -544,7 +590,40 @@ namespace codelanguage
 
                 currentY += state.Height * state.DirCount;
             }
+#endif
         }
+
+#if !WINDOWS
+        /// <summary>Encodes top-down 8-bit RGBA pixels as a PNG (zlib IDAT, no filtering).</summary>
+        private static byte[] EncodeRgbaPng(int width, int height, byte[] rgba)
+        {
+            using var idat = new MemoryStream();
+            using (var zlib = new ZLibStream(idat, CompressionLevel.Optimal, leaveOpen: true))
+                for (int row = 0; row < height; row++)
+                {
+                    zlib.WriteByte(0);
+                    zlib.Write(rgba, row * width * 4, width * 4);
+                }
+            var header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8;  // bit depth
+            header[9] = 6;  // RGBA
+            using var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", idat.ToArray()), ("IEND", Array.Empty<byte>()) })
+            {
+                byte[] typeBytes = Encoding.ASCII.GetBytes(type), number = new byte[4];
+                System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
+                png.Write(number);
+                png.Write(typeBytes);
+                png.Write(data);
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(number, Crc32(typeBytes, data));
+                png.Write(number);
+            }
+            return png.ToArray();
+        }
+#endif
 
         // ----------------------------------------------------------
         // PNG signature check

@@ -36,7 +36,7 @@ namespace codelanguage
         public Dictionary<string, LambdaExpr> RuntimeLambdas { get; } = new();
 
         public string Disassemble() =>
-            string.Join(Environment.NewLine,
+            string.Join(System.Environment.NewLine,
                 Instructions.Select(i => i.ToString()));
     }
 }

@@ -1,5 +1,3 @@
-using CodeLanguage;
-using CodeLanguageWPF;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -447,7 +445,7 @@ public partial class CraftSeekerWindow : Window
         {
             try
             {
-                await player.CallAsync(procName, args).ConfigureAwait(false);
+                await _interpreter.CallProc(player, procName, args).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -12,7 +12,7 @@ namespace codelanguage
     {
         private static readonly object Gate = new();
         private static readonly string LogPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
             "CraftPlusPlus", "logs", "ide.log");
         private static readonly string PreviousLogPath = LogPath + ".1";
         private const long MaximumLogFileBytes = 8L * 1024 * 1024;
@@ -28,9 +28,9 @@ namespace codelanguage
                 if (!string.IsNullOrEmpty(directory))
                     Directory.CreateDirectory(directory);
                 string record = $"[{DateTimeOffset.Now:O}] {message}" +
-                                (exception == null ? Environment.NewLine : Environment.NewLine + exception + Environment.NewLine);
+                                (exception == null ? System.Environment.NewLine : System.Environment.NewLine + exception + System.Environment.NewLine);
                 if (record.Length > MaximumRecordCharacters)
-                    record = record.Substring(0, MaximumRecordCharacters) + Environment.NewLine + "[diagnostic record truncated]" + Environment.NewLine;
+                    record = record.Substring(0, MaximumRecordCharacters) + System.Environment.NewLine + "[diagnostic record truncated]" + System.Environment.NewLine;
 
                 lock (Gate)
                 {

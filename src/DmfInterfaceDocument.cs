@@ -252,7 +252,7 @@ public sealed class DmfInterfaceDocument
     {
         if (line.Length > MaximumLineCharacters)
             throw new FormatException($"A CPF output line exceeds the {MaximumLineCharacters / (1024 * 1024)} MiB line limit.");
-        var newLineCount = Environment.NewLine.Length;
+        var newLineCount = System.Environment.NewLine.Length;
         if ((long)builder.Length + line.Length + newLineCount > MaximumDocumentCharacters)
             throw new FormatException($"CPF documents are limited to {MaximumDocumentCharacters / (1024 * 1024)} MiB of text.");
         builder.AppendLine(line);

@@ -1,3 +1,4 @@
+global using SerializedElement = codelanguage.CpfControl;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -19,13 +19,6 @@ namespace codelanguage
         private static readonly string[] MainWindowResizeHandles = ["e", "s", "se"];
         private static readonly string[] ControlResizeHandles = ["nw", "n", "ne", "e", "se", "s", "sw", "w"];
 
-        private static readonly DependencyProperty EditorLockedProperty =
-            DependencyProperty.RegisterAttached(
-                "EditorLocked",
-                typeof(bool),
-                typeof(InterfaceEditor),
-                new PropertyMetadata(false));
-
         private bool IsLayerItemAt(LayerListItem item, int index)
         {
             return ReferenceEquals(item.Element, _layerItems[index].Element);
@@ -133,7 +126,7 @@ namespace codelanguage
             }
 
             var isMap = type.Equals("Map", StringComparison.OrdinalIgnoreCase);
-            var brush = isMap ? Brushes.DarkSlateGray : Brushes.WhiteSmoke;
+            Brush brush = isMap ? Brushes.DarkSlateGray : Brushes.WhiteSmoke;
             if (!string.IsNullOrWhiteSpace(background))
             {
                 try { brush = (Brush)new System.Windows.Media.BrushConverter().ConvertFromString(background)!; } catch { }

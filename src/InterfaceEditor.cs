@@ -17,6 +17,11 @@ namespace codelanguage
 	{
 		private sealed partial class kf
 		{
+			public FrameworkElement element;
+			public string key;
+			public Dictionary<string, string> properties;
+			public InterfaceEditor cgv;
+
 			internal void cgw(string value)
 			{
 				var childSplitSizes = default(Dictionary<Canvas, CpfSize>);

@@ -190,7 +190,7 @@ namespace codelanguage
             {
                 Uri imageUri = Uri.TryCreate(source, UriKind.Absolute, out Uri? absoluteUri)
                     ? absoluteUri
-                    : new Uri(Path.GetFullPath(source, string.IsNullOrWhiteSpace(baseDirectory) ? Environment.CurrentDirectory : baseDirectory), UriKind.Absolute);
+                    : new Uri(Path.GetFullPath(source, string.IsNullOrWhiteSpace(baseDirectory) ? System.Environment.CurrentDirectory : baseDirectory), UriKind.Absolute);
 
                 var decoder = BitmapDecoder.Create(imageUri, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
                 if (decoder.Frames.Count == 0) throw new InvalidDataException("The image contains no decodable frames.");

@@ -303,23 +303,23 @@ public class Lexer(string source, string file = "")
                 if (Match('='))
                     return Match('>') ? MakeToken(TokenType.LessGreaterEqual) : MakeToken(TokenType.LessEqual);
                 if (Match('>')) return MakeToken(TokenType.LessGreater);
-                if (Match('<')) return MakeToken(Match('=') ? TokenType.ShiftLeftEqual : TokenType.ShiftLeft);
+                if (Match('<')) return MakeToken(Match('=') ? TokenType.LessLessEqual : TokenType.LessLess);
                 return MakeToken(TokenType.Less);
             case '>':
                 if (Match('=')) return MakeToken(TokenType.GreaterEqual);
-                if (Match('>')) return MakeToken(Match('=') ? TokenType.ShiftRightEqual : TokenType.ShiftRight);
+                if (Match('>')) return MakeToken(Match('=') ? TokenType.GreaterGreaterEqual : TokenType.GreaterGreater);
                 return MakeToken(TokenType.Greater);
             case '&':
                 if (Match('&'))
                     return Match('=') ? MakeToken(TokenType.AmpersandAmpersandEqual) : MakeToken(TokenType.AmpersandAmpersand);
-                return Match('=') ? MakeToken(TokenType.BitAndEqual) : MakeToken(TokenType.BitAnd);
+                return Match('=') ? MakeToken(TokenType.AmpersandEqual) : MakeToken(TokenType.Ampersand);
             case '|':
                 if (Match('|'))
                     return Match('=') ? MakeToken(TokenType.PipePipeEqual) : MakeToken(TokenType.PipePipe);
-                return Match('=') ? MakeToken(TokenType.BitOrEqual) : MakeToken(TokenType.BitOr);
+                return Match('=') ? MakeToken(TokenType.PipeEqual) : MakeToken(TokenType.Pipe);
             case '^':
                 if (Match('^')) return MakeToken(TokenType.CaretCaret);
-                return Match('=') ? MakeToken(TokenType.BitXorEqual) : MakeToken(TokenType.BitXor);
+                return Match('=') ? MakeToken(TokenType.CaretEqual) : MakeToken(TokenType.Caret);
             case '~':
                 if (Match('=')) return MakeToken(TokenType.TildeEqual);
                 if (Match('!')) return MakeToken(TokenType.TildeExclaim);

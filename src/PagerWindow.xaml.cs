@@ -7,7 +7,7 @@ namespace codelanguage;
 
    public partial class PagerWindow : Window
 {
-    private const string DefaultHubUrl = "https://hub.example";
+    private const string DefaultHubUrl = HubClient.DefaultHubUrl;
 
     private readonly HubClient _hubClient = new();
     private string _hubUrl = DefaultHubUrl;
@@ -26,7 +26,7 @@ namespace codelanguage;
     {
         InitializeComponent();
         GamesList.ItemsSource = _games;
-        _trayDrawingIcon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? "") ?? System.Drawing.SystemIcons.Application;
+        _trayDrawingIcon = System.Drawing.Icon.ExtractAssociatedIcon(System.Environment.ProcessPath ?? "") ?? System.Drawing.SystemIcons.Application;
         _trayIcon = new NotifyIcon
         {
             Icon = _trayDrawingIcon,
@@ -157,10 +157,16 @@ namespace codelanguage;
             return;
         }
 
+        if (!Uri.TryCreate(HubUrlBox.Text.Trim(), UriKind.Absolute, out Uri? hubUri) || hubUri.Scheme != Uri.UriSchemeHttps)
+        {
+            StatusText.Text = "Enter the Craft++ Hub HTTPS URL.";
+            return;
+        }
+
         try
         {
             StatusText.Text = "Signing in...";
-            _hubUrl = HubUrlBox.Text.Trim();
+            _hubUrl = hubUri.GetLeftPart(UriPartial.Authority).TrimEnd('/');
             _hubSession = await _hubClient.SignInAsync(_hubUrl, UsernameBox.Text.Trim(), PasswordBox.Password);
             CraftSessionStore.Save(_hubUrl, _hubSession.Username, _hubSession.SessionToken);
             _signedIn = true;
@@ -337,20 +343,4 @@ namespace codelanguage;
         return value.Length <= 63 ? value : value[..63];
     }
 
-}
-
-public class ParseError : Exception
-{
-    public int Line { get; set; }
-    public int Column { get; set; }
-    public string ErrorMessage { get; set; }
-    public string? FileName { get; set; }
-
-    public ParseError(string message, int line, int column, string? fileName = null) : base(message)
-    {
-        ErrorMessage = message;
-        Line = line;
-        Column = column;
-        FileName = fileName;
-    }
 }

@@ -247,6 +247,14 @@ namespace codelanguage
         }
     }
 
+    public enum StepMode
+    {
+        None,
+        StepOver,
+        StepInto,
+        StepOut
+    }
+
     public class DebuggerState
     {
         public bool IsAttached { get; set; }

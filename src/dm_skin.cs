@@ -2,10 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Threading;
+#endif
 
 namespace codelanguage
 {
@@ -43,7 +44,9 @@ namespace codelanguage
             public SkinControlType ControlType { get; set; } = SkinControlType.Output;
             public Dictionary<string, string> Properties { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+#if WINDOWS
             public FrameworkElement? Element { get; set; }
+#endif
 
             public string Get(string key, string defaultVal = "")
             {
@@ -321,10 +324,12 @@ namespace codelanguage
         /// <summary>
         /// Associates a live WPF FrameworkElement with the skin control for real-time updates.
         /// </summary>
+#if WINDOWS
         public void BindElement(string controlId, FrameworkElement element)
         {
             GetOrCreate(controlId).Element = element;
         }
+#endif
 
         /// <summary>
         /// Resets the skin system to defaults.
@@ -367,6 +372,7 @@ namespace codelanguage
                 ctrl.Set(kv.Key, kv.Value);
             }
 
+#if WINDOWS
             // Also apply to the live WPF element if bound
             if (ctrl.Element == null)
             {
@@ -426,10 +432,12 @@ namespace codelanguage
             catch
             {
             }
+#endif
         }
 
         private static void ApplyVisibility(SkinControl ctrl, bool show)
         {
+#if WINDOWS
             if (ctrl.Element == null)
             {
                 return;
@@ -443,6 +451,7 @@ namespace codelanguage
             catch
             {
             }
+#endif
         }
 
         /// <summary>
@@ -468,6 +477,7 @@ namespace codelanguage
             return result;
         }
 
+#if WINDOWS
         /// <summary>
         /// Parse a "#"-prefixed color string into System.Windows.Media.Color.
         /// </summary>
@@ -487,5 +497,6 @@ namespace codelanguage
                 return null;
             }
         }
+#endif
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ICSharpCode.AvalonEdit;
 
 namespace codelanguage
 {

@@ -23,7 +23,7 @@ namespace codelanguage
             PreviewCanvas.SizeChanged += PreviewCanvas_SizeChanged;
         }
 
-        public PreviewWindow(List<InterfaceEditor.SerializedElement> elements, InterfaceEditor.SerializedElement? window = null) : this()
+        public PreviewWindow(List<CpfControl> elements, CpfControl? window = null) : this()
         {
             if (window is not null)
             {
@@ -85,10 +85,10 @@ namespace codelanguage
                 }
             }
 
-            var frames = elements ?? new List<InterfaceEditor.SerializedElement>();
+            var frames = elements ?? new List<CpfControl>();
             if (frames.Count > 10000)
                 throw new FormatException($"Interface previews are limited to {10000:N0} controls.");
-            var framesById = new Dictionary<string, InterfaceEditor.SerializedElement>(
+            var framesById = new Dictionary<string, CpfControl>(
                 StringComparer.OrdinalIgnoreCase);
             foreach (var frame in frames)
             {
@@ -222,7 +222,7 @@ namespace codelanguage
             }
         }
 
-        private static CpfSize GetDesignPaneSize(InterfaceEditor.SerializedElement container, string paneName)
+        private static CpfSize GetDesignPaneSize(CpfControl container, string paneName)
         {
             if (container.Type.Equals("SubWindow", StringComparison.OrdinalIgnoreCase))
                 return new CpfSize(Math.Max(1, container.Width), Math.Max(1, container.Height));

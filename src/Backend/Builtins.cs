@@ -166,12 +166,20 @@ namespace codelanguage
         }
         private static CraftValue ExecuteFindlasttext(List<CraftValue> args) => FindLastText(args, StringComparison.OrdinalIgnoreCase);
         private static CraftValue ExecuteFindlasttextEx(List<CraftValue> args) => FindLastText(args, StringComparison.Ordinal);
+        private static CraftValue ExecuteSorttext(List<CraftValue> args)
+        {
+            if (args.Count < 2) return CraftValue.FromNumber(0);
+            return CraftValue.FromNumber(Math.Sign(string.Compare(args[0].ToString(), args[1].ToString(), StringComparison.OrdinalIgnoreCase)));
+        }
         private static CraftValue ExecuteSorttextEx(List<CraftValue> args)
         {
             if (args.Count < 2) return CraftValue.FromNumber(0);
             return CraftValue.FromNumber(Math.Sign(string.Compare(args[0].ToString(), args[1].ToString(), StringComparison.Ordinal)));
         }
         private static CraftValue ExecuteFlip(List<CraftValue> args) => FlipIcon(args);
+        private static CraftValue ExecuteScale(List<CraftValue> args) => ScaleIcon(args);
+        private static CraftValue ExecuteSetIntensity(List<CraftValue> args) => SetIconIntensity(args);
+        private static CraftValue ExecuteShift(List<CraftValue> args) => ShiftIcon(args);
         private static CraftValue ExecuteFlush(List<CraftValue> args) => SavefileOperation(args, "Flush");
         private static CraftValue ExecuteFract(List<CraftValue> args)
         {
@@ -201,6 +209,15 @@ namespace codelanguage
             return resource;
         }
 
+        // run(File): a file resource the client runs when it is output to it (usr << run(File)).
+        private static CraftValue ExecuteRun(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.Null();
+            CraftValue resource = args[0].Type == "/file" ? args[0] : new CraftValue("/file") { RawValue = args[0].ToString() };
+            resource.SetVar("run", CraftValue.FromBool(true));
+            return resource;
+        }
+
         private static CraftValue ExecuteGenerator(List<CraftValue> args)
         {
             var generator = new CraftValue("/generator");
@@ -218,11 +235,27 @@ namespace codelanguage
             return CraftValue.Null();
         }
 
+        // SetConfig(config_set, [param,] value): stored under config_set, which GetConfig reads; a null value clears it.
+        private static CraftValue ExecuteSetConfig(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromBool(false);
+            if (args.Count < 2 || args[^1].Type == "null") _configValues.Remove(args[0].ToString());
+            else _configValues[args[0].ToString()] = args[^1];
+            return CraftValue.FromBool(true);
+        }
+
         private static CraftValue ExecuteGetMedal(List<CraftValue> args)
         {
             return args.Count > 0 && _medalValues.TryGetValue(args[0].ToString(), out CraftValue value)
                 ? value
                 : CraftValue.Null();
+        }
+
+        private static CraftValue ExecuteSetMedal(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromBool(false);
+            _medalValues[args[0].ToString()] = CraftValue.FromBool(true);
+            return CraftValue.FromBool(true);
         }
 
         private static CraftValue ExecuteGetPixel(List<CraftValue> args)
@@ -252,6 +285,15 @@ namespace codelanguage
                 result.ListAssociative[item.Key] = item.Value;
             }
             return result;
+        }
+
+        // SetScores(key, data): data replaces the scores kept for key; empty data clears them.
+        private static CraftValue ExecuteSetScores(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromBool(false);
+            if (args.Count < 2 || !IsTruthy(args[1])) _scoreValues.Remove(args[0].ToString());
+            else _scoreValues[args[0].ToString()] = args[1];
+            return CraftValue.FromBool(true);
         }
         private static CraftValue ExecuteHascall(List<CraftValue> args)
         {
@@ -511,6 +553,7 @@ namespace codelanguage
         private static CraftValue ExecuteMouseMove(List<CraftValue> args) => ExecuteEventHook("MouseMove", args);
         private static CraftValue ExecuteMouseUp(List<CraftValue> args) => ExecuteEventHook("MouseUp", args);
         private static CraftValue ExecuteMouseWheel(List<CraftValue> args) => ExecuteEventHook("MouseWheel", args);
+        private static CraftValue ExecuteStatProc(List<CraftValue> args) => ExecuteEventHook("Stat", args);
 
         private static CraftValue ExecuteEventHook(string eventName, List<CraftValue> args, CraftValue defaultResult = null)
         {
@@ -569,6 +612,15 @@ namespace codelanguage
                 else
                     list.ListItems.Add(arg);
             }
+            return list;
+        }
+
+        // newlist(3, 2) / new/list(3, 2): a list of dims[depth] entries, each a sized list of the next dimension, nulls at the last.
+        private static CraftValue CreateSizedList(List<CraftValue> dims, int depth)
+        {
+            var list = CraftValue.FromList();
+            for (int i = 0; i < Math.Max(0, (int)dims[depth].ToNumber()); i++)
+                list.ListItems.Add(depth + 1 < dims.Count ? CreateSizedList(dims, depth + 1) : CraftValue.Null());
             return list;
         }
     }

@@ -1,8 +1,3 @@
-using AvalonEditor = ICSharpCode.AvalonEdit.TextEditor;
-using AvalonDocument = ICSharpCode.AvalonEdit.Document.TextDocument;
-using AvalonHighlighting = ICSharpCode.AvalonEdit.Highlighting.IHighlightingDefinition;
-using AvalonHighlighter = ICSharpCode.AvalonEdit.Highlighting.Xshd.XshdSyntaxDefinition;
-
 using Microsoft.Win32;
 
 using System;
@@ -267,7 +262,7 @@ namespace codelanguage
                     }
                     return;
                 }
-                if (!_networkSession.IsHost) return;
+                if (_hostWindow is null) return;
                 e.Cancel = true;
                 if (!IsRemoteSession)
                 {
@@ -353,6 +348,13 @@ namespace codelanguage
                 NavigateRuntimeBrowser(browser, target);
             }
             return root;
+
+            void AddBrowserButton(string text, Action action)
+            {
+                var button = new Button { Content = text, Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(2) };
+                button.Click += (_, _) => action();
+                toolbar!.Children.Add(button);
+            }
         }
 
         private FrameworkElement CreateRuntimeOutput(IReadOnlyDictionary<string, string> properties,

@@ -16,6 +16,9 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         var compiler = new CraftIrCompiler();
         foreach (var statement in statements)
             statement.Accept(compiler);
+        // Lambda bodies are IR procs after the program, so a reloaded module can still run them.
+        for (int i = 0; i < compiler._module.RuntimeLambdas.Count; i++)
+            compiler.EmitLambdaProc($"lambda_{i}", compiler._module.RuntimeLambdas[$"lambda_{i}"]);
 
         return compiler._module;
     }
@@ -88,6 +91,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitAssignExpr(AssignExpr expr)
     {
+        EmitStoreOperands(expr.Target);
         expr.Value.Accept(this);
         EmitStoreTarget(expr.Target);
         return 1;
@@ -95,6 +99,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitCompoundAssignExpr(CompoundAssignExpr expr)
     {
+        EmitStoreOperands(expr.Target);
         EmitLoadTarget(expr.Target);
         expr.Value.Accept(this);
         Emit(CraftIrOpCode.Binary, expr.Operator.Value);
@@ -104,14 +109,19 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitPostfixExpr(PostfixExpr expr)
     {
+        EmitStoreOperands(expr.Target);
         EmitLoadTarget(expr.Target);
         Emit(CraftIrOpCode.Unary, expr.Operator.Value);
         EmitStoreTarget(expr.Target);
+        // x++ yields the value before the step.
+        Emit(CraftIrOpCode.LoadConst, null, AddConstant(1));
+        Emit(CraftIrOpCode.Binary, expr.Operator.Value == "--" ? "+" : "-");
         return 1;
     }
 
     public int VisitPrefixExpr(PrefixExpr expr)
     {
+        EmitStoreOperands(expr.Target);
         EmitLoadTarget(expr.Target);
         Emit(CraftIrOpCode.Unary, expr.Operator.Value);
         EmitStoreTarget(expr.Target);
@@ -274,11 +284,23 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         }
     }
 
+    private void EmitStoreOperands(Expr target)
+    {
+        if (target is MemberAccessExpr member)
+            member.Object.Accept(this);
+        else if (target is IndexExpr index)
+        {
+            index.Target.Accept(this);
+            index.Index.Accept(this);
+        }
+    }
+
     private void EmitStoreTarget(Expr target)
     {
         switch (target)
         {
             case VariableExpr variable:
+                Emit(CraftIrOpCode.Dup);
                 Emit(CraftIrOpCode.StoreVar, variable.Name);
                 break;
             case MemberAccessExpr member:
@@ -288,6 +310,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
                 Emit(CraftIrOpCode.AssignIndex);
                 break;
             default:
+                Emit(CraftIrOpCode.Dup);
                 Emit(CraftIrOpCode.StoreVar, "<invalid-target>");
                 break;
         }
@@ -415,7 +438,8 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         _continueLabels.Pop();
         _breakLabels.Pop();
         EmitLabel(increment);
-        stmt.Increment?.Accept(this);
+        if (stmt.Increment?.Accept(this) > 0)
+            Emit(CraftIrOpCode.Pop);
         Emit(CraftIrOpCode.Jump, start);
         EmitLabel(end);
         return null;
@@ -427,17 +451,19 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         string start = NewLabel("forin_start");
         string body = NewLabel("forin_body");
         string end = NewLabel("forin_end");
+        string next = NewLabel("forin_next");
 
         EmitLabel(start);
-        Emit(CraftIrOpCode.ForInInit, $"{stmt.VariableName.Value}|{stmt.VarType ?? ""}|{end}");
+        Emit(CraftIrOpCode.ForInBegin, $"{stmt.VariableName.Value}|{stmt.VarType ?? ""}|{end}");
         _breakLabels.Push(end);
-        _continueLabels.Push(body);
+        _continueLabels.Push(next);
 
         EmitLabel(body);
         stmt.Body.Accept(this);
         _continueLabels.Pop();
         _breakLabels.Pop();
 
+        EmitLabel(next);
         Emit(CraftIrOpCode.ForInNext, body);
         EmitLabel(end);
         return null;
@@ -487,14 +513,20 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public object? VisitSwitchStmt(SwitchStmt stmt)
     {
         stmt.Discriminant.Accept(this);
-        Emit(CraftIrOpCode.Switch, argument: stmt.Cases.Count);
+        string end = NewLabel("switch_end");
+        Emit(CraftIrOpCode.Switch, end, stmt.Cases.Count);
+        _breakLabels.Push(end);
         foreach (var clause in stmt.Cases)
         {
+            // Case pops the clause's values and jumps to the next clause when none matches.
+            string next = NewLabel("switch_next");
             foreach (var value in clause.Values)
                 value.Accept(this);
-            Emit(CraftIrOpCode.Case, argument: clause.Values.Count);
+            Emit(CraftIrOpCode.Case, next + "|" + end, clause.Values.Count);
             foreach (var bodyStmt in clause.Body)
                 bodyStmt.Accept(this);
+            Emit(CraftIrOpCode.Jump, end);
+            EmitLabel(next);
         }
 
         if (stmt.Default != null)
@@ -503,6 +535,8 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
                 bodyStmt.Accept(this);
         }
 
+        _breakLabels.Pop();
+        EmitLabel(end);
         return null;
     }
 
@@ -546,10 +580,11 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitTryStmt(TryStmt stmt)
     {
-        Emit(CraftIrOpCode.TryBegin, stmt.CatchVarType == null ? stmt.CatchVarName : stmt.CatchVarType + "/" + stmt.CatchVarName);
+        string end = NewLabel("try_end");
+        Emit(CraftIrOpCode.TryBegin, stmt.CatchVarName);
         foreach (var inner in stmt.TryBody)
             inner.Accept(this);
-        Emit(CraftIrOpCode.TryEnd);
+        Emit(CraftIrOpCode.TryEnd, end);
 
         if (stmt.CatchBody.Count > 0)
         {
@@ -559,6 +594,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             Emit(CraftIrOpCode.CatchEnd);
         }
 
+        EmitLabel(end);
         return null;
     }
 
@@ -600,18 +636,37 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         return 1;
     }
 
+    private void EmitLambdaProc(string key, LambdaExpr lambda)
+    {
+        Emit(CraftIrOpCode.BeginProc, key, lambda.Parameters.Count);
+        for (int i = 0; i < lambda.Parameters.Count; i++)
+            Emit(CraftIrOpCode.BindParameter, lambda.Parameters[i].Value, i);
+        if (lambda.IsExpressionBody)
+        {
+            lambda.ExpressionBody!.Accept(this);
+            Emit(CraftIrOpCode.Return);
+        }
+        else
+        {
+            foreach (var body in lambda.Body)
+                body.Accept(this);
+        }
+        Emit(CraftIrOpCode.EndProc, key);
+    }
+
     public object? VisitForInKeyValueStmt(ForInKeyValueStmt stmt)
     {
         stmt.Collection.Accept(this);
 
         string body = NewLabel("forinkv_body");
         string end = NewLabel("forinkv_end");
+        string next = NewLabel("forinkv_next");
 
         Emit(CraftIrOpCode.ForInKeyValueBegin,
              $"{stmt.KeyName.Value}|{stmt.ValueName.Value}|{end}");
 
         _breakLabels.Push(end);
-        _continueLabels.Push(body);
+        _continueLabels.Push(next);
 
         EmitLabel(body);
         stmt.Body.Accept(this);
@@ -619,6 +674,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         _continueLabels.Pop();
         _breakLabels.Pop();
 
+        EmitLabel(next);
         Emit(CraftIrOpCode.ForInKeyValueNext, body);
         EmitLabel(end);
 

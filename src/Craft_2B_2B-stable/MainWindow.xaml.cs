@@ -18,9 +18,6 @@ using System.Windows.Documents;
 using Path = System.IO.Path;
 using StbImageSharp;
 using System.Windows.Input;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using Microsoft.Data.Sqlite;
 using System.Xml.Serialization;
 

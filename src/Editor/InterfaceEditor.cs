@@ -546,3 +546,18 @@ public partial class InterfaceEditor : UserControl
 	}
 	#endregion
 }
+
+public sealed class LayerListItem(UIElement element, string name, string type) : System.ComponentModel.INotifyPropertyChanged
+{
+	public UIElement Element { get; } = element;
+	public string Name { get; private set; } = name;
+	public string Type { get; private set; } = type;
+	public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+	public void Refresh(string name, string type)
+	{
+		Name = name;
+		Type = type;
+		PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(null));
+	}
+}

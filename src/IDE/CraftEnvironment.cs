@@ -369,6 +369,7 @@ namespace codelanguage
                 ".cp" or ".cc" or ".dm" or ".craft" => new CraftCodeFile(fullPath),
                 ".cicon" or ".cpi" => new CraftIconFile(fullPath),
                 ".cpm" or ".dmm" or ".cmap" => new CraftMapFile(fullPath),
+                ".cskin" or ".cpf" or ".dmf" or ".dmsk" => new CraftTextFile(fullPath),
                 _ => null
             };
 
@@ -406,9 +407,6 @@ namespace codelanguage
                 {
                     sb.AppendLine($"{kvp.Key} = \"{kvp.Value}\"");
                 }
-                sb.AppendLine();
-
-                sb.AppendLine("#include \"<world.cc>\""); // Standard include
                 sb.AppendLine();
 
                 foreach (var file in Files)

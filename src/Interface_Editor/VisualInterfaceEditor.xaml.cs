@@ -512,5 +512,12 @@ namespace codelanguage
             }
         }
 
+        /// <summary>One undo/redo snapshot: canvas size and the serialized controls.</summary>
+        public sealed class LayoutSnapshot
+        {
+            public double Width { get; set; }
+            public double Height { get; set; }
+            public List<SerializedElement> Elements { get; set; } = new();
+        }
     }
 }

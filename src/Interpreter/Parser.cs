@@ -80,7 +80,7 @@ namespace codelanguage
                 throw new ParseError("Expected 'var' or path after '" + modifier + "' modifier.", Peek().Line, Peek().Column);
             }
             // Bare field declaration inside class body: NAME = value
-            if (_currentClassPath != null
+            if (_currentClassPath != null && _blockDepth == 0
                 && IsFieldNameToken(Peek().Type)
                 && PeekNextIs(TokenType.Assign))
             {
@@ -1134,7 +1134,7 @@ namespace codelanguage
             {
                 var label = Advance();
                 Advance();
-                return new LabelStmt(label, null);
+                return new LabelStmt(label, label);
             }
             throw new ParseError("Expected label name.", Peek().Line, Peek().Column);
         }
@@ -1366,19 +1366,7 @@ namespace codelanguage
         private Expr And()
         {
             var expr = AsCheck();
-            while (MatchInfix(TokenType.And))
-            {
-                var op = Previous();
-                var right = AsCheck();
-                expr = new BinaryExpr(expr, op, right);
-            }
-            while (MatchInfix(TokenType.Ampersand))
-            {
-                var op = Previous();
-                var right = AsCheck();
-                expr = new BinaryExpr(expr, op, right);
-            }
-            while (MatchInfix(TokenType.AmpersandAmpersand))
+            while (MatchInfix(TokenType.And, TokenType.Ampersand, TokenType.AmpersandAmpersand))
             {
                 var op = Previous();
                 var right = AsCheck();
@@ -1884,7 +1872,11 @@ namespace codelanguage
                 }
                 if (bracketStart > i)
                     parts.Add(new LiteralExpr(text.Substring(i, bracketStart - i)));
-                int bracketEnd = text.IndexOf(']', bracketStart);
+                // The embedded expression ends at the ']' that balances its '[' (it may index: "[L[k]]").
+                int bracketEnd = -1;
+                for (int j = bracketStart + 1, depth = 1; j < text.Length && bracketEnd < 0; j++)
+                    if (text[j] == '[') depth++;
+                    else if (text[j] == ']' && --depth == 0) bracketEnd = j;
                 if (bracketEnd < 0)
                 {
                     parts.Add(new LiteralExpr(text.Substring(bracketStart)));

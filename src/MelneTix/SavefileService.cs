@@ -11,7 +11,7 @@ public class SavefileService
     private readonly Dictionary<string, SavefileData> _savefiles = new();
     private SavefileService(string? saveDirectory)
     {
-        _saveDirectory = saveDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CraftPlusPlus", "Saves");
+        _saveDirectory = saveDirectory ?? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CraftPlusPlus", "Saves");
         Directory.CreateDirectory(_saveDirectory);
     }
     public SavefileData Open(string name)

@@ -130,7 +130,7 @@ public partial class CraftSeekerWindow : Window
             dialog.Username,
             dialog.Password,
             null,
-            dialog.UseTls ?? true,
+            dialog.UseTls,
             dialog.PublicKeyPin);
     }
 
@@ -139,7 +139,7 @@ public partial class CraftSeekerWindow : Window
         return ConnectToServerAsync(address, port, username, null, hubSessionToken, useTls, publicKeyPin);
     }
 
-    private async Task<bool> ConnectToServerAsync(string address, int port, string username, string password, string hubSessionToken, bool useTls, string publicKeyPin)
+    private async Task<bool> ConnectToServerAsync(string address, int port, string username, string password, string hubSessionToken, bool? useTls, string publicKeyPin)
     {
         var session = new ClientNetworkSession(new NetworkClient
         {

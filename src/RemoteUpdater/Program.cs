@@ -69,7 +69,8 @@ internal class Program
 
             // Verify hash
             using var sha = SHA256.Create();
-            string actualSha = BitConverter.ToString(await sha.ComputeHashAsync(File.OpenRead(zipPath))).Replace("-", "");
+            using var zipStream = File.OpenRead(zipPath);
+            string actualSha = BitConverter.ToString(await sha.ComputeHashAsync(zipStream)).Replace("-", "");
             if (!actualSha.Equals(expectedSha, StringComparison.OrdinalIgnoreCase))
             {
                 Console.Error.WriteLine($"Hash mismatch! Expected {expectedSha}, got {actualSha}");

@@ -31,7 +31,7 @@ public static class ScreenLocParser
         var percent = suffix.EndsWith("%", StringComparison.Ordinal); if (percent) suffix = suffix[..^1];
         if (change > 0 && double.TryParse(suffix, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)) { alignment = text[..change]; offset = parsed; }
         if (percent) alignment += "_PERCENT";
-        if (double.TryParse(alignment, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) alignment = "NUMERIC";
+        if (double.TryParse(alignment, NumberStyles.Float, CultureInfo.InvariantCulture, out var tile)) { alignment = "NUMERIC"; offset += tile - 1; }
         var bare = alignment.EndsWith("_PERCENT", StringComparison.Ordinal) ? alignment[..^8] : alignment;
         if (bare is not ("NUMERIC" or "CENTER" or "LEFT" or "RIGHT" or "TOP" or "BOTTOM" or "MIDDLE" or "NORTH" or "SOUTH" or "EAST" or "WEST" or "NORTHEAST" or "NORTHWEST" or "SOUTHEAST" or "SOUTHWEST") && !bare.StartsWith("SCREEN_")) return false;
         component = (alignment, offset, display); return true;

@@ -310,7 +310,7 @@ namespace codelanguage
 
         // ==================== Keyword / Snippet Lists ====================
 
-        private static readonly string[] Keywords =
+        internal static readonly string[] Keywords =
         {
             "proc", "verb", "var", "if", "else", "for", "while", "return", "new", "this",
             "spawn", "del", "break", "continue", "switch", "do", "goto", "label", "set",

@@ -75,16 +75,14 @@ public static class IdeFileFlow
     public static bool IsIncluded(string environmentPath, string filePath)
     {
         if (!File.Exists(environmentPath)) return false;
-        string relative = Relative(environmentPath, filePath);
-        foreach (string line in File.ReadLines(environmentPath)) if (IncludeMatches(line, relative)) return true;
-        return false;
+        return FindEntry(File.ReadAllLines(environmentPath), Relative(environmentPath, filePath)) >= 0;
     }
 
     public static void SetIncluded(string environmentPath, string filePath, bool included)
     {
         string relative = Relative(environmentPath, filePath);
         List<string> lines = File.ReadAllLines(environmentPath).ToList();
-        int index = lines.FindIndex(line => IncludeMatches(line, relative));
+        int index = FindEntry(lines, relative);
         if (included && index < 0) lines.Add("#include \"" + relative + "\"");
         else if (!included && index >= 0) lines.RemoveAt(index);
         else return;
@@ -102,6 +100,20 @@ public static class IdeFileFlow
         string directory = Path.GetDirectoryName(environmentPath);
         if (string.IsNullOrEmpty(directory)) return Path.GetFileName(filePath);
         return Path.GetRelativePath(directory, filePath).Replace('\\', '/');
+    }
+
+    // The line that lists the file: an #include, or an entry of a map { } block (how new projects list maps).
+    private static int FindEntry(IReadOnlyList<string> lines, string relative)
+    {
+        bool inMapBlock = false;
+        for (int i = 0; i < lines.Count; i++)
+        {
+            string trimmed = lines[i].Trim();
+            if (trimmed.Contains('{')) inMapBlock = trimmed[..trimmed.IndexOf('{')].Trim().Equals("map", StringComparison.OrdinalIgnoreCase);
+            else if (trimmed.Contains('}')) inMapBlock = false;
+            else if (IncludeMatches(trimmed, relative) || inMapBlock && string.Equals(trimmed.Trim('"', '\'').Replace('\\', '/'), relative, StringComparison.OrdinalIgnoreCase)) return i;
+        }
+        return -1;
     }
 
     private static bool IncludeMatches(string line, string relative)

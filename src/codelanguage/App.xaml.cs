@@ -42,12 +42,12 @@ public partial class App : System.Windows.Application
                 try
                 {
                     ByondParityAudit.EnsureFullParity();
-                    Environment.Exit(0);
+                    System.Environment.Exit(0);
                 }
                 catch (Exception ex)
                 {
                     File.WriteAllText(Path.Combine(Path.GetTempPath(), "craft-parity-failure.log"), ex.ToString());
-                    Environment.Exit(1);
+                    System.Environment.Exit(1);
                 }
                 return;
             }

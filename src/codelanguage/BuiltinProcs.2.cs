@@ -11,13 +11,15 @@ namespace codelanguage
         {
             result = CraftValue.Null();
             if (list.Type != "list") return false;
+            // DM list position: negative counts back from the end (-1 = last); clamped to 1..len+1.
+            int Coord(int position) => Math.Clamp(position < 0 ? list.ListItems.Count + 1 + position : position, 1, list.ListItems.Count + 1);
             switch (method)
             {
                 case "Length":
                 case "length":
                 case "Len":
                 case "len": result = CraftValue.FromNumber(Math.Max(list.ListItems.Count, list.ListAssociative.Count)); return true;
-                case "sort": { var items = new List<CraftValue>(list.ListItems); if (args.Count > 0 && args[0].Type == "/proc" && args[0].IsLambda) { var comparator = args[0]; items.Sort((left, right) => Math.Sign(new Interpreter().ExecuteLambdaForVm(comparator, new[] { left, right }, comparator.LambdaEnv).ToNumber())); } else items.Sort(CompareListValues); list.ListItems.Clear(); list.ListItems.AddRange(items); result = list; return true; }
+                case "sort": { var items = new List<CraftValue>(list.ListItems); if (args.Count > 0 && args[0].Type == "/proc" && args[0].IsLambda) { var comparator = args[0]; items.Sort((left, right) => Math.Sign(CurrentContext!.Interpreter!.ExecuteLambdaForVm(comparator, new[] { left, right }, comparator.LambdaEnv).ToNumber())); } else items.Sort(CompareListValues); list.ListItems.Clear(); list.ListItems.AddRange(items); result = list; return true; }
                 case "shuffle": { var items = list.ListItems; var rnd = new Random(); for (var i = items.Count - 1; i > 0; i--) { var j = rnd.Next(i + 1); (items[i], items[j]) = (items[j], items[i]); } result = list; return true; }
                 case "Reverse":
                 case "reverse": list.ListItems.Reverse(); result = list; return true;
@@ -126,7 +128,7 @@ namespace codelanguage
                     }
                     else
                     {
-                        var association = list.ListAssociative.FirstOrDefault(entry => ValueEquals(entry.Value, args[0]));
+                        var association = list.ListAssociative.FirstOrDefault(entry => ListValueEquals(entry.Value, args[0]));
                         var key = association.Key;
                         result = string.IsNullOrEmpty(key) ? CraftValue.FromNumber(0) : CraftValue.FromString(key);
                     }
@@ -204,7 +206,7 @@ namespace codelanguage
                 case "Values":
                 case "values": result = CraftValue.FromList(list.ListAssociative.Values.ToList()); return true;
                 case "Contains":
-                case "contains": result = CraftValue.FromBool(args.Count > 0 && (list.ListItems.Any(item => ValueEquals(item, args[0])) || list.ListAssociative.ContainsKey(args[0].ToString()))); return true;
+                case "contains": result = CraftValue.FromBool(args.Count > 0 && (list.ListItems.Any(item => ListValueEquals(item, args[0])) || list.ListAssociative.ContainsKey(args[0].ToString()))); return true;
                 case "ContainsKey":
                 case "containskey": result = CraftValue.FromBool(args.Count > 0 && list.ListAssociative.ContainsKey(args[0].ToString())); return true;
                 case "Clear":
@@ -339,7 +341,7 @@ namespace codelanguage
         {
             if (args.Count == 0) return CraftValue.Null();
             var html = args[0].ToString();
-            var windowId = args.Count >= 2 ? args[1].ToString() : "default";
+            var windowId = args.Count >= 2 && ExecuteParams2list([args[1]]).ListAssociative.TryGetValue("window", out var window) ? window.ToString() : "default";
             BrowserService.SetWindow(windowId, html, "usr");
             var client = ClientAccessor?.Invoke();
             if (client is not null && TypeRegistry.IsSubtypeOf(client.Type, "/client"))
@@ -413,7 +415,7 @@ namespace codelanguage
             foreach (var item in value.ListItems)
             {
                 var include = args[1].Type == "/proc" && args[1].IsLambda
-                    ? new Interpreter().ExecuteLambdaForVm(args[1], new[] { item }, args[1].LambdaEnv).IsTruthy()
+                    ? CurrentContext!.Interpreter!.ExecuteLambdaForVm(args[1], new[] { item }, args[1].LambdaEnv).IsTruthy()
                     : item.Type switch { "null" => false, "bool" => item.ToNumber() != 0, "num" => item.ToNumber() != 0, "text" => !string.IsNullOrEmpty(item.ToString()), _ => true };
                 if (!include) continue;
                 filtered.ListItems.Add(item);
@@ -437,11 +439,11 @@ namespace codelanguage
 
             var transformed = CraftValue.FromList(null);
             foreach (var item in value.ListItems)
-                transformed.ListItems.Add(args[1].Type == "/proc" && args[1].IsLambda ? new Interpreter().ExecuteLambdaForVm(args[1], new[] { item }, args[1].LambdaEnv) : item);
+                transformed.ListItems.Add(args[1].Type == "/proc" && args[1].IsLambda ? CurrentContext!.Interpreter!.ExecuteLambdaForVm(args[1], new[] { item }, args[1].LambdaEnv) : item);
             if (args[1].Type == "/proc" && args[1].IsLambda)
                 foreach (var entry in value.ListAssociative)
                 {
-                    var result = new Interpreter().ExecuteLambdaForVm(args[1], new[] { entry.Value }, args[1].LambdaEnv);
+                    var result = CurrentContext!.Interpreter!.ExecuteLambdaForVm(args[1], new[] { entry.Value }, args[1].LambdaEnv);
                     transformed.ListAssociative[entry.Key] = result;
                 }
             else foreach (var entry in value.ListAssociative) transformed.ListAssociative[entry.Key] = entry.Value;
@@ -459,7 +461,7 @@ namespace codelanguage
                 var startIndex = 0;
                 var accumulator = args.Count >= 3 ? args[2] : value.ListItems[startIndex++];
                 for (var i = startIndex; i < value.ListItems.Count; i++)
-                    accumulator = new Interpreter().ExecuteLambdaForVm(args[1], new[] { accumulator, value.ListItems[i] }, args[1].LambdaEnv);
+                    accumulator = CurrentContext!.Interpreter!.ExecuteLambdaForVm(args[1], new[] { accumulator, value.ListItems[i] }, args[1].LambdaEnv);
                 return accumulator;
             }
             return value.ListItems[0];

@@ -82,6 +82,45 @@ namespace codelanguage
             return (255, 255, 255, 255); // Default to white on parse failure
         }
 
+        // gradient(stop1, stop2, ..., index) or gradient(list(stops), index): a stop is a color, optionally preceded by its
+        // position; unplaced stops spread evenly (first 0, last 1). "loop" wraps the index; the color between stops is mixed.
+        private static CraftValue ExecuteGradient(List<CraftValue> args, IReadOnlyDictionary<string, CraftValue>? named)
+        {
+            var items = args.ToList();
+            CraftValue? indexValue = null;
+            if (named?.TryGetValue("index", out indexValue) != true && items.Count > 0) { indexValue = items[^1]; items.RemoveAt(items.Count - 1); }
+            if (items.Count == 1 && items[0].Type == "list") items = items[0].ListItems.ToList();
+            bool loop = items.RemoveAll(item => item.Type == "text" && item.ToString() == "loop") > 0;
+            var positions = new List<double?>();
+            var colors = new List<(int R, int G, int B, int A)>();
+            double? placed = null;
+            foreach (var item in items)
+            {
+                if (item.Type == "num") { placed = item.ToNumber(); continue; }
+                positions.Add(placed);
+                colors.Add(ParseColor(item));
+                placed = null;
+            }
+            if (colors.Count == 0) return CraftValue.Null();
+            positions[^1] ??= colors.Count == 1 ? 0 : 1;
+            positions[0] ??= 0;
+            for (int i = 1; i < positions.Count; i++)
+            {
+                if (positions[i] != null) continue;
+                int next = positions.FindIndex(i, p => p != null);
+                positions[i] = positions[i - 1] + (positions[next] - positions[i - 1]) / (next - i + 1);
+            }
+            double index = indexValue?.ToNumber() ?? 0, first = positions[0]!.Value, span = positions[^1]!.Value - first;
+            if (loop && span > 0) index = first + ((index - first) % span + span) % span;
+            int upper = positions.FindIndex(p => p >= index);
+            (int R, int G, int B, int A) from = colors[upper <= 0 ? 0 : upper - 1], to = colors[upper < 0 ? ^1 : upper];
+            double gap = upper <= 0 ? 0 : positions[upper]!.Value - positions[upper - 1]!.Value;
+            double t = upper < 0 ? 1 : gap > 0 ? (index - positions[upper - 1]!.Value) / gap : 1;
+            double Mix(int a, int b) => a + (b - a) * t;
+            return ExecuteRgb([CraftValue.FromNumber(Mix(from.R, to.R)), CraftValue.FromNumber(Mix(from.G, to.G)),
+                CraftValue.FromNumber(Mix(from.B, to.B)), CraftValue.FromNumber(Math.Round(Mix(from.A, to.A)))]);
+        }
+
         // Return a /icon value with icon file, state, dimensions, and overlay count
         private static CraftValue ExecuteGetFlatIcon(List<CraftValue> args)
         {
@@ -230,7 +269,7 @@ namespace codelanguage
             var listVal = args[0];
             if (listVal.Type != "list") return listVal;
 
-            listVal.ListItems.RemoveAll(item => item.Type == "null" || item.RawValue == null);
+            listVal.ListItems.RemoveAll(item => item.Type == "null");
             
             return listVal;
         }
@@ -679,5 +718,19 @@ namespace codelanguage
 
             return result;
         }
+
+        // regex(pattern, flags) or regex(existing regex): a /regex datum holding the pattern and flags its methods read
+        private static CraftValue ExecuteRegex(List<CraftValue> args)
+        {
+            var regex = TypeRegistry.Instantiate("/regex");
+            bool copy = args.Count > 0 && args[0].Type == "/regex";
+            regex.SetVar("pattern", copy ? args[0].GetVar("pattern") ?? CraftValue.FromString("") : CraftValue.FromString(args.Count > 0 ? args[0].ToString() : ""));
+            regex.SetVar("flags", copy && args.Count < 2 ? args[0].GetVar("flags") ?? CraftValue.FromString("") : CraftValue.FromString(args.Count > 1 ? args[1].ToString() : ""));
+            return regex;
+        }
+
+        // REGEX_QUOTE(text): text with the regex special characters escaped so a pattern matches it literally
+        private static CraftValue ExecuteRegexQuote(List<CraftValue> args) =>
+            CraftValue.FromString(args.Count == 0 ? "" : System.Text.RegularExpressions.Regex.Replace(args[0].ToString(), @"[\\^$.|?*+()\[\]{}/-]", @"\$0"));
     }
 }

@@ -7,7 +7,7 @@ namespace codelanguage
     public static class CraftSessionStore
     {
         public static string DefaultPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
             "CraftPlusPlus",
             "pager-session.json");
 

@@ -7,7 +7,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using StbImageSharp;
 
 namespace codelanguage;
 
@@ -296,6 +295,17 @@ public sealed partial class HubEntryService
     {
         if (!File.Exists(path)) return new();
         return JsonSerializer.Deserialize<List<HubEntry>>(File.ReadAllText(path)) ?? new();
+    }
+
+    /// <summary>An optional world address: empty, or a host name / IP address.</summary>
+    private static bool ValidServerAddress(string? address)
+        => string.IsNullOrWhiteSpace(address) || Uri.CheckHostName(address.Trim()) != UriHostNameType.Unknown;
+
+    /// <summary>A SHA-256 certificate fingerprint as 64 upper-case hex digits (separators dropped), or "" if it is not one.</summary>
+    internal static string NormalizeFingerprint(string? fingerprint)
+    {
+        var hex = Regex.Replace(fingerprint ?? "", @"[\s:-]", "").ToUpperInvariant();
+        return Regex.IsMatch(hex, "^[0-9A-F]{64}$") ? hex : "";
     }
 
     private static bool ValidOptionalUrl(string? value)

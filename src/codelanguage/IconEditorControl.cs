@@ -1097,3 +1097,5 @@ public class IconEditorControl : Control
         RenderIconEditor();
     }
 }
+
+public enum IconTool { Pencil, Select, Fill, Rectangle, Ellipse, Line, Eraser, PickColor }

@@ -146,7 +146,7 @@ namespace codelanguage
                     element = CreatePanel("Window", 800, 600, "Game");
                     break;
                 case "SubWindow":
-                    element = CreateSubWindowControl(320, 240);
+                    element = CreateSubWindowControl(320, 240, "");
                     break;
                 case "Button":
                     element = new Button { Content = "Button", Width = 100, Height = 30, Tag = "command=;is-default=false;is-disabled=false" };

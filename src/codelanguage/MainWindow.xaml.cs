@@ -12,8 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Editing;
 using Microsoft.Win32;
 
 namespace codelanguage
@@ -552,7 +550,7 @@ namespace codelanguage
                 else
                 {
                     if (outputTextBox != null)
-                        outputTextBox.Text = string.Join(Environment.NewLine, result.Output);
+                        outputTextBox.Text = string.Join(System.Environment.NewLine, result.Output);
                     SetStatus("Compile failed.");
                 }
             }

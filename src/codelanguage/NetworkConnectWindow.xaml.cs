@@ -59,6 +59,7 @@ namespace codelanguage
         public NetworkConnectWindow()
         {
             InitializeComponent();
+            HubUrlBox.Text = HubClient.DefaultHubUrl;
             Port = 6112;
             AddressBox.Focus();
             AddressBox.SelectAll();
@@ -105,6 +106,16 @@ namespace codelanguage
             PortBox.Text = game.ServerPort.ToString();
             PublicKeyPin = game.CertificateFingerprint;
             UseTls = true;
+        }
+
+        private void ConnectButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(Address) || string.IsNullOrWhiteSpace(Username))
+            {
+                ErrorText.Text = "Enter a server address and a username.";
+                return;
+            }
+            DialogResult = true;
         }
     }
 }

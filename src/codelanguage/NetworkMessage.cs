@@ -455,6 +455,13 @@ namespace codelanguage
         }
     }
 
+    public static class NetworkConfig
+    {
+        /// <summary>Largest framed payload: a <see cref="NetworkMessage"/> header (13 bytes), the 64 KiB JSON
+        /// payload <see cref="NetworkMessage.Deserialize"/> accepts and its CRC32. Resource bundle chunks fit inside.</summary>
+        public const int MaxMessageSize = 13 + 64 * 1024 + 4;
+    }
+
     public static class NetworkTransportFraming
     {
         public static byte[] Frame(NetworkMessage message)

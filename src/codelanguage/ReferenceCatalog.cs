@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace codelanguage;
 
 internal static class SpecialSyntaxTopics {

@@ -702,11 +702,21 @@ namespace codelanguage {
         private static readonly object _typesLock = new();
         private static bool _initialized = false;
         private static bool _initializing = false;
+        private static readonly HashSet<string> _builtinPaths = new();
 
         public static void Register(TypeDefinition type) {
             EnsureInitialized();
             lock (_typesLock) {
                 _types[type.Path] = type;
+                if (_initializing) _builtinPaths.Add(type.Path);
+            }
+        }
+
+        /// <summary>True for the standard types the registry starts with (not ones a program declared).</summary>
+        public static bool IsBuiltinType(string path) {
+            EnsureInitialized();
+            lock (_typesLock) {
+                return _builtinPaths.Contains(path);
             }
         }
 

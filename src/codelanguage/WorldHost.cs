@@ -83,7 +83,7 @@ public sealed class WorldHost : IAsyncDisposable
         if (!handledByCraftBuild)
         {
             string source = await File.ReadAllTextAsync(fullPath).ConfigureAwait(false);
-            string directory = Path.GetDirectoryName(fullPath) ?? Environment.CurrentDirectory;
+            string directory = Path.GetDirectoryName(fullPath) ?? System.Environment.CurrentDirectory;
             var compile = interpreter.Compile(source, directory, null, Path.GetFileName(fullPath));
             if (!compile.Success)
             {
@@ -173,7 +173,7 @@ public sealed class WorldHost : IAsyncDisposable
             PlayerLoginHandler = atom => interpreter.InvokeProcOnObject(atom, "Login", new List<CraftValue>()),
             PlayerProcedureHandler = (src, usr, procName, args) =>
                 interpreter.InvokeProcOnObject(src, procName, args, usr),
-            BindAddress = IPAddress.Any
+            BindAddress = options?.BindAddress ?? IPAddress.Any
         };
 
         string? worldPath = WorldPath;
@@ -383,5 +383,91 @@ public sealed class WorldHostOptions
     public int? HubVisibility { get; init; }
     public string? PublicAddress { get; init; }
     public bool PublishToHub { get; init; }
+    /// <summary>Interface to listen on; all interfaces when null.</summary>
+    public IPAddress? BindAddress { get; init; }
     public bool TrustedMode { get; init; } = true;
+}
+
+/// <summary>
+/// The ticked world loop: every world.tick_lag tenths of a second it advances world.time by tick_lag and runs the
+/// world's Tick() proc, if it has one.
+/// </summary>
+public sealed class WorldScheduler
+{
+    private readonly Interpreter _interpreter;
+    private readonly Action<string> _log;
+    private CancellationTokenSource? _cancellation;
+
+    public WorldScheduler(Interpreter interpreter, Action<string> log)
+    {
+        _interpreter = interpreter ?? throw new ArgumentNullException(nameof(interpreter));
+        _log = log ?? (_ => { });
+    }
+
+    public void Start()
+    {
+        if (_cancellation != null)
+        {
+            return;
+        }
+
+        _cancellation = new CancellationTokenSource();
+        var cancellation = _cancellation.Token;
+        _ = Task.Run(() => RunAsync(cancellation));
+    }
+
+    /// <summary>Stops ticking; a Tick() already running finishes on its own.</summary>
+    public void Stop()
+    {
+        var cancellation = Interlocked.Exchange(ref _cancellation, null);
+        cancellation?.Cancel();
+        cancellation?.Dispose();
+    }
+
+    private async Task RunAsync(CancellationToken cancellation)
+    {
+        bool hasTick = true;
+        while (!cancellation.IsCancellationRequested)
+        {
+            CraftValue? world = _interpreter.GetWorld();
+            double tickLag = world?.GetVar("tick_lag")?.ToNumber() ?? 1;
+            if (!(tickLag > 0))
+            {
+                tickLag = 1;
+            }
+
+            try
+            {
+                await Task.Delay(TimeSpan.FromMilliseconds(tickLag * 100), cancellation).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+
+            if (world == null)
+            {
+                continue;
+            }
+
+            world.SetVar("time", CraftValue.FromNumber((world.GetVar("time")?.ToNumber() ?? 0) + tickLag));
+            if (!hasTick)
+            {
+                continue;
+            }
+
+            try
+            {
+                await _interpreter.InvokeProcOnObject(world, "Tick", new List<CraftValue>()).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                hasTick = world.GetProc("Tick") != null;
+                if (hasTick)
+                {
+                    _log("world.Tick(): " + ex.Message);
+                }
+            }
+        }
+    }
 }

@@ -21,7 +21,7 @@ public partial class DaemonWindow : Window
         _host.Logged += Log;
         _statusTimer.Interval = TimeSpan.FromSeconds(5);
         _statusTimer.Tick += (_, _) => RefreshPlayers();
-        Closed += (_, _) => _host.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        Closed += (_, _) => { _host.Logged -= Log; _host.DisposeAsync().AsTask().GetAwaiter().GetResult(); };
     }
 
     public void QueueWorld(string path) => Loaded += async (_, _) =>

@@ -476,6 +476,39 @@ namespace codelanguage
         }
 
 
+        // pixloc(Atom): the lower-left corner of its bounding box; pixloc(x, y, z): 1-based world pixel coordinates.
+        private static CraftValue ExecutePixloc(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.Null();
+            if (args[0].Type.StartsWith("/", StringComparison.Ordinal))
+                return args[0].Type == "/pixloc" ? RoundPixloc(args[0], null) : BoundPixloc(args[0], 10);
+            var source = new CraftValue("/pixloc");
+            source.SetVar("x", CraftValue.FromNumber(1));
+            source.SetVar("y", CraftValue.FromNumber(1));
+            source.SetVar("z", args.Count > 2 ? args[2] : CraftValue.FromNumber(1));
+            source.SetVar("step_x", CraftValue.FromNumber(args[0].ToNumber() - 1));
+            source.SetVar("step_y", CraftValue.FromNumber(args.Count > 1 ? args[1].ToNumber() - 1 : 0));
+            return RoundPixloc(source, null);
+        }
+
+        // bound_pixloc(Atom, Dir): the edge or corner of the bounding box toward Dir; 0 is its center.
+        private static CraftValue ExecuteBoundPixloc(List<CraftValue> args) =>
+            args.Count == 0 || !args[0].Type.StartsWith("/", StringComparison.Ordinal) ? CraftValue.Null()
+                : BoundPixloc(args[0], args.Count > 1 ? (int)args[1].ToNumber() : 0);
+
+        private static CraftValue BoundPixloc(CraftValue atom, int dir)
+        {
+            double width = atom.GetVar("bound_width")?.ToNumber() ?? 32, height = atom.GetVar("bound_height")?.ToNumber() ?? 32;
+            double offsetX = (dir & 4) != 0 ? width - 1 : (dir & 8) != 0 ? 0 : Math.Floor(width / 2);
+            double offsetY = (dir & 1) != 0 ? height - 1 : (dir & 2) != 0 ? 0 : Math.Floor(height / 2);
+            var source = new CraftValue("/pixloc");
+            foreach (var key in new[] { "x", "y", "z" })
+                source.SetVar(key, atom.GetVar(key) ?? CraftValue.FromNumber(0));
+            source.SetVar("step_x", CraftValue.FromNumber((atom.GetVar("step_x")?.ToNumber() ?? 0) + (atom.GetVar("bound_x")?.ToNumber() ?? 0) + offsetX));
+            source.SetVar("step_y", CraftValue.FromNumber((atom.GetVar("step_y")?.ToNumber() ?? 0) + (atom.GetVar("bound_y")?.ToNumber() ?? 0) + offsetY));
+            return RoundPixloc(source, null);
+        }
+
         private static CraftValue ExecuteSign(List<CraftValue> args)
         {
             if (args.Count == 0)

@@ -49,7 +49,7 @@ public sealed class ApplicationUpdateService
 
     private static Uri GetDefaultFeedUri()
     {
-        var configuredUrl = Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_UPDATE_URL");
+        var configuredUrl = System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_UPDATE_URL");
         if (Uri.TryCreate(configuredUrl, UriKind.Absolute, out var uri)
             && uri.Scheme == Uri.UriSchemeHttps
             && IsOfficialUpdateHost(uri.Host)
@@ -92,7 +92,7 @@ public sealed class ApplicationUpdateService
         }
 
         AddCandidate(Path.GetTempPath());
-        AddCandidate(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp"));
+        AddCandidate(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Temp"));
         foreach (var drive in DriveInfo.GetDrives().Where(drive =>
                      drive.IsReady && drive.DriveType is DriveType.Fixed or DriveType.Removable))
             AddCandidate(Path.Combine(drive.RootDirectory.FullName, "CraftPlusPlusUpdateTemp"));
@@ -146,6 +146,42 @@ public sealed class ApplicationUpdateService
 
     private static string FormatBytes(long bytes) => $"{bytes / 1024d / 1024d / 1024d:0.##} GiB";
 
+    /// <summary>
+    /// Downloads the update archive from the feed's server, checks its SHA-256 and extracts it into a staging folder.
+    /// </summary>
+    public async Task<StagedUpdate> DownloadArchiveAsync(string url, string sha256)
+    {
+        var archiveUri = new Uri(url, UriKind.Absolute);
+        if (!AreTrustedUpdateHosts(_feedUri, archiveUri))
+            throw new InvalidDataException("The update archive is not hosted by the Craft++ update server.");
+
+        using var client = CreateHttpClient(TimeSpan.FromMinutes(10));
+        using var response = await client.GetAsync(archiveUri, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        if (!AreTrustedUpdateHosts(_feedUri, response.RequestMessage?.RequestUri ?? archiveUri))
+            throw new InvalidDataException("The update archive was redirected away from the Craft++ update server.");
+
+        var temporaryDirectory = CreateUpdateStagingDirectory(response.Content.Headers.ContentLength ?? 0);
+        try
+        {
+            var archivePath = Path.Combine(temporaryDirectory, "update.zip");
+            await using (var file = File.Create(archivePath))
+                await response.Content.CopyToAsync(file).ConfigureAwait(false);
+
+            await using (var file = File.OpenRead(archivePath))
+                if (!Convert.ToHexString(await SHA256.HashDataAsync(file).ConfigureAwait(false)).Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("The downloaded update archive does not match its SHA-256 checksum.");
+
+            var sourceDirectory = Path.Combine(temporaryDirectory, "package");
+            System.IO.Compression.ZipFile.ExtractToDirectory(archivePath, sourceDirectory);
+            return new StagedUpdate(temporaryDirectory, sourceDirectory);
+        }
+        catch
+        {
+            TryDeleteDirectory(temporaryDirectory);
+            throw;
+        }
+    }
 
     /// <summary>
     /// Starts the standalone installer, which replaces package files and relaunches.
@@ -166,11 +202,11 @@ public sealed class ApplicationUpdateService
         startInfo.ArgumentList.Add("--destination"); startInfo.ArgumentList.Add(installDirectory);
         startInfo.ArgumentList.Add("--executable"); startInfo.ArgumentList.Add(Path.Combine(installDirectory, exeName));
         startInfo.ArgumentList.Add("--parent-pid");
-        startInfo.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
+        startInfo.ArgumentList.Add(System.Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
         startInfo.ArgumentList.Add("--temp"); startInfo.ArgumentList.Add(Path.GetTempPath());
         startInfo.ArgumentList.Add("--restart-argument"); startInfo.ArgumentList.Add(restartArgument);
-        var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        var programFiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
+        var programFilesX86 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86);
         if ((!string.IsNullOrWhiteSpace(programFiles) && installDirectory.StartsWith(programFiles, StringComparison.OrdinalIgnoreCase))
             || (!string.IsNullOrWhiteSpace(programFilesX86) && installDirectory.StartsWith(programFilesX86, StringComparison.OrdinalIgnoreCase)))
         {
@@ -279,7 +315,7 @@ public sealed class ApplicationUpdateService
         if (IsAllowedUpdateUri(_feedUri))
             yield return _feedUri;
 
-        if (!string.Equals(_feedUri.Host, OfficialUpdateHostName, StringComparison.OrdinalIgnoreCase) &&
+        if (!IsLoopbackUpdateHost(_feedUri.Host) && !string.Equals(_feedUri.Host, OfficialUpdateHostName, StringComparison.OrdinalIgnoreCase) &&
             Uri.TryCreate(DefaultFeed, UriKind.Absolute, out var defaultFeed) &&
             IsAllowedUpdateUri(defaultFeed))
             yield return defaultFeed;
@@ -289,7 +325,7 @@ public sealed class ApplicationUpdateService
         => uri.Scheme == Uri.UriSchemeHttps && IsOfficialUpdateHost(uri.Host)
             || uri.Scheme == Uri.UriSchemeHttp
                 && uri.AbsolutePath.StartsWith("/updateddata/", StringComparison.Ordinal)
-                && IsLoopbackUpdateHost(uri.Host) && uri.Port == 8787;
+                && IsLoopbackUpdateHost(uri.Host);
 
     private static bool SameTrustedUpdateHost(Uri candidate, Uri feed)
     {
@@ -299,7 +335,6 @@ public sealed class ApplicationUpdateService
 
         return IsLoopbackUpdateHost(feed.Host)
             && feed.Scheme == Uri.UriSchemeHttp
-            && feed.Port == 8787
             && (IsOfficialUpdateHost(candidate.Host)
                 ? candidate.Scheme == Uri.UriSchemeHttps
                 : IsLoopbackUpdateHost(candidate.Host) && candidate.Scheme == feed.Scheme && candidate.Port == feed.Port);
@@ -414,7 +449,7 @@ public sealed class ApplicationUpdateService
                 updateArchiveUrl,
                 updateArchiveSha256,
                 releaseNotesUrl,
-                platformUnsupported: !platformCompatible && latestVersion > installedVersion,
+                isCompatibilityNotice: !platformCompatible && latestVersion > installedVersion, isOffline: false,
                 components: components);
         }
         catch

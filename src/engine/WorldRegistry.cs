@@ -247,7 +247,7 @@ namespace codelanguage
                 return;
 
             var typePath = obj.Type;
-            if (typePath is "world" or "color" or "sound" or "image" or "client" or "matrix"
+            if (typePath.TrimStart('/') is "world" or "color" or "sound" or "image" or "client" or "matrix"
                 or "screen" or "savefile" or "icon" or "list" or "null" or "text" or "bool" or "proc"
                 or "num")
                 return;

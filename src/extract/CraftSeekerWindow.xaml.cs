@@ -180,6 +180,4 @@ namespace codelanguage
             base.OnClosed(e);
         }
     }
-
-    public sealed record CraftSavedSession(string HubUrl, string Username, string SessionToken, DateTimeOffset SavedAtUtc);
 }

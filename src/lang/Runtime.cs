@@ -40,6 +40,11 @@ namespace codelanguage
 	public class DmThrowException : Exception
 	{
 		public CraftValue Value { get; }
+
+		public DmThrowException(CraftValue value) : base("throw " + value)
+		{
+			Value = value;
+		}
 	}
 
 	public class DmCrashException : Exception

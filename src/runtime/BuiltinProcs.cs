@@ -315,9 +315,10 @@ public static partial class BuiltinProcs
     {
         if (args.Count == 0) return CraftValue.Null();
         var icon = args[0];
-        if (icon.Type is not "/icon" and not "/image" || args.Count < 4 || icon.IconPixels == null) return icon;
+        if (icon.Type is not "/icon" and not "/image" || args.Count < 4) return icon;
         if (icon.IconData != null)
             return MutateIconFrames(args, MapColorsIcon);
+        if (icon.IconPixels == null) return icon;
         var values = args.Skip(1).ToList();
         var pixels = IconPixels(icon, false);
         if (values[0].Type == "num")

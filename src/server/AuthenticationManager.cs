@@ -59,7 +59,7 @@ public class AuthenticationManager
         }
 
         var bootstrapPassword = configuredBootstrapPassword ??
-            Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_OWNER_BOOTSTRAP_PASSWORD") ?? "";
+            System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_OWNER_BOOTSTRAP_PASSWORD") ?? "";
         if (bootstrapPassword.Length < MaxPasswordAttemptsPerWindow)
             return; // Operator has not supplied a first-run owner secret.
 

@@ -534,7 +534,7 @@ namespace codelanguage
             var changedVariables = new Dictionary<string, object>(StringComparer.Ordinal);
             foreach (var variable in currentSnapshot.Variables)
             {
-                if (!previousSnapshot.Variables.TryGetValue(variable.Key, out var previousValue) || previousValue != variable.Value)
+                if (!previousSnapshot.Variables.TryGetValue(variable.Key, out var previousValue) || !Equals(previousValue, variable.Value))
                     changedVariables[variable.Key] = variable.Value;
             }
 
@@ -557,7 +557,7 @@ namespace codelanguage
 
             foreach (var variable in leftSnapshot)
             {
-                if (!rightSnapshot.TryGetValue(variable.Key, out var rightValue) || rightValue != variable.Value)
+                if (!rightSnapshot.TryGetValue(variable.Key, out var rightValue) || !Equals(rightValue, variable.Value))
                     return false;
             }
 

@@ -217,6 +217,17 @@ namespace codelanguage
         private static bool IsReferenceCharacter(char c)
             => char.IsLetterOrDigit(c) || c is '.' or '/' or ':' or '_';
 
+        // The state BuildCompilationSource gathers while it adds the project's code files.
+        private struct ProjectLoadContext
+        {
+            public ProjectCompileInput input;
+            public string baseDir;
+            public string editorText;
+            public Dictionary<string, string>? tabTexts;
+            public HashSet<string> seenCode;
+            public List<(string FullPath, string IncludePath)> codeFiles;
+        }
+
         private string ReadProjectSource(string fullPath, ref ProjectLoadContext context)
         {
             if (!string.IsNullOrEmpty(_currentFilePath) && PathsEqual(fullPath, _currentFilePath))

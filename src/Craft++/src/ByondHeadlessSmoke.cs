@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace evvodor
+namespace codelanguage
 {
     public static class ByondHeadlessSmoke
     {
@@ -290,14 +290,14 @@ namespace evvodor
 
             // `#pragma` publishes compatibility and warning policy as execution state.
             string pragmaSource = "#pragma push\n#pragma compatibility 515\n#if DM_VERSION == 515\nvar/legacy = 1\n#endif\n#pragma pop\n#if DM_VERSION == 516\nvar/current = 1\n#endif";
-            var pragmaPreprocessor = new Preprocessor(pragmaSource, Environment.CurrentDirectory, null);
+            var pragmaPreprocessor = new Preprocessor(pragmaSource, System.Environment.CurrentDirectory, null);
             string processedPragma = pragmaPreprocessor.Process();
             if (!processedPragma.Contains("var/legacy", StringComparison.Ordinal)
                 || !processedPragma.Contains("var/current", StringComparison.Ordinal))
                 throw new InvalidOperationException("Compatibility pragma processing failed.");
 
             var warningPreprocessor = new Preprocessor("#pragma ignore noisy\n#pragma warn noisy suppressed text\n#pragma warn loud kept text",
-                Environment.CurrentDirectory, null);
+                System.Environment.CurrentDirectory, null);
             warningPreprocessor.Process();
             bool noisyKept = false, noisySuppressed = false;
             foreach (string warning in warningPreprocessor.Warnings)
@@ -311,7 +311,7 @@ namespace evvodor
             bool promoted = false;
             try
             {
-                new Preprocessor("#pragma error noisy\n#pragma warn noisy escalated", Environment.CurrentDirectory, null).Process();
+                new Preprocessor("#pragma error noisy\n#pragma warn noisy escalated", System.Environment.CurrentDirectory, null).Process();
             }
             catch (ParseError)
             {
@@ -319,7 +319,7 @@ namespace evvodor
             }
             if (!promoted) throw new InvalidOperationException("Named warning promotion to error failed.");
 
-            var pragmaRestorer = new Preprocessor("#pragma push\n#pragma multiple\n#pragma pop", Environment.CurrentDirectory, null);
+            var pragmaRestorer = new Preprocessor("#pragma push\n#pragma multiple\n#pragma pop", System.Environment.CurrentDirectory, null);
             pragmaRestorer.Process();
             if (pragmaRestorer.AllowsMultipleIncludes)
                 throw new InvalidOperationException("Pragma pop did not restore include policy.");
@@ -333,7 +333,7 @@ namespace evvodor
 
             // `#ifdef __MAIN__` is active only while compiling the selected root file.
             string preprocessed = new Preprocessor("#ifdef __MAIN__\nvar/in_main = 1\n#endif\n#include \"lib.dm\"",
-                Environment.CurrentDirectory, "main.dme", null, path =>
+                System.Environment.CurrentDirectory, "main.dme", null, path =>
                     path.EndsWith("lib.dm", StringComparison.OrdinalIgnoreCase)
                         ? "#ifdef __MAIN__\nvar/in_lib = 1\n#endif"
                         : null).Process();

@@ -15,13 +15,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using CraftPlusPlusDMIDE.IDE.Services;
 using StbImageSharp;
 using System.Windows.Input;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using Microsoft.Data.Sqlite;
 
 namespace codelanguage
@@ -189,7 +184,7 @@ namespace codelanguage
                         {
                             _runNetworkServer.ConfigureRemoteHostingFromEnvironment();
                         }
-                        catch (CryptographicException ex) when (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE")))
+                        catch (CryptographicException ex) when (string.IsNullOrWhiteSpace(System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE")))
                         {
                             AppendOutput("[WARN] TLS certificate unavailable; using local loopback preview: " + ex.Message);
                         }
@@ -296,49 +291,6 @@ namespace codelanguage
             return null;
         }
 
-        private async Task SaveProjectBuffersAsync(string? editorText, Dictionary<string, string>? tabTexts = null)
-        {
-            // Only write the editor and every other open buffer back to their
-            // source files when the user explicitly opted into auto-save.
-            // Otherwise leave the user's on-disk files untouched.
-            if (CraftPlusPlusDMIDE.IDE.Services.AutoSaveSettings.ShouldSaveOnBuild)
-            {
-                var editorPath = GetCurrentEditorPath();
-                if (editorText != null && !string.IsNullOrEmpty(editorPath))
-                    await FileSaveService.SaveAsync(editorPath, editorText);
-
-                // SaveProjectToDisk loops over every open buffer and writes it to its own
-                // recorded path, so it is called once rather than once per tab.
-                var savedAny = false;
-                foreach (var tab in _openTabs.Values)
-                {
-                    if (!string.IsNullOrEmpty(tab.FilePath) && File.Exists(Path.GetFullPath(tab.FilePath)))
-                    {
-                        savedAny = true;
-                        break;
-                    }
-                }
-
-                if (savedAny)
-                {
-                    SaveProjectToDisk();
-                }
-            }
-
-            // Build the compile payload from the provided tab text (snapshot
-            // taken before a tab swap) falling back to the live buffers.
-            var buffers = new Dictionary<string, string>();
-            foreach (var kvp in _openTabs)
-            {
-                var text = tabTexts != null && tabTexts.TryGetValue(kvp.Key, out var snapText)
-                    ? snapText
-                    : kvp.Value.Text;
-                buffers[kvp.Key] = text;
-            }
-
-            await ProjectBuffers.SaveAsync(_currentProjectPath, buffers);
-        }
-
         private ProjectCompileInput BuildCompilationSource(string editorText, Dictionary<string, string>? tabTexts = null)
         {
             var input = new ProjectCompileInput();
@@ -357,17 +309,9 @@ namespace codelanguage
             var seenCode = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var seenMaps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            void AddCode(string? fullPath, string? virtualText = null)
-            {
-                if (string.IsNullOrWhiteSpace(fullPath)) return;
-                try { fullPath = Path.GetFullPath(fullPath); } catch { return; }
-                if (seenCode.Add(fullPath))
-                {
-                    codeFiles.Add((fullPath, Path.IsPathRooted(fullPath) ? Path.GetRelativePath(baseDir, fullPath) : fullPath));
-                }
-                if (virtualText != null)
-                    input.VirtualFiles[fullPath] = virtualText;
-            }
+            // Code files compile from the editor and the open tabs (unsaved buffers) before the disk.
+            var context = new ProjectLoadContext { input = input, baseDir = baseDir, editorText = editorText, tabTexts = tabTexts, seenCode = seenCode, codeFiles = codeFiles };
+            void AddCode(string? fullPath, string? virtualText = null) => AddProjectCodeFile(fullPath, virtualText, ref context);
 
             void AddMap(string? fullPath)
             {

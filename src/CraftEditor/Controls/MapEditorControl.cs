@@ -1706,4 +1706,6 @@ namespace codelanguage
             public Dictionary<(int, int, int), string> NewValues { get; } = new();
         }
     }
+
+    public enum PaintMode { Select, Paint, Fill, Erase }
 }

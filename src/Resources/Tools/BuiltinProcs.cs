@@ -1,4 +1,3 @@
-using CraftedLanguageTools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,6 +75,43 @@ namespace codelanguage
                 return CraftValue.Null();
             }
             return CraftValue.Null();
+        }
+
+        private static CraftValue ExecuteRandSeed(List<CraftValue> args) => ExecuteRandseed(args);
+
+        // roll(ndice, sides) or roll("3d6+2"): the sum of the dice thrown plus the modifier (from the rand() generator).
+        private static CraftValue ExecuteRoll(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromNumber(0);
+            int dice = 1, sides, bonus = 0;
+            if (args[0].Type == "text") {
+                var m = System.Text.RegularExpressions.Regex.Match(args[0].ToString().Replace(" ", ""), @"^(\d*)d(\d+)([+-]\d+)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (!m.Success) return CraftValue.FromNumber(0);
+                dice = m.Groups[1].Length > 0 ? int.Parse(m.Groups[1].Value) : 1;
+                sides = int.Parse(m.Groups[2].Value);
+                bonus = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
+            }
+            else if (args.Count > 1) {
+                dice = (int)args[0].ToNumber();
+                sides = (int)args[1].ToNumber();
+            }
+            else sides = (int)args[0].ToNumber();
+            int total = bonus;
+            for (int i = 0; i < dice && sides > 0; i++) total += NextInclusive(1, sides);
+            return CraftValue.FromNumber(total);
+        }
+
+        // noise_hash(x, y, ...): a repeatable pseudo-random number in [0, 1) for the given numbers (splitmix64 over their bits).
+        private static CraftValue ExecuteNoiseHash(List<CraftValue> args)
+        {
+            ulong hash = 0x9E3779B97F4A7C15;
+            foreach (var arg in args) {
+                hash ^= (ulong)BitConverter.DoubleToInt64Bits(arg.ToNumber());
+                hash = (hash ^ (hash >> 30)) * 0xBF58476D1CE4E5B9;
+                hash = (hash ^ (hash >> 27)) * 0x94D049BB133111EB;
+                hash ^= hash >> 31;
+            }
+            return CraftValue.FromNumber((hash >> 11) / (double)(1UL << 53));
         }
 
         private static CraftValue ExecuteRgbarray(List<CraftValue> args)
@@ -327,6 +363,9 @@ namespace codelanguage
             return CraftValue.FromNumber(Math.Max(Math.Max(Math.Abs(dx), Math.Abs(dy)), Math.Abs(dz)));
         }
 
+        private static bool HasMappedTurf(double x, double y, double z) =>
+            WorldRegistry.GetTurfAt((int)x, (int)y, (int)z) != null;
+
         private static CraftValue ExecuteBoundsDist(List<CraftValue> args)
         {
             if (args.Count < 2 || args[0].Type is "null" or "num" or "text" || args[1].Type is "null" or "num" or "text")
@@ -340,10 +379,10 @@ namespace codelanguage
             var bb = PixelBounds(b, b.GetVar("x")?.ToNumber() ?? 0, b.GetVar("y")?.ToNumber() ?? 0,
                 b.GetVar("step_x")?.ToNumber() ?? 0, b.GetVar("step_y")?.ToNumber() ?? 0);
             double gap_x = Math.Max(Math.Max(ab.Left - bb.Right, bb.Left - ab.Right), 0);
-            double gap_y = Math.Max(Math.Max(ab.Bottom - bb.Top, bb.Bottom - ab.Top), 0);
+            double gap_y = Math.Max(Math.Max(ab.Top - bb.Bottom, bb.Top - ab.Bottom), 0);
             if (gap_x > 0 || gap_y > 0) return CraftValue.FromNumber(Math.Sqrt((gap_x * gap_x) + (gap_y * gap_y)));
             double overlap_x = Math.Min(ab.Right, bb.Right) - Math.Max(ab.Left, bb.Left);
-            double overlap_y = Math.Min(ab.Top, bb.Top) - Math.Max(ab.Bottom, bb.Bottom);
+            double overlap_y = Math.Min(ab.Bottom, bb.Bottom) - Math.Max(ab.Top, bb.Top);
             return CraftValue.FromNumber(-Math.Min(overlap_x, overlap_y));
         }
 
@@ -414,8 +453,8 @@ namespace codelanguage
                 }
 
                 var (x, y) = DirectionOffset(fromDir);
-                double rx = x * Math.Cos(radians) + y * Math.Sin(radians);
-                double ry = -x * Math.Sin(radians) + y * Math.Cos(radians);
+                double rx = x * Math.Cos(radians) - y * Math.Sin(radians);
+                double ry = x * Math.Sin(radians) + y * Math.Cos(radians);
                 int rdx = Math.Sign(Math.Round(rx, 6));
                 int rdy = Math.Sign(Math.Round(ry, 6));
                 int result =

@@ -130,7 +130,7 @@ public static class CpfAnchorLayout
         return result;
     }
 
-    private static (double X, double Y)? ParseAnchor(string value)
+    internal static (double X, double Y)? ParseAnchor(string value)
     {
         if (string.IsNullOrWhiteSpace(value) || value.Equals("none", StringComparison.OrdinalIgnoreCase))
         {

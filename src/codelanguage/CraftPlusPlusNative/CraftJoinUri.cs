@@ -30,6 +30,33 @@ public static class CraftJoinUri
         return $"craft://{host}:{entry.ServerPort}/?{string.Join("&", parameters)}";
     }
 
+    /// <summary>Reads a link made by <see cref="Create"/>: craft://host:port/?tls=1&amp;game=…[&amp;pin=…].</summary>
+    public static bool TryParse(string uri, out CraftJoinTarget? target, out string error)
+    {
+        target = null;
+        if (!Uri.TryCreate(uri, UriKind.Absolute, out var parsed) ||
+            !parsed.Scheme.Equals("craft", StringComparison.OrdinalIgnoreCase) ||
+            string.IsNullOrEmpty(parsed.Host) || parsed.Port <= 0)
+        {
+            error = "The join link is not of the form craft://host:port/?tls=1&game=…";
+            return false;
+        }
+        var query = ParseQuery(parsed.Query);
+        if (!query.TryGetValue("tls", out var tls) || tls != "1")
+        {
+            error = "The join link does not ask for an encrypted (tls=1) connection.";
+            return false;
+        }
+        if (!query.TryGetValue("game", out var game) || string.IsNullOrWhiteSpace(game))
+        {
+            error = "The join link does not name a game.";
+            return false;
+        }
+        target = new CraftJoinTarget(parsed.Host.Trim('[', ']'), parsed.Port, query.GetValueOrDefault("pin"), game);
+        error = "";
+        return true;
+    }
+
     private static Dictionary<string, string> ParseQuery(string query)
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

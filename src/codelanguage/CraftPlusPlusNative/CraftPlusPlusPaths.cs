@@ -5,11 +5,11 @@ public static class CraftPlusPlusPaths
     public static string HubDataDirectory(string? overrideDirectory = null)
     {
         var directory = overrideDirectory
-                        ?? Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA")
+                        ?? System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA")
                         ?? "";
         return Path.GetFullPath(!string.IsNullOrWhiteSpace(directory)
             ? directory
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                 "CraftPlusPlus", "Hub"));
     }
 

@@ -160,7 +160,7 @@ public static class CraftBuild
 
         foreach (var token in new Lexer(source).Tokenize())
         {
-            if (token.Type != TokenType.String && token.Type != TokenType.TripleString) continue;
+            if (token.Type != TokenType.StringLiteral && token.Type != TokenType.PathLiteral) continue;
             var value = token.Value.Trim();
             if (!LooksLikeResourcePath(value)) continue;
             var full = Path.GetFullPath(Path.IsPathRooted(value) ? value : Path.Combine(root, value));

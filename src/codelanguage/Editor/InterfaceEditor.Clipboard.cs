@@ -277,6 +277,12 @@ namespace codelanguage
             return groupIds.Contains(parent.Split(':', 2)[0]);
         }
 
+        private sealed class BulkInsertionContext(HashSet<string> occupiedNames, Border? mainWindow)
+        {
+            public HashSet<string> OccupiedNames { get; } = occupiedNames;
+            public Border? MainWindow { get; set; } = mainWindow;
+        }
+
         private BulkInsertionContext CreateBulkInsertionContext()
         {
             IEnumerable<UIElement> elements = GetAllDesignElements();
@@ -415,8 +421,8 @@ namespace codelanguage
             {
                 var mapProperties = ParseSkinProperties(insertedMap.Tag?.ToString());
                 bool hasNewAnchors = mapProperties.ContainsKey("anchor1") || mapProperties.ContainsKey("anchor2");
-                var storedAnchor1 = ParseAnchorCoordinates(mapProperties.GetValueOrDefault("anchor1", "none"));
-                var storedAnchor2 = ParseAnchorCoordinates(mapProperties.GetValueOrDefault("anchor2", "none"));
+                var storedAnchor1 = CpfAnchorLayout.ParseAnchor(mapProperties.GetValueOrDefault("anchor1", "none"));
+                var storedAnchor2 = CpfAnchorLayout.ParseAnchor(mapProperties.GetValueOrDefault("anchor2", "none"));
                 bool isFullBleed = !mapProperties.ContainsKey("parent") && storedAnchor1 is { Item1: 0, Item2: 0 } && storedAnchor2 is { Item1: 100, Item2: 100 };
                 if ((!hasNewAnchors && !mapProperties.ContainsKey("parent")) || isFullBleed)
                 {

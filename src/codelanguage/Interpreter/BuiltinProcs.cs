@@ -8,18 +8,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using System.Windows;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Rendering;
-using Microsoft.Win32;
-using System.Windows.Controls;
-using Binding = System.Windows.Data.Binding;
-using COLOR = System.Drawing.Color;
-using FileStream = System.IO.FileStream;
-using Point = System.Windows.Point;
-using RICHTEXTBOX = System.Windows.Controls.RichTextBox;
 
 namespace codelanguage
 {
@@ -32,7 +20,9 @@ namespace codelanguage
         // Window & TopicCall state
         private static readonly Dictionary<string, Dictionary<string, string>> _windowProperties = new();
         private static readonly Dictionary<string, Dictionary<string, Dictionary<string, string>>> _windowElementProperties = new();
+#if WINDOWS
         private static readonly Dictionary<string, System.Windows.Window> _browserWindows = new();
+#endif
         private static readonly Dictionary<string, Dictionary<string, DateTime>> _flickStates = new();
         private static readonly Dictionary<string, System.Threading.Timer> _flickTimers = new(); // Track flick timers
         private static readonly Dictionary<string, List<string>> _statPanelContents = new();

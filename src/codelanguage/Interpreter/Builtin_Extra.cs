@@ -7,14 +7,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using System.Windows;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Rendering;
-using Microsoft.Win32;
-using System.Windows.Controls;
-using Binding = System.Windows.Data.Binding;
 
 namespace codelanguage
 {
@@ -39,7 +31,7 @@ namespace codelanguage
         public Func<IReadOnlyList<CraftValue>>? ArgumentsAccessor { get; set; }
         public Func<CraftValue>? WorldAccessor { get; set; }
         public Action<string, string, Dictionary<string, string>?>? TopicCallback { get; set; }
-        public SoundService? SoundService { get; set; }
+        public SoundService? SoundService { get; set; } = SoundService.Shared;
         public int LightCounter { get; set; }
         public Action<CraftValue>? WalkRandAction { get; set; }
         public Action<CraftValue, int, int, double>? WalkCommandAction { get; set; }
@@ -48,11 +40,13 @@ namespace codelanguage
         public Action<CraftValue, CraftValue, int, int, double>? AwayWalkCommandAction { get; set; }
         public Action<CraftValue, int, double>? RandomWalkCommandAction { get; set; }
         public Action<CraftValue, int>? StepAction { get; set; }
-        public string ResourceRoot { get; set; } = Environment.CurrentDirectory;
+        public string ResourceRoot { get; set; } = System.Environment.CurrentDirectory;
         public bool TrustedMode { get; set; } = true;
         public Dictionary<string, Dictionary<string, string>> WindowProperties { get; } = new();
         public Dictionary<string, Dictionary<string, Dictionary<string, string>>> WindowElementProperties { get; } = new();
-        public Dictionary<string, Window> BrowserWindows { get; } = new();
+#if WINDOWS
+        public Dictionary<string, System.Windows.Window> BrowserWindows { get; } = new();
+#endif
         public Dictionary<string, Dictionary<string, DateTime>> FlickStates { get; } = new();
         public Dictionary<string, System.Threading.Timer> FlickTimers { get; } = new();
         public Dictionary<string, List<string>> StatPanelContents { get; } = new();

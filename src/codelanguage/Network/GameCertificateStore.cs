@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -79,5 +80,26 @@ public static class GameCertificateStore
         {
             cert.Dispose();
         }
+    }
+}
+
+/// <summary>
+/// Client-side check of a game server's TLS certificate: a certificate whose public key matches the pinned
+/// SHA-256 of its SubjectPublicKeyInfo (the fingerprint a Daemon shows and the hub lists) is accepted;
+/// otherwise only a certificate without policy errors.
+/// </summary>
+public static class GameTransportSecurity
+{
+    public static bool ValidateCertificate(string host, X509Certificate? certificate, SslPolicyErrors errors, string? pinSha256Hex)
+    {
+        string pin = HubEntryService.NormalizeFingerprint(pinSha256Hex);
+        if (certificate != null && pin.Length > 0)
+        {
+            using var presented = new X509Certificate2(certificate);
+            if (Convert.ToHexString(SHA256.HashData(presented.PublicKey.ExportSubjectPublicKeyInfo())) == pin)
+                return true;
+        }
+
+        return errors == SslPolicyErrors.None;
     }
 }

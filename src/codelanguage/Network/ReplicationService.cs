@@ -7,7 +7,7 @@ namespace codelanguage
     public static class ReplicationService
     {
         static ObjectReplicator? _replicator;
-        static readonly Dictionary<CraftValue, int> _objectToIdMap = new();
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<CraftValue, int> _objectToIdMap = new();
 
         /// <summary>
         /// Initialize the replication service with an ObjectReplicator.

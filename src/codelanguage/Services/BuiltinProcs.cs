@@ -178,6 +178,15 @@ namespace codelanguage
             return CraftValue.FromString(Encoding.UTF8.GetString(output.ToArray()));
         }
 
+        // Case-insensitive replacement keeps the found text's case: ALL CAPS stays all caps, Capitalized stays capitalized.
+        private static string MatchReplacementCase(string original, string replacement)
+        {
+            if (replacement.Length == 0 || !original.Any(char.IsLetter)) return replacement;
+            if (original.Length > 1 && original.Where(char.IsLetter).All(char.IsUpper)) return replacement.ToUpperInvariant();
+            if (char.IsUpper(original[0])) return char.ToUpperInvariant(replacement[0]) + replacement[1..];
+            return replacement;
+        }
+
         private static string InvokeReplacementProc(CraftValue proc, string matchedText)
         {
             var invoker = CurrentContext?.ProcInvoker;
@@ -389,6 +398,13 @@ namespace codelanguage
             return CraftValue.FromNumber(WorldRegistry.CountReferences(args[0]));
         }
 
+        // ref(Object): the \ref[0x...] text that WorldRegistry.LocateTagOrReference (and locate()) turn back into the object.
+        private static CraftValue ExecuteRef(List<CraftValue> args)
+        {
+            if (args.Count == 0 || args[0].Type == "null") return CraftValue.Null();
+            return CraftValue.FromString($"\\ref[0x{System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(args[0]):x}]");
+        }
+
         private static CraftValue ExecuteLowertext(List<CraftValue> args)
         {
             if (args.Count == 0) return CraftValue.FromString("");
@@ -399,6 +415,70 @@ namespace codelanguage
         {
             if (args.Count == 0) return CraftValue.FromString("");
             return CraftValue.FromString(args[0].ToString().ToUpperInvariant());
+        }
+
+        // text2ascii(T, pos = 1): the character code at byte position pos (the whole code point where a character starts there).
+        private static CraftValue ExecuteText2Ascii(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromNumber(0);
+            var bytes = Encoding.UTF8.GetBytes(args[0].ToString());
+            int pos = args.Count > 1 ? (int)args[1].ToNumber() : 1;
+            int index = pos < 0 ? bytes.Length + pos : pos - 1;
+            if (index < 0 || index >= bytes.Length) return CraftValue.FromNumber(0);
+            return CraftValue.FromNumber(Rune.DecodeFromUtf8(bytes.AsSpan(index), out Rune rune, out _) == System.Buffers.OperationStatus.Done ? rune.Value : bytes[index]);
+        }
+
+        private static CraftValue ExecuteAscii2Text(List<CraftValue> args)
+        {
+            int code = args.Count > 0 ? (int)args[0].ToNumber() : 0;
+            return CraftValue.FromString(code > 0 && Rune.IsValid(code) ? new Rune(code).ToString() : "");
+        }
+
+        private static CraftValue ExecuteAddtext(List<CraftValue> args) => CraftValue.FromString(string.Concat(args.Select(arg => arg.ToString())));
+
+        private static CraftValue ExecuteTrimtext(List<CraftValue> args) => CraftValue.FromString(args.Count == 0 ? "" : args[0].ToString().Trim());
+
+        // num2text_radix(N, Radix, MinDigits = 0): num2text's radix form.
+        private static CraftValue ExecuteNum2TextRadix(List<CraftValue> args)
+        {
+            if (args.Count < 2) return ExecuteNum2text(args);
+            return ExecuteNum2text([args[0], args.Count > 2 ? args[2] : CraftValue.FromNumber(0), args[1]]);
+        }
+
+        private static CraftValue ExecuteSpantext(List<CraftValue> args) => SpanText(args, false, false);
+        private static CraftValue ExecuteNonspantext(List<CraftValue> args) => SpanText(args, true, false);
+
+        // spantext(Haystack, Needles, Start = 1): how many bytes (or characters) from Start on are among the Needles
+        // characters; nonspantext counts those that are not.
+        private static CraftValue SpanText(List<CraftValue> args, bool nonspan, bool byCharacters)
+        {
+            if (args.Count < 2) return CraftValue.FromNumber(0);
+            string text = args[0].ToString();
+            var needles = args[1].ToString().EnumerateRunes().ToHashSet();
+            int length = byCharacters ? text.EnumerateRunes().Count() : Encoding.UTF8.GetByteCount(text);
+            var (from, _) = CharRange(args, length, args.Count > 2 ? (int)args[2].ToNumber() : 1, 0);
+            int position = 0, count = 0;
+            foreach (Rune rune in text.EnumerateRunes())
+            {
+                int size = byCharacters ? 1 : rune.Utf8SequenceLength;
+                if (position >= from)
+                {
+                    if (needles.Contains(rune) == nonspan) break;
+                    count += size;
+                }
+                position += size;
+            }
+            return CraftValue.FromNumber(count);
+        }
+
+        // splicetext(Text, Start = 1, End = 0, Insert = ""): Text with the bytes from Start up to End replaced by Insert.
+        private static CraftValue ExecuteSplicetext(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromString("");
+            var bytes = Encoding.UTF8.GetBytes(args[0].ToString());
+            var (from, to) = CharRange(args, bytes.Length, args.Count > 1 ? (int)args[1].ToNumber() : 1, args.Count > 2 ? (int)args[2].ToNumber() : 0);
+            string insert = args.Count > 3 ? args[3].ToString() : "";
+            return CraftValue.FromString(Encoding.UTF8.GetString(bytes[..from]) + insert + Encoding.UTF8.GetString(bytes[to..]));
         }
 
         private static CraftValue ExecuteFindtext(List<CraftValue> args) => ExecuteFindtextCore(args, StringComparison.OrdinalIgnoreCase);

@@ -69,13 +69,12 @@ namespace codelanguage
             _currentEnv = _globalEnv;
             InitializeBuiltins();
             ReplicationService.Initialize(new ObjectReplicator(null, null));
-            ReplicationService.RegisterObject(_world, 1);
-            ReplicationService.RegisterObject(_client, 2);
-            ReplicationService.RegisterObject(_usr, 3);
         }
 
         internal CraftValue ExecuteLambdaForVm(CraftValue lambda, IReadOnlyList<CraftValue> args, Environment? captured = null)
         {
+            if (lambda.RawValue is Func<IReadOnlyList<CraftValue>, CraftValue> irLambda)
+                return irLambda(args); // a lambda of a loaded IR module (CraftIrVm)
             var env = new Environment(captured ?? _globalEnv, null);
             for (int i = 0; i < lambda.LambdaParameters.Count; i++)
                 env.Define(lambda.LambdaParameters[i], i < args.Count ? args[i] : CraftValue.Null());
@@ -406,9 +405,28 @@ namespace codelanguage
 
         public static string CompileStage { get; private set; } = "idle";
 
+        private volatile bool _stopRequested;
+        private (string, string?, IReadOnlyDictionary<string, string>?, string?, List<Stmt>)? _compiledInput;
+
+        /// <summary>Stops a running program (the IDE's Stop): the statement now running is the last one.</summary>
+        public void RequestStop() => _stopRequested = true;
+
+        /// <summary>
+        /// Readies a fresh run of a program (the IDE calls it after a successful Compile): clears a pending stop and
+        /// compiles the source unless the last successful compile was of this same input.
+        /// </summary>
+        public InterpreterResult Prepare(string source, string baseDir, IReadOnlyDictionary<string, string> virtualFiles, string rootFileName)
+        {
+            _stopRequested = false;
+            if (_hasCompiledCode && _compiledInput == (source, baseDir, virtualFiles, rootFileName, _statements))
+                return new InterpreterResult { Success = true, Output = "Compiled successfully." };
+            return Compile(source, baseDir, virtualFiles, rootFileName);
+        }
+
         public InterpreterResult Compile(string source, string? baseDir = null,
             IReadOnlyDictionary<string, string>? virtualFiles = null, string? rootFileName = null)
         {
+            BuiltinProcs.CurrentContext = RuntimeContext; // this flow may not be the one that built the interpreter
             if (BuiltinProcs.CurrentContext != null && !string.IsNullOrWhiteSpace(baseDir))
                 BuiltinProcs.CurrentContext.ResourceRoot = Path.GetFullPath(baseDir);
             Preprocessor? preprocessor = null;
@@ -507,6 +525,7 @@ namespace codelanguage
                 _irModule = null;
                 _irVm = null;
                 _hasIrCode = false;
+                _compiledInput = (source, baseDir, virtualFiles, rootFileName, _statements);
 
                 return new InterpreterResult
                 {
@@ -685,6 +704,8 @@ namespace codelanguage
         {
             if (!_hasCompiledCode)
                 return "No compiled code. Compile first.\n";
+            BuiltinProcs.CurrentContext = RuntimeContext; // run with this interpreter's builtins from any async flow
+            _stopRequested = false;
 
             // Reset environment to globals only — no transient stack leaking
             _currentEnv = _globalEnv;
@@ -742,6 +763,7 @@ namespace codelanguage
                 }
 
                 await DrainSpawnedTasks(sb);
+                WorldRegistry.CaptureInitialPopulation(); // the map's atoms, which world.Repop() restores
                 await AutoLogin();
             }
             catch (DmCrashException dc)
@@ -844,7 +866,7 @@ namespace codelanguage
             var mobNewProc = createdNewGuest ? mob.GetProc("New") : null;
             if (mobNewProc != null)
             {
-                var newEnv = new Environment(_globalEnv, null);
+                var newEnv = new Environment(_globalEnv, mob);
                 newEnv.Define("src", mob);
                 newEnv.Define("usr", mob);
                 newEnv.Define("__method_name", CraftValue.FromString("New"));
@@ -1000,6 +1022,8 @@ namespace codelanguage
 
                 // Label statements are no-ops at runtime (just used for goto resolution)
                 if (stmt is LabelStmt) { idx++; continue; }
+                if (_stopRequested)
+                    throw new DmCrashException("Execution stopped by request.");
 
                 try
                 {
@@ -1037,6 +1061,8 @@ namespace codelanguage
                 string s => CraftValue.FromString(s),
                 bool b => CraftValue.FromBool(b),
                 long l => CraftValue.FromNumber(l),
+                int i => CraftValue.FromNumber(i),
+                CraftValue cv => cv,
                 null => CraftValue.Null(),
                 _ => CraftValue.FromString(expr.Value.ToString() ?? "")
             };
@@ -1156,6 +1182,12 @@ namespace codelanguage
 
         public object VisitBinaryExpr(BinaryExpr expr)
         {
+            // &&/|| short-circuit and yield the deciding operand.
+            if (expr.Operator.Type is TokenType.AmpersandAmpersand or TokenType.PipePipe or TokenType.And or TokenType.Or)
+            {
+                var first = ToCraftValue(Evaluate(expr.Left));
+                return first.IsTruthy() != (expr.Operator.Type is TokenType.AmpersandAmpersand or TokenType.And) ? first : ToCraftValue(Evaluate(expr.Right));
+            }
             var left = ToCraftValue(Evaluate(expr.Left));
             var right = ToCraftValue(Evaluate(expr.Right));
 
@@ -1679,9 +1711,10 @@ namespace codelanguage
             env.Define("args", CraftValue.FromList(combinedArgs));
             env.Define("__proc_args", CraftValue.FromList(namedBoundArgs));
 
+            var callerProc = _currentProc;
             _currentProc = proc;
             var result = ExecuteBlock(proc.Body, env).GetAwaiter().GetResult();
-            _currentProc = null;
+            _currentProc = callerProc;
 
             if (result.IsReturn)
                 return result.ReturnValue!;
@@ -1720,7 +1753,7 @@ namespace codelanguage
             var newProc = datum.GetProc("New");
             if (newProc != null)
             {
-                var env = new Environment(_globalEnv);
+                var env = new Environment(_globalEnv, datum);
                 env.Define("src", datum);
                 var currentUsr = _currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null();
                 env.Define("usr", currentUsr);
@@ -1746,7 +1779,7 @@ namespace codelanguage
                 var initProc = datum.GetProc("init");
                 if (initProc != null)
                 {
-                    var initEnv = new Environment(_globalEnv);
+                    var initEnv = new Environment(_globalEnv, datum);
                     initEnv.Define("src", datum);
                     var initUsr = _currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null();
                     initEnv.Define("usr", initUsr);
@@ -1845,7 +1878,7 @@ namespace codelanguage
                 var args = expr.Arguments.Count == 0
                     ? (_currentEnv.Has("__proc_args") ? _currentEnv.Get("__proc_args").ListItems.ToList() : new List<CraftValue>())
                     : expr.Arguments.Select(a => ToCraftValue(Evaluate(a))).ToList();
-                var env = new Environment(_globalEnv);
+                var env = new Environment(_globalEnv, _currentEnv.Has("src") ? _currentEnv.Get("src") : null);
                 if (_currentEnv.Has("src")) env.Define("src", _currentEnv.Get("src"));
                 if (_currentEnv.Has("usr")) env.Define("usr", _currentEnv.Get("usr"));
                 if (_currentEnv.Has("__method_name"))
@@ -1910,7 +1943,7 @@ namespace codelanguage
                         : _currentEnv.Has("__proc_args")
                             ? _currentEnv.Get("__proc_args").ListItems.ToList()
                             : new List<CraftValue>();
-                    if (BuiltinProcs.TryClientMethod(_currentEnv.Get("src"), currentMethod, moveArgs, out var clientMoveResult, applyDefaults: true))
+                    if (BuiltinProcs.TryClientMethod(_currentEnv.Get("src"), currentMethod, moveArgs, out var clientMoveResult, invokeDefault: true))
                         return clientMoveResult;
                 }
                 if (superProc == null)
@@ -1938,10 +1971,10 @@ namespace codelanguage
                             ? _currentEnv.Get("__proc_args").ListItems.ToList()
                             : new List<CraftValue>();
                     if (BuiltinProcs.TryMovableMethod(_currentEnv.Get("src"), currentMethod, moveArgs,
-                        out var moveResult, applyDefaults: true))
+                        out var moveResult, invokeDefault: true))
                         return moveResult;
                     if (BuiltinProcs.TryClientMethod(_currentEnv.Get("src"), currentMethod, moveArgs,
-                        out var clientResult, applyDefaults: true))
+                        out var clientResult, invokeDefault: true))
                         return clientResult;
                 }
 
@@ -1957,7 +1990,7 @@ namespace codelanguage
                     && DatabaseRuntime.TryInvokeProc(_currentEnv.Get("src"), currentMethod, args, out var dbResult))
                     return dbResult;
 
-                var superEnv = new Environment(_globalEnv);
+                var superEnv = new Environment(_globalEnv, _currentEnv.Has("src") ? _currentEnv.Get("src") : null);
                 if (_currentEnv.Has("src")) superEnv.Define("src", _currentEnv.Get("src"));
                 if (_currentEnv.Has("usr")) superEnv.Define("usr", _currentEnv.Get("usr"));
                 superEnv.Define("args", CraftValue.FromList(args));
@@ -1987,7 +2020,7 @@ namespace codelanguage
                     var name = args[1].ToString();
                     var value = args.Count >= 3 ? args[2] : CraftValue.Null();
                     AddStat(panel, name, value);
-                    OutputCallback?.Invoke($"[stat] {panel}: {name} = {value}");
+                    BuiltinProcs.Execute("statpanel", args); // the stat panels the Seeker reads (BuiltinProcs.GetStatPanels)
                 }
                 return CraftValue.Null();
             }
@@ -2329,6 +2362,7 @@ namespace codelanguage
 
         public async Task<CraftValue> InvokeProcOnObject(CraftValue obj, string procName, List<CraftValue> args, CraftValue? usrOverride = null)
         {
+            BuiltinProcs.CurrentContext = RuntimeContext;
             var currentUsr = usrOverride ?? (_currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null());
 
             // Built-in object methods first (matrix math, etc.)
@@ -3352,14 +3386,14 @@ namespace codelanguage
                 var catchEnv = new Environment(_currentEnv);
                 if (!string.IsNullOrEmpty(stmt.CatchVarName))
                     catchEnv.Define(stmt.CatchVarName, CraftValue.FromString(e.Message));
-                await ExecuteBlock(stmt.CatchBody, catchEnv);
+                return await ExecuteBlock(stmt.CatchBody, catchEnv);
             }
             catch (DmThrowException ex)
             {
                 var catchEnv = new Environment(_currentEnv);
                 if (!string.IsNullOrEmpty(stmt.CatchVarName))
                     catchEnv.Define(stmt.CatchVarName, ex.Value);
-                await ExecuteBlock(stmt.CatchBody, catchEnv);
+                return await ExecuteBlock(stmt.CatchBody, catchEnv);
             }
             return ExecResult.Normal;
         }

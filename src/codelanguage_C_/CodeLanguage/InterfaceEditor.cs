@@ -254,17 +254,13 @@ public partial class InterfaceEditor : UserControl
 					if (element.Parent is not Canvas)
 						throw new InvalidOperationException("This element does not have a Canvas parent.");
 					var parentCanvasSize = GetElementCanvas(element) ?? DesignCanvas;
-					var (aligned, alignedLeft, alignedTop) = CpfCanonicalSizingCalculator.AlignChild(
-						cleanedValue.Split(' '),
-						new CpfSize(element.ActualWidth > 0 ? element.ActualWidth : element.Width,
-							element.ActualHeight > 0 ? element.ActualHeight : element.Height),
-						new CpfSize(parentCanvasSize.Width, parentCanvasSize.Height),
-						new CpfMargins(element.Margin.Left, element.Margin.Top, element.Margin.Right,
-							element.Margin.Bottom),
-						new CpfPoint(Canvas.GetLeft(element), Canvas.GetTop(element)));
-					if (!aligned) break;
-					Canvas.SetLeft(element, alignedLeft);
-					Canvas.SetTop(element, alignedTop);
+					var alignedRect = new CpfRect(GetCanvasPosition(element, Canvas.LeftProperty), GetCanvasPosition(element, Canvas.TopProperty),
+						element.ActualWidth > 0 ? element.ActualWidth : element.Width,
+						element.ActualHeight > 0 ? element.ActualHeight : element.Height);
+					foreach (var alignment in cleanedValue.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+						alignedRect = CpfAnchorLayout.Align([alignedRect], new CpfSize(parentCanvasSize.Width, parentCanvasSize.Height), alignment)[0];
+					Canvas.SetLeft(element, alignedRect.X);
+					Canvas.SetTop(element, alignedRect.Y);
 					MarkUserMoved(element);
 					break;
 				case "tabs":
@@ -326,7 +322,7 @@ public partial class InterfaceEditor : UserControl
 					element.IsEnabled = cleanedValue.Equals("true", StringComparison.OrdinalIgnoreCase);
 					break;
 				case "locked":
-					element.SetValue(CpfEditorLockProperty, cleanedValue.Equals("true", StringComparison.OrdinalIgnoreCase));
+					element.SetValue(EditorLockedProperty, cleanedValue.Equals("true", StringComparison.OrdinalIgnoreCase));
 					UpdateSelectionCommands(); break;
 				case "locked-keys":
 					SetLockKeys(element, cleanedValue); break;
@@ -548,8 +544,8 @@ public partial class InterfaceEditor : UserControl
 	{
 		var limits = GetControlLimits(element);
 		value = dimension == WidthProperty
-			? Math.Clamp(value, limits.MinimumWidth, limits.MaximumWidth)
-			: Math.Clamp(value, limits.MinimumHeight, limits.MaximumHeight);
+			? Math.Clamp(value, limits.MinWidth, limits.MaxWidth)
+			: Math.Clamp(value, limits.MinHeight, limits.MaxHeight);
 		if (!IsMainWindow(element) && element is Border { Uid: "Child" or "SubWindow" } container)
 		{
 			var oldWidth = GetElementSize(container, WidthProperty);

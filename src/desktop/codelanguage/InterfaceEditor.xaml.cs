@@ -61,7 +61,7 @@ public partial class InterfaceEditor : UserControl
     private List<UIElement>? _designElementsCache;
     private int _designElementCount;
     private Rectangle? _marqueeRectangle;
-    private List<(UIElement element, Rect bounds)>? _marqueeCandidateBounds;
+    private List<(UIElement Element, Rect Bounds)>? _marqueeCandidateBounds;
     private bool _isDragging;
     private bool _isMarqueeSelecting;
     private bool _isResizing;
@@ -70,7 +70,7 @@ public partial class InterfaceEditor : UserControl
     private double _panStartHorizontalOffset;
     private double _panStartVerticalOffset;
     private bool _dragMoved;
-    private (double[] verticalTargets, double[] horizontalTargets)? _interactionSnapTargets;
+    private (double[] X, double[] Y)? _interactionSnapTargets;
     private Point _dragStart;
     private HashSet<UIElement>? _marqueeBaseSelection;
     private bool _marqueeToggleSelection;

@@ -6,28 +6,6 @@ using Microsoft.Data.Sqlite;
 
 namespace codelanguage
 {
-    public interface IByondDatabaseAdapter
-    {
-        object Open(string connectionString, out string error);
-        bool Close(object connection, out string error);
-        object CreateQuery(object connection, string text, IReadOnlyList<CraftValue> parameters, out string error);
-        bool Execute(object query, out int rowsAffected, out string error);
-        bool Add(object query, string text, IReadOnlyList<CraftValue> parameters, out string error);
-        void Clear(object query);
-        bool CloseQuery(object query, out string error);
-        bool NextRow(object query, out IReadOnlyDictionary<string, CraftValue> row, out string error);
-        IReadOnlyList<string> Columns(object query);
-        CraftValue GetColumn(object query, string name);
-        CraftValue GetColumn(object query, int column);
-        IReadOnlyDictionary<string, CraftValue> GetRowData(object query);
-        void Reset(object query);
-    }
-
-    public interface IByondDatabaseErrors
-    {
-        int GetErrorCode(object handle);
-    }
-
     public sealed class SqliteByondDatabaseAdapter : IByondDatabaseAdapter, IByondDatabaseErrors
     {
         private readonly AsyncLocal<int> _lastError = new AsyncLocal<int>();

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
+#if WINDOWS
 using System.Windows;
-using System.Windows.Threading;
+#endif
 
 namespace codelanguage;
 
@@ -240,6 +241,19 @@ public static partial class BuiltinProcs
         return result;
     }
 
+    // orange/oview/oviewers: range/view/viewers without the center and what is inside it.
+    private static CraftValue ExecuteOrange(List<CraftValue> args) => ExcludeCenter(ExecuteRange(args), args);
+    private static CraftValue ExecuteOview(List<CraftValue> args) => ExcludeCenter(ExecuteView(args), args);
+    private static CraftValue ExecuteOviewers(List<CraftValue> args) => ExcludeCenter(ExecuteViewers(args), args);
+
+    private static CraftValue ExcludeCenter(CraftValue list, List<CraftValue> args)
+    {
+        var center = args.LastOrDefault(arg => arg.Type.StartsWith("/", StringComparison.Ordinal)) ?? CurrentContext?.UsrAccessor?.Invoke();
+        if (center != null)
+            list.ListItems.RemoveAll(atom => ReferenceEquals(atom, center) || ReferenceEquals(atom.GetVar("loc"), center));
+        return list;
+    }
+
     private static CraftValue ExecuteStatpanel(List<CraftValue> args)
     {
         if (args.Count == 0) return CraftValue.Null();
@@ -272,12 +286,16 @@ public static partial class BuiltinProcs
         if (args.Count < 2) return CraftValue.FromBool(false);
         string controlId = args[1].ToString();
         bool found = false;
+#if WINDOWS
         try
         {
             var app = Application.Current;
             found = app?.Windows.OfType<Window>().Any(w => w.FindName(controlId) != null) ?? false;
         }
         catch { }
+#else
+        found = DmSkinSystem.Current.Winexists(controlId);
+#endif
         return CraftValue.FromBool(found);
     }
 
@@ -286,6 +304,7 @@ public static partial class BuiltinProcs
         if (args.Count < 3) return CraftValue.Null();
         string windowId = args[1].ToString();
         bool show = args[2].IsTruthy();
+#if WINDOWS
         try
         {
             var dispatcher = Application.Current?.Dispatcher;
@@ -300,6 +319,9 @@ public static partial class BuiltinProcs
             }));
         }
         catch { }
+#else
+        DmSkinSystem.Current.Winshow(windowId, show);
+#endif
         return CraftValue.Null();
     }
 
@@ -571,7 +593,7 @@ public static partial class BuiltinProcs
             int start = args.Count > 2 ? (int)args[2].ToNumber() : 1;
             int end = args.Count > 3 ? (int)args[3].ToNumber() : 0;
             var (regexStart, regexEnd) = CharRange(args, textLength, start, end);
-            return ExecuteRegexFindtext(args[1], text, regexStart, regexEnd, compileRegex: true);
+            return ExecuteRegexFindtext(args[1], text, regexStart, regexEnd, byCharacters: true);
         }
 
         string search = args[1].ToString();
@@ -653,5 +675,38 @@ public static partial class BuiltinProcs
                 return CraftValue.FromNumber(i);
         }
         return CraftValue.FromNumber(0);
+    }
+
+    private static CraftValue ExecuteReplacetextChar(List<CraftValue> args, bool caseSensitive) =>
+        ExecuteReplacetext(args.Count < 3 ? args : CharPositionsToBytes(args, 3, 4), caseSensitive);
+
+    private static CraftValue ExecuteSpantextChar(List<CraftValue> args, bool nonspan) => SpanText(args, nonspan, byCharacters: true);
+
+    // splittext_char: splittext with Start/End in characters.
+    private static CraftValue ExecuteSplitChar(List<CraftValue> args) =>
+        ExecuteSplittext(args.Count < 2 ? args : CharPositionsToBytes(args, 2, 3));
+
+    private static CraftValue ExecuteText2AsciiChar(List<CraftValue> args)
+    {
+        if (args.Count == 0) return CraftValue.FromNumber(0);
+        var runes = args[0].ToString().EnumerateRunes().ToArray();
+        int pos = args.Count > 1 ? (int)args[1].ToNumber() : 1;
+        int index = pos < 0 ? runes.Length + pos : pos - 1;
+        return CraftValue.FromNumber(index >= 0 && index < runes.Length ? runes[index].Value : 0);
+    }
+
+    /// <summary>
+    /// Copy of args whose character Start/End (at startArg/endArg) become the UTF-8 byte positions the byte procs read.
+    /// </summary>
+    private static List<CraftValue> CharPositionsToBytes(List<CraftValue> args, int startArg, int endArg)
+    {
+        var runes = args[0].ToString().EnumerateRunes().ToArray();
+        var (start, end) = CharRange(args, runes.Length,
+            args.Count > startArg ? (int)args[startArg].ToNumber() : 1, args.Count > endArg ? (int)args[endArg].ToNumber() : 0);
+        var converted = args.ToList();
+        while (converted.Count <= endArg) converted.Add(CraftValue.Null());
+        converted[startArg] = CraftValue.FromNumber(runes.Take(start).Sum(rune => rune.Utf8SequenceLength) + 1);
+        converted[endArg] = CraftValue.FromNumber(runes.Take(end).Sum(rune => rune.Utf8SequenceLength) + 1);
+        return converted;
     }
 }

@@ -274,6 +274,7 @@ public static partial class BuiltinProcs
         }
         return result;
     }
+    private static CraftValue ExecuteObounds(List<CraftValue> args) => ExecuteBounds(args, true);
     private static CraftValue ExecuteCall(List<CraftValue> args)
     {
         if (args.Count < 2 || CurrentContext?.Interpreter == null) return CraftValue.Null();

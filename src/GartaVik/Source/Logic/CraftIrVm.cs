@@ -70,9 +70,9 @@ public sealed class CraftIrVm {
     // Call stack for nested procedure calls
     private readonly Stack<(Dictionary<string, object> locals, int callerPc)> _callStack = new();
 
-    // Active for-in loops
-    private readonly Stack<ForInFrame> _forInFrames = new();
-    private readonly Stack<ForInKeyValueFrame> _forInKeyValueFrames = new();
+    // Active for-in loops live in the running proc's locals under "\0" + the loop's body label, so a
+    // break or return out of a loop cannot leave its frame to an enclosing loop.
+    private string ForInKey(string? bodyLabel) => "\0" + bodyLabel;
 
     public IReadOnlyList<string> OutputLines {
         get {
@@ -128,7 +128,7 @@ public sealed class CraftIrVm {
     }
 
     /// <summary>
-    /// Register user-defined types and mob type members from the IR module into the TypeRegistry.
+    /// Register user-defined types and their procs from the IR module into the TypeRegistry.
     /// Must be called after Init() has loaded the game data.
     /// </summary>
     public void RegisterTypes() {
@@ -143,9 +143,7 @@ public sealed class CraftIrVm {
                     }
                     typeStack.Push(typePath);
                     // Ensure the type exists in the registry (for user-defined types not in GameData)
-                    if (IsMobType(typePath)) {
-                        EnsureType(typePath);
-                    }
+                    EnsureType(typePath);
                     break;
 
                 case CraftIrOpCode.EndType:
@@ -168,28 +166,30 @@ public sealed class CraftIrVm {
                     }
                     break;
 
-                case CraftIrOpCode.BeginProc:
-                    // Register proc on the current object type
-                    if (typeStack.Count > 0) {
-                        var ownerType = typeStack.Peek();
-                        if (IsMobType(ownerType)) {
-                            var procOperand = instruction.Operand ?? "";
-                            var procName = procOperand.Length == 0 ? "" : procOperand.Split('/').Last();
-                            if (procName.Length > 0) {
-                                var td = EnsureType(ownerType);
-                                if (!td.Procs.ContainsKey(procName)) {
-                                    // Create a placeholder that delegates to the IR proc
-                                    td.Procs[procName] = new ProcStmt(
-                                        new Token(TokenType.Identifier, procName, 0, 0),
-                                        new List<Token>(),
-                                        new List<Stmt>(),
-                                        ownerType // OwnerType
-                                    );
-                                }
+                case CraftIrOpCode.BeginProc: {
+                    // Register proc on its owner type ("owner/name") or the current object type
+                    var procOperand = instruction.Operand ?? "";
+                    var ownerSlash = procOperand.LastIndexOf('/');
+                    if (ownerSlash > 0 || typeStack.Count > 0) {
+                        var ownerType = ownerSlash > 0 ? NormalizeTypePath(procOperand[..ownerSlash]) : typeStack.Peek();
+                        var procName = procOperand.Length == 0 ? "" : procOperand.Split('/').Last();
+                        if (procName.Length > 0) {
+                            var td = EnsureType(ownerType);
+                            if (!td.Procs.ContainsKey(procName)) {
+                                // Create a placeholder that delegates to the IR proc
+                                td.Procs[procName] = new ProcStmt(
+                                    new Token(TokenType.Identifier, procName, 0, 0),
+                                    _procs.TryGetValue(procOperand, out var irProc)
+                                        ? ParameterNames(irProc).Select(name => new Token(TokenType.Identifier, name, 0, 0)).ToList()
+                                        : new List<Token>(),
+                                    new List<Stmt>(),
+                                    ownerType // OwnerType
+                                );
                             }
                         }
                     }
                     break;
+                }
             }
         }
     }
@@ -280,6 +280,12 @@ public sealed class CraftIrVm {
         return false;
     }
 
+    // The object whose var an unqualified name inside a method means, if any.
+    private CraftValue? SourceWithVar(Dictionary<string, object> locals, string varName) =>
+        !ReferenceEquals(locals, _globals)
+        && (locals.TryGetValue("src", out var src) || _globals.TryGetValue("src", out src))
+        && src is CraftValue self && self.Vars.ContainsKey(varName) ? self : null;
+
     private void BuildLabelMap() {
         for (int i = 0; i < _module.Instructions.Count; i++) {
             var instr = _module.Instructions[i];
@@ -311,6 +317,12 @@ public sealed class CraftIrVm {
 
         // First pass: execute non-proc top-level instructions
         try {
+            for (int typePc = 0; typePc < _module.Instructions.Count; typePc++) {
+                if (_module.Instructions[typePc].OpCode == CraftIrOpCode.BeginType) {
+                    typePc = RunTypeBody(typePc);
+                }
+            }
+
             while (pc < _module.Instructions.Count && !topLevelEnded) {
                 var instr = _module.Instructions[pc];
 
@@ -353,12 +365,38 @@ public sealed class CraftIrVm {
     }
 
     /// <summary>
+    /// Runs a type body's var declarations and stores their values as the type's initial values.
+    /// Returns the offset of the matching EndType.
+    /// </summary>
+    private int RunTypeBody(int pc) {
+        var typeDef = EnsureType(NormalizeTypePath(_module.Instructions[pc].Operand));
+        var vars = new Dictionary<string, object>(StringComparer.Ordinal);
+        bool ended = false;
+        pc++;
+        while (pc < _module.Instructions.Count && _module.Instructions[pc].OpCode != CraftIrOpCode.EndType && !ended) {
+            var instr = _module.Instructions[pc];
+            if (instr.OpCode == CraftIrOpCode.BeginType) {
+                pc = RunTypeBody(pc) + 1;
+            } else if (instr.OpCode == CraftIrOpCode.BeginProc) {
+                while (pc < _module.Instructions.Count && _module.Instructions[pc].OpCode != CraftIrOpCode.EndProc) pc++;
+                pc++;
+            } else {
+                ExecuteInstruction(instr, vars, ref pc, ref ended);
+            }
+        }
+        foreach (var declared in vars) {
+            typeDef.DefaultVars[declared.Key] = ToCraftValue(declared.Value);
+        }
+        return pc;
+    }
+
+    /// <summary>
     /// Parses a constant string into its appropriate .NET type.
     /// </summary>
     private object? ParseConstant(string text) {
         if (text == "null") return _null;
-        if (text == "1" || text == "true") return true;
-        if (text == "0" || text == "false") return false;
+        if (text == "true") return true;
+        if (text == "false") return false;
         if (double.TryParse(text, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var num)) return num;
         return text;
@@ -372,12 +410,7 @@ public sealed class CraftIrVm {
         // Build local environment with parameters
         var locals = new Dictionary<string, object>(StringComparer.Ordinal);
         int argIndex = 0;
-        var parameterNames = Enumerable.Range(proc.Start, Math.Max(0, proc.End - proc.Start))
-            .Select(index => _module.Instructions[index])
-            .Where(instruction => instruction.OpCode == CraftIrOpCode.BindParameter)
-            .OrderBy(instruction => instruction.Argument)
-            .Select(instruction => instruction.Operand ?? "")
-            .ToArray();
+        var parameterNames = ParameterNames(proc);
         if (namedArgs != null) {
             var parameterSet = new HashSet<string>(parameterNames, StringComparer.OrdinalIgnoreCase);
             var unknownName = namedArgs.Keys.FirstOrDefault(argumentName => !parameterSet.Contains(argumentName));
@@ -398,6 +431,30 @@ public sealed class CraftIrVm {
         int stackDepth = _stack.Count;
         ExecuteBody(proc, locals);
         CompleteCall(stackDepth);
+    }
+
+    private string[] ParameterNames(CraftIrProc proc) =>
+        Enumerable.Range(proc.Start, Math.Max(0, proc.End - proc.Start))
+            .Select(index => _module.Instructions[index])
+            .Where(instruction => instruction.OpCode == CraftIrOpCode.BindParameter)
+            .OrderBy(instruction => instruction.Argument)
+            .Select(instruction => instruction.Operand ?? "")
+            .ToArray();
+
+    /// <summary>
+    /// Runs a lambda compiled as an IR proc, seeing the locals of the scope that made it.
+    /// </summary>
+    private CraftValue InvokeLambdaProc(CraftIrProc proc, Dictionary<string, object> captured, IReadOnlyList<CraftValue> args) {
+        var locals = ReferenceEquals(captured, _globals)
+            ? new Dictionary<string, object>(StringComparer.Ordinal)
+            : new Dictionary<string, object>(captured, StringComparer.Ordinal);
+        for (int i = 0; i < args.Count; i++) {
+            locals[$"param_{i}"] = args[i];
+        }
+        int stackDepth = _stack.Count;
+        ExecuteBody(proc, locals);
+        CompleteCall(stackDepth);
+        return ToCraftValue(_stack.Pop());
     }
 
     private void CompleteCall(int stackDepth) {
@@ -506,8 +563,8 @@ public sealed class CraftIrVm {
                     : "null";
 
                 if (constStr == "null") value = _null;
-                else if (constStr == "1" || constStr == "true") value = true;
-                else if (constStr == "0" || constStr == "false") value = false;
+                else if (constStr == "true") value = true;
+                else if (constStr == "false") value = false;
                 else if (double.TryParse(constStr, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var num)) value = num;
                 else value = constStr;
@@ -522,6 +579,8 @@ public sealed class CraftIrVm {
                 object? loadedValue;
                 if (locals.TryGetValue(varName, out loadedValue)) {
                     _stack.Push(loadedValue);
+                } else if (SourceWithVar(locals, varName) is CraftValue self) {
+                    _stack.Push(self.GetVar(varName) ?? _null);
                 } else if (_globals.TryGetValue(varName, out loadedValue)) {
                     _stack.Push(loadedValue);
                 } else {
@@ -535,8 +594,10 @@ public sealed class CraftIrVm {
                 var varName = instruction.Operand ?? "";
                 var val = _stack.Count > 0 ? _stack.Pop() : _null;
 
-                // Store in local scope first, then globals
-                if (!locals.ContainsKey(varName) && _globals.ContainsKey(varName)) {
+                // Store in local scope first, then src's vars, then globals
+                if (!locals.ContainsKey(varName) && SourceWithVar(locals, varName) is CraftValue self) {
+                    self.SetVar(varName, ToCraftValue(val));
+                } else if (!locals.ContainsKey(varName) && _globals.ContainsKey(varName)) {
                     _globals[varName] = val;
                 } else {
                     locals[varName] = val;
@@ -566,6 +627,8 @@ public sealed class CraftIrVm {
                         }
                         break;
                     case "!": _stack.Push(!IsTruthy(val)); break;
+                    case "++": _stack.Push(CraftValue.FromNumber(ToDouble(val) + 1)); break;
+                    case "--": _stack.Push(CraftValue.FromNumber(ToDouble(val) - 1)); break;
                     case "~":
                         if (val is CraftValue matrixValue && TypeRegistry.IsSubtypeOf(matrixValue.Type, "/matrix")) {
                             _stack.Push(BuiltinProcs.InvertMatrixCopy(matrixValue));
@@ -596,6 +659,7 @@ public sealed class CraftIrVm {
                 if (obj is CraftValue cv) {
                     cv.SetVar(memberName, ToCraftValue(value));
                 }
+                _stack.Push(value);
                 pc++;
                 break;
             }
@@ -619,6 +683,7 @@ public sealed class CraftIrVm {
                 if (arr is CraftValue cv) {
                     cv.SetIndex(ToCraftValue(index), ToCraftValue(value));
                 }
+                _stack.Push(value);
                 pc++;
                 break;
             }
@@ -674,7 +739,17 @@ public sealed class CraftIrVm {
 
             case CraftIrOpCode.LoadLambda: {
                 if (!_module.RuntimeLambdas.TryGetValue(instruction.Operand ?? "", out var lambda)) {
-                    _stack.Push(_null);
+                    // A reloaded module has no AST: the lambda is the IR proc of the same name.
+                    if (_procs.TryGetValue(instruction.Operand ?? "", out var lambdaProc)) {
+                        var captured = locals;
+                        _stack.Push(new CraftValue("/proc") {
+                            IsLambda = true,
+                            LambdaParameters = ParameterNames(lambdaProc).ToList(),
+                            RawValue = (Func<IReadOnlyList<CraftValue>, CraftValue>)(args => InvokeLambdaProc(lambdaProc, captured, args))
+                        });
+                    } else {
+                        _stack.Push(_null);
+                    }
                     pc++;
                     break;
                 }
@@ -742,7 +817,8 @@ public sealed class CraftIrVm {
                     _stack.Push(BuiltinProcs.Execute(procName, builtinArgs, namedArgs));
                     }
                 } else if (procName == "stat") {
-                    // stat() pushes no result
+                    // stat() has no result
+                    _stack.Push(_null);
                 } else if (_procs.ContainsKey(procName)) {
                     CallProc(procName, evaluatedArgs, evaluatedNamedArgs, suppliedArgs);
                 } else {
@@ -833,7 +909,7 @@ public sealed class CraftIrVm {
                     args[i] = _stack.Count > 0 ? _stack.Pop() : _null;
                 }
 
-                var newVal = TypeRegistry.Instantiate(typePath, null, _ => _null);
+                var newVal = TypeRegistry.Instantiate(typePath, null, null);
 
                 // list(...) may be constructed with either repeated arguments or a
                 // single source list: new /list(existingList).
@@ -1013,106 +1089,23 @@ public sealed class CraftIrVm {
                 break;
             }
 
-            case CraftIrOpCode.Switch: {
-                if (_stack.Count > 0) {
-                    var switchVal = _stack.Pop();
-                    int caseCount = instruction.Argument;
-                    bool handled = false;
-
-                    // Scan all contiguous case instructions. Stop at EndProc to avoid
-                    // executing consecutive switch statements under the same proc.
-                    int scanPc = pc + 1;
-                    for (int i = 0; i < caseCount; i++) {
-                        if (scanPc >= _module.Instructions.Count) break;
-                        var caseInstr = _module.Instructions[scanPc];
-                        if (caseInstr.OpCode != CraftIrOpCode.Case) break;
-
-                        int caseValues = caseInstr.Argument;
-                        int caseValPc = scanPc + 1;
-
-                        // Check if any case value matches
-                        if (!handled) {
-                            for (int j = 0; j < caseValues; j++) {
-                                if (caseValPc >= _module.Instructions.Count) break;
-                                var valInstr = _module.Instructions[caseValPc];
-                                if (valInstr.OpCode == CraftIrOpCode.LoadConst &&
-                                    valInstr.Argument < _module.Constants.Count) {
-                                    var constStr = _module.Constants[valInstr.Argument];
-                                    var constVal = ParseConstant(constStr);
-                                    if (IsEqual(switchVal, constVal)) {
-                                        handled = true;
-                                        break;
-                                    }
-                                }
-                                caseValPc++;
-                            }
-                        }
-
-                        // Advance pc past case values to the first body instruction
-                        int bodyStart = caseValPc;
-
-                        // Find the next case/endproc to bound this case body
-                        int nextBody = bodyStart;
-                        for (int j = bodyStart; j < _module.Instructions.Count; j++) {
-                            var opc = _module.Instructions[j].OpCode;
-                            if (opc == CraftIrOpCode.Case || opc == CraftIrOpCode.BeginProc) {
-                                nextBody = j;
-                                break;
-                            }
-                        }
-                        if (nextBody == bodyStart) nextBody = _module.Instructions.Count;
-
-                        if (handled) {
-                            // Execute this case body, stopping at next case or proc boundary.
-                            int bodyPc = bodyStart;
-                            bool procEndedSwitch = false;
-                            while (bodyPc < nextBody && !procEndedSwitch) {
-                                var instr = _module.Instructions[bodyPc];
-                                if (instr.OpCode == CraftIrOpCode.Case || instr.OpCode == CraftIrOpCode.BeginProc) {
-                                    break;
-                                }
-                                ExecuteInstruction(instr, locals, ref bodyPc, ref procEndedSwitch);
-                            }
-                            procEnded = procEndedSwitch;
-                            break;
-                        }
-
-                        // No match yet — advance to next case.
-                        scanPc = nextBody;
-                    }
-
-                    // Execute default body if no case matched
-                    if (!handled) {
-                        int defaultStart = scanPc;
-                        int nextBody = defaultStart;
-                        for (int j = defaultStart; j < _module.Instructions.Count; j++) {
-                            if (_module.Instructions[j].OpCode == CraftIrOpCode.BeginProc) {
-                                nextBody = j;
-                                break;
-                            }
-                        }
-                        if (nextBody == defaultStart) nextBody = _module.Instructions.Count;
-
-                        if (defaultStart < _module.Instructions.Count) {
-                            int defPc = defaultStart;
-                            bool defEnded = false;
-                            while (defPc < nextBody && !defEnded) {
-                                var instr = _module.Instructions[defPc];
-                                if (instr.OpCode == CraftIrOpCode.BeginProc) break;
-                                try { ExecuteInstruction(instr, locals, ref defPc, ref defEnded); }
-                                catch (BreakException) { defEnded = false; break; }
-                            }
-                            procEnded = defEnded;
-                        }
-                    }
-                }
+            case CraftIrOpCode.Switch:
+                // The switch value is kept under its end label until the clauses' Case tests.
+                locals["\0" + instruction.Operand] = _stack.Count > 0 ? _stack.Pop() : _null;
                 pc++;
+                break;
+
+            case CraftIrOpCode.Case: {
+                var caseLabels = (instruction.Operand ?? "|").Split('|', 2);
+                locals.TryGetValue("\0" + caseLabels[^1], out var switchVal);
+                bool matched = false;
+                for (int i = 0; i < instruction.Argument; i++) {
+                    matched |= IsEqual(switchVal, _stack.Count > 0 ? _stack.Pop() : _null);
+                }
+                var nextClause = matched ? -1 : FindLabel(caseLabels[0]);
+                pc = nextClause >= 0 ? nextClause : pc + 1;
                 break;
             }
-
-            case CraftIrOpCode.Case:
-                pc++;
-                break;
 
             case CraftIrOpCode.ForInBegin: {
 
@@ -1158,15 +1151,14 @@ public sealed class CraftIrVm {
 
                 // Push frame and start first iteration
                 var frame = new ForInFrame(varName, items);
-                _forInFrames.Push(frame);
+                locals[ForInKey(_module.Instructions[pc + 1].Operand)] = frame;
                 locals[varName] = frame.Items[0];
                 pc++;
                 break;
             }
 
             case CraftIrOpCode.ForInNext: {
-                if (_forInFrames.Count == 0) { pc++; break; }
-                var frame = _forInFrames.Peek();
+                if (!(locals.TryGetValue(ForInKey(instruction.Operand), out var state) && state is ForInFrame frame)) { pc++; break; }
                 frame.Index++;
                 if (frame.Index < frame.Items.Count) {
                     // More items - jump to body
@@ -1176,7 +1168,7 @@ public sealed class CraftIrVm {
                     pc = bodyPc >= 0 ? bodyPc : pc + 1;
                 } else {
                     // No more items - pop frame
-                    _forInFrames.Pop();
+                    locals.Remove(ForInKey(instruction.Operand));
                     pc++;
                 }
                 break;
@@ -1227,7 +1219,7 @@ public sealed class CraftIrVm {
                 }
 
                 var frame = new ForInKeyValueFrame(keyVarName, valueVarName, items);
-                _forInKeyValueFrames.Push(frame);
+                locals[ForInKey(_module.Instructions[pc + 1].Operand)] = frame;
                 locals[keyVarName] = frame.Items[0].key;
                 locals[valueVarName] = frame.Items[0].value;
                 pc++;
@@ -1235,8 +1227,7 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.ForInKeyValueNext: {
-                if (_forInKeyValueFrames.Count == 0) { pc++; break; }
-                var frame = _forInKeyValueFrames.Peek();
+                if (!(locals.TryGetValue(ForInKey(instruction.Operand), out var state) && state is ForInKeyValueFrame frame)) { pc++; break; }
                 frame.Index++;
                 if (frame.Index < frame.Items.Count) {
                     var entry = frame.Items[frame.Index];
@@ -1246,7 +1237,7 @@ public sealed class CraftIrVm {
                     var bodyPc = FindLabel(bodyLabel);
                     pc = bodyPc >= 0 ? bodyPc : pc + 1;
                 } else {
-                    _forInKeyValueFrames.Pop();
+                    locals.Remove(ForInKey(instruction.Operand));
                     pc++;
                 }
                 break;
@@ -1275,11 +1266,13 @@ public sealed class CraftIrVm {
                 pc++;
                 break;
 
-            case CraftIrOpCode.TryEnd:
-                // Remove the frame if the try body completed without a throw.
+            case CraftIrOpCode.TryEnd: {
+                // Remove the frame if the try body completed without a throw, and skip the catch block.
                 if (_tryStack.Count > 0) _tryStack.Pop();
-                pc++;
+                var tryEnd = FindLabel(instruction.Operand ?? "");
+                pc = tryEnd >= 0 ? tryEnd : pc + 1;
                 break;
+            }
 
             case CraftIrOpCode.CatchBegin:
                 pc++;
@@ -1294,11 +1287,11 @@ public sealed class CraftIrVm {
                 var thrown = _stack.Count > 0 ? _stack.Pop() : _null;
                 if (_tryStack.Count > 0) {
                     var frame = _tryStack.Pop();
-                    if (!string.IsNullOrEmpty(frame.CatchVar) && thrown is CraftValue thrownValue) {
-                        locals[frame.CatchVar!] = thrownValue;
+                    if (!string.IsNullOrEmpty(frame.CatchVar)) {
+                        locals[frame.CatchVar!] = ToCraftValue(thrown);
                     }
                     // Jump to the matching CatchBegin (or past TryEnd)
-                    int catchEndPc = FindCatchEnd(pc);
+                    int catchEndPc = FindCatchEnd(frame.TryPc - 1);
                     if (catchEndPc >= 0) { pc = catchEndPc; break; }
                 }
                 // Uncaught: propagate as host exception
@@ -1321,7 +1314,6 @@ public sealed class CraftIrVm {
                 depth--;
                 continue;
             }
-            if (op == CraftIrOpCode.CatchBegin && depth == 0) return i; // land on CatchBegin
         }
         return -1;
     }
@@ -1506,6 +1498,7 @@ public sealed class CraftIrVm {
             float f => f,
             int i => i,
             long l => l,
+            bool b => b ? 1 : 0,
             CraftValue cv => cv.ToNumber(),
             string s when double.TryParse(s, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var d) => d,

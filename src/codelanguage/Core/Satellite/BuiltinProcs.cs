@@ -256,6 +256,28 @@ namespace codelanguage
             return ExecuteGetStep(new List<CraftValue> { args[0], path.ListItems[0] });
         }
 
+        // step_to(Ref, Trg, Min, Speed), step_towards(Ref, Trg, Speed), step_away(Ref, Trg, Max, Speed), step_rand(Ref, Speed):
+        // one step onto the turf the matching get_step_* picks; 1 on success, 0 otherwise.
+        private static CraftValue ExecuteStepTo(List<CraftValue> args) =>
+            StepOntoTurf(args, ExecuteGetStepTo(args.Take(3).ToList()), 3);
+
+        private static CraftValue ExecuteStepTowards(List<CraftValue> args) =>
+            StepOntoTurf(args, ExecuteGetStepTowards(args.Take(2).ToList()), 2);
+
+        private static CraftValue ExecuteStepAway(List<CraftValue> args) =>
+            StepOntoTurf(args, ExecuteGetStepAway(args.Take(3).ToList()), 3);
+
+        private static CraftValue ExecuteStepRand(List<CraftValue> args) =>
+            StepOntoTurf(args, ExecuteGetStepRand(args.Take(1).ToList()), 1);
+
+        private static CraftValue StepOntoTurf(List<CraftValue> args, CraftValue turf, int speedIndex)
+        {
+            if (args.Count == 0 || turf.Type == "null") return CraftValue.FromNumber(0);
+            int dir = (int)ExecuteGetDir(new List<CraftValue> { args[0], turf }).ToNumber();
+            double speed = args.Count > speedIndex ? args[speedIndex].ToNumber() : 0;
+            return CraftValue.FromNumber(dir != 0 && TryStep(args[0], dir, out _, speed) ? 1 : 0);
+        }
+
         private static CraftValue ExecuteIcon(List<CraftValue> args)
         {
             var icon = TypeRegistry.Instantiate("/icon");
@@ -286,7 +308,7 @@ namespace codelanguage
                     var requestedDir = args.Count >= 3 ? (int)args[2].ToNumber() : 0;
                     var requestedFrame = args.Count >= 4 ? (int)args[3].ToNumber() : 0;
                     int? requestedMovingFrame = args.Count >= 5 && args[4].Type != "null" ? (int)args[4].ToNumber() : null;
-                    var resourceBase = CurrentContext?.ResourceRoot ?? Environment.CurrentDirectory;
+                    var resourceBase = CurrentContext?.ResourceRoot ?? System.Environment.CurrentDirectory;
                     if (RuntimeIconResourceLoader.TryLoadAll(
                             Path.IsPathRooted(path) ? path : Path.Combine(resourceBase, path),
                             requestedState,
@@ -323,9 +345,9 @@ namespace codelanguage
             var snd = TypeRegistry.Instantiate("/sound");
             if (args.Count >= 1) snd.SetVar("file", CraftValue.FromString(args[0].ToString()));
             if (args.Count >= 2) snd.SetVar("repeat", CraftValue.FromBool(args[1].ToNumber() != 0));
-            if (args.Count >= 3) snd.SetVar("volume", CraftValue.FromNumber(args[2].ToNumber()));
+            if (args.Count >= 3) snd.SetVar("wait", CraftValue.FromNumber(args[2].ToNumber()));
             if (args.Count >= 4) snd.SetVar("channel", CraftValue.FromNumber(args[3].ToNumber()));
-            if (args.Count >= 5) snd.SetVar("priority", CraftValue.FromNumber(args[4].ToNumber()));
+            if (args.Count >= 5) snd.SetVar("volume", CraftValue.FromNumber(args[4].ToNumber()));
             return snd;
         }
 

@@ -75,7 +75,8 @@ public static class Keywords
 
     public static TokenType GetKeyword(string text)
     {
-        return _keywords.TryGetValue(text, out TokenType type) ? type : TokenType.Identifier;
+        // Directive words are keywords only after '#', which the preprocessor consumes; bare they are names.
+        return _keywords.TryGetValue(text, out TokenType type) && type is not (>= TokenType.PreprocessorDefine and <= TokenType.PreprocessorPragma) ? type : TokenType.Identifier;
     }
     
     public static IEnumerable<string> GetAllKeywords()

@@ -524,5 +524,91 @@ namespace codelanguage
         }
         return CraftValue.FromNumber(count + 1);
     }
+
+    private static readonly Dictionary<string, System.Diagnostics.Process> _startedWorlds = new();
+
+    private static CraftValue ExecuteRepop(List<CraftValue> args) => CraftValue.FromNumber(WorldRegistry.Repopulate());
+
+    private static CraftValue ExecuteReboot(List<CraftValue> args)
+    {
+        var interpreter = CurrentContext?.Interpreter;
+        if (interpreter == null) return CraftValue.FromBool(false);
+        interpreter.RequestReboot(args.Count > 0 ? args[0].ToString() : "");
+        return CraftValue.FromBool(true);
+    }
+
+    // world.OpenPort(port): hosts the running world on a NetworkServer (0 picks a port); "none" closes it.
+    private static CraftValue ExecuteOpenPort(List<CraftValue> args)
+    {
+        var interpreter = CurrentContext?.Interpreter;
+        var world = interpreter?.GetWorld() ?? WorldAccessor?.Invoke();
+        var previous = _openPortServer;
+        _openPortServer = null;
+        if (previous != null)
+        {
+            previous.StopAsync().GetAwaiter().GetResult();
+            previous.Dispose();
+        }
+        if (args.Count > 0 && args[0].ToString().Equals("none", StringComparison.OrdinalIgnoreCase))
+        {
+            world?.SetVar("port", CraftValue.FromNumber(0));
+            return CraftValue.FromBool(true);
+        }
+        if (interpreter == null) return CraftValue.FromBool(false);
+        var server = new NetworkServer
+        {
+            WorldObjectsProvider = WorldRegistry.GetAll,
+            WorldAccessor = () => interpreter.GetWorld(),
+            PlayerLoginHandler = atom => interpreter.InvokeProcOnObject(atom, "Login", new List<CraftValue>()),
+            PlayerProcedureHandler = (src, usr, procName, procArgs) => interpreter.InvokeProcOnObject(src, procName, procArgs, usr)
+        };
+        try { server.StartAsync(args.Count > 0 ? (int)args[0].ToNumber() : 0).GetAwaiter().GetResult(); }
+        catch
+        {
+            server.Dispose();
+            return CraftValue.FromBool(false);
+        }
+        _openPortServer = server;
+        world?.SetVar("port", CraftValue.FromNumber(server.Port));
+        return CraftValue.FromBool(true);
+    }
+
+    // startup(File, Port): boots File in a new Daemon process and returns the address shutdown() takes.
+    // Without a file (world.New) the running world opens the port it was given.
+    private static CraftValue ExecuteStartup(List<CraftValue> args)
+    {
+        if (args.Count == 0 || args[0].Type == "null")
+        {
+            int worldPort = (int)(WorldAccessor?.Invoke()?.GetVar("port")?.ToNumber() ?? 0);
+            return worldPort > 0 && _openPortServer == null
+                ? ExecuteOpenPort(new List<CraftValue> { CraftValue.FromNumber(worldPort) })
+                : CraftValue.Null();
+        }
+        if (CurrentContext?.TrustedMode == false || System.Environment.ProcessPath is not { } executable)
+            return CraftValue.Null();
+        string path = Path.GetFullPath(Path.Combine(CurrentContext?.ResourceRoot ?? System.Environment.CurrentDirectory, args[0].ToString()));
+        if (!File.Exists(path)) return CraftValue.Null();
+        var start = new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = false };
+        start.ArgumentList.Add("--daemon");
+        start.ArgumentList.Add(path);
+        var process = System.Diagnostics.Process.Start(start);
+        if (process == null) return CraftValue.Null();
+        string address = $"127.0.0.1:{(args.Count > 1 ? (int)args[1].ToNumber() : 0)}#{process.Id}";
+        lock (_startedWorlds) _startedWorlds[address] = process;
+        return CraftValue.FromString(address);
+    }
+
+    // shutdown(Addr): ends a world begun with startup(); with no address (del world) the running world closes its port.
+    private static CraftValue ExecuteShutdown(List<CraftValue> args)
+    {
+        if (args.Count == 0 || args[0].Type == "null")
+            return ExecuteOpenPort(new List<CraftValue> { CraftValue.FromString("none") });
+        System.Diagnostics.Process? process;
+        lock (_startedWorlds)
+            if (!_startedWorlds.Remove(args[0].ToString(), out process)) return CraftValue.FromBool(false);
+        try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
+        process.Dispose();
+        return CraftValue.FromBool(true);
+    }
     }
 }

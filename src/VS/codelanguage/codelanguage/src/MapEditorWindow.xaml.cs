@@ -488,7 +488,7 @@ namespace codelanguage
             // Parse and show atoms
             if (val != "0" && !string.IsNullOrEmpty(val))
             {
-                var atoms = MapEditorControl.ParseTileAtoms(val);
+                var atoms = MapEditorControl.ParseTileAtoms(val).Select(a => (Type: a.typePath, Overrides: a.vars));
                 foreach (var atom in atoms)
                 {
                     var header = new TextBlock

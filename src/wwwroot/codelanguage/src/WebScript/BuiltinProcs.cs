@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+#if WINDOWS
 using System.Windows;
-using System.Windows.Controls;
+#endif
 using Microsoft.Data.Sqlite;
 
 namespace codelanguage
@@ -17,6 +18,30 @@ namespace codelanguage
         {
             if (args.Count == 0 || !TypeRegistry.IsSubtypeOf(args[0].Type, "/sound")) return CraftValue.Null();
             return TrySoundMethod(args[0], "Stop", args.Skip(1).ToList(), out CraftValue result) ? result : args[0];
+        }
+
+        private static CraftValue ExecutePlay(List<CraftValue> args)
+        {
+            if (args.Count == 0 || !TypeRegistry.IsSubtypeOf(args[0].Type, "/sound")) return CraftValue.Null();
+            return TrySoundMethod(args[0], "Play", args.Skip(1).ToList(), out CraftValue result) ? result : args[0];
+        }
+
+        // client.SoundQuery(): one /sound per cue the sound service is playing.
+        private static CraftValue ExecuteSoundQuery(List<CraftValue> args)
+        {
+            CraftValue list = CraftValue.FromList();
+            foreach (SoundCue cue in SoundService?.Active ?? Array.Empty<SoundCue>())
+            {
+                CraftValue sound = TypeRegistry.Instantiate("/sound");
+                sound.SetVar("file", CraftValue.FromString(cue.File));
+                sound.SetVar("repeat", CraftValue.FromBool(cue.Repeat));
+                sound.SetVar("channel", CraftValue.FromNumber(cue.Channel));
+                sound.SetVar("volume", CraftValue.FromNumber(cue.Volume * 100.0));
+                sound.SetVar("offset", CraftValue.FromNumber((DateTime.UtcNow - cue.StartedUtc).TotalSeconds));
+                sound.SetVar("status", CraftValue.FromNumber(1));
+                list.ListItems.Add(sound);
+            }
+            return list;
         }
 
         // ---- Colors ----
@@ -266,6 +291,7 @@ namespace codelanguage
         }
 
         private static CraftValue ExecuteWrite(List<CraftValue> args) => SavefileOperation(args, "Write");
+        private static CraftValue ExecuteRead(List<CraftValue> args) => SavefileOperation(args, "Read");
 
         private static CraftValue SavefileOperation(List<CraftValue> args, string operation)
         {
@@ -278,6 +304,7 @@ namespace codelanguage
         // Browser / Output / Winset support
         // ========================================================================
 
+#if WINDOWS
         /// <summary>
         /// Find an existing WPF window whose Name matches the given Winset window ID.
         /// Returns null if no matching window is found.
@@ -421,6 +448,7 @@ namespace codelanguage
                 }
             }
         }
+#endif
 
         private static (int Width, int Height) IconSize(CraftValue icon)
         {

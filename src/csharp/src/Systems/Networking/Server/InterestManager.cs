@@ -45,7 +45,7 @@ namespace codelanguage
         /// 3. Clients with no known position see everything
         /// 4. Otherwise clients see objects within visibility range
         /// </summary>
-        public bool CanSeeObject(int clientId, ReplicatedObject obj, int? clientPlayerOwnerId)
+        public bool CanSeeObject(int clientId, ReplicatedObject obj, int? clientPlayerOwnerId = null)
         {
             // Rule 1: Own objects are ALWAYS visible
             if (obj.OwnerClientId == clientId)

@@ -1,0 +1,392 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+
+namespace codelanguage;
+
+/// <summary>The Seeker's state, start-up, chat/output, session wiring, input and resource diagnostics.</summary>
+public partial class CraftSeekerWindow : Window
+{
+    private const double TileSize = 32;
+    private const string WorldFileExtension = ".cpp";
+
+    private static readonly object _allWindowsLock = new();
+    private static readonly List<WeakReference<CraftSeekerWindow>> _allWindows = new();
+    private static readonly HttpClient BrowserHttp = new();
+    private static readonly SolidColorBrush BackgroundBrush = Frozen(new SolidColorBrush(Color.FromRgb(16, 16, 16)));
+    private static readonly SolidColorBrush[] LayerBrushCache =
+    [
+        Frozen(new SolidColorBrush(Color.FromRgb(70, 110, 70))),   // turf
+        Frozen(new SolidColorBrush(Color.FromRgb(60, 60, 110))),   // area
+        Frozen(new SolidColorBrush(Color.FromRgb(170, 140, 60))),  // obj
+        Frozen(new SolidColorBrush(Color.FromRgb(90, 150, 220)))   // mob
+    ];
+    private static readonly Pen SharedGridPen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(40, 255, 255, 255))), 0.5));
+    private static readonly Pen BorderPen05 = Frozen(new Pen(Brushes.Black, 0.5));
+    private static readonly Pen BorderPen2 = Frozen(new Pen(Brushes.Gold, 2));
+
+    private readonly DrawingGroup _mapDrawing = new();
+    private readonly Image _mapImage;
+    private readonly Rectangle _hoverHighlight = new() { Width = TileSize, Height = TileSize, Stroke = Brushes.Yellow, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+    private Interpreter _interpreter = new();
+    private ClientNetworkSession _networkSession;
+    private readonly Dictionary<int, CraftValue> _remoteObjects = new();
+    private CraftValue _player;
+    private bool _isConnected, _useSharedWorld, _renderErrorLogged, _cpfStatusbarEnabled = true, _worldRefreshQueued;
+    private Window _hostWindow;
+    private DispatcherTimer _gameLoop;
+    private int _frameCount, _renderTick, _manifestResourceCount;
+    private DateTime _lastFpsUpdate = DateTime.Now;
+    private string _resourcePath, _projectPath, _artifactSourcePath, _worldName = "Craft++ World", _lastTimeText;
+    private readonly List<string> _resourceWarnings = new();
+    private readonly HashSet<string> _missingIcons = new(StringComparer.OrdinalIgnoreCase);
+    private readonly object _dmiCacheLock = new(), _frameCacheLock = new();
+    private readonly Dictionary<string, CraftIconFile> _dmiCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ImageSource> _frameCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<Color, SolidColorBrush> _fillBrushCache = new();
+    private readonly Dictionary<string, FormattedText> _textLayoutCache = new();
+    private List<string> _statPanelTextCache = new();
+    private readonly Dictionary<string, (Window Window, WebBrowser Browser, string Html)> _browseWindows = new();
+    private double _renderWidth, _renderHeight, _lastRenderWidth, _lastRenderHeight;
+    private int _lastRenderVersion = -1, _lastViewSize, _lastPlayerX, _lastPlayerY, _lastPlayerZ, _lastWorldInfoVersion = -1;
+    private readonly List<Window> _runtimeSubWindows = new();
+    private readonly List<(FrameworkElement Element, CpfRect DesignBounds, CpfSize DesignParent, string Properties)> _runtimeAnchoredControls = new();
+    private readonly List<(TextBox TextBox, int MaxLines, bool CanScroll)> _runtimeTextOutputs = new();
+    private readonly List<WebBrowser> _runtimeHtmlOutputs = new();
+    private readonly List<StackPanel> _runtimeInfoVerbPanels = new();
+    private readonly Dictionary<Key, string> _runtimeMacroBindings = new();
+    private CpfRect? _runtimeMapDesignBounds;
+    private Dictionary<string, string> _runtimeMapProperties = new(StringComparer.OrdinalIgnoreCase);
+    private bool _runtimeMapTextMode, _runtimeMapShowNames;
+    private SizeChangedEventHandler _runtimeMapSizeChangedHandler;
+    private CpfSize _runtimeInterfaceDesignSize = new(800, 600);
+
+    public CraftSeekerWindow()
+    {
+        InitializeComponent();
+        _mapImage = new Image { Source = new DrawingImage(_mapDrawing), Stretch = Stretch.None };
+        GameCanvas.Children.Add(_mapImage);
+        GameCanvas.Children.Add(_hoverHighlight);
+        WorldRegistry.OnObjectChanged += WorldRegistry_ObjectChanged;
+        Closed += (_, _) => WorldRegistry.OnObjectChanged -= WorldRegistry_ObjectChanged;
+        lock (_allWindowsLock) _allWindows.Add(new WeakReference<CraftSeekerWindow>(this));
+        ResetMainWindowSkin();
+        SetupGameLoop();
+    }
+
+    private static T Frozen<T>(T freezable) where T : Freezable { freezable.Freeze(); return freezable; }
+
+    /// <summary>The window the Seeker's content is shown in: itself, or the PreviewWindow hosting it.</summary>
+    private Window RuntimeWindow => _hostWindow ?? this;
+
+    private bool IsRemoteSession => _networkSession != null && !_useSharedWorld;
+
+    public void UseAsHostedClient(Window host) => _hostWindow = host;
+
+    public void FocusGameCanvas() => GameCanvas.Focus();
+
+    /// <summary>Shows a world that the IDE already runs (its interpreter and the shared WorldRegistry).</summary>
+    public void AttachToWorld(Interpreter interpreter, string projectPath, string rscPath)
+    {
+        _interpreter = interpreter ?? _interpreter;
+        _useSharedWorld = true;
+        _projectPath = System.IO.File.Exists(projectPath) ? System.IO.Path.GetDirectoryName(projectPath) : projectPath;
+        if (!string.IsNullOrEmpty(projectPath)) _worldName = System.IO.Path.GetFileNameWithoutExtension(projectPath);
+        SetResourcePath(rscPath);
+        ApplyRuntimeSkin();
+        _isConnected = true;
+        _player = FindPlayer();
+        StatusText.Text = ToolbarStatus.Text = "Connected: " + _worldName;
+    }
+
+    public void SetWorldPath(string worldPath)
+    {
+        _artifactSourcePath = worldPath;
+        _worldName = System.IO.Path.GetFileNameWithoutExtension(worldPath);
+        _lastWorldInfoVersion = -1;
+    }
+
+    public void SetProjectPath(string worldName, string projectPath)
+    {
+        _worldName = worldName;
+        _projectPath = projectPath;
+        _lastWorldInfoVersion = -1;
+    }
+
+    private void AppendChat(string text)
+    {
+        ChatOutput.AppendText(text.EndsWith('\n') ? text : text + "\n");
+        RefreshRuntimeOutputs();
+    }
+
+    /// <summary>Keeps the last <paramref name="maxLines"/> lines (0 keeps all).</summary>
+    private static string LimitOutputLines(string text, int maxLines)
+    {
+        if (maxLines <= 0) return text;
+        var lines = text.Split('\n');
+        return lines.Length <= maxLines ? text : string.Join("\n", lines[^maxLines..]);
+    }
+
+    /// <summary>Mirrors the chat/output text into the skin's output controls.</summary>
+    private void RefreshRuntimeOutputs()
+    {
+        foreach (var (textBox, maxLines, canScroll) in _runtimeTextOutputs)
+        {
+            textBox.Text = LimitOutputLines(ChatOutput.Text, maxLines);
+            if (canScroll) textBox.ScrollToEnd();
+        }
+        if (_runtimeHtmlOutputs.Count == 0) return;
+        var html = "<!doctype html><html><body><pre>" + System.Net.WebUtility.HtmlEncode(LimitOutputLines(ChatOutput.Text, 1000)) + "</pre></body></html>";
+        foreach (var browser in _runtimeHtmlOutputs)
+        {
+            try { browser.NavigateToString(html); } catch (Exception ex) { _resourceWarnings.Add("Output control could not render HTML: " + ex.Message); }
+        }
+    }
+
+    private void AddBrowserNote(string note)
+    {
+        AppendChat("[BROWSER] " + note);
+        ChatScroll.ScrollToBottom();
+    }
+
+    private void NavigateRuntimeBrowser(WebBrowser browser, string target)
+    {
+        if (string.IsNullOrWhiteSpace(target)) return;
+        if (!Uri.TryCreate(target.Trim(), UriKind.Absolute, out var uri)) { AddBrowserNote("Enter an absolute URL, such as https://example.org/."); return; }
+        try { browser.Navigate(uri); }
+        catch (Exception ex) { AddBrowserNote("Browser could not open that URL: " + ex.Message); }
+    }
+
+    /// <summary>Fetches the page with the Seeker's own HTTP client and shows it in the browser control.</summary>
+    private async Task NavigateRuntimeBrowserOnHostAsync(WebBrowser browser, string target)
+    {
+        try
+        {
+            var html = await BrowserHttp.GetStringAsync(target);
+            browser.NavigateToString(html);
+        }
+        catch (Exception ex) { AddBrowserNote("Browser could not load " + target + ": " + ex.Message); }
+    }
+
+    /// <summary>Shows each browse() window the world has written, in its own window, when its HTML changes.</summary>
+    private void UpdateBrowser()
+    {
+        foreach (var id in BrowserService.GetAllWindowIds())
+        {
+            var html = BrowserService.GetWindow(id);
+            if (string.IsNullOrEmpty(html)) continue;
+            if (!_browseWindows.TryGetValue(id, out var shown) || !shown.Window.IsLoaded)
+            {
+                var browser = new WebBrowser();
+                var window = new Window { Title = id, Width = 480, Height = 360, Owner = RuntimeWindow, Content = browser };
+                shown = (window, browser, null);
+                window.Show();
+            }
+            if (shown.Html == html) continue;
+            try { shown.Browser.NavigateToString(html); } catch (Exception ex) { _resourceWarnings.Add("Browser window could not render: " + ex.Message); }
+            _browseWindows[id] = (shown.Window, shown.Browser, html);
+        }
+    }
+
+    private void UpdateVerbs()
+    {
+        RefreshRuntimeInfoVerbs(VerbsPanel);
+        foreach (var panel in _runtimeInfoVerbPanels) RefreshRuntimeInfoVerbs(panel);
+    }
+
+    private void QueueWorldRefresh()
+    {
+        if (_worldRefreshQueued) return;
+        _worldRefreshQueued = true;
+        Dispatcher.BeginInvoke(() =>
+        {
+            _worldRefreshQueued = false;
+            RenderWorld();
+            UpdateWorldInfo();
+        }, DispatcherPriority.Background);
+    }
+
+    private void AttachToNetworkSession(ClientNetworkSession session)
+    {
+        _networkSession = session;
+        session.MessageReceived += Session_MessageReceived;
+        session.ObjectSpawned += Session_ObjectChanged;
+        session.ObjectUpdated += Session_ObjectChanged;
+        session.ObjectDespawned += Session_ObjectDespawned;
+        session.ResourceBundleReceived += Session_ResourceBundleReceived;
+        session.Disconnected += Session_Disconnected;
+        _isConnected = true;
+        if (session.ResourceBundle is { Length: > 0 } bundle) Task.Run(() => ApplyNetworkResourceBundle(session, bundle));
+    }
+
+    private void DetachFromNetworkSession()
+    {
+        var session = _networkSession;
+        if (session == null) return;
+        session.MessageReceived -= Session_MessageReceived;
+        session.ObjectSpawned -= Session_ObjectChanged;
+        session.ObjectUpdated -= Session_ObjectChanged;
+        session.ObjectDespawned -= Session_ObjectDespawned;
+        session.ResourceBundleReceived -= Session_ResourceBundleReceived;
+        session.Disconnected -= Session_Disconnected;
+        _networkSession = null;
+        foreach (var obj in _remoteObjects.Values) WorldRegistry.Unregister(obj);
+        _remoteObjects.Clear();
+        _player = null;
+    }
+
+    private void Session_MessageReceived(NetworkMessage message)
+    {
+        if (message.Type != MessageType.Chat) return;
+        var sender = message.Data.GetValueOrDefault("username")?.ToString();
+        var text = message.Data.GetValueOrDefault("message")?.ToString() ?? "";
+        Dispatcher.BeginInvoke(() => { AppendChat(string.IsNullOrEmpty(sender) ? text : sender + ": " + text); ChatScroll.ScrollToBottom(); });
+    }
+
+    private void Session_ResourceBundleReceived(byte[] bundle)
+    {
+        var session = _networkSession;
+        if (session != null) ApplyNetworkResourceBundle(session, bundle);
+    }
+
+    private void Session_Disconnected() => Dispatcher.BeginInvoke(() =>
+    {
+        _isConnected = false;
+        StatusText.Text = ToolbarStatus.Text = "Disconnected";
+        AppendChat("[SYSTEM] Disconnected from " + _worldName);
+    });
+
+    /// <summary>Mirrors a replicated object into the local WorldRegistry, which the renderer draws.</summary>
+    private void Session_ObjectChanged(ClientReplicatedObject replicated) => Dispatcher.BeginInvoke(() =>
+    {
+        if (_networkSession == null) return;
+        if (!_remoteObjects.TryGetValue(replicated.ObjectId, out var obj))
+        {
+            obj = new CraftValue(string.IsNullOrEmpty(replicated.ObjectType) ? "/obj" : replicated.ObjectType);
+            _remoteObjects[replicated.ObjectId] = obj;
+            WorldRegistry.Register(obj);
+        }
+        foreach (var (name, value) in replicated.Variables)
+            obj.SetVar(name, value switch { double or float or int or long => CraftValue.FromNumber(Convert.ToDouble(value)), bool b => CraftValue.FromBool(b), null => CraftValue.Null(), _ => CraftValue.FromString(value.ToString()) });
+        obj.SetVar("x", CraftValue.FromNumber(replicated.X));
+        obj.SetVar("y", CraftValue.FromNumber(replicated.Y));
+        obj.SetVar("z", CraftValue.FromNumber(replicated.Z));
+        obj.SetVar("dir", CraftValue.FromNumber(replicated.Direction));
+        obj.SetVar("icon", CraftValue.FromString(replicated.Icon));
+        obj.SetVar("icon_state", CraftValue.FromString(replicated.IconState));
+        WorldRegistry.UpdatePosition(obj);
+        if (replicated.ObjectId == _networkSession.PlayerObjectId) _player = obj;
+        _lastRenderVersion = -1;
+        QueueWorldRefresh();
+    });
+
+    private void Session_ObjectDespawned(int objectId) => Dispatcher.BeginInvoke(() =>
+    {
+        if (!_remoteObjects.Remove(objectId, out var obj)) return;
+        WorldRegistry.Unregister(obj);
+        if (ReferenceEquals(obj, _player)) _player = null;
+        _lastRenderVersion = -1;
+        QueueWorldRefresh();
+    });
+
+    /// <summary>Key macros from the skin, else arrow keys / WASD move the controlled mob.</summary>
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (Keyboard.FocusedElement is TextBox or PasswordBox) return;
+        if (_runtimeMacroBindings.TryGetValue(e.Key, out var script)) { RunSkinCommand(script); e.Handled = true; return; }
+        var (dx, dy) = e.Key switch { Key.Up or Key.W => (0, 1), Key.Down or Key.S => (0, -1), Key.Left or Key.A => (-1, 0), Key.Right or Key.D => (1, 0), _ => (0, 0) };
+        if (dx == 0 && dy == 0 || _player == null || !_isConnected) return;
+        if (IsRemoteSession) _networkSession.SendProcedureCall("Move", dx, dy);
+        else HandleCommand($"/move {dx} {dy}");
+        e.Handled = true;
+    }
+
+    private void GameCanvas_MouseMove(object sender, MouseEventArgs e)
+    {
+        if (!TryGetRuntimeMapTile(e.GetPosition(GameCanvas), out int tileX, out int tileY)) { _hoverHighlight.Visibility = Visibility.Collapsed; return; }
+        double scale = _mapImage.Width > 0 && _renderWidth > 0 ? _mapImage.Width / _renderWidth : 1;
+        double left = double.IsFinite(Canvas.GetLeft(_mapImage)) ? Canvas.GetLeft(_mapImage) : 0;
+        double top = double.IsFinite(Canvas.GetTop(_mapImage)) ? Canvas.GetTop(_mapImage) : 0;
+        _hoverHighlight.Width = _hoverHighlight.Height = TileSize * scale;
+        Canvas.SetLeft(_hoverHighlight, left + (tileX - 1) * TileSize * scale);
+        Canvas.SetTop(_hoverHighlight, top + (_renderHeight / TileSize - tileY) * TileSize * scale);
+        _hoverHighlight.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>A click on the map runs Click() of the topmost atom on that tile.</summary>
+    private void GameCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        GameCanvas.Focus();
+        if (_player == null || !_isConnected || !TryGetRuntimeMapTile(e.GetPosition(GameCanvas), out int tileX, out int tileY)) return;
+        int originX = Math.Max(1, _lastPlayerX - _lastViewSize / 2), originY = Math.Max(1, _lastPlayerY - _lastViewSize / 2);
+        var target = WorldRegistry.LocateAt(originX + tileX - 1, originY + tileY - 1, _lastPlayerZ).OrderByDescending(LayerPriority).FirstOrDefault();
+        if (target == null) return;
+        if (IsRemoteSession)
+        {
+            if (_remoteObjects.FirstOrDefault(pair => ReferenceEquals(pair.Value, target)).Key is int id and > 0) _networkSession.SendProcedureCall(id, "Click");
+            return;
+        }
+        Task.Run(async () =>
+        {
+            try { await _interpreter.CallProc(target, "Click", []); }
+            catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
+        });
+    }
+
+    private void RecordMissingIcon(string icon)
+    {
+        if (!_missingIcons.Add(icon)) return;
+        Dispatcher.BeginInvoke(UpdateArtifactDiagnosticsPanel);
+    }
+
+    private void ValidateAndReportResourceCache(string resourcePath)
+    {
+        var issues = ArtifactPackageInspector.ValidateExtractedResourceCache(resourcePath, out _manifestResourceCount);
+        _resourceWarnings.AddRange(issues);
+        foreach (var issue in issues) AppendChat("[WARN] " + issue);
+    }
+
+    /// <summary>Lists the resource count, warnings and missing icons of the loaded world.</summary>
+    private void UpdateArtifactDiagnosticsPanel()
+    {
+        ArtifactMissingIconsList.Items.Clear();
+        ArtifactMissingIconsList.Items.Add($"Resources: {_manifestResourceCount}");
+        foreach (var warning in _resourceWarnings) ArtifactMissingIconsList.Items.Add(warning);
+        foreach (var icon in _missingIcons) ArtifactMissingIconsList.Items.Add("Missing icon: " + icon);
+    }
+
+    /// <summary>Draws an atom's underlays or overlays (icon states of its icon, or appearances with their own icon).</summary>
+    private void DrawOverlaysToContext(DrawingContext dc, CraftValue atom, string layer, int originX, int originY)
+    {
+        if (atom.GetVar(layer + "s") is not { } list || list.ListItems.Count == 0) return;
+        double x = ((int)(atom.GetVar("x")?.ToNumber() ?? 0) - originX) * TileSize + (atom.GetVar("pixel_x")?.ToNumber() ?? 0);
+        double y = (originY + _renderHeight / TileSize - (int)(atom.GetVar("y")?.ToNumber() ?? 0)) * TileSize - (atom.GetVar("pixel_y")?.ToNumber() ?? 0);
+        int dir = (int)(atom.GetVar("dir")?.ToNumber() ?? 2);
+        foreach (var item in list.ListItems)
+        {
+            bool appearance = item.Vars.ContainsKey("icon");
+            var icon = appearance ? item.GetVar("icon")?.ToString() : atom.GetVar("icon")?.ToString();
+            var state = appearance ? item.GetVar("icon_state")?.ToString() : item.ToString();
+            if (!string.IsNullOrEmpty(icon) && ResolveIcon(icon, state ?? "", dir) is { } frame)
+                dc.DrawImage(frame, new Rect(x, y, TileSize, TileSize));
+        }
+    }
+
+    /// <summary>Gives each icon state its own shade of the layer colour when no icon is drawn.</summary>
+    private static Color VaryColor(Color color, string iconState)
+    {
+        int hash = 0;
+        foreach (char c in iconState) hash = hash * 31 + c;
+        int shift = hash % 49 - 24;
+        static byte Clamp(int value) => (byte)Math.Clamp(value, 0, 255);
+        return Color.FromRgb(Clamp(color.R + shift), Clamp(color.G - shift / 2), Clamp(color.B + shift / 3));
+    }
+}

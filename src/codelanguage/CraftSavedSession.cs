@@ -1,0 +1,4 @@
+namespace codelanguage
+{
+    public sealed record CraftSavedSession(string HubUrl, string Username, string SessionToken, DateTimeOffset SavedAtUtc);
+}

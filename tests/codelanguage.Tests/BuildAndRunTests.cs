@@ -1,0 +1,196 @@
+using System.IO.Compression;
+using Xunit;
+
+namespace codelanguage.Tests;
+
+// World build artifacts (CraftBuild → .cpp + .rsc), the IR compiler and VM (LoadFromDmb + Execute), project files
+// (CraftEnvironment, IdeFileFlow) and craft:// join links.
+public class BuildAndRunTests
+{
+    // Loops, switch, try/catch, member/index stores, increments and a lambda, over types with initial values.
+    private const string Code = """
+        turf/floor
+            var/kind = "floor"
+        obj/counter
+            var/n = 1
+            var/title = "c"
+            proc/bump(k)
+                n += k
+                return n
+        proc/twice(x)
+            return x * 2
+        proc/kind(v)
+            switch(v)
+                if(1)
+                    return "one"
+                if(2, 3)
+                    return "few"
+                else
+                    return "many"
+        proc/first_over(list/M, v)
+            for(var/y in M)
+                if(y > v)
+                    return y
+        proc/safe(v)
+            try
+                if(v)
+                    throw v
+                world << "no throw"
+            catch(var/exception/e)
+                return "caught [e]"
+            return "finished"
+        var/total = 0
+        for(var/i = 1 to 4)
+            total += i
+        var/j = 0
+        while(j < 10)
+            j++
+            if(j == 2)
+                continue
+            if(j > 4)
+                break
+            total--
+        world << "loops [total] [j]"
+        var/list/L = list(3, 1, 2)
+        L[2] = 5
+        var/s = ""
+        for(var/x in L)
+            if(x == 5)
+                continue
+            s += "[x][first_over(L, x)]"
+        world << "list [s] [L[2]]"
+        world << kind(1) + kind(3) + kind(0)
+        world << safe("boom")
+        world << safe(0)
+        var/obj/counter/C = new /obj/counter()
+        C.title = "d"
+        world << "[C.title] [C.bump(3)] [C.n] [twice(C.n)] [C.n++] [--C.n]"
+        L.sort((a, b) => b - a)
+        world << "sorted [L[1]][L[2]][L[3]]"
+        var/turfs = 0
+        for(var/turf/floor/T in world)
+            if(T.kind == "floor")
+                turfs++
+        world << "map [world.maxx]x[world.maxy] [turfs]"
+
+        """;
+
+    private static string NewProjectDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "craft-build-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static void WriteMap(string path, int size)
+    {
+        var map = new CraftMapFile(path) { MaxX = size, MaxY = size, MaxZ = 1 };
+        for (int x = 1; x <= size; x++)
+            for (int y = 1; y <= size; y++)
+                map.Tiles[(x, y, 1)] = "/turf/floor";
+        Assert.True(map.Save());
+    }
+
+    // A broken loop must fail the test, not hang it.
+    private static async Task<string[]> Run(Interpreter interpreter) =>
+        (await Task.Run(interpreter.Execute).WaitAsync(TimeSpan.FromSeconds(30))).Replace("\r", "").TrimEnd('\n').Split('\n');
+
+    [Fact]
+    public async Task BuiltWorldRunsInAFreshInterpreterLikeTheSource()
+    {
+        var dir = NewProjectDir();
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "code.cc"), Code.Replace("\r", ""));
+            WriteMap(Path.Combine(dir, "map.cpm"), 2);
+            const string root = "#include \"map.cpm\"\n#include \"code.cc\"\n";
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), root, dir);
+            Assert.True(built.Success, built.Output);
+            using (var world = ZipFile.OpenRead(built.DmbPath!))
+                Assert.Equal(new[] { "ir/disassembly.txt", "ir/module.json", "manifest.json", "source/world.cc" },
+                    world.Entries.Select(e => e.FullName).Order());
+            using (var cache = ZipFile.OpenRead(built.RscPath!))
+                Assert.Contains(cache.Entries, e => e.FullName == "resource/map.cpm");
+
+            // A fresh process (Daemon, Seeker) knows only the standard types.
+            TypeRegistry.Reset();
+            var loaded = new Interpreter();
+            var load = loaded.LoadFromDmb(built.DmbPath!);
+            Assert.True(load.Success, load.Output);
+            var fromArtifact = await Run(loaded);
+
+            TypeRegistry.Reset();
+            var compiled = new Interpreter();
+            var compile = compiled.Compile(root, dir, null, "demo.cc");
+            Assert.True(compile.Success, compile.Output);
+            var fromSource = await Run(compiled);
+
+            Assert.Equal(new[] { "loops 7 5", "list 3523 5", "onefewmany", "caught boom", "no throw", "finished",
+                "d 4 4 8 4 4", "sorted 532", "map 2x2 4" }, fromArtifact);
+            Assert.Equal(fromSource, fromArtifact);
+
+            // 'file' literals name compile-time resources: a missing one fails the build.
+            var missing = CraftBuild.Build(Path.Combine(dir, "broken.cpe"), "var/icon/I = 'gone.cpi'\n", dir);
+            Assert.False(missing.Success);
+            Assert.Equal(new[] { "gone.cpi" }, missing.MissingResources);
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void ProjectFileListsMapBlocksAndRoundTrips()
+    {
+        var dir = NewProjectDir();
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "code.cc"), "world << 1\n");
+            File.WriteAllText(Path.Combine(dir, "interface.cpf"), "main = Window(title=\"x\")\n");
+            var map = Path.Combine(dir, "map.cpm");
+            WriteMap(map, 1);
+            var cpe = Path.Combine(dir, "demo.cpe");
+            File.WriteAllText(cpe, "#define DEBUG\n#include \"code.cc\"\n#include \"interface.cpf\"\nmap {\n    \"map.cpm\"\n}\nworld {\n    maxx = 5\n}\n");
+
+            // New projects list maps in a map { } block.
+            Assert.True(IdeFileFlow.IsIncluded(cpe, map));
+            IdeFileFlow.SetIncluded(cpe, map, false);
+            Assert.False(IdeFileFlow.IsIncluded(cpe, map));
+            Assert.DoesNotContain("\"map.cpm\"", File.ReadAllText(cpe));
+            IdeFileFlow.SetIncluded(cpe, map, true);
+            Assert.True(IdeFileFlow.IsIncluded(cpe, map));
+
+            var project = new CraftEnvironment("demo", dir);
+            Assert.True(project.Load(cpe), project.LoadError);
+            Assert.Equal(5, project.MaxX);
+            Assert.True(project.Save());
+            var reloaded = new CraftEnvironment("other", dir);
+            Assert.True(reloaded.Load(cpe), reloaded.LoadError);
+            Assert.Equal(new[] { "code.cc", "interface.cpf", "map.cpm" }, reloaded.Files.Select(f => Path.GetFileName(f.Path)));
+            Assert.IsType<CraftMapFile>(reloaded.Files[2]);
+            Assert.Equal(project.Settings.OrderBy(s => s.Key), reloaded.Settings.OrderBy(s => s.Key));
+            Assert.Contains("DEBUG", reloaded.Defines);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void JoinLinkParsesWhatCreateMakesAndRejectsMalformedLinks()
+    {
+        var entry = new HubEntry { HubPath = "ada/quest & co", ServerAddress = "::1", ServerPort = 6112, CertificateFingerprint = "AB12", LastHeartbeatUtc = DateTime.UtcNow };
+        Assert.True(CraftJoinUri.TryParse(CraftJoinUri.Create(entry), out var target, out var error), error);
+        Assert.Equal(new CraftJoinTarget("::1", 6112, "AB12", "ada/quest & co"), target);
+
+        foreach (var link in new[] { "craft://host/?tls=1&game=g", "craft://host:6112/?game=g", "craft://host:6112/?tls=1", "http://host:6112/?tls=1&game=g", "craft:nothing" })
+        {
+            Assert.False(CraftJoinUri.TryParse(link, out var rejected, out var reason), link);
+            Assert.Null(rejected);
+            Assert.NotEmpty(reason);
+        }
+    }
+}

@@ -1,0 +1,167 @@
+using System.Net;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using Xunit;
+
+namespace codelanguage.Tests;
+
+// A world hosted by WorldHost on 127.0.0.1, played through a real ClientNetworkSession.
+public class NetworkTests
+{
+    private const string WorldSource = """
+        world
+            mob = /mob/player
+        mob/player
+            verb/Add(a as num, b as num)
+                return a + b
+            verb/Fail()
+                CRASH("boom")
+            verb/Spawn()
+                new /obj/crate(usr.x + 1, usr.y, usr.z)
+            proc/Secret()
+                return 1
+        obj/crate
+            name = "crate"
+        """;
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    // A temp account store with "player"/"secret1" and a temp game certificate.
+    private static async Task WithAccounts(Func<string, Task> body)
+    {
+        var dir = Directory.CreateTempSubdirectory("craftnet").FullName;
+        var saved = (Hub: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA"),
+            Cert: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE"));
+        System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", dir);
+        System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", Path.Combine(dir, "game.pfx"));
+        try
+        {
+            Assert.True(CraftPlusPlusPaths.CreateHubAuthenticationManager().Register("player", "secret1").Success);
+            await body(dir);
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", saved.Hub);
+            System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", saved.Cert);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    // The world above with a 100 KB resource bundle, hosted by WorldHost on loopback.
+    private static Task WithHostedWorld(Func<WorldHost, byte[], Task> body) => WithAccounts(async dir =>
+    {
+        File.WriteAllText(Path.Combine(dir, "game.dm"), WorldSource);
+        var bundle = RandomNumberGenerator.GetBytes(100_000);
+        File.WriteAllBytes(Path.Combine(dir, "game.rsc"), bundle);
+        await using var host = new WorldHost();
+        await host.LoadAsync(Path.Combine(dir, "game.dm"));
+        await host.StartAsync(0, new WorldHostOptions { BindAddress = IPAddress.Loopback });
+        await body(host, bundle);
+    });
+
+    [Fact]
+    public Task PlayerLogsInReceivesWorldCallsVerbsAndChats() => WithHostedWorld(async (host, bundle) =>
+    {
+        using var session = new ClientNetworkSession();
+        var received = new List<NetworkMessage>();
+        session.MessageReceived += message => { lock (received) received.Add(message); };
+        Assert.True(await session.ConnectAsync("127.0.0.1", host.Server!.Port));
+        Assert.False(await session.LoginAsync("player", "wrong-pw"));
+        Assert.True(await session.LoginAsync("player", "secret1"));
+        Assert.False(session.Client.IsEncrypted);
+        Assert.Equal(new[] { "Add", "Fail", "Spawn" }, session.RemoteVerbs.Select(verb => verb.Name).Order());
+        await Until(() => session.ResourceBundle != null && session.Replication.GetObject(session.PlayerObjectId) != null);
+        Assert.Equal(bundle, session.ResourceBundle);
+        Assert.Equal("/mob/player", session.Replication.GetObject(session.PlayerObjectId)!.ObjectType);
+
+        // Verbs run on the server: a value, a runtime error, a proc that is no verb; a spawned atom replicates.
+        var calls = new[] { session.SendProcedureCall("Add", 2, 3), session.SendProcedureCall("Fail"),
+            session.SendProcedureCall("Secret"), session.SendProcedureCall("Spawn") };
+        await Until(() => calls.All(call => session.Replication.Rpc.GetResponse(call) != null));
+        var replies = calls.Select(session.Replication.Rpc.GetResponse).ToArray();
+        Assert.Equal((true, 5.0), (replies[0].Success, Convert.ToDouble(replies[0].ReturnValue)));
+        Assert.False(replies[1].Success);
+        Assert.Contains("boom", replies[1].ErrorMessage);
+        Assert.False(replies[2].Success);
+        await Until(() => session.Replication.Objects.Values.Any(obj => obj.ObjectType == "/obj/crate"));
+        Assert.Equal("crate", session.Replication.Objects.Values.First(obj => obj.ObjectType == "/obj/crate").Variables["name"]);
+
+        session.Client.Send(new NetworkMessage(MessageType.Chat) { Data = { ["message"] = "hello" } });
+        session.SendHeartbeat();
+        await Until(() => { lock (received) return received.Any(m => m.Type == MessageType.Heartbeat) && received.Any(m => m.Type == MessageType.Chat); });
+        var chat = received.First(m => m.Type == MessageType.Chat);
+        Assert.Equal(("player", "hello"), (chat.Data["username"] as string, chat.Data["message"] as string));
+        Assert.Equal("player", Assert.Single(host.Server.Connections.GetAuthenticatedClients()).Username);
+    });
+
+    [Fact]
+    public Task TlsConnectionNeedsThePinnedCertificate() => WithHostedWorld(async (host, _) =>
+    {
+        var pin = Convert.ToHexString(SHA256.HashData(host.Server!.ServerCertificate!.PublicKey.ExportSubjectPublicKeyInfo()));
+        using var pinned = new ClientNetworkSession(new NetworkClient { UseTls = true, TrustedPublicKeySha256 = pin.ToLowerInvariant() });
+        await pinned.ConnectAsync("127.0.0.1", host.Server.Port);
+        Assert.True(await pinned.LoginAsync("player", "secret1"));
+        Assert.True(pinned.Client.IsEncrypted);
+
+        using var wrongPin = new ClientNetworkSession(new NetworkClient { UseTls = true, TrustedPublicKeySha256 = new string('0', 64) });
+        await Assert.ThrowsAnyAsync<AuthenticationException>(() => wrongPin.ConnectAsync("127.0.0.1", host.Server.Port));
+    });
+
+    [Fact]
+    public Task WorldOpenPortHostsTheRunningWorld() => WithAccounts(async _ =>
+    {
+        var interpreter = new Interpreter();
+        Assert.True(interpreter.Compile("mob/Login()\n    if (!world.port)\n        world.OpenPort(0)\nmob/proc/Close()\n    world.OpenPort(\"none\")\n").Success);
+        await interpreter.Execute();
+        int port = (int)interpreter.GetWorld()!.GetVar("port")!.ToNumber();
+        try
+        {
+            using var session = new ClientNetworkSession();
+            await session.ConnectAsync("127.0.0.1", port);
+            Assert.True(await session.LoginAsync("player", "secret1"));
+        }
+        finally
+        {
+            await interpreter.InvokeProcOnObject(TypeRegistry.Instantiate("/mob"), "Close", new List<CraftValue>());
+        }
+        await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().ConnectAsync("127.0.0.1", port));
+    });
+
+    [Fact]
+    public Task HostedWorldIsListedOnTheHubAndJoinedWithHubSessions() => WithAccounts(async dir =>
+    {
+        using var hub = new HubStandIn("http://127.0.0.1:0", dir);
+        var token = hub.Accounts.Login("player", "secret1").SessionToken;
+        var path = hub.Entries.Create(token, "Net World").Entry!.HubPath;
+        hub.Entries.Update(token, path, "Net World", "", "", "", "1", hidden: false, hubPassword: "hubpass");
+        File.WriteAllText(Path.Combine(dir, "game.dm"), WorldSource);
+        await using var host = new WorldHost();
+        await host.LoadAsync(Path.Combine(dir, "game.dm"));
+        await host.StartAsync(0, new WorldHostOptions
+        {
+            BindAddress = IPAddress.Loopback, PublishToHub = true, HubUrl = hub.Url, HubPath = path, HubPassword = "hubpass"
+        });
+        var client = new HubClient();
+        int port = host.Server!.Port;
+        await Until(() => client.ListGamesAsync(hub.Url).Result.Single().ServerPort == port);
+        var game = (await client.ListGamesAsync(hub.Url)).Single();
+        var pin = Convert.ToHexString(SHA256.HashData(host.Server.ServerCertificate!.PublicKey.ExportSubjectPublicKeyInfo()));
+        Assert.Equal(("127.0.0.1", pin), (game.ServerAddress, game.CertificateFingerprint));
+
+        // Joining with a hub session: one this server's store knows (for another key), then one only the hub knows.
+        using var joined = new ClientNetworkSession();
+        await joined.ConnectAsync("127.0.0.1", port);
+        Assert.False(await joined.LoginWithHubSessionAsync("someone", token));
+        Assert.True(await joined.LoginWithHubSessionAsync("player", hub.Accounts.Login("player", "secret1").SessionToken));
+        await host.StopHostingAsync();
+        Assert.Equal(0, (await client.ListGamesAsync(hub.Url)).Single().ServerPort);
+    });
+}

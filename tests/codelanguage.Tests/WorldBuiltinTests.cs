@@ -1,0 +1,219 @@
+using System.IO.Compression;
+using Xunit;
+
+namespace codelanguage.Tests;
+
+// World, movement, icon, sound, savefile and database builtins, driven from DM source.
+public class WorldBuiltinTests
+{
+    private static async Task<string[]> Run(string source, Interpreter? interpreter = null)
+    {
+        WorldRegistry.Reset(); // the registry's state then belongs to the test's flow, which Execute shares
+        interpreter ??= new Interpreter();
+        var compiled = interpreter.Compile(source);
+        Assert.True(compiled.Success, compiled.Output);
+        return (await interpreter.Execute()).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    }
+
+    private static string Dm(params string[] lines) => string.Join("\n", lines) + "\n";
+
+    [Fact]
+    public async Task SavefileWriteReadImportAndNestedDirectories()
+    {
+        string name = "wbt_" + Guid.NewGuid().ToString("N");
+        var saved = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var data = Directory.CreateTempSubdirectory("wbtdata").FullName;
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try
+        {
+            var output = await Run(Dm(
+                "var/savefile/F = new /savefile()",
+                "F.Write(\"score\", 42)",
+                "world << F.Read(\"score\")",
+                "world << Read(F, \"score\")",
+                "F.ImportText(\"hero = ann\\n\")",
+                "world << F.Read(\"hero\")",
+                $"var/savefile/D = savefile(\"{name}.sav\")",
+                "D.Write(\"stats/hp\", 9)",
+                $"var/savefile/E = savefile(\"{name}.sav\")",
+                "world << E.Read(\"stats/hp\")",
+                "world << isnull(E.Read(\"other/hp\"))"));
+            Assert.Equal(new[] { "42", "42", "ann", "9", "1" }, output);
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+            var stray = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CraftPlusPlus", "Saves", name + ".json");
+            if (File.Exists(stray)) File.Delete(stray); // the save folder was fixed before this test set XDG_DATA_HOME
+            Directory.Delete(data, true);
+        }
+    }
+
+    [Fact]
+    public async Task DatabaseOnTemporarySqliteFile()
+    {
+        var dir = Directory.CreateTempSubdirectory("wbtdb").FullName;
+        try
+        {
+            string db = Path.Combine(dir, "game.db").Replace('\\', '/');
+            var output = await Run(Dm(
+                $"var/database/db = new /database(\"{db}\")",
+                "var/database/query/q = new /database/query(\"CREATE TABLE t(name TEXT, score INTEGER)\")",
+                "world << q.Execute(db)",
+                "q = new /database/query(\"INSERT INTO t VALUES(?, ?)\", \"ann\", 7)",
+                "world << q.Execute(db)",
+                "q = new /database/query(\"SELECT name, score FROM t\")",
+                "q.Execute(db)",
+                "while(q.NextRow())",
+                "\tworld << \"[q.GetColumn(1)]=[q.GetColumn(2)]\"",
+                "q = new /database/query(\"SELECT * FROM missing\")",
+                "world << q.Execute(db)",
+                "world << (length(q.ErrorMsg()) > 0)"));
+            Assert.Equal(new[] { "1", "1", "ann=7", "0", "1" }, output);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    // A 2x2 RGBA PNG (top row red, blue; bottom row green, white).
+    private static byte[] Png()
+    {
+        byte[] rows = { 0, 255, 0, 0, 255, 0, 0, 255, 255, 0, 0, 255, 0, 255, 255, 255, 255, 255 };
+        using var idat = new MemoryStream();
+        using (var z = new ZLibStream(idat, CompressionLevel.Fastest, true)) z.Write(rows);
+        var png = new MemoryStream();
+        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        void Chunk(string type, byte[] body)
+        {
+            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(body.Length)));
+            png.Write(System.Text.Encoding.ASCII.GetBytes(type));
+            png.Write(body);
+            png.Write(new byte[4]);
+        }
+        Chunk("IHDR", new byte[] { 0, 0, 0, 2, 0, 0, 0, 2, 8, 6, 0, 0, 0 });
+        Chunk("IDAT", idat.ToArray());
+        Chunk("IEND", Array.Empty<byte>());
+        return png.ToArray();
+    }
+
+    [Fact]
+    public async Task IconFromCpiFileAndIconProcs()
+    {
+        var dir = Directory.CreateTempSubdirectory("wbticon").FullName;
+        try
+        {
+            string path = Path.Combine(dir, "hero.cpi");
+            var file = new CraftIconFile(path);
+            file.AddState("idle", 2, 2).SetFrame(0, 0, Png());
+            file.AddState("walk", 2, 2);
+            Assert.True(file.Save(), file.LastError);
+            var reloaded = new CraftIconFile(path);
+            Assert.True(reloaded.Load(), reloaded.LastError);
+            Assert.Equal(new[] { "idle", "walk" }, reloaded.States.Select(s => s.Name));
+            Assert.True(reloaded.GetState("idle").GetFrame(0, 0).Length > 8);
+
+            var output = await Run(Dm(
+                $"var/icon/I = icon(\"{path.Replace('\\', '/')}\")",
+                "world << jointext(icon_states(I), \",\")",
+                "world << \"[I.GetPixel(1, 2)] [I.GetPixel(2, 2)] [I.GetPixel(1, 1)]\"",
+                "MapColors(I, \"#00FF00\", \"#FF0000\", \"#0000FF\")",
+                "world << I.GetPixel(1, 2)",
+                "SetIntensity(I, 0.5)",
+                "world << I.GetPixel(1, 2)",
+                "Shift(I, 4, 1)",
+                "world << isnull(I.GetPixel(1, 2))",
+                "Scale(I, 4, 6)",
+                "world << \"[I.Width()]x[I.Height()]\""));
+            Assert.Equal(new[] { "idle,walk", "#FF0000 #0000FF #00FF00", "#00FF00", "#008000", "1", "4x6" }, output);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task WorldConfigMedalsScoresPortRepopAndReboot()
+    {
+        var interpreter = new Interpreter();
+        string? reboot = null;
+        interpreter.RebootRequested += reason => reboot = reason;
+        var output = await Run(Dm(
+            "world << SetConfig(\"APP/admin\", \"ann\", \"role=admin\")",
+            "world << GetConfig(\"APP/admin\", \"ann\")",
+            "SetMedal(\"Winner\", \"ann\")",
+            "world << GetMedal(\"Winner\", \"ann\")",
+            "ClearMedal(\"Winner\", \"ann\")",
+            "world << isnull(GetMedal(\"Winner\", \"ann\"))",
+            "SetScores(\"ann\", \"score=5\")",
+            "var/list/L = GetScores()",
+            "world << L[\"ann\"]",
+            "SetScores(\"ann\", \"\")",
+            "world << length(GetScores())",
+            "world << world.OpenPort(0)",
+            "world << (world.port > 0)",
+            "world << shutdown()",
+            "world << world.port",
+            "new /obj(2, 2, 1)",
+            "world.Reboot(3)"), interpreter);
+        Assert.Equal(new[] { "1", "role=admin", "1", "1", "score=5", "0", "1", "1", "1", "0" }, output);
+        Assert.Equal("3", reboot);
+
+        var obj = WorldRegistry.GetAllOfType("/obj").Single();
+        WorldRegistry.Unregister(obj);
+        Assert.Equal(1, (await interpreter.InvokeProcOnObject(interpreter.GetWorld()!, "Repop", new List<CraftValue>())).ToNumber());
+        var restored = WorldRegistry.GetAllOfType("/obj").Single();
+        Assert.Equal((2.0, 2.0), (restored.GetVar("x")!.ToNumber(), restored.GetVar("y")!.ToNumber()));
+        Assert.Equal(0, (await interpreter.InvokeProcOnObject(interpreter.GetWorld()!, "Repop", new List<CraftValue>())).ToNumber());
+    }
+
+    [Fact]
+    public async Task MovementStepsNeighboursAndBounds()
+    {
+        var output = await Run(Dm(
+            "for(var/tx = 1 to 4)",
+            "\tfor(var/ty = 1 to 4)",
+            "\t\tnew /turf(tx, ty, 1)",
+            "var/mob/m = new /mob(1, 1, 1)",
+            "var/obj/goal = new /obj(3, 3, 1)",
+            "world << step_towards(m, goal)",
+            "world << \"[m.x],[m.y]\"",
+            "world << step_to(m, goal, 1)",
+            "world << step_away(m, goal, 1)",
+            "world << \"[m.x],[m.y]\"",
+            "world << step_to(m, goal)",
+            "world << \"[m.x],[m.y]\"",
+            "world << step_rand(m)",
+            "world << ((goal in oview(5, m)) && !(m in oview(5, m)) && (m in view(5, m)))",
+            "world << ((goal in orange(5, m)) && !(m in orange(5, m)))",
+            "world << (!(m in oviewers(5, m)) && !(m in obounds(m, 64)) && (goal in obounds(m, 64)))",
+            "world << (bounds_dist(m, m) < 0)",
+            "goal.bound_x = 4",
+            "goal.bound_y = 5",
+            "var/pixloc/p = pixloc(goal)",
+            "var/pixloc/q = bound_pixloc(goal, 5)",
+            "world << \"[p.x],[p.step_x],[p.step_y] [q.x],[q.step_x],[q.step_y]\""));
+        Assert.Equal(new[] { "1", "2,2", "0", "1", "2,1", "1", "2,2", "1", "1", "1", "1", "1", "3,4,5 4,3,4" }, output);
+    }
+
+    [Fact]
+    public async Task SlipsSoundArgumentsStatusDatumsAndScreenLoc()
+    {
+        var output = await Run(Dm(
+            "var/sound/S = sound(\"wbt.ogg\", 1, 0, 3, 50)",
+            "world << \"[S.channel] [S.volume] [S.repeat]\"",
+            "S.Play()",
+            "world << S.status",
+            "var/list/playing = SoundQuery()",
+            "var/sound/Q = playing[playing.len]",
+            "world << Q.file",
+            "S.Stop()",
+            "world << S.status",
+            "new /matrix()",
+            "new /icon()",
+            "new /sound()"));
+        Assert.Equal(new[] { "3 50 1", "1", "wbt.ogg", "0" }, output);
+        Assert.DoesNotContain(WorldRegistry.GetAll(), value => value.Type is "/matrix" or "/icon" or "/sound");
+
+        Assert.True(ScreenLocParser.TryParse("3,5", out var numeric));
+        Assert.Equal(new ScreenPixelPosition(64, 128), ScreenLocLayout.Resolve(numeric, 320, 240, 32));
+        Assert.True(ScreenLocParser.TryParse("1,2:6", out var withPixels));
+        Assert.Equal(new ScreenPixelPosition(0, 38), ScreenLocLayout.Resolve(withPixels, 320, 240, 32));
+    }
+}
