@@ -92,7 +92,7 @@ public class LanguageTests
                     continue
                 s += x
             for(var/i to 3)
-                s += "[i + 1]"
+                s += "[i + isnum(i)]"
             for(var/j = 10; j > 0; j -= 4)
                 s += "-"
             var/k = 0
