@@ -325,7 +325,7 @@ public sealed class ApplicationUpdateService
         => uri.Scheme == Uri.UriSchemeHttps && IsOfficialUpdateHost(uri.Host)
             || uri.Scheme == Uri.UriSchemeHttp
                 && uri.AbsolutePath.StartsWith("/updateddata/", StringComparison.Ordinal)
-                && IsLoopbackUpdateHost(uri.Host);
+                && IsLoopbackUpdateHost(uri.Host) && uri.Port == 8787;
 
     private static bool SameTrustedUpdateHost(Uri candidate, Uri feed)
     {
@@ -335,6 +335,7 @@ public sealed class ApplicationUpdateService
 
         return IsLoopbackUpdateHost(feed.Host)
             && feed.Scheme == Uri.UriSchemeHttp
+            && feed.Port == 8787
             && (IsOfficialUpdateHost(candidate.Host)
                 ? candidate.Scheme == Uri.UriSchemeHttps
                 : IsLoopbackUpdateHost(candidate.Host) && candidate.Scheme == feed.Scheme && candidate.Port == feed.Port);

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Xunit;
@@ -29,10 +28,7 @@ public sealed class UpdateTests : IDisposable
             writer.Write($"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{_argsFile}.tmp' && mv '{_argsFile}.tmp' '{_argsFile}'\nexit 7\n");
         }
         _sha = Convert.ToHexString(SHA256.HashData(zip.ToArray()));
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/updateddata/";
-        probe.Stop();
+        _base = "http://127.0.0.1:8787/updateddata/"; // the loopback feed the service accepts
         var files = new Dictionary<string, byte[]>
         {
             ["/updateddata/update.zip"] = zip.ToArray(),
