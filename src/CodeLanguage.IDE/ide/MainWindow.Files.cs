@@ -41,8 +41,8 @@ namespace codelanguage
         private void NewTypedFile_Click(object sender, RoutedEventArgs e)
         {
             string? folder = _currentProjectPath;
-            if (FileTree.SelectedItem is TreeViewItem item && item.Tag is string path)
-                folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
+            if (FileTree.SelectedItem is TreeViewItem item && item.Tag is string selectedPath)
+                folder = Directory.Exists(selectedPath) ? selectedPath : Path.GetDirectoryName(selectedPath);
 
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
             {

@@ -316,7 +316,7 @@ namespace codelanguage
         /// </summary>
         public ObservableCollection<TypeNodeViewModel> Children { get; } = new();
 
-        public TypeNodeViewModel(string path, string parentPath)
+        public TypeNodeViewModel(string path, string parentPath = null)
         {
             Path = path;
             ParentPath = parentPath;
