@@ -119,7 +119,7 @@ public class NetworkTests
     public Task WorldOpenPortHostsTheRunningWorld() => WithAccounts(async _ =>
     {
         var interpreter = new Interpreter();
-        Assert.True(interpreter.Compile("mob/Login()\n    if (!world.port)\n        world.OpenPort(0)\nmob/proc/Close()\n    world.OpenPort(\"none\")\n").Success);
+        Assert.True(interpreter.Compile("world/New()\n    world.OpenPort(0)\nmob/proc/Close()\n    world.OpenPort(\"none\")\n").Success);
         await interpreter.Execute();
         int port = (int)interpreter.GetWorld()!.GetVar("port")!.ToNumber();
         try

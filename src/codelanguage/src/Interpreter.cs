@@ -764,6 +764,8 @@ namespace codelanguage
 
                 await DrainSpawnedTasks(sb);
                 WorldRegistry.CaptureInitialPopulation(); // the map's atoms, which world.Repop() restores
+                if (_world?.GetProc("New") != null)
+                    await InvokeProcOnObject(_world, "New", new List<CraftValue>()); // world/New() starts the world
                 await AutoLogin();
             }
             catch (DmCrashException dc)
