@@ -279,7 +279,7 @@ namespace codelanguage {
 					double vol    = sound.GetVar("volume")?.ToNumber() ?? 100;
 					bool   repeat = (sound.GetVar("repeat")?.ToNumber() ?? 0) != 0;
 					if (!string.IsNullOrEmpty(file))
-						svc.Play(file, (float)(vol / 100.0), repeat);
+						svc.Play(new SoundCue { File = file, Volume = (float)(vol / 100.0), Repeat = repeat, Channel = (int)(sound.GetVar("channel")?.ToNumber() ?? 0) });
 					result = sound;
 					return true;
 				}

@@ -19,6 +19,8 @@ public class Lexer(string source, string file = "")
     private int _current = 0;
     private int _startLine = 1, _startColumn = 1;
     private int _line = 1, _column = 1;
+    /// <summary>Marks an escaped "\[" / "\]" in a string token's value: the parser keeps it out of embedded expressions.</summary>
+    internal const char BracketEscape = '\uE000';
 
     /// <summary>
     /// Tokenizes the full source, then inserts synthetic brace pairs for offside indentation layout.
@@ -507,17 +509,25 @@ public class Lexer(string source, string file = "")
     }
 
     /// <summary>Scans standard <c>"…"</c> body content.</summary>
-    private Token ScanString()
+    private Token ScanString(bool plain = false)
     {
-        while (Peek() != '"' && Peek() != '\0')
+        int from = _current, line = _line, column = _column, depth = 0;
+        bool inner = false;
+        while (Peek() != '\0' && (Peek() != '"' || depth > 0) && !(depth > 0 && Peek() == '\n'))
         {
             if (Peek() == '\\')
             {
                 Advance();
                 if (!IsAtEnd()) Advance();
+                continue;
             }
-            else Advance();
+            // An embedded expression may hold quoted strings of its own: "[L["x"]]".
+            char c = Advance();
+            if (c == '"') inner = !inner;
+            else if (!inner && !plain && (c == '[' || c == ']' && depth > 0)) depth += c == '[' ? 1 : -1;
         }
+        // An unbalanced '[' is plain text: scan again to the first closing quote.
+        if (!plain && Peek() != '"') { _current = from; _line = line; _column = column; return ScanString(true); }
         if (Peek() == '\0') return ErrorToken("Unterminated string");
         Advance(); // closing quote
         string raw = _source.Substring(_start + 1, _current - _start - 2);
@@ -544,6 +554,7 @@ public class Lexer(string source, string file = "")
                     case '\\': sb.Append('\\'); break;
                     case '"': sb.Append('"'); break;
                     case '\'': sb.Append('\''); break;
+                    case '[': case ']': sb.Append(BracketEscape).Append(c); break;
                     default: sb.Append(c); break;
                 }
                 i++;

@@ -34,6 +34,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             bool b => b ? "1" : "0",
             double d => d.ToString("R", CultureInfo.InvariantCulture),
             float f => f.ToString("R", CultureInfo.InvariantCulture),
+            string s => "\"" + s, // marks a string, so "5" stays text
             _ => value.ToString() ?? string.Empty
         };
 
@@ -83,6 +84,20 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitBinaryExpr(BinaryExpr expr)
     {
+        if (expr.Operator.Type is TokenType.AmpersandAmpersand or TokenType.PipePipe or TokenType.And or TokenType.Or)
+        {
+            // &&/|| short-circuit and yield the deciding operand: keep the left, or drop it for the right.
+            bool and = expr.Operator.Type is TokenType.AmpersandAmpersand or TokenType.And;
+            string right = NewLabel("logic_right"), end = NewLabel("logic_end");
+            expr.Left.Accept(this);
+            Emit(CraftIrOpCode.Dup);
+            Emit(CraftIrOpCode.JumpIfFalse, and ? end : right);
+            if (!and) { Emit(CraftIrOpCode.Jump, end); EmitLabel(right); }
+            Emit(CraftIrOpCode.Pop);
+            expr.Right.Accept(this);
+            EmitLabel(end);
+            return 1;
+        }
         expr.Left.Accept(this);
         expr.Right.Accept(this);
         Emit(CraftIrOpCode.Binary, expr.Operator.Value);

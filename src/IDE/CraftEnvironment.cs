@@ -399,6 +399,9 @@ namespace codelanguage
 
                 foreach (string def in Defines)
                 {
+                    // Written above; a loaded project lists them among its defines too.
+                    if ((def.StartsWith("PROJECT_NAME ") && !string.IsNullOrEmpty(Name)) || (def.StartsWith("PROJECT_VERSION ") && !string.IsNullOrEmpty(Version)))
+                        continue;
                     sb.AppendLine($"#define {def}");
                 }
                 sb.AppendLine();

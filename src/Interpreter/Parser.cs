@@ -158,12 +158,14 @@ namespace codelanguage
             var nameToken = new Token(TokenType.Identifier, procName, Peek().Line, Peek().Column);
             var proc = FinishProcDeclaration(nameToken);
             proc.OwnerType = _currentClassPath;
+            proc.IsVerb = _inVerb;
             // Register in current type if inside class body
             if (_currentClassPath != null)
             {
                 var typeDef = TypeRegistry.Get(_currentClassPath);
                 if (typeDef == null) { typeDef = new TypeDefinition(_currentClassPath); TypeRegistry.Register(typeDef); }
                 typeDef.Procs[procName] = proc;
+                if (_inVerb) typeDef.Verbs[procName] = proc;
             }
             return proc;
         }
@@ -522,12 +524,17 @@ namespace codelanguage
                     fullPath = (startsWithSlash ? "/" : "") + string.Join("/", pathForBlock);
                 if (!fullPath.StartsWith("/"))
                     fullPath = "/" + fullPath;
+                // A 'proc' / 'verb' block declares procs of the enclosing type, not a type of its own.
+                var blockKind = fullPath.LastIndexOf('/') > 0 && pathForBlock[^1] is "proc" or "verb" ? pathForBlock[^1] : null;
+                if (blockKind != null) fullPath = fullPath[..fullPath.LastIndexOf('/')];
                 var name = new Token(TokenType.Identifier, fullPath, Peek().Line, Peek().Column);
 
                 Consume(TokenType.LeftBrace, "Expected an indented type body.");
                 var body = new List<Stmt>();
                 var savedClass = _currentClassPath;
+                var savedVerb = _inVerb;
                 _currentClassPath = fullPath;
+                _inVerb = blockKind == "verb";
                 while (!Check(TokenType.RightBrace) && !IsAtEnd())
                 {
                     try
@@ -545,6 +552,7 @@ namespace codelanguage
                     }
                 }
                 _currentClassPath = savedClass;
+                _inVerb = savedVerb;
                 Consume(TokenType.RightBrace, "Expected the end of the type body.");
 
                 // Parent from :parent/path, otherwise from the path itself (e.g. /mob/player -> parent /mob)
@@ -1684,7 +1692,7 @@ namespace codelanguage
                 {
                     return ParseInterpolatedString(val, Previous().Line, Previous().Column);
                 }
-                return new LiteralExpr(val);
+                return new LiteralExpr(val.Replace(Lexer.BracketEscape.ToString(), ""));
             }
             if (Match(TokenType.PathLiteral))
                 return new LiteralExpr(Previous().Value);
@@ -1865,13 +1873,15 @@ namespace codelanguage
             while (true)
             {
                 int bracketStart = text.IndexOf('[', i);
+                // An escaped "\[" is text, not an embedded expression.
+                while (bracketStart > 0 && text[bracketStart - 1] == Lexer.BracketEscape) bracketStart = text.IndexOf('[', bracketStart + 1);
                 if (bracketStart < 0)
                 {
-                    parts.Add(new LiteralExpr(text.Substring(i)));
+                    parts.Add(new LiteralExpr(Unescape(text.Substring(i))));
                     break;
                 }
                 if (bracketStart > i)
-                    parts.Add(new LiteralExpr(text.Substring(i, bracketStart - i)));
+                    parts.Add(new LiteralExpr(Unescape(text.Substring(i, bracketStart - i))));
                 // The embedded expression ends at the ']' that balances its '[' (it may index: "[L[k]]").
                 int bracketEnd = -1;
                 for (int j = bracketStart + 1, depth = 1; j < text.Length && bracketEnd < 0; j++)
@@ -1879,7 +1889,7 @@ namespace codelanguage
                     else if (text[j] == ']' && --depth == 0) bracketEnd = j;
                 if (bracketEnd < 0)
                 {
-                    parts.Add(new LiteralExpr(text.Substring(bracketStart)));
+                    parts.Add(new LiteralExpr(Unescape(text.Substring(bracketStart))));
                     break;
                 }
                 string exprText = text.Substring(bracketStart + 1, bracketEnd - bracketStart - 1);
@@ -1901,6 +1911,7 @@ namespace codelanguage
                 i = bracketEnd + 1;
             }
             return new InterpolatedStringExpr(parts);
+            static string Unescape(string s) => s.Replace(Lexer.BracketEscape.ToString(), "");
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ public static class ScreenLocParser
         var text = value.Trim();
         string? displayId = null;
         var displayEnd = text.IndexOf(':');
-        if (displayEnd > 0 && !text[..displayEnd].Contains('+') && !text[..displayEnd].Contains(','))
+        if (displayEnd > 0 && !text[..displayEnd].Contains('+') && !text[..displayEnd].Contains(',') && !TryComponent(text[..displayEnd], out _))
         { displayId = text[..displayEnd]; text = text[(displayEnd + 1)..]; }
         var parts = text.Split(',', StringSplitOptions.TrimEntries);
         if (parts.Length == 1) parts = [parts[0], parts[0]];

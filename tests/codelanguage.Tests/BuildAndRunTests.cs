@@ -7,7 +7,8 @@ namespace codelanguage.Tests;
 // (CraftEnvironment, IdeFileFlow) and craft:// join links.
 public class BuildAndRunTests
 {
-    // Loops, switch, try/catch, member/index stores, increments and a lambda, over types with initial values.
+    // Loops, switch, try/catch (also across procs), member/index stores, increments, compound and bitwise operators,
+    // string constants, short-circuit &&/||, list & | ^ and a lambda, over types with initial values.
     private const string Code = """
         turf/floor
             var/kind = "floor"
@@ -17,6 +18,8 @@ public class BuildAndRunTests
             proc/bump(k)
                 n += k
                 return n
+            proc/bumped()
+                return bump(2)
         proc/twice(x)
             return x * 2
         proc/kind(v)
@@ -39,6 +42,23 @@ public class BuildAndRunTests
             catch(var/exception/e)
                 return "caught [e]"
             return "finished"
+        proc/early()
+            try
+                return "early"
+            catch(var/e)
+                return "bad"
+        proc/said(v)
+            world << "said [v]"
+            return v
+        proc/deep(v)
+            throw v
+        proc/mid()
+            var/here = "mid"
+            try
+                early()
+                deep("x")
+            catch(var/e)
+                return "mid [e] [here]"
         var/total = 0
         for(var/i = 1 to 4)
             total += i
@@ -67,6 +87,21 @@ public class BuildAndRunTests
         world << "[C.title] [C.bump(3)] [C.n] [twice(C.n)] [C.n++] [--C.n]"
         L.sort((a, b) => b - a)
         world << "sorted [L[1]][L[2]][L[3]]"
+        world << "own [C.bumped()] " + mid()
+        var/b = 6
+        b |= 9
+        b &= 13
+        b ^= 5
+        b <<= 2
+        b >>= 1
+        var/t = 0
+        t ||= 7
+        var/one = "1"
+        world << "ops [b] [t] [6 & 3] [4 | 1] [istext("5")] [one + "2"]"
+        world << "logic [0 || "x"] [said(1) && "y"] [0 && said(2)] [1 || said(3)] [said(4) || 5]"
+        var/list/P = list(1, 2, 3)
+        var/list/Q = list(2, 3, 4)
+        world << "sets [jointext(P & Q, ",")] [jointext(P | Q, ",")] [jointext(P ^ Q, ",")]"
         var/turfs = 0
         for(var/turf/floor/T in world)
             if(T.kind == "floor")
@@ -126,7 +161,8 @@ public class BuildAndRunTests
             var fromSource = await Run(compiled);
 
             Assert.Equal(new[] { "loops 7 5", "list 3523 5", "onefewmany", "caught boom", "no throw", "finished",
-                "d 4 4 8 4 4", "sorted 532", "map 2x2 4" }, fromArtifact);
+                "d 4 4 8 4 4", "sorted 532", "own 6 mid x mid",
+                "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4" }, fromArtifact);
             Assert.Equal(fromSource, fromArtifact);
 
             // 'file' literals name compile-time resources: a missing one fails the build.
@@ -172,6 +208,8 @@ public class BuildAndRunTests
             Assert.IsType<CraftMapFile>(reloaded.Files[2]);
             Assert.Equal(project.Settings.OrderBy(s => s.Key), reloaded.Settings.OrderBy(s => s.Key));
             Assert.Contains("DEBUG", reloaded.Defines);
+            Assert.True(reloaded.Save() && reloaded.Load(cpe));
+            Assert.Single(reloaded.Defines, d => d.StartsWith("PROJECT_NAME "));
         }
         finally
         {

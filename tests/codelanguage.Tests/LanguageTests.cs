@@ -64,16 +64,24 @@ public class LanguageTests
                 title = "square"
                 describe()
                     return "a " + ..()
+                proc
+                    corners()
+                        return sides
             mob
                 var/greeting = "hi"
                 New()
-                    world << "guest says [greeting]"
+                    world << "guest says [greeting] [wave()]"
+                verb
+                    wave()
+                        return "o/"
             var/obj/shape/square/q = new /obj/shape/square(4)
             world << q.describe()
             world << istype(q, /obj/shape)
             world << q.countdown(2)
+            world << q.corners()
             """);
-        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "guest says hi" }, lines);
+        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "4", "guest says hi o/" }, lines);
+        Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
     // Slip 6: for(var/i to N) counts numbers from 1; slip 7: a bare 'name:' label opening a block.
@@ -151,7 +159,7 @@ public class LanguageTests
         Assert.Equal(new[] { "caught boom", "no throw", "finished", "runtime caught", "runtime error: fatal" }, lines);
     }
 
-    // Slip 8: "[L[k]]" embeds an index; slip 1: && and & mix; slip 2: && / || short-circuit and yield the deciding operand;
+    // Slip 8: "[L[k]]" embeds an index (and "[L["x"]]" a quoted key; "\[" stays text); slip 1: && and & mix; slip 2: && / || short-circuit and yield the deciding operand;
     // slip 9: directive words are plain names outside '#'.
     [Fact]
     public async Task StringEmbeddingAndOperators()
@@ -161,7 +169,7 @@ public class LanguageTests
             var/k = "y"
             var/error = 2
             var/define = 3
-            world << "[L[k]]/[error * define]"
+            world << "[L[k]]/[error * define] [L["x"]] \[1,2\]"
             proc/loud()
                 world << "evaluated"
                 return 1
@@ -171,7 +179,7 @@ public class LanguageTests
             if(error && define & 1)
                 world << "mixed"
             """);
-        Assert.Equal(new[] { "why/6", "guest 0 1 7", "mixed" }, lines);
+        Assert.Equal(new[] { "why/6 ex [1,2]", "guest 0 1 7", "mixed" }, lines);
     }
 
     [Fact]

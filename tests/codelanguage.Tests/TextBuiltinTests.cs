@@ -104,8 +104,10 @@ public class TextBuiltinTests
             world << findtext("xaxbbc", regex(REGEX_QUOTE("a.b*c")))
             var/regex/G = regex("o", "g")
             world << G.Replace("foo", "0")
+            var/regex/N = new /regex("B+", "i")
+            world << "[N.Find("abbc")] [N.pattern]"
             """);
-        Assert.Equal(new[] { "1", "12", "Abc-12", "4", "4", "a+b+c", "a|b|c", "2", "0", "f00" }, lines);
+        Assert.Equal(new[] { "1", "12", "Abc-12", "4", "4", "a+b+c", "a|b|c", "2", "0", "f00", "2 B+" }, lines);
     }
 
     [Fact]

@@ -202,18 +202,20 @@ public class WorldBuiltinTests
             "world << S.status",
             "var/list/playing = SoundQuery()",
             "var/sound/Q = playing[playing.len]",
-            "world << Q.file",
+            "world << \"[Q.file] [Q.channel]\"",
             "S.Stop()",
             "world << S.status",
             "new /matrix()",
             "new /icon()",
             "new /sound()"));
-        Assert.Equal(new[] { "3 50 1", "1", "wbt.ogg", "0" }, output);
+        Assert.Equal(new[] { "3 50 1", "1", "wbt.ogg 3", "0" }, output);
         Assert.DoesNotContain(WorldRegistry.GetAll(), value => value.Type is "/matrix" or "/icon" or "/sound");
 
         Assert.True(ScreenLocParser.TryParse("3,5", out var numeric));
         Assert.Equal(new ScreenPixelPosition(64, 128), ScreenLocLayout.Resolve(numeric, 320, 240, 32));
         Assert.True(ScreenLocParser.TryParse("1,2:6", out var withPixels));
         Assert.Equal(new ScreenPixelPosition(0, 38), ScreenLocLayout.Resolve(withPixels, 320, 240, 32));
+        Assert.True(ScreenLocParser.TryParse("1:6,2", out var tilePixels) && tilePixels.MapId == null);
+        Assert.Equal(new ScreenPixelPosition(6, 32), ScreenLocLayout.Resolve(tilePixels, 320, 240, 32));
     }
 }

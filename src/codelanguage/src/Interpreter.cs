@@ -1773,7 +1773,7 @@ namespace codelanguage
                 env.Define("__proc_args", CraftValue.FromList(argsList));
                 env.Define("args", CraftValue.FromList(argsList));
 
-                if (!(TypeRegistry.IsSubtypeOf(datum.Type, "/database")
+                if (!((TypeRegistry.IsSubtypeOf(datum.Type, "/database") || TypeRegistry.IsSubtypeOf(datum.Type, "/regex"))
                     && BuiltinProcs.TryInvokeObjectMethod(datum, "New", args, out _)))
                     ExecuteBlock(newProc.Body, env).GetAwaiter().GetResult();
 
@@ -2144,7 +2144,9 @@ namespace codelanguage
             // Load function from user-defined procs
             var funcVal = _currentEnv.Has(expr.Callee) ? _currentEnv.Get(expr.Callee) : null;
             if (funcVal?.RawValue is not ProcStmt proc)
-                throw new RuntimeError($"'{expr.Callee}' is not a callable procedure.");
+                return _currentEnv.Has("src") && _currentEnv.Get("src").GetProc(expr.Callee) != null // one of src's own procs, without "src."
+                    ? InvokeProcOnObject(_currentEnv.Get("src"), expr.Callee, expr.Arguments.Select(a => ToCraftValue(Evaluate(a))).ToList()).GetAwaiter().GetResult()
+                    : throw new RuntimeError($"'{expr.Callee}' is not a callable procedure.");
 
             // Evaluate args with named-argument support
             var args2 = new List<CraftValue>();
@@ -2435,7 +2437,7 @@ namespace codelanguage
             return copy;
         }
 
-        private CraftValue UnionLists(CraftValue left, CraftValue right)
+        internal CraftValue UnionLists(CraftValue left, CraftValue right)
         {
             var result = CloneListForOperator(left);
             foreach (var item in right.ListItems)
@@ -2446,7 +2448,7 @@ namespace codelanguage
             return result;
         }
 
-        private CraftValue IntersectLists(CraftValue left, CraftValue right)
+        internal CraftValue IntersectLists(CraftValue left, CraftValue right)
         {
             var result = CraftValue.FromList(left.ListItems.Where(item =>
                 right.ListItems.Any(other => IsEqual(item, other))).ToList());
@@ -2457,7 +2459,7 @@ namespace codelanguage
             return result;
         }
 
-        private CraftValue SymmetricDifferenceLists(CraftValue left, CraftValue right)
+        internal CraftValue SymmetricDifferenceLists(CraftValue left, CraftValue right)
         {
             var result = CraftValue.FromList();
             foreach (var item in left.ListItems.Concat(right.ListItems))

@@ -96,6 +96,11 @@ public static partial class BuiltinProcs
                     result = CraftValue.FromList();
                     foreach (var part in Regex.Split(input, pattern, options)) result.ListItems.Add(CraftValue.FromString(part));
                     return true;
+                case "New": // new /regex(pattern, flags) or new /regex(other): set up as regex() builds one
+                    var built = ExecuteRegex(args);
+                    regex.SetVar("pattern", built.GetVar("pattern")!); regex.SetVar("flags", built.GetVar("flags")!);
+                    result = regex;
+                    return true;
                 default:
                     return false;
             }

@@ -348,7 +348,10 @@ public sealed class CraftIrVm {
                     }
                 } else {
                     foundProcs = true;
-                    ExecuteInstruction(instr, _globals, ref pc, ref topLevelEnded);
+                    try {
+                        ExecuteInstruction(instr, _globals, ref pc, ref topLevelEnded);
+                    } catch (DmThrowException thrown) when (CatchThrow(thrown.Value, _globals, ref pc)) {
+                    }
                 }
             }
         } finally {
@@ -394,6 +397,7 @@ public sealed class CraftIrVm {
     /// Parses a constant string into its appropriate .NET type.
     /// </summary>
     private object? ParseConstant(string text) {
+        if (text.StartsWith('"')) return text[1..];
         if (text == "null") return _null;
         if (text == "true") return true;
         if (text == "false") return false;
@@ -519,8 +523,14 @@ public sealed class CraftIrVm {
             } catch (ContinueException) {
                 procEnded = false;
                 pc = FindContinueTarget(pc, proc);
+            } catch (DmThrowException thrown) when (CatchThrow(thrown.Value, locals, ref pc)) {
+            } catch (DmThrowException) {
+                DropTryFrames(locals);
+                throw;
             }
         }
+        // A return inside a try leaves its frame behind.
+        DropTryFrames(locals);
         _callStack.Pop();
     }
 
@@ -562,7 +572,8 @@ public sealed class CraftIrVm {
                     ? _module.Constants[instruction.Argument]
                     : "null";
 
-                if (constStr == "null") value = _null;
+                if (constStr.StartsWith('"')) value = constStr[1..]; // a string constant (see CraftIrCompiler.AddConstant)
+                else if (constStr == "null") value = _null;
                 else if (constStr == "true") value = true;
                 else if (constStr == "false") value = false;
                 else if (double.TryParse(constStr, System.Globalization.NumberStyles.Float,
@@ -821,6 +832,10 @@ public sealed class CraftIrVm {
                     _stack.Push(_null);
                 } else if (_procs.ContainsKey(procName)) {
                     CallProc(procName, evaluatedArgs, evaluatedNamedArgs, suppliedArgs);
+                } else if ((locals.TryGetValue("src", out var self) || _globals.TryGetValue("src", out self)) && self is CraftValue selfObj
+                    && TryInvokeProc(selfObj.Type, procName, selfObj, ToCraftValue(_globals.GetValueOrDefault("usr")), evaluatedArgs.Select(ToCraftValue).ToList(), out var ownResult)) {
+                    // One of src's own procs called without "src."
+                    _stack.Push(ownResult);
                 } else {
                     _stack.Push(_null);
                 }
@@ -1261,7 +1276,9 @@ public sealed class CraftIrVm {
             case CraftIrOpCode.TryBegin:
                 _tryStack.Push(new TryFrame {
                     TryPc = pc + 1,
-                    CatchVar = instruction.Operand
+                    CatchVar = instruction.Operand,
+                    Locals = locals,
+                    StackDepth = _stack.Count
                 });
                 pc++;
                 break;
@@ -1285,16 +1302,8 @@ public sealed class CraftIrVm {
 
             case CraftIrOpCode.Throw: {
                 var thrown = _stack.Count > 0 ? _stack.Pop() : _null;
-                if (_tryStack.Count > 0) {
-                    var frame = _tryStack.Pop();
-                    if (!string.IsNullOrEmpty(frame.CatchVar)) {
-                        locals[frame.CatchVar!] = ToCraftValue(thrown);
-                    }
-                    // Jump to the matching CatchBegin (or past TryEnd)
-                    int catchEndPc = FindCatchEnd(frame.TryPc - 1);
-                    if (catchEndPc >= 0) { pc = catchEndPc; break; }
-                }
-                // Uncaught: propagate as host exception
+                if (CatchThrow(ToCraftValue(thrown), locals, ref pc)) break;
+                // Not caught in this proc: propagate as host exception to the caller that entered the try
                 throw new DmThrowException(ToCraftValue(thrown));
             }
 
@@ -1302,6 +1311,24 @@ public sealed class CraftIrVm {
                 pc++;
                 break;
         }
+    }
+
+    // Enters the catch block of the innermost try if this proc run (locals) entered it.
+    private bool CatchThrow(CraftValue thrown, Dictionary<string, object> locals, ref int pc) {
+        if (_tryStack.Count == 0 || !ReferenceEquals(_tryStack.Peek().Locals, locals)) return false;
+        var frame = _tryStack.Pop();
+        while (_stack.Count > frame.StackDepth) _stack.Pop();
+        if (!string.IsNullOrEmpty(frame.CatchVar)) {
+            locals[frame.CatchVar!] = thrown;
+        }
+        // Jump to the matching CatchBegin (or past TryEnd)
+        int catchEndPc = FindCatchEnd(frame.TryPc - 1);
+        if (catchEndPc >= 0) pc = catchEndPc;
+        return catchEndPc >= 0;
+    }
+
+    private void DropTryFrames(Dictionary<string, object> locals) {
+        while (_tryStack.Count > 0 && ReferenceEquals(_tryStack.Peek().Locals, locals)) _tryStack.Pop();
     }
 
     private int FindCatchEnd(int tryBeginPc) {
@@ -1352,6 +1379,12 @@ public sealed class CraftIrVm {
     }
 
     private object EvaluateBinary(string? op, object left, object right) {
+        if (op is "&" or "|" or "^" && left is CraftValue { Type: "list" } leftList && right is CraftValue { Type: "list" } rightList) {
+            // Intersection, union and symmetric difference, by the Interpreter's rule.
+            var lists = BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter();
+            return op == "&" ? lists.IntersectLists(leftList, rightList) : op == "|" ? lists.UnionLists(leftList, rightList) : lists.SymmetricDifferenceLists(leftList, rightList);
+        }
+
         if (op is "+=" or "-=" or "*=" or "/=" or "%=" or "%%=") {
             var arithmeticOperator = op[..^1];
             if (left is CraftValue leftVector
@@ -1367,6 +1400,8 @@ public sealed class CraftIrVm {
                 return leftVector;
             }
             op = arithmeticOperator;
+        } else if (op is "|=" or "&=" or "^=" or "<<=" or ">>=" or "||=" or "&&=" or "**=") {
+            op = op[..^1];
         }
 
         if ((op == "+" || op == "-" || op == "*" || op == "/" || op == "%" || op == "%%")
@@ -1390,7 +1425,8 @@ public sealed class CraftIrVm {
             case ">": return ToDouble(left) > ToDouble(right);
             case "<=": return ToDouble(left) <= ToDouble(right);
             case ">=": return ToDouble(left) >= ToDouble(right);
-            case "&&": case "&": return IsTruthy(left) && IsTruthy(right);  // Both sides always evaluated for RHS side effects
+            case "&": return CraftValue.FromNumber((long)ToDouble(left) & (long)ToDouble(right));
+            case "&&": return IsTruthy(left) && IsTruthy(right);  // Both sides always evaluated for RHS side effects
             case "||":
                 if (left is CraftValue emptyList && emptyList.Type == "list") {
                     // An empty left list becomes right; a non-empty left list is
@@ -1398,15 +1434,7 @@ public sealed class CraftIrVm {
                     return emptyList.ListItems.Count > 0 ? emptyList : ToCraftValue(right);
                 }
                 return IsTruthy(left) || IsTruthy(right);  // Both sides always evaluated for RHS side effects
-            case "|":
-                if (left is CraftValue leftList && leftList.Type == "list"
-                    && right is CraftValue rightList && rightList.Type == "list") {
-                    if (leftList.ListItems.Count > 0) {
-                        return leftList;
-                    }
-                    return rightList.ListItems.Count > 0 ? rightList : leftList;
-                }
-                return IsTruthy(left) || IsTruthy(right);
+            case "|": return CraftValue.FromNumber((long)ToDouble(left) | (long)ToDouble(right));
             case "^": return CraftValue.FromNumber((long)ToDouble(left) ^ (long)ToDouble(right));
             case "<<":
                 if (left is CraftValue lstVal && lstVal.Type == "list") {
