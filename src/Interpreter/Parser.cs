@@ -33,7 +33,9 @@ namespace codelanguage
                 int before = _current;
                 try
                 {
-                    statements.Add(Declaration());
+                    var decl = Declaration();
+                    if (decl is BlockStmt { Statements: var procs } && procs.All(s => s is ProcStmt)) statements.AddRange(procs); // top-level proc block
+                    else statements.Add(decl);
                 }
                 catch (ParseError err)
                 {
@@ -525,8 +527,8 @@ namespace codelanguage
                 if (!fullPath.StartsWith("/"))
                     fullPath = "/" + fullPath;
                 // A 'proc' / 'verb' block declares procs of the enclosing type, not a type of its own.
-                var blockKind = fullPath.LastIndexOf('/') > 0 && pathForBlock[^1] is "proc" or "verb" ? pathForBlock[^1] : null;
-                if (blockKind != null) fullPath = fullPath[..fullPath.LastIndexOf('/')];
+                var blockKind = pathForBlock.Count > 0 && pathForBlock[^1] is "proc" or "verb" ? pathForBlock[^1] : null;
+                if (blockKind != null) fullPath = fullPath.LastIndexOf('/') > 0 ? fullPath[..fullPath.LastIndexOf('/')] : null; // null: global procs
                 var name = new Token(TokenType.Identifier, fullPath, Peek().Line, Peek().Column);
 
                 Consume(TokenType.LeftBrace, "Expected an indented type body.");
@@ -539,7 +541,7 @@ namespace codelanguage
                 {
                     try
                     {
-                        var bodyStmt = Declaration();
+                        var bodyStmt = fullPath == null && IsFieldNameToken(Peek().Type) && PeekNextIs(TokenType.LeftParen) ? NakedProcDeclaration() : Declaration();
                         if (bodyStmt is BlockStmt bodyBs)
                             body.AddRange(bodyBs.Statements);
                         else
@@ -554,6 +556,7 @@ namespace codelanguage
                 _currentClassPath = savedClass;
                 _inVerb = savedVerb;
                 Consume(TokenType.RightBrace, "Expected the end of the type body.");
+                if (fullPath == null) return new BlockStmt(body, Previous()); // Parse() lays these procs out at top level
 
                 // Parent from :parent/path, otherwise from the path itself (e.g. /mob/player -> parent /mob)
                 Token parent3 = null;
@@ -782,6 +785,8 @@ namespace codelanguage
             var header = Previous();
             if (Match(TokenType.LeftBrace))
                 return new BlockStmt(Block(), Previous());
+            if (!IsAtEnd() && !Check(TokenType.RightBrace) && Peek().Line == header.Line)
+                return Statement(); // one-line body: if(x) world << "y"
             throw new ParseError("Expected an indented block after this header.", header.Line, header.Column);
         }
 

@@ -79,12 +79,16 @@ public class LanguageTests
             world << istype(q, /obj/shape)
             world << q.countdown(2)
             world << q.corners()
+            proc
+                twice(n)
+                    return n * 2
+            world << twice(21)
             """);
-        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "4", "guest says hi o/" }, lines);
+        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "4", "42", "guest says hi o/" }, lines);
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
-    // Slip 6: for(var/i to N) counts numbers from 1; slip 7: a bare 'name:' label opening a block.
+    // Slip 6: for(var/i to N) counts numbers from 1; slip 7: a bare 'name:' label opening a block; a body on the header's line.
     [Fact]
     public async Task ListsLoopsAndSwitch()
     {
@@ -112,6 +116,13 @@ public class LanguageTests
                 k--
             while(k > 1)
             world << "[s] [k]"
+            if(k == 1) world << "then [k]"
+            else world << "no"
+            if(k > 1) world << "no"
+            else k += 10
+            while(k < 30) k += 7
+            for(var/m in L) s = m
+            world << "[k] [s]"
             proc/kind(v)
                 switch(v)
                     if(1)
@@ -130,7 +141,7 @@ public class LanguageTests
                 return count
             world << jump()
             """);
-        Assert.Equal(new[] { "3 b 4", "ac234--- 1", "onefewmany", "3" }, lines);
+        Assert.Equal(new[] { "3 b 4", "ac234--- 1", "then 1", "32 c", "onefewmany", "3" }, lines);
     }
 
     // Slip 5: a return inside catch; thrown values reach catch; an uncaught throw ends the run with its message.

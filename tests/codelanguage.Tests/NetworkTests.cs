@@ -37,6 +37,7 @@ public class NetworkTests
     // A temp account store with "player"/"secret1" and a temp game certificate.
     private static async Task WithAccounts(Func<string, Task> body)
     {
+        TypeRegistry.Reset(); // no types left over from another test's program
         var dir = Directory.CreateTempSubdirectory("craftnet").FullName;
         var saved = (Hub: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA"),
             Cert: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE"));

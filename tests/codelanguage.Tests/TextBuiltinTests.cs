@@ -7,6 +7,7 @@ public class TextBuiltinTests
 {
     private static async Task<string[]> Run(string body)
     {
+        TypeRegistry.Reset(); // no types left over from another test's program
         var interpreter = new Interpreter();
         var compiled = interpreter.Compile("mob/Login()\n" + string.Concat(body.Split('\n').Select(line => "    " + line.TrimEnd('\r') + "\n")));
         Assert.True(compiled.Success, compiled.Output);

@@ -9,6 +9,7 @@ public class WorldBuiltinTests
     private static async Task<string[]> Run(string source, Interpreter? interpreter = null)
     {
         WorldRegistry.Reset(); // the registry's state then belongs to the test's flow, which Execute shares
+        TypeRegistry.Reset(); // no types left over from another test's program
         interpreter ??= new Interpreter();
         var compiled = interpreter.Compile(source);
         Assert.True(compiled.Success, compiled.Output);
