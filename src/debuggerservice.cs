@@ -50,6 +50,7 @@ namespace codelanguage
         /// </summary>
         public void Attach()
         {
+            _interpreter?.SetDebugger(this);
             _attached = true;
             _paused = false;
             StateChanged?.Invoke(this, new DebuggerState { IsRunning = !_paused, IsAttached = true });
@@ -60,6 +61,7 @@ namespace codelanguage
         /// </summary>
         public void Detach()
         {
+            _interpreter?.ClearDebugger();
             _attached = false;
             _paused = false;
             StateChanged?.Invoke(this, new DebuggerState { IsRunning = true, IsAttached = false });

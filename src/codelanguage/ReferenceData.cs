@@ -1458,7 +1458,6 @@ public static class ReferenceData
             .Concat(PreprocessorReferenceTopics.Create())
             .Concat(SpecialSyntaxTopics.Create())
             .Concat(_topics.Where(t => !t.Categories.Contains("types") || !generatedTypeTitles.Contains(t.Title.TrimStart('/'))))
-            .Where(t => t.Id != "..")  // Remove duplicate - consolidated in parent-call
             .Where(t => t.Id != "byond-516-modern-apis")
             .ToList();
 

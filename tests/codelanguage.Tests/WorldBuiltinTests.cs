@@ -132,6 +132,7 @@ public class WorldBuiltinTests
     [Fact]
     public async Task WorldConfigMedalsScoresPortRepopAndReboot()
     {
+        TypeRegistry.Reset(); // before the interpreter makes its world
         var interpreter = new Interpreter();
         string? reboot = null;
         interpreter.RebootRequested += reason => reboot = reason;

@@ -178,8 +178,11 @@ namespace codelanguage
         public void SetDebugger(DebuggerService debugger) => _debugger = debugger;
         public void ClearDebugger() => _debugger = null;
 
+        private Preprocessor? _lineSource; // maps preprocessed lines back to source file:line for breakpoints
+
         internal void NotifyLine(string? file, int line)
         {
+            if (_debugger != null && string.IsNullOrEmpty(file) && _lineSource != null) (file, line) = _lineSource.MapLine(line);
             _debugger?.NotifyLine(file, line);
         }
 
@@ -438,6 +441,7 @@ namespace codelanguage
                     readVirtualFile = path => virtualFiles.TryGetValue(path, out var content) ? content : null;
                 preprocessor = new Preprocessor(source, baseDir ?? "", rootFileName ?? "main.dm", null, readVirtualFile);
                 var processed = preprocessor.Process();
+                _lineSource = preprocessor;
 
                 // Phase 5: Check for unclosed braces and missing semicolons
                 CompileStage = "lexer";

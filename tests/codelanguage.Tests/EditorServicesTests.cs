@@ -1,0 +1,153 @@
+using Xunit;
+
+namespace codelanguage.Tests;
+
+// IDE services: skin documents (DmfInterfaceDocument, DmSkinSystem), .dme projects, the language reference data,
+// completion analysis (DmLiveAnalyzer) and the debugger service.
+public class EditorServicesTests
+{
+    private static async Task<string[]> Run(Interpreter interpreter, string source)
+    {
+        var compiled = interpreter.Compile(source.Replace("\r", ""), Path.GetTempPath(), null, "main.dm");
+        Assert.True(compiled.Success, compiled.Output);
+        return (await interpreter.Execute()).Replace("\r", "").TrimEnd('\n').Split('\n');
+    }
+
+    private static Interpreter Fresh()
+    {
+        TypeRegistry.Reset();
+        WorldRegistry.Reset();
+        return new Interpreter();
+    }
+
+    [Fact]
+    public async Task SkinDocumentRoundTripsAndSkinBuiltinsDriveControls()
+    {
+        static string Describe(DmfInterfaceDocument d) => string.Join("|", d.Elements.Select(e => $"{e.Id}:{e.Type}:{e.Left},{e.Top},{e.Width}x{e.Height}:{e.Text}:{e.Source}"));
+        var doc = DmfInterfaceDocument.Parse("""
+            // skin
+            main = Window(title="My Game";size=640x480;background-color=#101010)
+            pane = Window(title="Pane";pos=10,20;size=300x200)
+            view = Map(pos=0,0;size=480x360)
+            say = Button(pos=5,400;size=80x24;text="Say \"hi\";now";macro="say")
+            """);
+        const string expected = "main:Window:0,0,640x480:My Game:|pane:SubWindow:10,20,300x200:Pane:|view:Map:0,0,480x360::|say:Button:5,400,80x24:Say \"hi\";now:say";
+        Assert.Equal(expected, Describe(doc));
+        Assert.Equal(expected, Describe(DmfInterfaceDocument.Parse(DmfInterfaceDocument.Write(doc.Elements))));
+        Assert.Throws<FormatException>(() => DmfInterfaceDocument.Parse("main = Window(size=1x1)\nthis is not a control"));
+
+        var skin = DmSkinSystem.Current;
+        skin.Reset();
+        try
+        {
+            var lines = await Run(Fresh(), """
+                world << winexists(usr, "hud")
+                winset(usr, "hud", "text=Hello%20there;pos=3,4")
+                world << winget(usr, "hud", "text")
+                world << winexists(usr, "hud")
+                winshow(usr, "hud", 0)
+                world << winget(usr, "hud", "pos;is-visible")
+                """);
+            Assert.Equal(new[] { "0", "Hello there", "1", "pos=3,4;is-visible=false" }, lines);
+        }
+        finally { skin.Reset(); }
+    }
+
+    [Fact]
+    public void DmeProjectLoadsIncludesAndDirectoriesAndSavesMembership()
+    {
+        var dir = Directory.CreateTempSubdirectory("craftdme").FullName;
+        try
+        {
+            var dme = Path.Combine(dir, "game.dme");
+            File.WriteAllText(dme, "// game\n#define FILE_DIR .\n#define FILE_DIR \"icons\"\n#define DEBUG\n// BEGIN_INCLUDE\n#include \"code\\b.dm\"\n#include \"a.dm\"\n#include <a.dm>\n// END_INCLUDE\n");
+            File.WriteAllText(Path.Combine(dir, "a.dm"), "var/a = 1");
+            var project = DmeProject.Load(dme);
+            Assert.Equal(new[] { ".", "icons" }, project.Directories);
+            Assert.Equal(new[] { "code/b.dm", "a.dm" }, project.Includes);
+            Assert.Equal(Path.Combine(dir, "code", "b.dm"), project.GetCompileOrder()[0]);
+            Assert.Equal(new[] { Path.Combine(dir, "code", "b.dm") }, project.GetMissingFiles());
+            Assert.True(project.Contains(Path.Combine(dir, "a.dm")));
+            Assert.True(project.AddInclude(Path.Combine(dir, "c.dm")));
+            var saved = DmeProject.Load(dme);
+            Assert.Equal(new[] { "code/b.dm", "a.dm", "c.dm" }, saved.Includes);
+            Assert.Equal(project.Directories, saved.Directories);
+            var text = File.ReadAllText(dme);
+            Assert.Contains("#define DEBUG", text);
+            Assert.True(text.IndexOf("#include \"c.dm\"") < text.IndexOf("// END_INCLUDE"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void LanguageReferenceTopicsLookUpByIdWithContent()
+    {
+        var all = ReferenceData.GetAllTopics();
+        Assert.True(all.Count > 100, all.Count.ToString());
+        Assert.Equal(all.Count, all.Select(t => t.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+        Assert.All(new[] { "directive-define", "parent-call" }, id => Assert.NotNull(ReferenceData.GetTopic(id)));
+        Assert.Equal("parent-call", ReferenceData.GetTopic("..")?.Id); // ..() is folded into parent-call
+        var copy = ReferenceData.GetTopic("builtin-copytext")!;
+        Assert.Equal("copytext()", copy.Title);
+        Assert.Contains(copy.Sections, s => s.Heading == "Format" && s.Lines[0].Text == "copytext(text, start, end)");
+        Assert.Contains(copy.Sections, s => s.Heading == "Parameters" && s.Lines.Any(l => l.Text.StartsWith("Start: ")));
+        Assert.Contains(ReferenceData.GetRelatedTopics(copy), t => t.Id == "builtins-index");
+        var keyword = ReferenceData.GetTopic("keyword-do")!;
+        Assert.Contains("keywords", keyword.Categories);
+        Assert.Contains(keyword.Sections, s => s.Lines.OfType<CodeContentLine>().Any(c => c.Code.Contains("do\n")));
+        Assert.Null(ReferenceData.GetTopic("no-such-topic"));
+    }
+
+    [Fact]
+    public async Task LiveAnalyzerOffersDeclaredProcsAndReportsLines()
+    {
+        const string source = "obj/door\n    var/locked = 1\n    proc/open(who, force)\n        locked = 0\n        return who\n";
+        var analyzer = new DmLiveAnalyzer();
+        Assert.Empty(analyzer.Analyze(source));
+        var open = analyzer.GetSignature("open");
+        Assert.Equal(new[] { "who", "force" }, open?.Parameters);
+        Assert.Contains("open", analyzer.GetAllProcNames());
+        Assert.Contains("copytext", analyzer.GetAllProcNames());
+        // Member completions come from the compiled types.
+        await Run(Fresh(), source + "world << 1\n");
+        Assert.Contains("locked", TypeRegistry.Get("/obj/door")!.DefaultVars.Keys);
+        Assert.Contains("open", TypeRegistry.Get("/obj/door")!.Procs.Keys);
+
+        var wrong = analyzer.Analyze("proc/greet(who)\n    return 1\nproc/greet()\n    world << \"oops\n    sleep\n");
+        Assert.Equal(new[] { "DM0010@3", "DM0030@4", "DM0020@5" }, wrong.Select(d => $"{d.Code}@{d.Line}"));
+    }
+
+    [Fact]
+    public async Task DebuggerServiceTracksBreakpointsStepsAndHitsABreakpointInARun()
+    {
+        var interpreter = Fresh();
+        var debugger = new DebuggerService(interpreter);
+        var states = new List<DebuggerState>();
+        debugger.StateChanged += (_, s) => states.Add(s);
+        debugger.ToggleBreakpoint("main.dm", 3);
+        debugger.ToggleBreakpoint("main.dm", 5);
+        debugger.ToggleBreakpoint("main.dm", 5);
+        Assert.Equal(new[] { 3 }, debugger.Breakpoints["main.dm"]);
+        Assert.Equal(new[] { 3 }, states[^1].Breakpoints["main.dm"]);
+        debugger.Attach();
+        debugger.Pause();
+        Assert.True(debugger.IsPaused);
+        debugger.StepInto();
+        Assert.Equal((StepMode.StepInto, true), (states[^1].StepMode, states[^1].IsRunning));
+        Assert.False(debugger.IsPaused);
+        debugger.NotifyCall("f", "main.dm", 2);
+        debugger.NotifyCall("g", "main.dm", 4);
+        debugger.UpdateLocals(new() { ["x"] = CraftValue.FromNumber(1) });
+        Assert.Equal("g (main.dm:4)", debugger.GetCallStack()[0].ToString());
+        debugger.NotifyReturn();
+        Assert.Equal(new[] { "f" }, debugger.GetCallStack().Select(f => f.ProcName));
+        Assert.Equal(1, debugger.GetLocals()["x"].ToNumber());
+
+        var hits = new List<int>();
+        debugger.BreakpointHit += (_, line) => hits.Add(line);
+        Assert.Equal(new[] { "2" }, await Run(interpreter, "proc/f(x)\n    var/y = x + 1\n    return y\nworld << f(1)\n"));
+        Assert.Equal(("main.dm", 3), (debugger.CurrentFile, debugger.CurrentLine));
+        Assert.Equal(new[] { 3 }, hits);
+        Assert.True(debugger.IsPaused);
+    }
+}
