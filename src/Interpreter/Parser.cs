@@ -431,7 +431,7 @@ namespace codelanguage
                     break;
                 }
                 tokens.Add(Advance().Value);
-                if (Match(TokenType.Slash))
+                if (MatchInfix(TokenType.Slash)) // a path ends with its line
                     continue;
                 break;
             }

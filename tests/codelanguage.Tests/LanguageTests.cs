@@ -41,7 +41,7 @@ public class LanguageTests
     }
 
     // Slip 3: New(), init(), ..(), .() and the guest mob's New() see the object's own vars;
-    // slip 4: a method call keeps the caller's proc for a '.' later in the same statement.
+    // slip 4: a method call keeps the caller's proc for a '.' later in the same statement; a bare type line ends with its line.
     [Fact]
     public async Task TypesInheritanceAndObjectProcs()
     {
@@ -67,10 +67,14 @@ public class LanguageTests
                 proc
                     corners()
                         return sides
+            obj/rock
+
+            /mob/proc/shout()
+                return "hey"
             mob
                 var/greeting = "hi"
                 New()
-                    world << "guest says [greeting] [wave()]"
+                    world << "guest says [greeting] [wave()] [shout()]"
                 verb
                     wave()
                         return "o/"
@@ -84,7 +88,7 @@ public class LanguageTests
                     return n * 2
             world << twice(21)
             """);
-        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "4", "42", "guest says hi o/" }, lines);
+        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "4", "42", "guest says hi o/ hey" }, lines);
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
