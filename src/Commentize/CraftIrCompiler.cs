@@ -195,10 +195,10 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
                 arglist.Arguments[0].Accept(this);
                 names.Add("\0arglist");
             }
-            else if (argument is AssignExpr { Target: VariableExpr namedVariable } namedAssign)
+            else if (argument is AssignExpr { Target: VariableExpr or LiteralExpr { Value: string } } namedAssign)
             {
                 namedAssign.Value.Accept(this);
-                names.Add(namedVariable.Name);
+                names.Add(namedAssign.Target is VariableExpr namedVariable ? namedVariable.Name : (string)((LiteralExpr)namedAssign.Target).Value); // list("key" = v) too
             }
             else
             {

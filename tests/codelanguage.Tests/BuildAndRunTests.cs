@@ -8,7 +8,8 @@ namespace codelanguage.Tests;
 public class BuildAndRunTests
 {
     // Loops, switch, try/catch (also across procs), member/index stores, increments, compound and bitwise operators,
-    // string constants, short-circuit &&/||, list & | ^ and a lambda, over types with initial values.
+    // string constants, short-circuit &&/||, list & | ^, `in`, keyed list() and a lambda, over types with initial values
+    // and an override calling ..().
     private const string Code = """
         turf/floor
             var/kind = "floor"
@@ -20,6 +21,14 @@ public class BuildAndRunTests
                 return n
             proc/bumped()
                 return bump(2)
+        /obj/item
+            var/weight = 1
+            proc/describe()
+                return "item [weight]"
+        /obj/item/sword
+            weight = 5
+            describe()
+                return "sword; " + ..()
         proc/twice(x)
             return x * 2
         proc/kind(v)
@@ -107,6 +116,11 @@ public class BuildAndRunTests
             if(T.kind == "floor")
                 turfs++
         world << "map [world.maxx]x[world.maxy] [turfs]"
+        var/list/A = list("b" = 2, "a" = 1)
+        var/pairs = ""
+        for(var/k in A)
+            pairs += "[k]=[A[k]] "
+        world << "keyed [pairs][(2 in L)] [(4 in L)] " + new /obj/item/sword().describe()
 
         """;
 
@@ -160,9 +174,14 @@ public class BuildAndRunTests
             Assert.True(compile.Success, compile.Output);
             var fromSource = await Run(compiled);
 
+            // The process that built the world (its source types registered) runs it alike.
+            var rerun = new Interpreter();
+            Assert.True(rerun.LoadFromDmb(built.DmbPath!).Success);
+            Assert.Equal(fromSource, await Run(rerun));
+
             Assert.Equal(new[] { "loops 7 5", "list 3523 5", "onefewmany", "caught boom", "no throw", "finished",
                 "d 4 4 8 4 4", "sorted 532", "own 6 mid x mid",
-                "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4" }, fromArtifact);
+                "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4", "keyed b=2 a=1 1 0 sword; item 5" }, fromArtifact);
             Assert.Equal(fromSource, fromArtifact);
 
             // 'file' literals name compile-time resources: a missing one fails the build.

@@ -406,13 +406,13 @@ public sealed class CraftIrVm {
         return text;
     }
 
-    private void CallProc(string name, object?[] args, IReadOnlyDictionary<string, object>? namedArgs = null, object?[]? suppliedArguments = null) {
+    private void CallProc(string name, object?[] args, IReadOnlyDictionary<string, object>? namedArgs = null, object?[]? suppliedArguments = null, Dictionary<string, object>? frame = null) {
         if (!_procs.TryGetValue(name, out var proc)) {
             throw new CraftIrVmException($"Procedure '{name}' not found.");
         }
 
         // Build local environment with parameters
-        var locals = new Dictionary<string, object>(StringComparer.Ordinal);
+        var locals = frame ?? new Dictionary<string, object>(StringComparer.Ordinal);
         int argIndex = 0;
         var parameterNames = ParameterNames(proc);
         if (namedArgs != null) {
@@ -830,6 +830,13 @@ public sealed class CraftIrVm {
                 } else if (procName == "stat") {
                     // stat() has no result
                     _stack.Push(_null);
+                } else if (procName == ".." && locals.TryGetValue("__method_owner", out var owner) && locals.TryGetValue("__method_name", out var method)
+                    && TryResolveProc(TypeRegistry.Get(ToString(owner))?.ParentPath ?? "", ToString(method), out var parentKey) && parentKey.Contains('/')) {
+                    // ..() runs the parent type's proc on the same src; without arguments it gets this call's.
+                    var frame = locals.Where(local => local.Key is "src" or "usr" or "__method_name").ToDictionary(local => local.Key, local => local.Value, StringComparer.Ordinal);
+                    frame["__method_owner"] = parentKey[..parentKey.LastIndexOf('/')];
+                    if (argCount == 0 && locals.TryGetValue("args", out var callerArgs)) evaluatedArgs = suppliedArgs = ToCraftValue(callerArgs).ListItems.ToArray<object?>();
+                    CallProc(parentKey, evaluatedArgs, evaluatedNamedArgs, suppliedArgs, frame);
                 } else if (_procs.ContainsKey(procName)) {
                     CallProc(procName, evaluatedArgs, evaluatedNamedArgs, suppliedArgs);
                 } else if ((locals.TryGetValue("src", out var self) || _globals.TryGetValue("src", out self)) && self is CraftValue selfObj
@@ -1421,6 +1428,8 @@ public sealed class CraftIrVm {
             case "==": return IsEqual(left, right);
             case "!=": return !IsEqual(left, right);
             case "<>": return !IsEqual(left, right);  // DM uses <> as != synonym
+            case "in": return right is CraftValue { Type: "list" } inList
+                && (inList.ListItems.Any(item => IsEqual(left, item)) || inList.ListAssociative.ContainsKey(ToString(left)));
             case "<": return ToDouble(left) < ToDouble(right);
             case ">": return ToDouble(left) > ToDouble(right);
             case "<=": return ToDouble(left) <= ToDouble(right);
