@@ -247,7 +247,7 @@ namespace codelanguage
         private string BuildDescription()
         {
             var sb = new StringBuilder();
-            sb.AppendLine($"version = {Version / 100.0:F1}");
+            sb.AppendLine(FormattableString.Invariant($"version = {Version / 100.0:F1}"));
             sb.AppendLine($"width = {IconWidth}");
             sb.AppendLine($"height = {IconHeight}");
 
@@ -662,7 +662,7 @@ namespace codelanguage
                     {
                         var keyword = Encoding.ASCII.GetString(data, 0, sep);
                         if (keyword == "Description")
-                            return Encoding.Latin1.GetString(data, sep + 1, data.Length - sep - 1);
+                            return Encoding.UTF8.GetString(data, sep + 1, data.Length - sep - 1);
                     }
                 }
                 else if (type == "zTXt")

@@ -218,6 +218,29 @@ public class BuildAndRunTests
     }
 
     [Fact]
+    public void MapSaveGivesEmptyAndErasedCellsTheirOwnSpaceKey()
+    {
+        var dir = NewProjectDir();
+        try
+        {
+            var path = Path.Combine(dir, "map.cpm");
+            var map = new CraftMapFile(path) { MaxX = 3, MaxY = 1, MaxZ = 1 };
+            map.Tiles[(1, 1, 1)] = "/turf/space,/obj/rock";
+            map.Tiles[(3, 1, 1)] = "0"; // what the map editor's erase stores; (2,1,1) is never painted
+            Assert.True(map.Save());
+            Assert.DoesNotContain("(0)", File.ReadAllText(path));
+            var reloaded = new CraftMapFile(path);
+            Assert.True(reloaded.Load());
+            Assert.Equal(new[] { "/turf/space,/obj/rock", "/turf/space", "/turf/space" },
+                Enumerable.Range(1, 3).Select(x => reloaded.Tiles[(x, 1, 1)]));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void JoinLinkParsesWhatCreateMakesAndRejectsMalformedLinks()
     {
         var entry = new HubEntry { HubPath = "ada/quest & co", ServerAddress = "::1", ServerPort = 6112, CertificateFingerprint = "AB12", LastHeartbeatUtc = DateTime.UtcNow };

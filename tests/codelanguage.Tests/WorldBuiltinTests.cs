@@ -105,16 +105,21 @@ public class WorldBuiltinTests
             string path = Path.Combine(dir, "hero.cpi");
             var file = new CraftIconFile(path);
             file.AddState("idle", 2, 2).SetFrame(0, 0, Png());
-            file.AddState("walk", 2, 2);
-            Assert.True(file.Save(), file.LastError);
+            file.AddState("état", 2, 2);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Assert.True(file.Save(), file.LastError); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            Assert.Contains("version = 4.0", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(path)));
             var reloaded = new CraftIconFile(path);
             Assert.True(reloaded.Load(), reloaded.LastError);
-            Assert.Equal(new[] { "idle", "walk" }, reloaded.States.Select(s => s.Name));
+            Assert.Equal(new[] { "idle", "état" }, reloaded.States.Select(s => s.Name));
             Assert.True(reloaded.GetState("idle").GetFrame(0, 0).Length > 8);
 
             var output = await Run(Dm(
                 $"var/icon/I = icon(\"{path.Replace('\\', '/')}\")",
                 "world << jointext(icon_states(I), \",\")",
+                $"world << jointext(icon_states(icon(\"{path.Replace('\\', '/')}\", \"état\")), \",\")",
                 "world << \"[I.GetPixel(1, 2)] [I.GetPixel(2, 2)] [I.GetPixel(1, 1)]\"",
                 "MapColors(I, \"#00FF00\", \"#FF0000\", \"#0000FF\")",
                 "world << I.GetPixel(1, 2)",
@@ -124,7 +129,7 @@ public class WorldBuiltinTests
                 "world << isnull(I.GetPixel(1, 2))",
                 "Scale(I, 4, 6)",
                 "world << \"[I.Width()]x[I.Height()]\""));
-            Assert.Equal(new[] { "idle,walk", "#FF0000 #0000FF #00FF00", "#00FF00", "#008000", "1", "4x6" }, output);
+            Assert.Equal(new[] { "idle,état", "état", "#FF0000 #0000FF #00FF00", "#00FF00", "#008000", "1", "4x6" }, output);
         }
         finally { Directory.Delete(dir, true); }
     }

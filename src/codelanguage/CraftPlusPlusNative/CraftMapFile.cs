@@ -33,7 +33,7 @@ public class CraftMapFile : CraftFile
         {
             var builder = new System.Text.StringBuilder();
             var tileValues = Tiles.Values
-                .Where(v => !string.IsNullOrWhiteSpace(v))
+                .Where(v => !string.IsNullOrWhiteSpace(v) && v != "0")
                 .Distinct(StringComparer.Ordinal)
                 .ToList();
             var keysByValue = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -44,8 +44,7 @@ public class CraftMapFile : CraftFile
             TileDefinitions.Clear();
 
             var needsSpaceDefinition = tileValues.Count > 0 &&
-                !tileValues.Any(t => t.Contains("/turf/space", StringComparison.OrdinalIgnoreCase) ||
-                                      t.Contains("/turf/default", StringComparison.OrdinalIgnoreCase));
+                !tileValues.Any(t => string.Equals(t, "/turf/space", StringComparison.OrdinalIgnoreCase));
             var requiredDistinctValues = Math.Max(1, tileValues.Count + (needsSpaceDefinition ? 1 : 0));
             var keyLength = previousLength > 0
                 ? Math.Max(previousLength, KeyLengthFor(requiredDistinctValues))
@@ -62,9 +61,7 @@ public class CraftMapFile : CraftFile
                 TileDefinitions[key] = tileValues[i];
             }
 
-            var spaceValue = tileValues.FirstOrDefault(t =>
-                t.Contains("/turf/space", StringComparison.OrdinalIgnoreCase) ||
-                t.Contains("/turf/default", StringComparison.OrdinalIgnoreCase));
+            var spaceValue = tileValues.FirstOrDefault(t => string.Equals(t, "/turf/space", StringComparison.OrdinalIgnoreCase));
             string emptyKey;
             if (spaceValue is not null)
             {
