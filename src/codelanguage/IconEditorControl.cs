@@ -47,7 +47,7 @@ public class IconEditorControl : Control
             nameof(SelectedDir),
             typeof(int),
             typeof(IconEditorControl),
-            new PropertyMetadata(0));
+            new PropertyMetadata(0, OnFrameChanged));
 
     public static readonly DependencyProperty ToolProperty =
         DependencyProperty.Register(
@@ -147,6 +147,7 @@ public class IconEditorControl : Control
     private Canvas? _canvas;
     private WriteableBitmap? _editBitmap;
     private Point? _startPoint;
+    private byte[]? _shapeSnapshot;
     private bool _isMouseDown;
     private readonly Dictionary<(int x, int y), Rectangle> _pixels = new();
     private int _pixelX = 32;
@@ -333,6 +334,11 @@ public class IconEditorControl : Control
 
             default:
                 _startPoint = point;
+                if (_editBitmap is not null)
+                {
+                    _shapeSnapshot = new byte[w * h * 4];
+                    _editBitmap.CopyPixels(_shapeSnapshot, w * 4, 0);
+                }
                 break;
         }
 
@@ -364,7 +370,7 @@ public class IconEditorControl : Control
         }
         else if (_startPoint is Point sp2)
         {
-            DrawShape(sp2, point);
+            DrawShape(sp2, point, commit: false);
         }
     }
 
@@ -376,6 +382,9 @@ public class IconEditorControl : Control
 
     private void OnCanvasMouseUp(object sender, MouseButtonEventArgs e)
     {
+        if (_isMouseDown && _startPoint is Point start && _canvas is not null)
+            DrawShape(start, e.GetPosition(_canvas), commit: true);
+        _shapeSnapshot = null;
         _isMouseDown = false;
         _strokeUndoSaved = false;
         _startPoint = null;
@@ -394,6 +403,13 @@ public class IconEditorControl : Control
 
     private void OnCanvasLostMouseCapture(object sender, MouseEventArgs e)
     {
+        if (_shapeSnapshot is not null)
+        {
+            // the shape never reached mouse-up: drop its preview
+            _shapeSnapshot = null;
+            UpdateEditBitmap();
+            RenderIconEditor();
+        }
         _isMouseDown = false;
         _isSelecting = false;
         _selectionStartPoint = null;
@@ -430,7 +446,8 @@ public class IconEditorControl : Control
         RenderIconEditor();
     }
 
-    private void DrawShape(Point start, Point end)
+    // Draws the shape over the mouse-down snapshot; commit writes it to the state (once, on mouse-up).
+    private void DrawShape(Point start, Point end, bool commit)
     {
         if (State is null || _editBitmap is null)
             return;
@@ -442,6 +459,8 @@ public class IconEditorControl : Control
         var w = State.Width;
         var h = State.Height;
         var color = PrimaryColor ?? Colors.White;
+        if (_shapeSnapshot is not null)
+            _editBitmap.WritePixels(new Int32Rect(0, 0, w, h), _shapeSnapshot, w * 4, 0);
 
         switch (Tool)
         {
@@ -461,6 +480,8 @@ public class IconEditorControl : Control
                 DrawFill(x1, y1, color, w, h);
                 break;
         }
+        if (commit)
+            UpdateStateFromBitmap(w, h);
     }
 
     private void DrawLine(int x1, int y1, int x2, int y2, Color color, int w, int h)
@@ -481,7 +502,6 @@ public class IconEditorControl : Control
             if (e2 > -dy) { err -= dy; x1 += sx; }
             if (e2 < dx) { err += dx; y1 += sy; }
         }
-        UpdateStateFromBitmap(w, h);
     }
 
     private void DrawRectangle(int x1, int y1, int x2, int y2, Color color, int w, int h)
@@ -508,7 +528,6 @@ public class IconEditorControl : Control
                 if (maxX >= 0 && maxX < w) SetPixel(maxX, y, color, w, h);
             }
         }
-        UpdateStateFromBitmap(w, h);
     }
 
     private void DrawEllipse(int x1, int y1, int x2, int y2, Color color, int w, int h)
@@ -547,7 +566,6 @@ public class IconEditorControl : Control
             if (p < 0) { y++; p += 2 * r2x; }
             else { x--; p -= r2y * (2 * x - 1); }
         }
-        UpdateStateFromBitmap(w, h);
     }
 
     private void DrawFill(int x, int y, Color color, int w, int h)
@@ -786,7 +804,7 @@ public class IconEditorControl : Control
         var current = State.GetFrame(SelectedDir, SelectedFrame) ?? Array.Empty<byte>();
         var copy = new byte[current.Length];
         Buffer.BlockCopy(current, 0, copy, 0, current.Length);
-        _undoList.Add(copy);
+        _undoList.Add(new UndoEntry(State, SelectedDir, SelectedFrame, copy));
         if (_undoList.Count > MaxUndoStack)
         {
             _undoList.RemoveAt(0);
@@ -795,8 +813,10 @@ public class IconEditorControl : Control
         _strokeUndoSaved = true;
     }
 
-    private readonly List<byte[]> _undoList = new();
-    private readonly Stack<byte[]> _redoStack = new();
+    // An undo/redo entry remembers the state, dir and frame its bytes belong to.
+    private readonly record struct UndoEntry(CraftIconFile.IconState State, int Dir, int Frame, byte[] Data);
+    private readonly List<UndoEntry> _undoList = new();
+    private readonly Stack<UndoEntry> _redoStack = new();
     private const int MaxUndoStack = 64;
 
     public void Undo()
@@ -804,17 +824,9 @@ public class IconEditorControl : Control
         if (State is null || _undoList.Count == 0)
             return;
 
-        var undoData = _undoList[_undoList.Count - 1];
+        var entry = _undoList[_undoList.Count - 1];
         _undoList.RemoveAt(_undoList.Count - 1);
-
-        var current = State.GetFrame(SelectedDir, SelectedFrame) ?? Array.Empty<byte>();
-        _redoStack.Push(current);
-
-        State.SetFrame(SelectedDir, SelectedFrame, undoData);
-        IconFile?.MarkModified();
-        UpdateEditBitmap();
-        RenderIconEditor();
-        EditMade?.Invoke(this, EventArgs.Empty);
+        _redoStack.Push(WriteBack(entry));
     }
 
     public void Redo()
@@ -822,15 +834,19 @@ public class IconEditorControl : Control
         if (State is null || _redoStack.Count == 0)
             return;
 
-        var redoData = _redoStack.Pop();
-        var current = State.GetFrame(SelectedDir, SelectedFrame) ?? Array.Empty<byte>();
-        _undoList.Add(current);
+        _undoList.Add(WriteBack(_redoStack.Pop()));
+    }
 
-        State.SetFrame(SelectedDir, SelectedFrame, redoData);
+    // Writes the entry's bytes back where they were taken and returns an entry holding what stood there.
+    private UndoEntry WriteBack(UndoEntry entry)
+    {
+        var current = entry.State.GetFrame(entry.Dir, entry.Frame) ?? Array.Empty<byte>();
+        entry.State.SetFrame(entry.Dir, entry.Frame, entry.Data);
         IconFile?.MarkModified();
         UpdateEditBitmap();
         RenderIconEditor();
         EditMade?.Invoke(this, EventArgs.Empty);
+        return entry with { Data = current };
     }
 
     // ---- Selection / Clipboard / Transform ----

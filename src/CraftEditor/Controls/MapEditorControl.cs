@@ -865,12 +865,17 @@ namespace codelanguage
                 }
             }
 
-            var sb = new System.Text.StringBuilder(value);
-            sb.Replace($"{bs}{bs}", bs.ToString());
-            sb.Replace($"{bs}{dq}", dq.ToString());
-            sb.Replace($"{bs}{sq}", sq.ToString());
-            sb.Replace(bs + "n", "\n");
-            sb.Replace(bs + "t", "\t");
+            var sb = new System.Text.StringBuilder(value.Length);
+            for (int i = 0; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (c != bs || i + 1 >= value.Length) { sb.Append(c); continue; }
+                char next = value[++i];
+                if (next == 'n') sb.Append('\n');
+                else if (next == 't') sb.Append('\t');
+                else if (next == bs || next == dq || next == sq) sb.Append(next);
+                else sb.Append(bs).Append(next);
+            }
             return sb.ToString();
         }
 
@@ -939,6 +944,8 @@ namespace codelanguage
 
             _canvas.Children.Clear();
             _tileVisuals.Clear();
+            _canvas.Width = Map.MaxX * TileSize * Zoom;
+            _canvas.Height = Map.MaxY * TileSize * Zoom;
 
             if (ShowAllPlanes)
             {
@@ -990,6 +997,12 @@ namespace codelanguage
                         StrokeThickness = 0.5,
                         Tag = (x, y, plane)
                     };
+                    if (plane == PlaneIndex + 1 && _selectionRect is { } sel &&
+                        x >= sel.X && x < sel.X + sel.Width && y >= sel.Y && y < sel.Y + sel.Height)
+                    {
+                        rect.Stroke = Brushes.Orange;
+                        rect.StrokeThickness = 1.5;
+                    }
 
                     // Render each atom with its resolved icon
                     List<string>? tileToolTipParts = null;

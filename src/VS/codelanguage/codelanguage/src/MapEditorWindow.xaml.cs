@@ -473,6 +473,7 @@ namespace codelanguage
                         MapEditor.EndEditCommand();
                     }
                     MapEditor.RenderMap();
+                    MapEditor.NotifyMapChanged();
                 }
             };
 
@@ -569,8 +570,8 @@ namespace codelanguage
                     var key = (x, y, z);
                     if (_currentDmm.Tiles.TryGetValue(key, out var val))
                     {
-                        // Extract just the main type part before ':'
-                        _selectedTileType = val.Split(':')[0];
+                        // Extract just the first atom of the ','-separated stack
+                        _selectedTileType = MapEditorControl.SplitAtoms(val).FirstOrDefault() ?? val;
                         if (MapTileTypeCombo != null) MapTileTypeCombo.Text = _selectedTileType;
                         MapEditor.SelectedTileType = _selectedTileType;
                         if (ActiveTileInfoText != null) ActiveTileInfoText.Text = "Selected: " + _selectedTileType;
@@ -909,6 +910,7 @@ namespace codelanguage
             if (_currentDmm == null) return;
             int z = MapEditor.PlaneIndex + 1;
             _selectedTileType = MapTileTypeCombo.Text;
+            string atomDef = MapEditorControl.BuildPaintAtomDefinition(_selectedTileType, MapEditor.SelectedDir);
 
             MapEditor.BeginEditCommand();
             try
@@ -919,8 +921,9 @@ namespace codelanguage
                     {
                         var key = (x, y, z);
                         string old = _currentDmm.Tiles.TryGetValue(key, out var v) ? v : "0";
-                        MapEditor.RecordEdit(key, old, _selectedTileType);
-                        MapEditor.SetTileValue(key, _selectedTileType);
+                        string composed = MapEditorControl.ComposeTileWithAtom(old, atomDef);
+                        MapEditor.RecordEdit(key, old, composed);
+                        MapEditor.SetTileValue(key, composed);
                     }
                 }
             }
