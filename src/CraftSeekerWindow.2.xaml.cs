@@ -89,7 +89,11 @@ public partial class CraftSeekerWindow : Window
 
     private bool IsRemoteSession => _networkSession != null && !_useSharedWorld;
 
-    public void UseAsHostedClient(Window host) => _hostWindow = host;
+    public void UseAsHostedClient(Window host)
+    {
+        _hostWindow = host;
+        host.PreviewKeyDown += Window_PreviewKeyDown; // the Seeker's content (and its keys) now live in the host
+    }
 
     public void FocusGameCanvas() => GameCanvas.Focus();
 
@@ -105,6 +109,10 @@ public partial class CraftSeekerWindow : Window
         _isConnected = true;
         _player = FindPlayer();
         StatusText.Text = ToolbarStatus.Text = "Connected: " + _worldName;
+        var ideOutput = _interpreter.OutputCallback;
+        Action<string> output = text => { ideOutput?.Invoke(text); Dispatcher.BeginInvoke(() => { AppendChat(text); ChatScroll.ScrollToBottom(); }); };
+        _interpreter.OutputCallback = output; // the world's output also goes to the chat pane
+        Closed += (_, _) => { if (_interpreter.OutputCallback == output) _interpreter.OutputCallback = ideOutput; };
     }
 
     public void SetWorldPath(string worldPath)
@@ -187,6 +195,7 @@ public partial class CraftSeekerWindow : Window
             {
                 var browser = new WebBrowser();
                 var window = new Window { Title = id, Width = 480, Height = 360, Owner = RuntimeWindow, Content = browser };
+                window.Closed += (_, _) => BrowserService.RemoveWindow(id); // stays closed until the world browses to it again
                 shown = (window, browser, null);
                 window.Show();
             }
@@ -243,8 +252,24 @@ public partial class CraftSeekerWindow : Window
         _player = null;
     }
 
+    /// <summary>Detaches the network session and closes its connection.</summary>
+    private void DisconnectNetworkSession()
+    {
+        var session = _networkSession;
+        DetachFromNetworkSession();
+        if (session == null) return;
+        _ = session.DisconnectAsync();
+        session.Dispose();
+    }
+
     private void Session_MessageReceived(NetworkMessage message)
     {
+        if (message.Type == MessageType.ProcError)
+        {
+            var error = message.Data.GetValueOrDefault("errorMessage")?.ToString();
+            Dispatcher.BeginInvoke(() => { AppendChat("[ERROR] " + error); ChatScroll.ScrollToBottom(); });
+            return;
+        }
         if (message.Type != MessageType.Chat) return;
         var sender = message.Data.GetValueOrDefault("username")?.ToString();
         var text = message.Data.GetValueOrDefault("message")?.ToString() ?? "";
@@ -283,7 +308,7 @@ public partial class CraftSeekerWindow : Window
         obj.SetVar("icon", CraftValue.FromString(replicated.Icon));
         obj.SetVar("icon_state", CraftValue.FromString(replicated.IconState));
         WorldRegistry.UpdatePosition(obj);
-        if (replicated.ObjectId == _networkSession.PlayerObjectId) _player = obj;
+        if (replicated.ObjectId == _networkSession.PlayerObjectId && !ReferenceEquals(_player, obj)) { _player = obj; UpdateVerbs(); }
         _lastRenderVersion = -1;
         QueueWorldRefresh();
     });
@@ -302,9 +327,9 @@ public partial class CraftSeekerWindow : Window
     {
         if (Keyboard.FocusedElement is TextBox or PasswordBox) return;
         if (_runtimeMacroBindings.TryGetValue(e.Key, out var script)) { RunSkinCommand(script); e.Handled = true; return; }
-        var (dx, dy) = e.Key switch { Key.Up or Key.W => (0, 1), Key.Down or Key.S => (0, -1), Key.Left or Key.A => (-1, 0), Key.Right or Key.D => (1, 0), _ => (0, 0) };
-        if (dx == 0 && dy == 0 || _player == null || !_isConnected) return;
-        if (IsRemoteSession) _networkSession.SendProcedureCall("Move", dx, dy);
+        var (dx, dy, dir) = e.Key switch { Key.Up or Key.W => (0, 1, 1), Key.Down or Key.S => (0, -1, 2), Key.Left or Key.A => (-1, 0, 8), Key.Right or Key.D => (1, 0, 4), _ => (0, 0, 0) };
+        if (dir == 0 || _player == null || !_isConnected) return;
+        if (IsRemoteSession) _networkSession.Client.Send(new NetworkMessage(MessageType.Movement, _networkSession.ClientId) { Data = { ["dir"] = dir } });
         else HandleCommand($"/move {dx} {dy}");
         e.Handled = true;
     }
@@ -368,7 +393,7 @@ public partial class CraftSeekerWindow : Window
     {
         if (atom.GetVar(layer + "s") is not { } list || list.ListItems.Count == 0) return;
         double x = ((int)(atom.GetVar("x")?.ToNumber() ?? 0) - originX) * TileSize + (atom.GetVar("pixel_x")?.ToNumber() ?? 0);
-        double y = (originY + _renderHeight / TileSize - (int)(atom.GetVar("y")?.ToNumber() ?? 0)) * TileSize - (atom.GetVar("pixel_y")?.ToNumber() ?? 0);
+        double y = (originY + _renderHeight / TileSize - 1 - (int)(atom.GetVar("y")?.ToNumber() ?? 0)) * TileSize - (atom.GetVar("pixel_y")?.ToNumber() ?? 0);
         int dir = (int)(atom.GetVar("dir")?.ToNumber() ?? 2);
         foreach (var item in list.ListItems)
         {

@@ -51,16 +51,13 @@ public partial class CraftSeekerWindow : Window
         _gameLoop.Start();
     }
 
-    /// <summary>Advances the world clock and the stored time-of-day.</summary>
+    /// <summary>Shows the world clock (world.time, which sleep advances) and stores the time-of-day.</summary>
     private void AdvanceDayNightCycle()
     {
-        var worldObj = _interpreter.GetClient()?.GetVar("world");
+        var worldObj = _interpreter.GetWorld();
         if (worldObj == null) return;
 
         var time   = worldObj.GetVar("time")?.ToNumber()   ?? 0;
-        var lag    = worldObj.GetVar("tick_lag")?.ToNumber() ?? 1.0;
-        time += lag;
-        worldObj.SetVar("time", CraftValue.FromNumber(time));
 
         // Formula: hour = (time/10) % 24, minute = (time % 10) * 6
         var hour   = (int)(time / 10.0 % 24);
@@ -166,7 +163,7 @@ public partial class CraftSeekerWindow : Window
                 return false;
             }
 
-            DetachFromNetworkSession();
+            DisconnectNetworkSession();
             _useSharedWorld = false;
             _projectPath = null;
             _artifactSourcePath = $"{address}:{port}";
@@ -212,7 +209,7 @@ public partial class CraftSeekerWindow : Window
             if (path.EndsWith(WorldFileExtension, StringComparison.OrdinalIgnoreCase) ||
                 path.EndsWith(".cpp", StringComparison.OrdinalIgnoreCase))
             {
-                LoadDmbWorld(path);
+                if (!LoadDmbWorld(path)) return;
             }
             else
             {
@@ -234,8 +231,9 @@ public partial class CraftSeekerWindow : Window
         }
     }
 
-    private void LoadDmbWorld(string path)
+    private bool LoadDmbWorld(string path)
     {
+        DisconnectNetworkSession();
         StatusText.Text = "Loading: " + Path.GetFileName(path) + "...";
         AppendChat("[SYSTEM] Loading world artifact: " + Path.GetFileName(path) + "\n");
         ChatScroll.ScrollToBottom();
@@ -270,8 +268,8 @@ public partial class CraftSeekerWindow : Window
             AppendChat("[ERROR] " + loadResult.Output + "\n");
             ChatScroll.ScrollToBottom();
             _isConnected = false;
-            StatusText.Text = "Failed: " + Path.GetFileName(path);
-            return;
+            StatusText.Text = ToolbarStatus.Text = "Failed: " + Path.GetFileName(path);
+            return false;
         }
 
         AppendChat("[SYSTEM] " + loadResult.Output + "\n");
@@ -313,6 +311,6 @@ public partial class CraftSeekerWindow : Window
                 });
             }
         });
-
+        return true;
     }
 }

@@ -120,16 +120,7 @@ namespace codelanguage
                 return;
             }
 
-            _interpreter.OutputCallback = text =>
-            {
-                Dispatcher.Invoke(() =>
-                {
-                    AppendChat(text + "\n");
-                    ChatScroll.ScrollToBottom();
-                });
-            };
-
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 try
                 {
@@ -137,7 +128,7 @@ namespace codelanguage
                     if (arg != null)
                         args.Add(CraftValue.FromString(arg));
 
-                    _interpreter.CallProc(_player, verbName, args.ToArray());
+                    await _interpreter.CallProc(_player, verbName, args.ToArray());
 
                     Dispatcher.Invoke(() =>
                     {
@@ -162,13 +153,7 @@ namespace codelanguage
                 subWindow.Close();
             _runtimeSubWindows.Clear();
             _isConnected = false;
-            var session = _networkSession;
-            DetachFromNetworkSession();
-            if (session != null)
-            {
-                _ = session.DisconnectAsync();
-                session.Dispose();
-            }
+            DisconnectNetworkSession();
             _gameLoop?.Stop();
             _mapDrawing.Children.Clear();
             if (_mapImage != null) _mapImage.Source = null;

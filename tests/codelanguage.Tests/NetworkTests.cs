@@ -56,10 +56,10 @@ public class NetworkTests
         }
     }
 
-    // The world above with a 100 KB resource bundle, hosted by WorldHost on loopback.
-    private static Task WithHostedWorld(Func<WorldHost, byte[], Task> body) => WithAccounts(async dir =>
+    // A world (the one above by default) with a 100 KB resource bundle, hosted by WorldHost on loopback.
+    private static Task WithHostedWorld(Func<WorldHost, byte[], Task> body, string source = WorldSource) => WithAccounts(async dir =>
     {
-        File.WriteAllText(Path.Combine(dir, "game.dm"), WorldSource);
+        File.WriteAllText(Path.Combine(dir, "game.dm"), source);
         var bundle = RandomNumberGenerator.GetBytes(100_000);
         File.WriteAllBytes(Path.Combine(dir, "game.rsc"), bundle);
         await using var host = new WorldHost();
@@ -102,6 +102,53 @@ public class NetworkTests
         Assert.Equal(("player", "hello"), (chat.Data["username"] as string, chat.Data["message"] as string));
         Assert.Equal("player", Assert.Single(host.Server.Connections.GetAuthenticatedClients()).Username);
     });
+
+    [Fact]
+    public Task PlayerStepsThroughMoveClicksAtomsAndSeesRefusedCalls() => WithHostedWorld(async (host, _) =>
+    {
+        using var session = new ClientNetworkSession();
+        var errors = new List<string>();
+        session.MessageReceived += m => { if (m.Type == MessageType.ProcError) lock (errors) errors.Add(m.Data["errorMessage"].ToString()!); };
+        await session.ConnectAsync("127.0.0.1", host.Server!.Port);
+        Assert.True(await session.LoginAsync("player", "secret1"));
+        await Until(() => session.Replication.GetObject(session.PlayerObjectId) != null
+            && session.Replication.Objects.Values.Any(obj => obj.ObjectType == "/obj/lever"));
+        var me = session.Replication.GetObject(session.PlayerObjectId)!;
+        Assert.Equal((1f, 1f), (me.X, me.Y));
+
+        // East onto a floor whose Enter() marks the mover, north into a dense wall (stays), east again.
+        foreach (int dir in new[] { 4, 1, 4 })
+            session.Client.Send(new NetworkMessage(MessageType.Movement, session.ClientId) { Data = { ["dir"] = dir } });
+        await Until(() => me.X == 3);
+        Assert.Equal((1f, "entered 3"), (me.Y, me.Variables["desc"]));
+
+        int lever = session.Replication.Objects.Values.First(obj => obj.ObjectType == "/obj/lever").ObjectId;
+        var click = session.SendProcedureCall(lever, "Click");
+        session.SendProcedureCall(lever, "Pull");
+        await Until(() => session.Replication.Rpc.GetResponse(click) != null && session.Replication.GetObject(lever)!.Variables["name"] as string == "pulled by player");
+        Assert.True(session.Replication.Rpc.GetResponse(click)!.Success);
+        await Until(() => { lock (errors) return errors.Count > 0; });
+        Assert.Contains("Pull is not a verb", errors.Single());
+    }, """
+        world
+            mob = /mob
+            New()
+                for(var/tx = 1 to 3)
+                    new /turf/floor(tx, 1, 1)
+                new /turf/wall(2, 2, 1)
+                new /obj/lever(3, 2, 1)
+        turf/floor
+            Enter(atom/movable/O)
+                O.desc = "entered [x]"
+                return 1
+        turf/wall
+            density = 1
+        obj/lever
+            proc/Pull()
+                del src
+            Click()
+                name = "pulled by [usr.key]"
+        """);
 
     [Fact]
     public Task TlsConnectionNeedsThePinnedCertificate() => WithHostedWorld(async (host, _) =>

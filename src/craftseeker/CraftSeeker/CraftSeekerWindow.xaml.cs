@@ -357,6 +357,8 @@ proc/Main() {
 
         private CraftValue FindPlayer()
         {
+            var mob = _interpreter.GetClient()?.GetVar("mob"); // the client's mob, set by the world's login
+            if (mob != null && IsType(mob, "/mob")) return mob;
             CraftValue found = null;
             foreach (var obj in WorldRegistry.Contents)
             {
@@ -560,22 +562,22 @@ proc/Main() {
                                 var shadowBrush = new SolidColorBrush(Color.FromArgb((byte)(shadow * 180), 8, 10, 18));
                                 shadowBrush.Freeze();
                                 dc.DrawRectangle(shadowBrush, null,
-                                    new Rect((ldx - originX) * TileSize, (ldy - originY) * TileSize, TileSize, TileSize));
+                                    new Rect((ldx - originX) * TileSize, (yMax - ldy) * TileSize, TileSize, TileSize));
                             }
                     }
 
                     foreach (var p in ParticleRuntime.Visible(playerZ, originX, xMax, originY, yMax))
                     {
                         double px = (p.X - originX) * TileSize + TileSize / 2;
-                        double py = (p.Y - originY) * TileSize + TileSize / 2;
+                        double py = (yMax - p.Y) * TileSize + TileSize / 2;
                         dc.DrawEllipse(Brushes.WhiteSmoke, null, new Point(px, py), 2, 2);
                     }
                 }
 
                 if (ViewportScroll != null && !_runtimeMapDesignBounds.HasValue)
                 {
-                    double targetOffsetX = Math.Max(0, (playerX - 1) * TileSize - ViewportScroll.ViewportWidth / 2 + TileSize / 2);
-                    double targetOffsetY = Math.Max(0, (playerY - 1) * TileSize - ViewportScroll.ViewportHeight / 2 + TileSize / 2);
+                    double targetOffsetX = Math.Max(0, (playerX - originX) * TileSize - ViewportScroll.ViewportWidth / 2 + TileSize / 2);
+                    double targetOffsetY = Math.Max(0, (yMax - playerY) * TileSize - ViewportScroll.ViewportHeight / 2 + TileSize / 2);
                     if (Math.Abs(ViewportScroll.HorizontalOffset - targetOffsetX) > 0.5)
                     {
                         ViewportScroll.ScrollToHorizontalOffset(targetOffsetX);
@@ -606,7 +608,7 @@ proc/Main() {
 
             double baseX = (ax - originX) * TileSize + pixelX;
             double worldRows = _renderHeight / TileSize;
-            double baseY = (originY + worldRows - ay) * TileSize - pixelY;
+            double baseY = (originY + worldRows - 1 - ay) * TileSize - pixelY;
 
             int layer = LayerPriority(c);
             int layerClamped = Math.Clamp(layer, 0, LayerBrushCache.Length - 1);
@@ -671,19 +673,6 @@ proc/Main() {
             }
         }
 
-        private static int DirToIndex(int dir) => dir switch
-        {
-            1 => 0,
-            2 => 1,
-            4 => 2,
-            5 => 0,
-            6 => 1,
-            8 => 3,
-            9 => 1,
-            10 => 0,
-            _ => 0
-        };
-
         private static string FrameCacheKey(string iconPath, string iconState, int dir, int frame) =>
             $"{iconPath}|{iconState}|{dir}|{frame}";
 
@@ -702,7 +691,7 @@ proc/Main() {
             if (file == null) return null;
             var state = file.GetState(iconState) ?? file.States.FirstOrDefault();
             if (state == null) return null;
-            int idx = DirToIndex(dir);
+            int idx = RuntimeIconResourceLoader.GetSelectedDirectionIndex(dir, state.DirCount);
             idx = Math.Clamp(idx, 0, Math.Max(0, state.DirCount - 1));
             var data = state.GetFrame(idx, 0);
             if (data == null || data.Length == 0) return null;
