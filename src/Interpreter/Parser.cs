@@ -164,8 +164,7 @@ namespace codelanguage
             // Register in current type if inside class body
             if (_currentClassPath != null)
             {
-                var typeDef = TypeRegistry.Get(_currentClassPath);
-                if (typeDef == null) { typeDef = new TypeDefinition(_currentClassPath); TypeRegistry.Register(typeDef); }
+                var typeDef = TypeRegistry.GetOrCreate(_currentClassPath); // a new path gets its parent from the path
                 typeDef.Procs[procName] = proc;
                 if (_inVerb) typeDef.Verbs[procName] = proc;
             }
@@ -507,8 +506,7 @@ namespace codelanguage
                     proc.IsOverride = tokens.Contains("override");
                     if (ownerType != null)
                     {
-                        var typeDef = TypeRegistry.Get(ownerType);
-                        if (typeDef == null) { typeDef = new TypeDefinition(ownerType); TypeRegistry.Register(typeDef); }
+                        var typeDef = TypeRegistry.GetOrCreate(ownerType); // turf/floor/Enter() makes /turf/floor a /turf
                         typeDef.Procs[procName] = proc;
                         if (proc.IsVerb) typeDef.Verbs[procName] = proc;
                     }

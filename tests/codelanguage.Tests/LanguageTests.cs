@@ -68,6 +68,8 @@ public class LanguageTests
                     corners()
                         return sides
             obj/rock
+            turf/lava/Entered(O)
+                return 1
 
             /mob/proc/shout()
                 return "hey"
@@ -80,7 +82,7 @@ public class LanguageTests
                         return "o/"
             var/obj/shape/square/q = new /obj/shape/square(4)
             world << q.describe()
-            world << istype(q, /obj/shape)
+            world << "[istype(q, /obj/shape)][istype(new /turf/lava(), /turf)]"
             world << q.countdown(2)
             world << q.corners()
             proc
@@ -88,7 +90,7 @@ public class LanguageTests
                     return n * 2
             world << twice(21)
             """);
-        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "1", "square", "4", "42", "guest says hi o/ hey" }, lines);
+        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "11", "square", "4", "42", "guest says hi o/ hey" }, lines);
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
