@@ -351,10 +351,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitProcStmt(ProcStmt stmt)
     {
-        Emit(CraftIrOpCode.BeginProc, stmt.OwnerType == null ? stmt.Name.Value : stmt.OwnerType + "/" + stmt.Name.Value, stmt.Parameters.Count);
+        // A verb's BeginProc says "verb"; a parameter's declared type ("as text", mob/M) rides on its BindParameter.
+        Emit(CraftIrOpCode.BeginProc, stmt.OwnerType == null ? stmt.Name.Value : stmt.OwnerType + "/" + stmt.Name.Value, stmt.Parameters.Count,
+            stmt.IsVerb ? new List<string> { "verb" } : null);
         for (int i = 0; i < stmt.Parameters.Count; i++)
         {
-            Emit(CraftIrOpCode.BindParameter, stmt.Parameters[i].Value, i);
+            Emit(CraftIrOpCode.BindParameter, stmt.Parameters[i].Value, i,
+                stmt.ParameterTypes.TryGetValue(stmt.Parameters[i].Value, out var parameterType) ? new List<string> { parameterType } : null);
             if (i < stmt.ParameterDefaults.Count && stmt.ParameterDefaults[i] != null)
             {
                 Expr defaultValue = stmt.ParameterDefaults[i]!;

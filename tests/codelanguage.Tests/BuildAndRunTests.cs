@@ -177,6 +177,65 @@ public class BuildAndRunTests
         }
     }
 
+    // world/New() runs, a type proc calls a global proc and an object in text reads as its name: from source, then
+    // built and loaded in the building process (its parse left the types) and in a fresh one.
+    [Fact]
+    public async Task BuiltWorldRunsWorldNewLikeTheSourceInTheBuildingAndAFreshProcess()
+    {
+        const string game = """
+            /mob/player
+                var/hp = 10
+                var/name = "hero"
+                proc/hurt(n)
+                    hp -= n
+                    if(hp <= 0)
+                        return "[name] falls"
+                    return "[name] has [hp] hp"
+            /proc/fib(n)
+                if(n < 2)
+                    return n
+                return fib(n - 1) + fib(n - 2)
+            /world/New()
+                world << "Hello, world"
+                var/mob/player/p = new /mob/player()
+                world << p.hurt(3)
+                world << p.hurt(8)
+                var/list/L = list()
+                for(var/i = 1 to 10)
+                    L += fib(i)
+                world << "fibs: [jointext(L, ",")]"
+                var/mob/m = new /mob()
+                m.name = "zed"
+                world << "m=[m]"
+
+            """;
+        var expected = new[] { "Hello, world", "hero has 7 hp", "hero falls", "fibs: 1,1,2,3,5,8,13,21,34,55", "m=zed" };
+        var dir = NewProjectDir();
+        try
+        {
+            TypeRegistry.Reset();
+            var compiled = new Interpreter();
+            Assert.True(compiled.Compile(game, dir).Success);
+            Assert.Equal(expected, await Run(compiled));
+
+            var built = CraftBuild.Build(Path.Combine(dir, "game.dm"), game, dir);
+            Assert.True(built.Success, built.Output);
+            foreach (var fresh in new[] { false, true })
+            {
+                if (fresh)
+                    TypeRegistry.Reset();
+                var loaded = new Interpreter();
+                Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
+                Assert.Equal(expected, await Run(loaded));
+            }
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Fact]
     public void ProjectFileListsMapBlocksAndRoundTrips()
     {

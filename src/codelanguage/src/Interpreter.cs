@@ -468,29 +468,7 @@ namespace codelanguage
                 var parser = new Parser(tokens);
                 _statements = parser.Parse();
 
-                // Apply TypeRegistry world defaults
-                var worldTypeDef = TypeRegistry.Get("/world");
-                var world = GetWorld();
-                if (worldTypeDef != null && world != null)
-                {
-                    foreach (var proc in worldTypeDef.Procs)
-                        if (proc.Value.Body.Count > 0)
-                            world.SetProc(proc.Key, proc.Value);
-                    if (worldTypeDef.DefaultVars.TryGetValue("mob", out var wmob))
-                        world.SetVar("mob", wmob);
-                    if (worldTypeDef.DefaultVars.TryGetValue("hub", out var whub))
-                        world.SetVar("hub", whub);
-                    if (worldTypeDef.DefaultVars.TryGetValue("hub_password", out var whubpwd))
-                        world.SetVar("hub_password", whubpwd);
-                }
-
-                var clientTypeDef = TypeRegistry.Get("/client");
-                if (clientTypeDef != null && _client != null)
-                {
-                    foreach (var proc in clientTypeDef.Procs)
-                        if (proc.Value.Body.Count > 0)
-                            _client.SetProc(proc.Key, proc.Value);
-                }
+                ApplyWorldTypes(false);
 
                 if (parser.Errors.Count > 0)
                 {
@@ -587,6 +565,34 @@ namespace codelanguage
                 ? $"Line {error.Line},{error.Column}"
                 : $"{Path.GetFileName(error.FileName)}:{error.Line},{error.Column}";
             return $"  {location}: {error.ErrorMessage}";
+        }
+
+        // Apply TypeRegistry world defaults: the world and client objects take the procs and settings their types
+        // declare (a loaded IR module's procs are placeholders without a body that run in the IR VM).
+        private void ApplyWorldTypes(bool irPlaceholders)
+        {
+            var worldTypeDef = TypeRegistry.Get("/world");
+            var world = GetWorld();
+            if (worldTypeDef != null && world != null)
+            {
+                foreach (var proc in worldTypeDef.Procs)
+                    if (proc.Value.Body.Count > 0 || irPlaceholders)
+                        world.SetProc(proc.Key, proc.Value);
+                if (worldTypeDef.DefaultVars.TryGetValue("mob", out var wmob))
+                    world.SetVar("mob", wmob);
+                if (worldTypeDef.DefaultVars.TryGetValue("hub", out var whub))
+                    world.SetVar("hub", whub);
+                if (worldTypeDef.DefaultVars.TryGetValue("hub_password", out var whubpwd))
+                    world.SetVar("hub_password", whubpwd);
+            }
+
+            var clientTypeDef = TypeRegistry.Get("/client");
+            if (clientTypeDef != null && _client != null)
+            {
+                foreach (var proc in clientTypeDef.Procs)
+                    if (proc.Value.Body.Count > 0 || irPlaceholders)
+                        _client.SetProc(proc.Key, proc.Value);
+            }
         }
 
         public void LoadIrModule(CraftIrModule module)
@@ -755,6 +761,7 @@ namespace codelanguage
                         lock (_spawnLock) { _spawnedTasks.Add(task); }
                     };
                     vm.Run();
+                    ApplyWorldTypes(true); // world/New(), world.mob and the like, as the module and its type bodies declare them
                 }
                 else
                 {
@@ -1845,7 +1852,7 @@ namespace codelanguage
             foreach (var part in expr.Parts)
             {
                 var val = ToCraftValue(Evaluate(part));
-                sb.Append(val.ToString());
+                sb.Append(val.ToText());
             }
             return CraftValue.FromString(sb.ToString());
         }
@@ -2373,10 +2380,15 @@ namespace codelanguage
             BuiltinProcs.CurrentContext = RuntimeContext;
             var currentUsr = usrOverride ?? (_currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null());
 
+            var proc = obj.GetProc(procName);
+            // A proc of the loaded IR module (a placeholder without a body that names its owner type) runs there ahead
+            // of a built-in of the same name (world/New()), as a parsed proc with a body does.
+            if (_hasIrCode && _irVm != null && proc is { Body.Count: 0, OwnerType: not null }
+                && _irVm.TryInvokeProc(obj.Type, procName, obj, currentUsr, args, out var ownResult))
+                return ownResult;
             // Built-in object methods first (matrix math, etc.)
             if (BuiltinProcs.TryInvokeObjectMethod(obj, procName, args, out var builtinMethodResult))
                 return builtinMethodResult;
-            var proc = obj.GetProc(procName);
             if (_hasIrCode && _irVm != null && (proc == null || proc.Body.Count == 0)
                 && _irVm.TryInvokeProc(obj.Type, procName, obj, currentUsr, args, out var irResult))
                 return irResult;

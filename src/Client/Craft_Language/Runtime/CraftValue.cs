@@ -809,7 +809,8 @@ namespace codelanguage
 
         public bool ToBool() => IsTruthy();
 
-        public string ToText() => ToString();
+        // Text of a value embedded in text ("[src] waves."): an atom or datum reads as its name.
+        public string ToText() => RawValue == null && Vars.TryGetValue("name", out CraftValue? name) ? name.ToString() : ToString();
 
         public override string ToString()
         {

@@ -61,6 +61,7 @@ public sealed class CraftIrVm {
 
     // Lock that guards spawned VM task registration/draining.
     private readonly object _spawnLock = new();
+    private readonly object _hostCalls = new();
     private readonly List<Task> _spawnedTasks = new();
 
     // Shared runtime world time used by runtime objects during a VM execution slice.
@@ -134,6 +135,7 @@ public sealed class CraftIrVm {
     public void RegisterTypes() {
         // Track which type we're currently inside
         var typeStack = new Stack<string>();
+        ProcStmt? placeholder = null; // the type proc whose parameters are being bound
         foreach (var instruction in _module.Instructions) {
             switch (instruction.OpCode) {
                 case CraftIrOpCode.BeginType:
@@ -166,8 +168,15 @@ public sealed class CraftIrVm {
                     }
                     break;
 
+                case CraftIrOpCode.BindParameter:
+                    if (placeholder != null && instruction.ArgumentNames is [var parameterType]) {
+                        placeholder.ParameterTypes[instruction.Operand ?? ""] = parameterType;
+                    }
+                    break;
+
                 case CraftIrOpCode.BeginProc: {
                     // Register proc on its owner type ("owner/name") or the current object type
+                    placeholder = null;
                     var procOperand = instruction.Operand ?? "";
                     var ownerSlash = procOperand.LastIndexOf('/');
                     if (ownerSlash > 0 || typeStack.Count > 0) {
@@ -175,17 +184,17 @@ public sealed class CraftIrVm {
                         var procName = procOperand.Length == 0 ? "" : procOperand.Split('/').Last();
                         if (procName.Length > 0) {
                             var td = EnsureType(ownerType);
-                            if (!td.Procs.ContainsKey(procName)) {
-                                // Create a placeholder that delegates to the IR proc
-                                td.Procs[procName] = new ProcStmt(
-                                    new Token(TokenType.Identifier, procName, 0, 0),
-                                    _procs.TryGetValue(procOperand, out var irProc)
-                                        ? ParameterNames(irProc).Select(name => new Token(TokenType.Identifier, name, 0, 0)).ToList()
-                                        : new List<Token>(),
-                                    new List<Stmt>(),
-                                    ownerType // OwnerType
-                                );
-                            }
+                            // A placeholder that delegates to the IR proc; it replaces a proc an earlier parse of the
+                            // source left (a build in this process), so the module's code is what runs.
+                            placeholder = td.Procs[procName] = new ProcStmt(
+                                new Token(TokenType.Identifier, procName, 0, 0),
+                                _procs.TryGetValue(procOperand, out var irProc)
+                                    ? ParameterNames(irProc).Select(name => new Token(TokenType.Identifier, name, 0, 0)).ToList()
+                                    : new List<Token>(),
+                                new List<Stmt>(),
+                                ownerType // OwnerType
+                            ) { IsVerb = instruction.ArgumentNames?.Contains("verb") == true };
+                            if (placeholder.IsVerb) td.Verbs[procName] = placeholder;
                         }
                     }
                     break;
@@ -234,6 +243,9 @@ public sealed class CraftIrVm {
             return false;
         }
 
+        // One host call at a time (players' verbs, Login and Tick come on their own threads): the VM's stack and its
+        // src/usr are shared.
+        Monitor.Enter(_hostCalls);
         var previousSrc = _globals.TryGetValue("src", out var existingSrc) ? existingSrc : null;
         var previousUsr = _globals.TryGetValue("usr", out var existingUsr) ? existingUsr : null;
         _globals["src"] = src;
@@ -251,6 +263,7 @@ public sealed class CraftIrVm {
         } finally {
             if (previousSrc != null) { _globals["src"] = previousSrc; } else { _globals.Remove("src"); }
             if (previousUsr != null) { _globals["usr"] = previousUsr; } else { _globals.Remove("usr"); }
+            Monitor.Exit(_hostCalls);
         }
     }
 
@@ -1003,7 +1016,7 @@ public sealed class CraftIrVm {
                     for (int i = count - 1; i >= 0; i--) {
                         parts[i] = _stack.Pop();
                     }
-                    _stack.Push(string.Concat(parts.Select(ToString)));
+                    _stack.Push(string.Concat(parts.Select(part => ToCraftValue(part).ToText())));
                 }
                 pc++;
                 break;
