@@ -157,16 +157,10 @@ namespace codelanguage;
             return;
         }
 
-        if (!Uri.TryCreate(HubUrlBox.Text.Trim(), UriKind.Absolute, out Uri? hubUri) || hubUri.Scheme != Uri.UriSchemeHttps)
-        {
-            StatusText.Text = "Enter the Craft++ Hub HTTPS URL.";
-            return;
-        }
-
         try
         {
             StatusText.Text = "Signing in...";
-            _hubUrl = hubUri.GetLeftPart(UriPartial.Authority).TrimEnd('/');
+            _hubUrl = HubUrlBox.Text.Trim();
             _hubSession = await _hubClient.SignInAsync(_hubUrl, UsernameBox.Text.Trim(), PasswordBox.Password);
             CraftSessionStore.Save(_hubUrl, _hubSession.Username, _hubSession.SessionToken);
             _signedIn = true;

@@ -63,6 +63,7 @@ public sealed class WorldHost : IAsyncDisposable
         Scheduler = null;
 
         string fullPath = Path.GetFullPath(path);
+        TypeRegistry.Reset(); // the new world starts from the standard types, as in a new process
         var interpreter = new Interpreter();
         interpreter.RuntimeContext.TrustedMode = TrustedMode;
         interpreter.OutputCallback = text => Logged?.Invoke(text.TrimEnd());

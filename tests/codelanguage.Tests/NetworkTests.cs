@@ -103,6 +103,53 @@ public class NetworkTests
         Assert.Equal("player", Assert.Single(host.Server.Connections.GetAuthenticatedClients()).Username);
     });
 
+    // Hosted from source and built: world/New() runs, world.mob and its verbs stand, a verb calls a global proc and
+    // "[usr]" reads as the player's name. Each load starts from the standard types, so the world loaded before
+    // (WorldSource, whose mob/player has other verbs) leaves none of its own behind.
+    [Fact]
+    public Task BuiltWorldIsHostedLikeItsSourceWithoutTheTypesOfTheWorldBefore() => WithAccounts(async dir =>
+    {
+        const string world = """
+            world
+                mob = /mob/player
+            proc/sq(n)
+                return n * n
+            mob/player
+                verb/Greet(who as text)
+                    world << "[usr] greets [who]"
+                    return "hello [who]"
+                verb/Square(n as num)
+                    return sq(n)
+            /world/New()
+                world << "server world up"
+            """;
+        var source = Path.Combine(dir, "srv.dm");
+        File.WriteAllText(source, world);
+        File.WriteAllText(Path.Combine(dir, "game.dm"), WorldSource);
+        var built = CraftBuild.Build(source, world, dir);
+        Assert.True(built.Success, built.Output);
+        var log = new List<string>();
+        await using var host = new WorldHost();
+        host.Logged += line => { lock (log) log.Add(line); };
+        await host.LoadAsync(Path.Combine(dir, "game.dm"));
+        foreach (var path in new[] { source, built.DmbPath! })
+        {
+            lock (log) log.Clear();
+            await host.LoadAsync(path);
+            await host.StartAsync(0, new WorldHostOptions { BindAddress = IPAddress.Loopback });
+            using var session = new ClientNetworkSession();
+            Assert.True(await session.ConnectAsync("127.0.0.1", host.Server!.Port));
+            Assert.True(await session.LoginAsync("player", "secret1"));
+            Assert.Equal(new[] { "Greet", "Square" }, session.RemoteVerbs.Select(verb => verb.Name).Order());
+            var calls = new[] { session.SendProcedureCall("Square", 7), session.SendProcedureCall("Greet", "Bob") };
+            await Until(() => calls.All(call => session.Replication.Rpc.GetResponse(call) != null));
+            var replies = calls.Select(session.Replication.Rpc.GetResponse).ToArray();
+            Assert.Equal((49.0, "hello Bob"), (Convert.ToDouble(replies[0].ReturnValue), replies[1].ReturnValue as string));
+            await Until(() => { lock (log) return log.Contains("player greets Bob"); });
+            lock (log) Assert.Contains("server world up", log);
+        }
+    });
+
     [Fact]
     public Task TlsConnectionNeedsThePinnedCertificate() => WithHostedWorld(async (host, _) =>
     {
