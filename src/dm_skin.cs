@@ -189,10 +189,14 @@ namespace codelanguage
             var props = ParseParams(paramString);
             if (string.IsNullOrEmpty(controlId) || controlId == ".")
             {
-                // Apply to all controls
-                foreach (var ctrl in _controls.Values)
+                // "control.param=value" sets the named control; a plain "param=value" applies to all controls
+                foreach (var group in props.GroupBy(kv => kv.Key.LastIndexOf('.') is var dot and > 0 ? kv.Key[..dot] : ""))
                 {
-                    ApplyProperties(ctrl, props);
+                    var values = group.ToDictionary(kv => kv.Key[(kv.Key.LastIndexOf('.') + 1)..], kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+                    foreach (var ctrl in group.Key.Length > 0 ? new[] { GetOrCreate(group.Key) } : _controls.Values.ToArray())
+                    {
+                        ApplyProperties(ctrl, values);
+                    }
                 }
             }
             else
@@ -330,6 +334,26 @@ namespace codelanguage
             GetOrCreate(controlId).Element = element;
         }
 #endif
+
+        /// <summary>
+        /// Registers the controls of a loaded interface document (the world's own skin) in place of the current ones.
+        /// </summary>
+        public void RegisterSkin(DmfInterfaceDocument document)
+        {
+            _controls.Clear();
+            _visibility.Clear();
+            foreach (var element in document.Elements)
+            {
+                var props = DmfInterfaceDocument.ParseProperties(element.Properties);
+                props["pos"] = FormattableString.Invariant($"{element.Left:0.##},{element.Top:0.##}");
+                props["size"] = FormattableString.Invariant($"{element.Width:0.##}x{element.Height:0.##}");
+                if (!string.IsNullOrEmpty(element.Text)) props[element.Type is "Window" or "SubWindow" ? "title" : "text"] = element.Text;
+                if (!string.IsNullOrEmpty(element.Background)) props["background-color"] = element.Background;
+                if (!string.IsNullOrEmpty(element.Source)) props["macro"] = element.Source;
+                var typeName = element.Type switch { "SubWindow" => "Window", "Checkbox" or "Radio" => "Button", "Tabs" => "Tab", "Panel" => "Child", _ => element.Type };
+                AddControl(element.Id, Enum.TryParse<SkinControlType>(typeName, true, out var type) ? type : SkinControlType.Canvas, props);
+            }
+        }
 
         /// <summary>
         /// Resets the skin system to defaults.

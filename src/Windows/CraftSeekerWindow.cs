@@ -39,6 +39,8 @@ public partial class CraftSeekerWindow : Window
         Canvas.SetLeft(InterfaceCanvas, 0);
         Canvas.SetTop(InterfaceCanvas, 0);
         ResetMainWindowSkin();
+        DmSkinSystem.Current.Reset();
+        DmSkinSystem.Current.BindElement("map", GameCanvas);
 
         var candidates = new List<string>();
         if (!string.IsNullOrWhiteSpace(_resourcePath))
@@ -53,6 +55,7 @@ public partial class CraftSeekerWindow : Window
         try
         {
             var interfaceDocument = DmfInterfaceDocument.Parse(File.ReadAllText(skinPath));
+            DmSkinSystem.Current.RegisterSkin(interfaceDocument);
             var mainWindow = interfaceDocument.Elements.FirstOrDefault(item => item.Type.Equals("Window", StringComparison.OrdinalIgnoreCase));
             if (mainWindow is not null) { ApplyMainWindowSkin(mainWindow); ApplyCpfWindowSurfaceMode(); }
             _runtimeInterfaceDesignSize = new CpfSize(Math.Max(1, mainWindow?.Width ?? 800), Math.Max(1, mainWindow?.Height ?? 600));
@@ -64,6 +67,7 @@ public partial class CraftSeekerWindow : Window
             var controlsById = interfaceDocument.Elements.Where(item=>!string.IsNullOrWhiteSpace(item.Id)).ToDictionary(item=>item.Id,StringComparer.OrdinalIgnoreCase);
             var mapCandidates = interfaceDocument.Elements.Where(item => item.Type.Equals("Map", StringComparison.OrdinalIgnoreCase)).ToArray();
             var primaryMap = mapCandidates.FirstOrDefault(item => bool.TryParse(ParseCpfProperties(item.Properties).GetValueOrDefault("is-default", "false"), out var value) && value) ?? mapCandidates.FirstOrDefault();
+            if (primaryMap is not null) DmSkinSystem.Current.BindElement(primaryMap.Id, GameCanvas);
             if (primaryMap is not null && bool.TryParse(ParseCpfProperties(primaryMap.Properties).GetValueOrDefault("is-visible", "true"), out bool mapVisible) && !mapVisible) GameCanvas.Visibility = Visibility.Collapsed;
 
             foreach (var element in interfaceDocument.Elements)
@@ -92,6 +96,8 @@ public partial class CraftSeekerWindow : Window
                     subCanvas.SizeChanged += RuntimeInterfaceCanvas_SizeChanged;
                     subWindow.SizeChanged += (_, _) => { subCanvas.Width = Math.Max(1, subWindow.ActualWidth); subCanvas.Height = Math.Max(1, subWindow.ActualHeight); ReflowRuntimeInterfaceControls(); };
                     _runtimeSubWindows.Add(subWindow);
+                    DmSkinSystem.Current.BindElement(name, subWindow);
+                    subWindow.Closed += (_, _) => { if (DmSkinSystem.Current.GetControl(name) is { } control && control.Element == subWindow) control.Element = null; };
                     namedCanvases[name]=subCanvas;
                     subWindow.Show();
                     continue;
@@ -125,6 +131,7 @@ public partial class CraftSeekerWindow : Window
                         Canvas.SetLeft(mapImage, left); Canvas.SetTop(mapImage, top);
                         InterfaceCanvas.Children.Add(mapImage);
                         namedControls[name] = mapImage;
+                        DmSkinSystem.Current.BindElement(name, mapImage);
                         _runtimeAnchoredControls.Add((mapImage,new CpfRect(left,top,width,height),_runtimeInterfaceDesignSize,element.Properties??""));
                     }
                     continue;
@@ -174,6 +181,7 @@ public partial class CraftSeekerWindow : Window
                 Canvas.SetLeft(visual, left); Canvas.SetTop(visual, top);
                 InterfaceCanvas.Children.Add(visual);
                 namedControls[name] = visual;
+                DmSkinSystem.Current.BindElement(name, visual);
                 var parentPaneSize=_runtimeInterfaceDesignSize;
                 if(properties.TryGetValue("parent",out var parentText))
                 {

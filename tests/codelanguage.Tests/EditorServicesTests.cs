@@ -47,8 +47,19 @@ public class EditorServicesTests
                 world << winexists(usr, "hud")
                 winshow(usr, "hud", 0)
                 world << winget(usr, "hud", "pos;is-visible")
+                var/mob/M = new /mob()
+                winset(M, "output", "font-size=20")
+                winset(M, null, "output.font-size=22")
+                world << winget(M, "output", "font-size")
+                winclone(M, "output", "out2")
+                world << winexists(M, "out2")
                 """);
-            Assert.Equal(new[] { "0", "Hello there", "1", "pos=3,4;is-visible=false" }, lines);
+            Assert.Equal(new[] { "0", "Hello there", "1", "pos=3,4;is-visible=false", "22", "1" }, lines);
+
+            // The Seeker registers the world's own skin: its controls replace the default ones.
+            skin.RegisterSkin(doc);
+            Assert.Equal((true, false), (skin.Winexists("view"), skin.Winexists("output")));
+            Assert.Equal("Say \"hi\";now|480x360|My Game", $"{skin.Winget("say", "text")}|{skin.Winget("view", "size")}|{skin.Winget("main", "title")}");
         }
         finally { skin.Reset(); }
     }

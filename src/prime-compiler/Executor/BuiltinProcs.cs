@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
-#if WINDOWS
-using System.Windows;
-#endif
 
 namespace codelanguage;
 
@@ -285,18 +282,7 @@ public static partial class BuiltinProcs
     {
         if (args.Count < 2) return CraftValue.FromBool(false);
         string controlId = args[1].ToString();
-        bool found = false;
-#if WINDOWS
-        try
-        {
-            var app = Application.Current;
-            found = app?.Windows.OfType<Window>().Any(w => w.FindName(controlId) != null) ?? false;
-        }
-        catch { }
-#else
-        found = DmSkinSystem.Current.Winexists(controlId);
-#endif
-        return CraftValue.FromBool(found);
+        return CraftValue.FromBool(DmSkinSystem.Current.Winexists(controlId));
     }
 
     private static CraftValue ExecuteWinshow(List<CraftValue> args)
@@ -304,24 +290,7 @@ public static partial class BuiltinProcs
         if (args.Count < 3) return CraftValue.Null();
         string windowId = args[1].ToString();
         bool show = args[2].IsTruthy();
-#if WINDOWS
-        try
-        {
-            var dispatcher = Application.Current?.Dispatcher;
-            dispatcher?.BeginInvoke(new Action(() =>
-            {
-                var window = _FindWindow(windowId);
-                if (window != null)
-                {
-                    if (show) window.Show();
-                    else window.Hide();
-                }
-            }));
-        }
-        catch { }
-#else
         DmSkinSystem.Current.Winshow(windowId, show);
-#endif
         return CraftValue.Null();
     }
 

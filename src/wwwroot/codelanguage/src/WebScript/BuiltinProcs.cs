@@ -287,7 +287,9 @@ namespace codelanguage
         private static CraftValue ExecuteWinclone(List<CraftValue> args)
         {
             if (args.Count < 2) return CraftValue.FromBool(false);
-            return CraftValue.FromBool(DmSkinSystem.Current.Winclone(args[0].ToString(), args[1].ToString()));
+            // winclone(player, source, new_name): with three arguments the first is the player
+            var offset = args.Count >= 3 ? 1 : 0;
+            return CraftValue.FromBool(DmSkinSystem.Current.Winclone(args[offset].ToString(), args[offset + 1].ToString()));
         }
 
         private static CraftValue ExecuteWrite(List<CraftValue> args) => SavefileOperation(args, "Write");
