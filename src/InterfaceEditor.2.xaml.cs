@@ -156,6 +156,11 @@ namespace codelanguage
 
             switch (ser.Type)
             {
+                case "Checkbox":
+                case "Radio":
+                    // A skin's Checkbox/Radio record is a button of that button-type.
+                    ser.Properties = $"button-type={ser.Type.ToLowerInvariant()};{ser.Properties}";
+                    goto case "Button";
                 case "Button":
                     var buttonProperties = ParseSkinProperties(ser.Properties);
                     var buttonType = buttonProperties.GetValueOrDefault("button-type", "pushbutton");
@@ -331,7 +336,7 @@ namespace codelanguage
             var props = ParseSkinProperties(ser.Properties);
             if (ser.Type.Equals("Browser", StringComparison.OrdinalIgnoreCase) && props.TryGetValue("html-content", out var rawHtml))
             {
-                props["html-content"] = Uri.EscapeDataString(rawHtml);
+                props["html-content"] = Uri.EscapeDataString(Uri.UnescapeDataString(rawHtml));
             }
             if (result == null)
             {

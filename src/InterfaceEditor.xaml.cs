@@ -255,7 +255,7 @@ namespace codelanguage
             _legacyJsonDocument = false;
             AddStarterControl("main", "Window", 0, 0, 800, 600, "can-resize=true;can-minimize=true;is-visible=true");
             AddStarterControl("map", "Map", 0, 0, 540, 500, "is-default=true;view-size=15x15;zoom=0");
-            AddStarterControl("info", "Info (runtime stat panel + verbs)", 545, 0, 255, 300, "is-default=false;is-visible=true");
+            AddStarterControl("info", "Info", 545, 0, 255, 300, "is-default=false;is-visible=true", "Info (runtime stat panel + verbs)");
             AddStarterControl("output", "Output", 545, 305, 255, 220, "is-default=true;max-lines=1000;is-visible=true");
             AddStarterControl("input", "Input", 545, 530, 255, 32, "is-default=true;multi-line=false;no-command=false;is-visible=true");
             _hasUnsavedChanges = true;
@@ -264,9 +264,9 @@ namespace codelanguage
             UpdateStatus();
         }
 
-        private void AddStarterControl(string name, string type, double left, double top, double width, double height, string properties)
+        private void AddStarterControl(string name, string type, double left, double top, double width, double height, string properties, string? text = null)
         {
-            Border border = CreatePanel(type, width, height, type, type == "Map" ? "#30343B" : "#F4F4F4");
+            Border border = CreatePanel(type, width, height, text ?? type, type == "Map" ? "#30343B" : "#F4F4F4");
             border.Name = name;
             border.Tag = properties;
             Canvas.SetLeft(border, left);

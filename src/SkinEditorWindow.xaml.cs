@@ -188,6 +188,9 @@ namespace codelanguage
 
                 foreach (var ctrl in EnumerateControls())
                 {
+                    // Moves and edits change Bounds: pos and size are written from it.
+                    ctrl.Set("pos", FormattableString.Invariant($"{ctrl.Bounds.X:F0},{ctrl.Bounds.Y:F0}"));
+                    ctrl.Set("size", FormattableString.Invariant($"{ctrl.Bounds.Width:F0}x{ctrl.Bounds.Height:F0}"));
                     var parts = new List<string>();
                     foreach (var kvp in ctrl.Properties)
                     {

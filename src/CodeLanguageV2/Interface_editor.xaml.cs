@@ -31,7 +31,7 @@ if (oldCanvas == null) throw new InvalidOperationException("The selected control
 var absolutePosition = GetCanvasOrigin(element);
 var properties = ParseSkinProperties((element as FrameworkElement)?.Tag?.ToString());
 oldCanvas.Children.Remove(element);
-if (target != null && GetChildPaneCanvases(target).FirstOrDefault(x => string.Equals(x.Name, paneName, StringComparison.OrdinalIgnoreCase)) is { } parentCanvas)
+if (target != null && GetChildPaneCanvases(target).FirstOrDefault(x => string.Equals(x.Tag?.ToString(), target.Uid == "Window" ? "main" : paneName, StringComparison.OrdinalIgnoreCase)) is { } parentCanvas)
 {
 parentCanvas.Children.Add(element);
 properties["parent"] = ((FrameworkElement)target).Name + (paneName.Equals("left", StringComparison.OrdinalIgnoreCase) ? "" : ":" + paneName);
@@ -86,7 +86,7 @@ var parentText = properties.GetValueOrDefault("parent", "");
 var parentParts = parentText.Split(':', 2);
 var parentName = parentParts[0]; var paneName = parentParts.Length > 1 ? parentParts[1] : "left";
 byName.TryGetValue(parentName, out var parent);
-var parentCanvas = parent == null ? null : GetChildPaneCanvases(parent).FirstOrDefault(x => string.Equals(x.Name, paneName, StringComparison.OrdinalIgnoreCase));
+var parentCanvas = parent == null ? null : GetChildPaneCanvases(parent).FirstOrDefault(x => string.Equals(x.Tag?.ToString(), parent.Uid == "Window" ? "main" : paneName, StringComparison.OrdinalIgnoreCase));
 if (parentCanvas != null && GetContainerDepth(parent!) + 1 > 64)
 {
 properties.Remove("parent");

@@ -564,6 +564,16 @@ namespace codelanguage
             editor.Show();
         }
 
+        private void LaunchInterfaceDesigner_Click(object sender, RoutedEventArgs e)
+        {
+            // The designer opens the project's interface file, if it has one.
+            var designer = new InterfaceEditorPopup { Owner = this };
+            designer.Designer.InitialFilePath = string.IsNullOrEmpty(_currentProjectPath)
+                ? null
+                : IdeFileFlow.FirstOfKind(_currentProjectPath, IdeFileKind.Interface);
+            designer.ShowDialog();
+        }
+
         private void LaunchSoundBrowser_Click(object sender, RoutedEventArgs e)
         {
             var openFileDialog = new OpenFileDialog

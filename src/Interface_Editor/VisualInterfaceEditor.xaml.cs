@@ -363,6 +363,7 @@ namespace codelanguage
                 }
 
                 _selectedElement = null;
+                _selectedElements.Clear();
                 _properties.Clear();
 
                 _suspendLayerRefresh = true;
@@ -389,6 +390,7 @@ namespace codelanguage
                 }
 
                 UpdateSelectionOverlay();
+                UpdateSelectionCommands();
                 UpdateStatus();
             }
             finally

@@ -168,8 +168,13 @@ public partial class InterfaceEditor
     private void PropertyGrid_BeginningEdit(object sender,
         DataGridBeginningEditEventArgs e)
     {
+        if (e.Row.Item is PropertyItem { IsReadOnly: true })
+        {
+            e.Cancel = true;
+            return;
+        }
         _propertyGridEditActive = true;
-        if (e.Row.Item is PropertyItem item && !item.IsReadOnly)
+        if (e.Row.Item is PropertyItem)
             SaveHistory();
     }
 

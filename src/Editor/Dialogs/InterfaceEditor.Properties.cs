@@ -271,11 +271,13 @@ public partial class InterfaceEditor
                 val =>
                 {
                     properties["stat-panel"] = val;
+                    SetSkinProperties(element, properties);
                 }, false));
                 _properties.Add(new PropertyItem("verb_panel", properties.GetValueOrDefault("verb-panel", "true"),
                 val =>
                 {
                     properties["verb-panel"] = val;
+                    SetSkinProperties(element, properties);
                 }, false));
                 break;
             case "Window" or "SubWindow":
@@ -360,7 +362,7 @@ public partial class InterfaceEditor
         TabControl => "Tabs",
         Menu => "Menu",
         TextBox => "Input",
-        TextBlock block when block.Name == "Output" => "Output",
+        TextBlock block when block.Uid == "Output" => "Output",
         TextBlock => "Label",
         Button or CheckBox or RadioButton => "Button",
         ComboBox => "Select",

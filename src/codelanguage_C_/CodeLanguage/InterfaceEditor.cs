@@ -202,7 +202,7 @@ public partial class InterfaceEditor : UserControl
 					goto default;
 				case "min-size":
 				case "max-size":
-					if (element.Tag?.ToString() != "Window")
+					if (element.Uid is not ("Window" or "SubWindow"))
 						throw new InvalidOperationException(trimmedKey + " applies only to Window.");
 					ValidateWindowSizeRange(tagValues, trimmedKey, cleanedValue);
 					goto default;
@@ -217,7 +217,10 @@ public partial class InterfaceEditor : UserControl
 					tagValues[trimmedKey] = cleanedValue;
 					break;
 			}
-			SaveHistory();
+			var layoutBeforeEdit = CaptureLayout();
+			new kf { element = element, key = trimmedKey, properties = tagValues, cgv = this }.cgw(cleanedValue);
+			cleanedValue = tagValues[trimmedKey];
+			SaveHistory(layoutBeforeEdit);
 			switch (trimmedKey)
 			{
 				case "width":
@@ -250,10 +253,10 @@ public partial class InterfaceEditor : UserControl
 			switch (trimmedKey)
 			{
 				case "align":
-					if (element.Tag?.ToString() == "Window") break;
+					if (element.Uid is "Window" or "SubWindow") break;
 					if (element.Parent is not Canvas)
 						throw new InvalidOperationException("This element does not have a Canvas parent.");
-					var parentCanvasSize = GetElementCanvas(element) ?? DesignCanvas;
+					var parentCanvasSize = GetDesignParentSize(element);
 					var alignedRect = new CpfRect(GetCanvasPosition(element, Canvas.LeftProperty), GetCanvasPosition(element, Canvas.TopProperty),
 						element.ActualWidth > 0 ? element.ActualWidth : element.Width,
 						element.ActualHeight > 0 ? element.ActualHeight : element.Height);
@@ -300,7 +303,7 @@ public partial class InterfaceEditor : UserControl
 						.Equals("none", StringComparison.OrdinalIgnoreCase)
 						? new CpfSize(double.PositiveInfinity, double.PositiveInfinity)
 						: ParseSize(tagValues["max-size"]);
-					if (element is Window editedWindow)
+					if (element is Border { Uid: "Window" or "SubWindow" } editedWindow)
 					{
 						editedWindow.MinWidth = minimum.Width;
 						editedWindow.MinHeight = minimum.Height;
