@@ -12,6 +12,9 @@ namespace codelanguage
         public string Operand { get; init; }
         public int Argument { get; init; }
         public List<string> ArgumentNames { get; init; }
+        /// <summary>Source line of the statement this instruction starts (0 inside a statement); the VM reports it to an attached debugger.</summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+        public int Line { get; init; }
 
         public override string ToString()
         {

@@ -1,22 +1,27 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace codelanguage
 {
     /// <summary>
-    /// Debugger service for managing breakpoints, stepping, inspection
+    /// Debugger service for managing breakpoints, stepping, inspection. The running interpreter reports each line,
+    /// proc call and return; at a breakpoint or finished step the running thread waits until Continue or a Step.
     /// </summary>
     public class DebuggerService
     {
         // Breakpoints: file → set of line numbers
-        private Dictionary<string, HashSet<int>> _breakpoints = new();
+        private Dictionary<string, HashSet<int>> _breakpoints = new(StringComparer.OrdinalIgnoreCase);
         private HashSet<string> _disabledBreakpoints = new();
 
         // Debug state
-        private readonly Interpreter _interpreter;
+        private Interpreter _interpreter;
         private bool _attached = false;
         private bool _paused = false;
+        private StepMode _stepMode = StepMode.None;
+        private int _stepDepth; // call depth when the step began
+        private readonly object _gate = new(); // guards the state the running thread and the UI share
         private string _currentFile = "";
         private int _currentLine = 0;
 
@@ -51,8 +56,12 @@ namespace codelanguage
         public void Attach()
         {
             _interpreter?.SetDebugger(this);
-            _attached = true;
-            _paused = false;
+            lock (_gate)
+            {
+                _attached = true;
+                _paused = false;
+                _stepMode = StepMode.None;
+            }
             StateChanged?.Invoke(this, new DebuggerState { IsRunning = !_paused, IsAttached = true });
         }
 
@@ -62,54 +71,71 @@ namespace codelanguage
         public void Detach()
         {
             _interpreter?.ClearDebugger();
-            _attached = false;
-            _paused = false;
+            lock (_gate)
+            {
+                _attached = false;
+                _paused = false;
+                Monitor.PulseAll(_gate); // a waiting run goes on
+            }
             StateChanged?.Invoke(this, new DebuggerState { IsRunning = true, IsAttached = false });
         }
 
         /// <summary>
-        /// Pause execution
+        /// Moves the debugger onto the interpreter the window now runs; an attached debugger stays attached.
+        /// </summary>
+        public void Follow(Interpreter interpreter)
+        {
+            if (_attached)
+            {
+                _interpreter?.ClearDebugger();
+                interpreter.SetDebugger(this);
+            }
+            _interpreter = interpreter;
+        }
+
+        /// <summary>
+        /// Pause execution (the run stops at its next line)
         /// </summary>
         public void Pause()
         {
-            _paused = true;
+            lock (_gate) _paused = true;
             StateChanged?.Invoke(this, new DebuggerState { IsRunning = false, CurrentFile = _currentFile, CurrentLine = _currentLine });
         }
 
         /// <summary>
         /// Continue execution
         /// </summary>
-        public void Continue()
-        {
-            _paused = false;
-            StateChanged?.Invoke(this, new DebuggerState { IsRunning = true });
-        }
+        public void Continue() => Resume(StepMode.None);
 
         /// <summary>
         /// Step to next line (step over)
         /// </summary>
-        public void StepOver()
-        {
-            _paused = false;
-            StateChanged?.Invoke(this, new DebuggerState { IsRunning = true, StepMode = StepMode.StepOver });
-        }
+        public void StepOver() => Resume(StepMode.StepOver);
 
         /// <summary>
         /// Step into next line
         /// </summary>
-        public void StepInto()
-        {
-            _paused = false;
-            StateChanged?.Invoke(this, new DebuggerState { IsRunning = true, StepMode = StepMode.StepInto });
-        }
+        public void StepInto() => Resume(StepMode.StepInto);
 
         /// <summary>
         /// Step out (return from current proc)
         /// </summary>
-        public void StepOut()
+        public void StepOut() => Resume(StepMode.StepOut);
+
+        /// <summary>
+        /// Lets a waiting run go on: StepInto stops at the next line, StepOver at the next line at this call depth or
+        /// shallower, StepOut at the next line after the current proc returns, None at the next breakpoint.
+        /// </summary>
+        private void Resume(StepMode mode)
         {
-            _paused = false;
-            StateChanged?.Invoke(this, new DebuggerState { IsRunning = true, StepMode = StepMode.StepOut });
+            lock (_gate)
+            {
+                _stepMode = mode;
+                _stepDepth = _callStack.Count;
+                _paused = false;
+                Monitor.PulseAll(_gate);
+            }
+            StateChanged?.Invoke(this, new DebuggerState { IsRunning = true, StepMode = mode });
         }
 
         /// <summary>
@@ -120,15 +146,18 @@ namespace codelanguage
             if (string.IsNullOrEmpty(file))
                 return;
 
-            if (!_breakpoints.ContainsKey(file))
-                _breakpoints[file] = new HashSet<int>();
-
-            if (!_breakpoints[file].Add(line))
+            lock (_gate)
             {
-                // Was already set: remove it
-                _breakpoints[file].Remove(line);
-                if (_breakpoints[file].Count == 0)
-                    _breakpoints.Remove(file);
+                if (!_breakpoints.ContainsKey(file))
+                    _breakpoints[file] = new HashSet<int>();
+
+                if (!_breakpoints[file].Add(line))
+                {
+                    // Was already set: remove it
+                    _breakpoints[file].Remove(line);
+                    if (_breakpoints[file].Count == 0)
+                        _breakpoints.Remove(file);
+                }
             }
 
             StateChanged?.Invoke(this, new DebuggerState { Breakpoints = new Dictionary<string, HashSet<int>>(_breakpoints) });
@@ -181,37 +210,64 @@ namespace codelanguage
         /// <summary>
         /// Get call stack
         /// </summary>
-        public List<DebuggerFrame> GetCallStack() => _callStack.ToList();
+        public List<DebuggerFrame> GetCallStack()
+        {
+            lock (_gate) return _callStack.ToList();
+        }
 
         /// <summary>
         /// Get local variables
         /// </summary>
-        public Dictionary<string, CraftValue> GetLocals() => new(_locals);
+        public Dictionary<string, CraftValue> GetLocals()
+        {
+            lock (_gate) return new(_locals);
+        }
 
         /// <summary>
-        /// Line notification from interpreter
+        /// Line notification from interpreter, on the running thread: at a breakpoint, a finished step or a requested
+        /// pause the thread waits here until Continue, a Step or Detach.
         /// </summary>
         private void OnLineNotify(string file, int line)
         {
             if (!_attached)
                 return;
 
-            _currentFile = file;
-            _currentLine = line;
-
-            string breakpointKey = $"{file}:{line}";
-            bool hasBreakpoint = _breakpoints.ContainsKey(file) && _breakpoints[file].Contains(line);
-            bool isDisabled = _disabledBreakpoints.Contains(breakpointKey);
-
-            if (hasBreakpoint && !isDisabled)
+            bool hit;
+            lock (_gate)
             {
+                _currentFile = file;
+                _currentLine = line;
+                if (_callStack.Count > 0)
+                {
+                    _callStack.Peek().File = file; // each frame shows where it is now
+                    _callStack.Peek().Line = line;
+                }
+
+                string breakpointKey = $"{file}:{line}";
+                bool hasBreakpoint = file != null && _breakpoints.ContainsKey(file) && _breakpoints[file].Contains(line);
+                bool isDisabled = _disabledBreakpoints.Contains(breakpointKey);
+                hit = hasBreakpoint && !isDisabled;
+                bool stepDone = _stepMode switch
+                {
+                    StepMode.StepInto => true,
+                    StepMode.StepOver => _callStack.Count <= _stepDepth,
+                    StepMode.StepOut => _callStack.Count < _stepDepth,
+                    _ => false
+                };
+                if (!hit && !stepDone && !_paused)
+                    return;
                 _paused = true;
-                BreakpointHit?.Invoke(this, line);
-                StateChanged?.Invoke(this, new DebuggerState { IsRunning = false, CurrentFile = file, CurrentLine = line });
+                _stepMode = StepMode.None;
             }
-            else if (_paused)
+
+            if (hit)
+                BreakpointHit?.Invoke(this, line);
+            StateChanged?.Invoke(this, new DebuggerState { IsRunning = false, CurrentFile = file, CurrentLine = line, CallStack = GetCallStack(), Locals = GetLocals() });
+
+            lock (_gate)
             {
-                StateChanged?.Invoke(this, new DebuggerState { IsRunning = false, CurrentFile = file, CurrentLine = line });
+                while (_paused && _attached)
+                    Monitor.Wait(_gate);
             }
         }
 
@@ -228,7 +284,7 @@ namespace codelanguage
         /// </summary>
         public void NotifyCall(string procName, string file, int line)
         {
-            _callStack.Push(new DebuggerFrame { ProcName = procName, File = file, Line = line });
+            lock (_gate) _callStack.Push(new DebuggerFrame { ProcName = procName, File = file, Line = line });
         }
 
         /// <summary>
@@ -236,8 +292,11 @@ namespace codelanguage
         /// </summary>
         public void NotifyReturn()
         {
-            if (_callStack.Count > 0)
-                _callStack.Pop();
+            lock (_gate)
+            {
+                if (_callStack.Count > 0)
+                    _callStack.Pop();
+            }
         }
 
         /// <summary>
@@ -245,7 +304,7 @@ namespace codelanguage
         /// </summary>
         public void UpdateLocals(Dictionary<string, CraftValue> locals)
         {
-            _locals = locals ?? new();
+            lock (_gate) _locals = locals ?? new();
         }
     }
 

@@ -10,12 +10,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     private readonly Stack<string> _breakLabels = new();
     private readonly Stack<string> _continueLabels = new();
     private int _labelCounter;
+    private int _line; // the line of the statement whose first instruction comes next
 
     public static CraftIrModule Compile(IEnumerable<Stmt> statements)
     {
         var compiler = new CraftIrCompiler();
         foreach (var statement in statements)
-            statement.Accept(compiler);
+            compiler.EmitStatement(statement);
         // Lambda bodies are IR procs after the program, so a reloaded module can still run them.
         for (int i = 0; i < compiler._module.RuntimeLambdas.Count; i++)
             compiler.EmitLambdaProc($"lambda_{i}", compiler._module.RuntimeLambdas[$"lambda_{i}"]);
@@ -24,7 +25,17 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     }
 
     private void Emit(CraftIrOpCode opCode, string? operand = null, int argument = 0, List<string>? argumentNames = null)
-        => _module.Instructions.Add(new CraftIrInstruction { Offset = _module.Instructions.Count, OpCode = opCode, Operand = operand, Argument = argument, ArgumentNames = argumentNames });
+    {
+        _module.Instructions.Add(new CraftIrInstruction { Offset = _module.Instructions.Count, OpCode = opCode, Operand = operand, Argument = argument, ArgumentNames = argumentNames, Line = _line });
+        _line = 0;
+    }
+
+    // A statement of a statement list: its first instruction carries the statement's line.
+    private void EmitStatement(Stmt statement)
+    {
+        _line = statement.Token?.Line ?? 0;
+        statement.Accept(this);
+    }
 
     private int AddConstant(object? value)
     {
@@ -52,7 +63,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     private void PatchJump(int instructionOffset, string label)
     {
         var existing = _module.Instructions[instructionOffset];
-        _module.Instructions[instructionOffset] = new CraftIrInstruction { Offset = existing.Offset, OpCode = existing.OpCode, Operand = label, Argument = existing.Argument, ArgumentNames = existing.ArgumentNames };
+        _module.Instructions[instructionOffset] = new CraftIrInstruction { Offset = existing.Offset, OpCode = existing.OpCode, Operand = label, Argument = existing.Argument, ArgumentNames = existing.ArgumentNames, Line = existing.Line };
     }
 
     private void EmitLabel(string label) => Emit(CraftIrOpCode.Label, label);
@@ -369,7 +380,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         }
 
         foreach (var body in stmt.Body)
-            body.Accept(this);
+            EmitStatement(body);
         Emit(CraftIrOpCode.EndProc, stmt.Name.Value);
         return null;
     }
@@ -387,7 +398,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     {
         Emit(CraftIrOpCode.BeginBlock);
         foreach (var inner in stmt.Statements)
-            inner.Accept(this);
+            EmitStatement(inner);
         Emit(CraftIrOpCode.EndBlock);
         return null;
     }
@@ -539,7 +550,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
                 value.Accept(this);
             Emit(CraftIrOpCode.Case, next + "|" + end, clause.Values.Count);
             foreach (var bodyStmt in clause.Body)
-                bodyStmt.Accept(this);
+                EmitStatement(bodyStmt);
             Emit(CraftIrOpCode.Jump, end);
             EmitLabel(next);
         }
@@ -547,7 +558,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         if (stmt.Default != null)
         {
             foreach (var bodyStmt in stmt.Default)
-                bodyStmt.Accept(this);
+                EmitStatement(bodyStmt);
         }
 
         _breakLabels.Pop();
@@ -598,14 +609,14 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         string end = NewLabel("try_end");
         Emit(CraftIrOpCode.TryBegin, stmt.CatchVarName);
         foreach (var inner in stmt.TryBody)
-            inner.Accept(this);
+            EmitStatement(inner);
         Emit(CraftIrOpCode.TryEnd, end);
 
         if (stmt.CatchBody.Count > 0)
         {
             Emit(CraftIrOpCode.CatchBegin, stmt.CatchVarName);
             foreach (var inner in stmt.CatchBody)
-                inner.Accept(this);
+                EmitStatement(inner);
             Emit(CraftIrOpCode.CatchEnd);
         }
 
@@ -664,7 +675,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         else
         {
             foreach (var body in lambda.Body)
-                body.Accept(this);
+                EmitStatement(body);
         }
         Emit(CraftIrOpCode.EndProc, key);
     }

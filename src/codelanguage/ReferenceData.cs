@@ -1403,6 +1403,10 @@ public static class ReferenceData
         }
     }
 
+    /// <summary>The topic a word names (the word under the IDE's caret): by id, alias, title, name() or "name var".</summary>
+    public static ReferenceTopic? ResolveTopic(string word) =>
+        string.IsNullOrWhiteSpace(word) ? null : ResolveTopic(GetAllTopics(), word);
+
     private static ReferenceTopic? ResolveTopic(List<ReferenceTopic> all, string key)
     {
         var topic = all.FirstOrDefault(t =>

@@ -96,6 +96,9 @@ public class EditorServicesTests
         Assert.Contains("keywords", keyword.Categories);
         Assert.Contains(keyword.Sections, s => s.Lines.OfType<CodeContentLine>().Any(c => c.Code.Contains("do\n")));
         Assert.Null(ReferenceData.GetTopic("no-such-topic"));
+        // The IDE resolves the word under the caret by id, alias, title or name().
+        Assert.Equal(new[] { "builtin-copytext", "type-world", "type-turf", "typeproc-login", "parent-call", null },
+            new[] { "copytext", "world", "turf", "Login", "..", "" }.Select(w => ReferenceData.ResolveTopic(w)?.Id));
     }
 
     [Fact]
@@ -118,36 +121,64 @@ public class EditorServicesTests
     }
 
     [Fact]
-    public async Task DebuggerServiceTracksBreakpointsStepsAndHitsABreakpointInARun()
+    public async Task DebuggerStopsTheRunAndStepsInTheSourceAndInTheBuiltWorld()
     {
+        const string source = "proc/add(a, b)\n    var/sum = a + b\n    return sum\nproc/main()\n    var/x = add(1, 2)\n" +
+            "    var/y = add(x, 10)\n    world << \"[x] [y]\"\nmain()\n";
+        var dir = Directory.CreateTempSubdirectory("craftdebug").FullName;
+        var root = Path.Combine(dir, "main.dm");
         var interpreter = Fresh();
         var debugger = new DebuggerService(interpreter);
-        var states = new List<DebuggerState>();
-        debugger.StateChanged += (_, s) => states.Add(s);
-        debugger.ToggleBreakpoint("main.dm", 3);
-        debugger.ToggleBreakpoint("main.dm", 5);
-        debugger.ToggleBreakpoint("main.dm", 5);
-        Assert.Equal(new[] { 3 }, debugger.Breakpoints["main.dm"]);
-        Assert.Equal(new[] { 3 }, states[^1].Breakpoints["main.dm"]);
+        var paused = new SemaphoreSlim(0);
+        debugger.StateChanged += (_, s) => { if (!s.IsRunning) paused.Release(); };
+        debugger.ToggleBreakpoint(root, 6);
+        debugger.ToggleBreakpoint(root, 6);
+        debugger.ToggleBreakpoint(root, 5);
+        Assert.Equal(new[] { 5 }, debugger.Breakpoints[root]);
         debugger.Attach();
-        debugger.Pause();
-        Assert.True(debugger.IsPaused);
-        debugger.StepInto();
-        Assert.Equal((StepMode.StepInto, true), (states[^1].StepMode, states[^1].IsRunning));
-        Assert.False(debugger.IsPaused);
-        debugger.NotifyCall("f", "main.dm", 2);
-        debugger.NotifyCall("g", "main.dm", 4);
-        debugger.UpdateLocals(new() { ["x"] = CraftValue.FromNumber(1) });
-        Assert.Equal("g (main.dm:4)", debugger.GetCallStack()[0].ToString());
-        debugger.NotifyReturn();
-        Assert.Equal(new[] { "f" }, debugger.GetCallStack().Select(f => f.ProcName));
-        Assert.Equal(1, debugger.GetLocals()["x"].ToNumber());
-
-        var hits = new List<int>();
-        debugger.BreakpointHit += (_, line) => hits.Add(line);
-        Assert.Equal(new[] { "2" }, await Run(interpreter, "proc/f(x)\n    var/y = x + 1\n    return y\nworld << f(1)\n"));
-        Assert.Equal(("main.dm", 3), (debugger.CurrentFile, debugger.CurrentLine));
-        Assert.Equal(new[] { 3 }, hits);
-        Assert.True(debugger.IsPaused);
+        try
+        {
+            // The IDE's run: the compiled source on a worker thread, then the built .cpp through the IR VM.
+            foreach (var builtWorld in new[] { false, true })
+            {
+                if (builtWorld)
+                {
+                    interpreter = Fresh();
+                    debugger.Follow(interpreter);
+                }
+                Assert.True(interpreter.Compile(source, dir, null, root).Success);
+                if (builtWorld)
+                {
+                    var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), source, dir, interpreter.Statements);
+                    Assert.True(interpreter.LoadFromDmb(built.DmbPath!).Success);
+                }
+                var run = Task.Run(interpreter.Execute);
+                async Task<string> Stop()
+                {
+                    Assert.True(await paused.WaitAsync(TimeSpan.FromSeconds(30)), "no pause");
+                    await Task.Delay(50);
+                    Assert.False(run.IsCompleted); // the running thread waits
+                    var locals = debugger.GetLocals().Where(l => l.Key is "a" or "b" or "sum" or "x" or "y").OrderBy(l => l.Key);
+                    return string.Join(", ", debugger.GetCallStack()) + " | " + string.Join(" ", locals.Select(l => $"{l.Key}={l.Value}"));
+                }
+                Assert.Equal("main (main.dm:5) | ", await Stop());
+                debugger.StepInto();
+                Assert.Equal("add (main.dm:2), main (main.dm:5) | a=1 b=2", await Stop());
+                debugger.StepOver();
+                Assert.Equal("add (main.dm:3), main (main.dm:5) | a=1 b=2 sum=3", await Stop());
+                debugger.StepOut();
+                Assert.Equal("main (main.dm:6) | x=3", await Stop());
+                debugger.StepOver(); // over the call into add
+                Assert.Equal("main (main.dm:7) | x=3 y=13", await Stop());
+                debugger.Continue();
+                Assert.Contains("3 13", await run.WaitAsync(TimeSpan.FromSeconds(30)));
+                Assert.False(debugger.IsPaused);
+            }
+        }
+        finally
+        {
+            debugger.Detach(); // a failed step leaves no thread waiting
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -57,6 +57,17 @@ public class Environment
         return _enclosing?.GetInitial(name);
     }
 
+    /// <summary>The variables of this frame and its enclosing frames short of <paramref name="globals"/>, inner names
+    /// winning, less the interpreter's own "__" slots: the locals a debugger shows.</summary>
+    internal Dictionary<string, CraftValue> LocalsUntil(Environment globals)
+    {
+        if (ReferenceEquals(this, globals)) return new();
+        var locals = _enclosing?.LocalsUntil(globals) ?? new();
+        foreach (var kv in _values)
+            if (!kv.Key.StartsWith("__", StringComparison.Ordinal)) locals[kv.Key] = kv.Value;
+        return locals;
+    }
+
     /// <summary>Copies value slots into fresh frames but shares the global env.</summary>
     internal Environment CopyFramesForSpawn(Environment? sharedGlobal)
     {

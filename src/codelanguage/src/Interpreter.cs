@@ -180,10 +180,35 @@ namespace codelanguage
 
         private Preprocessor? _lineSource; // maps preprocessed lines back to source file:line for breakpoints
 
-        internal void NotifyLine(string? file, int line)
+        /// <summary>Tells an attached debugger the line about to run and the locals it sees (by default the current scope's).</summary>
+        internal void NotifyLine(string? file, int line, Dictionary<string, CraftValue>? locals = null)
         {
-            if (_debugger != null && string.IsNullOrEmpty(file) && _lineSource != null) (file, line) = _lineSource.MapLine(line);
-            _debugger?.NotifyLine(file, line);
+            var debugger = _debugger;
+            if (debugger == null) return;
+            (file, line) = SourceLine(file, line);
+            debugger.UpdateLocals(locals ?? _currentEnv.LocalsUntil(_globalEnv));
+            debugger.NotifyLine(file, line);
+        }
+
+        private (string? File, int Line) SourceLine(string? file, int line) =>
+            string.IsNullOrEmpty(file) && _lineSource != null ? _lineSource.MapLine(line) : (file, line);
+
+        // The IR VM's debugger hooks: its lines, locals, calls and returns reach the attached debugger as the tree-walker's do.
+        private void HookIrDebugger(CraftIrVm vm)
+        {
+            vm.LineCallback = (line, locals) =>
+            {
+                if (_debugger != null)
+                    NotifyLine(null, line, (locals ?? new Dictionary<string, object>())
+                        .Where(kv => !kv.Key.StartsWith("param_", StringComparison.Ordinal) && !kv.Key.StartsWith('\0'))
+                        .ToDictionary(kv => kv.Key, kv => ToCraftValue(kv.Value)));
+            };
+            vm.CallCallback = (name, line) =>
+            {
+                var (file, sourceLine) = SourceLine(null, line);
+                _debugger?.NotifyCall(name, file ?? "", sourceLine);
+            };
+            vm.ReturnCallback = () => _debugger?.NotifyReturn();
         }
 
         private void InitializeBuiltins()
@@ -754,6 +779,7 @@ namespace codelanguage
                     {
                         lock (_spawnLock) { _spawnedTasks.Add(task); }
                     };
+                    HookIrDebugger(vm);
                     vm.Run();
                 }
                 else
@@ -952,16 +978,22 @@ namespace codelanguage
         private async Task<ExecResult> ExecuteBlock(List<Stmt> statements, Environment env)
         {
             var previous = _currentEnv;
+            var proc = _currentProc;
+            var debugger = proc != null && ReferenceEquals(statements, proc.Body) ? _debugger : null; // a proc call
             try
             {
                 _currentEnv = env;
-                if (statements.Count > 0)
-                    NotifyLine(statements[0].Token.File, statements[0].Token.Line);
+                if (debugger != null)
+                {
+                    var (file, line) = SourceLine(proc!.Token?.File, proc.Token?.Line ?? 0);
+                    debugger.NotifyCall(proc.OwnerType == null ? proc.Name.Value : proc.OwnerType + "/" + proc.Name.Value, file ?? "", line);
+                }
                 return await ExecuteStatements(statements);
             }
             finally
             {
                 _currentEnv = previous;
+                debugger?.NotifyReturn();
             }
         }
 

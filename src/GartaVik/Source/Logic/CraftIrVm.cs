@@ -59,6 +59,12 @@ public sealed class CraftIrVm {
     // Optional host tracker that lets play_mode_stop cancel all VM-spawned tasks.
     public Action<Task>? SpawnTracker { get; set; }
 
+    // Debugger hooks: the source line each statement starts at, with the running proc's locals (null at top level);
+    // a proc's entry (name, line) and its return.
+    public Action<int, IReadOnlyDictionary<string, object>?>? LineCallback { get; set; }
+    public Action<string, int>? CallCallback { get; set; }
+    public Action? ReturnCallback { get; set; }
+
     // Lock that guards spawned VM task registration/draining.
     private readonly object _spawnLock = new();
     private readonly List<Task> _spawnedTasks = new();
@@ -349,6 +355,7 @@ public sealed class CraftIrVm {
                 } else {
                     foundProcs = true;
                     try {
+                        ReportLine(instr, _globals);
                         ExecuteInstruction(instr, _globals, ref pc, ref topLevelEnded);
                     } catch (DmThrowException thrown) when (CatchThrow(thrown.Value, _globals, ref pc)) {
                     }
@@ -502,9 +509,24 @@ public sealed class CraftIrVm {
     }
 
     /// <summary>
-    /// Executes a procedure body with the given local environment.
+    /// Executes a procedure body with the given local environment; the debugger hooks see its entry and return.
     /// </summary>
     private void ExecuteBody(CraftIrProc proc, Dictionary<string, object> locals) {
+        CallCallback?.Invoke(proc.Name, proc.Start > 0 ? _module.Instructions[proc.Start - 1].Line : 0);
+        try {
+            RunBody(proc, locals);
+        } finally {
+            ReturnCallback?.Invoke();
+        }
+    }
+
+    private void ReportLine(CraftIrInstruction instruction, Dictionary<string, object> locals) {
+        if (instruction.Line > 0) {
+            LineCallback?.Invoke(instruction.Line, ReferenceEquals(locals, _globals) ? null : locals);
+        }
+    }
+
+    private void RunBody(CraftIrProc proc, Dictionary<string, object> locals) {
         _callStack.Push((locals, 0));
         int pc = proc.Start;
         bool procEnded = false;
@@ -517,6 +539,7 @@ public sealed class CraftIrVm {
             var instr = _module.Instructions[pc];
 
             try {
+                ReportLine(instr, locals);
                 ExecuteInstruction(instr, locals, ref pc, ref procEnded);
             } catch (BreakException) {
                 procEnded = true;
@@ -1613,6 +1636,7 @@ public sealed class CraftIrVm {
         while (pc < end && !procEnded) {
             if (pc >= _module.Instructions.Count) break;
             var instr = _module.Instructions[pc];
+            ReportLine(instr, locals);
             ExecuteInstruction(instr, locals, ref pc, ref procEnded);
         }
     }
