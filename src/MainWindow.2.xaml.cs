@@ -30,7 +30,9 @@ namespace codelanguage
             InitializeComponent();
             _interpreter.OutputCallback = text => Dispatcher.Invoke(() => AppendOutput(text));
             _debugger = new DebuggerService(_interpreter);
+            _interpreter.InputCallback = PromptInput;
             DmCompletionHost.Attach(CodeEditor.TextArea);
+            TypeHierarchy.TypeSelected += (_, node) => UpdatePropertyGrid(node);
             CodeEditor.TextChanged += (_, _) =>
             {
                 DmCompletionHost.UpdateSource(CodeEditor.Text);
@@ -90,43 +92,5 @@ namespace codelanguage
             _currentDmm ??= environment?.Files.OfType<CraftMapFile>().FirstOrDefault();
             RefreshCompiledPalette();
         }
-    }
-
-    /// <summary>Starter source for a new project; it matches the icons and map that CreateDefaultProjectAssets writes.</summary>
-    internal static class CodeTemplates
-    {
-        public static string CreateProjectSource(string projectName) => $@"// {projectName}
-turf {{
-    icon = ""turf.cpi""
-}}
-
-turf/space {{
-    icon_state = ""space""
-}}
-
-turf/floor {{
-    icon_state = ""floor""
-}}
-
-turf/wall {{
-    icon_state = ""wall""
-    density = 1
-}}
-
-obj/item {{
-    icon = ""obj.cpi""
-    icon_state = ""item""
-}}
-
-mob/player {{
-    icon = ""mob.cpi""
-    icon_state = ""player""
-
-    proc/Login() {{
-        world << ""Welcome to {projectName}, [src.name]!""
-        return 1
-    }}
-}}
-";
     }
 }

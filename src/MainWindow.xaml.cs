@@ -18,6 +18,7 @@ namespace codelanguage
         private void DebuggerAttach_Click(object sender, RoutedEventArgs e)
         {
             _debugger.Attach();
+            _debugger.StateChanged -= OnDebuggerStateChanged; // once, however often Attach is chosen
             _debugger.StateChanged += OnDebuggerStateChanged;
             DebuggerStatus.Text = "Debugger attached";
             UpdateDebuggerUI();
@@ -62,8 +63,6 @@ namespace codelanguage
 
         private void UpdateDebuggerUI()
         {
-            if (!_debugger.IsAttached) return;
-
             // Update breakpoints list
             BreakpointsList.Items.Clear();
             foreach (var kv in _debugger.Breakpoints)
@@ -439,6 +438,19 @@ namespace codelanguage
                 items.Add(new PropertyItem { Name = "Type", Value = cv.Type.ToString() });
                 items.Add(new PropertyItem { Name = "Value", Value = cv.ToString() });
             }
+            else if (selectedObject is TypeNodeViewModel node)
+            {
+                // A type picked in the object tree: its parent, its vars' initial values, its procs and verbs.
+                InspectorTarget.Text = $"Type: {node.Path}";
+                var type = TypeRegistry.Get(node.Path);
+                items.Add(new PropertyItem { Name = "Parent", Value = type?.ParentPath ?? node.ParentPath ?? "" });
+                foreach (var v in type?.DefaultVars.OrderBy(v => v.Key, StringComparer.OrdinalIgnoreCase).ToList() ?? new())
+                    items.Add(new PropertyItem { Name = v.Key, Value = v.Value?.ToString() ?? "null" });
+                foreach (var proc in type?.Procs.Keys ?? Enumerable.Empty<string>())
+                    items.Add(new PropertyItem { Name = proc + "()", Value = "proc" });
+                foreach (var verb in type?.Verbs?.Keys ?? Enumerable.Empty<string>())
+                    items.Add(new PropertyItem { Name = verb + "()", Value = "verb" });
+            }
             else
             {
                 items.Add(new PropertyItem { Name = "Class", Value = selectedObject.GetType().Name });
@@ -508,41 +520,45 @@ namespace codelanguage
                     OutputBox.AppendText(text + "\n");
                     OutputScroll.ScrollToBottom();
                 });
-                _interpreter.InputCallback = (message, title, defaultText) =>
-                {
-                    string? result = null;
-                    Dispatcher.Invoke(() =>
-                    {
-                        var dlg = new Window
-                        {
-                            Title = string.IsNullOrEmpty(title) ? "Craft++ Input" : title,
-                            SizeToContent = SizeToContent.WidthAndHeight,
-                            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                            Owner = this,
-                            Background = SystemColors.ControlBrush,
-                            WindowStyle = WindowStyle.ToolWindow,
-                            ResizeMode = ResizeMode.NoResize
-                        };
-                        var panel = new StackPanel { Margin = new Thickness(16) };
-                        if (!string.IsNullOrEmpty(message))
-                            panel.Children.Add(new TextBlock { Text = message, Margin = new Thickness(0, 0, 0, 8) });
-                        var tb = new TextBox { Text = defaultText, MinWidth = 200, Margin = new Thickness(0, 0, 0, 12) };
-                        panel.Children.Add(tb);
-                        var btnPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-                        var okBtn = new Button { Content = "OK", IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
-                        var cancelBtn = new Button { Content = "Cancel", IsCancel = true };
-                        btnPanel.Children.Add(okBtn);
-                        btnPanel.Children.Add(cancelBtn);
-                        panel.Children.Add(btnPanel);
-                        dlg.Content = panel;
-                        okBtn.Click += (_, _) => { result = tb.Text; dlg.Close(); };
-                        cancelBtn.Click += (_, _) => { result = null; dlg.Close(); };
-                        dlg.ShowDialog();
-                    });
-                    return result;
-                };
+                _interpreter.InputCallback = PromptInput;
+                _debugger.Follow(_interpreter);
                 SetStatus("New file created.");
             }
+        }
+
+        /// <summary>Asks the user for a line of text (input() in a run); null when cancelled.</summary>
+        private string? PromptInput(string message, string title, string defaultText)
+        {
+            string? result = null;
+            Dispatcher.Invoke(() =>
+            {
+                var dlg = new Window
+                {
+                    Title = string.IsNullOrEmpty(title) ? "Craft++ Input" : title,
+                    SizeToContent = SizeToContent.WidthAndHeight,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Owner = this,
+                    Background = SystemColors.ControlBrush,
+                    WindowStyle = WindowStyle.ToolWindow,
+                    ResizeMode = ResizeMode.NoResize
+                };
+                var panel = new StackPanel { Margin = new Thickness(16) };
+                if (!string.IsNullOrEmpty(message))
+                    panel.Children.Add(new TextBlock { Text = message, Margin = new Thickness(0, 0, 0, 8) });
+                var tb = new TextBox { Text = defaultText, MinWidth = 200, Margin = new Thickness(0, 0, 0, 12) };
+                panel.Children.Add(tb);
+                var btnPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+                var okBtn = new Button { Content = "OK", IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
+                var cancelBtn = new Button { Content = "Cancel", IsCancel = true };
+                btnPanel.Children.Add(okBtn);
+                btnPanel.Children.Add(cancelBtn);
+                panel.Children.Add(btnPanel);
+                dlg.Content = panel;
+                okBtn.Click += (_, _) => { result = tb.Text; dlg.Close(); };
+                cancelBtn.Click += (_, _) => { result = null; dlg.Close(); };
+                dlg.ShowDialog();
+            });
+            return result;
         }
 
         private void MenuNewProject_Click(object sender, RoutedEventArgs e)

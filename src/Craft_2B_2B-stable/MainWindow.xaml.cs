@@ -261,7 +261,7 @@ namespace codelanguage
             StatusBarText.Text = message;
         }
 
-        private void ShowDownloadProgress(double percentage, TimeSpan? elapsed = null)
+        internal void ShowDownloadProgress(double percentage, TimeSpan? elapsed = null)
         {
             if (StatusBarDownloadItem is null || StatusBarDownloadProgress is null || StatusBarDownloadInfo is null)
                 return;
@@ -282,7 +282,7 @@ namespace codelanguage
             StatusBarDownloadItem.Visibility = Visibility.Visible;
         }
 
-        private void HideDownloadProgress()
+        internal void HideDownloadProgress()
         {
             if (StatusBarDownloadItem is null || StatusBarDownloadProgress is null)
                 return;
@@ -588,7 +588,7 @@ namespace codelanguage
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            var topic = GetCurrentReferenceTopic();
+            var topic = ReferenceData.ResolveTopic(GetCurrentReferenceTopic())?.Id;
             if (!string.IsNullOrEmpty(topic) &&
                 !topic.Equals("Craft++", StringComparison.OrdinalIgnoreCase))
             {

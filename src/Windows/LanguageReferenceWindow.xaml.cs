@@ -62,7 +62,7 @@ namespace codelanguage
 
             foreach (var topic in ReferenceData.GetAllTopics().OrderBy(t => t.Title, StringComparer.OrdinalIgnoreCase))
             {
-                if (_currentCategory != "all" && !topic.Categories.Contains(_currentCategory))
+                if (_currentCategory != "all" && !_currentCategory.Split(',').Any(topic.Categories.Contains))
                     continue;
                 if (!string.IsNullOrEmpty(filter))
                 {

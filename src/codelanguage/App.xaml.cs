@@ -113,6 +113,7 @@ public partial class App : System.Windows.Application
                 var mainWindow = new MainWindow();
                 MainWindow = mainWindow;
                 ShutdownMode = ShutdownMode.OnMainWindowClose;
+                mainWindow.Loaded += async (_, _) => await ApplicationUpdateCoordinator.CheckAndApplyAsync(mainWindow, "IDE", "--ide");
                 mainWindow.Show();
                 return;
             }

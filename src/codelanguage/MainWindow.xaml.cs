@@ -489,7 +489,9 @@ namespace codelanguage
             var outputTextBox = FindName("OutputBox") as TextBox;
             if (outputTextBox != null) outputTextBox.Text = "";
             
-            // Collect all open tab files for compilation
+            // Collect all open tab files for compilation (the active tab holds what the editor shows)
+            if (_activeTab != null && CodeEditor != null)
+                _activeTab.Text = CodeEditor.Text;
             var tabFiles = _openTabs.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Text);
             
             // If no active file and no open tabs, nothing to compile
@@ -501,8 +503,8 @@ namespace codelanguage
                 return;
             }
             
-            // Save current active tab if dirty
-            if (_activeTab != null && _activeTab.IsDirty)
+            // Save current active tab if dirty; an untitled buffer compiles without being written
+            if (_activeTab != null && _activeTab.IsDirty && !string.IsNullOrEmpty(_activeTab.Path))
             {
                 try { File.WriteAllText(_activeTab.Path, _activeTab.Text); }
                 catch (Exception ex) { AppendOutput("[ERROR] Save failed: " + ex.Message); _isCompiling = false; UpdateActionAvailability(); return; }
@@ -533,6 +535,7 @@ namespace codelanguage
                     AppendOutput("[ERROR] Compile timed out during parsing/setup.");
                     return;
                 }
+                ShowBuildDiagnostics(result.ParseErrors, result.Warnings);
 
                 if (result.Success)
                 {
@@ -550,7 +553,7 @@ namespace codelanguage
                 else
                 {
                     if (outputTextBox != null)
-                        outputTextBox.Text = string.Join(System.Environment.NewLine, result.Output);
+                        outputTextBox.Text = result.Output;
                     SetStatus("Compile failed.");
                 }
             }

@@ -148,8 +148,9 @@ public sealed class ApplicationUpdateService
 
     /// <summary>
     /// Downloads the update archive from the feed's server, checks its SHA-256 and extracts it into a staging folder.
+    /// <paramref name="progress"/> hears the percentage received when the server sends the archive's length.
     /// </summary>
-    public async Task<StagedUpdate> DownloadArchiveAsync(string url, string sha256)
+    public async Task<StagedUpdate> DownloadArchiveAsync(string url, string sha256, Action<double>? progress = null)
     {
         var archiveUri = new Uri(url, UriKind.Absolute);
         if (!AreTrustedUpdateHosts(_feedUri, archiveUri))
@@ -166,7 +167,19 @@ public sealed class ApplicationUpdateService
         {
             var archivePath = Path.Combine(temporaryDirectory, "update.zip");
             await using (var file = File.Create(archivePath))
-                await response.Content.CopyToAsync(file).ConfigureAwait(false);
+            await using (var download = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            {
+                var length = response.Content.Headers.ContentLength ?? 0;
+                var buffer = new byte[81920];
+                long received = 0;
+                int read;
+                while ((read = await download.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+                {
+                    await file.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
+                    received += read;
+                    if (length > 0) progress?.Invoke(received * 100.0 / length);
+                }
+            }
 
             await using (var file = File.OpenRead(archivePath))
                 if (!Convert.ToHexString(await SHA256.HashDataAsync(file).ConfigureAwait(false)).Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase))

@@ -178,6 +178,32 @@ public class BuildAndRunTests
     }
 
     [Fact]
+    public async Task NewProjectSourceLogsInItsPlayerWithIconInTheBuiltWorld()
+    {
+        var dir = NewProjectDir();
+        try
+        {
+            foreach (var icon in new[] { "turf.cpi", "obj.cpi", "mob.cpi" })
+                File.WriteAllText(Path.Combine(dir, icon), "");
+            var source = CodeTemplates.CreateProjectSource("Demo");
+            TypeRegistry.Reset();
+            var interpreter = new Interpreter(); // the IDE's run: compile, build, load the .cpp, execute
+            Assert.True(interpreter.Compile(source, dir, null, "code.cc").Success);
+            var built = CraftBuild.Build(Path.Combine(dir, "Demo.cpe"), source, dir, interpreter.Statements);
+            Assert.True(built.Success, built.Output);
+            Assert.True(interpreter.LoadFromDmb(built.DmbPath!).Success);
+            Assert.Contains("Welcome to Demo, Guest!", await Run(interpreter));
+            var player = WorldRegistry.GetAllOfType("/mob").Single();
+            Assert.Equal(("/mob/player", "mob.cpi"), (player.Type, player.GetVar("icon")?.ToString()));
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void ProjectFileListsMapBlocksAndRoundTrips()
     {
         var dir = NewProjectDir();

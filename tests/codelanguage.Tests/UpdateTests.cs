@@ -76,7 +76,9 @@ public sealed class UpdateTests : IDisposable
         Assert.True(result.IsUpdateAvailable);
         Assert.Equal(new Version(2, 0, 0), result.LatestVersion);
 
-        var staged = await service.DownloadArchiveAsync(result.UpdateArchiveUrl!, result.UpdateArchiveSha256!);
+        var percents = new List<double>();
+        var staged = await service.DownloadArchiveAsync(result.UpdateArchiveUrl!, result.UpdateArchiveSha256!, percents.Add);
+        Assert.Equal(100, percents[^1]); // the IDE's status bar shows this progress
         var component = result.Components!["Daemon"];
         service.LaunchInstaller(Path.Combine(staged.SourceDirectory, "UpdateInstaller", "CraftUpdateInstaller.exe"),
             staged.SourceDirectory, _installDir, component.ExeName, component.RestartArgument);

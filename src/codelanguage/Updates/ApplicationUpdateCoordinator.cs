@@ -42,7 +42,11 @@ internal static class ApplicationUpdateCoordinator
 
         try
         {
-            var staged = await service.DownloadArchiveAsync(result.UpdateArchiveUrl, result.UpdateArchiveSha256!);
+            // The IDE shows the download in its status bar.
+            var started = DateTime.UtcNow;
+            var staged = await service.DownloadArchiveAsync(result.UpdateArchiveUrl, result.UpdateArchiveSha256!, owner is MainWindow ide
+                ? percent => ide.Dispatcher.BeginInvoke(() => ide.ShowDownloadProgress(percent, DateTime.UtcNow - started))
+                : null);
             var installer = Path.Combine(staged.SourceDirectory, "UpdateInstaller", "CraftUpdateInstaller.exe");
 
             if (!File.Exists(installer))
@@ -76,6 +80,7 @@ internal static class ApplicationUpdateCoordinator
         }
         catch (Exception ex)
         {
+            (owner as MainWindow)?.HideDownloadProgress();
             System.Windows.MessageBox.Show(
                 owner,
                 "The Craft++ update could not be applied:\n" + ex.Message,
