@@ -315,7 +315,7 @@ namespace codelanguage
             }
             root.Children.Add(browser);
 
-            string htmlContent = properties.GetValueOrDefault("html-content", "");
+            string htmlContent = Uri.UnescapeDataString(properties.GetValueOrDefault("html-content", "")); // the designer saves it escaped
             if (allowHtml && !string.IsNullOrWhiteSpace(htmlContent))
             {
                 string document = htmlContent.Contains("<html", StringComparison.OrdinalIgnoreCase)

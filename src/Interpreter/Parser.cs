@@ -790,6 +790,7 @@ namespace codelanguage
 
         private Stmt IfStatement()
         {
+            var keyword = Previous(); // a statement stands on its keyword's line (breakpoints, errors)
             Consume(TokenType.LeftParen, "Expected '(' after 'if'.");
             var condition = Expression();
             Consume(TokenType.RightParen, "Expected ')' after if condition.");
@@ -799,30 +800,33 @@ namespace codelanguage
             {
                 elseBranch = Match(TokenType.If) ? IfStatement() : ParseBody();
             }
-            return new IfStmt(condition, thenBranch, elseBranch, Previous());
+            return new IfStmt(condition, thenBranch, elseBranch, keyword);
         }
 
         private Stmt WhileStatement()
         {
+            var keyword = Previous(); // a statement stands on its keyword's line (breakpoints, errors)
             Consume(TokenType.LeftParen, "Expected '(' after 'while'.");
             var condition = Expression();
             Consume(TokenType.RightParen, "Expected ')' after while condition.");
             var body = ParseBody();
-            return new WhileStmt(condition, body, Previous());
+            return new WhileStmt(condition, body, keyword);
         }
 
         private Stmt DoWhileStatement()
         {
+            var keyword = Previous(); // a statement stands on its keyword's line (breakpoints, errors)
             var body = ParseBody();
             Consume(TokenType.While, "Expected 'while' after do body.");
             Consume(TokenType.LeftParen, "Expected '(' after 'while'.");
             var condition = Expression();
             Consume(TokenType.RightParen, "Expected ')' after do-while condition.");
-            return new DoWhileStmt(condition, body, Previous());
+            return new DoWhileStmt(condition, body, keyword);
         }
 
         private Stmt ForStatement()
         {
+            var keyword = Previous(); // a statement stands on its keyword's line (breakpoints, errors)
             Consume(TokenType.LeftParen, "Expected '(' after 'for'.");
             int parenDepth = 1;
             int scanIdx = _current;
@@ -917,7 +921,7 @@ namespace codelanguage
                     var col2 = Expression();
                     Consume(TokenType.RightParen, "Expected ')' after collection.");
                     var body2 = ParseBody();
-                    return new ForInKeyValueStmt(keyName, valueName, keyPath, valuePath, col2, body2, Previous());
+                    return new ForInKeyValueStmt(keyName, valueName, keyPath, valuePath, col2, body2, keyword);
                 }
                 string? iterPath = null;
                 Token varName;
@@ -954,7 +958,7 @@ namespace codelanguage
                 var col = Expression();
                 Consume(TokenType.RightParen, "Expected ')' after collection.");
                 var body = ParseBody();
-                return new ForInStmt(varName, iterPath, col, body, Previous());
+                return new ForInStmt(varName, iterPath, col, body, keyword);
             }
             if (isForTo)
             {
@@ -1018,7 +1022,7 @@ namespace codelanguage
                     ? (Expr)new CompoundAssignExpr(varExpr, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), step2)
                     : new PostfixExpr(varExpr, new Token(TokenType.PlusPlus, "++", varName.Line, varName.Column));
                 var body2 = ParseBody();
-                return new ForStmt(init, condition2, increment2, body2, Previous());
+                return new ForStmt(init, condition2, increment2, body2, keyword);
             }
             Stmt init2 = null;
             if (!Check(TokenType.Semicolon))
@@ -1034,7 +1038,7 @@ namespace codelanguage
                 increment = Expression();
             Consume(TokenType.RightParen, "Expected ')' after for clauses.");
             var cBody = ParseBody();
-            return new ForStmt(init2, condition, increment, cBody, Previous());
+            return new ForStmt(init2, condition, increment, cBody, keyword);
         }
 
         private Stmt ReturnStatement()
@@ -1082,6 +1086,7 @@ namespace codelanguage
 
         private Stmt TryStatement()
         {
+            var keyword = Previous(); // a statement stands on its keyword's line (breakpoints, errors)
             var tryBody = StatementBlock();
             string catchVar = null;
             string catchPath = null;
@@ -1112,7 +1117,7 @@ namespace codelanguage
                 }
                 catchBody = StatementBlock();
             }
-            return new TryStmt(tryBody, catchVar, catchPath, catchBody, Previous());
+            return new TryStmt(tryBody, catchVar, catchPath, catchBody, keyword);
         }
 
         private Stmt ThrowStatement()
@@ -1164,6 +1169,7 @@ namespace codelanguage
 
         private Stmt SwitchStatement()
         {
+            var keyword = Previous(); // a statement stands on its keyword's line (breakpoints, errors)
             Consume(TokenType.LeftParen, "Expected '(' after 'switch'.");
             Expr subject = Expression();
             Consume(TokenType.RightParen, "Expected ')' after switch expression.");
@@ -1234,7 +1240,7 @@ namespace codelanguage
             }
 
             Consume(TokenType.RightBrace, "Expected the end of the switch body.");
-            return new SwitchStmt(subject, cases, defaultBody, Previous());
+            return new SwitchStmt(subject, cases, defaultBody, keyword);
         }
 
         private List<Stmt> Block()

@@ -135,7 +135,7 @@ public class EditorServicesTests
     public async Task DebuggerStopsTheRunAndStepsInTheSourceAndInTheBuiltWorld()
     {
         const string source = "proc/add(a, b)\n    var/sum = a + b\n    return sum\nproc/main()\n    var/x = add(1, 2)\n" +
-            "    var/y = add(x, 10)\n    world << \"[x] [y]\"\nmain()\n";
+            "    var/y = add(x, 10)\n    if(y)\n        world << \"[x] [y]\"\nmain()\n";
         var dir = Directory.CreateTempSubdirectory("craftdebug").FullName;
         var root = Path.Combine(dir, "main.dm");
         var interpreter = Fresh();
@@ -179,7 +179,7 @@ public class EditorServicesTests
                 Assert.Equal("add (main.dm:3), main (main.dm:5) | a=1 b=2 sum=3", await Stop());
                 debugger.StepOut();
                 Assert.Equal("main (main.dm:6) | x=3", await Stop());
-                debugger.StepOver(); // over the call into add
+                debugger.StepOver(); // over the call into add, to the if on its own line
                 Assert.Equal("main (main.dm:7) | x=3 y=13", await Stop());
                 debugger.Continue();
                 Assert.Contains("3 13", await run.WaitAsync(TimeSpan.FromSeconds(30)));
