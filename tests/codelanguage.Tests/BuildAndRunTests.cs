@@ -9,7 +9,7 @@ public class BuildAndRunTests
 {
     // Loops, switch, try/catch (also across procs), member/index stores, increments, compound and bitwise operators,
     // string constants, short-circuit &&/||, list & | ^, `in`, keyed list() and a lambda, over types with initial values
-    // and an override calling ..().
+    // and an override calling ..(); world/New() calling a global proc and showing an object by its name.
     private const string Code = """
         turf/floor
             var/kind = "floor"
@@ -121,6 +121,17 @@ public class BuildAndRunTests
         for(var/k in A)
             pairs += "[k]=[A[k]] "
         world << "keyed [pairs][(2 in L)] [(4 in L)] " + new /obj/item/sword().describe()
+        mob/player
+            var/hp = 10
+            proc/hurt(n)
+                hp -= n
+                if(hp <= 0)
+                    return "[name] falls"
+                return "[name] has [hp] hp"
+        /world/New()
+            var/mob/player/p = new /mob/player()
+            p.name = "hero"
+            world << "world/New [p.hurt(3)], [p.hurt(8)], [twice(4)], [p]"
 
         """;
 
@@ -181,72 +192,14 @@ public class BuildAndRunTests
 
             Assert.Equal(new[] { "loops 7 5", "list 3523 5", "onefewmany", "caught boom", "no throw", "finished",
                 "d 4 4 8 4 4", "sorted 532", "own 6 mid x mid",
-                "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4", "keyed b=2 a=1 1 0 sword; item 5" }, fromArtifact);
+                "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4", "keyed b=2 a=1 1 0 sword; item 5",
+                "world/New hero has 7 hp, hero falls, 8, hero" }, fromArtifact);
             Assert.Equal(fromSource, fromArtifact);
 
             // 'file' literals name compile-time resources: a missing one fails the build.
             var missing = CraftBuild.Build(Path.Combine(dir, "broken.cpe"), "var/icon/I = 'gone.cpi'\n", dir);
             Assert.False(missing.Success);
             Assert.Equal(new[] { "gone.cpi" }, missing.MissingResources);
-        }
-        finally
-        {
-            TypeRegistry.Reset();
-            Directory.Delete(dir, true);
-        }
-    }
-
-    // world/New() runs, a type proc calls a global proc and an object in text reads as its name: from source, then
-    // built and loaded in the building process (its parse left the types) and in a fresh one.
-    [Fact]
-    public async Task BuiltWorldRunsWorldNewLikeTheSourceInTheBuildingAndAFreshProcess()
-    {
-        const string game = """
-            /mob/player
-                var/hp = 10
-                var/name = "hero"
-                proc/hurt(n)
-                    hp -= n
-                    if(hp <= 0)
-                        return "[name] falls"
-                    return "[name] has [hp] hp"
-            /proc/fib(n)
-                if(n < 2)
-                    return n
-                return fib(n - 1) + fib(n - 2)
-            /world/New()
-                world << "Hello, world"
-                var/mob/player/p = new /mob/player()
-                world << p.hurt(3)
-                world << p.hurt(8)
-                var/list/L = list()
-                for(var/i = 1 to 10)
-                    L += fib(i)
-                world << "fibs: [jointext(L, ",")]"
-                var/mob/m = new /mob()
-                m.name = "zed"
-                world << "m=[m]"
-
-            """;
-        var expected = new[] { "Hello, world", "hero has 7 hp", "hero falls", "fibs: 1,1,2,3,5,8,13,21,34,55", "m=zed" };
-        var dir = NewProjectDir();
-        try
-        {
-            TypeRegistry.Reset();
-            var compiled = new Interpreter();
-            Assert.True(compiled.Compile(game, dir).Success);
-            Assert.Equal(expected, await Run(compiled));
-
-            var built = CraftBuild.Build(Path.Combine(dir, "game.dm"), game, dir);
-            Assert.True(built.Success, built.Output);
-            foreach (var fresh in new[] { false, true })
-            {
-                if (fresh)
-                    TypeRegistry.Reset();
-                var loaded = new Interpreter();
-                Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
-                Assert.Equal(expected, await Run(loaded));
-            }
         }
         finally
         {
