@@ -40,6 +40,9 @@ public sealed class WorldHost : IAsyncDisposable
 
     public event Action<string>? Logged;
 
+    /// <summary>The hub's answer to the hosted world's listing calls (also logged).</summary>
+    public event Action<string>? HubStatusChanged;
+
     /// <summary>
     /// Reads a world from disk without hosting it: replaces any loaded world,
     /// executes its <c>World.New()</c>, and starts the ticked scheduler.
@@ -61,6 +64,7 @@ public sealed class WorldHost : IAsyncDisposable
 
         Scheduler?.Stop();
         Scheduler = null;
+        IsWorldLoaded = false; // the old world is gone; a failed load leaves none
 
         string fullPath = Path.GetFullPath(path);
         TypeRegistry.Reset(); // the new world starts from the standard types, as in a new process
@@ -195,7 +199,7 @@ public sealed class WorldHost : IAsyncDisposable
             server.PublicAddress = options.PublicAddress;
         }
 
-        server.HubStatusChanged += message => Logged?.Invoke(message);
+        server.HubStatusChanged += message => { Logged?.Invoke(message); HubStatusChanged?.Invoke(message); };
 
         try
         {

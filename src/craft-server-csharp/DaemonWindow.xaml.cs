@@ -19,9 +19,10 @@ public partial class DaemonWindow : Window
     {
         InitializeComponent();
         _host.Logged += Log;
+        _host.HubStatusChanged += ShowHubStatus;
         _statusTimer.Interval = TimeSpan.FromSeconds(5);
         _statusTimer.Tick += (_, _) => RefreshPlayers();
-        Closed += (_, _) => { _host.Logged -= Log; _host.DisposeAsync().AsTask().GetAwaiter().GetResult(); };
+        Closed += (_, _) => { _host.Logged -= Log; _host.HubStatusChanged -= ShowHubStatus; _host.DisposeAsync().AsTask().GetAwaiter().GetResult(); };
     }
 
     public void QueueWorld(string path) => Loaded += async (_, _) =>
@@ -37,6 +38,7 @@ public partial class DaemonWindow : Window
         PlayerCountLabel.Text = names.Length == 1 ? "1 player" : $"{names.Length} players";
         OnlinePlayersLabel.Text = names.Length == 0 ? "No authenticated players" : string.Join(", ", names);
     }
+    void ShowHubStatus(string message) => Dispatcher.Invoke(() => HubStatusLabel.Text = message);
     void Log(string message) { if (!string.IsNullOrWhiteSpace(message)) Dispatcher.Invoke(() => { LogBox.AppendText($"[{DateTime.Now:HH:mm:ss}] {message}\n"); LogBox.ScrollToEnd(); }); }
     WorldHostOptions ReadOptions() => new()
     {
@@ -59,6 +61,7 @@ public partial class DaemonWindow : Window
         {
             if (!_host.IsWorldLoaded) await OpenWorldAsync(_worldPath);
             Log($"Starting world host on port {port}...");
+            HubStatusLabel.Text = options.PublishToHub ? "Hub: registering..." : "Hub: not publishing.";
             await _host.StartAsync(port, options);
             if (_host.Server?.ServerCertificate is { } certificate)
             {
@@ -68,12 +71,12 @@ public partial class DaemonWindow : Window
             }
             StatusLabel.Text = "Running"; StatusLabel.Foreground = System.Windows.Media.Brushes.Green;
             StartButton.IsEnabled = false; StopButton.IsEnabled = true; PortBox.IsEnabled = false; SetHubInputsEnabled(false);
-            HubStatusLabel.Text = options.PublishToHub ? "Hub: registering..." : "Hub: not publishing.";
             _statusTimer.Start();
         }
         catch (Exception ex)
         {
             Log("Failed to start: " + ex.Message);
+            ShowStopped();
         }
     }
 
@@ -82,6 +85,11 @@ public partial class DaemonWindow : Window
         _statusTimer.Stop();
         try { await _host.StopHostingAsync(); }
         catch (Exception ex) { Log("Stop error: " + ex.Message); }
+        ShowStopped();
+    }
+
+    void ShowStopped()
+    {
         StatusLabel.Text = "Stopped"; StatusLabel.Foreground = System.Windows.Media.Brushes.Red;
         StartButton.IsEnabled = true; StopButton.IsEnabled = false; PortBox.IsEnabled = true; SetHubInputsEnabled(true);
         PlayerCountLabel.Text = "0 players"; OnlinePlayersLabel.Text = "No authenticated players"; HubStatusLabel.Text = "Hub: not publishing.";
@@ -90,14 +98,21 @@ public partial class DaemonWindow : Window
     async void OpenWorldButton_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog { Title = "Open Craft++ World", Filter = "Craft++ World (*.cpp;*.dm;*.dme;*.cpe;*.craft;*.cp)|*.cpp;*.dm;*.dme;*.cpe;*.craft;*.cp|All Files (*.*)|*.*" };
-        if (dialog.ShowDialog() == true) await OpenWorldAsync(dialog.FileName);
+        if (dialog.ShowDialog() != true) return;
+        try { await OpenWorldAsync(dialog.FileName); }
+        catch (Exception ex) { Log("Failed to open world: " + ex.Message); }
     }
 
+    // Loading stops hosting and, when it fails, leaves no world loaded: the window shows what the host now is.
     async Task OpenWorldAsync(string path)
     {
         _worldPath = path;
-        WorldPathBox.Text = Path.GetFileName(path);
-        Log(await _host.LoadAsync(path));
+        try { Log(await _host.LoadAsync(path)); }
+        finally
+        {
+            WorldPathBox.Text = _host.IsWorldLoaded ? Path.GetFileName(_host.WorldPath) : "";
+            if (_host.Server == null) { _statusTimer.Stop(); ShowStopped(); }
+        }
     }
 
     void SetHubInputsEnabled(bool enabled)

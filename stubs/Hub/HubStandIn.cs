@@ -4,6 +4,10 @@
 // Accounts and sessions: CRAFTPLUSPLUS_HUB_DATA via CraftPlusPlusPaths; listings: hub-entries.json in the same folder.
 //
 //   GET  api/games              -> HubEntry[] (ListVisible)
+//   POST api/games              form sessionToken, title, description -> HubEntry (Create: a new, hidden listing)
+//   POST api/games/update       form sessionToken, hubPath, title, description, documentationUrl, downloadUrl, version,
+//                               hidden, serverAddress, serverPort, hubPassword, status, tags -> HubEntry (Update)
+//                               (games: 401 without a signed-in session, 400 { error } when refused)
 //   POST api/session            form username, password -> { userId, username, sessionToken }; 401 { error }
 //   POST api/session/validate   form sessionToken -> { userId, username }; 401
 //   GET  api/chat?since=N       -> HubChatMessage[] with Id > N
@@ -131,6 +135,16 @@ public sealed class HubStandIn : IDisposable
                 if (user == null) return (401, null);
                 Social.Touch(user.Username);
                 return (200, new { users = Social.OnlineUsers() });
+            case "POST /api/games":
+                if (user == null) return (401, null);
+                return Answer(Entries.Create(form["sessionToken"], form["title"] ?? "", form["description"] ?? ""));
+            case "POST /api/games/update":
+                if (user == null) return (401, null);
+                bool.TryParse(form["hidden"], out var hidden);
+                int.TryParse(form["serverPort"], out var serverPort);
+                return Answer(Entries.Update(form["sessionToken"], form["hubPath"] ?? "", form["title"] ?? "",
+                    form["description"] ?? "", form["documentationUrl"] ?? "", form["downloadUrl"] ?? "", form["version"] ?? "",
+                    hidden, form["serverAddress"] ?? "", serverPort, form["hubPassword"] ?? "", form["status"] ?? "", form["tags"] ?? ""));
         }
         if (!route.StartsWith("POST /api/worlds")) return (404, null);
         var w = JsonSerializer.Deserialize<WorldListing>(text, Json)!;
@@ -143,9 +157,11 @@ public sealed class HubStandIn : IDisposable
             "POST /api/worlds/offline" => Entries.MarkOffline(w.HubPath, w.HubPassword),
             _ => null
         };
-        if (result == null) return (404, null);
-        return result.Success ? (200, result.Entry) : (400, new { error = result.Error });
+        return result == null ? (404, null) : Answer(result);
     }
+
+    private static (int, object?) Answer(HubOperationResult result) =>
+        result.Success ? (200, result.Entry) : (400, new { error = result.Error });
 
     private sealed record WorldListing(string HubPath = "", string HubPassword = "", string ServerAddress = "",
         int ServerPort = 0, string Title = "", string Status = "", int PlayerCount = 0, List<string>? OnlinePlayers = null,

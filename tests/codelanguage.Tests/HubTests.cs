@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using Xunit;
 
@@ -45,6 +46,53 @@ public class HubTests
         finally
         {
             System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", saved);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    // A listing made through the hub's own calls (create, then set its hub password and show it); a world hosted by
+    // WorldHost with that hub path and password, as the Daemon hosts it, registers and the Pager's list shows it live.
+    [Fact]
+    public async Task ListingMadeOnTheHubShowsTheHostedWorldLive()
+    {
+        TypeRegistry.Reset();
+        var dir = Directory.CreateTempSubdirectory("crafthub").FullName;
+        var saved = (Hub: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA"),
+            Cert: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE"));
+        System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", dir);
+        System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", Path.Combine(dir, "game.pfx"));
+        try
+        {
+            using var hub = new HubStandIn("http://127.0.0.1:0", dir);
+            Assert.True(hub.Accounts.Register("tester", "secret1").Success);
+            var client = new HubClient();
+            var token = (await client.SignInAsync(hub.Url, "tester", "secret1")).SessionToken;
+            using var http = new HttpClient { BaseAddress = new Uri(hub.Url) };
+            Task<HttpResponseMessage> Post(string path, params (string Key, string Value)[] form) =>
+                http.PostAsync(path, new FormUrlEncodedContent(form.ToDictionary(field => field.Key, field => field.Value)));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Post("api/games", ("sessionToken", "bogus"), ("title", "Live World"))).StatusCode);
+            var made = await (await Post("api/games", ("sessionToken", token), ("title", "Live World"))).Content.ReadFromJsonAsync<HubEntry>();
+            Assert.Equal(("tester.liveworld", true), (made!.HubPath, made.Hidden));
+            Assert.True((await Post("api/games/update", ("sessionToken", token), ("hubPath", made.HubPath), ("title", "Live World"),
+                ("hubPassword", "hubpass"), ("hidden", "false"))).IsSuccessStatusCode);
+
+            File.WriteAllText(Path.Combine(dir, "game.dm"), "world\n    name = \"Live World\"\n");
+            await using var host = new WorldHost();
+            var answer = new TaskCompletionSource<string>();
+            host.HubStatusChanged += message => answer.TrySetResult(message);
+            await host.LoadAsync(Path.Combine(dir, "game.dm"));
+            await host.StartAsync(0, new WorldHostOptions
+            {
+                BindAddress = IPAddress.Loopback, PublishToHub = true, HubUrl = hub.Url, HubPath = made.HubPath, HubPassword = "hubpass"
+            });
+            Assert.Equal($"Hub: listed at {hub.Url}.", await answer.Task.WaitAsync(TimeSpan.FromSeconds(15)));
+            var game = Assert.Single(await client.ListGamesAsync(hub.Url));
+            Assert.Equal(("Live World", host.Server!.Port, true), (game.Title, game.ServerPort, game.IsLive));
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", saved.Hub);
+            System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", saved.Cert);
             Directory.Delete(dir, true);
         }
     }

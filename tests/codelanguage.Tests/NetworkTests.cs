@@ -150,6 +150,20 @@ public class NetworkTests
         }
     });
 
+    // Opening a world that does not compile while hosting another: hosting has stopped, no world is left loaded, and
+    // Start refuses rather than host the old world without its scheduler and types.
+    [Fact]
+    public Task FailedLoadLeavesNoWorldLoadedAndStartRefuses() => WithHostedWorld(async (host, _) =>
+    {
+        var broken = Path.Combine(Path.GetDirectoryName(host.WorldPath)!, "broken.dm");
+        File.WriteAllText(broken, "mob/proc/F(\n");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.LoadAsync(broken));
+        Assert.False(host.IsWorldLoaded);
+        Assert.Null(host.Server);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => host.StartAsync(0, new WorldHostOptions { BindAddress = IPAddress.Loopback }));
+        Assert.Equal("Open a world before starting the host.", refused.Message);
+    });
+
     [Fact]
     public Task PlayerStepsThroughMoveClicksAtomsAndSeesRefusedCalls() => WithHostedWorld(async (host, _) =>
     {
