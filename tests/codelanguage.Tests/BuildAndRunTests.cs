@@ -208,6 +208,64 @@ public class BuildAndRunTests
         }
     }
 
+    // Objects are true (only null, 0 and "" are false); a proc hands back its `.` when it ends or returns bare (also a
+    // method and its override); list `-` and `-=` take an item (an object by identity) or a list's items, `-=` a key's entry.
+    [Fact]
+    public async Task TruthDotResultAndListRemovalMatchFromSourceAndBuilt()
+    {
+        const string code = """
+            /obj/item
+            /proc/g()
+                . = 5
+            /proc/bare()
+                . = 4
+                for(var/i in list(1, 2))
+                    if(i == 2)
+                        return
+            /datum/d/proc/m()
+                . = 6
+            /datum/d/e/m()
+                . = 7
+            /world/New()
+                var/obj/item/A = new /obj/item
+                var/datum/d/x = new /datum/d
+                var/datum/d/e/y = new /datum/d/e
+                if(A)
+                    world << "if [!A] [A ? 1 : 2] [x && y ? 1 : 0] [(null || 0 || "") ? 1 : 0] [(/obj/item && list()) ? 1 : 0]"
+                world << "dot [g()] [bare()] [x.m()] [y.m()]"
+                var/list/L = list(3, 1, 2)
+                var/list/M = L - 3
+                L -= 1
+                L["k"] = 9
+                var/list/K = list("x" = 1, "y" = 2)
+                K -= "x"
+                world << "[jointext(L, ",")] [L.Find(2)] [jointext(M, ",")] [length(list(x, y, 3) - y - list(3))] [length(K)] [K["y"]]"
+
+            """;
+        var dir = NewProjectDir();
+        try
+        {
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
+            Assert.True(built.Success, built.Output);
+            TypeRegistry.Reset();
+            var loaded = new Interpreter();
+            Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
+            var fromArtifact = await Run(loaded);
+
+            TypeRegistry.Reset();
+            var compiled = new Interpreter();
+            Assert.True(compiled.Compile(code, dir, null, "demo.cc").Success);
+            var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7", "3,2,k 2 1,2 1 1 2" };
+            Assert.Equal(expected, await Run(compiled));
+            Assert.Equal(expected, fromArtifact);
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Fact]
     public async Task NewProjectSourceLogsInItsPlayerWithIconInTheBuiltWorld()
     {

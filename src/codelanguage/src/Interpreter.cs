@@ -1248,7 +1248,7 @@ namespace codelanguage
                 TokenType.GreaterGreater => HandleShiftRight(left, right),
                 TokenType.Plus => Add(left, right),
                 TokenType.Minus => left.Type == "list"
-                    ? RemoveList(CloneListForOperator(left), right)
+                    ? SubtractFromList(left, right, true)
                     : CraftValue.FromNumber(left.ToNumber() - right.ToNumber()),
                 TokenType.Star => CraftValue.FromNumber(left.ToNumber() * right.ToNumber()),
                 TokenType.StarStar => CraftValue.FromNumber(Math.Pow(left.ToNumber(), right.ToNumber())),
@@ -1473,7 +1473,7 @@ namespace codelanguage
                     ? value.Type == "list" ? AddList(oldValue, value) : AddItemToList(oldValue, value)
                     : Add(oldValue, value),
                 TokenType.MinusEqual => oldValue.Type == "list"
-                    ? value.Type == "list" ? RemoveList(oldValue, value) : RemoveItemFromList(oldValue, value)
+                    ? SubtractFromList(oldValue, value, false)
                     : CraftValue.FromNumber(oldValue.ToNumber() - value.ToNumber()),
                 TokenType.StarEqual => CraftValue.FromNumber(oldValue.ToNumber() * value.ToNumber()),
                 TokenType.StarStarEqual => CraftValue.FromNumber(Math.Pow(oldValue.ToNumber(), value.ToNumber())),
@@ -2559,7 +2559,15 @@ namespace codelanguage
         private CraftValue RemoveItemFromList(CraftValue list, CraftValue item)
         {
             list.ListItems.RemoveAll(x => IsEqual(x, item));
+            list.ListAssociative.Remove(item.ToString());
             return list;
+        }
+
+        // `-` takes from a copy of the list, `-=` from the list itself: another list's items and keys, or one item and its key.
+        internal CraftValue SubtractFromList(CraftValue list, CraftValue value, bool copy)
+        {
+            var target = copy ? CloneListForOperator(list) : list;
+            return value.Type == "list" ? RemoveList(target, value) : RemoveItemFromList(target, value);
         }
 
         private CraftValue Add(CraftValue a, CraftValue b)
@@ -3226,7 +3234,8 @@ namespace codelanguage
 
         public Task<ExecResult> VisitReturnStmt(ReturnStmt stmt)
         {
-            return Task.FromResult(ExecResult.Return(stmt.Value != null ? ToCraftValue(Evaluate(stmt.Value)) : CraftValue.Null()));
+            // A bare return hands back the proc's `.`.
+            return Task.FromResult(ExecResult.Return(stmt.Value != null ? ToCraftValue(Evaluate(stmt.Value)) : _currentEnv.Has(".") ? _currentEnv.Get(".") : CraftValue.Null()));
         }
 
         public Task<ExecResult> VisitBreakStmt(BreakStmt stmt)

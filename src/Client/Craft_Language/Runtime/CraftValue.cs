@@ -788,7 +788,8 @@ namespace codelanguage
             if (Type == "list") return true;
             return RawValue switch
             {
-                null => false,
+                // An object (datum, atom, client) keeps its state in Vars: only null, 0 and "" are false.
+                null => Type is not ("null" or "num" or "text" or "bool"),
                 bool b => b,
                 double d => d != 0,
                 string s => s.Length > 0,

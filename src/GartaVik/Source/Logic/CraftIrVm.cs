@@ -454,7 +454,7 @@ public sealed class CraftIrVm {
         // Execute the proc body
         int stackDepth = _stack.Count;
         ExecuteBody(proc, locals);
-        CompleteCall(stackDepth);
+        CompleteCall(stackDepth, locals);
     }
 
     private string[] ParameterNames(CraftIrProc proc) =>
@@ -481,8 +481,9 @@ public sealed class CraftIrVm {
         return ToCraftValue(_stack.Pop());
     }
 
-    private void CompleteCall(int stackDepth) {
-        var result = _stack.Count > stackDepth ? _stack.Pop() : _null;
+    // A proc that ends without returning a value hands back its `.`.
+    private void CompleteCall(int stackDepth, Dictionary<string, object>? locals = null) {
+        var result = _stack.Count > stackDepth ? _stack.Pop() : locals?.GetValueOrDefault(".") ?? _null;
         while (_stack.Count > stackDepth) {
             _stack.Pop();
         }
@@ -910,7 +911,7 @@ public sealed class CraftIrVm {
                         }
                         var ownerType = !string.IsNullOrEmpty(method.OwnerType) ? method.OwnerType + "/" + methodName : obj.Type + "/" + methodName;
                         var methodLocals = new Dictionary<string, object>(StringComparer.Ordinal);
-                        methodLocals["."] = _null;  // "." is always null for object method calls
+                        methodLocals["."] = _null;  // "." starts null; a method that ends without return hands it back
                         methodLocals["src"] = obj;
                         methodLocals["usr"] = _globals.TryGetValue("usr", out var usr) ? usr : _null;
                         methodLocals["__method_name"] = methodName;
@@ -939,7 +940,7 @@ public sealed class CraftIrVm {
                             ExecuteBody(methodProc, methodLocals);
                             _callStack.Pop();
                             pc = returnPc;
-                            CompleteCall(methodStackDepth);
+                            CompleteCall(methodStackDepth, methodLocals);
                         } else {
                             _stack.Push(_null);
                         }
@@ -1426,6 +1427,11 @@ public sealed class CraftIrVm {
             // Intersection, union and symmetric difference, by the Interpreter's rule.
             var lists = BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter();
             return op == "&" ? lists.IntersectLists(leftList, rightList) : op == "|" ? lists.UnionLists(leftList, rightList) : lists.SymmetricDifferenceLists(leftList, rightList);
+        }
+
+        if (op is "-" or "-=" && left is CraftValue { Type: "list" } minuend) {
+            // Removal from a list, by the Interpreter's rule.
+            return (BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter()).SubtractFromList(minuend, ToCraftValue(right), op == "-");
         }
 
         if (op is "+=" or "-=" or "*=" or "/=" or "%=" or "%%=") {
