@@ -209,7 +209,7 @@ public class BuildAndRunTests
     }
 
     // Objects are true (only null, 0 and "" are false); a proc hands back its `.` when it ends or returns bare (also a
-    // method and its override); list `-` and `-=` take an item (an object by identity) or a list's items, `-=` a key's entry.
+    // method and its override); objects equal only themselves; list `-` and `-=` take an item (an object by identity) or a list's items, `-=` a key's entry.
     [Fact]
     public async Task TruthDotResultAndListRemovalMatchFromSourceAndBuilt()
     {
@@ -232,7 +232,7 @@ public class BuildAndRunTests
                 var/datum/d/e/y = new /datum/d/e
                 if(A)
                     world << "if [!A] [A ? 1 : 2] [x && y ? 1 : 0] [(null || 0 || "") ? 1 : 0] [(/obj/item && list()) ? 1 : 0]"
-                world << "dot [g()] [bare()] [x.m()] [y.m()]"
+                world << "dot [g()] [bare()] [x.m()] [y.m()] [x == y] [x == x] [A == null]"
                 var/list/L = list(3, 1, 2)
                 var/list/M = L - 3
                 L -= 1
@@ -255,7 +255,7 @@ public class BuildAndRunTests
             TypeRegistry.Reset();
             var compiled = new Interpreter();
             Assert.True(compiled.Compile(code, dir, null, "demo.cc").Success);
-            var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7", "3,2,k 2 1,2 1 1 2" };
+            var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 2" };
             Assert.Equal(expected, await Run(compiled));
             Assert.Equal(expected, fromArtifact);
         }

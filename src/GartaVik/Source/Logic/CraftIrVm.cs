@@ -1597,6 +1597,8 @@ public sealed class CraftIrVm {
         if (a == null && b == null) return true;
         if (a == null || b == null) return false;
         if (a is double da && b is double db) return da == db;
+        // Objects are equal only to themselves, as in the interpreter.
+        if (a is CraftValue { Type: ['/', ..] } || b is CraftValue { Type: ['/', ..] }) return ReferenceEquals(a, b);
         return a.ToString() == b.ToString();
     }
 
