@@ -526,7 +526,7 @@ namespace codelanguage
                 Filter = "Icon Files (*.cpi;*.cicon;*.png;*.bmp)|*.cpi;*.cicon;*.png;*.bmp|All Files (*.*)|*.*"
             };
             if (openFileDialog.ShowDialog() == true)
-                OpenProjectFile(openFileDialog.FileName);
+                new IconEditorWindow(openFileDialog.FileName) { Owner = this }.Show(); // a .png/.bmp too, not as text in a tab
         }
 
         private void LaunchMapEditor_Click(object sender, RoutedEventArgs e)

@@ -699,6 +699,7 @@ namespace codelanguage
                 }
                 IconEditor.State.FrameCount--;
                 IconEditor.SelectedFrame = Math.Min(frame, IconEditor.State.FrameCount - 1);
+                IconEditor.ReloadFrame(); // the same number now holds the next frame
                 IconEditor.IconFile.MarkModified();
                 PopulateIconFramePanel();
                 IconStatusText.Text = "Frame deleted";

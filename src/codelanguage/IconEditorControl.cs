@@ -186,6 +186,14 @@ public class IconEditorControl : Control
             control.RenderIconEditor();
         }
     }
+
+    // Reloads the selected frame into the canvas when its number stays but its slot now holds other pixels (Delete Frame).
+    public void ReloadFrame()
+    {
+        UpdateEditBitmap();
+        RenderIconEditor();
+    }
+
     public static readonly DependencyProperty IsPlayingProperty =
         DependencyProperty.Register(
             nameof(IsPlaying),
@@ -845,6 +853,7 @@ public class IconEditorControl : Control
         IconFile?.MarkModified();
         UpdateEditBitmap();
         RenderIconEditor();
+        FrameThumbnailsChanged?.Invoke(this, EventArgs.Empty);
         EditMade?.Invoke(this, EventArgs.Empty);
         return entry with { Data = current };
     }

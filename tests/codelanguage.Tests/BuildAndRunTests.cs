@@ -283,7 +283,7 @@ public class BuildAndRunTests
             var path = Path.Combine(dir, "map.cpm");
             var map = new CraftMapFile(path) { MaxX = 3, MaxY = 1, MaxZ = 1 };
             map.Tiles[(1, 1, 1)] = "/turf/space,/obj/rock";
-            map.Tiles[(3, 1, 1)] = "0"; // what the map editor's erase stores; (2,1,1) is never painted
+            map.Tiles[(3, 1, 1)] = "0"; // "0" is the empty value of tile strings; (2,1,1) is never painted
             Assert.True(map.Save());
             Assert.DoesNotContain("(0)", File.ReadAllText(path));
             var reloaded = new CraftMapFile(path);

@@ -3,7 +3,7 @@ using Xunit;
 namespace codelanguage.Tests;
 
 // IDE services: skin documents (DmfInterfaceDocument, DmSkinSystem), .dme projects, the language reference data,
-// completion analysis (DmLiveAnalyzer) and the debugger service.
+// completion analysis (DmLiveAnalyzer), the debugger service and the map editor's tile strings with CraftMapFile.
 public class EditorServicesTests
 {
     private static async Task<string[]> Run(Interpreter interpreter, string source)
@@ -62,6 +62,57 @@ public class EditorServicesTests
             Assert.Equal("Say \"hi\";now|480x360|My Game", $"{skin.Winget("say", "text")}|{skin.Winget("view", "size")}|{skin.Winget("main", "title")}");
         }
         finally { skin.Reset(); }
+    }
+
+    private static CraftMapFile SaveAndReload(CraftMapFile map)
+    {
+        Assert.True(map.Save());
+        var reloaded = new CraftMapFile(map.Path);
+        Assert.True(reloaded.Load());
+        return reloaded;
+    }
+
+    [Fact]
+    public void MapEditorTopRowIsTheFilesFirstRowAndAnErasedCellStaysEmpty()
+    {
+        var dir = Directory.CreateTempSubdirectory("craftmap").FullName;
+        try
+        {
+            // What the editor's strokes leave in the tiles: the top row on screen is y = MaxY; Erase leaves no value.
+            var map = new CraftMapFile(Path.Combine(dir, "map.cpm")) { MaxX = 2, MaxY = 2, MaxZ = 1 };
+            string Paint(string tile, string type) => MapEditorControl.ComposeTileWithAtom(tile, MapEditorControl.BuildPaintAtomDefinition(type, 2));
+            map.Tiles[(1, 2, 1)] = map.Tiles[(2, 2, 1)] = Paint("0", "/turf/wall");
+            map.Tiles[(1, 1, 1)] = Paint(Paint("0", "/turf/floor"), "/obj/rock");
+            map.Tiles[(2, 1, 1)] = Paint("0", "/turf/floor");
+            map.Tiles.Remove((2, 1, 1));
+            var reloaded = SaveAndReload(map);
+            string Key(string tile) => reloaded.TileDefinitions.Single(d => d.Value == tile).Key;
+            var rows = File.ReadAllLines(map.Path).SkipWhile(l => !l.StartsWith("(1,1,1)")).Skip(1).Take(2);
+            Assert.Equal(new[] { Key("/turf/wall") + Key("/turf/wall"), Key("/turf/floor,/obj/rock") + Key("/turf/space") }, rows);
+            Assert.Equal("/turf/wall", reloaded.Tiles[(1, 2, 1)]);
+            // The Select tool picks the erased cell's first atom: a type, never a "0" atom in the next stroke.
+            var picked = MapEditorControl.SplitAtoms(reloaded.Tiles[(2, 1, 1)]).First();
+            Assert.Equal("/turf/space,/obj/rock", Paint(reloaded.Tiles[(1, 1, 1)], picked));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void MapEditorInlineValueWithNewlineAndTabRoundTripsThroughSaveAndRead()
+    {
+        var dir = Directory.CreateTempSubdirectory("craftmap").FullName;
+        try
+        {
+            // An atom read from a map, picked with the Select tool and painted again with a direction.
+            const string read = """/obj/sign{desc="line1\nline2\t\"end\"\\"}""";
+            Assert.Equal("line1\nline2\t\"end\"\\", MapEditorControl.ParseAtomDef(read).vars["desc"]);
+            var map = new CraftMapFile(Path.Combine(dir, "map.cpm")) { MaxX = 1, MaxY = 1, MaxZ = 1 };
+            map.Tiles[(1, 1, 1)] = MapEditorControl.ComposeTileWithAtom("/turf/floor", MapEditorControl.BuildPaintAtomDefinition(read, 4));
+            var atoms = MapEditorControl.ParseTileAtoms(SaveAndReload(map).Tiles[(1, 1, 1)]);
+            Assert.Equal(new[] { "/turf/floor", "/obj/sign" }, atoms.Select(a => a.typePath));
+            Assert.Equal(new[] { "desc=line1\nline2\t\"end\"\\", "dir=4" }, atoms[1].vars.OrderBy(v => v.Key).Select(v => $"{v.Key}={v.Value}"));
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     [Fact]

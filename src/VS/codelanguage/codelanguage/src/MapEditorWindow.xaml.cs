@@ -20,6 +20,7 @@ namespace codelanguage
         private string? _filePath;
         private bool _hasUnsavedChanges;
         private string _selectedTileType = "/turf";
+        private Action? _applyInspectorEdit;
 
         public MapEditorWindow(string filePath, string? projectPath)
         {
@@ -457,8 +458,10 @@ namespace codelanguage
                 Margin = new Thickness(0, 0, 0, 8)
             };
 
-            typeBox.LostFocus += (s, ev) =>
+            var map = _currentDmm;
+            void Apply()
             {
+                if (map != _currentDmm) return;
                 string oldVal = _currentDmm.Tiles.TryGetValue(key, out var currentVal) ? currentVal : "0";
                 if (!string.Equals(oldVal, typeBox.Text, StringComparison.Ordinal))
                 {
@@ -475,7 +478,9 @@ namespace codelanguage
                     MapEditor.RenderMap();
                     MapEditor.NotifyMapChanged();
                 }
-            };
+            }
+            typeBox.LostFocus += (s, ev) => Apply();
+            _applyInspectorEdit = () => { if (typeBox.IsFocused) Apply(); }; // Save runs while the box keeps focus
 
             var tileLabel = new TextBlock
             {
@@ -629,7 +634,7 @@ namespace codelanguage
 
             Point pos = e.GetPosition(MinimapCanvas);
             int x = Math.Clamp((int)(pos.X / w * map.MaxX) + 1, 1, map.MaxX);
-            int y = Math.Clamp((int)(pos.Y / h * map.MaxY) + 1, 1, map.MaxY);
+            int y = Math.Clamp(map.MaxY - (int)(pos.Y / h * map.MaxY), 1, map.MaxY); // the top row is y = MaxY
             int z = MapEditor.PlaneIndex + 1;
 
             MapEditor.SelectedTile = new MapTileViewModel { X = x, Y = y, Z = z };
@@ -637,7 +642,7 @@ namespace codelanguage
 
             double tileSize = MapEditor.TileSize * MapEditor.Zoom;
             MapScrollViewer?.ScrollToHorizontalOffset(Math.Max(0, (x - 0.5) * tileSize - MapScrollViewer.ViewportWidth / 2));
-            MapScrollViewer?.ScrollToVerticalOffset(Math.Max(0, (y - 0.5) * tileSize - MapScrollViewer.ViewportHeight / 2));
+            MapScrollViewer?.ScrollToVerticalOffset(Math.Max(0, (map.MaxY - y + 0.5) * tileSize - MapScrollViewer.ViewportHeight / 2));
             e.Handled = true;
         }
 
@@ -714,6 +719,7 @@ namespace codelanguage
         private void MapSave_Click(object sender, RoutedEventArgs e)
         {
             if (_currentDmm == null) return;
+            _applyInspectorEdit?.Invoke();
 
             if (string.IsNullOrEmpty(_filePath) || _filePath == "untitled.cpm")
             {
@@ -845,6 +851,11 @@ namespace codelanguage
         {
             if (MapAllPlanesChk != null && MapEditor != null)
             {
+                if (sender is MenuItem)
+                {
+                    MapAllPlanesChk.IsChecked = MapAllPlanesChk.IsChecked != true; // its Checked/Unchecked comes back here
+                    return;
+                }
                 MapEditor.ShowAllPlanes = MapAllPlanesChk.IsChecked ?? false;
                 MapEditor.RenderMap();
             }
@@ -1223,7 +1234,7 @@ namespace codelanguage
             {
                 double tileSize = MapEditor.TileSize * MapEditor.Zoom;
                 double targetX = (x - 0.5) * tileSize - MapScrollViewer.ViewportWidth / 2.0;
-                double targetY = (y - 0.5) * tileSize - MapScrollViewer.ViewportHeight / 2.0;
+                double targetY = (map.MaxY - y + 0.5) * tileSize - MapScrollViewer.ViewportHeight / 2.0;
                 MapScrollViewer.ScrollToHorizontalOffset(Math.Max(0, targetX));
                 MapScrollViewer.ScrollToVerticalOffset(Math.Max(0, targetY));
             }
