@@ -105,7 +105,7 @@ public partial class CraftSeekerWindow : Window
         _projectPath = System.IO.File.Exists(projectPath) ? System.IO.Path.GetDirectoryName(projectPath) : projectPath;
         if (!string.IsNullOrEmpty(projectPath)) _worldName = System.IO.Path.GetFileNameWithoutExtension(projectPath);
         SetResourcePath(rscPath);
-        ApplyRuntimeSkin();
+        ApplyRuntimeSkin(keepSkinState: true); // the run registered the skin before world/New() and Login() set it
         _isConnected = true;
         _player = FindPlayer();
         StatusText.Text = ToolbarStatus.Text = "Connected: " + _worldName;

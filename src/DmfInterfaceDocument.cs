@@ -342,9 +342,9 @@ public sealed class DmfInterfaceDocument
     static string FormatProperties(IEnumerable<KeyValuePair<string, string>> values) =>
         string.Join(";", values.Select(pair => FormatProperty(pair.Key, pair.Value)));
 
-    static string FormatProperty(string key, string value)
+    public static string FormatProperty(string key, string value)
     {
-        return value.Contains(';') || value.Contains('&') || value.Contains('"') || value.StartsWith(' ') || value.EndsWith(' ')
+        return value.IndexOfAny(new[] { ';', '&', '"', '\\', '\r', '\n' }) >= 0 || value.StartsWith(' ') || value.EndsWith(' ')
             ? key + "=\"" + Escape(value) + "\"" : key + "=" + value;
     }
 

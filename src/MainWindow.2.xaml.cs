@@ -33,6 +33,7 @@ namespace codelanguage
             _interpreter.InputCallback = PromptInput;
             DmCompletionHost.Attach(CodeEditor.TextArea);
             TypeHierarchy.TypeSelected += (_, node) => UpdatePropertyGrid(node);
+            TypeHierarchy.SearchChanged += (_, text) => TypeHierarchy.SearchFilter = text;
             CodeEditor.TextChanged += (_, _) =>
             {
                 DmCompletionHost.UpdateSource(CodeEditor.Text);

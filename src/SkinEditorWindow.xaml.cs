@@ -19,6 +19,7 @@ namespace codelanguage
         private ToolMode _currentTool;
         private SkinControlViewModel _selectedControl;
         private double _gridSize = 8;
+        private bool _snapToGrid = true;
         private Point _dragStartPoint;
         private bool _isDragging;
         private enum ToolMode { Select, Pan }
@@ -195,7 +196,7 @@ namespace codelanguage
                     foreach (var kvp in ctrl.Properties)
                     {
                         if (!string.IsNullOrEmpty(kvp.Value))
-                            parts.Add(kvp.Key + "=" + kvp.Value);
+                            parts.Add(DmfInterfaceDocument.FormatProperty(kvp.Key, kvp.Value));
                     }
                     sb.AppendLine($"{ctrl.Id} = {ctrl.Type}({string.Join(";", parts)})");
                 }
@@ -817,8 +818,8 @@ namespace codelanguage
 
             if (Math.Abs(dx) > 0 || Math.Abs(dy) > 0)
             {
-                var newX = SnapToGrid(_selectedControl.Bounds.X + dx);
-                var newY = SnapToGrid(_selectedControl.Bounds.Y + dy);
+                var newX = _snapToGrid ? SnapToGrid(_selectedControl.Bounds.X + dx) : _selectedControl.Bounds.X + dx;
+                var newY = _snapToGrid ? SnapToGrid(_selectedControl.Bounds.Y + dy) : _selectedControl.Bounds.Y + dy;
 
                 newX = Math.Max(0, newX);
                 newY = Math.Max(0, newY);
@@ -898,7 +899,11 @@ namespace codelanguage
             };
         }
 
-        private void ViewSnap_Click(object sender, RoutedEventArgs e) { }
+        private void ViewSnap_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is MenuItem mi)
+                _snapToGrid = mi.IsChecked;
+        }
 
         private void ViewZoomIn_Click(object sender, RoutedEventArgs e)
         {
@@ -1089,7 +1094,7 @@ namespace codelanguage
             foreach (var kvp in ctrl.Properties)
             {
                 if (!string.IsNullOrEmpty(kvp.Value))
-                    parts.Add(kvp.Key + "=" + kvp.Value);
+                    parts.Add(DmfInterfaceDocument.FormatProperty(kvp.Key, kvp.Value));
             }
             sb.Append($"{ctrl.Id} = {ctrl.Type}({string.Join(";", parts)})");
             try { Clipboard.SetText(sb.ToString()); } catch { }
@@ -1131,23 +1136,8 @@ namespace codelanguage
             return null;
         }
 
-        private static Dictionary<string, string> ParseParams(string paramString)
-        {
-            var props = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (string.IsNullOrEmpty(paramString)) return props;
-            foreach (var part in paramString.Split(new[] { ';', '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var kv = part.IndexOf('=');
-                if (kv > 0)
-                {
-                    var key = part.Substring(0, kv).Trim();
-                    var val = part.Substring(kv + 1).Trim();
-                    try { props[key] = Uri.UnescapeDataString(val); }
-                    catch { props[key] = val; }
-                }
-            }
-            return props;
-        }
+        // Values are written as the skin document writes them (quoted when they hold ';', '&', '"' ...) and read by its parser.
+        private static Dictionary<string, string> ParseParams(string paramString) => DmfInterfaceDocument.ParseProperties(paramString);
 
         private static void ApplyParams(SkinControlViewModel ctrl, Dictionary<string, string> props)
         {

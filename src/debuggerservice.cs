@@ -160,7 +160,7 @@ namespace codelanguage
                 }
             }
 
-            StateChanged?.Invoke(this, new DebuggerState { Breakpoints = new Dictionary<string, HashSet<int>>(_breakpoints) });
+            StateChanged?.Invoke(this, new DebuggerState { IsRunning = !_paused, IsAttached = _attached, CurrentFile = _currentFile, CurrentLine = _currentLine, Breakpoints = new Dictionary<string, HashSet<int>>(_breakpoints) });
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace codelanguage
         {
             _breakpoints.Clear();
             _disabledBreakpoints.Clear();
-            StateChanged?.Invoke(this, new DebuggerState { Breakpoints = new Dictionary<string, HashSet<int>>() });
+            StateChanged?.Invoke(this, new DebuggerState { IsRunning = !_paused, IsAttached = _attached, CurrentFile = _currentFile, CurrentLine = _currentLine, Breakpoints = new Dictionary<string, HashSet<int>>() });
         }
 
         /// <summary>

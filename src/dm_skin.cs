@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 #if WINDOWS
 using System.Windows;
@@ -67,6 +68,9 @@ namespace codelanguage
 
         // Visibility state
         private readonly ConcurrentDictionary<string, bool> _visibility = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The interface document the current controls were registered from (null while the default skin stands).</summary>
+        public DmfInterfaceDocument? Document { get; private set; }
 
         // Raised by NotifyBrowserReady with the id of the browser control.
         public event Action<string>? BrowserReady;
@@ -342,6 +346,7 @@ namespace codelanguage
         {
             _controls.Clear();
             _visibility.Clear();
+            Document = document;
             foreach (var element in document.Elements)
             {
                 var props = DmfInterfaceDocument.ParseProperties(element.Properties);
@@ -362,7 +367,34 @@ namespace codelanguage
         {
             _controls.Clear();
             _visibility.Clear();
+            Document = null;
             RegisterDefaultSkin();
+        }
+
+        /// <summary>
+        /// The world's skin file: the first one in the resource folder's "resource" directory, else in the project folder
+        /// ("interface.*" before others); null when the world has none.
+        /// </summary>
+        public static string? FindSkinFile(string? resourcePath, string? projectPath)
+        {
+            var extensions = new[] { ".cpf", ".cskin", ".dmsk", ".dmf" };
+            var candidates = new List<string>();
+            if (!string.IsNullOrWhiteSpace(resourcePath))
+            {
+                string resourceDirectory = Path.Combine(resourcePath, "resource");
+                if (Directory.Exists(resourceDirectory)) candidates.AddRange(Directory.EnumerateFiles(resourceDirectory, "*", SearchOption.AllDirectories).Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)).OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1));
+            }
+            if (candidates.Count == 0 && !string.IsNullOrWhiteSpace(projectPath) && Directory.Exists(projectPath))
+                candidates.AddRange(Directory.EnumerateFiles(projectPath, "*", SearchOption.AllDirectories).Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)).OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1));
+            return candidates.FirstOrDefault();
+        }
+
+        /// <summary>Reads a skin file and registers its controls in place of the current ones.</summary>
+        public DmfInterfaceDocument LoadSkin(string skinPath)
+        {
+            var document = DmfInterfaceDocument.Parse(File.ReadAllText(skinPath));
+            RegisterSkin(document);
+            return document;
         }
 
         // ==== Private helpers ====

@@ -10,7 +10,8 @@ namespace codelanguage;
 
 public partial class CraftSeekerWindow : Window
 {
-    private void ApplyRuntimeSkin()
+    /// <summary>Builds and binds the world's skin controls; <paramref name="keepSkinState"/> keeps the skin (and its state) a run registered before its world started.</summary>
+    private void ApplyRuntimeSkin(bool keepSkinState = false)
     {
         if (VisualTreeHelper.GetParent(GameCanvas) is Panel currentParent) currentParent.Children.Remove(GameCanvas);
         RuntimeCanvasLayout.Children.Insert(0, GameCanvas);
@@ -39,23 +40,15 @@ public partial class CraftSeekerWindow : Window
         Canvas.SetLeft(InterfaceCanvas, 0);
         Canvas.SetTop(InterfaceCanvas, 0);
         ResetMainWindowSkin();
-        DmSkinSystem.Current.Reset();
+        if (!keepSkinState) DmSkinSystem.Current.Reset();
         DmSkinSystem.Current.BindElement("map", GameCanvas);
 
-        var candidates = new List<string>();
-        if (!string.IsNullOrWhiteSpace(_resourcePath))
-        {
-            string resourceDirectory = Path.Combine(_resourcePath, "resource");
-            if (Directory.Exists(resourceDirectory)) candidates.AddRange(Directory.EnumerateFiles(resourceDirectory, "*", SearchOption.AllDirectories).Where(file => new[]{".cpf",".cskin",".dmsk",".dmf"}.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)).OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1));
-        }
-        if (candidates.Count == 0 && !string.IsNullOrWhiteSpace(_projectPath) && Directory.Exists(_projectPath))
-            candidates.AddRange(Directory.EnumerateFiles(_projectPath, "*", SearchOption.AllDirectories).Where(file => new[]{".cpf",".cskin",".dmsk",".dmf"}.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)).OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1));
-        var skinPath = candidates.FirstOrDefault();
-        if (skinPath is null) return;
+        var registeredDocument = keepSkinState ? DmSkinSystem.Current.Document : null;
+        var skinPath = registeredDocument is null ? DmSkinSystem.FindSkinFile(_resourcePath, _projectPath) : null;
+        if (registeredDocument is null && skinPath is null) return;
         try
         {
-            var interfaceDocument = DmfInterfaceDocument.Parse(File.ReadAllText(skinPath));
-            DmSkinSystem.Current.RegisterSkin(interfaceDocument);
+            var interfaceDocument = registeredDocument ?? DmSkinSystem.Current.LoadSkin(skinPath);
             var mainWindow = interfaceDocument.Elements.FirstOrDefault(item => item.Type.Equals("Window", StringComparison.OrdinalIgnoreCase));
             if (mainWindow is not null) { ApplyMainWindowSkin(mainWindow); ApplyCpfWindowSurfaceMode(); }
             _runtimeInterfaceDesignSize = new CpfSize(Math.Max(1, mainWindow?.Width ?? 800), Math.Max(1, mainWindow?.Height ?? 600));
@@ -82,7 +75,9 @@ public partial class CraftSeekerWindow : Window
                 if (width <= 0 || height <= 0) { _resourceWarnings.Add($"Skipped interface control '{name}' ({type}) because its size is invalid ({width}x{height})."); continue; }
                 contentWidth = Math.Max(contentWidth, left + width);
                 contentHeight = Math.Max(contentHeight, top + height);
-                if (string.Equals(properties.GetValueOrDefault("is-visible", "true"), "false", StringComparison.OrdinalIgnoreCase)) continue;
+                // The skin state holds what the skin declares and what the world has set since; hidden controls are built collapsed.
+                var skinState = DmSkinSystem.Current.GetControl(name);
+                bool hidden = string.Equals(skinState?.Get("is-visible"), "false", StringComparison.OrdinalIgnoreCase);
                 if (element.Type.Equals("SubWindow", StringComparison.OrdinalIgnoreCase))
                 {
                     var subCanvas = new Canvas { Width = width, Height = height, ClipToBounds = true, Background = Brushes.Transparent };
@@ -99,7 +94,7 @@ public partial class CraftSeekerWindow : Window
                     DmSkinSystem.Current.BindElement(name, subWindow);
                     subWindow.Closed += (_, _) => { if (DmSkinSystem.Current.GetControl(name) is { } control && control.Element == subWindow) control.Element = null; };
                     namedCanvases[name]=subCanvas;
-                    subWindow.Show();
+                    if (!hidden) subWindow.Show();
                     continue;
                 }
                 if (type.Equals("map", StringComparison.OrdinalIgnoreCase))
@@ -108,7 +103,7 @@ public partial class CraftSeekerWindow : Window
                     {
                         var bounds=new CpfRect(left,top,width,height);
                         _runtimeMapDesignBounds=bounds;
-                        Canvas.SetLeft(GameCanvas,left); Canvas.SetTop(GameCanvas,top); GameCanvas.Width=width; GameCanvas.Height=height; GameCanvas.Visibility=Visibility.Visible;
+                        Canvas.SetLeft(GameCanvas,left); Canvas.SetTop(GameCanvas,top); GameCanvas.Width=width; GameCanvas.Height=height; GameCanvas.Visibility=hidden?Visibility.Collapsed:Visibility.Visible;
                         GameCanvas.ClipToBounds=true; ViewportScroll.HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled; ViewportScroll.VerticalScrollBarVisibility=ScrollBarVisibility.Disabled;
                         _runtimeMapProperties=properties;
                         _runtimeMapTextMode=bool.TryParse(properties.GetValueOrDefault("text-mode","false"),out bool mapTextMode)&&mapTextMode;
@@ -129,6 +124,7 @@ public partial class CraftSeekerWindow : Window
                     {
                         var mapImage = new Image { Source = _mapImage?.Source ?? new DrawingImage(_mapDrawing), Stretch = Stretch.Fill, Width = width, Height = height, ClipToBounds = true };
                         Canvas.SetLeft(mapImage, left); Canvas.SetTop(mapImage, top);
+                        if (hidden) mapImage.Visibility = Visibility.Collapsed;
                         InterfaceCanvas.Children.Add(mapImage);
                         namedControls[name] = mapImage;
                         DmSkinSystem.Current.BindElement(name, mapImage);
@@ -140,7 +136,7 @@ public partial class CraftSeekerWindow : Window
                 if (!string.IsNullOrWhiteSpace(element.Background)) { try { background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(element.Background)); } catch {} }
                 var foreground = Brushes.White;
                 if (properties.TryGetValue("text-color", out var colorText)) { try { foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorText)); } catch {} }
-                string text = string.IsNullOrWhiteSpace(element.Text) ? name : element.Text;
+                string text = !string.IsNullOrWhiteSpace(skinState?.Get("text")) ? skinState.Get("text") : string.IsNullOrWhiteSpace(element.Text) ? name : element.Text;
 
                 FrameworkElement child = type.ToLowerInvariant() switch
                 {
@@ -178,6 +174,7 @@ public partial class CraftSeekerWindow : Window
                 WireRuntimeControlEvents(child, properties);
                 if (properties.TryGetValue("is-disabled", out var disabled) && bool.TryParse(disabled, out bool disabledValue) && disabledValue) visual.IsEnabled = false;
                 visual.Width = width; visual.Height = height; visual.ToolTip = $"{name} ({type})";
+                if (hidden) visual.Visibility = Visibility.Collapsed;
                 Canvas.SetLeft(visual, left); Canvas.SetTop(visual, top);
                 InterfaceCanvas.Children.Add(visual);
                 namedControls[name] = visual;

@@ -65,6 +65,66 @@ public class EditorServicesTests
     }
 
     [Fact]
+    public async Task RunKeepsTheSkinStateItsWorldSetAtStart()
+    {
+        var dir = Directory.CreateTempSubdirectory("craftskinrun").FullName;
+        var skin = DmSkinSystem.Current;
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "interface.dmf"), "main = Window(size=640x480)\nmsg = Label(pos=0,0;size=100x20;text=Waiting)\npane = Window(title=Pane;pos=10,20;size=300x200)\n");
+            // Run_Click registers the project's skin before world/New() and Login() run ...
+            skin.Reset();
+            var registered = skin.LoadSkin(DmSkinSystem.FindSkinFile(null, dir)!);
+            await Run(Fresh(), """
+                world/New()
+                    winclone(null, "pane", "pane2")
+                mob/Login()
+                    winset(src, "msg", "text=Welcome")
+                    ..()
+                """);
+            // ... and the Seeker attaching to the run builds that document from the state the world left.
+            Assert.Same(registered, skin.Document);
+            Assert.Equal(("Welcome", true, "Pane"), (skin.Winget("msg", "text"), skin.Winexists("pane2"), skin.Winget("pane2", "title")));
+        }
+        finally { skin.Reset(); Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task HiddenSkinControlsAreRegisteredAndShownByWinshowAndWinset()
+    {
+        var skin = DmSkinSystem.Current;
+        try
+        {
+            skin.RegisterSkin(DmfInterfaceDocument.Parse("main = Window(size=640x480)\npopup = Window(pos=0,0;size=200x100;is-visible=false)\nhint = Label(pos=0,0;size=80x20;text=Hi;is-visible=false)\n"));
+            // The Seeker builds each registered control and collapses it while its is-visible state is false.
+            Assert.Equal(("false", "false"), (skin.GetControl("popup")?.Get("is-visible"), skin.GetControl("hint")?.Get("is-visible")));
+            await Run(Fresh(), """
+                mob/Login()
+                    winshow(src, "popup", 1)
+                    winset(src, "hint", "is-visible=true")
+                    ..()
+                """);
+            Assert.Equal(("true", "true"), (skin.GetControl("popup")?.Get("is-visible"), skin.GetControl("hint")?.Get("is-visible")));
+        }
+        finally { skin.Reset(); }
+    }
+
+    [Fact]
+    public void SkinEditorSaveFormatReadsBackThroughTheDocumentParser()
+    {
+        // SkinEditorWindow writes each property with FormatProperty and reads them back with ParseProperties.
+        var values = new Dictionary<string, string>
+        {
+            ["id"] = "quit", ["pos"] = "5,6", ["size"] = "80x24", ["text"] = "Save & Quit", ["command"] = "say \"a;b", ["image"] = @"icons\quit.png"
+        };
+        var properties = string.Join(";", values.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
+        Assert.Equal(values.OrderBy(pair => pair.Key), DmfInterfaceDocument.ParseProperties(properties).OrderBy(pair => pair.Key));
+        var button = DmfInterfaceDocument.Parse($"// Craft++ Skin File\nquit = Button({properties})\n").Elements.Single();
+        var rest = DmfInterfaceDocument.ParseProperties(button.Properties);
+        Assert.Equal(("Save & Quit", "say \"a;b", @"icons\quit.png", 5.0, 80.0), (button.Text, rest["command"], rest["image"], button.Left, button.Width));
+    }
+
+    [Fact]
     public void DmeProjectLoadsIncludesAndDirectoriesAndSavesMembership()
     {
         var dir = Directory.CreateTempSubdirectory("craftdme").FullName;

@@ -203,7 +203,8 @@ namespace codelanguage
                 return "";
 
             string text = CodeEditor.Text;
-            int end = Math.Min(CodeEditor.CaretOffset, text.Length);
+            int caret = Math.Min(CodeEditor.CaretOffset, text.Length);
+            int end = caret;
             int start = end;
             while (start > 0 && IsReferenceCharacter(text[start - 1]))
                 start--;
@@ -211,7 +212,17 @@ namespace codelanguage
                 end++;
 
             string word = text[start..end].Trim('/', '.', ':');
-            return string.IsNullOrWhiteSpace(word) ? "" : word;
+            if (string.IsNullOrWhiteSpace(word) || ReferenceData.ResolveTopic(word) != null)
+                return string.IsNullOrWhiteSpace(word) ? "" : word;
+
+            // The whole word (proc/Login, turf/floor, world.mob) names no topic: the part under the caret is looked up.
+            int partStart = caret, partEnd = caret;
+            while (partStart > start && text[partStart - 1] is not ('/' or '.' or ':'))
+                partStart--;
+            while (partEnd < end && text[partEnd] is not ('/' or '.' or ':'))
+                partEnd++;
+            string part = text[partStart..partEnd];
+            return string.IsNullOrWhiteSpace(part) ? word : part;
         }
 
         private static bool IsReferenceCharacter(char c)

@@ -145,6 +145,16 @@ namespace codelanguage
                     }
                 }
 
+                // The world's skin is registered before world/New() and Login() run, so what they winset/winclone reaches the Seeker.
+                DmSkinSystem.Current.Reset();
+                var skinProjectPath = !string.IsNullOrEmpty(_currentDmePath) && File.Exists(_currentDmePath) ? _currentProjectPath ?? _currentDmePath : _currentProjectPath;
+                var skinPath = DmSkinSystem.FindSkinFile(null, File.Exists(skinProjectPath) ? Path.GetDirectoryName(skinProjectPath) : skinProjectPath);
+                if (skinPath != null)
+                {
+                    try { DmSkinSystem.Current.LoadSkin(skinPath); }
+                    catch (Exception ex) { AppendOutput($"[{DateTime.Now:HH:mm:ss}] [WARN] Could not load interface skin '{Path.GetFileName(skinPath)}': {ex.Message}"); }
+                }
+
                 await Task.Run(() =>
                 {
                     try

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace codelanguage;
 
@@ -14,7 +16,8 @@ public class TypeHierarchyControl : Control
     /// Dependency property for the root types collection.
     /// </summary>
     public static readonly DependencyProperty RootTypesProperty =
-        DependencyProperty.Register(nameof(RootTypes), typeof(ObservableCollection<TypeNodeViewModel>), typeof(TypeHierarchyControl));
+        DependencyProperty.Register(nameof(RootTypes), typeof(ObservableCollection<TypeNodeViewModel>), typeof(TypeHierarchyControl),
+            new PropertyMetadata(null, (d, _) => ((TypeHierarchyControl)d).ApplyFilter(((TypeHierarchyControl)d).SearchFilter ?? string.Empty)));
 
     /// <summary>
     /// Dependency property for the selected type.
@@ -121,5 +124,8 @@ public class TypeHierarchyControl : Control
         {
             root.ApplyFilter(string.IsNullOrWhiteSpace(filter) ? string.Empty : filter);
         }
+        // The tree shows the types whose path (or a child type's path) holds the filter.
+        static bool Matches(TypeNodeViewModel node, string text) => node.Path.Contains(text, StringComparison.OrdinalIgnoreCase) || node.Children.Any(child => Matches(child, text));
+        CollectionViewSource.GetDefaultView(RootTypes).Filter = string.IsNullOrWhiteSpace(filter) ? null : item => item is TypeNodeViewModel node && Matches(node, filter.Trim());
     }
 }
