@@ -38,6 +38,7 @@ public partial class CraftSeekerWindow : Window
     private readonly Rectangle _hoverHighlight = new() { Width = TileSize, Height = TileSize, Stroke = Brushes.Yellow, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
     private Interpreter _interpreter = new();
     private ClientNetworkSession _networkSession;
+    private WorldRegistry.World _remoteWorld; // the network session's mirrored objects: a world of their own, which no server in this process replicates
     private readonly Dictionary<int, CraftValue> _remoteObjects = new();
     private CraftValue _player;
     private bool _isConnected, _useSharedWorld, _renderErrorLogged, _cpfStatusbarEnabled = true, _worldRefreshQueued;
@@ -108,11 +109,13 @@ public partial class CraftSeekerWindow : Window
         ApplyRuntimeSkin();
         _isConnected = true;
         _player = FindPlayer();
+        UpdateVerbs();
         StatusText.Text = ToolbarStatus.Text = "Connected: " + _worldName;
-        var ideOutput = _interpreter.OutputCallback;
+        var ide = _interpreter;
+        var ideOutput = ide.OutputCallback;
         Action<string> output = text => { ideOutput?.Invoke(text); Dispatcher.BeginInvoke(() => { AppendChat(text); ChatScroll.ScrollToBottom(); }); };
-        _interpreter.OutputCallback = output; // the world's output also goes to the chat pane
-        Closed += (_, _) => { if (_interpreter.OutputCallback == output) _interpreter.OutputCallback = ideOutput; };
+        ide.OutputCallback = output; // the world's output also goes to the chat pane
+        Closed += (_, _) => { if (ide.OutputCallback == output) ide.OutputCallback = ideOutput; };
     }
 
     public void SetWorldPath(string worldPath)
@@ -226,6 +229,7 @@ public partial class CraftSeekerWindow : Window
     private void AttachToNetworkSession(ClientNetworkSession session)
     {
         _networkSession = session;
+        _remoteWorld = WorldRegistry.NewWorld();
         session.MessageReceived += Session_MessageReceived;
         session.ObjectSpawned += Session_ObjectChanged;
         session.ObjectUpdated += Session_ObjectChanged;
@@ -233,6 +237,7 @@ public partial class CraftSeekerWindow : Window
         session.ResourceBundleReceived += Session_ResourceBundleReceived;
         session.Disconnected += Session_Disconnected;
         _isConnected = true;
+        foreach (var replicated in session.Replication.Objects.Values) Session_ObjectChanged(replicated); // what arrived before these handlers
         if (session.ResourceBundle is { Length: > 0 } bundle) Task.Run(() => ApplyNetworkResourceBundle(session, bundle));
     }
 
@@ -247,7 +252,9 @@ public partial class CraftSeekerWindow : Window
         session.ResourceBundleReceived -= Session_ResourceBundleReceived;
         session.Disconnected -= Session_Disconnected;
         _networkSession = null;
-        foreach (var obj in _remoteObjects.Values) WorldRegistry.Unregister(obj);
+        using (WorldRegistry.Enter(_remoteWorld))
+            foreach (var obj in _remoteObjects.Values) WorldRegistry.Unregister(obj);
+        _remoteWorld = null;
         _remoteObjects.Clear();
         _player = null;
     }
@@ -293,6 +300,7 @@ public partial class CraftSeekerWindow : Window
     private void Session_ObjectChanged(ClientReplicatedObject replicated) => Dispatcher.BeginInvoke(() =>
     {
         if (_networkSession == null) return;
+        using var world = WorldRegistry.Enter(_remoteWorld);
         if (!_remoteObjects.TryGetValue(replicated.ObjectId, out var obj))
         {
             obj = new CraftValue(string.IsNullOrEmpty(replicated.ObjectType) ? "/obj" : replicated.ObjectType);
@@ -316,7 +324,7 @@ public partial class CraftSeekerWindow : Window
     private void Session_ObjectDespawned(int objectId) => Dispatcher.BeginInvoke(() =>
     {
         if (!_remoteObjects.Remove(objectId, out var obj)) return;
-        WorldRegistry.Unregister(obj);
+        using (WorldRegistry.Enter(_remoteWorld)) WorldRegistry.Unregister(obj);
         if (ReferenceEquals(obj, _player)) _player = null;
         _lastRenderVersion = -1;
         QueueWorldRefresh();
@@ -327,10 +335,22 @@ public partial class CraftSeekerWindow : Window
     {
         if (Keyboard.FocusedElement is TextBox or PasswordBox) return;
         if (_runtimeMacroBindings.TryGetValue(e.Key, out var script)) { RunSkinCommand(script); e.Handled = true; return; }
-        var (dx, dy, dir) = e.Key switch { Key.Up or Key.W => (0, 1, 1), Key.Down or Key.S => (0, -1, 2), Key.Left or Key.A => (-1, 0, 8), Key.Right or Key.D => (1, 0, 4), _ => (0, 0, 0) };
+        var dir = e.Key switch { Key.Up or Key.W => 1, Key.Down or Key.S => 2, Key.Left or Key.A => 8, Key.Right or Key.D => 4, _ => 0 };
         if (dir == 0 || _player == null || !_isConnected) return;
         if (IsRemoteSession) _networkSession.Client.Send(new NetworkMessage(MessageType.Movement, _networkSession.ClientId) { Data = { ["dir"] = dir } });
-        else HandleCommand($"/move {dx} {dy}");
+        else
+        {
+            var (player, interpreter) = (_player, _interpreter);
+            Task.Run(async () => // a step through get_step and the mob's Move(), as the server takes a network step
+            {
+                try
+                {
+                    var destination = BuiltinProcs.Execute("get_step", [player, CraftValue.FromNumber(dir)]);
+                    if (destination.Type != "null") await interpreter.InvokeProcOnObject(player, "Move", [destination, CraftValue.FromNumber(dir)], player);
+                }
+                catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
+            });
+        }
         e.Handled = true;
     }
 
@@ -352,7 +372,9 @@ public partial class CraftSeekerWindow : Window
         GameCanvas.Focus();
         if (_player == null || !_isConnected || !TryGetRuntimeMapTile(e.GetPosition(GameCanvas), out int tileX, out int tileY)) return;
         int originX = Math.Max(1, _lastPlayerX - _lastViewSize / 2), originY = Math.Max(1, _lastPlayerY - _lastViewSize / 2);
-        var target = WorldRegistry.LocateAt(originX + tileX - 1, originY + tileY - 1, _lastPlayerZ).OrderByDescending(LayerPriority).FirstOrDefault();
+        CraftValue target;
+        using (WorldRegistry.Enter(_remoteWorld))
+            target = WorldRegistry.LocateAt(originX + tileX - 1, originY + tileY - 1, _lastPlayerZ).OrderByDescending(LayerPriority).FirstOrDefault();
         if (target == null) return;
         if (IsRemoteSession)
         {

@@ -38,8 +38,8 @@ public partial class CraftSeekerWindow : Window
                 _renderTick++;
                 if (_renderTick % 6 == 0)
                 {
-                    if (_player == null)
-                        _player = FindPlayer();
+                    if (_player == null && (_player = FindPlayer()) != null)
+                        UpdateVerbs();
                     RenderWorld();
                     UpdateWorldInfo();
                     UpdateStatPanels();
@@ -205,6 +205,10 @@ public partial class CraftSeekerWindow : Window
             StatusText.Text = "Loading: " + Path.GetFileName(path) + "...";
             ToolbarStatus.Text = "Loading: " + Path.GetFileName(path) + "...";
             AppendChat("[SYSTEM] Loading world: " + Path.GetFileName(path) + "\n");
+            DisconnectNetworkSession();
+            _interpreter = new Interpreter(); // the opened world gets its own player; the last world's client.mob is in no registry
+            _useSharedWorld = false;
+            _player = null;
 
             if (path.EndsWith(WorldFileExtension, StringComparison.OrdinalIgnoreCase) ||
                 path.EndsWith(".cpp", StringComparison.OrdinalIgnoreCase))
@@ -233,7 +237,6 @@ public partial class CraftSeekerWindow : Window
 
     private bool LoadDmbWorld(string path)
     {
-        DisconnectNetworkSession();
         StatusText.Text = "Loading: " + Path.GetFileName(path) + "...";
         AppendChat("[SYSTEM] Loading world artifact: " + Path.GetFileName(path) + "\n");
         ChatScroll.ScrollToBottom();

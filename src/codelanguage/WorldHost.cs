@@ -17,6 +17,7 @@ namespace codelanguage;
 public sealed class WorldHost : IAsyncDisposable
 {
     private readonly object _gate = new();
+    private readonly WorldRegistry.World _world = WorldRegistry.NewWorld();
 
     private CancellationTokenSource? _presentationCancellation;
     private Task? _presentationTask;
@@ -56,6 +57,7 @@ public sealed class WorldHost : IAsyncDisposable
             throw new FileNotFoundException("World file was not found.", path);
         }
 
+        WorldRegistry.Enter(_world); // the world, its scheduler and its server run in the host's own world, apart from a Seeker's
         await StopHostingAsync().ConfigureAwait(false);
         StopPresentation();
 
@@ -134,6 +136,7 @@ public sealed class WorldHost : IAsyncDisposable
         }
 
         await StopHostingAsync().ConfigureAwait(false);
+        WorldRegistry.Enter(_world);
 
         CraftValue? world = Interpreter.GetWorld();
         if (world != null && options?.PublishToHub == true)

@@ -12,7 +12,8 @@ namespace codelanguage
     public static class WorldRegistry
     {
         private const int GridCellSize = 32;
-        private static readonly AsyncLocal<WorldState> _stateLocal = new AsyncLocal<WorldState>();
+        private static readonly WorldState _processState = new WorldState();
+        private static readonly AsyncLocal<WorldState?> _stateLocal = new AsyncLocal<WorldState?>();
         private static readonly AsyncLocal<Func<CraftValue?>?> _worldAccessorLocal = new AsyncLocal<Func<CraftValue?>?>();
         private static readonly object _lock = new();
 
@@ -23,7 +24,20 @@ namespace codelanguage
             public Dictionary<string, CraftValue> Vars { get; } = new Dictionary<string, CraftValue>();
         }
 
-        private class WorldState
+        /// <summary>A world of its own, apart from the one every flow of the process shares (see <see cref="Enter"/>).</summary>
+        public abstract class World
+        {
+            private protected World() { }
+        }
+
+        private sealed class Scope : IDisposable
+        {
+            private readonly WorldState? _previous;
+            public Scope(WorldState? previous) => _previous = previous;
+            public void Dispose() => _stateLocal.Value = _previous;
+        }
+
+        private class WorldState : World
         {
             public int Version { get; set; }
             public List<CraftValue>? SnapshotCache { get; set; }
@@ -38,7 +52,20 @@ namespace codelanguage
             public List<InitialMapObject> InitialMapObjects { get; } = new();
         }
 
-        private static WorldState State => _stateLocal.Value ??= new WorldState();
+        private static WorldState State => _stateLocal.Value ?? _processState;
+
+        public static World NewWorld() => new WorldState();
+
+        /// <summary>
+        /// Makes <paramref name="world"/> (null: the process's shared world) the world of this flow and of the flows it
+        /// starts, until the returned scope is disposed or the async method that entered it returns.
+        /// </summary>
+        public static IDisposable Enter(World? world)
+        {
+            var previous = _stateLocal.Value;
+            _stateLocal.Value = (WorldState?)world;
+            return new Scope(previous);
+        }
 
         public static Func<CraftValue?>? WorldAccessor
         {

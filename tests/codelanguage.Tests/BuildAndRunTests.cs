@@ -234,6 +234,25 @@ public class BuildAndRunTests
         }
     }
 
+    // The Seeker's Open World, then another: each world opens in a new interpreter, whose login gives it its own player
+    // in the registry; the last world's client.mob is in no registry now.
+    [Fact]
+    public async Task EachOpenedWorldLogsInItsOwnPlayer()
+    {
+        TypeRegistry.Reset();
+        var first = new Interpreter();
+        Assert.True(first.Compile("world\n    mob = /mob/knight\nmob/knight\n").Success);
+        await Run(first);
+        var second = new Interpreter();
+        Assert.True(second.Compile("world\n    mob = /mob/rogue\nmob/rogue\n").Success);
+        await Run(second);
+        var player = second.GetClient()!.GetVar("mob")!;
+        Assert.Equal("/mob/rogue", player.Type);
+        Assert.Same(player, Assert.Single(WorldRegistry.GetAllOfType("/mob")));
+        Assert.DoesNotContain(first.GetClient()!.GetVar("mob"), WorldRegistry.GetAll());
+        TypeRegistry.Reset();
+    }
+
     [Fact]
     public void ProjectFileListsMapBlocksAndRoundTrips()
     {

@@ -197,6 +197,60 @@ public class NetworkTests
                 name = "pulled by [usr.key]"
         """);
 
+    // WPF runs each handler and timer tick in an execution context of its own: every flow sees the process's one world.
+    // A WorldHost (the Daemon) keeps a world of its own, and a Seeker mirrors what it receives into a world of its own,
+    // so a server in the same process (here world.OpenPort, as the IDE's Run serves the process's world) never sends it back.
+    [Fact]
+    public Task EveryFlowSeesOneWorldApartFromHostedWorldsAndNetworkMirrors() => WithHostedWorld(async (host, _) =>
+    {
+        static Task<T> InOwnFlow<T>(Func<Task<T>> body) { using (ExecutionContext.SuppressFlow()) return Task.Run(body); }
+        var seeker = new Interpreter(); // the Seeker's Open World: Execute on Task.Run
+        Assert.True(seeker.Compile("obj/box\nworld/New()\n    new /obj/box(1, 1, 1)\n    world.OpenPort(0)\nmob/proc/Close()\n    world.OpenPort(\"none\")\n").Success);
+        await InOwnFlow(seeker.Execute);
+        int port = (int)seeker.GetWorld()!.GetVar("port")!.ToNumber();
+        try
+        {
+            Assert.Equal(1, await InOwnFlow(() => Task.FromResult(WorldRegistry.GetAllOfType("/obj/box").Count)));
+
+            using var daemonPlayer = new ClientNetworkSession();
+            await daemonPlayer.ConnectAsync("127.0.0.1", host.Server!.Port);
+            Assert.True(await daemonPlayer.LoginAsync("player", "secret1"));
+            await Until(() => daemonPlayer.Replication.GetObject(daemonPlayer.PlayerObjectId) != null);
+            Assert.DoesNotContain(WorldRegistry.GetAll(), atom => atom.GetVar("ckey")?.ToString() == "player"); // in the Daemon's world only
+
+            using var session = new ClientNetworkSession();
+            var mirror = WorldRegistry.NewWorld();
+            session.ObjectSpawned += replicated => { using (WorldRegistry.Enter(mirror)) WorldRegistry.Register(new CraftValue(replicated.ObjectType)); };
+            await session.ConnectAsync("127.0.0.1", port);
+            Assert.True(await session.LoginAsync("player", "secret1"));
+            int served = WorldRegistry.GetAll().Count;
+            await Until(() => session.Replication.Count == served);
+            await Task.Delay(500); // five sync passes
+            using (WorldRegistry.Enter(mirror)) Assert.Equal(served, WorldRegistry.GetAll().Count);
+            Assert.Equal((served, served), (session.Replication.Count, WorldRegistry.GetAll().Count));
+        }
+        finally
+        {
+            await seeker.InvokeProcOnObject(TypeRegistry.Instantiate("/mob"), "Close", new List<CraftValue>());
+        }
+    });
+
+    // The server sends the world right after its login reply, before a window that logged in can subscribe: the
+    // session's objects hold what was spawned, the player's mob among them, for the window to show on attach.
+    [Fact]
+    public Task ObjectsSpawnedBeforeAWindowSubscribesAreHeldByTheSession() => WithHostedWorld(async (host, _) =>
+    {
+        using var session = new ClientNetworkSession();
+        await session.ConnectAsync("127.0.0.1", host.Server!.Port);
+        Assert.True(await session.LoginAsync("player", "secret1"));
+        await Until(() => session.Replication.GetObject(session.PlayerObjectId) != null);
+        var spawned = new List<int>();
+        session.ObjectSpawned += replicated => { lock (spawned) spawned.Add(replicated.ObjectId); };
+        await Task.Delay(300);
+        lock (spawned) Assert.DoesNotContain(session.PlayerObjectId, spawned);
+        Assert.Equal("/mob/player", session.Replication.Objects[session.PlayerObjectId].ObjectType);
+    });
+
     [Fact]
     public Task TlsConnectionNeedsThePinnedCertificate() => WithHostedWorld(async (host, _) =>
     {

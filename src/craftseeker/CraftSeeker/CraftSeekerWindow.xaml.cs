@@ -388,6 +388,7 @@ proc/Main() {
 
         private void UpdateWorldInfo()
         {
+            using var world = WorldRegistry.Enter(_remoteWorld);
             if (WorldRegistry.Version == _lastWorldInfoVersion)
             {
                 return;
@@ -457,6 +458,7 @@ proc/Main() {
         private void RenderWorld()
         {
             if (GameCanvas == null || !_isConnected) return;
+            using var world = WorldRegistry.Enter(_remoteWorld); // a network session's mirror, else the process's world
             try
             {
                 int viewSize = (int)(_interpreter.GetClient()?.GetVar("view")?.ToNumber() ?? 15);
