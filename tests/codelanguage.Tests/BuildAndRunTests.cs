@@ -209,7 +209,7 @@ public class BuildAndRunTests
     }
 
     // Objects are true (only null, 0 and "" are false); a proc hands back its `.` when it ends or returns bare (also a
-    // method and its override); objects equal only themselves; list `-` and `-=` take an item (an object by identity) or a list's items, `-=` a key's entry.
+    // method and its override); objects equal only themselves; list `-` and `-=` take an item (an object by identity) or a list's items, `-=` a key's entry; `+` and `+=` keep keys, `+=` adds to the list itself.
     [Fact]
     public async Task TruthDotResultAndListRemovalMatchFromSourceAndBuilt()
     {
@@ -239,7 +239,10 @@ public class BuildAndRunTests
                 L["k"] = 9
                 var/list/K = list("x" = 1, "y" = 2)
                 K -= "x"
-                world << "[jointext(L, ",")] [L.Find(2)] [jointext(M, ",")] [length(list(x, y, 3) - y - list(3))] [length(K)] [K["y"]]"
+                world << "[jointext(L, ",")] [L.Find(2)] [jointext(M, ",")] [length(list(x, y, 3) - y - list(3))] [length(list(x, y) - list(y))] [length(K)] [K["y"]]"
+                var/list/N = K
+                K += list("z" = 3)
+                world << "[N["z"]] [length(K + list("w" = 4))] [(K + list("w" = 4))["w"]]"
 
             """;
         var dir = NewProjectDir();
@@ -255,7 +258,7 @@ public class BuildAndRunTests
             TypeRegistry.Reset();
             var compiled = new Interpreter();
             Assert.True(compiled.Compile(code, dir, null, "demo.cc").Success);
-            var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 2" };
+            var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4" };
             Assert.Equal(expected, await Run(compiled));
             Assert.Equal(expected, fromArtifact);
         }

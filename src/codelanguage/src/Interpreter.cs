@@ -2546,8 +2546,9 @@ namespace codelanguage
             // Build a set for O(1) membership when filtering list items.
             var toRemove = new HashSet<string>(otherList.ListItems.Count);
             foreach (var item in otherList.ListItems)
-                toRemove.Add(item.ToString());
-            list.ListItems.RemoveAll(x => toRemove.Contains(x.ToString()));
+                if (!item.Type.StartsWith("/", StringComparison.Ordinal)) toRemove.Add(item.ToString());
+            // Objects match only themselves (IsEqual).
+            list.ListItems.RemoveAll(x => x.Type.StartsWith("/", StringComparison.Ordinal) ? otherList.ListItems.Any(o => ReferenceEquals(o, x)) : toRemove.Contains(x.ToString()));
 
             // Remove matching keys from associative entries (keys match by ToString).
             foreach (var key in otherList.ListAssociative.Keys.ToList())
@@ -2562,6 +2563,10 @@ namespace codelanguage
             list.ListAssociative.Remove(item.ToString());
             return list;
         }
+
+        // `+` adds to a copy of the list, `+=` to the list itself.
+        internal CraftValue AddToList(CraftValue list, CraftValue value, bool copy) =>
+            copy ? Add(list, value) : value.Type == "list" ? AddList(list, value) : AddItemToList(list, value);
 
         // `-` takes from a copy of the list, `-=` from the list itself: another list's items and keys, or one item and its key.
         internal CraftValue SubtractFromList(CraftValue list, CraftValue value, bool copy)

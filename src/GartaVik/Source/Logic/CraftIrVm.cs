@@ -1429,6 +1429,11 @@ public sealed class CraftIrVm {
             return op == "&" ? lists.IntersectLists(leftList, rightList) : op == "|" ? lists.UnionLists(leftList, rightList) : lists.SymmetricDifferenceLists(leftList, rightList);
         }
 
+        if (op is "+" or "+=" && left is CraftValue { Type: "list" } augend) {
+            // Adding to a list (its keys too), by the Interpreter's rule.
+            return (BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter()).AddToList(augend, ToCraftValue(right), op == "+");
+        }
+
         if (op is "-" or "-=" && left is CraftValue { Type: "list" } minuend) {
             // Removal from a list, by the Interpreter's rule.
             return (BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter()).SubtractFromList(minuend, ToCraftValue(right), op == "-");
