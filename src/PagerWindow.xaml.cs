@@ -59,7 +59,8 @@ namespace codelanguage;
 
         try
         {
-            await ApplicationUpdateCoordinator.CheckAndApplyAsync(this, "Pager", "--pager");
+            var check = await ApplicationUpdateCoordinator.CheckAndApplyAsync(this, "Pager", "--pager");
+            StatusText.Text = check is { IsUpdateAvailable: false, LatestVersion: not null } ? $"Up to date (v{check.InstalledVersion})." : check?.Message ?? "Update check failed.";
         }
         finally
         {

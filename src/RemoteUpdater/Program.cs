@@ -94,6 +94,7 @@ internal class Program
             // Resolve installDir
             if (string.IsNullOrWhiteSpace(installDir))
                 installDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            installDir = Path.GetFullPath(installDir); // the installer runs in its own folder
 
             Console.WriteLine($"Installing to: {installDir}");
 

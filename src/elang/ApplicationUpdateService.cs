@@ -498,8 +498,8 @@ public sealed class ApplicationUpdateService
 
     private static ComponentInfo ParseComponent(JsonElement elem)
     {
-        var exe = elem.GetProperty("exe").GetString() ?? "codelanguage.exe";
-        var arg = elem.GetProperty("restartArgument").GetString() ?? "";
+        var exe = ReadOptional(elem, "exe") ?? "codelanguage.exe";
+        var arg = ReadOptional(elem, "restartArgument") ?? "";
         return new ComponentInfo(exe, arg);
     }
 

@@ -109,12 +109,22 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public void FeedComponentWithoutExeOrRestartArgumentKeepsTheUpdate()
+    {
+        var result = ApplicationUpdateService.ParseFeed(
+            """{"version":"2.0","components":{"Daemon":{"exe":"craftd.exe"},"IDE":{"restartArgument":"--ide"}}}""", new Version(1, 0), "linux");
+        Assert.True(result.IsAvailable);
+        Assert.Equal(new ComponentInfo("craftd.exe", ""), result.Components!["Daemon"]);
+        Assert.Equal(new ComponentInfo("codelanguage.exe", "--ide"), result.Components["IDE"]);
+    }
+
+    [Fact]
     public async Task RemoteUpdaterInstallsFromFeedAndExitsWithInstallerCode()
     {
         var output = new DirectoryInfo(AppContext.BaseDirectory); // tests/codelanguage.Tests/bin/<Configuration>/net8.0
         var dll = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "src/RemoteUpdater/bin", output.Parent.Name, "net8.0/RemoteUpdater.dll");
-        var start = new ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardError = true };
-        foreach (var arg in new[] { dll, $"--feed={_base}version.json", $"--install-dir={_installDir}" }) start.ArgumentList.Add(arg);
+        var start = new ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardError = true, WorkingDirectory = _dir };
+        foreach (var arg in new[] { dll, $"--feed={_base}version.json", "--install-dir=install" }) start.ArgumentList.Add(arg); // relative to where it is run
         using var process = Process.Start(start)!;
         var error = await process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();

@@ -7,7 +7,7 @@ namespace codelanguage;
 
 internal static class ApplicationUpdateCoordinator
 {
-    public static async Task CheckAndApplyAsync(Window owner, string componentKey, string restartArgument)
+    public static async Task<UpdateCheckResult?> CheckAndApplyAsync(Window owner, string componentKey, string restartArgument)
     {
         var service = new ApplicationUpdateService();
         UpdateCheckResult result;
@@ -18,14 +18,14 @@ internal static class ApplicationUpdateCoordinator
         }
         catch
         {
-            return;
+            return null;
         }
 
         if (!result.IsUpdateAvailable ||
             string.IsNullOrWhiteSpace(result.UpdateArchiveUrl) ||
             string.IsNullOrWhiteSpace(result.UpdateArchiveSha256))
         {
-            return;
+            return result;
         }
 
         var answer = System.Windows.MessageBox.Show(
@@ -37,7 +37,7 @@ internal static class ApplicationUpdateCoordinator
 
         if (answer != MessageBoxResult.Yes)
         {
-            return;
+            return result;
         }
 
         try
@@ -88,5 +88,6 @@ internal static class ApplicationUpdateCoordinator
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
         }
+        return result;
     }
 }
