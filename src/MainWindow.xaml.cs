@@ -367,6 +367,9 @@ namespace codelanguage
             try
             {
                 File.Delete(filePath);
+                if (File.Exists(_currentDmePath)) // the project no longer lists a file that is gone
+                    IdeFileFlow.SetIncluded(_currentDmePath, filePath, false);
+                _loadedEnvironment?.RemoveFile(filePath);
                 RefreshFileTree(filePath);
                 AppendOutput($"[Deleted] {filePath}");
             }

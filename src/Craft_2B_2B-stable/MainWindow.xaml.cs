@@ -165,7 +165,7 @@ namespace codelanguage
                     VerticalAlignment = VerticalAlignment.Center,
                     TextWrapping = TextWrapping.Wrap
                 });
-                if (ErrorBelongsToCurrentFile(error))
+                if (ErrorBelongsToCurrentFile(error) || File.Exists(error.FileName))
                 {
                     row.Cursor = Cursors.Hand;
                     row.ToolTip = "Double-click to jump to this line";
@@ -197,6 +197,8 @@ namespace codelanguage
 
         private void NavigateToDiagnostic(ParseError error)
         {
+            if (!ErrorBelongsToCurrentFile(error) && File.Exists(error.FileName)) // an error in another project file opens that file first
+                OpenFileInTab(error.FileName, File.ReadAllText(error.FileName!));
             var line = Math.Min(Math.Max(1, error.Line), CodeEditor.Document.LineCount);
             CodeEditor.ScrollToLine(line);
             CodeEditor.TextArea.Caret.Line = line;

@@ -23,12 +23,12 @@ namespace codelanguage
         {
             string base_ = Path.GetDirectoryName(dmePath) ?? "";
             string name = Path.GetFileNameWithoutExtension(dmePath);
-            _currentProjectPath = base_;
-            _currentDmePath     = dmePath;
 
             var env = new CraftEnvironment(name, base_);
             if (env.Load(dmePath))
             {
+                _currentProjectPath = base_; // a project that fails to load leaves the open one as it was
+                _currentDmePath     = dmePath;
                 _loadedEnvironment = env;
                 SetTitle(dmePath);
                 SetStatus("Project loaded: " + name);
@@ -308,7 +308,7 @@ namespace codelanguage
             };
             if (dialog.ShowDialog() == true)
             {
-                _loadedEnvironment?.AddFile(dialog.FileName);
+                IncludeCreatedFile(dialog.FileName); // listed in the project file, as its checkbox in the tree shows
                 RefreshFileTreeFromDirectory(_currentProjectPath, ProjectRoot); ProjectRoot.IsExpanded = true;
                 SetStatus("Added: " + Path.GetFileName(dialog.FileName));
             }
@@ -321,7 +321,8 @@ namespace codelanguage
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 foreach (var file in Directory.GetFiles(dialog.SelectedPath, "*.*", SearchOption.AllDirectories))
-                    _loadedEnvironment?.AddFile(file);
+                    if (IdeFileFlow.Classify(file) is not (IdeFileKind.Other or IdeFileKind.Environment))
+                        IncludeCreatedFile(file);
                 RefreshFileTreeFromDirectory(_currentProjectPath, ProjectRoot); ProjectRoot.IsExpanded = true;
                 SetStatus("Folder added to project.");
             }

@@ -354,6 +354,36 @@ public class BuildAndRunTests
         }
     }
 
+    // The IDE builds a project from a root that only #includes its files (an open buffer as compiled): the 'file'
+    // literals in those files are what the build checks and packs.
+    [Fact]
+    public void ProjectBuildChecksAndPacksTheResourcesOfItsIncludedFiles()
+    {
+        var dir = NewProjectDir();
+        var outside = NewProjectDir();
+        try
+        {
+            var external = Path.Combine(outside, "shared.cpi");
+            File.WriteAllText(external, "");
+            var code = Path.Combine(dir, "code.cc");
+            File.WriteAllText(code, "obj/a\n    icon = 'gone.cpi'\n");
+            const string root = "#include \"code.cc\"\n";
+            var missing = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), root, dir);
+            Assert.Equal(new[] { "gone.cpi" }, missing.MissingResources);
+
+            var buffers = new Dictionary<string, string> { [Path.GetFullPath(code)] = $"obj/a\n    icon = '{external}'\n" };
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), root, dir, null, buffers);
+            Assert.True(built.Success, built.Output);
+            using var cache = ZipFile.OpenRead(built.RscPath!);
+            Assert.Contains(cache.Entries, e => e.FullName == "external/shared.cpi");
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+            Directory.Delete(outside, true);
+        }
+    }
+
     [Fact]
     public void MapSaveGivesEmptyAndErasedCellsTheirOwnSpaceKey()
     {

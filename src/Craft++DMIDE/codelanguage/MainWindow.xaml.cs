@@ -114,7 +114,7 @@ namespace codelanguage
                 if (!string.IsNullOrEmpty(artifactInput))
                 {
                     var buildResult = await Task.Run(() =>
-                        CraftBuild.Build(artifactInput, src, baseDir, _interpreter.Statements));
+                        CraftBuild.Build(artifactInput, src, baseDir, _interpreter.Statements, compileInput.VirtualFiles));
                     if (!buildResult.Success)
                     {
                         AppendOutput($"[{DateTime.Now:HH:mm:ss}] ✘ Artifact generation failed:");
@@ -362,7 +362,7 @@ namespace codelanguage
             if (!string.IsNullOrEmpty(_currentProjectPath) && string.IsNullOrEmpty(_currentFilePath))
                 AddCode(Path.Combine(baseDir, "__untitled__.cp"), editorText);
 
-            if (!string.IsNullOrEmpty(_currentDmm?.Path))
+            if (_loadedEnvironment == null && !string.IsNullOrEmpty(_currentDmm?.Path)) // a loaded project lists its own maps
                 AddMap(_currentDmm.Path);
 
             if (codeFiles.Count == 0 && mapFiles.Count == 0)

@@ -10,7 +10,7 @@ public static class CraftBuild
     private const string ResourceFormat = "Craft++ Resource Cache";
 
     public static CraftBuildResult Build(string inputPath, string source, string baseDirectory,
-        IEnumerable<Stmt>? statements = null)
+        IEnumerable<Stmt>? statements = null, IReadOnlyDictionary<string, string>? virtualFiles = null)
     {
         try
         {
@@ -19,7 +19,9 @@ public static class CraftBuild
             var worldName = Path.GetFileNameWithoutExtension(fullPath);
             var dmbPath = Path.ChangeExtension(fullPath, ".cpp");
             var rscPath = Path.ChangeExtension(fullPath, ".rsc");
-            var resources = CollectResources(source, baseDirectory);
+            // The 'file' literals of every included file (a project's root only lists #includes; open buffers as compiled).
+            var resources = CollectResources(new Preprocessor(source, baseDirectory, null, null,
+                virtualFiles == null ? null : path => virtualFiles.TryGetValue(path, out var text) ? text : null).Process(), baseDirectory);
             var irModule = statements == null ? CompileIr(source, baseDirectory) : CraftIrCompiler.Compile(statements);
             if (resources.Missing.Count > 0)
                 return new CraftBuildResult

@@ -108,7 +108,7 @@ namespace codelanguage
   AppendOutput($"[{buildTime}] Generating world artifact...");
   SetStatus("Generating artifact...");
 
-  CraftBuildResult buildResult = await Task.Run(() => CraftBuild.Build(artifactInput, source, compileInput.BaseDir, _interpreter.Statements));
+  CraftBuildResult buildResult = await Task.Run(() => CraftBuild.Build(artifactInput, source, compileInput.BaseDir, _interpreter.Statements, compileInput.VirtualFiles));
   if (!buildResult.Success)
   {
   AppendOutput($"[{buildTime}] ✘ Artifact generation failed:");
