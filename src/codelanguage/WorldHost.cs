@@ -72,7 +72,9 @@ public sealed class WorldHost : IAsyncDisposable
         TypeRegistry.Reset(); // the new world starts from the standard types, as in a new process
         var interpreter = new Interpreter();
         interpreter.RuntimeContext.TrustedMode = TrustedMode;
-        interpreter.OutputCallback = text => Logged?.Invoke(text.TrimEnd());
+        interpreter.LocalPlayer = false; // players come over the network; none logs in at the host
+        long shown = 0; // characters of the boot's output already logged as it came
+        interpreter.OutputCallback = text => { Interlocked.Add(ref shown, text.Length + System.Environment.NewLine.Length); Logged?.Invoke(text.TrimEnd()); };
 
         bool handledByCraftBuild = false;
         if (CraftBuild.ReadIrModule(fullPath) != null || CraftBuild.ReadWorldSource(fullPath) != null)
@@ -101,6 +103,7 @@ public sealed class WorldHost : IAsyncDisposable
         }
 
         string boot = await interpreter.Execute().ConfigureAwait(false);
+        boot = boot[(int)Math.Min(Interlocked.Read(ref shown), boot.Length)..]; // what is left: a runtime error that ended the boot
         if (!string.IsNullOrWhiteSpace(boot))
         {
             Log(boot.TrimEnd());

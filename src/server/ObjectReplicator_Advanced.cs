@@ -158,7 +158,10 @@ namespace codelanguage
 
             var allClients = _connectionManager.GetConnectedClients();
             var allClientIds = allClients.Select(c => c.ClientId).ToList();
-            var interestedClients = _interestManager.GetInterestedClients(obj, allClientIds);
+            List<int> interestedClients;
+            lock (_objectLock) // a client hears of changes to an object once it was sent its spawn (GetDeltaUpdates)
+                interestedClients = _interestManager.GetInterestedClients(obj, allClientIds)
+                    .Where(clientId => _clientSyncBaselines.TryGetValue(clientId, out var sent) && sent.ContainsKey(objectId)).ToList();
 
             var updateMessage = new NetworkMessage(MessageType.OBJECT_UPDATE)
             {

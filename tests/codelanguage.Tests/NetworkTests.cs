@@ -34,7 +34,7 @@ public class NetworkTests
         }
     }
 
-    // A temp account store with "player"/"secret1" and a temp game certificate.
+    // A temp account store with "player" and "other" (password "secret1") and a temp game certificate.
     private static async Task WithAccounts(Func<string, Task> body)
     {
         TypeRegistry.Reset(); // no types left over from another test's program
@@ -45,7 +45,8 @@ public class NetworkTests
         System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", Path.Combine(dir, "game.pfx"));
         try
         {
-            Assert.True(CraftPlusPlusPaths.CreateHubAuthenticationManager().Register("player", "secret1").Success);
+            foreach (var key in new[] { "player", "other" })
+                Assert.True(CraftPlusPlusPaths.CreateHubAuthenticationManager().Register(key, "secret1").Success);
             await body(dir);
         }
         finally
@@ -56,14 +57,37 @@ public class NetworkTests
         }
     }
 
-    // A world (the one above by default) with a 100 KB resource bundle, hosted by WorldHost on loopback.
-    private static Task WithHostedWorld(Func<WorldHost, byte[], Task> body, string source = WorldSource) => WithAccounts(async dir =>
+    // Players meet on the tile Login() puts them on; leaving runs Logout(), which deletes the mob.
+    private const string MeetingWorld = """
+        world
+            mob = /mob/player
+            New()
+                for(var/tx = 1 to 3)
+                    new /turf/floor(tx, 1, 1)
+                world << "world up"
+        turf/floor
+        mob/player
+            Login()
+                loc = locate(1, 1, 1)
+                icon_state = "in"
+            Logout()
+                world << "[key] left"
+                del src
+            verb/Quit()
+                del src
+            verb/Restart()
+                world.Reboot()
+        """;
+
+    // A world (WorldSource by default; its .cpp build when built) with a 100 KB resource bundle, hosted by WorldHost on loopback.
+    private static Task WithHostedWorld(Func<WorldHost, byte[], Task> body, string source = WorldSource, bool built = false) => WithAccounts(async dir =>
     {
         File.WriteAllText(Path.Combine(dir, "game.dm"), source);
+        string path = built ? CraftBuild.Build(Path.Combine(dir, "game.dm"), source, dir).DmbPath! : Path.Combine(dir, "game.dm");
         var bundle = RandomNumberGenerator.GetBytes(100_000);
         File.WriteAllBytes(Path.Combine(dir, "game.rsc"), bundle);
         await using var host = new WorldHost();
-        await host.LoadAsync(Path.Combine(dir, "game.dm"));
+        await host.LoadAsync(path);
         await host.StartAsync(0, new WorldHostOptions { BindAddress = IPAddress.Loopback });
         await body(host, bundle);
     });
@@ -327,4 +351,85 @@ public class NetworkTests
         await host.StopHostingAsync();
         Assert.Equal(0, (await client.ListGamesAsync(hub.Url)).Single().ServerPort);
     });
+
+    // The Daemon has no one at it: loading a built world logs no local player in, and each line it prints is logged once.
+    [Fact]
+    public Task DaemonBootsABuiltWorldWithNoLocalPlayerAndLogsItsOutputOnce() => WithAccounts(async dir =>
+    {
+        var built = CraftBuild.Build(Path.Combine(dir, "game.dm"), MeetingWorld, dir);
+        var log = new List<string>();
+        await using var host = new WorldHost();
+        host.Logged += line => { lock (log) log.Add(line); };
+        Assert.Equal("Loaded game.cpp (3 atoms).", await host.LoadAsync(built.DmbPath!));
+        lock (log) Assert.Single(log, line => line.Contains("world up"));
+    });
+
+    // Two players whom Login() puts on one tile step apart, and each sees the other's mob with its type from the first message.
+    [Fact]
+    public Task PlayersLoggedInOnOneTileStepApartAndArriveTyped() => WithHostedWorld(async (host, _) =>
+    {
+        using var first = new ClientNetworkSession();
+        using var second = new ClientNetworkSession();
+        var firstSeen = new Dictionary<int, string>();
+        void See(ClientReplicatedObject seen) { lock (firstSeen) firstSeen.TryAdd(seen.ObjectId, seen.ObjectType); }
+        first.ObjectSpawned += See;
+        first.ObjectUpdated += See;
+        foreach (var (session, key) in new[] { (first, "player"), (second, "other") })
+        {
+            await session.ConnectAsync("127.0.0.1", host.Server!.Port);
+            Assert.True(await session.LoginAsync(key, "secret1"));
+            await Until(() => session.Replication.GetObject(session.PlayerObjectId)?.X == 1);
+        }
+        second.Client.Send(new NetworkMessage(MessageType.Movement, second.ClientId) { Data = { ["dir"] = 4 } });
+        await Until(() => first.Replication.GetObject(second.PlayerObjectId)?.X == 2);
+        lock (firstSeen) Assert.Equal(("/mob/player", "/mob/player"), (firstSeen[first.PlayerObjectId], firstSeen[second.PlayerObjectId]));
+    }, MeetingWorld, built: true);
+
+    // A player who disconnects runs its mob's Logout(); a player whose mob is deleted (a Quit verb) is disconnected.
+    [Fact]
+    public Task LeavingRunsLogoutAndDeletingAPlayersMobEndsItsConnection() => WithHostedWorld(async (host, _) =>
+    {
+        var log = new List<string>();
+        host.Logged += line => { lock (log) log.Add(line); };
+        using var leaving = new ClientNetworkSession();
+        using var quitting = new ClientNetworkSession();
+        bool quit = false;
+        quitting.Disconnected += () => quit = true;
+        foreach (var (session, key) in new[] { (leaving, "player"), (quitting, "other") })
+        {
+            await session.ConnectAsync("127.0.0.1", host.Server!.Port);
+            Assert.True(await session.LoginAsync(key, "secret1"));
+        }
+        await Until(() => quitting.Replication.GetObject(leaving.PlayerObjectId) != null);
+        await leaving.DisconnectAsync();
+        await Until(() => { lock (log) return log.Contains("player left"); });
+        await Until(() => quitting.Replication.GetObject(leaving.PlayerObjectId) == null);
+
+        quitting.SendProcedureCall("Quit");
+        await Until(() => quit);
+        await Until(() => host.Server.Connections.GetConnectedClients().Count == 0);
+    }, MeetingWorld);
+
+    // world.Reboot() from a player's verb reloads the world and hosts it again on the same port, in the host's own world.
+    [Fact]
+    public Task WorldRebootWithPlayersOnReopensThePortInTheHostsWorld() => WithHostedWorld(async (host, _) =>
+    {
+        int port = host.Server!.Port;
+        var log = new List<string>();
+        host.Logged += line => { lock (log) log.Add(line); };
+        using var before = new ClientNetworkSession();
+        bool dropped = false;
+        before.Disconnected += () => dropped = true;
+        await before.ConnectAsync("127.0.0.1", port);
+        Assert.True(await before.LoginAsync("player", "secret1"));
+        before.SendProcedureCall("Restart");
+        await Until(() => dropped && host.Server?.IsRunning == true);
+        lock (log) Assert.Contains("Loaded game.cpp (3 atoms).", log);
+
+        using var after = new ClientNetworkSession();
+        await after.ConnectAsync("127.0.0.1", port);
+        Assert.True(await after.LoginAsync("player", "secret1"));
+        await Until(() => after.Replication.Objects.Values.Count(obj => obj.ObjectType == "/turf/floor") == 3);
+        Assert.DoesNotContain(WorldRegistry.GetAll(), atom => atom.Type == "/turf/floor"); // not in the process's world
+    }, MeetingWorld, built: true);
 }

@@ -64,6 +64,9 @@ namespace codelanguage
         public Func<string, string, string, string, string, string>? AlertCallback { get; set; }
         public bool HasCompiledCode => _hasCompiledCode;
 
+        /// <summary>Execute logs the local player ("Guest") in after world/New(); false for a server with no one at it.</summary>
+        public bool LocalPlayer { get; set; } = true;
+
         public Interpreter()
         {
             _currentEnv = _globalEnv;
@@ -803,7 +806,8 @@ namespace codelanguage
                 WorldRegistry.CaptureInitialPopulation(); // the map's atoms, which world.Repop() restores
                 if (_world?.GetProc("New") != null)
                     await InvokeProcOnObject(_world, "New", new List<CraftValue>()); // world/New() starts the world
-                await AutoLogin();
+                if (LocalPlayer)
+                    await AutoLogin();
             }
             catch (DmCrashException dc)
             {

@@ -105,6 +105,8 @@ namespace codelanguage
         {
             blockedBy = null;
             var moverBounds = PixelBounds(mover, nx, ny, stepX, stepY);
+            var currentBounds = PixelBounds(mover, mover.GetVar("x")?.ToNumber() ?? 0, mover.GetVar("y")?.ToNumber() ?? 0,
+                mover.GetVar("step_x")?.ToNumber() ?? 0, mover.GetVar("step_y")?.ToNumber() ?? 0);
             foreach (var obj in WorldRegistry.GetAll())
             {
                 if (ReferenceEquals(obj, mover)) continue;
@@ -116,7 +118,7 @@ namespace codelanguage
                     obj.GetVar("y")?.ToNumber() ?? 0,
                     obj.GetVar("step_x")?.ToNumber() ?? 0,
                     obj.GetVar("step_y")?.ToNumber() ?? 0);
-                if (BoundsOverlap(moverBounds, objBounds))
+                if (BoundsOverlap(moverBounds, objBounds) && !BoundsOverlap(currentBounds, objBounds)) // what it already overlaps does not hold it
                 {
                     blockedBy = obj;
                     return false;
