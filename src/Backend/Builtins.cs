@@ -312,7 +312,8 @@ namespace codelanguage
             if (args.Count == 0) return CraftValue.FromString("");
             try { string path = args[0].ToString(); return CraftValue.FromString(File.Exists(path) ? File.ReadAllText(path) : ""); } catch { return CraftValue.FromString(""); }
         }
-        private static CraftValue ExecuteInitial(List<CraftValue> args) => args.Count == 0 ? CraftValue.Null() : args[0];
+        private static CraftValue ExecuteInitial(List<CraftValue> args) => args.Count == 0 ? CraftValue.Null()
+            : args.Count == 2 ? args[0].GetInitialVar(args[1].ToString()) ?? args[0].GetVar(args[1].ToString()) ?? CraftValue.Null() : args[0];
 
         private static CraftValue ExecuteInsert(List<CraftValue> args)
         {

@@ -11,6 +11,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     private readonly Stack<string> _continueLabels = new();
     private int _labelCounter;
     private int _line; // the line of the statement whose first instruction comes next
+    private bool _inProc;
 
     public static CraftIrModule Compile(IEnumerable<Stmt> statements)
     {
@@ -198,6 +199,14 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitCallExpr(CallExpr expr)
     {
+        if (expr.Callee == "initial" && expr.Arguments is [MemberAccessExpr member])
+        {
+            // initial(O.v) reads v's initial value on O: the object and the var's name go to the builtin.
+            member.Object.Accept(this);
+            Emit(CraftIrOpCode.LoadConst, null, AddConstant(member.MemberName));
+            Emit(CraftIrOpCode.Call, "initial", 2, new List<string> { null!, null! });
+            return 1;
+        }
         var names = new List<string>();
         foreach (var argument in expr.Arguments)
         {
@@ -224,9 +233,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitNewExpr(NewExpr expr)
     {
+        var names = new List<string>(); // new /datum/shape(h = 3) names its argument
         foreach (var arg in expr.Arguments)
-            arg.Accept(this);
-        Emit(CraftIrOpCode.New, expr.TypePath, expr.Arguments.Count);
+        {
+            (arg is AssignExpr { Target: VariableExpr } named ? named.Value : arg).Accept(this);
+            names.Add(arg is AssignExpr { Target: VariableExpr name } ? name.Name : null!);
+        }
+        Emit(CraftIrOpCode.New, expr.TypePath, expr.Arguments.Count, names);
         return 1;
     }
 
@@ -351,12 +364,16 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitVarStmt(VarStmt stmt)
     {
-        Emit(CraftIrOpCode.DeclareVar, (stmt.TypePath + "/" + stmt.Name.Value).TrimStart('/'));
+        // A proc's global/static var (argument 1) skips to its label once it is made.
+        string? made = _inProc && stmt.Modifier is "global" or "static" ? NewLabel("var_made") : null;
+        Emit(CraftIrOpCode.DeclareVar, (stmt.TypePath + "/" + stmt.Name.Value).TrimStart('/'), made == null ? 0 : 1, made == null ? null : new List<string> { made });
         if (stmt.Initializer != null)
         {
             stmt.Initializer.Accept(this);
             Emit(CraftIrOpCode.StoreVar, stmt.Name.Value);
         }
+        if (made != null)
+            EmitLabel(made);
         return null;
     }
 
@@ -382,8 +399,10 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             }
         }
 
+        _inProc = true;
         foreach (var body in stmt.Body)
             EmitStatement(body);
+        _inProc = false;
         Emit(CraftIrOpCode.EndProc, stmt.Name.Value);
         return null;
     }
@@ -549,9 +568,22 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         {
             // Case pops the clause's values and jumps to the next clause when none matches.
             string next = NewLabel("switch_next");
+            var ranges = new List<string>(); // "to" marks a range value (its two ends on the stack)
             foreach (var value in clause.Values)
-                value.Accept(this);
-            Emit(CraftIrOpCode.Case, next + "|" + end, clause.Values.Count);
+            {
+                if (value is BinaryExpr { Operator.Type: TokenType.To } range)
+                {
+                    range.Left.Accept(this);
+                    range.Right.Accept(this);
+                    ranges.Add("to");
+                }
+                else
+                {
+                    value.Accept(this);
+                    ranges.Add(null!);
+                }
+            }
+            Emit(CraftIrOpCode.Case, next + "|" + end, clause.Values.Count, ranges);
             foreach (var bodyStmt in clause.Body)
                 EmitStatement(bodyStmt);
             Emit(CraftIrOpCode.Jump, end);

@@ -16,6 +16,8 @@ namespace codelanguage
         private readonly Dictionary<string, string> _paramTypes = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _paramModifiers = new Dictionary<string, string>();
         private int _ternaryThenDepth;
+        private string? _declaredType;
+        private bool _forHeader;
         private bool _stopAtRangeTo;
         private int _syncPosition = -1;
 
@@ -344,7 +346,9 @@ namespace codelanguage
             Expr? initializer = null;
             if (Match(TokenType.Equal) || Match(TokenType.Assign))
             {
+                _declaredType = pathOverride; // a bare `new` makes the declared type
                 initializer = Expression();
+                _declaredType = null;
             }
             ConsumeOptionalSemicolon();
             var vs = new VarStmt(name, initializer, pathOverride, Previous()) { Modifier = modifier };
@@ -925,6 +929,7 @@ namespace codelanguage
                 }
                 string? iterPath = null;
                 Token varName;
+                bool declared = Check(TokenType.Var);
                 if (Match(TokenType.Var))
                 {
                     if (Match(TokenType.Slash))
@@ -956,6 +961,25 @@ namespace codelanguage
                 }
                 Consume(TokenType.In, "Expected 'in'.");
                 var col = Expression();
+                if (col is BinaryExpr { Operator.Type: TokenType.To } range)
+                {
+                    // for(var/i in 1 to 5 step 2) counts as for(var/i = 1 to 5 step 2) does.
+                    Expr rangeStep = null;
+                    if (Check(TokenType.Identifier) && Peek().Value.Equals("step", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Advance();
+                        rangeStep = Expression();
+                    }
+                    Consume(TokenType.RightParen, "Expected ')' after for range.");
+                    var counter = new VariableExpr(varName.Value);
+                    Expr upTo = new BinaryExpr(counter, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), range.Right);
+                    return new ForStmt(declared ? new VarStmt(varName, range.Left, iterPath, varName) : new ExpressionStmt(new AssignExpr(counter, range.Left), varName),
+                        rangeStep == null ? upTo : new TernaryExpr(new BinaryExpr(rangeStep, new Token(TokenType.Greater, ">", varName.Line, varName.Column), new LiteralExpr(0)),
+                            upTo, new BinaryExpr(counter, new Token(TokenType.GreaterEqual, ">=", varName.Line, varName.Column), range.Right)),
+                        rangeStep == null ? new PostfixExpr(counter, new Token(TokenType.PlusPlus, "++", varName.Line, varName.Column))
+                            : new CompoundAssignExpr(counter, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), rangeStep),
+                        ParseBody(), keyword);
+                }
                 Consume(TokenType.RightParen, "Expected ')' after collection.");
                 var body = ParseBody();
                 return new ForInStmt(varName, iterPath, col, body, keyword);
@@ -1024,15 +1048,21 @@ namespace codelanguage
                 var body2 = ParseBody();
                 return new ForStmt(init, condition2, increment2, body2, keyword);
             }
+            // for(Init; Test; Inc) or DM's for(Init, Test, Inc)
             Stmt init2 = null;
             if (!Check(TokenType.Semicolon))
-                init2 = Match(TokenType.Var) ? VarDeclaration() : ExpressionStatement();
+            {
+                _forHeader = true;
+                try { init2 = Match(TokenType.Var) ? VarDeclaration() : ExpressionStatement(); }
+                finally { _forHeader = false; }
+            }
             else
                 Consume(TokenType.Semicolon, "Expected ';'.");
             Expr condition = null;
             if (!Check(TokenType.Semicolon))
                 condition = Expression();
-            Consume(TokenType.Semicolon, "Expected ';' after for condition.");
+            if (!Match(TokenType.Comma))
+                Consume(TokenType.Semicolon, "Expected ';' after for condition.");
             Expr increment = null;
             if (!Check(TokenType.RightParen))
                 increment = Expression();
@@ -1585,7 +1615,7 @@ namespace codelanguage
         private Expr Postfix()
         {
             var expr = Call();
-            while (Match(TokenType.PlusPlus, TokenType.MinusMinus))
+            while (!IsAtEnd() && Peek().Line == Previous().EndLine && Match(TokenType.PlusPlus, TokenType.MinusMinus))
             {
                 var op = Previous();
                 expr = new PostfixExpr(expr, op);
@@ -1620,7 +1650,7 @@ namespace codelanguage
                     string memberName = ConsumeMemberName();
                     expr = new MemberAccessExpr(expr, memberName);
                 }
-                else if (Match(TokenType.Dot))
+                else if (!IsAtEnd() && Peek().Line == Previous().EndLine && Match(TokenType.Dot))
                 {
                     string memberName = ConsumeMemberName();
                     expr = new MemberAccessExpr(expr, memberName);
@@ -1764,8 +1794,9 @@ namespace codelanguage
             if (Match(TokenType.New))
             {
                 var keyword = Previous();
-                string type = "/datum";
-                if (Check(TokenType.Slash) || IsPathSegment(Peek().Type) ||
+                string type = _declaredType ?? "/datum";
+                if (IsAtEnd() || Peek().Line != keyword.EndLine) { }
+                else if (Check(TokenType.Slash) || IsPathSegment(Peek().Type) ||
                     ((Check(TokenType.Dot) || Check(TokenType.DotDot)) && PeekNextIs(TokenType.Slash)))
                 {
                     type = ParseTypePath();
@@ -2094,6 +2125,7 @@ namespace codelanguage
         private void ConsumeOptionalSemicolon()
         {
             if (Match(TokenType.Semicolon)) return;
+            if (_forHeader && Match(TokenType.Comma)) return;
             if (IsAtEnd()) return;
             if (Check(TokenType.RightBrace)) return;
 

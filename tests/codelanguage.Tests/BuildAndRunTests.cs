@@ -269,6 +269,122 @@ public class BuildAndRunTests
         }
     }
 
+    // The program run from source and built, the built world loaded by a fresh interpreter (standard types only).
+    private static async Task<(string[] FromSource, string[] FromArtifact)> RunBothWays(string code)
+    {
+        var dir = NewProjectDir();
+        try
+        {
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
+            Assert.True(built.Success, built.Output);
+            TypeRegistry.Reset();
+            var loaded = new Interpreter();
+            Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
+            var fromArtifact = await Run(loaded);
+            TypeRegistry.Reset();
+            var compiled = new Interpreter();
+            Assert.True(compiled.Compile(code, dir, null, "demo.cc").Success);
+            return (await Run(compiled), fromArtifact);
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    // New() takes defaults and named arguments; a bare `new` makes the declared type; ..() from New() and from an
+    // inherited or overriding proc reaches the parent once, with its defaults; initial(O.v); a world's own proc named
+    // like a builtin; a static var keeps its value between calls.
+    [Fact]
+    public async Task ProcArgumentsNewAndParentCallsMatchFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            /datum/shape
+                var/w = 1
+                var/h = 2
+                New(w = 3, h = 4)
+                    src.w = w
+                    src.h = h
+                proc/grow(by = 1)
+                    w += by
+                    return w
+            /datum/shape/square/New(s)
+                ..(s, s)
+            /datum/shape/tall
+                h = 9
+            /datum/shape/tall/grow(by)
+                return ..() * 10
+            var/list/made = list()
+            /obj/thing
+                New()
+                    made += src
+            /obj/thing/special
+            proc/max(a, b)
+                return "own max"
+            proc/tick()
+                var/static/calls = 0
+                calls++
+                return calls
+            /world/New()
+                var/datum/shape/a = new
+                var/datum/shape/b = new /datum/shape(h = 7)
+                var/datum/shape/square/c = new(5)
+                var/datum/shape/tall/d = new(1)
+                var/obj/thing/special/t = new
+                world << "[a.type] [a.w][a.h] [b.w][b.h] [c.w][c.h] [d.grow()] [initial(d.h)] [d.h] [max(1, 2)] [made.len] [t.type]"
+                tick()
+                world << "[tick()] [tick()]"
+
+            """);
+        var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
+    // A statement may start with ++ or . on the line after another; for(Init, Test, Inc), for(var/i in 1 to N step S)
+    // and switch ranges count; new /list(3) has three slots; ~= ~! <=> %% and text < as in the interpreter; a runtime
+    // error in a built world is caught by try/catch.
+    [Fact]
+    public async Task StatementsOperatorsAndRuntimeErrorsMatchFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            proc/kind(n)
+                switch(n)
+                    if(1 to 4)
+                        return "low"
+                    if(5, 6 to 9)
+                        return "mid"
+                return "high"
+            proc/risky(list/L)
+                try
+                    L.Add(1)
+                catch(var/e)
+                    return "caught"
+                return "added"
+            /datum/d/proc/m()
+                . = 1
+                . += 2
+            /world/New()
+                var/n = 1
+                n++
+                ++n
+                var/s = ""
+                for(var/i = 1, i <= 3, i++)
+                    s += "[i]"
+                for(var/i in 10 to 1 step -4)
+                    s += "-[i]"
+                var/datum/d/D = new
+                var/list/E = new /list(3)
+                world << "[n] [s] [kind(2)][kind(6)][kind(10)] [D.m()] [E.len]"
+                world << "[1 ~= 1] [2 ~! 2] [1 <=> 2] [-5 %% 3] [("ab" < "b")] [risky(null)] [risky(list())]"
+
+            """);
+        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
     [Fact]
     public async Task NewProjectSourceLogsInItsPlayerWithIconInTheBuiltWorld()
     {

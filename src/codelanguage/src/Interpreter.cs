@@ -909,7 +909,7 @@ namespace codelanguage
                 newEnv.Define("src", mob);
                 newEnv.Define("usr", mob);
                 newEnv.Define("__method_name", CraftValue.FromString("New"));
-                newEnv.Define("__method_owner", CraftValue.FromString(mob.Type));
+                newEnv.Define("__method_owner", CraftValue.FromString(mobNewProc.OwnerType ?? mob.Type));
                 try
                 {
                     await ExecuteBlock(mobNewProc.Body, newEnv);
@@ -1717,7 +1717,7 @@ namespace codelanguage
             var currentUsr = _currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null();
             env.Define("usr", currentUsr);
             env.Define("__method_name", CraftValue.FromString(expr.MethodName));
-            env.Define("__method_owner", CraftValue.FromString(obj.Type));
+            env.Define("__method_owner", CraftValue.FromString(proc.OwnerType ?? obj.Type)); // ..() goes above the proc's own type
             var calleeDatum = TypeRegistry.Instantiate("/callee", null, null);
             calleeDatum.SetVar("name", CraftValue.FromString(expr.MethodName));
             calleeDatum.SetVar("owner", CraftValue.FromString(obj.Type));
@@ -1789,7 +1789,9 @@ namespace codelanguage
             }
 
             if (expr.TypePath.TrimStart('/') == "list")
-                return CraftValue.FromList(args);
+                return args is [{ Type: "num" } size] // new /list(3): three empty slots
+                    ? CraftValue.FromList(Enumerable.Range(0, (int)size.ToNumber()).Select(_ => CraftValue.Null()).ToList())
+                    : CraftValue.FromList(args);
 
             // Create a new instance from TypeRegistry
             var datum = TypeRegistry.Instantiate(expr.TypePath, null, initExpr => ToCraftValue(Evaluate(initExpr)));
@@ -1803,13 +1805,16 @@ namespace codelanguage
                 var currentUsr = _currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null();
                 env.Define("usr", currentUsr);
                 env.Define("__method_name", CraftValue.FromString("New"));
-                env.Define("__method_owner", CraftValue.FromString(datum.Type));
+                env.Define("__method_owner", CraftValue.FromString(newProc.OwnerType ?? datum.Type));
 
-                // Parameters first, then args alias
-                for (int i = 0; i < newProc.Parameters.Count; i++)
+                // Parameters first (named, positional, then declared defaults), then args alias
+                for (int i = 0, positional = 0; i < newProc.Parameters.Count; i++)
                 {
                     var paramName = newProc.Parameters[i].Value;
-                    var val = i < args.Count ? args[i] : CraftValue.Null();
+                    var val = namedArguments.TryGetValue(paramName, out var named) ? named
+                        : positional < args.Count ? args[positional++]
+                        : i < newProc.ParameterDefaults.Count && newProc.ParameterDefaults[i] != null ? ToCraftValue(Evaluate(newProc.ParameterDefaults[i]!))
+                        : CraftValue.Null();
                     env.Define(paramName, val);
                 }
                 var argsList = args.ToList();
@@ -1829,7 +1834,7 @@ namespace codelanguage
                     var initUsr = _currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null();
                     initEnv.Define("usr", initUsr);
                     initEnv.Define("__method_name", CraftValue.FromString("init"));
-                    initEnv.Define("__method_owner", CraftValue.FromString(datum.Type));
+                    initEnv.Define("__method_owner", CraftValue.FromString(initProc.OwnerType ?? datum.Type));
 
                     for (int i = 0; i < initProc.Parameters.Count; i++)
                     {
@@ -2026,8 +2031,8 @@ namespace codelanguage
                 List<CraftValue> args;
                 if (expr.Arguments.Count > 0)
                     args = expr.Arguments.Select(a => ToCraftValue(Evaluate(a))).ToList();
-                else
-                    args = _currentEnv.Has("__proc_args") ? _currentEnv.Get("__proc_args").ListItems.ToList() : new List<CraftValue>();
+                else // the arguments this call was given, so the parent's defaults fill the rest
+                    args = _currentEnv.Has("args") ? _currentEnv.Get("args").ListItems.ToList() : new List<CraftValue>();
 
                 // Bound built-in signatures mean BYOND has no executable proc body to run.
                 if (superProc.Body.Count == 0 && _currentEnv.Has("src")
@@ -2047,7 +2052,8 @@ namespace codelanguage
                 for (int i = 0; i < superProc.Parameters.Count; i++)
                 {
                     var paramName = superProc.Parameters[i].Value;
-                    var val = i < args.Count ? args[i] : CraftValue.Null();
+                    var val = i < args.Count ? args[i]
+                        : i < superProc.ParameterDefaults.Count && superProc.ParameterDefaults[i] != null ? ToCraftValue(Evaluate(superProc.ParameterDefaults[i]!)) : CraftValue.Null();
                     superEnv.Define(paramName, val);
                 }
 
@@ -2432,7 +2438,7 @@ namespace codelanguage
             methodEnv.Define(".", CraftValue.Null());
             methodEnv.Define("usr", currentUsr);
             methodEnv.Define("__method_name", CraftValue.FromString(procName));
-            methodEnv.Define("__method_owner", CraftValue.FromString(obj.Type));
+            methodEnv.Define("__method_owner", CraftValue.FromString(proc.OwnerType ?? obj.Type));
             var calleeDatum = TypeRegistry.Instantiate("/callee", null, null);
             calleeDatum.SetVar("name", CraftValue.FromString(procName));
             calleeDatum.SetVar("owner", CraftValue.FromString(obj.Type));
@@ -2624,20 +2630,20 @@ namespace codelanguage
             return a.ToString() == b.ToString();
         }
 
-        private int CompareValues(CraftValue a, CraftValue b)
+        internal int CompareValues(CraftValue a, CraftValue b)
         {
             if (a.Type == "text" && b.Type == "text")
                 return string.CompareOrdinal(a.RawValue as string ?? "", b.RawValue as string ?? "");
             return a.ToNumber().CompareTo(b.ToNumber());
         }
 
-        private double MathMod(double a, double b)
+        internal double MathMod(double a, double b)
         {
             if (b == 0) return 0;
             return (a % b + b) % b;
         }
 
-        private bool ApproxEqual(CraftValue a, CraftValue b)
+        internal bool ApproxEqual(CraftValue a, CraftValue b)
         {
             if (a.RawValue == null && b.RawValue == null) return true;
             if (a.RawValue == null || b.RawValue == null) return false;
@@ -2928,6 +2934,9 @@ namespace codelanguage
 
         public Task<ExecResult> VisitVarStmt(VarStmt stmt)
         {
+            // A proc's global/static var is made once and keeps its value between calls.
+            if (stmt.Modifier is "global" or "static" && !ReferenceEquals(_currentEnv, _globalEnv) && _globalEnv.Has(stmt.Name.Value))
+                return Task.FromResult(ExecResult.Normal);
             CraftValue value;
             if (stmt.Initializer != null)
             {
@@ -3363,8 +3372,10 @@ namespace codelanguage
                 {
                     foreach (var caseValue in caseClause.Values)
                     {
-                        var caseVal = ToCraftValue(Evaluate(caseValue));
-                        if (IsEqual(value, caseVal))
+                        // if(1 to 5) matches a value in the range, ends included.
+                        if (caseValue is BinaryExpr { Operator.Type: TokenType.To } range
+                            ? CompareValues(value, ToCraftValue(Evaluate(range.Left))) >= 0 && CompareValues(value, ToCraftValue(Evaluate(range.Right))) <= 0
+                            : IsEqual(value, ToCraftValue(Evaluate(caseValue))))
                         {
                             matched = true;
                             break;

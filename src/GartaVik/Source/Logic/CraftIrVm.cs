@@ -243,7 +243,7 @@ public sealed class CraftIrVm {
     /// Invokes a Craft IR procedure from the host while the IR module remains loaded.
     /// Runtime objects use this path so later world ticks can see procs added by the current test program.
     /// </summary>
-    public bool TryInvokeProc(string typePath, string procName, CraftValue src, CraftValue usr, IReadOnlyList<CraftValue> args, out CraftValue result) {
+    public bool TryInvokeProc(string typePath, string procName, CraftValue src, CraftValue usr, IReadOnlyList<CraftValue> args, out CraftValue result, IReadOnlyDictionary<string, object>? namedArgs = null) {
         result = CraftValue.Null();
         if (!TryResolveProc(typePath, procName, out var procKey)) {
             return false;
@@ -259,7 +259,10 @@ public sealed class CraftIrVm {
 
         var stackDepth = _stack.Count;
         try {
-            CallProc(procKey, args.Cast<object>().ToArray());
+            // A type's proc knows its owner, so its ..() reaches the parent type's proc.
+            var ownerSlash = procKey.LastIndexOf('/');
+            CallProc(procKey, args.Cast<object>().ToArray(), namedArgs, frame: ownerSlash <= 0 ? null : new Dictionary<string, object>(StringComparer.Ordinal) {
+                ["src"] = src, ["usr"] = usr, ["__method_name"] = procName, ["__method_owner"] = NormalizeTypePath(procKey[..ownerSlash]) });
             var ranProc = _stack.Count > stackDepth ? _stack.Pop() : _null;
             while (_stack.Count > stackDepth) {
                 _stack.Pop();
@@ -371,6 +374,7 @@ public sealed class CraftIrVm {
                         ReportLine(instr, _globals);
                         ExecuteInstruction(instr, _globals, ref pc, ref topLevelEnded);
                     } catch (DmThrowException thrown) when (CatchThrow(thrown.Value, _globals, ref pc)) {
+                    } catch (RuntimeError error) when (CatchThrow(CraftValue.FromString(error.Message), _globals, ref pc)) {
                     }
                 }
             }
@@ -561,7 +565,9 @@ public sealed class CraftIrVm {
                 procEnded = false;
                 pc = FindContinueTarget(pc, proc);
             } catch (DmThrowException thrown) when (CatchThrow(thrown.Value, locals, ref pc)) {
-            } catch (DmThrowException) {
+            } catch (RuntimeError error) when (CatchThrow(CraftValue.FromString(error.Message), locals, ref pc)) {
+                // A runtime error is caught as its message, as the interpreter does.
+            } catch (Exception error) when (error is DmThrowException or RuntimeError) {
                 DropTryFrames(locals);
                 throw;
             }
@@ -579,7 +585,14 @@ public sealed class CraftIrVm {
             case CraftIrOpCode.DeclareVar: {
                 // Declare variable in local scope if not already defined
                 var varName = (instruction.Operand ?? "").Split('/').Last();
-                if (!locals.ContainsKey(varName)) {
+                if (instruction.Argument == 1 && !ReferenceEquals(locals, _globals)) {
+                    // A proc's global/static var is made once and keeps its value between calls.
+                    if (_globals.ContainsKey(varName)) {
+                        pc = FindLabel(instruction.ArgumentNames![0]);
+                        break;
+                    }
+                    _globals[varName] = null;
+                } else if (!locals.ContainsKey(varName)) {
                     locals[varName] = null;
                 }
                 pc++;
@@ -849,7 +862,7 @@ public sealed class CraftIrVm {
                 var argCount = instruction.Argument;
                 var (evaluatedArgs, evaluatedNamedArgs, suppliedArgs) = ReadCallArguments(instruction, argCount);
 
-                if (BuiltinProcs.IsBuiltin(procName)) {
+                if (BuiltinProcs.IsBuiltin(procName) && !_procs.ContainsKey(procName)) { // a proc of the world's own comes first
                     if (procName.Equals("list", StringComparison.OrdinalIgnoreCase) && evaluatedNamedArgs.Count > 0) {
                         var associativeList = CraftValue.FromList(evaluatedArgs.Select(ToCraftValue).ToList());
                         foreach (var entry in evaluatedNamedArgs) {
@@ -944,17 +957,17 @@ public sealed class CraftIrVm {
                         } else {
                             _stack.Push(_null);
                         }
-                    } else if (BuiltinProcs.IsBuiltin(methodName)) {
+                    } else if (obj.Type != "null" && BuiltinProcs.IsBuiltin(methodName)) { // null.Add() is a runtime error
                         var builtinNamedArgs = evaluatedNamedArgs.ToDictionary(
                             pair => pair.Key,
                             pair => ToCraftValue(pair.Value),
                             StringComparer.OrdinalIgnoreCase);
                         _stack.Push(BuiltinProcs.Execute(methodName, args, builtinNamedArgs));
                     } else {
-                        _stack.Push(_null);
+                        throw new RuntimeError($"Procedure '{methodName}' not found on {obj.Type}.");
                     }
                 } else {
-                    _stack.Push(_null);
+                    throw new RuntimeError($"Procedure '{methodName}' not found on {ToCraftValue(receiver).Type}.");
                 }
                 pc++;
                 break;
@@ -962,18 +975,16 @@ public sealed class CraftIrVm {
 
             case CraftIrOpCode.New: {
                 var typePath = instruction.Operand ?? "/datum";
-                var argCount = Math.Max(0, instruction.Argument);
-                var args = new object?[argCount];
-                for (int i = argCount - 1; i >= 0; i--) {
-                    args[i] = _stack.Count > 0 ? _stack.Pop() : _null;
-                }
+                var (args, namedNewArgs, _) = ReadCallArguments(instruction, Math.Max(0, instruction.Argument));
 
                 var newVal = TypeRegistry.Instantiate(typePath, null, null);
 
                 // list(...) may be constructed with either repeated arguments or a
                 // single source list: new /list(existingList).
                 if (typePath.TrimStart('/').Equals("list", StringComparison.OrdinalIgnoreCase)) {
-                    _stack.Push(CraftValue.FromList(args.Select(ToCraftValue).ToList()));
+                    _stack.Push(args is [var one] && ToCraftValue(one) is { Type: "num" } size // new /list(3): three empty slots
+                        ? CraftValue.FromList(Enumerable.Range(0, (int)size.ToNumber()).Select(_ => CraftValue.Null()).ToList())
+                        : CraftValue.FromList(args.Select(ToCraftValue).ToList()));
                     pc++;
                     break;
                 }
@@ -986,7 +997,9 @@ public sealed class CraftIrVm {
                       BuiltinProcs.TryInvokeObjectMethod(newVal, "New", ctorArgs, out _)) &&
                     newProc != null &&
                     BuiltinProcs.CurrentContext?.Interpreter is { } interpreter) {
-                    interpreter.InvokeProcOnObject(newVal, "New", args.Select(ToCraftValue).ToList()).GetAwaiter().GetResult();
+                    // Named arguments (new /datum/shape(h = 3)) bind by name in the module's New().
+                    if (namedNewArgs.Count == 0 || !TryInvokeProc(newVal.Type, "New", newVal, ToCraftValue(_globals.GetValueOrDefault("usr")), ctorArgs, out _, namedNewArgs!))
+                        interpreter.InvokeProcOnObject(newVal, "New", args.Select(ToCraftValue).ToList()).GetAwaiter().GetResult();
                 }
 
                 // Check if the type inherits from /atom — if so, set x/y/z before placement
@@ -1000,9 +1013,9 @@ public sealed class CraftIrVm {
                 }
 
                 if (isAtomType) {
-                    if (argCount >= 1 && args[0] != null) { newVal.SetVar("x", ToCraftValue(args[0])); }
-                    if (argCount >= 2 && args[1] != null) { newVal.SetVar("y", ToCraftValue(args[1])); }
-                    if (argCount >= 3 && args[2] != null) { newVal.SetVar("z", ToCraftValue(args[2])); }
+                    if (args.Length >= 1 && args[0] != null) { newVal.SetVar("x", ToCraftValue(args[0])); }
+                    if (args.Length >= 2 && args[1] != null) { newVal.SetVar("y", ToCraftValue(args[1])); }
+                    if (args.Length >= 3 && args[2] != null) { newVal.SetVar("z", ToCraftValue(args[2])); }
                 }
 
                 // Register runtime object if it's not a special builtin type
@@ -1158,8 +1171,14 @@ public sealed class CraftIrVm {
                 var caseLabels = (instruction.Operand ?? "|").Split('|', 2);
                 locals.TryGetValue("\0" + caseLabels[^1], out var switchVal);
                 bool matched = false;
-                for (int i = 0; i < instruction.Argument; i++) {
-                    matched |= IsEqual(switchVal, _stack.Count > 0 ? _stack.Pop() : _null);
+                for (int i = instruction.Argument - 1; i >= 0; i--) {
+                    if (instruction.ArgumentNames?[i] == "to") {
+                        var high = ToCraftValue(_stack.Count > 0 ? _stack.Pop() : _null);
+                        var low = ToCraftValue(_stack.Count > 0 ? _stack.Pop() : _null);
+                        matched |= Rules.CompareValues(ToCraftValue(switchVal), low) >= 0 && Rules.CompareValues(ToCraftValue(switchVal), high) <= 0;
+                    } else {
+                        matched |= IsEqual(switchVal, _stack.Count > 0 ? _stack.Pop() : _null);
+                    }
                 }
                 var nextClause = matched ? -1 : FindLabel(caseLabels[0]);
                 pc = nextClause >= 0 ? nextClause : pc + 1;
@@ -1422,6 +1441,8 @@ public sealed class CraftIrVm {
         return -1;
     }
 
+    private static Interpreter Rules => BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter();
+
     private object EvaluateBinary(string? op, object left, object right) {
         if (op is "&" or "|" or "^" && left is CraftValue { Type: "list" } leftList && right is CraftValue { Type: "list" } rightList) {
             // Intersection, union and symmetric difference, by the Interpreter's rule.
@@ -1470,17 +1491,21 @@ public sealed class CraftIrVm {
             case "*": return CraftValue.FromNumber(ToDouble(left) * ToDouble(right));
             case "/": return ToDouble(right) != 0 ? CraftValue.FromNumber(ToDouble(left) / ToDouble(right)) : _null;
             case "%": return CraftValue.FromNumber(ToDouble(left) % ToDouble(right));
-            case "%%": return CraftValue.FromNumber(ToDouble(left) - Math.Truncate(ToDouble(left) / ToDouble(right)) * ToDouble(right));
+            case "%%": return CraftValue.FromNumber(Rules.MathMod(ToDouble(left), ToDouble(right)));
             case "**": return CraftValue.FromNumber(Math.Pow(ToDouble(left), ToDouble(right)));
             case "==": return IsEqual(left, right);
             case "!=": return !IsEqual(left, right);
             case "<>": return !IsEqual(left, right);  // DM uses <> as != synonym
             case "in": return right is CraftValue { Type: "list" } inList
                 && (inList.ListItems.Any(item => IsEqual(left, item)) || inList.ListAssociative.ContainsKey(ToString(left)));
-            case "<": return ToDouble(left) < ToDouble(right);
-            case ">": return ToDouble(left) > ToDouble(right);
-            case "<=": return ToDouble(left) <= ToDouble(right);
-            case ">=": return ToDouble(left) >= ToDouble(right);
+            // Text compares as text, by the Interpreter's rule; ~= ~! <=> as it reads them.
+            case "<": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) < 0;
+            case ">": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) > 0;
+            case "<=": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) <= 0;
+            case ">=": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) >= 0;
+            case "<=>": return CraftValue.FromNumber(Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)));
+            case "~=": return Rules.ApproxEqual(ToCraftValue(left), ToCraftValue(right));
+            case "~!": return !Rules.ApproxEqual(ToCraftValue(left), ToCraftValue(right));
             case "&": return CraftValue.FromNumber((long)ToDouble(left) & (long)ToDouble(right));
             case "&&": return IsTruthy(left) && IsTruthy(right);  // Both sides always evaluated for RHS side effects
             case "||":
