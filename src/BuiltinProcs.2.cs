@@ -20,19 +20,19 @@ namespace codelanguage {
 					// Rotation in screen coordinates (Y axis points downward):
 					//   x' = x·cos + y·sin
 					//   y' = -x·sin + y·cos
-					// Matrix layout: a=cos, b=sin, d=-sin, e=cos, g=0, h=0
-					set("a", cos); set("b", sin); set("d", -sin); set("e", cos);
+					// Matrix layout: a=cos, b=sin, d=-sin, e=cos, g=0, h=0; the turn follows what the matrix already does
+					double a0 = num("a"), b0 = num("b"), c0 = num("c"), d0 = num("d"), e0 = num("e"), f0 = num("f");
+					set("a", cos * a0 + sin * d0); set("b", cos * b0 + sin * e0); set("c", cos * c0 + sin * f0);
+					set("d", -sin * a0 + cos * d0); set("e", -sin * b0 + cos * e0); set("f", -sin * c0 + cos * f0);
 					set("g", 0); set("h", 0);
 					result = matrix;
 					return true;
 				}
 				case "Scale": {
-					if (args.Count >= 2) {
-						set("a", args[0].ToNumber());
-						set("e", args[1].ToNumber());
-					} else if (args.Count == 1) {
-						double s = args[0].ToNumber();
-						set("a", s); set("e", s);
+					if (args.Count >= 1) {
+						double sx = args[0].ToNumber(), sy = args.Count >= 2 ? args[1].ToNumber() : sx;
+						set("a", num("a") * sx); set("b", num("b") * sx); set("c", num("c") * sx);
+						set("d", num("d") * sy); set("e", num("e") * sy); set("f", num("f") * sy);
 					}
 					result = matrix;
 					return true;
@@ -46,7 +46,7 @@ namespace codelanguage {
 					return true;
 				}
 				case "Multiply": {
-					// Matrix concatenation: M1 × M2
+					// Matrix concatenation: M1 × M2 does M1's transform, then M2's
 					if (args.Count >= 1 && TypeRegistry.IsSubtypeOf(args[0].Type, "/matrix")) {
 						double a1 = num("a"), b1 = num("b"), c1 = num("c");
 						double g1 = num("g"), d1 = num("d"), e1 = num("e");
@@ -57,12 +57,12 @@ namespace codelanguage {
 						double d2 = args[0].GetVar("d")?.ToNumber() ?? 0;
 						double e2 = args[0].GetVar("e")?.ToNumber() ?? 0;
 						double f2 = args[0].GetVar("f")?.ToNumber() ?? 0;
-						set("a", a1 * a2 + b1 * d2 + g1 * 0);
-						set("b", a1 * b2 + b1 * e2 + g1 * 0);
-						set("c", a1 * c2 + b1 * f2 + c1);
-						set("d", d1 * a2 + e1 * d2 + h1 * 0);
-						set("e", d1 * b2 + e1 * e2 + h1 * 0);
-						set("f", d1 * c2 + e1 * f2 + f1);
+						set("a", a2 * a1 + b2 * d1 + g1 * 0);
+						set("b", a2 * b1 + b2 * e1 + g1 * 0);
+						set("c", a2 * c1 + b2 * f1 + c2);
+						set("d", d2 * a1 + e2 * d1 + h1 * 0);
+						set("e", d2 * b1 + e2 * e1 + h1 * 0);
+						set("f", d2 * c1 + e2 * f1 + f2);
 						result = matrix;
 						return true;
 					}
@@ -189,6 +189,63 @@ namespace codelanguage {
 				out var inverted
 			);
 			return inverted;
+		}
+
+		// savefile[key] << value stores the value under key; file << text appends the text as a line of the file.
+		internal static bool TryStoreOutput(CraftValue target, CraftValue? key, CraftValue value) {
+			if (key != null && TypeRegistry.IsSubtypeOf(target.Type, "/savefile")) { target.SetIndex(key, value); return true; }
+			if (key != null || target.Type != "/file") return false;
+			Execute("text2file", new List<CraftValue> { CraftValue.FromString(value.ToString() + "\n"), target });
+			return true;
+		}
+
+		// savefile[key] >> var reads the value stored under key; file >> var reads the file's text.
+		internal static bool TryStoreInput(CraftValue target, CraftValue? key, out CraftValue read) {
+			read = CraftValue.Null();
+			if (key != null && TypeRegistry.IsSubtypeOf(target.Type, "/savefile")) { read = target.GetIndex(key); return true; }
+			if (key != null || target.Type != "/file") return false;
+			read = Execute("file2text", new List<CraftValue> { target });
+			return true;
+		}
+
+		// matrix * matrix or number, matrix / matrix or number, matrix + - matrix: a new matrix; vector arithmetic: a new vector; else null.
+		internal static CraftValue? MatrixOrVectorArithmetic(string op, CraftValue left, CraftValue right) {
+			if (TypeRegistry.IsSubtypeOf(left.Type, "/vector") && op is "+" or "-" or "*" or "/" or "%" or "%%") return EvaluateVectorBinary(op, left, right);
+			if (!TypeRegistry.IsSubtypeOf(left.Type, "/matrix") || op is not ("*" or "/" or "+" or "-")) return null;
+			bool byMatrix = TypeRegistry.IsSubtypeOf(right.Type, "/matrix");
+			if (op is "+" or "-" && !byMatrix) return null;
+			var operand = op != "/" ? right : byMatrix ? InvertMatrixCopy(right) : CraftValue.FromNumber(1 / right.ToNumber());
+			TryMatrixMethod(Execute("matrix", new List<CraftValue> { left }), op switch { "+" => "Add", "-" => "Subtract", _ => "Multiply" },
+				new List<CraftValue> { operand }, out var result);
+			return result;
+		}
+
+		internal static CraftValue EvaluateVectorBinary(string op, CraftValue left, CraftValue rhs) {
+			static double Component(CraftValue vector, string name) => vector.GetVar(name)?.ToNumber() ?? 0;
+			bool rhsIsVector = TypeRegistry.IsSubtypeOf(rhs.Type, "/vector");
+			if ((op is "+" or "-") && !rhsIsVector) {
+				return CraftValue.Null();
+			}
+			int length = Math.Max((int)(left.GetVar("len")?.ToNumber() ?? 2),
+			                      rhsIsVector ? (int)(rhs.GetVar("len")?.ToNumber() ?? 2) : 2);
+			double rightScalar = rhs.ToNumber();
+			double RightComponent(string name) => rhsIsVector ? Component(rhs, name) : rightScalar;
+			double Apply(double a, double b) => op switch {
+				"+" => a + b,
+				"-" => a - b,
+				"*" => a * b,
+				// % truncates both operands and yields 0 when the truncated divisor is zero.
+				"/" => b == 0 ? 0 : a / b,
+				"%" => Math.Truncate(b) == 0 ? 0 : Math.Truncate(a) % Math.Truncate(b),
+				"%%" => b == 0 ? 0 : a - Math.Truncate(a / b) * b,
+				_ => 0,
+			};
+			var result = new CraftValue("/vector");
+			result.SetVar("x", CraftValue.FromNumber(Apply(Component(left, "x"), RightComponent("x"))));
+			result.SetVar("y", CraftValue.FromNumber(Apply(Component(left, "y"), RightComponent("y"))));
+			result.SetVar("z", CraftValue.FromNumber(Apply(Component(left, "z"), RightComponent("z"))));
+			result.SetVar("len", CraftValue.FromNumber(length));
+			return result;
 		}
 
 		internal static CraftValue BitwiseNot24Bit(double value) {

@@ -743,8 +743,14 @@ namespace codelanguage
                 return false;
             }
 
+            if (method == "New" && args.Count > 0) {
+                sf.SetVar("path", CraftValue.FromString(args[0].ToString())); // new /savefile(filename) opens that file, as savefile(filename) does
+            }
             LoadFromDisk();
             switch (method) {
+                case "New":
+                    result = sf;
+                    return true;
                 case "ExportText": {
                         var sb = new System.Text.StringBuilder();
                         foreach (var kv in sf.ListAssociative) {
@@ -760,7 +766,7 @@ namespace codelanguage
                             return true;
                         }
 
-                        foreach (var line in args[0].ToString().Split('\n')) {
+                        foreach (var line in args[^1].ToString().Split('\n')) { // ImportText(path, source) or ImportText(source)
                             var t = line.Trim();
                             if (t.Length == 0) {
                                 continue;
@@ -772,7 +778,8 @@ namespace codelanguage
 
                             string key = t[..eq].Trim();
                             string val = t[(eq + 1)..].Trim();
-                            sf.ListAssociative[key] = CraftValue.FromString(val);
+                            sf.ListAssociative[key] = val.Length >= 2 && val[0] == '"' && val[^1] == '"' ? CraftValue.FromString(val[1..^1])
+                                : double.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number) ? CraftValue.FromNumber(number) : CraftValue.FromString(val);
                         }
 
                         result = sf;

@@ -80,7 +80,7 @@ public static class DatabaseRuntime
     {
         result = CraftValue.Null();
         var connection = obj.RawValue as ConnectionState;
-        if (method is "new" or "connect")
+        if (method is "new" or "connect" or "open")
         {
             if (connection is not null && !connection.Closed) { connection.Adapter.Close(connection.Handle, out _); connection.Closed = true; }
             obj.RawValue = null;

@@ -109,6 +109,15 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             EmitLabel(end);
             return 1;
         }
+        if (expr.Operator.Value == "<<" && expr.Left is IndexExpr stored)
+        {
+            // savefile[key] << value: the VM needs the savefile and key, not the value under the key
+            stored.Target.Accept(this);
+            stored.Index.Accept(this);
+            expr.Right.Accept(this);
+            Emit(CraftIrOpCode.Binary, "[]<<");
+            return 1;
+        }
         expr.Left.Accept(this);
         expr.Right.Accept(this);
         Emit(CraftIrOpCode.Binary, expr.Operator.Value);
@@ -344,6 +353,18 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitExpressionStmt(ExpressionStmt stmt)
     {
+        if (stmt.Expression is BinaryExpr { Operator.Value: ">>" } read && read.Right is VariableExpr or MemberAccessExpr or IndexExpr)
+        {
+            // savefile[key] >> var, file >> var: source, key (or null), the var's value; the VM hands back what to store in the var
+            EmitStoreOperands(read.Right);
+            if (read.Left is IndexExpr keyed) { keyed.Target.Accept(this); keyed.Index.Accept(this); }
+            else { read.Left.Accept(this); Emit(CraftIrOpCode.LoadConst, null, AddConstant(null)); }
+            EmitLoadTarget(read.Right);
+            Emit(CraftIrOpCode.Binary, read.Left is IndexExpr ? "[]>>" : ">>()");
+            EmitStoreTarget(read.Right);
+            Emit(CraftIrOpCode.Pop);
+            return null;
+        }
         stmt.Expression.Accept(this);
         Emit(CraftIrOpCode.Pop);
         return null;

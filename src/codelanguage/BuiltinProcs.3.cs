@@ -403,6 +403,9 @@ namespace codelanguage
             return ExecuteJsonDecode(args);
         }
 
+        // Text is written as DM writes it: only quotes, backslashes and control characters escaped.
+        private static readonly System.Text.Json.JsonSerializerOptions JsonTextOptions = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         // Internal: CraftValue -> JSON string
         private static string CraftValueToJson(CraftValue val)
         {
@@ -418,7 +421,7 @@ namespace codelanguage
                     if (double.IsNegativeInfinity(val.ToNumber())) return "{\"__number__\":\"-Infinity\"}";
                     return val.ToNumber().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 case "text":
-                    return System.Text.Json.JsonSerializer.Serialize(val.ToString());
+                    return System.Text.Json.JsonSerializer.Serialize(val.ToString(), JsonTextOptions);
                 case "list":
                     if (val.ListAssociative.Count > 0)
                     {
@@ -427,7 +430,7 @@ namespace codelanguage
                         {
                             obj[kvp.Key] = System.Text.Json.Nodes.JsonNode.Parse(CraftValueToJson(kvp.Value));
                         }
-                        return obj.ToJsonString();
+                        return obj.ToJsonString(JsonTextOptions);
                     }
                     var arrayItems = new List<string>();
                     foreach (var item in val.ListItems)
@@ -439,9 +442,9 @@ namespace codelanguage
                     if (val.Type.StartsWith("/"))
                     {
                         // Represent typepath as string
-                        return System.Text.Json.JsonSerializer.Serialize(val.ToString());
+                        return System.Text.Json.JsonSerializer.Serialize(val.ToString(), JsonTextOptions);
                     }
-                    return System.Text.Json.JsonSerializer.Serialize(val.ToString());
+                    return System.Text.Json.JsonSerializer.Serialize(val.ToString(), JsonTextOptions);
             }
         }
 

@@ -446,6 +446,7 @@ namespace codelanguage {
                 database.DefaultVars["error_msg"] = CraftValue.FromString("");
                 database.Procs["New"] = CreateEmptyProc("New");
                 database.Procs["Connect"] = CreateEmptyProc("Connect");
+                database.Procs["Open"] = CreateEmptyProc("Open");
                 database.Procs["Close"] = CreateEmptyProc("Close");
                 database.Procs["Query"] = CreateEmptyProc("Query");
                 database.Procs["Error"] = CreateEmptyProc("Error");
@@ -480,8 +481,8 @@ namespace codelanguage {
                 matrix.DefaultVars["a"] = CraftValue.FromNumber(1);
                 matrix.DefaultVars["b"] = CraftValue.FromNumber(0);
                 matrix.DefaultVars["c"] = CraftValue.FromNumber(0);
-                matrix.DefaultVars["d"] = CraftValue.FromNumber(1);
-                matrix.DefaultVars["e"] = CraftValue.FromNumber(0);
+                matrix.DefaultVars["d"] = CraftValue.FromNumber(0);
+                matrix.DefaultVars["e"] = CraftValue.FromNumber(1);
                 matrix.DefaultVars["f"] = CraftValue.FromNumber(0);
                 matrix.DefaultVars["g"] = CraftValue.FromNumber(0);
                 matrix.DefaultVars["h"] = CraftValue.FromNumber(0);

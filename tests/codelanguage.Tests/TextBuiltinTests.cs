@@ -111,6 +111,24 @@ public class TextBuiltinTests
         Assert.Equal(new[] { "1", "12", "Abc-12", "4", "4", "a+b+c", "a|b|c", "2", "0", "f00", "2 B+" }, lines);
     }
 
+    // arctan(x, y) is the angle of (x, y); ckeyEx keeps case, - and _; a regex datum's Find and Replace keep to Start/End;
+    // json_encode writes quotes and non-ASCII text as DM does.
+    [Fact]
+    public async Task SlipsArctanCkeyExRegexRangesAndJsonText()
+    {
+        var lines = await Run("""
+            world << "[arctan(0, 1)] [arctan(-1, 0)] [arctan(1, 1)]"
+            world << ckeyEx("Hello World!_-x")
+            var/regex/F = regex("b")
+            world << "[F.Find("abcb", 1, 2)] [F.Find("abcb", 1, 3)]"
+            var/regex/G = regex("b", "g")
+            world << "[G.Replace("abab", "X", 3)] [G.Replace("abab", "X", 1, 3)]"
+            var/s = "é\"<"
+            world << json_encode(list("k" = s, s))
+            """);
+        Assert.Equal(new[] { "90 180 45", "HelloWorld_-x", "0 2", "abaX aXab", "{\"k\":\"é\\\"<\"}" }, lines);
+    }
+
     [Fact]
     public async Task SlipsTurnBrowseAndMatrixInterpolate()
     {

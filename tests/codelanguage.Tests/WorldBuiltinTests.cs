@@ -18,6 +18,27 @@ public class WorldBuiltinTests
 
     private static string Dm(params string[] lines) => string.Join("\n", lines) + "\n";
 
+    // The world built from the code, loaded fresh as a Daemon or Seeker loads it, and run.
+    private static async Task<string[]> RunBuilt(string code)
+    {
+        var dir = Directory.CreateTempSubdirectory("wbtbuild").FullName;
+        try
+        {
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
+            Assert.True(built.Success, built.Output);
+            WorldRegistry.Reset();
+            TypeRegistry.Reset();
+            var loaded = new Interpreter();
+            Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
+            return (await loaded.Execute()).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Fact]
     public async Task SavefileWriteReadImportAndNestedDirectories()
     {
@@ -50,6 +71,73 @@ public class WorldBuiltinTests
         }
     }
 
+    // savefile[key] << value and >> var, new /savefile(name) opening that savefile, ImportText(path, source); file << text
+    // appends a line and file >> var reads the file; a list item >> var stays a shift. Alike from source and built.
+    [Fact]
+    public async Task SavefileAndFileOperatorsFromSourceAndBuilt()
+    {
+        var dir = Directory.CreateTempSubdirectory("wbtops").FullName;
+        var names = new[] { "wbt_" + Guid.NewGuid().ToString("N"), "wbt_" + Guid.NewGuid().ToString("N") };
+        string Code(string name) => Dm(
+            "/world/New()",
+            $"\tvar/savefile/S = new /savefile(\"{name}.sav\")",
+            "\tS[\"name\"] << \"ann\"",
+            "\tS[\"stats\"] << list(1, 2)",
+            $"\tvar/savefile/T = new /savefile(\"{name}.sav\")",
+            "\tvar/n",
+            "\tvar/list/L",
+            "\tT[\"name\"] >> n",
+            "\tT[\"stats\"] >> L",
+            "\tvar/list/K = list(0, 8)",
+            "\tvar/k = 1",
+            "\tK[2] >> k",
+            "\tT.ImportText(\"/\", \"hp = 7\\nrole = \\\"mage\\\"\\n\")",
+            "\tworld << \"[n] [L.len] [k] [T[\"hp\"] * 2] [T[\"role\"]]\"",
+            $"\tvar/F = file(\"{Path.Combine(dir, name).Replace('\\', '/')}.txt\")",
+            "\tF << \"one\"",
+            "\tF << \"two\"",
+            "\tvar/text",
+            "\tF >> text",
+            "\tworld << \"[length(text)] [text]\"");
+        try
+        {
+            var expected = new[] { "ann 2 1 14 mage", "8 one", "two" };
+            Assert.Equal(expected, await Run(Code(names[0])));
+            Assert.Equal(expected, await RunBuilt(Code(names[1])));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+            foreach (var name in names)
+                File.Delete(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CraftPlusPlus", "Saves", name + ".json"));
+        }
+    }
+
+    // new /matrix is the identity; Turn and Scale follow what a matrix already does, M1 * M2 does M1 then M2, and matrix
+    // and vector arithmetic are alike from source and built.
+    [Fact]
+    public async Task MatrixAndVectorArithmeticFromSourceAndBuilt()
+    {
+        var code = Dm(
+            "/world/New()",
+            "\tvar/matrix/M = matrix()",
+            "\tM.Scale(2)",
+            "\tM.Translate(1, 0)",
+            "\tM.Turn(90)",
+            "\tvar/matrix/P = matrix(1, 2, 3, 4, 5, 6) * matrix(2, 0, 0, 0, 2, 0)",
+            "\tvar/matrix/I = P / P",
+            "\tvar/matrix/A = P + matrix() - matrix()",
+            "\tvar/vector/V = vector(3, 4) + vector(1, 1)",
+            "\tvar/vector/W = vector(3, 4) * 2",
+            "\tvar/matrix/N = new /matrix()",
+            "\tN.Scale(2, 3)",
+            "\tworld << \"[round(M.a, 1)] [round(M.b, 1)] [round(M.c, 1)] [round(M.d, 1)] [round(M.e, 1)] [round(M.f, 1)]\"",
+            "\tworld << \"[P.a] [P.c] [P.f] [round(I.a, 0.01)] [round(I.b, 0.01)] [round(I.e, 0.01)] [A.f] [V.x],[V.y] [W.x],[W.y] [N.a] [N.d] [N.e]\"");
+        var expected = new[] { "0 2 0 -2 0 -1", "2 6 12 1 0 1 12 4,5 6,8 2 0 3" };
+        Assert.Equal(expected, await Run(code));
+        Assert.Equal(expected, await RunBuilt(code));
+    }
+
     [Fact]
     public async Task DatabaseOnTemporarySqliteFile()
     {
@@ -69,8 +157,14 @@ public class WorldBuiltinTests
                 "\tworld << \"[q.GetColumn(1)]=[q.GetColumn(2)]\"",
                 "q = new /database/query(\"SELECT * FROM missing\")",
                 "world << q.Execute(db)",
-                "world << (length(q.ErrorMsg()) > 0)"));
-            Assert.Equal(new[] { "1", "1", "ann=7", "0", "1" }, output);
+                "world << (length(q.ErrorMsg()) > 0)",
+                "var/database/other = new /database()",
+                $"world << (other.Open(\"{db}\") ? 1 : 0)",
+                "q = new /database/query(\"SELECT score FROM t\")",
+                "q.Execute(other)",
+                "q.NextRow()",
+                "world << q.GetColumn(1)"));
+            Assert.Equal(new[] { "1", "1", "ann=7", "0", "1", "1", "7" }, output);
         }
         finally { Directory.Delete(dir, true); }
     }

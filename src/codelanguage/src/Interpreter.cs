@@ -1233,6 +1233,12 @@ namespace codelanguage
                 var first = ToCraftValue(Evaluate(expr.Left));
                 return first.IsTruthy() != (expr.Operator.Type is TokenType.AmpersandAmpersand or TokenType.And) ? first : ToCraftValue(Evaluate(expr.Right));
             }
+            if (expr.Operator.Type == TokenType.LessLess && expr.Left is IndexExpr stored
+                && ToCraftValue(Evaluate(stored.Target)) is var store && TypeRegistry.IsSubtypeOf(store.Type, "/savefile"))
+            {
+                BuiltinProcs.TryStoreOutput(store, ToCraftValue(Evaluate(stored.Index)), ToCraftValue(Evaluate(expr.Right)));
+                return store;
+            }
             var left = ToCraftValue(Evaluate(expr.Left));
             var right = ToCraftValue(Evaluate(expr.Right));
 
@@ -1242,6 +1248,8 @@ namespace codelanguage
                 return CraftValue.FromBool(CheckTypeHierarchy(left, right));
             }
 
+            if (BuiltinProcs.MatrixOrVectorArithmetic(expr.Operator.Value, left, right) is { } shaped)
+                return shaped;
             return expr.Operator.Type switch
             {
                 TokenType.LessLess => HandleShiftLeft(left, right),
@@ -1467,7 +1475,7 @@ namespace codelanguage
                 throw new RuntimeError("Invalid compound assignment target.");
             }
 
-            var result = expr.Operator.Type switch
+            var result = BuiltinProcs.MatrixOrVectorArithmetic(expr.Operator.Value[..^1], oldValue, value) ?? expr.Operator.Type switch
             {
                 TokenType.PlusEqual => oldValue.Type == "list"
                     ? value.Type == "list" ? AddList(oldValue, value) : AddItemToList(oldValue, value)
@@ -1816,7 +1824,7 @@ namespace codelanguage
                 env.Define("__proc_args", CraftValue.FromList(argsList));
                 env.Define("args", CraftValue.FromList(argsList));
 
-                if (!((TypeRegistry.IsSubtypeOf(datum.Type, "/database") || TypeRegistry.IsSubtypeOf(datum.Type, "/regex"))
+                if (!((TypeRegistry.IsSubtypeOf(datum.Type, "/database") || TypeRegistry.IsSubtypeOf(datum.Type, "/regex") || TypeRegistry.IsSubtypeOf(datum.Type, "/savefile"))
                     && BuiltinProcs.TryInvokeObjectMethod(datum, "New", args, out _)))
                     ExecuteBlock(newProc.Body, env).GetAwaiter().GetResult();
 
@@ -2683,6 +2691,9 @@ namespace codelanguage
                 return left;
             }
 
+            if (BuiltinProcs.TryStoreOutput(left, null, right))
+                return left;
+
             // Arbitrary object << "text" → output to global OutputCallback (DM console)
             if (left.Type.StartsWith("/"))
             {
@@ -2922,6 +2933,14 @@ namespace codelanguage
 
         public Task<ExecResult> VisitExpressionStmt(ExpressionStmt stmt)
         {
+            // savefile[key] >> var and file >> var read into the var
+            if (stmt.Expression is BinaryExpr { Operator.Type: TokenType.GreaterGreater } read && read.Right is VariableExpr or MemberAccessExpr or IndexExpr
+                && BuiltinProcs.TryStoreInput(ToCraftValue(Evaluate(read.Left is IndexExpr keyed ? keyed.Target : read.Left)),
+                    read.Left is IndexExpr key ? ToCraftValue(Evaluate(key.Index)) : null, out var value))
+            {
+                ((CraftPointer)CreatePointer(read.Right).RawValue!).Write(value);
+                return Task.FromResult(ExecResult.Normal);
+            }
             Evaluate(stmt.Expression);
             return Task.FromResult(ExecResult.Normal);
         }

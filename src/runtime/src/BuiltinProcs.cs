@@ -39,7 +39,11 @@ public static partial class BuiltinProcs
                     }
                     regex.SetVar("text", CraftValue.FromString(input));
                     var findStart = Math.Clamp(startByteIndex - 1, 0, input.Length);
-                    var foundMatch = findStart < input.Length ? new Regex(pattern, options, TimeSpan.FromSeconds(2)).Match(input, findStart) : Match.Empty;
+                    var findEndArg = args.Count > 2 ? (int)args[2].ToNumber() : 0;
+                    var findEnd = findEndArg == 0 ? input.Length : Math.Clamp(findEndArg < 0 ? input.Length + findEndArg : findEndArg - 1, findStart, input.Length);
+                    var foundMatch = findStart >= findEnd ? Match.Empty : findEnd < input.Length
+                        ? new Regex(pattern, options, TimeSpan.FromSeconds(2)).Match(input, findStart, findEnd - findStart)
+                        : new Regex(pattern, options, TimeSpan.FromSeconds(2)).Match(input, findStart);
                     var firstMatch = foundMatch.Success ? foundMatch : null;
                     regex.SetVar("match", CraftValue.FromString(firstMatch?.Value ?? ""));
                     regex.SetVar("index", CraftValue.FromNumber(firstMatch == null ? 0 : firstMatch.Index + 1));
@@ -73,8 +77,12 @@ public static partial class BuiltinProcs
                 case "Replace":
                     var replacement = args.Count > 1 ? args[1].ToString() : "";
                     var isGlobal = flags.Contains("g", StringComparison.OrdinalIgnoreCase);
-                    var replacedMatch = Regex.Match(input, pattern, options);
-                    var replaced = !isGlobal ? (!replacedMatch.Success ? input : input[..replacedMatch.Index] + replacedMatch.Result(replacement) + input[(replacedMatch.Index + replacedMatch.Length)..]) : Regex.Replace(input, pattern, replacement, options);
+                    int replaceStartArg = args.Count > 2 ? (int)args[2].ToNumber() : 1, replaceEndArg = args.Count > 3 ? (int)args[3].ToNumber() : 0;
+                    int replaceFrom = Math.Clamp(replaceStartArg < 0 ? input.Length + replaceStartArg : replaceStartArg - 1, 0, input.Length);
+                    int replaceTo = replaceEndArg == 0 ? input.Length : Math.Clamp(replaceEndArg < 0 ? input.Length + replaceEndArg : replaceEndArg - 1, replaceFrom, input.Length);
+                    var replaceRegex = new Regex(pattern, options);
+                    var replacedMatch = replaceRegex.Match(input, replaceFrom, replaceTo - replaceFrom);
+                    var replaced = !isGlobal ? (!replacedMatch.Success ? input : input[..replacedMatch.Index] + replacedMatch.Result(replacement) + input[(replacedMatch.Index + replacedMatch.Length)..]) : input[..replaceFrom] + replaceRegex.Replace(input[replaceFrom..replaceTo], replacement) + input[replaceTo..];
                     regex.SetVar("text", CraftValue.FromString(replaced));
                     regex.SetVar("match", CraftValue.FromString(replacedMatch.Success ? replacedMatch.Value : ""));
                     regex.SetVar("index", CraftValue.FromNumber(replacedMatch.Success ? replacedMatch.Index + 1 : 0));
@@ -168,7 +176,7 @@ public static partial class BuiltinProcs
         if (args.Count == 0) return CraftValue.FromNumber(0);
         if (args.Count >= 2)
         {
-            var y = args[0].ToNumber(); var x = args[1].ToNumber();
+            var x = args[0].ToNumber(); var y = args[1].ToNumber(); // arctan(x, y): the angle of the vector (x, y)
             return CraftValue.FromNumber(x == 0 && y == 0 ? 0 : Math.Atan2(y, x) * 180 / Math.PI);
         }
         return CraftValue.FromNumber(Math.Atan(args[0].ToNumber()) * 180 / Math.PI);
@@ -301,5 +309,5 @@ public static partial class BuiltinProcs
             throw new RuntimeError($"External function '{library}:{function}' is not registered by the host.");
         return result;
     }
-    private static CraftValue ExecuteCkeyEx(List<CraftValue> args) => args.Count == 0 ? CraftValue.FromString("") : CraftValue.FromString(new string(args[0].ToString().Trim().ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || c == '_').ToArray()));
+    private static CraftValue ExecuteCkeyEx(List<CraftValue> args) => args.Count == 0 ? CraftValue.FromString("") : CraftValue.FromString(new string(args[0].ToString().Where(c => char.IsLetterOrDigit(c) || c is '_' or '-').ToArray()));
 }

@@ -691,6 +691,23 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.Binary: {
+                if (instruction.Operand is "[]<<" or "[]>>" or ">>()" && _stack.Count >= 3) {
+                    // savefile[key] << value; savefile[key] >> var and file >> var (the var's value on top: kept when nothing is read)
+                    var operand = ToCraftValue(_stack.Pop());
+                    var keyValue = ToCraftValue(_stack.Pop());
+                    var store = ToCraftValue(_stack.Pop());
+                    CraftValue? key = instruction.Operand == ">>()" ? null : keyValue;
+                    if (instruction.Operand == "[]<<")
+                        _stack.Push(BuiltinProcs.TryStoreOutput(store, key, operand) ? store : EvaluateBinary("<<", store.GetIndex(keyValue), operand));
+                    else if (BuiltinProcs.TryStoreInput(store, key, out var read))
+                        _stack.Push(read);
+                    else {
+                        EvaluateBinary(">>", key == null ? store : store.GetIndex(keyValue), operand);
+                        _stack.Push(operand);
+                    }
+                    pc++;
+                    break;
+                }
                 if (_stack.Count >= 2) {
                     var right = _stack.Pop();
                     var left = _stack.Pop();
@@ -1463,6 +1480,9 @@ public sealed class CraftIrVm {
             && TypeRegistry.IsSubtypeOf(vectorLeft.Type, "/vector")) {
             return EvaluateVectorBinary(op, vectorLeft, right);
         }
+        if (left is CraftValue matrixLeft && BuiltinProcs.MatrixOrVectorArithmetic(op, matrixLeft, ToCraftValue(right)) is CraftValue matrixResult) {
+            return matrixResult;
+        }
 
         switch (op) {
             case "+": return Add(left, right);
@@ -1497,6 +1517,9 @@ public sealed class CraftIrVm {
                     lstVal.ListItems.Add(ToCraftValue(right));
                     return lstVal;
                 }
+                if (left is CraftValue fileVal && BuiltinProcs.TryStoreOutput(fileVal, null, ToCraftValue(right))) {
+                    return left;
+                }
                 // Handle output redirection: left << right
                 if (left is CraftValue mobVal && (mobVal.Type == "world" || mobVal.Type.StartsWith("/"))) {
                     OutputText(ToString(right));
@@ -1519,34 +1542,7 @@ public sealed class CraftIrVm {
         }
     }
 
-    private object EvaluateVectorBinary(string op, CraftValue left, object right) {
-        static double Component(CraftValue vector, string name) => vector.GetVar(name)?.ToNumber() ?? 0;
-        var rhs = ToCraftValue(right);
-        bool rhsIsVector = TypeRegistry.IsSubtypeOf(rhs.Type, "/vector");
-        if ((op is "+" or "-") && !rhsIsVector) {
-            return _null;
-        }
-        int length = Math.Max((int)(left.GetVar("len")?.ToNumber() ?? 2),
-                              rhsIsVector ? (int)(rhs.GetVar("len")?.ToNumber() ?? 2) : 2);
-        double rightScalar = rhs.ToNumber();
-        double RightComponent(string name) => rhsIsVector ? Component(rhs, name) : rightScalar;
-        double Apply(double a, double b) => op switch {
-            "+" => a + b,
-            "-" => a - b,
-            "*" => a * b,
-            // % truncates both operands and yields 0 when the truncated divisor is zero.
-            "/" => b == 0 ? 0 : a / b,
-            "%" => Math.Truncate(b) == 0 ? 0 : Math.Truncate(a) % Math.Truncate(b),
-            "%%" => b == 0 ? 0 : a - Math.Truncate(a / b) * b,
-            _ => 0,
-        };
-        var result = new CraftValue("/vector");
-        result.SetVar("x", CraftValue.FromNumber(Apply(Component(left, "x"), RightComponent("x"))));
-        result.SetVar("y", CraftValue.FromNumber(Apply(Component(left, "y"), RightComponent("y"))));
-        result.SetVar("z", CraftValue.FromNumber(Apply(Component(left, "z"), RightComponent("z"))));
-        result.SetVar("len", CraftValue.FromNumber(length));
-        return result;
-    }
+    private object EvaluateVectorBinary(string op, CraftValue left, object right) => BuiltinProcs.EvaluateVectorBinary(op, left, ToCraftValue(right));
 
     private object Add(object a, object b) {
         var left = ToCraftValue(a);
