@@ -295,7 +295,8 @@ public class BuildAndRunTests
 
     // New() takes defaults and named arguments; a bare `new` makes the declared type; ..() from New() and from an
     // inherited or overriding proc reaches the parent once, with its defaults; initial(O.v); a world's own proc named
-    // like a builtin; a static var keeps its value between calls.
+    // like a builtin; a static var keeps its value between calls; new /obj(loc) places it there, and `in` an atom looks
+    // in its contents.
     [Fact]
     public async Task ProcArgumentsNewAndParentCallsMatchFromSourceAndBuilt()
     {
@@ -335,9 +336,12 @@ public class BuildAndRunTests
                 world << "[a.type] [a.w][a.h] [b.w][b.h] [c.w][c.h] [d.grow()] [initial(d.h)] [d.h] [max(1, 2)] [made.len] [t.type]"
                 tick()
                 world << "[tick()] [tick()]"
+                var/mob/m = new
+                var/obj/thing/held = new(m)
+                world << "[held.loc == m] [held in m] [t in m]"
 
             """);
-        var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3" };
+        var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3", "1 1 0" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

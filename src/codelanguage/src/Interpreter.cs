@@ -1278,8 +1278,8 @@ namespace codelanguage
                 TokenType.LessEqual => CraftValue.FromBool(CompareValues(left, right) <= 0),
                 TokenType.GreaterEqual => CraftValue.FromBool(CompareValues(left, right) >= 0),
                 TokenType.In => CraftValue.FromBool(right.Type == "list"
-                    && (right.ListItems.Any(item => IsEqual(left, item))
-                        || right.ListAssociative.ContainsKey(left.ToString()))),
+                    ? right.ListItems.Any(item => IsEqual(left, item)) || right.ListAssociative.ContainsKey(left.ToString())
+                    : right.GetVar("contents") is { Type: "list" } contents && contents.ListItems.Any(item => IsEqual(left, item))), // X in an atom: in its contents
                 TokenType.And => CraftValue.FromBool(left.IsTruthy() && right.IsTruthy()),
                 TokenType.Or => CraftValue.FromBool(left.IsTruthy() || right.IsTruthy()),
                 TokenType.Ampersand => left.Type == "list" && right.Type == "list"
@@ -1876,7 +1876,8 @@ namespace codelanguage
                     if (ti == null) break;
                     checkType = ti.ParentPath;
                 }
-                if (isAtomType && args.Count >= 1) datum.SetVar("x", args[0]);
+                if (isAtomType && args[0].Type.StartsWith("/", StringComparison.Ordinal)) datum.SetVar("loc", args[0]); // new /obj(loc)
+                else if (isAtomType && args.Count >= 1) datum.SetVar("x", args[0]);
                 if (isAtomType && args.Count >= 2) datum.SetVar("y", args[1]);
                 if (isAtomType && args.Count >= 3) datum.SetVar("z", args[2]);
             }

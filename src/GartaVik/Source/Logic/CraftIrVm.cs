@@ -1030,7 +1030,8 @@ public sealed class CraftIrVm {
                 }
 
                 if (isAtomType) {
-                    if (args.Length >= 1 && args[0] != null) { newVal.SetVar("x", ToCraftValue(args[0])); }
+                    if (args.Length >= 1 && ToCraftValue(args[0]) is { Type: ['/', ..] } location) { newVal.SetVar("loc", location); } // new /obj(loc)
+                    else if (args.Length >= 1 && args[0] != null) { newVal.SetVar("x", ToCraftValue(args[0])); }
                     if (args.Length >= 2 && args[1] != null) { newVal.SetVar("y", ToCraftValue(args[1])); }
                     if (args.Length >= 3 && args[2] != null) { newVal.SetVar("z", ToCraftValue(args[2])); }
                 }
@@ -1517,7 +1518,8 @@ public sealed class CraftIrVm {
             case "!=": return !IsEqual(left, right);
             case "<>": return !IsEqual(left, right);  // DM uses <> as != synonym
             case "in": return right is CraftValue { Type: "list" } inList
-                && (inList.ListItems.Any(item => IsEqual(left, item)) || inList.ListAssociative.ContainsKey(ToString(left)));
+                ? inList.ListItems.Any(item => IsEqual(left, item)) || inList.ListAssociative.ContainsKey(ToString(left))
+                : right is CraftValue { Type: ['/', ..] } holder && holder.GetVar("contents") is { Type: "list" } contents && contents.ListItems.Any(item => IsEqual(left, item)); // X in an atom: in its contents
             // Text compares as text, by the Interpreter's rule; ~= ~! <=> as it reads them.
             case "<": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) < 0;
             case ">": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) > 0;
