@@ -45,11 +45,12 @@ public class TextBuiltinTests
             world << roll("3d1+2") * 100 + roll(2, 1) * 10 + roll("d1-1")
             world << findtext(ref(src), "\\ref\[0x")
             world << (locate(ref(src)) == src)
+            world << text("[1 + 1]a[]b[]", 5, "x")
             """);
         Assert.Equal(new[]
         {
             "1", "Bye bye BYE", "ñaxx", "4", "3", "2", "3", "b|c", "233", "97", "☃", "a1b", "2", "ff", "00000101", "aXYdef",
-            "#808080", "#800080", "#808000", "101", "1", "520", "1", "1",
+            "#808080", "#800080", "#808000", "101", "1", "520", "1", "1", "2a5bx",
         }, lines);
     }
 

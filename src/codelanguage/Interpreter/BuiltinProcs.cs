@@ -36,7 +36,7 @@ namespace codelanguage
             "rand", "abs", "max", "min", "length", "copytext", "istype", "isnull", "isnum", "istext",
             "sleep", "list", "pick", "prob", "locate", "view", "range", "hearers", "fexists", "fget",
             "file", "time2text", "sin", "cos", "tan", "sqrt", "log", "exp", "floor", "ceil",
-            "round", "sign", "sorttext", "lowertext", "uppertext", "findtext", "findtextEx", "list2params", "params2list", "sort",
+            "round", "sign", "sorttext", "lowertext", "uppertext", "text", "findtext", "findtextEx", "list2params", "params2list", "sort",
             "filter", "map", "reduce", "shuffle", "sum", "hex2num", "text2path", "ispath", "fopen", "fclose",
             "fread", "fwrite", "fdel", "alert", "prompt", "input", "output", "shell", "text2num", "num2text",
             "ckey", "cKey", "replacetext", "replacetextEx", "splittext", "jointext", "html_encode", "html_decode", "url_encode", "url_decode",

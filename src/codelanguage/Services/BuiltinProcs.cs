@@ -411,6 +411,15 @@ namespace codelanguage
             return CraftValue.FromString(args[0].ToString().ToLowerInvariant());
         }
 
+        // text(T, ...): T with each empty embedding "[]" filled by the next argument ("[expr]" is already filled in).
+        private static CraftValue ExecuteText(List<CraftValue> args)
+        {
+            if (args.Count == 0) return CraftValue.FromString("");
+            int next = 1;
+            return CraftValue.FromString(System.Text.RegularExpressions.Regex.Replace(args[0].ToString(), @"\[\]",
+                match => next < args.Count ? args[next++].ToText() : match.Value));
+        }
+
         private static CraftValue ExecuteUppertext(List<CraftValue> args)
         {
             if (args.Count == 0) return CraftValue.FromString("");

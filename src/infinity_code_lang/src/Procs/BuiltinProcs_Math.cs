@@ -66,6 +66,7 @@ namespace codelanguage
                 "lentext" => ExecuteLength(args),
                 "lowertext" => ExecuteLowertext(args),
                 "uppertext" => ExecuteUppertext(args),
+                "text" => ExecuteText(args),
                 "findtext" => ExecuteFindtext(args),
                 "findtextEx" => ExecuteFindtextEx(args),
                 "list2params" => ExecuteList2params(args),
