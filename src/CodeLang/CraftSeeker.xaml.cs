@@ -461,9 +461,10 @@ namespace codelanguage
                         continue;
                     string category = entry.Value.VerbMetadata.TryGetValue("category", out CraftValue? metadataCategory)
                         ? metadataCategory.ToString() ?? "" : "";
+                    string label = entry.Value.VerbMetadata.TryGetValue("name", out CraftValue? setName) ? setName.ToString() ?? entry.Key : entry.Key;
                     var button = new Button
                     {
-                        Content = string.IsNullOrWhiteSpace(category) ? entry.Key : $"{category}: {entry.Key}",
+                        Content = string.IsNullOrWhiteSpace(category) ? label : $"{category}: {label}",
                         Tag = entry.Key,
                         HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
                         Margin = new Thickness(0, 1, 0, 1),

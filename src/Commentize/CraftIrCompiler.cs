@@ -625,7 +625,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public object? VisitSetStmt(SetStmt stmt)
     {
         stmt.Value?.Accept(this);
-        Emit(CraftIrOpCode.SetAttribute, stmt.Name.Value);
+        Emit(CraftIrOpCode.SetAttribute, stmt.Name.Value, stmt.Value != null ? 1 : 0); // 1: the value stands on the stack
         return null;
     }
 

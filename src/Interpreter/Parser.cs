@@ -712,6 +712,9 @@ namespace codelanguage
                 body = new List<Stmt> { ParseBody() };
 
             var proc = new ProcStmt(name, paramTokens, body, null, Previous(), paramDefaults);
+            foreach (var set in body.OfType<SetStmt>()) // set name/category/hidden hold before the verb first runs
+                if ((set.Value == null ? CraftValue.FromBool(true) : EvaluateStaticDefaultInitializer(set.Value)) is { } setting)
+                    proc.VerbMetadata[set.Name.Value] = setting;
             foreach (var kv in _paramTypes) proc.ParameterTypes[kv.Key] = kv.Value;
             foreach (var kv in _paramModifiers) proc.ParameterModifiers[kv.Key] = kv.Value;
             proc.IsOverride = isOverride;
@@ -1189,7 +1192,7 @@ namespace codelanguage
         {
             var name = Consume(TokenType.Identifier, "Expected identifier after 'set'.");
             Expr value = null;
-            if (MatchInfix(TokenType.Equal, TokenType.Assign))
+            if (MatchInfix(TokenType.Equal, TokenType.Assign) || Match(TokenType.In)) // set src in view(1) is set src = view(1)
             {
                 value = Expression();
             }

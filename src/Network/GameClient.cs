@@ -241,7 +241,7 @@ public partial class CraftSeekerWindow : Window
         AppendChat("[SYSTEM] Loading world artifact: " + Path.GetFileName(path) + "\n");
         ChatScroll.ScrollToBottom();
 
-        _artifactSourcePath = path;
+        SetWorldPath(path); // not the last world's (or server's) name
         _missingIcons.Clear();
         _resourceWarnings.Clear();
         _manifestResourceCount = 0;
@@ -298,6 +298,13 @@ public partial class CraftSeekerWindow : Window
                     ChatScroll.ScrollToBottom();
 
                     _player = FindPlayer();
+                    if (_interpreter.GetWorld()?.GetVar("name")?.ToString() is { Length: > 0 } worldName)
+                    {
+                        _worldName = worldName;
+                        _lastWorldInfoVersion = -1;
+                        if (Title == "Craft++ Seeker") Title = worldName; // world.name names the window; a skin's own title stays
+                        StatusText.Text = ToolbarStatus.Text = "Connected: " + worldName;
+                    }
 
                     RenderWorld();
                     UpdateVerbs();

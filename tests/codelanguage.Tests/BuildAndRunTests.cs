@@ -434,6 +434,40 @@ public class BuildAndRunTests
         TypeRegistry.Reset();
     }
 
+    // What the Seeker shows of a world opened from source or from its built .cpp in a fresh interpreter: world.name
+    // from the world block; a verb's set name/category/hidden before it first runs (the verbs panel); set src in
+    // view(1) compiles; a verb's settings are not its result.
+    [Fact]
+    public async Task SeekerSeesWorldNameAndVerbSettingsFromSourceAndBuilt()
+    {
+        const string code = "world\n    name = \"Test World\"\n    mob = /mob/player\nmob/player\n    verb/Look()\n"
+            + "        set name = \"Look Around\"\n        set category = \"Actions\"\n        set hidden = 1\n"
+            + "obj/rock\n    verb/Kick()\n        set src in view(1)\n        usr << \"kicked\"\n";
+        var dir = NewProjectDir();
+        try
+        {
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
+            Assert.True(built.Success, built.Output);
+            foreach (var fromSource in new[] { true, false })
+            {
+                TypeRegistry.Reset();
+                var interpreter = new Interpreter();
+                Assert.True(fromSource ? interpreter.Compile(code).Success : interpreter.LoadFromDmb(built.DmbPath!).Success);
+                await Run(interpreter);
+                Assert.Equal("Test World", interpreter.GetWorld()!.GetVar("name")!.ToString());
+                var player = interpreter.GetClient()!.GetVar("mob")!;
+                var look = TypeRegistry.Get("/mob/player")!.Verbs["Look"].VerbMetadata;
+                Assert.Equal(("Look Around", "Actions", true), (look["name"].ToString(), look["category"].ToString(), look["hidden"].IsTruthy()));
+                Assert.Equal("null", (await interpreter.CallProc(player, "Look")).Type);
+            }
+        }
+        finally
+        {
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Fact]
     public void ProjectFileListsMapBlocksAndRoundTrips()
     {

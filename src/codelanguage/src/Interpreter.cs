@@ -608,6 +608,8 @@ namespace codelanguage
                         world.SetProc(proc.Key, proc.Value);
                 if (worldTypeDef.DefaultVars.TryGetValue("mob", out var wmob))
                     world.SetVar("mob", wmob);
+                if (worldTypeDef.DefaultVars.TryGetValue("name", out var wname) && wname.ToString() is { Length: > 0 })
+                    world.SetVar("name", wname);
                 if (worldTypeDef.DefaultVars.TryGetValue("hub", out var whub))
                     world.SetVar("hub", whub);
                 if (worldTypeDef.DefaultVars.TryGetValue("hub_password", out var whubpwd))

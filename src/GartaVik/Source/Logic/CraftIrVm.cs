@@ -201,11 +201,24 @@ public sealed class CraftIrVm {
                                 ownerType // OwnerType
                             ) { IsVerb = instruction.ArgumentNames?.Contains("verb") == true };
                             if (placeholder.IsVerb) td.Verbs[procName] = placeholder;
+                            if (irProc != null) ReadSettings(irProc, placeholder);
                         }
                     }
                     break;
                 }
             }
+        }
+    }
+
+    /// <summary>A proc's constant settings (set name/category/hidden) hold before it first runs, as the parsed source's do.</summary>
+    private void ReadSettings(CraftIrProc proc, ProcStmt placeholder) {
+        for (int k = proc.Start + 1; k < proc.End && k < _module.Instructions.Count; k++) {
+            var set = _module.Instructions[k];
+            if (set.OpCode != CraftIrOpCode.SetAttribute || _module.Instructions[k - 1] is not { OpCode: CraftIrOpCode.LoadConst } load) continue;
+            var constStr = _module.Constants.Count > load.Argument ? _module.Constants[load.Argument] : "null";
+            placeholder.VerbMetadata[set.Operand ?? ""] = constStr.StartsWith('"') ? CraftValue.FromString(constStr[1..])
+                : double.TryParse(constStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number)
+                    ? CraftValue.FromNumber(number) : CraftValue.FromBool(constStr == "true");
         }
     }
 
@@ -1340,6 +1353,7 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.SetAttribute:
+                if (_stack.Count > 0 && instruction.Argument == 1) _stack.Pop(); // the setting's value, which the proc would otherwise return
                 pc++;
                 break;
 
