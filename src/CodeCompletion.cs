@@ -330,7 +330,7 @@ namespace codelanguage
                 "world" => "/world",
                 "src" or "usr" => "/mob",
                 "client" => "/client",
-                _ => TypeRegistry.GetAllTypes().FirstOrDefault(t => t.EndsWith("/" + objectName, StringComparison.OrdinalIgnoreCase))
+                _ => _analyzer.GetVarType(objectName) ?? TypeRegistry.GetAllTypes().FirstOrDefault(t => t.EndsWith("/" + objectName, StringComparison.OrdinalIgnoreCase))
             };
             var td = type == null ? null : TypeRegistry.Get(type);
             if (td == null) return new List<CompletionItem>();

@@ -218,7 +218,7 @@ namespace codelanguage
             if (receiver == "world") resolvedType = "/world";
             else if (receiver == "src" || receiver == "usr") resolvedType = "/mob";
             else if (receiver == "client") resolvedType = "/client";
-            else
+            else if ((resolvedType = _analyzer.GetVarType(receiver)) == null)
             {
                 // Try registered type paths ending in the receiver name
                 foreach (string tp in TypeRegistry.GetAllTypes())

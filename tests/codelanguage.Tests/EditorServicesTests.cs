@@ -238,6 +238,10 @@ public class EditorServicesTests
         Assert.Contains("locked", TypeRegistry.Get("/obj/door")!.DefaultVars.Keys);
         Assert.Contains("open", TypeRegistry.Get("/obj/door")!.Procs.Keys);
 
+        // M. offers the members of the type M was declared with.
+        analyzer.Analyze(source + "proc/test()\n    var/mob/M = new\n    for(var/global/obj/door/D in world)\n        M.\n");
+        Assert.Equal(("/mob", "/obj/door", null), (analyzer.GetVarType("M"), analyzer.GetVarType("D"), analyzer.GetVarType("locked")));
+
         var wrong = analyzer.Analyze("proc/greet(who)\n    return 1\nproc/greet()\n    world << \"oops\n    sleep\n");
         Assert.Equal(new[] { "DM0010@3", "DM0030@4", "DM0020@5" }, wrong.Select(d => $"{d.Code}@{d.Line}"));
     }
@@ -302,5 +306,42 @@ public class EditorServicesTests
             debugger.Detach(); // a failed step leaves no thread waiting
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public async Task DebuggerStopsAtABreakpointInAnIncludedFileWithTheSameLocalsSourceAndBuilt()
+    {
+        var dir = Directory.CreateTempSubdirectory("craftdebug").FullName;
+        var (a, b, root) = (Path.Combine(dir, "a.dm"), Path.Combine(dir, "code", "b.dm"), Path.Combine(dir, "game.dme"));
+        var files = new Dictionary<string, string>
+        {
+            [a] = "world/New()\n    var/mob/M = new /mob\n    M.hello(5)\n",
+            [b] = "mob/proc/hello(n)\n    var/k = n * 2\n    return k\n",
+            [root] = "#include \"a.dm\"\n#include \"code/b.dm\"\n"
+        };
+        try
+        {
+            // The IDE's Run of a project: its generated root includes each file; the breakpoint is keyed by the tab's path.
+            foreach (var builtWorld in new[] { false, true })
+            {
+                var interpreter = Fresh();
+                var debugger = new DebuggerService(interpreter);
+                var paused = new SemaphoreSlim(0);
+                debugger.StateChanged += (_, s) => { if (!s.IsRunning) paused.Release(); };
+                debugger.ToggleBreakpoint(b, 3);
+                debugger.Attach();
+                Assert.True(interpreter.Compile(files[root], dir, files, root).Success);
+                if (builtWorld)
+                    Assert.True(interpreter.LoadFromDmb(CraftBuild.Build(root, files[root], dir, interpreter.Statements, files).DmbPath!).Success);
+                var run = Task.Run(interpreter.Execute);
+                Assert.True(await paused.WaitAsync(TimeSpan.FromSeconds(30)), "no pause");
+                var stop = $"{debugger.CurrentFile}:{debugger.CurrentLine} {string.Join(", ", debugger.GetCallStack())}";
+                var locals = string.Join(" ", debugger.GetLocals().Keys.Where(k => k is not ("callee" or "caller")).Order());
+                debugger.Detach();
+                await run.WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.Equal(($"{b}:3 /mob/hello (b.dm:3), /world/New (a.dm:3)", ". args k n src usr"), (stop, locals));
+            }
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

@@ -43,6 +43,7 @@ namespace codelanguage
         private readonly Dictionary<string, ProcSignature> _procSignatures = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, HashSet<string>> _typeVars = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, HashSet<string>> _typeProcs = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _varTypes = new(); // var/mob/M → M: /mob, for member completion
         private readonly List<Diagnostic> _diagnostics = new();
 
         // Regex for extracting proc defs
@@ -57,6 +58,7 @@ namespace codelanguage
             _procSignatures.Clear();
             _typeVars.Clear();
             _typeProcs.Clear();
+            _varTypes.Clear();
 
             if (string.IsNullOrWhiteSpace(source))
                 return _diagnostics;
@@ -87,6 +89,9 @@ namespace codelanguage
                 .Concat(_procSignatures.Keys)
                 .Distinct(StringComparer.OrdinalIgnoreCase);
         }
+
+        /// <summary>The type path a var was declared with (var/mob/M gives /mob for M), or null.</summary>
+        public string? GetVarType(string varName) => _varTypes.TryGetValue(varName, out var type) ? type : null;
 
         /// <summary>Get user-defined proc signatures.</summary>
         public IReadOnlyDictionary<string, ProcSignature> GetUserProcs() => _procSignatures;
@@ -204,6 +209,13 @@ namespace codelanguage
                 else if (trimmed == "}")
                 {
                     currentType = null;
+                }
+
+                foreach (Match typed in Regex.Matches(trimmed, @"\bvar/([\w/]+)/(\w+)"))
+                {
+                    var path = typed.Groups[1].Value.Split('/').Where(p => p is not ("global" or "tmp" or "static" or "const")).ToArray();
+                    if (path.Length > 0)
+                        _varTypes[typed.Groups[2].Value] = "/" + string.Join("/", path);
                 }
 
                 var varMatch = Regex.Match(trimmed, @"^var(/[\w/]+)?\s+(\w+)");

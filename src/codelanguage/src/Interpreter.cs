@@ -203,7 +203,7 @@ namespace codelanguage
             {
                 if (_debugger != null)
                     NotifyLine(null, line, (locals ?? new Dictionary<string, object>())
-                        .Where(kv => !kv.Key.StartsWith("param_", StringComparison.Ordinal) && !kv.Key.StartsWith('\0'))
+                        .Where(kv => !kv.Key.StartsWith("param_", StringComparison.Ordinal) && !kv.Key.StartsWith('\0') && !kv.Key.StartsWith("__", StringComparison.Ordinal))
                         .ToDictionary(kv => kv.Key, kv => ToCraftValue(kv.Value)));
             };
             vm.CallCallback = (name, line) =>
