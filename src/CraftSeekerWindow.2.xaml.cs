@@ -55,6 +55,7 @@ public partial class CraftSeekerWindow : Window
     private readonly Dictionary<Color, SolidColorBrush> _fillBrushCache = new();
     private readonly Dictionary<string, FormattedText> _textLayoutCache = new();
     private List<string> _statPanelTextCache = new();
+    private Task _statRun; // the player's Stat() filling the stat panels
     private readonly Dictionary<string, (Window Window, WebBrowser Browser, string Html)> _browseWindows = new();
     private double _renderWidth, _renderHeight, _lastRenderWidth, _lastRenderHeight;
     private int _lastRenderVersion = -1, _lastViewSize, _lastPlayerX, _lastPlayerY, _lastPlayerZ, _lastWorldInfoVersion = -1;

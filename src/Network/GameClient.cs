@@ -42,7 +42,21 @@ public partial class CraftSeekerWindow : Window
                         UpdateVerbs();
                     RenderWorld();
                     UpdateWorldInfo();
-                    UpdateStatPanels();
+                    if (_statRun is not { IsCompleted: false }) // the panels the last Stat() filled, then the player's next Stat()
+                    {
+                        UpdateStatPanels();
+                        var (player, interpreter) = (_player, _interpreter);
+                        if (player?.GetProc("Stat") != null)
+                            _statRun = Task.Run(async () =>
+                            {
+                                try
+                                {
+                                    BuiltinProcs.ClearStatPanels();
+                                    await interpreter.InvokeProcOnObject(player, "Stat", [], player);
+                                }
+                                catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
+                            });
+                    }
                 }
                 if (_renderTick % 30 == 0)
                     UpdateBrowser();

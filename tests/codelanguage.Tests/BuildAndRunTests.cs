@@ -468,6 +468,45 @@ public class BuildAndRunTests
         }
     }
 
+    // The Seeker's stat panels, from source and built: each refresh clears them and runs the player's Stat(), where
+    // statpanel("Status") makes the panel that stat(name, value) adds to and stat(null) clears; stat(panel, name, value)
+    // adds to that panel.
+    [Fact]
+    public async Task SeekerStatPanelsComeFromThePlayersStatFromSourceAndBuilt()
+    {
+        const string code = "world\n    mob = /mob/player\nmob\n    var/hp = 10\nmob/player\n"
+            + "mob/Stat()\n    statpanel(\"Status\")\n    stat(\"Old\", 1)\n    stat(null)\n    stat(\"Health\", hp)\n"
+            + "    stat(\"Name\", name)\n    stat(\"Info\", \"Level\", 2)\n";
+        var dir = NewProjectDir();
+        try
+        {
+            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
+            Assert.True(built.Success, built.Output);
+            foreach (var fromSource in new[] { true, false })
+            {
+                TypeRegistry.Reset();
+                var interpreter = new Interpreter();
+                Assert.True(fromSource ? interpreter.Compile(code).Success : interpreter.LoadFromDmb(built.DmbPath!).Success);
+                await Run(interpreter);
+                var player = interpreter.GetClient()!.GetVar("mob")!;
+                Assert.NotNull(player.GetProc("Stat"));
+                foreach (var hp in new[] { 10, 7 })
+                {
+                    player.SetVar("hp", CraftValue.FromNumber(hp));
+                    BuiltinProcs.ClearStatPanels();
+                    await interpreter.InvokeProcOnObject(player, "Stat", [], player);
+                    Assert.Equal([[$"Health\t{hp}", "Name\tGuest"], ["Level\t2"]], BuiltinProcs.GetStatPanels());
+                }
+            }
+        }
+        finally
+        {
+            BuiltinProcs.ClearStatPanels();
+            TypeRegistry.Reset();
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Fact]
     public void ProjectFileListsMapBlocksAndRoundTrips()
     {

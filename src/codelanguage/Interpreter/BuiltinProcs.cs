@@ -28,6 +28,7 @@ namespace codelanguage
         private static readonly Dictionary<string, List<string>> _statPanelContents = new();
         private static readonly Dictionary<string, Dictionary<string, List<string>>> _statPanelContentsByClient = new(); // By-client stat panels
         private static readonly object _statLock = new object();
+        private static string _currentStatPanel = "Stats"; // the panel stat(name, value) adds to
         private static readonly Dictionary<string, (string duration, string loop, string sound, DateTime start)> _animatingAtoms = new();
         private static int _lightCounter = 0;
 

@@ -2080,14 +2080,9 @@ namespace codelanguage
             if (expr.Callee == "stat")
             {
                 var args = expr.Arguments.Select(a => ToCraftValue(Evaluate(a))).ToList();
-                if (args.Count >= 2)
-                {
-                    var panel = args[0].ToString();
-                    var name = args[1].ToString();
-                    var value = args.Count >= 3 ? args[2] : CraftValue.Null();
-                    AddStat(panel, name, value);
-                    BuiltinProcs.Execute("statpanel", args); // the stat panels the Seeker reads (BuiltinProcs.GetStatPanels)
-                }
+                if (args.Count >= 3)
+                    AddStat(args[0].ToString(), args[1].ToString(), args[2]);
+                BuiltinProcs.Execute("stat", args); // the stat panels the Seeker reads (BuiltinProcs.GetStatPanels): stat(name, value) adds to the current statpanel("X")
                 return CraftValue.Null();
             }
 

@@ -101,12 +101,15 @@ public static partial class BuiltinProcs
         return CraftValue.FromNumber(1);
     }
 
+    // stat(name, value) adds to the current panel (statpanel("X") sets it); stat(null) clears it; stat(panel, name, value) is statpanel's.
     private static CraftValue ExecuteStat(List<CraftValue> args)
     {
-        if (args.Count < 2) return CraftValue.Null();
+        if (args.Count >= 3) return ExecuteStatpanel(args);
+        if (args.Count < 1) return CraftValue.Null();
 
-        string statValue = args[0].ToString();
-        string statName = args[1].ToString();
+        string statValue = _currentStatPanel;
+        string statName = args.Count >= 2 && !string.IsNullOrEmpty(args[1].ToString()) ? args[0] + "\t" + args[1] : args[0].ToString();
+        bool clear = args.Count == 1 && args[0].Type == "null";
 
         // Get client-specific key if available
         string? clientKey = null;
@@ -137,7 +140,7 @@ public static partial class BuiltinProcs
                     clientStats[statValue] = panelItems;
                 }
 
-                panelItems.Add(statName);
+                if (clear) panelItems.Clear(); else panelItems.Add(statName);
             }
             else
             {
@@ -147,7 +150,7 @@ public static partial class BuiltinProcs
                     _statPanelContents[statValue] = sharedItems;
                 }
 
-                sharedItems.Add(statName);
+                if (clear) sharedItems.Clear(); else sharedItems.Add(statName);
             }
         }
 
@@ -261,6 +264,7 @@ public static partial class BuiltinProcs
         {
             if (!_statPanelContents.ContainsKey(panelName))
                 _statPanelContents[panelName] = new List<string>();
+            if (args.Count == 1) _currentStatPanel = panelName; // statpanel("X"): the panel stat() adds to
         }
 
         if (args.Count >= 2)
