@@ -119,6 +119,16 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             Emit(CraftIrOpCode.Binary, "[]<<");
             return 1;
         }
+        if (expr.Operator.Value == "<<" && expr.Left is MemberAccessExpr { MemberName: "log" } logged)
+        {
+            // world.log << value: the VM needs the world as well as its log, to write to the world's output
+            logged.Object.Accept(this);
+            Emit(CraftIrOpCode.Dup);
+            Emit(CraftIrOpCode.LoadMember, "log");
+            expr.Right.Accept(this);
+            Emit(CraftIrOpCode.Binary, "log<<");
+            return 1;
+        }
         expr.Left.Accept(this);
         expr.Right.Accept(this);
         Emit(CraftIrOpCode.Binary, expr.Operator.Value);

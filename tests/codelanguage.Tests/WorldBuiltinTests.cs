@@ -19,7 +19,7 @@ public class WorldBuiltinTests
     private static string Dm(params string[] lines) => string.Join("\n", lines) + "\n";
 
     // The world built from the code, loaded fresh as a Daemon or Seeker loads it, and run.
-    private static async Task<string[]> RunBuilt(string code)
+    private static async Task<string[]> RunBuilt(string code, Func<Interpreter, Task>? whileLoaded = null)
     {
         var dir = Directory.CreateTempSubdirectory("wbtbuild").FullName;
         try
@@ -30,7 +30,9 @@ public class WorldBuiltinTests
             TypeRegistry.Reset();
             var loaded = new Interpreter();
             Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
-            return (await loaded.Execute()).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var output = (await loaded.Execute()).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (whileLoaded != null) await whileLoaded(loaded);
+            return output;
         }
         finally
         {
@@ -325,6 +327,71 @@ public class WorldBuiltinTests
             });
         Assert.Equal(("7,5", "entered 7", 3.0), ($"{player.GetVar("x")!.ToNumber()},{player.GetVar("y")!.ToNumber()}",
             player.GetVar("desc")!.ToString(), player.GetVar("steps")!.ToNumber()));
+    }
+
+    // walk() and its kin keep stepping through the atom's Move() every Lag ticks until walk(Ref, 0) or a new walk;
+    // walk_to(Ref, Trg, Min, Lag) stops Min tiles away. Alike from source and built.
+    [Fact]
+    public async Task WalksKeepSteppingFromSourceAndBuilt()
+    {
+        var code = Dm(
+            "obj/walker",
+            "\tvar/moves = 0",
+            "\tMove()",
+            "\t\tmoves++",
+            "\t\treturn ..()",
+            "/world/New()",
+            "\tworld.maxx = 5",
+            "\tfor(var/tx = 1 to 5)",
+            "\t\tfor(var/ty = 1 to 4)",
+            "\t\t\tnew /turf(tx, ty, 1)",
+            "\tvar/obj/walker/a = new /obj/walker(1, 1, 1)",
+            "\tvar/obj/b = new /obj(1, 2, 1)",
+            "\tvar/obj/c = new /obj(1, 3, 1)",
+            "\tvar/obj/d = new /obj(1, 4, 1)",
+            "\twalk(a, EAST, 1)",
+            "\twalk_to(b, locate(5, 2, 1), 2, 1)",
+            "\twalk(c, EAST, 1)",
+            "\twalk(c, 0)",
+            "\twalk(d, NORTH, 1)",
+            "\twalk_towards(d, locate(4, 4, 1), 1)",
+            "/world/proc/Walked()",
+            "\tvar/obj/walker/W = locate(/obj/walker)",
+            "\tvar/list/at = list(W.moves > 3)",
+            "\tfor(var/obj/O in world)",
+            "\t\twalk(O, 0)",
+            "\t\tat += \"[O.x],[O.y]\"",
+            "\treturn jointext(at, \" \")");
+        var walked = new List<string>();
+        async Task Walked(Interpreter interpreter)
+        {
+            await Task.Delay(1500);
+            walked.Add((await interpreter.InvokeProcOnObject(interpreter.GetWorld()!, "Walked", [])).ToString());
+        }
+        var source = new Interpreter();
+        await Run(code, source);
+        await Walked(source);
+        await RunBuilt(code, Walked);
+        Assert.Equal(new[] { "1 5,1 3,2 1,3 4,4", "1 5,1 3,2 1,3 4,4" }, walked);
+    }
+
+    // world.log << x is written to the world's output (what the Daemon logs), or to the file set as world.log.
+    [Fact]
+    public async Task WorldLogGoesToOutputOrItsFile()
+    {
+        var log = Path.GetTempFileName();
+        var code = Dm(
+            "/world/New()",
+            "\tworld.log << \"logged\"",
+            $"\tworld.log = file(\"{log}\")",
+            "\tworld.log << \"filed\"");
+        try
+        {
+            Assert.Equal(new[] { "logged" }, await Run(code));
+            Assert.Equal(new[] { "logged" }, await RunBuilt(code));
+            Assert.Equal(new[] { "filed", "filed" }, File.ReadAllLines(log));
+        }
+        finally { File.Delete(log); }
     }
 
     [Fact]

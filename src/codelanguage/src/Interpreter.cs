@@ -15,6 +15,7 @@ namespace codelanguage
         internal BuiltinProcsContext RuntimeContext { get; private set; } = new BuiltinProcsContext();
         private readonly List<Task> _spawnedTasks = new List<Task>();
         private readonly object _spawnLock = new object();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<CraftValue, object> _walks = new(ReferenceEqualityComparer.Instance);
         private readonly Dictionary<string, List<(string Name, CraftValue Value)>> _statPanels = new Dictionary<string, List<(string Name, CraftValue Value)>>();
         private readonly object _statPanelsLock = new object();
         private readonly Dictionary<string, string> _browseWindows = new Dictionary<string, string>();
@@ -387,6 +388,36 @@ namespace codelanguage
                         mover
                     }).GetAwaiter().GetResult();
             };
+            BuiltinProcs.WalkCommandAction = (atom, dir, lag, speed) => Walk(atom, lag, dir == 0 ? null
+                : () => BuiltinProcs.TryGetWalkMoveArguments(atom, dir, speed, out var step) ? step : null);
+            BuiltinProcs.VectorWalkCommandAction = (atom, vector, lag) => Walk(atom, lag, vector.Type == "null" ? null
+                : () => BuiltinProcs.TryGetVectorWalkMoveArguments(atom, vector, out var step) ? step : null);
+            BuiltinProcs.TargetWalkCommandAction = (atom, target, path, lag, min, speed) => Walk(atom, lag,
+                () => BuiltinProcs.TryGetTargetWalkMoveArguments(atom, target, path, min, speed, out var step) ? step : null);
+            BuiltinProcs.AwayWalkCommandAction = (atom, target, max, lag, speed) => Walk(atom, lag,
+                () => BuiltinProcs.TryGetWalkAwayMoveArguments(atom, target, max, speed, out var step) ? step : null);
+            BuiltinProcs.RandomWalkCommandAction = (atom, lag, speed) => Walk(atom, lag,
+                () => BuiltinProcs.TryGetRandomWalkMoveArguments(atom, speed, out var step) ? step : null);
+        }
+
+        // walk() and its kin: every Lag ticks the atom takes the next step through its Move(), until a new walk of it,
+        // walk(Ref, 0), its deletion or the program's stop ends the walk.
+        private void Walk(CraftValue atom, int lag, Func<List<CraftValue>?>? nextStep)
+        {
+            var walk = new object();
+            _walks[atom] = walk;
+            if (nextStep == null)
+                return;
+            bool Walking() => !_stopRequested && _walks.TryGetValue(atom, out var current) && current == walk && WorldRegistry.GetAll().Contains(atom);
+            _ = Task.Run(async () =>
+            {
+                while (Walking())
+                {
+                    await Task.Delay((int)Math.Ceiling(Math.Max(1, lag) * Math.Max(0.1, _world?.GetVar("tick_lag")?.ToNumber() ?? 1) * 100));
+                    if (Walking() && nextStep() is { } step)
+                        await InvokeProcOnObject(atom, "Move", step);
+                }
+            });
         }
 
         // ─── Statpanel Methods ───
@@ -1243,6 +1274,10 @@ namespace codelanguage
                 BuiltinProcs.TryStoreOutput(store, ToCraftValue(Evaluate(stored.Index)), ToCraftValue(Evaluate(expr.Right)));
                 return store;
             }
+            // world.log << value goes to the world's log: the output, unless a file was set as the log
+            if (expr.Operator.Type == TokenType.LessLess && expr.Left is MemberAccessExpr { MemberName: "log" } logged
+                && ToCraftValue(Evaluate(logged.Object)) is { Type: "world" or "/world" } loggingWorld && loggingWorld.GetVar("log")?.Type != "/file")
+                return HandleShiftLeft(loggingWorld, ToCraftValue(Evaluate(expr.Right)));
             var left = ToCraftValue(Evaluate(expr.Left));
             var right = ToCraftValue(Evaluate(expr.Right));
 

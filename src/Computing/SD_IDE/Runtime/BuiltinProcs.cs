@@ -126,8 +126,8 @@ namespace codelanguage
             if (args.Count < 2) return CraftValue.FromNumber(0);
             if (TargetWalkCommandAction != null)
             {
-                int lag = args.Count > 2 ? (int)args[2].ToNumber() : 0;
-                int minimumDistance = args.Count > 3 ? (int)args[3].ToNumber() : 0;
+                int minimumDistance = args.Count > 2 ? (int)args[2].ToNumber() : 0;
+                int lag = args.Count > 3 ? (int)args[3].ToNumber() : 0;
                 double speed = args.Count > 4 ? args[4].ToNumber() : 0;
                 TargetWalkCommandAction(args[0], args[1], true, lag, minimumDistance, speed);
                 return CraftValue.Null();
@@ -142,7 +142,7 @@ namespace codelanguage
             {
                 int lag = args.Count > 2 ? (int)args[2].ToNumber() : 0;
                 double speed = args.Count > 3 ? args[3].ToNumber() : 0;
-                TargetWalkCommandAction(args[0], args[1], false, 0, lag, speed);
+                TargetWalkCommandAction(args[0], args[1], false, lag, 0, speed);
                 return CraftValue.Null();
             }
             return ExecuteStepTowards(args.Take(2).ToList());

@@ -704,13 +704,15 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.Binary: {
-                if (instruction.Operand is "[]<<" or "[]>>" or ">>()" && _stack.Count >= 3) {
+                if (instruction.Operand is "[]<<" or "[]>>" or ">>()" or "log<<" && _stack.Count >= 3) {
                     // savefile[key] << value; savefile[key] >> var and file >> var (the var's value on top: kept when nothing is read)
                     var operand = ToCraftValue(_stack.Pop());
                     var keyValue = ToCraftValue(_stack.Pop());
                     var store = ToCraftValue(_stack.Pop());
                     CraftValue? key = instruction.Operand == ">>()" ? null : keyValue;
-                    if (instruction.Operand == "[]<<")
+                    if (instruction.Operand == "log<<") // world.log << value: the world's output, unless its log is a file
+                        _stack.Push(EvaluateBinary("<<", store.Type is "world" or "/world" && keyValue.Type != "/file" ? store : keyValue, operand));
+                    else if (instruction.Operand == "[]<<")
                         _stack.Push(BuiltinProcs.TryStoreOutput(store, key, operand) ? store : EvaluateBinary("<<", store.GetIndex(keyValue), operand));
                     else if (BuiltinProcs.TryStoreInput(store, key, out var read))
                         _stack.Push(read);
@@ -904,6 +906,10 @@ public sealed class CraftIrVm {
                     frame["__method_owner"] = parentKey[..parentKey.LastIndexOf('/')];
                     if (argCount == 0 && locals.TryGetValue("args", out var callerArgs)) evaluatedArgs = suppliedArgs = ToCraftValue(callerArgs).ListItems.ToArray<object?>();
                     CallProc(parentKey, evaluatedArgs, evaluatedNamedArgs, suppliedArgs, frame);
+                } else if (procName == ".." && locals.TryGetValue("src", out var mover) && mover is CraftValue moverObj && locals.TryGetValue("__method_name", out var moveName)
+                    && BuiltinProcs.TryMovableMethod(moverObj, ToString(moveName), (argCount == 0 && locals.TryGetValue("args", out var moveArgs) ? ToCraftValue(moveArgs).ListItems : evaluatedArgs.Select(ToCraftValue)).ToList(), out var moved, invokeDefault: true)) {
+                    // ..() from a Move() with no parent proc is the built-in Move, as from source
+                    _stack.Push(moved);
                 } else if (_procs.ContainsKey(procName)) {
                     CallProc(procName, evaluatedArgs, evaluatedNamedArgs, suppliedArgs);
                 } else if ((locals.TryGetValue("src", out var self) || _globals.TryGetValue("src", out self)) && self is CraftValue selfObj
