@@ -30,13 +30,13 @@ namespace codelanguage
         private readonly Dictionary<string, string> _defaultProperties = new Dictionary<string, string>
         {
             ["map"] = "pos=0,0;size=480x480;anchor1=0,0;anchor2=80,100;is-visible=true;zoom=0;scrollbar-x=false;scrollbar-y=false;icon-size=32;tile-movement=true",
-            ["output"] = "pos=480,0;size=320x432;anchor1=80,0;anchor2=100,72;is-visible=true;font-family=Verdana;font-size=13;background-color=#000000;color=#FFFFFF;link-color=#00AAFF;highlight-color=#FFFF00;flashback=false",
-            ["input"] = "pos=480,432;size=320x24;anchor1=80,72;anchor2=100,100;is-visible=true;font-family=Verdana;font-size=13;background-color=#1A1A1A;color=#FFFFFF;max-history=100",
+            ["output"] = "pos=480,0;size=320x432;anchor1=80,0;anchor2=100,72;is-visible=true;font-family=Verdana;font-size=13;background-color=#000000;text-color=#FFFFFF;link-color=#00AAFF;highlight-color=#FFFF00;flashback=false",
+            ["input"] = "pos=480,432;size=320x24;anchor1=80,72;anchor2=100,100;is-visible=true;font-family=Verdana;font-size=13;background-color=#1A1A1A;text-color=#FFFFFF;max-history=100",
             ["info"] = "pos=480,456;size=320x144;anchor1=80,76;anchor2=100,100;is-visible=true;background-color=#1A1A1A;font-family=Verdana;font-size=13;tab-text-color=#FFFFFF",
             ["browser"] = "pos=0,480;size=800x120;anchor1=0,80;anchor2=100,100;is-visible=false;on-close=;can-close=false",
-            ["button"] = "pos=0,0;size=80x24;anchor1=;anchor2=;is-visible=true;text=Button;font-family=Verdana;font-size=11;background-color=#3C3C3C;color=#FFFFFF;command=",
-            ["label"] = "pos=0,0;size=80x20;anchor1=;anchor2=;is-visible=true;text=Label;font-family=Verdana;font-size=11;color=#FFFFFF",
-            ["bar"] = "pos=0,0;size=200x20;anchor1=;anchor2=;is-visible=true;background-color=#3C3C3C;color=#00AAFF;value=50;min-value=0;max-value=100",
+            ["button"] = "pos=0,0;size=80x24;anchor1=;anchor2=;is-visible=true;text=Button;font-family=Verdana;font-size=11;background-color=#3C3C3C;text-color=#FFFFFF;command=",
+            ["label"] = "pos=0,0;size=80x20;anchor1=;anchor2=;is-visible=true;text=Label;font-family=Verdana;font-size=11;text-color=#FFFFFF",
+            ["bar"] = "pos=0,0;size=200x20;anchor1=;anchor2=;is-visible=true;background-color=#3C3C3C;text-color=#00AAFF;value=50;min-value=0;max-value=100",
             ["child"] = "pos=0,0;size=200x200;anchor1=;anchor2=;is-visible=true;background-color=#1A1A1A;border=;suffix=",
             ["tab"] = "pos=0,0;size=300x200;anchor1=;anchor2=;is-visible=true;background-color=#2D2D2D;tab-text-color=#FFFFFF;tab-background-color=#3C3C3C"
         };
@@ -640,7 +640,7 @@ namespace codelanguage
 
             PropId.Text = ctrl.Get("id", ctrl.Id);
 
-            var typeIndex = 0;
+            var typeIndex = -1;
             for (int i = 0; i < PropType.Items.Count; i++)
             {
                 if (PropType.Items[i] is ComboBoxItem item &&
@@ -670,7 +670,7 @@ namespace codelanguage
             PropFontFamily.Text = ctrl.Get("font-family", "Verdana");
             PropFontSize.Text = ctrl.Get("font-size", "11");
             PropBgColor.Text = ctrl.Get("background-color", "#1A1A1A");
-            PropTextColor.Text = ctrl.Get("color", "#FFFFFF");
+            PropTextColor.Text = ctrl.Get("text-color", "#FFFFFF");
 
             PropTitle.Text = ctrl.Get("title", ctrl.Get("text", ""));
             PropMacro.Text = ctrl.Get("macro", "");
@@ -695,8 +695,10 @@ namespace codelanguage
         private void Prop_Changed(object sender, RoutedEventArgs e)
         {
             if (_suppressPropEvents || _selectedControl == null) return;
+            // In SelectionChanged the ComboBox's Text still holds the old type; a type the list lacks (Window, Grid...) is kept.
+            var type = (PropType.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? _selectedControl.Type;
             _selectedControl.Set("id", PropId.Text);
-            _selectedControl.Set("type", PropType.Text);
+            _selectedControl.Set("type", type);
 
             var x = TryParse(PropPosX.Text, _selectedControl.Bounds.X);
             var y = TryParse(PropPosY.Text, _selectedControl.Bounds.Y);
@@ -709,7 +711,7 @@ namespace codelanguage
             _selectedControl.Set("font-family", PropFontFamily.Text);
             _selectedControl.Set("font-size", PropFontSize.Text);
             _selectedControl.Set("background-color", PropBgColor.Text);
-            _selectedControl.Set("color", PropTextColor.Text);
+            _selectedControl.Set("text-color", PropTextColor.Text);
             _selectedControl.Set("title", PropTitle.Text);
             _selectedControl.Set("text", PropTitle.Text);
             _selectedControl.Set("macro", PropMacro.Text);
@@ -718,7 +720,7 @@ namespace codelanguage
             _selectedControl.Set("suffix", PropSuffix.Text);
 
             _selectedControl.Id = PropId.Text;
-            _selectedControl.Type = PropType.Text;
+            _selectedControl.Type = type;
 
             UpdateControlElement(_selectedControl);
             UpdateControlListEntry(_selectedControl);
@@ -728,7 +730,6 @@ namespace codelanguage
         private void PropType_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_suppressPropEvents || _selectedControl == null) return;
-            _selectedControl.Type = PropType.Text;
             Prop_Changed(sender, e);
         }
 
