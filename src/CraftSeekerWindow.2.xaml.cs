@@ -367,7 +367,7 @@ public partial class CraftSeekerWindow : Window
         _hoverHighlight.Visibility = Visibility.Visible;
     }
 
-    /// <summary>A click on the map runs Click() of the topmost atom on that tile.</summary>
+    /// <summary>A click on the map runs Click() of the topmost atom on that tile; the second click of a double click runs its DblClick().</summary>
     private void GameCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         GameCanvas.Focus();
@@ -377,14 +377,15 @@ public partial class CraftSeekerWindow : Window
         using (WorldRegistry.Enter(_remoteWorld))
             target = WorldRegistry.LocateAt(originX + tileX - 1, originY + tileY - 1, _lastPlayerZ).OrderByDescending(LayerPriority).FirstOrDefault();
         if (target == null) return;
+        string hook = e.ClickCount == 2 ? "DblClick" : "Click";
         if (IsRemoteSession)
         {
-            if (_remoteObjects.FirstOrDefault(pair => ReferenceEquals(pair.Value, target)).Key is int id and > 0) _networkSession.SendProcedureCall(id, "Click");
+            if (_remoteObjects.FirstOrDefault(pair => ReferenceEquals(pair.Value, target)).Key is int id and > 0) _networkSession.SendProcedureCall(id, hook);
             return;
         }
         Task.Run(async () =>
         {
-            try { await _interpreter.CallProc(target, "Click", []); }
+            try { await _interpreter.CallProc(target, hook, []); }
             catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
         });
     }

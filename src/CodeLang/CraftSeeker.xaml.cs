@@ -437,7 +437,7 @@ namespace codelanguage
                     string verb = remote.Name;
                     var button = new Button
                     {
-                        Content = string.IsNullOrWhiteSpace(remote.Category) ? verb : $"{remote.Category}: {verb}",
+                        Content = string.IsNullOrWhiteSpace(remote.Category) ? remote.Label : $"{remote.Category}: {remote.Label}",
                         Tag = verb,
                         HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
                         Margin = new Thickness(0, 1, 0, 1),

@@ -127,7 +127,7 @@ public class NetworkTests
         Assert.Equal("player", Assert.Single(host.Server.Connections.GetAuthenticatedClients()).Username);
     });
 
-    // Hosted from source and built: world/New() runs, world.mob and its verbs stand, a verb calls a global proc and
+    // Hosted from source and built: world/New() runs, world.mob and its verbs (with their settings) stand, a verb calls a global proc and
     // "[usr]" reads as the player's name. Each load starts from the standard types, so the world loaded before
     // (WorldSource, whose mob/player has other verbs) leaves none of its own behind.
     [Fact]
@@ -140,10 +140,14 @@ public class NetworkTests
                 return n * n
             mob/player
                 verb/Greet(who as text)
+                    set name = "Say hello"
+                    set category = "Talk"
                     world << "[usr] greets [who]"
                     return "hello [who]"
                 verb/Square(n as num)
                     return sq(n)
+                verb/Peek()
+                    set hidden = 1
             /world/New()
                 world << "server world up"
             """;
@@ -164,7 +168,8 @@ public class NetworkTests
             using var session = new ClientNetworkSession();
             Assert.True(await session.ConnectAsync("127.0.0.1", host.Server!.Port));
             Assert.True(await session.LoginAsync("player", "secret1"));
-            Assert.Equal(new[] { "Greet", "Square" }, session.RemoteVerbs.Select(verb => verb.Name).Order());
+            // The verbs panel shows a verb's set name and category, hides a hidden one; calls go by the proc's name.
+            Assert.Equal(new[] { "Greet|Say hello|Talk", "Square|Square|" }, session.RemoteVerbs.Select(verb => $"{verb.Name}|{verb.Label}|{verb.Category}").Order());
             var calls = new[] { session.SendProcedureCall("Square", 7), session.SendProcedureCall("Greet", "Bob") };
             await Until(() => calls.All(call => session.Replication.Rpc.GetResponse(call) != null));
             var replies = calls.Select(session.Replication.Rpc.GetResponse).ToArray();
@@ -209,8 +214,10 @@ public class NetworkTests
 
         int lever = session.Replication.Objects.Values.First(obj => obj.ObjectType == "/obj/lever").ObjectId;
         var click = session.SendProcedureCall(lever, "Click");
+        session.SendProcedureCall(lever, "DblClick");
         session.SendProcedureCall(lever, "Pull");
-        await Until(() => session.Replication.Rpc.GetResponse(click) != null && session.Replication.GetObject(lever)!.Variables["name"] as string == "pulled by player");
+        await Until(() => session.Replication.Rpc.GetResponse(click) != null && session.Replication.GetObject(lever)!.Variables["name"] as string == "pulled by player"
+            && session.Replication.GetObject(lever)!.Variables["desc"] as string == "double-clicked by player");
         Assert.True(session.Replication.Rpc.GetResponse(click)!.Success);
         await Until(() => { lock (errors) return errors.Count > 0; });
         Assert.Contains("Pull is not a verb", errors.Single());
@@ -233,6 +240,8 @@ public class NetworkTests
                 del src
             Click()
                 name = "pulled by [usr.key]"
+            DblClick()
+                desc = "double-clicked by [usr.key]"
         """);
 
     // WPF runs each handler and timer tick in an execution context of its own: every flow sees the process's one world.

@@ -203,7 +203,7 @@ namespace codelanguage
 
         /// <summary>
         /// Parses the server's verbs payload. Each entry is a dictionary
-        /// {name,category,parameters:[{name,type}...]}. Legacy plain-string
+        /// {name,label,category,parameters:[{name,type}...]}. Legacy plain-string
         /// entries are tolerated.
         /// </summary>
         private static IReadOnlyList<RemoteVerb> ParseRemoteVerbs(object raw)
@@ -231,11 +231,12 @@ namespace codelanguage
                         }
                     }
                     string category = dict.TryGetValue("category", out var c) ? c?.ToString() ?? string.Empty : string.Empty;
-                    result.Add(new RemoteVerb { Name = name, Category = category, Parameters = parameters });
+                    string label = dict.TryGetValue("label", out var l) ? l?.ToString() ?? name : name;
+                    result.Add(new RemoteVerb { Name = name, Label = label, Category = category, Parameters = parameters });
                 }
                 else if (item is string s && s.Length > 0)
                 {
-                    result.Add(new RemoteVerb { Name = s });
+                    result.Add(new RemoteVerb { Name = s, Label = s });
                 }
             }
             return result;
