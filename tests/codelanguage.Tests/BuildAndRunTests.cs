@@ -245,22 +245,27 @@ public class BuildAndRunTests
                 world << "[N["z"]] [length(K + list("w" = 4))] [(K + list("w" = 4))["w"]]"
 
             """;
+        var (fromSource, fromArtifact) = await RunBothWays(code);
+        var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
+    // The program run from source, then built and loaded by a fresh interpreter (standard types only); check sees each.
+    private static async Task ForSourceAndBuilt(string code, Func<Interpreter, Task> check)
+    {
         var dir = NewProjectDir();
         try
         {
             var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
             Assert.True(built.Success, built.Output);
-            TypeRegistry.Reset();
-            var loaded = new Interpreter();
-            Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
-            var fromArtifact = await Run(loaded);
-
-            TypeRegistry.Reset();
-            var compiled = new Interpreter();
-            Assert.True(compiled.Compile(code, dir, null, "demo.cc").Success);
-            var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4" };
-            Assert.Equal(expected, await Run(compiled));
-            Assert.Equal(expected, fromArtifact);
+            foreach (var fromSource in new[] { true, false })
+            {
+                TypeRegistry.Reset();
+                var interpreter = new Interpreter();
+                Assert.True(fromSource ? interpreter.Compile(code, dir, null, "demo.cc").Success : interpreter.LoadFromDmb(built.DmbPath!).Success);
+                await check(interpreter);
+            }
         }
         finally
         {
@@ -269,28 +274,11 @@ public class BuildAndRunTests
         }
     }
 
-    // The program run from source and built, the built world loaded by a fresh interpreter (standard types only).
     private static async Task<(string[] FromSource, string[] FromArtifact)> RunBothWays(string code)
     {
-        var dir = NewProjectDir();
-        try
-        {
-            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
-            Assert.True(built.Success, built.Output);
-            TypeRegistry.Reset();
-            var loaded = new Interpreter();
-            Assert.True(loaded.LoadFromDmb(built.DmbPath!).Success);
-            var fromArtifact = await Run(loaded);
-            TypeRegistry.Reset();
-            var compiled = new Interpreter();
-            Assert.True(compiled.Compile(code, dir, null, "demo.cc").Success);
-            return (await Run(compiled), fromArtifact);
-        }
-        finally
-        {
-            TypeRegistry.Reset();
-            Directory.Delete(dir, true);
-        }
+        var runs = new List<string[]>();
+        await ForSourceAndBuilt(code, async interpreter => runs.Add(await Run(interpreter)));
+        return (runs[0], runs[1]);
     }
 
     // New() takes defaults and named arguments; a bare `new` makes the declared type; ..() from New() and from an
@@ -443,29 +431,15 @@ public class BuildAndRunTests
         const string code = "world\n    name = \"Test World\"\n    mob = /mob/player\nmob/player\n    verb/Look()\n"
             + "        set name = \"Look Around\"\n        set category = \"Actions\"\n        set hidden = 1\n"
             + "obj/rock\n    verb/Kick()\n        set src in view(1)\n        usr << \"kicked\"\n";
-        var dir = NewProjectDir();
-        try
+        await ForSourceAndBuilt(code, async interpreter =>
         {
-            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
-            Assert.True(built.Success, built.Output);
-            foreach (var fromSource in new[] { true, false })
-            {
-                TypeRegistry.Reset();
-                var interpreter = new Interpreter();
-                Assert.True(fromSource ? interpreter.Compile(code).Success : interpreter.LoadFromDmb(built.DmbPath!).Success);
-                await Run(interpreter);
-                Assert.Equal("Test World", interpreter.GetWorld()!.GetVar("name")!.ToString());
-                var player = interpreter.GetClient()!.GetVar("mob")!;
-                var look = TypeRegistry.Get("/mob/player")!.Verbs["Look"].VerbMetadata;
-                Assert.Equal(("Look Around", "Actions", true), (look["name"].ToString(), look["category"].ToString(), look["hidden"].IsTruthy()));
-                Assert.Equal("null", (await interpreter.CallProc(player, "Look")).Type);
-            }
-        }
-        finally
-        {
-            TypeRegistry.Reset();
-            Directory.Delete(dir, true);
-        }
+            await Run(interpreter);
+            Assert.Equal("Test World", interpreter.GetWorld()!.GetVar("name")!.ToString());
+            var player = interpreter.GetClient()!.GetVar("mob")!;
+            var look = TypeRegistry.Get("/mob/player")!.Verbs["Look"].VerbMetadata;
+            Assert.Equal(("Look Around", "Actions", true), (look["name"].ToString(), look["category"].ToString(), look["hidden"].IsTruthy()));
+            Assert.Equal("null", (await interpreter.CallProc(player, "Look")).Type);
+        });
     }
 
     // The Seeker's stat panels, from source and built: each refresh clears them and runs the player's Stat(), where
@@ -477,16 +451,10 @@ public class BuildAndRunTests
         const string code = "world\n    mob = /mob/player\nmob\n    var/hp = 10\nmob/player\n"
             + "mob/Stat()\n    statpanel(\"Status\")\n    stat(\"Old\", 1)\n    stat(null)\n    stat(\"Health\", hp)\n"
             + "    stat(\"Name\", name)\n    stat(\"Info\", \"Level\", 2)\n";
-        var dir = NewProjectDir();
         try
         {
-            var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
-            Assert.True(built.Success, built.Output);
-            foreach (var fromSource in new[] { true, false })
+            await ForSourceAndBuilt(code, async interpreter =>
             {
-                TypeRegistry.Reset();
-                var interpreter = new Interpreter();
-                Assert.True(fromSource ? interpreter.Compile(code).Success : interpreter.LoadFromDmb(built.DmbPath!).Success);
                 await Run(interpreter);
                 var player = interpreter.GetClient()!.GetVar("mob")!;
                 Assert.NotNull(player.GetProc("Stat"));
@@ -497,13 +465,11 @@ public class BuildAndRunTests
                     await interpreter.InvokeProcOnObject(player, "Stat", [], player);
                     Assert.Equal([[$"Health\t{hp}", "Name\tGuest"], ["Level\t2"]], BuiltinProcs.GetStatPanels());
                 }
-            }
+            });
         }
         finally
         {
             BuiltinProcs.ClearStatPanels();
-            TypeRegistry.Reset();
-            Directory.Delete(dir, true);
         }
     }
 
