@@ -56,6 +56,7 @@ public partial class CraftSeekerWindow : Window
     private readonly Dictionary<string, FormattedText> _textLayoutCache = new();
     private List<string> _statPanelTextCache = new();
     private Task _statRun; // the player's Stat() filling the stat panels
+    private Task _localStep = Task.CompletedTask; // local steps run one after another, in the order the keys came
     private readonly Dictionary<string, (Window Window, WebBrowser Browser, string Html)> _browseWindows = new();
     private double _renderWidth, _renderHeight, _lastRenderWidth, _lastRenderHeight;
     private int _lastRenderVersion = -1, _lastViewSize, _lastPlayerX, _lastPlayerY, _lastPlayerZ, _lastWorldInfoVersion = -1;
@@ -342,7 +343,7 @@ public partial class CraftSeekerWindow : Window
         else
         {
             var (player, interpreter) = (_player, _interpreter);
-            Task.Run(async () => // a step through get_step and the mob's Move(), as the server takes a network step
+            _localStep = _localStep.ContinueWith(async _ => // a step through get_step and the mob's Move(), as the server takes a network step
             {
                 try
                 {
@@ -350,7 +351,7 @@ public partial class CraftSeekerWindow : Window
                     if (destination.Type != "null") await interpreter.InvokeProcOnObject(player, "Move", [destination, CraftValue.FromNumber(dir)], player);
                 }
                 catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
-            });
+            }, TaskScheduler.Default).Unwrap();
         }
         e.Handled = true;
     }

@@ -378,15 +378,10 @@ namespace codelanguage
         public static string? FindSkinFile(string? resourcePath, string? projectPath)
         {
             var extensions = new[] { ".cpf", ".cskin", ".dmsk", ".dmf" };
-            var candidates = new List<string>();
-            if (!string.IsNullOrWhiteSpace(resourcePath))
-            {
-                string resourceDirectory = Path.Combine(resourcePath, "resource");
-                if (Directory.Exists(resourceDirectory)) candidates.AddRange(Directory.EnumerateFiles(resourceDirectory, "*", SearchOption.AllDirectories).Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)).OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1));
-            }
-            if (candidates.Count == 0 && !string.IsNullOrWhiteSpace(projectPath) && Directory.Exists(projectPath))
-                candidates.AddRange(Directory.EnumerateFiles(projectPath, "*", SearchOption.AllDirectories).Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)).OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1));
-            return candidates.FirstOrDefault();
+            string? Find(string? directory) => string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory) ? null
+                : Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories).Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
+                    .OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
+            return Find(string.IsNullOrWhiteSpace(resourcePath) ? null : Path.Combine(resourcePath, "resource")) ?? Find(projectPath);
         }
 
         /// <summary>Reads a skin file and registers its controls in place of the current ones.</summary>

@@ -220,6 +220,7 @@ public partial class CraftSeekerWindow : Window
             ToolbarStatus.Text = "Loading: " + Path.GetFileName(path) + "...";
             AppendChat("[SYSTEM] Loading world: " + Path.GetFileName(path) + "\n");
             DisconnectNetworkSession();
+            if (!_useSharedWorld) _interpreter.RequestStop(); // the last world's spawned procs and walks end with it
             _interpreter = new Interpreter(); // the opened world gets its own player; the last world's client.mob is in no registry
             _useSharedWorld = false;
             _player = null;

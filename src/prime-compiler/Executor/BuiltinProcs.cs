@@ -205,6 +205,7 @@ public static partial class BuiltinProcs
         {
             _statPanelContents.Clear();
             _statPanelContentsByClient.Clear();
+            _currentStatPanel = "Stats"; // each Stat() run starts on the first panel again
         }
     }
     

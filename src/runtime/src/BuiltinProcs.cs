@@ -38,12 +38,8 @@ public static partial class BuiltinProcs
                         startByteIndex = nextAfterSearch > 0 ? nextAfterSearch : input.Length + 1;
                     }
                     regex.SetVar("text", CraftValue.FromString(input));
-                    var findStart = Math.Clamp(startByteIndex - 1, 0, input.Length);
-                    var findEndArg = args.Count > 2 ? (int)args[2].ToNumber() : 0;
-                    var findEnd = findEndArg == 0 ? input.Length : Math.Clamp(findEndArg < 0 ? input.Length + findEndArg : findEndArg - 1, findStart, input.Length);
-                    var foundMatch = findStart >= findEnd ? Match.Empty : findEnd < input.Length
-                        ? new Regex(pattern, options, TimeSpan.FromSeconds(2)).Match(input, findStart, findEnd - findStart)
-                        : new Regex(pattern, options, TimeSpan.FromSeconds(2)).Match(input, findStart);
+                    var (findStart, findEnd) = CharRange(args, input.Length, startByteIndex, args.Count > 2 ? (int)args[2].ToNumber() : 0);
+                    var foundMatch = findStart < findEnd ? new Regex(pattern, options, TimeSpan.FromSeconds(2)).Match(input[..findEnd], findStart) : Match.Empty;
                     var firstMatch = foundMatch.Success ? foundMatch : null;
                     regex.SetVar("match", CraftValue.FromString(firstMatch?.Value ?? ""));
                     regex.SetVar("index", CraftValue.FromNumber(firstMatch == null ? 0 : firstMatch.Index + 1));
@@ -77,11 +73,9 @@ public static partial class BuiltinProcs
                 case "Replace":
                     var replacement = args.Count > 1 ? args[1].ToString() : "";
                     var isGlobal = flags.Contains("g", StringComparison.OrdinalIgnoreCase);
-                    int replaceStartArg = args.Count > 2 ? (int)args[2].ToNumber() : 1, replaceEndArg = args.Count > 3 ? (int)args[3].ToNumber() : 0;
-                    int replaceFrom = Math.Clamp(replaceStartArg < 0 ? input.Length + replaceStartArg : replaceStartArg - 1, 0, input.Length);
-                    int replaceTo = replaceEndArg == 0 ? input.Length : Math.Clamp(replaceEndArg < 0 ? input.Length + replaceEndArg : replaceEndArg - 1, replaceFrom, input.Length);
+                    var (replaceFrom, replaceTo) = CharRange(args, input.Length, args.Count > 2 ? (int)args[2].ToNumber() : 1, args.Count > 3 ? (int)args[3].ToNumber() : 0);
                     var replaceRegex = new Regex(pattern, options);
-                    var replacedMatch = replaceRegex.Match(input, replaceFrom, replaceTo - replaceFrom);
+                    var replacedMatch = replaceRegex.Match(input[..replaceTo], replaceFrom);
                     var replaced = !isGlobal ? (!replacedMatch.Success ? input : input[..replacedMatch.Index] + replacedMatch.Result(replacement) + input[(replacedMatch.Index + replacedMatch.Length)..]) : input[..replaceFrom] + replaceRegex.Replace(input[replaceFrom..replaceTo], replacement) + input[replaceTo..];
                     regex.SetVar("text", CraftValue.FromString(replaced));
                     regex.SetVar("match", CraftValue.FromString(replacedMatch.Success ? replacedMatch.Value : ""));

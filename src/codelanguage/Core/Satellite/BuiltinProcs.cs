@@ -107,6 +107,7 @@ namespace codelanguage
             var moverBounds = PixelBounds(mover, nx, ny, stepX, stepY);
             var currentBounds = PixelBounds(mover, mover.GetVar("x")?.ToNumber() ?? 0, mover.GetVar("y")?.ToNumber() ?? 0,
                 mover.GetVar("step_x")?.ToNumber() ?? 0, mover.GetVar("step_y")?.ToNumber() ?? 0);
+            bool sameLevel = Math.Abs((mover.GetVar("z")?.ToNumber() ?? 0) - nz) <= 0.000001;
             foreach (var obj in WorldRegistry.GetAll())
             {
                 if (ReferenceEquals(obj, mover)) continue;
@@ -118,7 +119,7 @@ namespace codelanguage
                     obj.GetVar("y")?.ToNumber() ?? 0,
                     obj.GetVar("step_x")?.ToNumber() ?? 0,
                     obj.GetVar("step_y")?.ToNumber() ?? 0);
-                if (BoundsOverlap(moverBounds, objBounds) && !BoundsOverlap(currentBounds, objBounds)) // what it already overlaps does not hold it
+                if (BoundsOverlap(moverBounds, objBounds) && !(sameLevel && BoundsOverlap(currentBounds, objBounds))) // what it already overlaps does not hold it
                 {
                     blockedBy = obj;
                     return false;
