@@ -60,7 +60,7 @@ namespace codelanguage;
         try
         {
             var check = await ApplicationUpdateCoordinator.CheckAndApplyAsync(this, "Pager", "--pager");
-            StatusText.Text = check is { IsUpdateAvailable: false, LatestVersion: not null } ? $"Up to date (v{check.InstalledVersion})." : check?.Message ?? "Update check failed.";
+            StatusText.Text = check is { IsUpdateAvailable: false, IsCompatibilityNotice: false, LatestVersion: not null } ? $"Up to date (v{check.InstalledVersion})." : check?.Message ?? "Update check failed.";
         }
         finally
         {

@@ -208,8 +208,9 @@ public class BuildAndRunTests
         }
     }
 
-    // Objects are true (only null, 0 and "" are false); a proc hands back its `.` when it ends or returns bare (also a
-    // method and its override); objects equal only themselves; list `-` and `-=` take an item (an object by identity) or a list's items, `-=` a key's entry; `+` and `+=` keep keys, `+=` adds to the list itself.
+    // Objects are true (only null, 0 and "" are false; no usr before a login); a proc hands back its `.` when it ends or
+    // returns bare (also a method and its override); objects equal only themselves; list `-` and `-=` take an item (an
+    // object by identity) or a list's items, `-=` a key's entry; `+` and `+=` keep keys, `+=` adds to the list itself.
     [Fact]
     public async Task TruthDotResultAndListRemovalMatchFromSourceAndBuilt()
     {
@@ -231,7 +232,7 @@ public class BuildAndRunTests
                 var/datum/d/x = new /datum/d
                 var/datum/d/e/y = new /datum/d/e
                 if(A)
-                    world << "if [!A] [A ? 1 : 2] [x && y ? 1 : 0] [(null || 0 || "") ? 1 : 0] [(/obj/item && list()) ? 1 : 0]"
+                    world << "if [!A] [A ? 1 : 2] [x && y ? 1 : 0] [(null || 0 || "") ? 1 : 0] [(/obj/item && list()) ? 1 : 0] [usr ? 1 : 0]"
                 world << "dot [g()] [bare()] [x.m()] [y.m()] [x == y] [x == x] [A == null]"
                 var/list/L = list(3, 1, 2)
                 var/list/M = L - 3
@@ -246,7 +247,7 @@ public class BuildAndRunTests
 
             """;
         var (fromSource, fromArtifact) = await RunBothWays(code);
-        var expected = new[] { "if 0 1 1 0 1", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4" };
+        var expected = new[] { "if 0 1 1 0 1 0", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

@@ -116,7 +116,7 @@ public class WorldBuiltinTests
     }
 
     // new /matrix is the identity; Turn and Scale follow what a matrix already does, M1 * M2 does M1 then M2, and matrix
-    // and vector arithmetic are alike from source and built.
+    // and vector arithmetic are alike from source and built; a vector's += changes the vector itself.
     [Fact]
     public async Task MatrixAndVectorArithmeticFromSourceAndBuilt()
     {
@@ -131,11 +131,13 @@ public class WorldBuiltinTests
             "\tvar/matrix/A = P + matrix() - matrix()",
             "\tvar/vector/V = vector(3, 4) + vector(1, 1)",
             "\tvar/vector/W = vector(3, 4) * 2",
+            "\tvar/vector/same = W",
+            "\tW += vector(1, 1)",
             "\tvar/matrix/N = new /matrix()",
             "\tN.Scale(2, 3)",
             "\tworld << \"[round(M.a, 1)] [round(M.b, 1)] [round(M.c, 1)] [round(M.d, 1)] [round(M.e, 1)] [round(M.f, 1)]\"",
-            "\tworld << \"[P.a] [P.c] [P.f] [round(I.a, 0.01)] [round(I.b, 0.01)] [round(I.e, 0.01)] [A.f] [V.x],[V.y] [W.x],[W.y] [N.a] [N.d] [N.e]\"");
-        var expected = new[] { "0 2 0 -2 0 -1", "2 6 12 1 0 1 12 4,5 6,8 2 0 3" };
+            "\tworld << \"[P.a] [P.c] [P.f] [round(I.a, 0.01)] [round(I.b, 0.01)] [round(I.e, 0.01)] [A.f] [V.x],[V.y] [same.x],[same.y] [N.a] [N.d] [N.e]\"");
+        var expected = new[] { "0 2 0 -2 0 -1", "2 6 12 1 0 1 12 4,5 7,9 2 0 3" };
         Assert.Equal(expected, await Run(code));
         Assert.Equal(expected, await RunBuilt(code));
     }

@@ -180,7 +180,7 @@ namespace codelanguage
                     _runNetworkServer = new NetworkServer(null, CraftPlusPlusPaths.CreateHubAuthenticationManager(null), null, null)
                     {
                         WorldObjectsProvider = WorldRegistry.GetAll,
-                        WorldAccessor = _interpreter.GetWorld, // the world this run executed (the registry's accessor is per flow)
+                        WorldAccessor = () => _interpreter?.GetWorld(), // the world the current run executed (the registry's accessor is per flow)
                         PlayerLoginHandler = atom => _interpreter!.InvokeProcOnObject(atom, "Login", new List<CraftValue>(), null),
                         PlayerProcedureHandler = (src, usr, procName, args) => _interpreter!.InvokeProcOnObject(src, procName, args, usr),
                     };

@@ -124,8 +124,13 @@ public class TypeHierarchyControl : Control
         {
             root.ApplyFilter(string.IsNullOrWhiteSpace(filter) ? string.Empty : filter);
         }
-        // The tree shows the types whose path (or a child type's path) holds the filter.
+        // The tree shows, at every level, the types whose path (or a child type's path) holds the filter.
         static bool Matches(TypeNodeViewModel node, string text) => node.Path.Contains(text, StringComparison.OrdinalIgnoreCase) || node.Children.Any(child => Matches(child, text));
-        CollectionViewSource.GetDefaultView(RootTypes).Filter = string.IsNullOrWhiteSpace(filter) ? null : item => item is TypeNodeViewModel node && Matches(node, filter.Trim());
+        void FilterLevel(ObservableCollection<TypeNodeViewModel> nodes)
+        {
+            CollectionViewSource.GetDefaultView(nodes).Filter = string.IsNullOrWhiteSpace(filter) ? null : item => item is TypeNodeViewModel node && Matches(node, filter.Trim());
+            foreach (var node in nodes) FilterLevel(node.Children);
+        }
+        FilterLevel(RootTypes);
     }
 }

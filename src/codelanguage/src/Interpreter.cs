@@ -407,15 +407,29 @@ namespace codelanguage
             var walk = new object();
             _walks[atom] = walk;
             if (nextStep == null)
+            {
+                _walks.TryRemove(atom, out _);
                 return;
+            }
             bool Walking() => !_stopRequested && _walks.TryGetValue(atom, out var current) && current == walk && WorldRegistry.GetAll().Contains(atom);
             _ = Task.Run(async () =>
             {
-                while (Walking())
+                try
                 {
-                    await Task.Delay((int)Math.Ceiling(Math.Max(1, lag) * Math.Max(0.1, _world?.GetVar("tick_lag")?.ToNumber() ?? 1) * 100));
-                    if (Walking() && nextStep() is { } step)
-                        await InvokeProcOnObject(atom, "Move", step);
+                    while (Walking())
+                    {
+                        await Task.Delay((int)Math.Ceiling(Math.Max(1, lag) * Math.Max(0.1, _world?.GetVar("tick_lag")?.ToNumber() ?? 1) * 100));
+                        if (Walking() && nextStep() is { } step)
+                            await InvokeProcOnObject(atom, "Move", step);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    OutputCallback?.Invoke($"Walk error: {ex.Message}"); // as a spawned proc's error is reported
+                }
+                finally
+                {
+                    _walks.TryRemove(new KeyValuePair<CraftValue, object>(atom, walk)); // a walk that ended holds its atom no longer
                 }
             });
         }
@@ -1540,6 +1554,13 @@ namespace codelanguage
                 TokenType.ColonEqual => value,
                 _ => throw new RuntimeError("Unknown compound operator " + expr.Operator.Value)
             };
+            if (TypeRegistry.IsSubtypeOf(oldValue.Type, "/vector") && TypeRegistry.IsSubtypeOf(result.Type, "/vector"))
+            {
+                // As in built worlds (and DM): a vector's += and the like change the vector itself, not make a third one.
+                foreach (var axis in new[] { "x", "y", "z", "len" })
+                    oldValue.SetVar(axis, result.GetVar(axis) ?? CraftValue.FromNumber(axis == "len" ? 2 : 0));
+                result = oldValue;
+            }
 
             if (TryPointerTarget(expr.Target, out var updatePointer))
             {

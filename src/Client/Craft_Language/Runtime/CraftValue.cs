@@ -788,8 +788,9 @@ namespace codelanguage
             if (Type == "list") return true;
             return RawValue switch
             {
-                // An object (datum, atom, client) keeps its state in Vars: only null, 0 and "" are false.
-                null => Type is not ("null" or "num" or "text" or "bool"),
+                // An object (datum, atom, client) keeps its state in Vars: only null, 0 and "" are false, and the
+                // interpreter's stand-in usr before anyone logs in (type "mob", no path) is no player.
+                null => Type is not ("null" or "num" or "text" or "bool" or "mob"),
                 bool b => b,
                 double d => d != 0,
                 string s => s.Length > 0,

@@ -215,11 +215,24 @@ public sealed class CraftIrVm {
         for (int k = proc.Start + 1; k < proc.End && k < _module.Instructions.Count; k++) {
             var set = _module.Instructions[k];
             if (set.OpCode != CraftIrOpCode.SetAttribute || _module.Instructions[k - 1] is not { OpCode: CraftIrOpCode.LoadConst } load) continue;
-            var constStr = _module.Constants.Count > load.Argument ? _module.Constants[load.Argument] : "null";
-            placeholder.VerbMetadata[set.Operand ?? ""] = constStr.StartsWith('"') ? CraftValue.FromString(constStr[1..])
-                : double.TryParse(constStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number)
-                    ? CraftValue.FromNumber(number) : CraftValue.FromBool(constStr == "true");
+            placeholder.VerbMetadata[set.Operand ?? ""] = ToCraftValue(DecodeConstant(load.Argument));
         }
+    }
+
+    private object DecodeConstant(int index) {
+        object value = _null;
+        var constStr = _module.Constants.Count > index
+            ? _module.Constants[index]
+            : "null";
+
+        if (constStr.StartsWith('"')) value = constStr[1..]; // a string constant (see CraftIrCompiler.AddConstant)
+        else if (constStr == "null") value = _null;
+        else if (constStr == "true") value = true;
+        else if (constStr == "false") value = false;
+        else if (double.TryParse(constStr, System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var num)) value = num;
+        else value = constStr;
+        return value;
     }
 
     private static bool IsMobType(string typePath) {
@@ -630,20 +643,7 @@ public sealed class CraftIrVm {
                 break;
 
             case CraftIrOpCode.LoadConst: {
-                object value = _null;
-                var constStr = _module.Constants.Count > instruction.Argument
-                    ? _module.Constants[instruction.Argument]
-                    : "null";
-
-                if (constStr.StartsWith('"')) value = constStr[1..]; // a string constant (see CraftIrCompiler.AddConstant)
-                else if (constStr == "null") value = _null;
-                else if (constStr == "true") value = true;
-                else if (constStr == "false") value = false;
-                else if (double.TryParse(constStr, System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out var num)) value = num;
-                else value = constStr;
-
-                _stack.Push(value);
+                _stack.Push(DecodeConstant(instruction.Argument));
                 pc++;
                 break;
             }
@@ -1484,18 +1484,17 @@ public sealed class CraftIrVm {
     private object EvaluateBinary(string? op, object left, object right) {
         if (op is "&" or "|" or "^" && left is CraftValue { Type: "list" } leftList && right is CraftValue { Type: "list" } rightList) {
             // Intersection, union and symmetric difference, by the Interpreter's rule.
-            var lists = BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter();
-            return op == "&" ? lists.IntersectLists(leftList, rightList) : op == "|" ? lists.UnionLists(leftList, rightList) : lists.SymmetricDifferenceLists(leftList, rightList);
+            return op == "&" ? Rules.IntersectLists(leftList, rightList) : op == "|" ? Rules.UnionLists(leftList, rightList) : Rules.SymmetricDifferenceLists(leftList, rightList);
         }
 
         if (op is "+" or "+=" && left is CraftValue { Type: "list" } augend) {
             // Adding to a list (its keys too), by the Interpreter's rule.
-            return (BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter()).AddToList(augend, ToCraftValue(right), op == "+");
+            return Rules.AddToList(augend, ToCraftValue(right), op == "+");
         }
 
         if (op is "-" or "-=" && left is CraftValue { Type: "list" } minuend) {
             // Removal from a list, by the Interpreter's rule.
-            return (BuiltinProcs.CurrentContext?.Interpreter ?? new Interpreter()).SubtractFromList(minuend, ToCraftValue(right), op == "-");
+            return Rules.SubtractFromList(minuend, ToCraftValue(right), op == "-");
         }
 
         if (op is "+=" or "-=" or "*=" or "/=" or "%=" or "%%=") {

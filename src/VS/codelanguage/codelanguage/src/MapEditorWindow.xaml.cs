@@ -97,6 +97,7 @@ namespace codelanguage
 
         private void MapEditorWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
+            _applyInspectorEdit?.Invoke(); // an edit still in its box counts as unsaved
             if (_hasUnsavedChanges)
             {
                 var result = MessageBox.Show("This map has unsaved changes. Close without saving?", "Unsaved Map", MessageBoxButton.YesNo, MessageBoxImage.Warning);
