@@ -966,22 +966,7 @@ namespace codelanguage
                 var col = Expression();
                 if (col is BinaryExpr { Operator.Type: TokenType.To } range)
                 {
-                    // for(var/i in 1 to 5 step 2) counts as for(var/i = 1 to 5 step 2) does.
-                    Expr rangeStep = null;
-                    if (Check(TokenType.Identifier) && Peek().Value.Equals("step", StringComparison.OrdinalIgnoreCase))
-                    {
-                        Advance();
-                        rangeStep = Expression();
-                    }
-                    Consume(TokenType.RightParen, "Expected ')' after for range.");
-                    var counter = new VariableExpr(varName.Value);
-                    Expr upTo = new BinaryExpr(counter, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), range.Right);
-                    return new ForStmt(declared ? new VarStmt(varName, range.Left, iterPath, varName) : new ExpressionStmt(new AssignExpr(counter, range.Left), varName),
-                        rangeStep == null ? upTo : new TernaryExpr(new BinaryExpr(rangeStep, new Token(TokenType.Greater, ">", varName.Line, varName.Column), new LiteralExpr(0)),
-                            upTo, new BinaryExpr(counter, new Token(TokenType.GreaterEqual, ">=", varName.Line, varName.Column), range.Right)),
-                        rangeStep == null ? new PostfixExpr(counter, new Token(TokenType.PlusPlus, "++", varName.Line, varName.Column))
-                            : new CompoundAssignExpr(counter, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), rangeStep),
-                        ParseBody(), keyword);
+                    return RangeFor(varName, declared, iterPath, range.Left, range.Right, keyword); // for(var/i in 1 to 5 step 2) counts as for(var/i = 1 to 5 step 2)
                 }
                 Consume(TokenType.RightParen, "Expected ')' after collection.");
                 var body = ParseBody();
@@ -1025,31 +1010,7 @@ namespace codelanguage
                     _stopAtRangeTo = false;
                 }
                 Consume(TokenType.To, "Expected 'to' in for range.");
-                var end = Expression();
-                Expr step2 = new LiteralExpr(1);
-                bool hasStep = false;
-                if (Check(TokenType.Identifier) && Peek().Value.Equals("step", StringComparison.OrdinalIgnoreCase))
-                {
-                    hasStep = true;
-                    Consume(TokenType.Identifier, "Expected 'step' identifier.");
-                    step2 = Expression();
-                }
-                Consume(TokenType.RightParen, "Expected ')' after for range.");
-                var varExpr = new VariableExpr(varName.Value);
-                Stmt init = hadDecl
-                    ? (Stmt)new VarStmt(varName, start, path, varName)
-                    : new ExpressionStmt(new AssignExpr(varExpr, start), varName);
-                var condition2 = hasStep
-                    ? (Expr)new TernaryExpr(
-                        new BinaryExpr(step2, new Token(TokenType.Greater, ">", step2 == null ? varName.Line : varName.Line, varName.Column), new LiteralExpr(0)),
-                        new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end),
-                        new BinaryExpr(varExpr, new Token(TokenType.GreaterEqual, ">=", varName.Line, varName.Column), end))
-                    : new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end);
-                var increment2 = hasStep
-                    ? (Expr)new CompoundAssignExpr(varExpr, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), step2)
-                    : new PostfixExpr(varExpr, new Token(TokenType.PlusPlus, "++", varName.Line, varName.Column));
-                var body2 = ParseBody();
-                return new ForStmt(init, condition2, increment2, body2, keyword);
+                return RangeFor(varName, hadDecl, path, start, Expression(), keyword);
             }
             // for(Init; Test; Inc) or DM's for(Init, Test, Inc)
             Stmt init2 = null;
@@ -1613,6 +1574,35 @@ namespace codelanguage
                 return new PrefixExpr(right, op);
             }
             return Postfix();
+        }
+
+        // for(var/i = start to end step S) counts from start to end, up or down by the step's sign.
+        private Stmt RangeFor(Token varName, bool hadDecl, string? path, Expr start, Expr end, Token keyword)
+        {
+            Expr step2 = new LiteralExpr(1);
+            bool hasStep = false;
+            if (Check(TokenType.Identifier) && Peek().Value.Equals("step", StringComparison.OrdinalIgnoreCase))
+            {
+                hasStep = true;
+                Consume(TokenType.Identifier, "Expected 'step' identifier.");
+                step2 = Expression();
+            }
+            Consume(TokenType.RightParen, "Expected ')' after for range.");
+            var varExpr = new VariableExpr(varName.Value);
+            Stmt init = hadDecl
+                ? (Stmt)new VarStmt(varName, start, path, varName)
+                : new ExpressionStmt(new AssignExpr(varExpr, start), varName);
+            var condition2 = hasStep
+                ? (Expr)new TernaryExpr(
+                    new BinaryExpr(step2, new Token(TokenType.Greater, ">", step2 == null ? varName.Line : varName.Line, varName.Column), new LiteralExpr(0)),
+                    new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end),
+                    new BinaryExpr(varExpr, new Token(TokenType.GreaterEqual, ">=", varName.Line, varName.Column), end))
+                : new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end);
+            var increment2 = hasStep
+                ? (Expr)new CompoundAssignExpr(varExpr, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), step2)
+                : new PostfixExpr(varExpr, new Token(TokenType.PlusPlus, "++", varName.Line, varName.Column));
+            var body2 = ParseBody();
+            return new ForStmt(init, condition2, increment2, body2, keyword);
         }
 
         private Expr Postfix()
