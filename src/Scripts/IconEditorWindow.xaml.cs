@@ -698,6 +698,7 @@ namespace codelanguage
                     IconEditor.State.SetFrame(d, fc - 1, Array.Empty<byte>());
                 }
                 IconEditor.State.FrameCount--;
+                IconEditor.FrameDeleted(frame);
                 IconEditor.SelectedFrame = Math.Min(frame, IconEditor.State.FrameCount - 1);
                 IconEditor.ReloadFrame(); // the same number now holds the next frame
                 IconEditor.IconFile.MarkModified();

@@ -845,6 +845,22 @@ public class IconEditorControl : Control
         _undoList.Add(WriteBack(_redoStack.Pop()));
     }
 
+    // After a frame of the current state is deleted, entries of later frames follow their frame down one slot
+    // and the deleted frame's entries go, so undo/redo only write into the frame they were taken from.
+    public void FrameDeleted(int frame)
+    {
+        var state = State;
+        IEnumerable<UndoEntry> Follow(IEnumerable<UndoEntry> entries) => entries
+            .Where(e => e.State != state || e.Frame != frame)
+            .Select(e => e.State == state && e.Frame > frame ? e with { Frame = e.Frame - 1 } : e);
+        var undo = Follow(_undoList).ToList();
+        _undoList.Clear();
+        _undoList.AddRange(undo);
+        var redo = Follow(_redoStack.Reverse()).ToList(); // a stack lists its top first
+        _redoStack.Clear();
+        redo.ForEach(_redoStack.Push);
+    }
+
     // Writes the entry's bytes back where they were taken and returns an entry holding what stood there.
     private UndoEntry WriteBack(UndoEntry entry)
     {

@@ -31,7 +31,9 @@ namespace codelanguage;
 
 public sealed class HubStandIn : IDisposable
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    // Answers write a token's '+' as itself, so a token copied from the sign-in answer reads as it is.
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+        { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly HttpListener _listener = new();
 
     public AuthenticationManager Accounts { get; }
