@@ -61,6 +61,7 @@ public partial class CraftSeekerWindow : Window
     private double _renderWidth, _renderHeight, _lastRenderWidth, _lastRenderHeight;
     private int _lastRenderVersion = -1, _lastViewSize, _lastPlayerX, _lastPlayerY, _lastPlayerZ, _lastWorldInfoVersion = -1;
     private readonly List<Window> _runtimeSubWindows = new();
+    private Action<CpfControl> _runtimeCloneBuilder; // builds one control of the skin last built
     private readonly List<(FrameworkElement Element, CpfRect DesignBounds, CpfSize DesignParent, string Properties)> _runtimeAnchoredControls = new();
     private readonly List<(TextBox TextBox, int MaxLines, bool CanScroll)> _runtimeTextOutputs = new();
     private readonly List<WebBrowser> _runtimeHtmlOutputs = new();
@@ -79,7 +80,8 @@ public partial class CraftSeekerWindow : Window
         GameCanvas.Children.Add(_mapImage);
         GameCanvas.Children.Add(_hoverHighlight);
         WorldRegistry.OnObjectChanged += WorldRegistry_ObjectChanged;
-        Closed += (_, _) => WorldRegistry.OnObjectChanged -= WorldRegistry_ObjectChanged;
+        DmSkinSystem.Current.Cloned += RuntimeSkin_Cloned;
+        Closed += (_, _) => { WorldRegistry.OnObjectChanged -= WorldRegistry_ObjectChanged; DmSkinSystem.Current.Cloned -= RuntimeSkin_Cloned; };
         lock (_allWindowsLock) _allWindows.Add(new WeakReference<CraftSeekerWindow>(this));
         ResetMainWindowSkin();
         SetupGameLoop();

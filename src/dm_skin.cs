@@ -45,6 +45,9 @@ namespace codelanguage
             public SkinControlType ControlType { get; set; } = SkinControlType.Output;
             public Dictionary<string, string> Properties { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+            /// <summary>What winset and winshow set since the control was registered; its element shows them when it is bound.</summary>
+            public Dictionary<string, string> Changes { get; } = new(StringComparer.OrdinalIgnoreCase);
+
 #if WINDOWS
             public FrameworkElement? Element { get; set; }
 #endif
@@ -56,7 +59,7 @@ namespace codelanguage
 
             public void Set(string key, string value)
             {
-                Properties[key] = value;
+                Properties[key] = Changes[key] = value;
             }
         }
 
@@ -74,6 +77,9 @@ namespace codelanguage
 
         // Raised by NotifyBrowserReady with the id of the browser control.
         public event Action<string>? BrowserReady;
+
+        // Raised by Winclone with the clone's element (its template's under the clone's id), which the Document now holds.
+        public event Action<CpfControl>? Cloned;
 
         public DmSkinSystem()
         {
@@ -290,7 +296,21 @@ namespace codelanguage
                 clone.Properties[kv.Key] = kv.Value;
             }
 
+            foreach (var kv in source.Changes)
+            {
+                clone.Changes[kv.Key] = kv.Value;
+            }
+
             _controls[destinationId] = clone;
+
+            // The clone stands in the document as its template does, so the Seeker builds it with the same builder.
+            if (Document?.Elements.FirstOrDefault(e => string.Equals(e.Id, sourceId, StringComparison.OrdinalIgnoreCase)) is { } template)
+            {
+                var element = new CpfControl { Type = template.Type, Id = destinationId, Left = template.Left, Top = template.Top, Width = template.Width, Height = template.Height, Text = template.Text, Source = template.Source, Background = template.Background, Properties = template.Properties };
+                Document.Elements.RemoveAll(e => string.Equals(e.Id, destinationId, StringComparison.OrdinalIgnoreCase));
+                Document.Elements.Add(element);
+                Cloned?.Invoke(element);
+            }
 
             if (_visibility.TryGetValue(sourceId, out var vis))
             {
@@ -335,7 +355,10 @@ namespace codelanguage
 #if WINDOWS
         public void BindElement(string controlId, FrameworkElement element)
         {
-            GetOrCreate(controlId).Element = element;
+            var ctrl = GetOrCreate(controlId);
+            ctrl.Element = element;
+            // What the world set before the element stood reaches it as a later winset would.
+            ApplyProperties(ctrl, new Dictionary<string, string>(ctrl.Changes, StringComparer.OrdinalIgnoreCase));
         }
 #endif
 

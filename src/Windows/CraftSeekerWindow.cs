@@ -63,16 +63,16 @@ public partial class CraftSeekerWindow : Window
             if (primaryMap is not null) DmSkinSystem.Current.BindElement(primaryMap.Id, GameCanvas);
             if (primaryMap is not null && bool.TryParse(ParseCpfProperties(primaryMap.Properties).GetValueOrDefault("is-visible", "true"), out bool mapVisible) && !mapVisible) GameCanvas.Visibility = Visibility.Collapsed;
 
-            foreach (var element in interfaceDocument.Elements)
+            void BuildRuntimeControl(CpfControl element)
             {
             try
             {
-                if (element.Type.Equals("Window", StringComparison.OrdinalIgnoreCase)) continue;
+                if (element.Type.Equals("Window", StringComparison.OrdinalIgnoreCase)) return;
                 string name = element.Id; string type = element.Type;
                 var properties = ParseCpfProperties(element.Properties);
 
                 double left = element.Left, top = element.Top, width = element.Width, height = element.Height;
-                if (width <= 0 || height <= 0) { _resourceWarnings.Add($"Skipped interface control '{name}' ({type}) because its size is invalid ({width}x{height})."); continue; }
+                if (width <= 0 || height <= 0) { _resourceWarnings.Add($"Skipped interface control '{name}' ({type}) because its size is invalid ({width}x{height})."); return; }
                 contentWidth = Math.Max(contentWidth, left + width);
                 contentHeight = Math.Max(contentHeight, top + height);
                 // The skin state holds what the skin declares and what the world has set since; hidden controls are built collapsed.
@@ -81,7 +81,7 @@ public partial class CraftSeekerWindow : Window
                 if (element.Type.Equals("SubWindow", StringComparison.OrdinalIgnoreCase))
                 {
                     var subCanvas = new Canvas { Width = width, Height = height, ClipToBounds = true, Background = Brushes.Transparent };
-                    var subWindow = new Window { Title = string.IsNullOrWhiteSpace(element.Text) ? name : element.Text, Width = width, Height = height, MinWidth = 200, MinHeight = 160, Content = subCanvas, Owner = RuntimeWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.Black };
+                    var subWindow = new Window { Title = string.IsNullOrWhiteSpace(element.Text) ? name : element.Text, Width = width, Height = height, MinWidth = 200, MinHeight = 160, Content = subCanvas, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.Black };
                     if (TryParseSize(properties.GetValueOrDefault("min-size"), out double minW, out double minH)) { subWindow.MinWidth = minW; subWindow.MinHeight = minH; }
                     if (TryParseSize(properties.GetValueOrDefault("max-size"), out double maxW, out double maxH)) { subWindow.MaxWidth = maxW; subWindow.MaxHeight = maxH; }
                     bool canResize = !properties.TryGetValue("can-resize", out var resizeText) || !bool.TryParse(resizeText,out var resizeValue) || resizeValue, canMinimize = !properties.TryGetValue("can-minimize", out var minimizeText) || !bool.TryParse(minimizeText,out var minimizeValue) || minimizeValue;
@@ -91,11 +91,12 @@ public partial class CraftSeekerWindow : Window
                     subCanvas.SizeChanged += RuntimeInterfaceCanvas_SizeChanged;
                     subWindow.SizeChanged += (_, _) => { subCanvas.Width = Math.Max(1, subWindow.ActualWidth); subCanvas.Height = Math.Max(1, subWindow.ActualHeight); ReflowRuntimeInterfaceControls(); };
                     _runtimeSubWindows.Add(subWindow);
+                    // An owner must have been shown: a Run builds the skin before it shows the window hosting the Seeker, within this dispatcher turn.
+                    Dispatcher.BeginInvoke(() => { subWindow.Owner = RuntimeWindow; if (!hidden) subWindow.Show(); });
                     DmSkinSystem.Current.BindElement(name, subWindow);
                     subWindow.Closed += (_, _) => { if (DmSkinSystem.Current.GetControl(name) is { } control && control.Element == subWindow) control.Element = null; };
                     namedCanvases[name]=subCanvas;
-                    if (!hidden) subWindow.Show();
-                    continue;
+                    return;
                 }
                 if (type.Equals("map", StringComparison.OrdinalIgnoreCase))
                 {
@@ -130,7 +131,7 @@ public partial class CraftSeekerWindow : Window
                         DmSkinSystem.Current.BindElement(name, mapImage);
                         _runtimeAnchoredControls.Add((mapImage,new CpfRect(left,top,width,height),_runtimeInterfaceDesignSize,element.Properties??""));
                     }
-                    continue;
+                    return;
                 }
                 var background = new SolidColorBrush(Color.FromArgb(0xCD,0x26,0x26,0x26));
                 if (!string.IsNullOrWhiteSpace(element.Background)) { try { background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(element.Background)); } catch {} }
@@ -190,6 +191,8 @@ public partial class CraftSeekerWindow : Window
             }
             catch(Exception ex) { _resourceWarnings.Add($"Could not load interface control '{element.Id}' ({element.Type}): {ex.Message}"); }
             }
+            _runtimeCloneBuilder = BuildRuntimeControl; // the windows the world clones later
+            foreach (var element in interfaceDocument.Elements) BuildRuntimeControl(element);
             foreach(var runtimeControl in _runtimeAnchoredControls.ToArray())
             {
                 var properties=ParseCpfProperties(runtimeControl.Properties);
@@ -229,4 +232,7 @@ public partial class CraftSeekerWindow : Window
         }
         catch(Exception ex) { _resourceWarnings.Add($"Could not load interface skin '{Path.GetFileName(skinPath)}': {ex.Message}"); UpdateArtifactDiagnosticsPanel(); }
     }
+
+    /// <summary>A control the world clones is built as its template is, under the clone's id and with its state.</summary>
+    private void RuntimeSkin_Cloned(CpfControl element) => Dispatcher.BeginInvoke(() => { _runtimeCloneBuilder?.Invoke(element); ReflowRuntimeInterfaceControls(); });
 }

@@ -120,24 +120,34 @@ public class EditorServicesTests
     {
         var dir = Directory.CreateTempSubdirectory("craftskinrun").FullName;
         var skin = DmSkinSystem.Current;
+        var cloned = new List<CpfControl>();
+        string Changes(string id) => string.Join(";", skin.GetControl(id)!.Changes.OrderBy(kv => kv.Key).Select(kv => $"{kv.Key}={kv.Value}"));
         try
         {
             File.WriteAllText(Path.Combine(dir, "interface.dmf"), "main = Window(size=640x480)\nmsg = Label(pos=0,0;size=100x20;text=Waiting)\npane = Window(title=Pane;pos=10,20;size=300x200)\n");
             // Run_Click registers the project's skin before world/New() and Login() run ...
             skin.Reset();
             var registered = skin.LoadSkin(DmSkinSystem.FindSkinFile(null, dir)!);
+            skin.Cloned += cloned.Add;
             await Run(Fresh(), """
                 world/New()
+                    winset(null, "pane", "size=400x300")
                     winclone(null, "pane", "pane2")
                 mob/Login()
-                    winset(src, "msg", "text=Welcome")
+                    winset(src, "msg", "text=Welcome;background-color=#ff0000")
+                    winshow(src, "pane2", 1)
                     ..()
                 """);
-            // ... and the Seeker attaching to the run builds that document from the state the world left.
+            // ... and the Seeker attaching to the run builds that document from the state the world left: a clone as its
+            // template under its own id (a later clone through Cloned), each bound control showing what the world set.
             Assert.Same(registered, skin.Document);
             Assert.Equal(("Welcome", true, "Pane"), (skin.Winget("msg", "text"), skin.Winexists("pane2"), skin.Winget("pane2", "title")));
+            var clone = Assert.Single(cloned);
+            Assert.Equal(("pane2", "SubWindow", 300.0), (clone.Id, clone.Type, clone.Width));
+            Assert.Same(clone, registered.Elements.Single(e => e.Id == "pane2"));
+            Assert.Equal(("background-color=#ff0000;text=Welcome", "is-visible=true;size=400x300"), (Changes("msg"), Changes("pane2")));
         }
-        finally { skin.Reset(); Directory.Delete(dir, true); }
+        finally { skin.Cloned -= cloned.Add; skin.Reset(); Directory.Delete(dir, true); }
     }
 
     [Fact]

@@ -145,9 +145,10 @@ namespace codelanguage
                     }
                 }
 
-                // The world's skin is registered before world/New() and Login() run, so what they winset/winclone reaches the Seeker.
+                // The world's skin is registered before world/New() and Login() run, so what they winset/winclone reaches the Seeker;
+                // a lone file's is the one beside it, which its .rsc holds.
                 DmSkinSystem.Current.Reset();
-                var skinProjectPath = !string.IsNullOrEmpty(_currentDmePath) && File.Exists(_currentDmePath) ? _currentProjectPath ?? _currentDmePath : _currentProjectPath;
+                var skinProjectPath = !string.IsNullOrEmpty(_currentDmePath) && File.Exists(_currentDmePath) ? _currentProjectPath ?? _currentDmePath : _currentProjectPath ?? GetCurrentFileDirectory();
                 var skinPath = DmSkinSystem.FindSkinFile(null, File.Exists(skinProjectPath) ? Path.GetDirectoryName(skinProjectPath) : skinProjectPath);
                 if (skinPath != null)
                 {
