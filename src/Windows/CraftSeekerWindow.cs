@@ -77,17 +77,18 @@ public partial class CraftSeekerWindow : Window
                 contentHeight = Math.Max(contentHeight, top + height);
                 // The skin state holds what the skin declares and what the world has set since; hidden controls are built collapsed.
                 var skinState = DmSkinSystem.Current.GetControl(name);
+                foreach (var change in skinState?.Changes ?? new()) properties[change.Key] = change.Value; // what the world set wins over the file
                 bool hidden = string.Equals(skinState?.Get("is-visible"), "false", StringComparison.OrdinalIgnoreCase);
                 if (element.Type.Equals("SubWindow", StringComparison.OrdinalIgnoreCase))
                 {
                     var subCanvas = new Canvas { Width = width, Height = height, ClipToBounds = true, Background = Brushes.Transparent };
-                    var subWindow = new Window { Title = string.IsNullOrWhiteSpace(element.Text) ? name : element.Text, Width = width, Height = height, MinWidth = 200, MinHeight = 160, Content = subCanvas, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.Black };
+                    var subWindow = new Window { Title = properties.GetValueOrDefault("title", string.IsNullOrWhiteSpace(element.Text) ? name : element.Text), Width = width, Height = height, MinWidth = 200, MinHeight = 160, Content = subCanvas, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.Black };
                     if (TryParseSize(properties.GetValueOrDefault("min-size"), out double minW, out double minH)) { subWindow.MinWidth = minW; subWindow.MinHeight = minH; }
                     if (TryParseSize(properties.GetValueOrDefault("max-size"), out double maxW, out double maxH)) { subWindow.MaxWidth = maxW; subWindow.MaxHeight = maxH; }
                     bool canResize = !properties.TryGetValue("can-resize", out var resizeText) || !bool.TryParse(resizeText,out var resizeValue) || resizeValue, canMinimize = !properties.TryGetValue("can-minimize", out var minimizeText) || !bool.TryParse(minimizeText,out var minimizeValue) || minimizeValue;
                     subWindow.ResizeMode = canResize ? ResizeMode.CanResize : canMinimize ? ResizeMode.CanMinimize : ResizeMode.NoResize;
                     if (properties.TryGetValue("titlebar", out var titleBar) && bool.TryParse(titleBar,out var showTitleBar) && !showTitleBar) subWindow.WindowStyle = WindowStyle.None;
-                    if (!string.IsNullOrWhiteSpace(element.Background)) { try { subWindow.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(element.Background)); } catch {} }
+                    if (properties.GetValueOrDefault("background-color", element.Background) is { Length: > 0 } subBackground) { try { subWindow.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(subBackground)); } catch {} }
                     subCanvas.SizeChanged += RuntimeInterfaceCanvas_SizeChanged;
                     subWindow.SizeChanged += (_, _) => { subCanvas.Width = Math.Max(1, subWindow.ActualWidth); subCanvas.Height = Math.Max(1, subWindow.ActualHeight); ReflowRuntimeInterfaceControls(); };
                     _runtimeSubWindows.Add(subWindow);
@@ -134,7 +135,7 @@ public partial class CraftSeekerWindow : Window
                     return;
                 }
                 var background = new SolidColorBrush(Color.FromArgb(0xCD,0x26,0x26,0x26));
-                if (!string.IsNullOrWhiteSpace(element.Background)) { try { background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(element.Background)); } catch {} }
+                if (properties.GetValueOrDefault("background-color", element.Background) is { Length: > 0 } backgroundText) { try { background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(backgroundText)); } catch {} }
                 var foreground = Brushes.White;
                 if (properties.TryGetValue("text-color", out var colorText)) { try { foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorText)); } catch {} }
                 string text = !string.IsNullOrWhiteSpace(skinState?.Get("text")) ? skinState.Get("text") : string.IsNullOrWhiteSpace(element.Text) ? name : element.Text;
