@@ -114,10 +114,10 @@ namespace codelanguage
                 }
                 return CraftValue.Null();
             }
-            if (args.Count >= 2 && (args[1].Type == "list" || args[1].Type == "world" || args[1].Vars.ContainsKey("contents")))
+            if (args.Count >= 2 && (args[1].Type is "list" or "world" or "/world" || args[1].Vars.ContainsKey("contents")))
             {
                 var container = args[1].Type == "list" ? args[1].ListItems.ToArray() :
-                    args[1].Type == "world" ? WorldRegistry.Contents :
+                    args[1].Type is "world" or "/world" ? WorldRegistry.Contents :
                     args[1].GetVar("contents")?.ListItems.ToArray() ?? Array.Empty<CraftValue>();
                 foreach (var candidate in container)
                 {

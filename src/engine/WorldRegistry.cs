@@ -749,12 +749,22 @@ namespace codelanguage
             var existing = GetTurfAt(x, y, z);
             if (existing != null)
                 return existing;
-            var created = TypeRegistry.Instantiate("/turf");
+            var created = TypeRegistry.Instantiate(WorldAccessor?.Invoke()?.GetVar("turf")?.ToString() ?? "/turf"); // world.turf
             created.SetVar("x", CraftValue.FromNumber(x));
             created.SetVar("y", CraftValue.FromNumber(y));
             created.SetVar("z", CraftValue.FromNumber(z));
             Register(created);
             return created;
+        }
+
+        /// <summary>A turf made on a turf's cell takes its place (new /turf/T(locate(x,y,z))): what stood there stands on it.</summary>
+        public static void TakeTurfPlace(CraftValue turf, CraftValue replaced)
+        {
+            foreach (var coordinate in new[] { "x", "y", "z" })
+                turf.SetVar(coordinate, replaced.GetVar(coordinate)!);
+            foreach (var item in replaced.GetVar("contents")!.ListItems.ToList())
+                item.SetVar("loc", turf);
+            Unregister(replaced);
         }
 
         /// <summary>Returns all registered objects as a CraftValue list (world.contents).</summary>

@@ -253,11 +253,13 @@ public class BuildAndRunTests
     }
 
     // The program run from source, then built and loaded by a fresh interpreter (standard types only); check sees each.
-    private static async Task ForSourceAndBuilt(string code, Func<Interpreter, Task> check)
+    // A map's text is written to map.cpm beside it.
+    private static async Task ForSourceAndBuilt(string code, Func<Interpreter, Task> check, string? map = null)
     {
         var dir = NewProjectDir();
         try
         {
+            if (map != null) File.WriteAllText(Path.Combine(dir, "map.cpm"), map);
             var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), code, dir);
             Assert.True(built.Success, built.Output);
             foreach (var fromSource in new[] { true, false })
@@ -275,10 +277,10 @@ public class BuildAndRunTests
         }
     }
 
-    private static async Task<(string[] FromSource, string[] FromArtifact)> RunBothWays(string code)
+    private static async Task<(string[] FromSource, string[] FromArtifact)> RunBothWays(string code, string? map = null)
     {
         var runs = new List<string[]>();
-        await ForSourceAndBuilt(code, async interpreter => runs.Add(await Run(interpreter)));
+        await ForSourceAndBuilt(code, async interpreter => runs.Add(await Run(interpreter)), map);
         return (runs[0], runs[1]);
     }
 
@@ -331,6 +333,72 @@ public class BuildAndRunTests
 
             """);
         var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3", "1 1 0" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
+    // A map's obj stands on its cell's turf (in its contents, found by locate() in it, in world and world.contents); a
+    // quoted map value is read whole and unescaped as the map editor writes it; the map's size comes after the world
+    // block's maxx.
+    [Fact]
+    public async Task MapAtomsStandOnTheirTurfsWithTheirValuesFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            /world
+                maxx = 7
+            #include "map.cpm"
+            turf/floor
+            obj/coin
+            obj/sign
+            /world/New()
+                var/turf/T = locate(2, 2, 1)
+                var/mob/M = new /mob(T)
+                var/n = 0
+                for(var/obj/coin/K in M.loc)
+                    n++
+                var/obj/coin/C = locate(/obj/coin)
+                world << "[n] [C.loc == T] [(locate(/obj/coin) in T) == C] [(locate(/obj/coin) in world) == C] [C in world.contents] [world.maxx]"
+                for(var/obj/sign/S in world)
+                    world << "[S.name]|[S.desc]"
+
+            """, """
+            "a" = (/turf/floor)
+            "b" = (/turf/floor,/obj/coin)
+            "s" = (/turf/floor,/obj/sign{name="Old \"Sign\"";desc="a;b"})
+            "t" = (/turf/floor,/obj/sign{desc="1\n2"})
+            (1,1,1) = {"
+            aaa
+            aba
+            sta
+            "}
+            """);
+        var expected = new[] { "1 1 1 1 1 3", "Old \"Sign\"|a;b", "|1", "2" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
+    // The world block's maxx, maxy, view and turf (the turf of a cell with none); a new turf made on a turf takes its
+    // cell, with what stood there.
+    [Fact]
+    public async Task WorldBlockSettingsAndANewTurfInItsCellFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            /world
+                maxx = 7
+                maxy = 4
+                view = 6
+                turf = /turf/grass
+            turf/grass
+            turf/pad
+            /world/New()
+                var/turf/G = locate(2, 1, 1)
+                var/obj/O = new /obj(G)
+                var/turf/P = new /turf/pad(G)
+                var/turf/Q = locate(2, 1, 1)
+                world << "[world.maxx] [world.maxy] [world.view] [G.type] [Q.type] [Q == P] [O.loc == P] [P.x],[P.y]"
+
+            """);
+        var expected = new[] { "7 4 6 /turf/grass /turf/pad 1 1 2,1" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

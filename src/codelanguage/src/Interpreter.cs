@@ -659,6 +659,9 @@ namespace codelanguage
                     world.SetVar("hub", whub);
                 if (worldTypeDef.DefaultVars.TryGetValue("hub_password", out var whubpwd))
                     world.SetVar("hub_password", whubpwd);
+                foreach (var setting in new[] { "maxx", "maxy", "view", "turf" }) // a map's size, set as it loads, comes after
+                    if (worldTypeDef.DefaultVars.TryGetValue(setting, out var wsetting))
+                        world.SetVar(setting, wsetting);
             }
 
             var clientTypeDef = TypeRegistry.Get("/client");
@@ -836,8 +839,10 @@ namespace codelanguage
                         lock (_spawnLock) { _spawnedTasks.Add(task); }
                     };
                     HookIrDebugger(vm);
+                    // world/New(), world.mob and the like, as the module and its type bodies declare them (before the
+                    // top-level statements, such as a map's size, run)
+                    vm.TypesDeclared = () => ApplyWorldTypes(true);
                     vm.Run();
-                    ApplyWorldTypes(true); // world/New(), world.mob and the like, as the module and its type bodies declare them
                 }
                 else
                 {
@@ -1934,7 +1939,9 @@ namespace codelanguage
                     if (ti == null) break;
                     checkType = ti.ParentPath;
                 }
-                if (isAtomType && args[0].Type.StartsWith("/", StringComparison.Ordinal)) datum.SetVar("loc", args[0]); // new /obj(loc)
+                if (isAtomType && TypeRegistry.IsSubtypeOf(datum.Type, "/turf") && TypeRegistry.IsSubtypeOf(args[0].Type, "/turf"))
+                    WorldRegistry.TakeTurfPlace(datum, args[0]); // new /turf/T(turf)
+                else if (isAtomType && args[0].Type.StartsWith("/", StringComparison.Ordinal)) datum.SetVar("loc", args[0]); // new /obj(loc)
                 else if (isAtomType && args.Count >= 1) datum.SetVar("x", args[0]);
                 if (isAtomType && args.Count >= 2) datum.SetVar("y", args[1]);
                 if (isAtomType && args.Count >= 3) datum.SetVar("z", args[2]);

@@ -219,6 +219,10 @@ namespace codelanguage
             {
                 return FromString(Type);
             }
+            if (name == "contents" && Type.Equals("/world", StringComparison.OrdinalIgnoreCase))
+            {
+                return WorldRegistry.GetWorldContents();
+            }
             if (name.Equals("parent_type", StringComparison.OrdinalIgnoreCase)
                 && !Vars.ContainsKey(name))
             {

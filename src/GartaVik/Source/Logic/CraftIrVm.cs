@@ -59,6 +59,9 @@ public sealed class CraftIrVm {
     // Optional host tracker that lets play_mode_stop cancel all VM-spawned tasks.
     public Action<Task>? SpawnTracker { get; set; }
 
+    // Called by Run() once the type bodies have run, before the top-level statements.
+    public Action? TypesDeclared { get; set; }
+
     // Debugger hooks: the source line each statement starts at, with the running proc's locals (null at top level);
     // a proc's entry (name, line) and its return.
     public Action<int, IReadOnlyDictionary<string, object>?>? LineCallback { get; set; }
@@ -370,6 +373,7 @@ public sealed class CraftIrVm {
                     typePc = RunTypeBody(typePc);
                 }
             }
+            TypesDeclared?.Invoke();
 
             while (pc < _module.Instructions.Count && !topLevelEnded) {
                 var instr = _module.Instructions[pc];
@@ -1049,7 +1053,9 @@ public sealed class CraftIrVm {
                 }
 
                 if (isAtomType) {
-                    if (args.Length >= 1 && ToCraftValue(args[0]) is { Type: ['/', ..] } location) { newVal.SetVar("loc", location); } // new /obj(loc)
+                    if (args.Length >= 1 && ToCraftValue(args[0]) is { Type: ['/', ..] } turf && TypeRegistry.IsSubtypeOf(newVal.Type, "/turf")
+                        && TypeRegistry.IsSubtypeOf(turf.Type, "/turf")) { WorldRegistry.TakeTurfPlace(newVal, turf); } // new /turf/T(turf)
+                    else if (args.Length >= 1 && ToCraftValue(args[0]) is { Type: ['/', ..] } location) { newVal.SetVar("loc", location); } // new /obj(loc)
                     else if (args.Length >= 1 && args[0] != null) { newVal.SetVar("x", ToCraftValue(args[0])); }
                     if (args.Length >= 2 && args[1] != null) { newVal.SetVar("y", ToCraftValue(args[1])); }
                     if (args.Length >= 3 && args[2] != null) { newVal.SetVar("z", ToCraftValue(args[2])); }
