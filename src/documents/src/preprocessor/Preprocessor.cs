@@ -906,4 +906,61 @@ public class Preprocessor
         }
         return sb.ToString();
     }
+
+    private static List<(string TypePath, Dictionary<string, string> Props)> ParseTileAtomsSimple(string tileId)
+    {
+        var atoms = new List<(string, Dictionary<string, string>)>();
+        if (tileId == "0" || string.IsNullOrEmpty(tileId)) return atoms;
+
+        // Simple split by top-level comma
+        int braceDepth = 0;
+        var current = new StringBuilder();
+        foreach (char c in tileId)
+        {
+            if (c == '{') braceDepth++;
+            else if (c == '}') braceDepth--;
+            if (c == ',' && braceDepth <= 0)
+            {
+                string atomDef = current.ToString().Trim();
+                if (atomDef.Length > 0) atoms.Add(ParseSingleAtom(atomDef));
+                current.Clear();
+            }
+            else
+            {
+                current.Append(c);
+            }
+        }
+        string last = current.ToString().Trim();
+        if (last.Length > 0) atoms.Add(ParseSingleAtom(last));
+        return atoms;
+    }
+
+    private static (string TypePath, Dictionary<string, string> Props) ParseSingleAtom(string atomDef)
+    {
+        var props = new Dictionary<string, string>();
+        if (string.IsNullOrEmpty(atomDef)) return ("", props);
+
+        int braceIdx = atomDef.IndexOf('{');
+        string typePath = (braceIdx >= 0 ? atomDef.Substring(0, braceIdx) : atomDef).Trim();
+
+        if (braceIdx >= 0)
+        {
+            int closeIdx = atomDef.LastIndexOf('}');
+            if (closeIdx > braceIdx)
+            {
+                string propsStr = atomDef.Substring(braceIdx + 1, closeIdx - braceIdx - 1);
+                foreach (var pair in propsStr.Split(';'))
+                {
+                    int eqIdx = pair.IndexOf('=');
+                    if (eqIdx > 0)
+                    {
+                        string key = pair.Substring(0, eqIdx).Trim();
+                        string val = pair.Substring(eqIdx + 1).Trim().Trim('"');
+                        if (!string.IsNullOrEmpty(key)) props[key] = val;
+                    }
+                }
+            }
+        }
+        return (typePath, props);
+    }
 }
