@@ -877,21 +877,25 @@ public class Preprocessor
                     var pos = (x, y, z);
                     if (dmm.Tiles.TryGetValue(pos, out var tileId) && tileId != "0" && !string.IsNullOrEmpty(tileId))
                     {
-                        var atoms = ParseTileAtomsSimple(tileId);
+                        // The map editor's reader: quoted values whole and unescaped; the cell's turf first, then what stands on it.
+                        var atoms = MapEditorControl.SplitAtoms(tileId).Select(MapEditorControl.ParseAtomDef)
+                            .OrderBy(atom => MapEditorControl.GetAtomCategory(atom.typePath) > 1).ToList();
                         for (int i = 0; i < atoms.Count; i++)
                         {
                             var (typePath, props) = atoms[i];
                             string varName = $"__craft_map_atom_{x}_{y}_{z}_{i}";
+                            // An obj or mob stands on its cell's turf; turfs and areas take the cell itself.
+                            string place = MapEditorControl.GetAtomCategory(typePath) > 1 ? $"locate({x}, {y}, {z})" : $"{x}, {y}, {z}";
                             if (props.Count == 0)
                             {
-                                sb.AppendLine($"new {typePath}({x}, {y}, {z})");
+                                sb.AppendLine($"new {typePath}({place})");
                             }
                             else
                             {
-                                sb.AppendLine($"var/{varName} = new {typePath}({x}, {y}, {z})");
+                                sb.AppendLine($"var/{varName} = new {typePath}({place})");
                                 foreach (var p in props)
                                 {
-                                    string val = p.Value.Replace("\\", "\\\\").Replace("\"", "\\\"");
+                                    string val = p.Value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\t", "\\t").Replace("[", "\\[");
                                     sb.AppendLine($"{varName}.{p.Key} = \"{val}\"");
                                 }
                             }
