@@ -9,6 +9,8 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     private readonly Dictionary<string, int> _constantMap = new();
     private readonly Stack<string> _breakLabels = new();
     private readonly Stack<string> _continueLabels = new();
+    private readonly Dictionary<string, string> _loopNames = new(); // a labelled loop's break and continue targets → its label
+    private (string Name, int At) _lastLabel; // the last label statement and the instruction after it
     private int _labelCounter;
     private int _line; // the line of the statement whose first instruction comes next
     private bool _inProc;
@@ -68,6 +70,9 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     }
 
     private void EmitLabel(string label) => Emit(CraftIrOpCode.Label, label);
+
+    // A label statement right before a loop names it for break/continue <label>.
+    private string? LoopName() => _lastLabel.At == _module.Instructions.Count ? _lastLabel.Name : null;
 
     public int VisitLiteralExpr(LiteralExpr expr)
     {
@@ -484,11 +489,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitWhileStmt(WhileStmt stmt)
     {
+        string? name = LoopName();
         string start = NewLabel("while_start");
         string end = NewLabel("while_end");
         EmitLabel(start);
         stmt.Condition.Accept(this);
         Emit(CraftIrOpCode.JumpIfFalse, end);
+        if (name != null) _loopNames[end] = _loopNames[start] = name;
         _breakLabels.Push(end);
         _continueLabels.Push(start);
         stmt.Body.Accept(this);
@@ -501,6 +508,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitForStmt(ForStmt stmt)
     {
+        string? name = LoopName();
         stmt.Init?.Accept(this);
         string start = NewLabel("for_start");
         string increment = NewLabel("for_increment");
@@ -511,6 +519,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             stmt.Condition.Accept(this);
             Emit(CraftIrOpCode.JumpIfFalse, end);
         }
+        if (name != null) _loopNames[end] = _loopNames[increment] = name;
         _breakLabels.Push(end);
         _continueLabels.Push(increment);
         stmt.Body.Accept(this);
@@ -526,6 +535,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitForInStmt(ForInStmt stmt)
     {
+        string? name = LoopName();
         stmt.Collection.Accept(this);
         string start = NewLabel("forin_start");
         string body = NewLabel("forin_body");
@@ -534,6 +544,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
         EmitLabel(start);
         Emit(CraftIrOpCode.ForInBegin, $"{stmt.VariableName.Value}|{stmt.VarType ?? ""}|{end}");
+        if (name != null) _loopNames[end] = _loopNames[next] = name;
         _breakLabels.Push(end);
         _continueLabels.Push(next);
 
@@ -557,13 +568,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitBreakStmt(BreakStmt stmt)
     {
-        Emit(CraftIrOpCode.Jump, _breakLabels.Count > 0 ? _breakLabels.Peek() : "<invalid-break>");
+        Emit(CraftIrOpCode.Jump, (stmt.Label == null ? _breakLabels.FirstOrDefault() : _breakLabels.FirstOrDefault(target => _loopNames.GetValueOrDefault(target) == stmt.Label)) ?? "<invalid-break>");
         return null;
     }
 
     public object? VisitContinueStmt(ContinueStmt stmt)
     {
-        Emit(CraftIrOpCode.Jump, _continueLabels.Count > 0 ? _continueLabels.Peek() : "<invalid-continue>");
+        Emit(CraftIrOpCode.Jump, (stmt.Label == null ? _continueLabels.FirstOrDefault() : _continueLabels.FirstOrDefault(target => _loopNames.GetValueOrDefault(target) == stmt.Label)) ?? "<invalid-continue>");
         return null;
     }
 
@@ -641,10 +652,12 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitDoWhileStmt(DoWhileStmt stmt)
     {
+        string? name = LoopName();
         string start = NewLabel("do_start");
         string condition = NewLabel("do_condition");
         string end = NewLabel("do_end");
         EmitLabel(start);
+        if (name != null) _loopNames[end] = _loopNames[condition] = name;
         _breakLabels.Push(end);
         _continueLabels.Push(condition);
         stmt.Body.Accept(this);
@@ -667,6 +680,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public object? VisitLabelStmt(LabelStmt stmt)
     {
         EmitLabel(stmt.Name.Value);
+        _lastLabel = (stmt.Name.Value, _module.Instructions.Count);
         return null;
     }
 
@@ -748,6 +762,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public object? VisitForInKeyValueStmt(ForInKeyValueStmt stmt)
     {
+        string? name = LoopName();
         stmt.Collection.Accept(this);
 
         string body = NewLabel("forinkv_body");
@@ -757,6 +772,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         Emit(CraftIrOpCode.ForInKeyValueBegin,
              $"{stmt.KeyName.Value}|{stmt.ValueName.Value}|{end}");
 
+        if (name != null) _loopNames[end] = _loopNames[next] = name;
         _breakLabels.Push(end);
         _continueLabels.Push(next);
 

@@ -1635,6 +1635,8 @@ namespace codelanguage
                         expr = new CallExpr(v.Name, args);
                     else if (expr is ScopeAccessExpr s)
                         expr = new CallExpr(s.TypePath + "::" + s.MemberName, args);
+                    else if (expr is CallExpr { Callee: "call" } c)
+                        expr = new CallExpr("call", new List<Expr>(c.Arguments) { new CallExpr("list", args) }); // call(target, name)(args) is call(target, name, list(args))
                     else
                         throw new ParseError("Invalid function call target.", Peek().Line, Peek().Column);
                 }
@@ -1773,11 +1775,11 @@ namespace codelanguage
                 return new VariableExpr("client");
             if (Match(TokenType.Regex))
                 return new VariableExpr("regex");
-            // Path expression: /obj/item or /area/squareleft
+            // Path expression: /obj/item or /area/squareleft, or a proc's /proc/name
             if (Match(TokenType.Slash))
             {
                 var segments = new List<string>();
-                while (IsPathSegment(Peek().Type))
+                while (IsPathSegment(Peek().Type) || Check(TokenType.Proc))
                 {
                     segments.Add(Advance().Value);
                     if (!Match(TokenType.Slash)) break;

@@ -221,6 +221,7 @@ public partial class CraftSeekerWindow : Window
             AppendChat("[SYSTEM] Loading world: " + Path.GetFileName(path) + "\n");
             DisconnectNetworkSession();
             if (!_useSharedWorld) _interpreter.RequestStop(); // the last world's spawned procs and walks end with it
+            TypeRegistry.Reset(); // the opened world starts from the standard types, as in a new process
             _interpreter = new Interpreter(); // the opened world gets its own player; the last world's client.mob is in no registry
             _useSharedWorld = false;
             _player = null;

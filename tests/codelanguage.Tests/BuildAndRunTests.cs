@@ -337,7 +337,7 @@ public class BuildAndRunTests
 
     // A statement may start with ++ or . on the line after another; for(Init, Test, Inc), for(var/i in 1 to N step S)
     // and switch ranges count; new /list(3) has three slots; ~= ~! <=> %% and text < as in the interpreter; a runtime
-    // error in a built world is caught by try/catch.
+    // error in a built world is caught by try/catch; break/continue <label> act on the labelled loop.
     [Fact]
     public async Task StatementsOperatorsAndRuntimeErrorsMatchFromSourceAndBuilt()
     {
@@ -371,9 +371,45 @@ public class BuildAndRunTests
                 var/list/E = new /list(3)
                 world << "[n] [s] [kind(2)][kind(6)][kind(10)] [D.m()] [E.len]"
                 world << "[1 ~= 1] [2 ~! 2] [1 <=> 2] [-5 %% 3] [("ab" < "b")] [risky(null)] [risky(list())]"
+                s = ""
+                outer:
+                for(var/a = 1 to 3)
+                    for(var/b in list(1, 2, 3))
+                        if(b == 2)
+                            continue outer
+                        if(a == 3)
+                            break outer
+                        s += "[a][b] "
+                world << s
 
             """);
-        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added" };
+        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 " };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
+    // call(target, name)(args) and call(/proc/name)(args) run the proc; a /proc/name path is a value that map, filter,
+    // reduce and sort run.
+    [Fact]
+    public async Task CallAndProcPathsMatchFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            /mob/npc/proc/add(a, b)
+                return a + b
+            proc/twice(x = 4)
+                return x * 2
+            proc/sum(a, b)
+                return a + b
+            proc/desc(a, b)
+                return b - a
+            /world/New()
+                var/mob/npc/N = new
+                var/p = /proc/twice
+                world << "[call(N, "add")(2, 3)] [call(/proc/sum)(2, 3)] [call(p)()] [jointext(map(list(1, 2), p), ",")]"
+                world << "[jointext(filter(list(0, 3), /proc/twice), ",")] [reduce(list(1, 2, 3), /proc/sum, 0)] [jointext(sort(list(1, 3, 2), /proc/desc), ",")]"
+
+            """);
+        var expected = new[] { "5 5 8 2,4", "3 6 3,2,1" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

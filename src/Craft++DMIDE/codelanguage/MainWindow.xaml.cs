@@ -74,6 +74,7 @@ namespace codelanguage
                 // pipeline can take seconds or minutes on large source trees,
                 // and running it on the UI thread freezes the GUI. We queue a
                 // timeout so the UI can never get stuck waiting forever.
+                TypeRegistry.Reset(); // each Run starts from the standard types, as in a new process
                 var compileTask = Task.Run(() => _interpreter!.Compile(compileInput.Source, compileInput.BaseDir, compileInput.VirtualFiles, compileInput.RootFileName));
                 _pendingCompilation = compileTask;
                 var timeoutTask = Task.Delay(TimeSpan.FromSeconds(30));

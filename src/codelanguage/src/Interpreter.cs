@@ -1212,6 +1212,10 @@ namespace codelanguage
 
         public object VisitPathExpr(PathExpr expr)
         {
+            // A global proc's /proc/name is the proc itself, which map, filter, reduce, sort and call() run.
+            if (expr.Path.StartsWith("/proc/", StringComparison.Ordinal) && _globalEnv.Has(expr.Path[6..])
+                && _globalEnv.Get(expr.Path[6..]) is { RawValue: ProcStmt } proc)
+                return proc;
             // At runtime, a path expression is just a constant string value.
             return CraftValue.FromString(expr.Path);
         }
@@ -2169,12 +2173,13 @@ namespace codelanguage
                     return ExecuteProcBasedBuiltin(expr.Callee, expr.Arguments);
             }
 
-            // call() builtin: call(target, proc_name)(args) or call(target, proc_name, args...)
+            // call() builtin: call(target, proc_name)(args), call(target, proc_name, args...) or call(/proc/name)(args)
             if (expr.Callee == "call")
             {
                 var args = expr.Arguments.Select(a => ToCraftValue(Evaluate(a))).ToList();
                 if (args.Count < 2) return CraftValue.Null();
                 var target = args[0];
+                if (target.Type == "proc") return InvokeProcValue(target, args[1].ListItems);
                 var procName = args[1].ToString();
                 var callArgs = new List<CraftValue>();
                 for (int i = 2; i < args.Count; i++)

@@ -286,6 +286,7 @@ public static partial class BuiltinProcs
     {
         if (args.Count < 2 || CurrentContext?.Interpreter == null) return CraftValue.Null();
         var target = args[0]; var procName = args[1].ToString(); var remaining = new List<CraftValue>();
+        if (target.IsLambda) return CurrentContext.Interpreter.InvokeProcValue(target, args[1].ListItems); // call(/proc/name)(args)
         for (var index = 2; index < args.Count; index++)
             if (index == 2 && args[index].Type == "list") remaining.AddRange(args[index].ListItems);
             else remaining.Add(args[index]);

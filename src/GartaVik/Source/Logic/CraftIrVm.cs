@@ -681,7 +681,16 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.LoadPath:
-                _stack.Push(instruction.Operand ?? "");
+                // A global proc's /proc/name is the proc, run as a lambda by map, filter, reduce, sort and call().
+                if ((instruction.Operand ?? "").StartsWith("/proc/", StringComparison.Ordinal) && _procs.ContainsKey(instruction.Operand![6..])) {
+                    var pathProc = instruction.Operand[6..];
+                    _stack.Push(new CraftValue("/proc") {
+                        IsLambda = true,
+                        RawValue = (Func<IReadOnlyList<CraftValue>, CraftValue>)(args => { CallProc(pathProc, args.ToArray<object?>()); return ToCraftValue(_stack.Pop()); })
+                    });
+                } else {
+                    _stack.Push(instruction.Operand ?? "");
+                }
                 pc++;
                 break;
 
