@@ -190,6 +190,13 @@ public class BuildAndRunTests
             Assert.True(rerun.LoadFromDmb(built.DmbPath!).Success);
             Assert.Equal(fromSource, await Run(rerun));
 
+            // The next world opened (the IDE's next Run after an edit, the Seeker's next world) starts from the standard types.
+            var edited = CraftBuild.Build(Path.Combine(dir, "edited.cpe"),
+                "/mob/player\n    var/mana = 3\n/world/New()\n    var/mob/player/p = new\n    world << \"[p.mana] [hascall(p, \"hurt\")] [(\"hp\" in p.vars)]\"\n", dir);
+            var next = new Interpreter();
+            Assert.True(next.LoadFromDmb(edited.DmbPath!).Success);
+            Assert.Equal(new[] { "3 0 0" }, await Run(next));
+
             Assert.Equal(new[] { "loops 7 5", "list 3523 5", "onefewmany", "caught boom", "no throw", "finished",
                 "d 4 4 8 4 4", "sorted 532", "own 6 mid x mid",
                 "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4", "keyed b=2 a=1 1 0 sword; item 5",

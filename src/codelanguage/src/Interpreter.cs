@@ -687,6 +687,7 @@ namespace codelanguage
             try
             {
                 CompileStage = "load-dmb";
+                TypeRegistry.Reset(); // an opened world starts from the standard types, as in a new process
                 var irModule = CraftBuild.ReadIrModule(dmbPath);
                 if (irModule != null)
                 {
