@@ -74,6 +74,8 @@ namespace codelanguage
                 DebugLog($"[Load] Description found: {(string.IsNullOrEmpty(description) ? "NONE" : description.Length + " chars")}");
                 if (!string.IsNullOrEmpty(description))
                     ParseDescription(description);
+                else // a plain PNG is one state "" of the whole image (IHDR width and height), as the world's icon() reads it
+                    AddState("", ReadBigEndianInt32(_sourcePng, 16), ReadBigEndianInt32(_sourcePng, 20));
 
                 AttachStateChangeHooks();
                 NormalizeStateDimensions();
@@ -483,6 +485,7 @@ namespace codelanguage
             state.DirCount = Math.Max(1, source.DirCount);
             state.FrameCount = Math.Max(1, source.FrameCount);
             state.Delay = Math.Max(1, source.Delay);
+            state.Movement = source.Movement;
 
             for (int dir = 0; dir < state.DirCount; dir++)
             {

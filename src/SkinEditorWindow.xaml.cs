@@ -657,11 +657,12 @@ namespace codelanguage
             PropSizeW.Text = ctrl.Bounds.Width.ToString("F0");
             PropSizeH.Text = ctrl.Bounds.Height.ToString("F0");
 
-            var a1 = ctrl.Get("anchor1", "0,0").Split(',');
+            // A control without anchors shows none, as a new control's empty ones: an edit must not anchor it to the window.
+            var a1 = ctrl.Get("anchor1", "").Split(',');
             PropAnchor1X.Text = a1.Length > 0 ? a1[0] : "0";
             PropAnchor1Y.Text = a1.Length > 1 ? a1[1] : "0";
 
-            var a2 = ctrl.Get("anchor2", "100,100").Split(',');
+            var a2 = ctrl.Get("anchor2", "").Split(',');
             PropAnchor2X.Text = a2.Length > 0 ? a2[0] : "100";
             PropAnchor2Y.Text = a2.Length > 1 ? a2[1] : "100";
 

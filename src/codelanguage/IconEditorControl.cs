@@ -898,7 +898,7 @@ public class IconEditorControl : Control
         if (!_selectionRect.HasValue) return;
         CopySelection();
         if (_editBitmap is null) return;
-        SaveUndoIfNeeded();
+        SaveUndo();
         var r = _selectionRect.Value;
         int srcW = _editBitmap.PixelWidth, srcH = _editBitmap.PixelHeight;
         int stride = srcW * 4;
@@ -919,7 +919,7 @@ public class IconEditorControl : Control
     public void PasteClipboardAt(int destX, int destY)
     {
         if (_clipboardPixels is null || _editBitmap is null) return;
-        SaveUndoIfNeeded();
+        SaveUndo(); // an entry of its own: a paste after another (as into the next frame) is undone by itself
         int srcW = _editBitmap.PixelWidth, srcH = _editBitmap.PixelHeight;
         int stride = srcW * 4;
         var buffer = new byte[stride * srcH];

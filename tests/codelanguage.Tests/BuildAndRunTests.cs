@@ -345,8 +345,8 @@ public class BuildAndRunTests
     }
 
     // A map's obj stands on its cell's turf (in its contents, found by locate() in it, in world and world.contents); a
-    // quoted map value is read whole and unescaped as the map editor writes it; the map's size comes after the world
-    // block's maxx.
+    // quoted map value is read whole and unescaped as the map editor writes it, a bare number (dir=4) stays a number; the
+    // map's size comes after the world block's maxx.
     [Fact]
     public async Task MapAtomsStandOnTheirTurfsWithTheirValuesFromSourceAndBuilt()
     {
@@ -356,6 +356,7 @@ public class BuildAndRunTests
             #include "map.cpm"
             turf/floor
             obj/coin
+                density = 1
             obj/sign
             /world/New()
                 var/turf/T = locate(2, 2, 1)
@@ -364,13 +365,13 @@ public class BuildAndRunTests
                 for(var/obj/coin/K in M.loc)
                     n++
                 var/obj/coin/C = locate(/obj/coin)
-                world << "[n] [C.loc == T] [(locate(/obj/coin) in T) == C] [(locate(/obj/coin) in world) == C] [C in world.contents] [world.maxx]"
+                world << "[n] [C.loc == T] [(locate(/obj/coin) in T) == C] [(locate(/obj/coin) in world) == C] [C in world.contents] [world.maxx] [turn(C.dir, 90)] [C.density]"
                 for(var/obj/sign/S in world)
                     world << "[S.name]|[S.desc]"
 
             """, """
             "a" = (/turf/floor)
-            "b" = (/turf/floor,/obj/coin)
+            "b" = (/turf/floor,/obj/coin{dir=4;density=0})
             "s" = (/turf/floor,/obj/sign{name="Old \"Sign\"";desc="a;b"})
             "t" = (/turf/floor,/obj/sign{desc="1\n2"})
             (1,1,1) = {"
@@ -379,7 +380,7 @@ public class BuildAndRunTests
             sta
             "}
             """);
-        var expected = new[] { "1 1 1 1 1 3", "Old \"Sign\"|a;b", "|1", "2" };
+        var expected = new[] { "1 1 1 1 1 3 1 0", "Old \"Sign\"|a;b", "|1", "2" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

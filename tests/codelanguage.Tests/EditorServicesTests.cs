@@ -116,6 +116,29 @@ public class EditorServicesTests
     }
 
     [Fact]
+    public void IconFileDuplicatesAStateWholeAndReadsAPlainPngAsOneState()
+    {
+        var dir = Directory.CreateTempSubdirectory("crafticon").FullName;
+        try
+        {
+            // Duplicate State copies the state whole, its movement flag too.
+            var icon = new CraftIconFile(Path.Combine(dir, "a.cpi"));
+            icon.AddState("a", 3, 2).Movement = true;
+            icon.AddState(icon.States[0], "a_copy");
+            Assert.True(icon.Save() && icon.Load());
+            Assert.True(icon.GetState("a_copy").Movement);
+            // The icon editor, the map editor and the Seeker read a .png through CraftIconFile: one state "", the whole image.
+            var png = Path.Combine(dir, "hero.png");
+            File.WriteAllBytes(png, icon.States[0].GetFrame(0, 0)); // a frame is a plain PNG
+            var plain = new CraftIconFile(png);
+            Assert.True(plain.Load(), plain.LastError);
+            var state = Assert.Single(plain.States);
+            Assert.Equal(("", 3, 2, true, false), (state.Name, state.Width, state.Height, state.GetFrame(0, 0).Length > 8, plain.IsModified));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public async Task RunKeepsTheSkinStateItsWorldSetAtStart()
     {
         var dir = Directory.CreateTempSubdirectory("craftskinrun").FullName;

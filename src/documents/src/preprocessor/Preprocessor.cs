@@ -895,6 +895,12 @@ public class Preprocessor
                                 sb.AppendLine($"var/{varName} = new {typePath}({place})");
                                 foreach (var p in props)
                                 {
+                                    // A number (the editor writes numbers bare, as dir=4) stays a number; other values are text.
+                                    if (double.TryParse(p.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number) && double.IsFinite(number))
+                                    {
+                                        sb.AppendLine($"{varName}.{p.Key} = {number.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                                        continue;
+                                    }
                                     string val = p.Value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\t", "\\t").Replace("[", "\\[");
                                     sb.AppendLine($"{varName}.{p.Key} = \"{val}\"");
                                 }

@@ -1022,7 +1022,7 @@ namespace codelanguage
             TilePalettePanel.Children.Clear();
 
             var commonTypes = new[] { "/turf", "/turf/Floor", "/turf/Wall", "/turf/SimulatedFloor", "/area", "/obj", "/obj/Item", "/mob", "/mob/Player" };
-            foreach (var type in commonTypes)
+            foreach (var type in commonTypes.Where(t => TypeRegistry.Get(t) != null)) // a map holding a type the code lacks does not build
             {
                 var btn = new Button
                 {
