@@ -415,9 +415,9 @@ namespace codelanguage
                 {
                     foreach (var raw in File.ReadLines(file))
                     {
-                        var line = raw.Trim();
-                        if (line.StartsWith("mob") && (line.Length == 3 || line[3] == '/' || line[3] == ' ')) mobTypes.Add(line);
-                        else if (line.StartsWith("/mob")) mobTypes.Add(line);
+                        // A type line (mob/player, /mob/player {), not a proc, a var or a setting such as mob = /mob/player.
+                        var declared = System.Text.RegularExpressions.Regex.Match(raw.Trim(), @"^/?mob(/(?!(proc|verb|var)\b)\w+)*(?=\s*\{?$)");
+                        if (declared.Success) mobTypes.Add(declared.Value);
                     }
                 }
 

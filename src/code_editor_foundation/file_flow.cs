@@ -89,6 +89,17 @@ public static class IdeFileFlow
         File.WriteAllLines(environmentPath, lines);
     }
 
+    // A renamed file keeps its place in the list: the line that listed it names the new path.
+    public static void RenameIncluded(string environmentPath, string oldPath, string newPath)
+    {
+        List<string> lines = File.ReadAllLines(environmentPath).ToList();
+        int index = FindEntry(lines, Relative(environmentPath, oldPath));
+        if (index < 0) return;
+        string entry = lines[index].TrimStart();
+        lines[index] = lines[index][..^entry.Length] + (entry.StartsWith("#include", StringComparison.Ordinal) ? "#include \"" : "\"") + Relative(environmentPath, newPath) + "\"";
+        File.WriteAllLines(environmentPath, lines);
+    }
+
     public static string FirstOfKind(string directory, IdeFileKind kind)
     {
         if (!Directory.Exists(directory)) return null;

@@ -207,6 +207,11 @@ public class EditorServicesTests
             var text = File.ReadAllText(dme);
             Assert.Contains("#define DEBUG", text);
             Assert.True(text.IndexOf("#include \"c.dm\"") < text.IndexOf("// END_INCLUDE"));
+
+            // A file renamed in the IDE's tree keeps its place in the project under its new name.
+            File.Move(Path.Combine(dir, "a.dm"), Path.Combine(dir, "main.dm"));
+            IdeFileFlow.RenameIncluded(dme, Path.Combine(dir, "a.dm"), Path.Combine(dir, "main.dm"));
+            Assert.Equal(new[] { "code/b.dm", "main.dm", "c.dm" }, DmeProject.Load(dme).Includes);
         }
         finally { Directory.Delete(dir, true); }
     }

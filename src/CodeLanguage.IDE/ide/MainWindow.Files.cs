@@ -182,9 +182,10 @@ namespace codelanguage
                 if (rootKey == null || nodes.ContainsKey(type))
                     continue;
 
-                var node = new TypeNodeViewModel(type, rootKey);
+                var parentKey = type[..type.LastIndexOf('/')]; // a subtype sits under its parent type, as /obj/door/locked under /obj/door
+                var node = new TypeNodeViewModel(type, nodes.ContainsKey(parentKey) ? parentKey : rootKey);
                 nodes[type] = node;
-                nodes[rootKey].Children.Add(node);
+                nodes[node.ParentPath].Children.Add(node);
             }
 
             if (TypeHierarchy != null)

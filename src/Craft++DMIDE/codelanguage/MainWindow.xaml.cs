@@ -584,10 +584,13 @@ namespace codelanguage
                         if (Directory.Exists(oldPath))
                         {
                             Directory.Move(oldPath, fullNewPath);
+                            foreach (var file in Directory.GetFiles(fullNewPath, "*", SearchOption.AllDirectories))
+                                RenameProjectFile(Path.Combine(oldPath, Path.GetRelativePath(fullNewPath, file)), file);
                         }
                         else if (File.Exists(oldPath))
                         {
                             File.Move(oldPath, fullNewPath);
+                            RenameProjectFile(oldPath, fullNewPath);
                         }
                         RefreshFileTreeFromDirectory(_currentProjectPath, ProjectRoot);
                         ProjectRoot.IsExpanded = true;
@@ -598,6 +601,26 @@ namespace codelanguage
                         AppendOutput("[ERROR] Rename failed: " + ex.Message);
                     }
                 }
+            }
+        }
+
+        // The project lists a renamed file under its new name, in its place, and its open tab saves to it.
+        private void RenameProjectFile(string oldPath, string newPath)
+        {
+            if (File.Exists(_currentDmePath))
+                IdeFileFlow.RenameIncluded(_currentDmePath, oldPath, newPath);
+            if (_loadedEnvironment?.RemoveFile(oldPath) == true)
+                _loadedEnvironment.AddFile(newPath);
+            if (!_openTabs.TryGetValue(Path.GetFullPath(oldPath), out var tab))
+                return;
+            RemoveTabKey(tab);
+            tab.Path = Path.GetFullPath(newPath);
+            _openTabs[tab.Path] = tab;
+            UpdateTabDirty(tab);
+            if (ReferenceEquals(tab, _activeTab))
+            {
+                _currentFilePath = tab.Path;
+                SetTitle(tab.Path);
             }
         }
 

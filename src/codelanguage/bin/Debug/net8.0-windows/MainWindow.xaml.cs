@@ -74,6 +74,7 @@ namespace codelanguage
   var compileInput = BuildCompilationSource(editorText, tabTexts);
   string? artifactInput = GetArtifactInput();
   await SaveProjectBuffersAsync(editorText, tabTexts);
+  TypeRegistry.Reset(); // the object tree shows the types this build declares, as each Run does
   var task = Task.Run(() =>
   {
   var result = _interpreter.Compile(
@@ -213,6 +214,13 @@ namespace codelanguage
   {
       foreach (var pair in writes) File.WriteAllText(pair.Key, pair.Value);
   });
+  foreach (var tab in _openTabs.Values.Where(tab => tab.IsDirty && writes.ContainsKey(tab.Path))) // what is on disk is no longer unsaved
+  {
+  tab.IsDirty = false;
+  UpdateTabDirty(tab);
+  }
+  _isDirty = _activeTab?.IsDirty == true;
+  UpdateTitleDirty();
   }
     }
 }
