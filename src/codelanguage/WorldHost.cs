@@ -75,6 +75,7 @@ public sealed class WorldHost : IAsyncDisposable
         interpreter.LocalPlayer = false; // players come over the network; none logs in at the host
         long shown = 0; // characters of the boot's output already logged as it came
         interpreter.OutputCallback = text => { Interlocked.Add(ref shown, text.Length + System.Environment.NewLine.Length); Logged?.Invoke(text.TrimEnd()); };
+        interpreter.TargetOutputCallback = (target, text) => Server?.SendOutput(target, text); // and to the players it reaches
 
         bool handledByCraftBuild = false;
         if (CraftBuild.ReadIrModule(fullPath) != null || CraftBuild.ReadWorldSource(fullPath) != null)
@@ -181,7 +182,7 @@ public sealed class WorldHost : IAsyncDisposable
         {
             WorldObjectsProvider = WorldRegistry.GetAll,
             WorldAccessor = () => interpreter.GetWorld(),
-            PlayerLoginHandler = atom => interpreter.InvokeProcOnObject(atom, "Login", new List<CraftValue>()),
+            PlayerLoginHandler = atom => interpreter.InvokeProcOnObject(atom, "Login", new List<CraftValue>(), atom), // usr is the player in Login()
             PlayerProcedureHandler = (src, usr, procName, args) =>
                 interpreter.InvokeProcOnObject(src, procName, args, usr),
             BindAddress = options?.BindAddress ?? IPAddress.Any

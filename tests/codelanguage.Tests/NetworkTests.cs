@@ -66,10 +66,16 @@ public class NetworkTests
                     new /turf/floor(tx, 1, 1)
                 world << "world up"
         turf/floor
+            Entered(atom/movable/A)
+                usr << "[usr.client.key] entered [x]"
         mob/player
             Login()
                 loc = locate(1, 1, 1)
                 icon_state = "in"
+                usr << "welcome [usr.client.key]"
+                world.log << "[key] logged in"
+            Bump(atom/A)
+                usr << "bumped [A]"
             Logout()
                 world << "[key] left"
                 del src
@@ -374,6 +380,7 @@ public class NetworkTests
     });
 
     // Two players whom Login() puts on one tile step apart, and each sees the other's mob with its type from the first message.
+    // Each is told what the world sends its mob (usr << in Login(), Entered() and Bump() of its step, with usr.client), not the log.
     [Fact]
     public Task PlayersLoggedInOnOneTileStepApartAndArriveTyped() => WithHostedWorld(async (host, _) =>
     {
@@ -383,8 +390,10 @@ public class NetworkTests
         void See(ClientReplicatedObject seen) { lock (firstSeen) firstSeen.TryAdd(seen.ObjectId, seen.ObjectType); }
         first.ObjectSpawned += See;
         first.ObjectUpdated += See;
+        var told = new List<string>();
         foreach (var (session, key) in new[] { (first, "player"), (second, "other") })
         {
+            session.MessageReceived += m => { if (m.Type == MessageType.Chat) lock (told) told.Add($"{key}: {m.Data["message"]}"); };
             await session.ConnectAsync("127.0.0.1", host.Server!.Port);
             Assert.True(await session.LoginAsync(key, "secret1"));
             await Until(() => session.Replication.GetObject(session.PlayerObjectId)?.X == 1);
@@ -392,6 +401,9 @@ public class NetworkTests
         second.Client.Send(new NetworkMessage(MessageType.Movement, second.ClientId) { Data = { ["dir"] = 4 } });
         await Until(() => first.Replication.GetObject(second.PlayerObjectId)?.X == 2);
         lock (firstSeen) Assert.Equal(("/mob/player", "/mob/player"), (firstSeen[first.PlayerObjectId], firstSeen[second.PlayerObjectId]));
+        first.Client.Send(new NetworkMessage(MessageType.Movement, first.ClientId) { Data = { ["dir"] = 4 } }); // into the other's mob
+        await Until(() => { lock (told) return told.Count >= 4; });
+        lock (told) Assert.Equal(new[] { "other: other entered 2", "other: welcome other", "player: bumped other", "player: welcome player" }, told.Order());
     }, MeetingWorld, built: true);
 
     // A player who disconnects runs its mob's Logout(); a player whose mob is deleted (a Quit verb) is disconnected.
@@ -402,8 +414,9 @@ public class NetworkTests
         host.Logged += line => { lock (log) log.Add(line); };
         using var leaving = new ClientNetworkSession();
         using var quitting = new ClientNetworkSession();
-        bool quit = false;
+        bool quit = false, told = false;
         quitting.Disconnected += () => quit = true;
+        quitting.MessageReceived += m => told |= m.Type == MessageType.Chat && m.Data["message"] as string == "player left"; // world << reaches every player
         foreach (var (session, key) in new[] { (leaving, "player"), (quitting, "other") })
         {
             await session.ConnectAsync("127.0.0.1", host.Server!.Port);
@@ -411,7 +424,7 @@ public class NetworkTests
         }
         await Until(() => quitting.Replication.GetObject(leaving.PlayerObjectId) != null);
         await leaving.DisconnectAsync();
-        await Until(() => { lock (log) return log.Contains("player left"); });
+        await Until(() => { lock (log) return log.Contains("player left") && told; });
         await Until(() => quitting.Replication.GetObject(leaving.PlayerObjectId) == null);
 
         quitting.SendProcedureCall("Quit");

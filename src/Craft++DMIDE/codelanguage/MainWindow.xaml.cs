@@ -177,13 +177,14 @@ namespace codelanguage
 
                 // Step 4: Start the network server
                 var world = _interpreter.GetWorld();
+                _interpreter.TargetOutputCallback = (target, text) => _runNetworkServer?.SendOutput(target, text); // the world's output also goes to the players it reaches
                 if (_runNetworkServer == null || !_runNetworkServer.IsRunning)
                 {
                     _runNetworkServer = new NetworkServer(null, CraftPlusPlusPaths.CreateHubAuthenticationManager(null), null, null)
                     {
                         WorldObjectsProvider = WorldRegistry.GetAll,
                         WorldAccessor = () => _interpreter?.GetWorld(), // the world the current run executed (the registry's accessor is per flow)
-                        PlayerLoginHandler = atom => _interpreter!.InvokeProcOnObject(atom, "Login", new List<CraftValue>(), null),
+                        PlayerLoginHandler = atom => _interpreter!.InvokeProcOnObject(atom, "Login", new List<CraftValue>(), atom),
                         PlayerProcedureHandler = (src, usr, procName, args) => _interpreter!.InvokeProcOnObject(src, procName, args, usr),
                     };
                     var configuredPort = world?.GetVar("port")?.ToNumber();

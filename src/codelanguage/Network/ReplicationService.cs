@@ -28,7 +28,7 @@ namespace codelanguage
 
         /// <summary>
         /// Called when a variable is changed on a registered object.
-        /// This will automatically broadcast the change to all subscribed clients.
+        /// The replicator's next pass sends the change to all subscribed clients.
         /// </summary>
         public static void NotifyVariableChanged(CraftValue target, string varName, CraftValue newValue)
         {
@@ -36,11 +36,9 @@ namespace codelanguage
             
             if (_objectToIdMap.TryGetValue(target, out int objectId))
             {
-                // Update the replicator's copy
+                // Update the replicator's copy (marked dirty); a broadcast from here could reach a client ahead of the object's spawn
+                // that a pass is sending it
                 _replicator.UpdateObjectVariable(objectId, varName, newValue?.RawValue);
-                
-                // Broadcast to all subscribed clients
-                _replicator.BroadcastObjectUpdate(objectId);
             }
         }
 

@@ -60,6 +60,8 @@ namespace codelanguage
         }
 
         public Action<string>? OutputCallback { get; set; }
+        /// <summary>Text sent with world, mob or client &lt;&lt; text, with its target (besides OutputCallback): a host sends it to the players it reaches.</summary>
+        public Action<CraftValue, string>? TargetOutputCallback { get; set; }
         public Func<string, string, string, string>? InputCallback { get; set; }
 
         public Func<string, string, string, string, string, string>? AlertCallback { get; set; }
@@ -833,6 +835,7 @@ namespace codelanguage
                         vm.SetGlobal(name, _globalEnv.Get(name));
                     vm.SetGlobal("client", _client);
                     vm.OutputCallback = text => OutputCallback?.Invoke(text);
+                    vm.TargetOutputCallback = (target, text) => TargetOutputCallback?.Invoke(target, text);
                     vm.InputCallback = (message, title, defaultText) =>
                         InputCallback?.Invoke(message, title, defaultText) ?? "";
                     vm.SpawnTracker = task =>
@@ -1303,7 +1306,10 @@ namespace codelanguage
             // world.log << value goes to the world's log: the output, unless a file was set as the log
             if (expr.Operator.Type == TokenType.LessLess && expr.Left is MemberAccessExpr { MemberName: "log" } logged
                 && ToCraftValue(Evaluate(logged.Object)) is { Type: "world" or "/world" } loggingWorld && loggingWorld.GetVar("log")?.Type != "/file")
-                return HandleShiftLeft(loggingWorld, ToCraftValue(Evaluate(expr.Right)));
+            {
+                OutputCallback?.Invoke(ToCraftValue(Evaluate(expr.Right)).ToString()); // the log is not sent to players
+                return loggingWorld;
+            }
             var left = ToCraftValue(Evaluate(expr.Left));
             var right = ToCraftValue(Evaluate(expr.Right));
 
@@ -2426,7 +2432,7 @@ namespace codelanguage
         public async Task TriggerBump(CraftValue mover, CraftValue bumped)
         {
             var bumpProc = mover.GetProc("Bump");
-            if (bumpProc != null && bumpProc.Body.Count > 0)
+            if (bumpProc != null && (bumpProc.Body.Count > 0 || bumpProc.OwnerType != null)) // a world's own Bump(), parsed or built
             {
                 await InvokeProcOnObject(mover, "Bump", new List<CraftValue> { bumped });
                 return;
@@ -2496,6 +2502,11 @@ namespace codelanguage
         {
             BuiltinProcs.CurrentContext = RuntimeContext;
             var currentUsr = usrOverride ?? (_currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null());
+            if (usrOverride != null)
+            {
+                _currentEnv = new Environment(_currentEnv); // the procs a built-in runs for this call (Move()'s Enter(), Entered(), Bump()) see its usr
+                _currentEnv.Define("usr", usrOverride);
+            }
 
             var proc = obj.GetProc(procName);
             // A proc of the loaded IR module (a placeholder without a body that names its owner type) runs there ahead
@@ -2745,6 +2756,7 @@ namespace codelanguage
             {
                 var text = right.ToString();
                 OutputCallback?.Invoke(text);
+                TargetOutputCallback?.Invoke(left, text);
                 return left;
             }
 
@@ -2756,6 +2768,7 @@ namespace codelanguage
                 if (mobClient != null && TypeRegistry.IsSubtypeOf(mobClient.Type, "/client"))
                     ClientVariablesService.SendOutput(text);
                 OutputCallback?.Invoke(text);
+                TargetOutputCallback?.Invoke(left, text);
                 return left;
             }
 
@@ -2765,6 +2778,7 @@ namespace codelanguage
                 var text = right.ToString();
                 ClientVariablesService.SendOutput(text);
                 OutputCallback?.Invoke(text);
+                TargetOutputCallback?.Invoke(left, text);
                 return left;
             }
 

@@ -44,6 +44,9 @@ public sealed class CraftIrVm {
     // Callback for output (allows integration with Interpreter.OnOutput)
     public Action<string>? OutputCallback { get; set; }
 
+    // Callback for target << text with its target (the world, a mob, a client), besides OutputCallback
+    public Action<CraftValue, string>? TargetOutputCallback { get; set; }
+
     // Callback for input prompts (text, title, default) -> user's response
     public Func<string, string, string, string>? InputCallback { get; set; }
 
@@ -736,8 +739,11 @@ public sealed class CraftIrVm {
                     var keyValue = ToCraftValue(_stack.Pop());
                     var store = ToCraftValue(_stack.Pop());
                     CraftValue? key = instruction.Operand == ">>()" ? null : keyValue;
-                    if (instruction.Operand == "log<<") // world.log << value: the world's output, unless its log is a file
-                        _stack.Push(EvaluateBinary("<<", store.Type is "world" or "/world" && keyValue.Type != "/file" ? store : keyValue, operand));
+                    if (instruction.Operand == "log<<") { // world.log << value: the world's output (not sent to players), unless its log is a file
+                        bool toOutput = store.Type is "world" or "/world" && keyValue.Type != "/file";
+                        if (toOutput) OutputText(ToString(operand));
+                        _stack.Push(toOutput ? store : EvaluateBinary("<<", keyValue, operand));
+                    }
                     else if (instruction.Operand == "[]<<")
                         _stack.Push(BuiltinProcs.TryStoreOutput(store, key, operand) ? store : EvaluateBinary("<<", store.GetIndex(keyValue), operand));
                     else if (BuiltinProcs.TryStoreInput(store, key, out var read))
@@ -1584,6 +1590,7 @@ public sealed class CraftIrVm {
                 // Handle output redirection: left << right
                 if (left is CraftValue mobVal && (mobVal.Type == "world" || mobVal.Type.StartsWith("/"))) {
                     OutputText(ToString(right));
+                    TargetOutputCallback?.Invoke(mobVal, ToString(right));
                     return left;
                 }
                 return CraftValue.FromNumber((long)ToDouble(left) << (int)ToDouble(right));

@@ -559,7 +559,7 @@ namespace codelanguage
         {
             WorldObjectsProvider = WorldRegistry.GetAll,
             WorldAccessor = () => interpreter.GetWorld(),
-            PlayerLoginHandler = atom => interpreter.InvokeProcOnObject(atom, "Login", new List<CraftValue>()),
+            PlayerLoginHandler = atom => interpreter.InvokeProcOnObject(atom, "Login", new List<CraftValue>(), atom),
             PlayerProcedureHandler = (src, usr, procName, procArgs) => interpreter.InvokeProcOnObject(src, procName, procArgs, usr)
         };
         try { server.StartAsync(args.Count > 0 ? (int)args[0].ToNumber() : 0).GetAwaiter().GetResult(); }
@@ -569,6 +569,7 @@ namespace codelanguage
             return CraftValue.FromBool(false);
         }
         _openPortServer = server;
+        interpreter.TargetOutputCallback = server.SendOutput; // the world's output also goes to the players it reaches
         world?.SetVar("port", CraftValue.FromNumber(server.Port));
         return CraftValue.FromBool(true);
     }
