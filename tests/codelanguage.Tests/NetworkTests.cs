@@ -321,14 +321,18 @@ public class NetworkTests
     public Task WorldOpenPortHostsTheRunningWorld() => WithAccounts(async _ =>
     {
         var interpreter = new Interpreter();
-        Assert.True(interpreter.Compile("world/New()\n    world.OpenPort(0)\nmob/proc/Close()\n    world.OpenPort(\"none\")\n").Success);
+        Assert.True(interpreter.Compile("world/New()\n    world.OpenPort(0)\nmob/proc/Close()\n    world.OpenPort(\"none\")\nmob/Login()\n    usr << \"hi [key]\"\n").Success);
         await interpreter.Execute();
         int port = (int)interpreter.GetWorld()!.GetVar("port")!.ToNumber();
         try
         {
             using var session = new ClientNetworkSession();
+            var told = new List<string>();
+            session.MessageReceived += m => { if (m.Type == MessageType.Chat) lock (told) told.Add((string)m.Data["message"]); };
             await session.ConnectAsync("127.0.0.1", port);
             Assert.True(await session.LoginAsync("player", "secret1"));
+            await Until(() => { lock (told) return told.Count > 0; }); // what the world sends the player's mob, not the local player's
+            lock (told) Assert.Equal("hi player", Assert.Single(told));
         }
         finally
         {

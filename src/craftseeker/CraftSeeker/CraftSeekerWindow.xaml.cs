@@ -380,7 +380,7 @@ proc/Main() {
             {
                 if (t == baseType) return true;
                 var def = TypeRegistry.Get(t);
-                if (def == null) break;
+                if (def == null) return t.StartsWith(baseType + "/", StringComparison.Ordinal); // a type this process has not loaded (a remote world's): by its path
                 t = def.ParentPath;
             }
             return false;
