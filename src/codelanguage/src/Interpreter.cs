@@ -2502,11 +2502,6 @@ namespace codelanguage
         {
             BuiltinProcs.CurrentContext = RuntimeContext;
             var currentUsr = usrOverride ?? (_currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null());
-            if (usrOverride != null)
-            {
-                _currentEnv = new Environment(_currentEnv); // the procs a built-in runs for this call (Move()'s Enter(), Entered(), Bump()) see its usr
-                _currentEnv.Define("usr", usrOverride);
-            }
 
             var proc = obj.GetProc(procName);
             // A proc of the loaded IR module (a placeholder without a body that names its owner type) runs there ahead
@@ -2514,9 +2509,20 @@ namespace codelanguage
             if (_hasIrCode && _irVm != null && proc is { Body.Count: 0, OwnerType: not null }
                 && _irVm.TryInvokeProc(obj.Type, procName, obj, currentUsr, args, out var ownResult))
                 return ownResult;
-            // Built-in object methods first (matrix math, etc.)
-            if (BuiltinProcs.TryInvokeObjectMethod(obj, procName, args, out var builtinMethodResult))
-                return builtinMethodResult;
+            // Built-in object methods first (matrix math, etc.); the procs one runs for this call (Move()'s Enter(), Entered(),
+            // Bump()) see its usr
+            var callerEnv = _currentEnv;
+            if (usrOverride != null)
+            {
+                _currentEnv = new Environment(callerEnv);
+                _currentEnv.Define("usr", usrOverride);
+            }
+            try
+            {
+                if (BuiltinProcs.TryInvokeObjectMethod(obj, procName, args, out var builtinMethodResult))
+                    return builtinMethodResult;
+            }
+            finally { _currentEnv = callerEnv; }
             if (_hasIrCode && _irVm != null && (proc == null || proc.Body.Count == 0)
                 && _irVm.TryInvokeProc(obj.Type, procName, obj, currentUsr, args, out var irResult))
                 return irResult;
