@@ -61,8 +61,8 @@ namespace codelanguage
         }
 
         /// <summary>
-        /// Implements DM sort(): sorts a list, optionally with a lambda comparator.
-        /// Returns a new sorted list.
+        /// Implements DM sort(): sorts a list in place, optionally with a lambda comparator.
+        /// Returns the list.
         /// </summary>
         private static CraftValue ExecuteSort(List<CraftValue> args)
         {
@@ -87,12 +87,9 @@ namespace codelanguage
                 sorted.Sort(CompareListValues);
             }
 
-            var sortedList = CraftValue.FromList(sorted);
-            foreach (var entry in target.ListAssociative) {
-                sortedList.ListAssociative[entry.Key] = entry.Value;
-            }
-
-            return sortedList;
+            target.ListItems.Clear();
+            target.ListItems.AddRange(sorted);
+            return target;
         }
 
         /// <summary>Opens a file handle in the stream dictionary and returns a filehandle string.</summary>

@@ -169,12 +169,12 @@ namespace codelanguage
         private static CraftValue ExecuteSorttext(List<CraftValue> args)
         {
             if (args.Count < 2) return CraftValue.FromNumber(0);
-            return CraftValue.FromNumber(Math.Sign(string.Compare(args[0].ToString(), args[1].ToString(), StringComparison.OrdinalIgnoreCase)));
+            return CraftValue.FromNumber(Math.Sign(string.Compare(args[1].ToString(), args[0].ToString(), StringComparison.OrdinalIgnoreCase))); // 1 when in ascending order
         }
         private static CraftValue ExecuteSorttextEx(List<CraftValue> args)
         {
             if (args.Count < 2) return CraftValue.FromNumber(0);
-            return CraftValue.FromNumber(Math.Sign(string.Compare(args[0].ToString(), args[1].ToString(), StringComparison.Ordinal)));
+            return CraftValue.FromNumber(Math.Sign(string.Compare(args[1].ToString(), args[0].ToString(), StringComparison.Ordinal))); // 1 when in ascending order
         }
         private static CraftValue ExecuteFlip(List<CraftValue> args) => FlipIcon(args);
         private static CraftValue ExecuteScale(List<CraftValue> args) => ScaleIcon(args);

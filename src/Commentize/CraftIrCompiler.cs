@@ -189,6 +189,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public int VisitMethodCallExpr(MethodCallExpr expr)
     {
         expr.Object.Accept(this);
+        var nullSkip = expr.NullConditional ? NewLabel("null_call") : null;
+        if (nullSkip != null)
+        {
+            // object?.method(): a null object is the result, the call is skipped.
+            Emit(CraftIrOpCode.Dup);
+            Emit(CraftIrOpCode.JumpIfFalse, nullSkip);
+        }
         var names = new List<string>();
         foreach (var argument in expr.Arguments)
         {
@@ -210,6 +217,8 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         }
 
         Emit(CraftIrOpCode.CallMethod, expr.MethodName, expr.Arguments.Count, names);
+        if (nullSkip != null)
+            EmitLabel(nullSkip);
         return 1;
     }
 
@@ -229,6 +238,17 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
             member.Object.Accept(this);
             Emit(CraftIrOpCode.LoadConst, null, AddConstant(member.MemberName));
             Emit(CraftIrOpCode.Call, "initial", 2, new List<string> { null!, null! });
+            return 1;
+        }
+        if (expr.Callee.Equals("nameof", StringComparison.OrdinalIgnoreCase) && expr.Arguments is [VariableExpr or MemberAccessExpr or PathExpr])
+        {
+            // nameof(x) is the name written, not x's value, as the Interpreter reads it.
+            Emit(CraftIrOpCode.LoadConst, null, AddConstant(expr.Arguments[0] switch
+            {
+                VariableExpr variable => variable.Name,
+                MemberAccessExpr named => named.MemberName,
+                _ => ((PathExpr)expr.Arguments[0]).Path.TrimEnd('/').Split('/')[^1]
+            }));
             return 1;
         }
         var names = new List<string>();

@@ -1341,7 +1341,7 @@ namespace codelanguage
                 var right = BitwiseOr();
                 expr = new BinaryExpr(expr, op, right);
             }
-            while (MatchInfix(TokenType.PipePipe))
+            while (MatchInfix(TokenType.PipePipe, TokenType.CaretCaret))
             {
                 var op = Previous();
                 var right = BitwiseOr();
@@ -1631,6 +1631,8 @@ namespace codelanguage
                     Consume(TokenType.RightParen, "Expected ')' after arguments.");
                     if (expr is MemberAccessExpr m)
                         expr = new MethodCallExpr(m.Object, m.MemberName, args);
+                    else if (expr is NullConditionalMemberExpr { IsLax: false } n)
+                        expr = new MethodCallExpr(n.Object, n.MemberName, args) { NullConditional = true };
                     else if (expr is VariableExpr v)
                         expr = new CallExpr(v.Name, args);
                     else if (expr is ScopeAccessExpr s)

@@ -199,7 +199,7 @@ public class BuildAndRunTests
 
             Assert.Equal(new[] { "loops 7 5", "list 3523 5", "onefewmany", "caught boom", "no throw", "finished",
                 "d 4 4 8 4 4", "sorted 532", "own 6 mid x mid",
-                "ops 16 1 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4", "keyed b=2 a=1 1 0 sword; item 5",
+                "ops 16 7 2 5 1 12", "said 1", "said 4", "logic x y 0 1 4", "sets 2,3 1,2,3,4 1,4", "map 2x2 4", "keyed b=2 a=1 1 0 sword; item 5",
                 "world/New hero has 7 hp, hero falls, 8, hero" }, fromArtifact);
             Assert.Equal(fromSource, fromArtifact);
 
@@ -294,7 +294,7 @@ public class BuildAndRunTests
     // New() takes defaults and named arguments; a bare `new` makes the declared type; ..() from New() and from an
     // inherited or overriding proc reaches the parent once, with its defaults; initial(O.v); a world's own proc named
     // like a builtin; a static var keeps its value between calls; new /obj(loc) places it there, and `in` an atom looks
-    // in its contents.
+    // in its contents; new T makes the type held in T; .() calls the running proc again; nameof(x) is x's name.
     [Fact]
     public async Task ProcArgumentsNewAndParentCallsMatchFromSourceAndBuilt()
     {
@@ -325,6 +325,8 @@ public class BuildAndRunTests
                 var/static/calls = 0
                 calls++
                 return calls
+            proc/fact(n)
+                return n <= 1 ? 1 : n * .(n - 1)
             /world/New()
                 var/datum/shape/a = new
                 var/datum/shape/b = new /datum/shape(h = 7)
@@ -337,9 +339,12 @@ public class BuildAndRunTests
                 var/mob/m = new
                 var/obj/thing/held = new(m)
                 world << "[held.loc == m] [held in m] [t in m]"
+                var/T = /datum/shape/tall
+                var/datum/shape/v = new T
+                world << "[v.type] [fact(4)] [nameof(T)]"
 
             """);
-        var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3", "1 1 0" };
+        var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3", "1 1 0", "/datum/shape/tall 24 T" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -412,7 +417,8 @@ public class BuildAndRunTests
 
     // A statement may start with ++ or . on the line after another; for(Init, Test, Inc), for(var/i in 1 to N step S)
     // and switch ranges count; new /list(3) has three slots; ~= ~! <=> %% and text < as in the interpreter; a runtime
-    // error in a built world is caught by try/catch; break/continue <label> act on the labelled loop.
+    // error in a built world is caught by try/catch; break/continue <label> act on the labelled loop; ^^, a comparison
+    // equal to 1, null unlike "", x / 0 null and A?.proc() skipped for a null A.
     [Fact]
     public async Task StatementsOperatorsAndRuntimeErrorsMatchFromSourceAndBuilt()
     {
@@ -456,15 +462,17 @@ public class BuildAndRunTests
                             break outer
                         s += "[a][b] "
                 world << s
+                var/datum/d/none
+                world << "[1 ^^ 0][1 ^^ 1] [(1 < 2) == 1][null == ""][isnull(1 / 0)] [D?.m()][isnull(none?.m())]"
 
             """);
-        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 " };
+        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 ", "10 101 31" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
 
     // call(target, name)(args) and call(/proc/name)(args) run the proc; a /proc/name path is a value that map, filter,
-    // reduce and sort run.
+    // reduce and sort run (sort sorts the list itself).
     [Fact]
     public async Task CallAndProcPathsMatchFromSourceAndBuilt()
     {
@@ -480,8 +488,9 @@ public class BuildAndRunTests
             /world/New()
                 var/mob/npc/N = new
                 var/p = /proc/twice
+                var/list/S = list(1, 3, 2)
                 world << "[call(N, "add")(2, 3)] [call(/proc/sum)(2, 3)] [call(p)()] [jointext(map(list(1, 2), p), ",")]"
-                world << "[jointext(filter(list(0, 3), /proc/twice), ",")] [reduce(list(1, 2, 3), /proc/sum, 0)] [jointext(sort(list(1, 3, 2), /proc/desc), ",")]"
+                world << "[jointext(filter(list(0, 3), /proc/twice), ",")] [reduce(list(1, 2, 3), /proc/sum, 0)] [sort(S, /proc/desc) && jointext(S, ",")]"
 
             """);
         var expected = new[] { "5 5 8 2,4", "3 6 3,2,1" };

@@ -150,7 +150,8 @@ public class LanguageTests
         Assert.Equal(new[] { "3 b 4", "ac234--- 1", "then 1", "32 c", "onefewmany", "3" }, lines);
     }
 
-    // Slip 5: a return inside catch; thrown values reach catch; an uncaught throw ends the run with its message.
+    // Slip 5: a return inside catch; thrown values and runtime errors (an index of null) reach catch; an uncaught throw
+    // ends the run with its message.
     [Fact]
     public async Task TryCatchAndThrow()
     {
@@ -170,10 +171,15 @@ public class LanguageTests
                 L.Add(1)
             catch(var/err)
                 world << "runtime caught"
+            try
+                var/list/M
+                world << M[1]
+            catch(var/err2)
+                world << err2
             throw "fatal"
             world << "unreachable"
             """);
-        Assert.Equal(new[] { "caught boom", "no throw", "finished", "runtime caught", "runtime error: fatal" }, lines);
+        Assert.Equal(new[] { "caught boom", "no throw", "finished", "runtime caught", "Cannot index a non-list value.", "runtime error: fatal" }, lines);
     }
 
     // Slip 8: "[L[k]]" embeds an index (and "[L["x"]]" a quoted key; "\[" stays text); slip 1: && and & mix; slip 2: && / || short-circuit and yield the deciding operand;

@@ -69,8 +69,9 @@ public class TextBuiltinTests
             world << N.len * 10 + length(N[1])
             world << isnull(N[2][3])
             world << length(listclearnulls(list(null, new /obj, 1, null)))
+            world << "[sorttext("a", "b")] [sorttextEx("a", "B")] [istype(L, /list)]"
             """);
-        Assert.Equal(new[] { "2+3", "1+2+3", "12", "a", "23", "1", "2" }, lines);
+        Assert.Equal(new[] { "2+3", "1+2+3", "12", "a", "23", "1", "2", "1 -1 1" }, lines);
     }
 
     [Fact]

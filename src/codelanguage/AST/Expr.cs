@@ -244,6 +244,8 @@ namespace codelanguage
         public Expr Object { get; set; }
         public string MethodName { get; set; }
         public List<Expr> Arguments { get; set; }
+        /// <summary>object?.method(args): no call, and null, when the object is null.</summary>
+        public bool NullConditional { get; set; }
 
         public MethodCallExpr(Expr obj, string methodName, List<Expr> arguments)
         {

@@ -1325,7 +1325,7 @@ namespace codelanguage
                     : CraftValue.FromNumber(left.ToNumber() - right.ToNumber()),
                 TokenType.Star => CraftValue.FromNumber(left.ToNumber() * right.ToNumber()),
                 TokenType.StarStar => CraftValue.FromNumber(Math.Pow(left.ToNumber(), right.ToNumber())),
-                TokenType.Slash => CraftValue.FromNumber(left.ToNumber() / right.ToNumber()),
+                TokenType.Slash => right.ToNumber() == 0 ? CraftValue.Null() : CraftValue.FromNumber(left.ToNumber() / right.ToNumber()), // as /= and built worlds
                 TokenType.Percent => CraftValue.FromNumber(left.ToNumber() % right.ToNumber()),
                 TokenType.PercentPercent => CraftValue.FromNumber(MathMod(left.ToNumber(), right.ToNumber())),
                 TokenType.EqualEqual => CraftValue.FromBool(IsEqual(left, right)),
@@ -1558,8 +1558,8 @@ namespace codelanguage
                 TokenType.CaretEqual => CraftValue.FromNumber((long)oldValue.ToNumber() ^ (long)value.ToNumber()),
                 TokenType.LessLessEqual => HandleShiftLeft(oldValue, value),
                 TokenType.GreaterGreaterEqual => HandleShiftRight(oldValue, value),
-                TokenType.AmpersandAmpersandEqual => CraftValue.FromBool(oldValue.IsTruthy() && value.IsTruthy()),
-                TokenType.PipePipeEqual => CraftValue.FromBool(oldValue.IsTruthy() || value.IsTruthy()),
+                TokenType.AmpersandAmpersandEqual => oldValue.IsTruthy() ? value : oldValue, // as && and ||, the deciding value
+                TokenType.PipePipeEqual => oldValue.IsTruthy() ? oldValue : value,
                 // := assignment (used with statpanel val) — just assignment, no compound
                 TokenType.ColonEqual => value,
                 _ => throw new RuntimeError("Unknown compound operator " + expr.Operator.Value)
@@ -1705,6 +1705,8 @@ namespace codelanguage
         public object VisitMethodCallExpr(MethodCallExpr expr)
         {
             var obj = ToCraftValue(Evaluate(expr.Object));
+            if (expr.NullConditional && obj.Type == "null")
+                return obj;
             var args = new List<CraftValue>();
             var namedArguments = new Dictionary<string, CraftValue>(StringComparer.OrdinalIgnoreCase);
             foreach (var a in expr.Arguments)
@@ -1868,13 +1870,15 @@ namespace codelanguage
                 args.Add(ToCraftValue(Evaluate(a)));
             }
 
-            if (expr.TypePath.TrimStart('/') == "list")
+            // new T, where T is a var holding a type path, makes that type
+            var typePath = !expr.TypePath.Contains('/') && _currentEnv.Has(expr.TypePath) ? _currentEnv.Get(expr.TypePath).ToString() : expr.TypePath;
+            if (typePath.TrimStart('/') == "list")
                 return args is [{ Type: "num" } size] // new /list(3): three empty slots
                     ? CraftValue.FromList(Enumerable.Range(0, (int)size.ToNumber()).Select(_ => CraftValue.Null()).ToList())
                     : CraftValue.FromList(args);
 
             // Create a new instance from TypeRegistry
-            var datum = TypeRegistry.Instantiate(expr.TypePath, null, initExpr => ToCraftValue(Evaluate(initExpr)));
+            var datum = TypeRegistry.Instantiate(typePath, null, initExpr => ToCraftValue(Evaluate(initExpr)));
 
             // Call .New() proc if defined
             var newProc = datum.GetProc("New");
@@ -2699,7 +2703,7 @@ namespace codelanguage
             return CraftValue.FromNumber(a.ToNumber() + b.ToNumber());
         }
 
-        private bool IsEqual(CraftValue a, CraftValue b)
+        internal bool IsEqual(CraftValue a, CraftValue b)
         {
             if (a.Type.StartsWith("/", StringComparison.Ordinal) || b.Type.StartsWith("/", StringComparison.Ordinal))
                 return ReferenceEquals(a, b);
@@ -2867,10 +2871,9 @@ namespace codelanguage
                     _currentProc = parentProc;
                     return result.IsReturn ? (int)result.ReturnValue!.ToNumber() : 0;
                 });
-                var sorted = CraftValue.FromList(items);
-                foreach (var entry in listVal.ListAssociative)
-                    sorted.ListAssociative[entry.Key] = entry.Value;
-                return sorted;
+                listVal.ListItems.Clear(); // sort() sorts the list itself
+                listVal.ListItems.AddRange(items);
+                return listVal;
             }
 
             var resultItems = CraftValue.FromList();

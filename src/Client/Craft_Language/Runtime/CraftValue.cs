@@ -715,7 +715,7 @@ namespace codelanguage
                 return ListAssociative.TryGetValue(key, out CraftValue? value) ? value : Null();
             }
 
-            throw new Exception("Cannot index a non-list value.");
+            throw new RuntimeError("Cannot index a non-list value.");
         }
 
         public void SetIndex(CraftValue index, CraftValue value)
@@ -784,7 +784,7 @@ namespace codelanguage
                 return;
             }
 
-            throw new Exception("Cannot index a non-list value.");
+            throw new RuntimeError("Cannot index a non-list value.");
         }
 
         public bool IsTruthy()

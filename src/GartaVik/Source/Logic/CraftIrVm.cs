@@ -936,6 +936,11 @@ public sealed class CraftIrVm {
                     && BuiltinProcs.TryMovableMethod(moverObj, ToString(moveName), (argCount == 0 && locals.TryGetValue("args", out var moveArgs) ? ToCraftValue(moveArgs).ListItems : evaluatedArgs.Select(ToCraftValue)).ToList(), out var moved, invokeDefault: true)) {
                     // ..() from a Move() with no parent proc is the built-in Move, as from source
                     _stack.Push(moved);
+                } else if (procName == "." && pc is var at && _procs.FirstOrDefault(entry => entry.Value.Start <= at && at < entry.Value.End) is { Key: { } currentProc }) {
+                    // .() runs the current proc again on the same src; without arguments it gets this call's.
+                    var frame = locals.Where(local => local.Key is "src" or "usr" or "__method_name" or "__method_owner").ToDictionary(local => local.Key, local => local.Value, StringComparer.Ordinal);
+                    if (argCount == 0 && locals.TryGetValue("args", out var ownArgs)) evaluatedArgs = suppliedArgs = ToCraftValue(ownArgs).ListItems.ToArray<object?>();
+                    CallProc(currentProc, evaluatedArgs, evaluatedNamedArgs, suppliedArgs, frame);
                 } else if (_procs.ContainsKey(procName)) {
                     CallProc(procName, evaluatedArgs, evaluatedNamedArgs, suppliedArgs);
                 } else if ((locals.TryGetValue("src", out var self) || _globals.TryGetValue("src", out self)) && self is CraftValue selfObj
@@ -1024,6 +1029,9 @@ public sealed class CraftIrVm {
 
             case CraftIrOpCode.New: {
                 var typePath = instruction.Operand ?? "/datum";
+                if (!typePath.Contains('/') && (locals.TryGetValue(typePath, out var heldType) ? heldType : SourceWithVar(locals, typePath)?.GetVar(typePath)) is { } typeValue) {
+                    typePath = ToString(typeValue); // new T, where T is a var holding a type path, makes that type
+                }
                 var (args, namedNewArgs, _) = ReadCallArguments(instruction, Math.Max(0, instruction.Argument));
 
                 var newVal = TypeRegistry.Instantiate(typePath, null, null);
@@ -1527,7 +1535,9 @@ public sealed class CraftIrVm {
                 return leftVector;
             }
             op = arithmeticOperator;
-        } else if (op is "|=" or "&=" or "^=" or "<<=" or ">>=" or "||=" or "&&=" or "**=") {
+        } else if (op is "||=" or "&&=") {
+            return IsTruthy(left) == (op == "||=") ? left : right; // as && and ||, the deciding value
+        } else if (op is "|=" or "&=" or "^=" or "<<=" or ">>=" or "**=") {
             op = op[..^1];
         }
 
@@ -1571,6 +1581,7 @@ public sealed class CraftIrVm {
                     return emptyList.ListItems.Count > 0 ? emptyList : ToCraftValue(right);
                 }
                 return IsTruthy(left) || IsTruthy(right);  // Both sides always evaluated for RHS side effects
+            case "^^": return IsTruthy(left) != IsTruthy(right);
             case "|": return CraftValue.FromNumber((long)ToDouble(left) | (long)ToDouble(right));
             case "^": return CraftValue.FromNumber((long)ToDouble(left) ^ (long)ToDouble(right));
             case "<<":
@@ -1655,14 +1666,8 @@ public sealed class CraftIrVm {
         return obj != null;
     }
 
-    private bool IsEqual(object? a, object? b) {
-        if (a == null && b == null) return true;
-        if (a == null || b == null) return false;
-        if (a is double da && b is double db) return da == db;
-        // Objects are equal only to themselves, as in the interpreter.
-        if (a is CraftValue { Type: ['/', ..] } || b is CraftValue { Type: ['/', ..] }) return ReferenceEquals(a, b);
-        return a.ToString() == b.ToString();
-    }
+    // By the Interpreter's rule: a comparison's true/false is 1/0, and null is not "".
+    private bool IsEqual(object? a, object? b) => Rules.IsEqual(ToCraftValue(a), ToCraftValue(b));
 
     private static bool CheckTypeHierarchy(CraftValue value, string targetPath) {
         if (value.Type == targetPath) return true;

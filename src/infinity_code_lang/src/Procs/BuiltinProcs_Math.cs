@@ -544,8 +544,8 @@ namespace codelanguage
 
         internal static bool IsInstanceOfType(CraftValue value, string typePath)
         {
-            // The singleton `world` value is an instance of /world.
-            if (value.Type == "world" && typePath == "/world") return true;
+            // The singleton `world` value is an instance of /world, a list value of /list.
+            if (value.Type == "world" && typePath == "/world" || value.Type == "list" && typePath == "/list") return true;
             return TypeRegistry.IsSubtypeOf(value.Type, typePath);
         }
         private static CraftValue ExecuteIsnull(List<CraftValue> args)
