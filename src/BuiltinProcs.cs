@@ -517,7 +517,7 @@ namespace codelanguage
             int offset = args.Count >= 2 && args[0].Type != "text" ? 1 : 0;
             string message = offset < args.Count ? args[offset].ToString() : "";
             string label = offset + 1 < args.Count && args[offset + 1].Type != "null" ? args[offset + 1].ToString() : "Input";
-            string defaultValue = offset + 2 < args.Count && args[offset + 2].Type != "null" ? args[offset + 2].ToString() : "";
+            string defaultValue = offset + 2 < args.Count && args[offset + 2].Type != "null" ? args[offset + 2].ToText() : "";
 
             string? result = InputCallback(message, label, defaultValue);
 
@@ -531,7 +531,7 @@ namespace codelanguage
                 }
 
                 var matched = choices.ListItems.Concat(choices.ListAssociative.Values)
-                    .FirstOrDefault(item => string.Equals(item.ToString(), result, StringComparison.Ordinal));
+                    .FirstOrDefault(item => string.Equals(item.ToText(), result, StringComparison.Ordinal)); // an object by its name
                 return matched != null && IsInputValueAllowed(matched, typePath) ? matched : CraftValue.Null();
             }
 

@@ -119,7 +119,9 @@ public partial class CraftSeekerWindow : Window
         var ideOutput = ide.OutputCallback;
         Action<string> output = text => { ideOutput?.Invoke(text); Dispatcher.BeginInvoke(() => { AppendChat(text); ChatScroll.ScrollToBottom(); }); };
         ide.OutputCallback = output; // the world's output also goes to the chat pane
-        Closed += (_, _) => { if (ide.OutputCallback == output) ide.OutputCallback = ideOutput; };
+        Func<string, string, string, string, string, string> alert = (message, title, button1, button2, button3) => PromptPlayer(message, title, null, button1, button2, button3);
+        ide.AlertCallback ??= alert; // alert() asks the player; the IDE asks input() itself
+        Closed += (_, _) => { if (ide.OutputCallback == output) ide.OutputCallback = ideOutput; if (ide.AlertCallback == alert) ide.AlertCallback = null; };
     }
 
     public void SetWorldPath(string worldPath)
@@ -141,6 +143,27 @@ public partial class CraftSeekerWindow : Window
         ChatOutput.AppendText(text.EndsWith('\n') ? text : text + "\n");
         RefreshRuntimeOutputs();
     }
+
+    /// <summary>Asks the player for the world's input() (a line of text, OK or Cancel) or alert() (one of its buttons); null when closed.</summary>
+    private string PromptPlayer(string message, string title, string text, params string[] buttons) => Dispatcher.Invoke(() =>
+    {
+        string result = null;
+        var panel = new StackPanel { Margin = new Thickness(16) };
+        var dialog = new Window { Title = title, Content = panel, Owner = RuntimeWindow, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };
+        panel.Children.Add(new TextBlock { Text = message, Margin = new Thickness(0, 0, 0, 8) });
+        var box = text == null ? null : new TextBox { Text = text, MinWidth = 200, Margin = new Thickness(0, 0, 0, 12) };
+        if (box != null) panel.Children.Add(box);
+        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        foreach (var label in buttons.Where(label => !string.IsNullOrEmpty(label)))
+        {
+            var button = new Button { Content = label, MinWidth = 70, Margin = new Thickness(4, 0, 0, 0), IsDefault = row.Children.Count == 0, IsCancel = box != null && row.Children.Count == 1 };
+            button.Click += (_, _) => { result = box == null ? label : button.IsCancel ? null : box.Text; dialog.Close(); };
+            row.Children.Add(button);
+        }
+        panel.Children.Add(row);
+        dialog.ShowDialog();
+        return result;
+    });
 
     /// <summary>Keeps the last <paramref name="maxLines"/> lines (0 keeps all).</summary>
     private static string LimitOutputLines(string text, int maxLines)
@@ -378,7 +401,7 @@ public partial class CraftSeekerWindow : Window
         int originX = Math.Max(1, _lastPlayerX - _lastViewSize / 2), originY = Math.Max(1, _lastPlayerY - _lastViewSize / 2);
         CraftValue target;
         using (WorldRegistry.Enter(_remoteWorld))
-            target = WorldRegistry.LocateAt(originX + tileX - 1, originY + tileY - 1, _lastPlayerZ).OrderByDescending(LayerPriority).FirstOrDefault();
+            target = WorldRegistry.LocateAt(originX + tileX - 1, originY + tileY - 1, _lastPlayerZ).Where(IsOnMap).OrderByDescending(LayerPriority).FirstOrDefault();
         if (target == null) return;
         string hook = e.ClickCount == 2 ? "DblClick" : "Click";
         if (IsRemoteSession)

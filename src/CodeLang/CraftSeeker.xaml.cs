@@ -449,7 +449,7 @@ namespace codelanguage
                 return;
             }
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string? currentType = _player.Type;
+            string? currentType = _player.Type, nextChain = IsRemoteSession ? null : "/client"; // the mob's verbs, then its client's (client/verb)
             while (currentType != null)
             {
                 var current = TypeRegistry.Get(currentType);
@@ -474,7 +474,7 @@ namespace codelanguage
                     button.Click += (_, _) => ExecuteVerb(verb);
                     panel.Children.Add(button);
                 }
-                currentType = current.ParentPath;
+                (currentType, nextChain) = current.ParentPath != null ? (current.ParentPath, nextChain) : (nextChain, null);
             }
         }
 

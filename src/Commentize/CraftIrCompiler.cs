@@ -277,6 +277,16 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
 
     public int VisitAsExpr(AsExpr expr)
     {
+        if (expr.Operand is CallExpr { Callee: "input" } input)
+        {
+            // input() as T in L: the builtin asks for a T among L's items, so it takes both as its "as" and "in"
+            foreach (var argument in input.Arguments)
+                argument.Accept(this);
+            Emit(CraftIrOpCode.LoadConst, null, AddConstant(expr.TypePath));
+            (expr.InputChoices ?? new LiteralExpr(null)).Accept(this);
+            Emit(CraftIrOpCode.Call, "input", input.Arguments.Count + 2, [.. input.Arguments.Select(_ => (string)null!), "as", "in"]);
+            return 1;
+        }
         expr.Operand.Accept(this);
         Emit(CraftIrOpCode.Cast, expr.TypePath);
         return 1;

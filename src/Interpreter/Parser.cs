@@ -1505,6 +1505,11 @@ namespace codelanguage
                     ce.Arguments.Add(right);
                     continue;
                 }
+                if (op.Type == TokenType.In && expr is CallExpr input && input.Callee.Equals("input", StringComparison.OrdinalIgnoreCase))
+                {
+                    expr = new AsExpr(expr, "anything", op) { InputChoices = right }; // input() in L asks for one of L's items
+                    continue;
+                }
                 expr = new BinaryExpr(expr, op, right);
             }
             return expr;

@@ -223,6 +223,8 @@ public partial class CraftSeekerWindow : Window
             if (!_useSharedWorld) _interpreter.RequestStop(); // the last world's spawned procs and walks end with it
             TypeRegistry.Reset(); // the opened world starts from the standard types, as in a new process
             _interpreter = new Interpreter(); // the opened world gets its own player; the last world's client.mob is in no registry
+            _interpreter.InputCallback = (message, title, defaultText) => PromptPlayer(message, title, defaultText ?? "", "OK", "Cancel"); // input() and alert() ask the player
+            _interpreter.AlertCallback = (message, title, button1, button2, button3) => PromptPlayer(message, title, null, button1, button2, button3);
             _useSharedWorld = false;
             _player = null;
 

@@ -128,7 +128,8 @@ namespace codelanguage
                     if (arg != null)
                         args.Add(CraftValue.FromString(arg));
 
-                    await _interpreter.CallProc(_player, verbName, args.ToArray());
+                    var client = _interpreter.GetClient();
+                    await _interpreter.CallProc(_player.GetProc(verbName) == null && client?.GetProc(verbName) != null ? client : _player, verbName, args.ToArray()); // a client/verb runs on the client
 
                     Dispatcher.Invoke(() =>
                     {

@@ -557,33 +557,62 @@ public class BuildAndRunTests
 
     // The Seeker's stat panels, from source and built: each refresh clears them and runs the player's Stat(), where
     // statpanel("Status") makes the panel that stat(name, value) adds to and stat(null) clears; stat(panel, name, value)
-    // adds to that panel.
+    // adds to that panel; an object shows its name, a list a line per item; nothing of it goes to the output.
     [Fact]
     public async Task SeekerStatPanelsComeFromThePlayersStatFromSourceAndBuilt()
     {
-        const string code = "world\n    mob = /mob/player\nmob\n    var/hp = 10\nmob/player\n"
+        const string code = "world\n    mob = /mob/player\nmob\n    var/hp = 10\nmob/player\nobj/key\n    name = \"key\"\n"
             + "mob/Stat()\n    statpanel(\"Status\")\n    stat(\"Old\", 1)\n    stat(null)\n    stat(\"Health\", hp)\n"
-            + "    stat(\"Name\", name)\n    stat(\"Info\", \"Level\", 2)\n";
+            + "    stat(\"Name\", name)\n    stat(\"Me\", src)\n    stat(\"Info\", \"Level\", 2)\n    statpanel(\"Bag\", contents)\n";
         try
         {
             await ForSourceAndBuilt(code, async interpreter =>
             {
                 await Run(interpreter);
                 var player = interpreter.GetClient()!.GetVar("mob")!;
+                TypeRegistry.Instantiate("/obj/key").SetVar("loc", player);
+                var output = new List<string>();
+                interpreter.OutputCallback = output.Add;
                 Assert.NotNull(player.GetProc("Stat"));
                 foreach (var hp in new[] { 10, 7 })
                 {
                     player.SetVar("hp", CraftValue.FromNumber(hp));
                     BuiltinProcs.ClearStatPanels();
                     await interpreter.InvokeProcOnObject(player, "Stat", [], player);
-                    Assert.Equal([[$"Health\t{hp}", "Name\tGuest"], ["Level\t2"]], BuiltinProcs.GetStatPanels());
+                    Assert.Equal([[$"Health\t{hp}", "Name\tGuest", "Me\tGuest"], ["Level\t2"], ["key"]], BuiltinProcs.GetStatPanels());
                 }
+                Assert.Empty(output);
             });
         }
         finally
         {
             BuiltinProcs.ClearStatPanels();
         }
+    }
+
+    // The player's input(): as null|text or as null|num gives the answer of that type (here the default kept), `in L`
+    // one of L's items (an object by its name, also as the default), from source and built.
+    [Fact]
+    public async Task InputGivesAnAnswerOfItsTypeOrItsListFromSourceAndBuilt()
+    {
+        const string code = "obj/key\n    name = \"key\"\n/world/New()\n    var/obj/key/K = new\n    var/n = input(\"Count?\", \"C\", 4) as null|num\n"
+            + "    var/t = input(\"Name?\", \"N\", \"bob\") as null|text\n    var/c = input(\"Pick\", \"P\", \"b\") in list(\"a\", \"b\")\n"
+            + "    var/o = input(\"Which?\") as obj in list(K)\n    var/d = input(\"Again?\", \"A\", K) in list(K)\n    world << \"[n + 1] [t] [c] [o == K] [d == K]\"\n";
+        await ForSourceAndBuilt(code, async interpreter =>
+        {
+            interpreter.InputCallback = (message, title, defaultText) => message == "Which?" ? "key" : defaultText;
+            Assert.Equal(["5 bob b 1 1"], await Run(interpreter));
+        });
+    }
+
+    // The login mob stands on the turf at its place: its loc is that turf, whose contents hold it.
+    [Fact]
+    public async Task LoginMobStandsOnItsTurfFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("world\n    mob = /mob/player\n#include \"map.cpm\"\nturf/floor\nmob/player/Login()\n    world << \"[loc.type] [src in loc]\"\n",
+            "\"a\" = (/turf/floor)\n(1,1,1) = {\"\naaaaa\naaaaa\naaaaa\naaaaa\naaaaa\n\"}\n");
+        Assert.Equal(["/turf/floor 1"], fromSource);
+        Assert.Equal(fromSource, fromArtifact);
     }
 
     [Fact]

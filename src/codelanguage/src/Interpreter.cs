@@ -945,6 +945,8 @@ namespace codelanguage
                 mob.SetVar("x", CraftValue.FromNumber(5));
                 mob.SetVar("y", CraftValue.FromNumber(5));
                 mob.SetVar("z", CraftValue.FromNumber(1));
+                if (WorldRegistry.GetTurfAt(5, 5, 1) is { } turf)
+                    mob.SetVar("loc", turf); // it stands on that turf: usr.loc, its contents
                 mob.SetVar("name", CraftValue.FromString("Guest"));
             }
             if (_client == null)
@@ -1985,13 +1987,13 @@ namespace codelanguage
 
         public object VisitAsExpr(AsExpr expr)
         {
-            if (expr.InputChoices != null && expr.Operand is CallExpr { Callee: var builtinName, Arguments: var builtinArguments }
+            if (expr.Operand is CallExpr { Callee: var builtinName, Arguments: var builtinArguments }
                 && builtinName.Equals("input", StringComparison.OrdinalIgnoreCase))
             {
                 var evaluatedArguments = EvaluateExpandedArguments(builtinArguments, out var namedArguments);
                 if (namedArguments.Count > 0)
                     throw new RuntimeError("input() does not accept named arguments.");
-                var choices = ToCraftValue(Evaluate(expr.InputChoices));
+                var choices = expr.InputChoices == null ? null : ToCraftValue(Evaluate(expr.InputChoices));
                 return BuiltinProcs.ExecuteInputFiltered(evaluatedArguments, expr.TypePath, choices);
             }
 

@@ -386,6 +386,9 @@ proc/Main() {
             return false;
         }
 
+        /// <summary>Whether the atom is on the map: not carried by an obj or mob (their x and y are its holder's).</summary>
+        private static bool IsOnMap(CraftValue atom) => atom.GetVar("loc") is not { } loc || !(IsType(loc, "/obj") || IsType(loc, "/mob"));
+
         private void UpdateWorldInfo()
         {
             using var world = WorldRegistry.Enter(_remoteWorld);
@@ -544,7 +547,7 @@ proc/Main() {
                             int oy = (int)(obj.GetVar("y")?.ToNumber() ?? 0);
                             int oz = (int)(obj.GetVar("z")?.ToNumber() ?? 0);
                             if (ox < originX || ox > xMax || oy < originY || oy > yMax || oz != playerZ) continue;
-                            if (LayerPriority(obj) != layerPass) continue;
+                            if (LayerPriority(obj) != layerPass || !IsOnMap(obj)) continue;
                             DrawAtomToContext(dc, obj, originX, originY);
                         }
                     }

@@ -108,7 +108,7 @@ public static partial class BuiltinProcs
         if (args.Count < 1) return CraftValue.Null();
 
         string statValue = _currentStatPanel;
-        string statName = args.Count >= 2 && !string.IsNullOrEmpty(args[1].ToString()) ? args[0] + "\t" + args[1] : args[0].ToString();
+        List<string> statLines = StatLines(args[0], args.Count >= 2 ? args[1] : null);
         bool clear = args.Count == 1 && args[0].Type == "null";
 
         // Get client-specific key if available
@@ -140,7 +140,7 @@ public static partial class BuiltinProcs
                     clientStats[statValue] = panelItems;
                 }
 
-                if (clear) panelItems.Clear(); else panelItems.Add(statName);
+                if (clear) panelItems.Clear(); else panelItems.AddRange(statLines);
             }
             else
             {
@@ -150,11 +150,18 @@ public static partial class BuiltinProcs
                     _statPanelContents[statValue] = sharedItems;
                 }
 
-                if (clear) sharedItems.Clear(); else sharedItems.Add(statName);
+                if (clear) sharedItems.Clear(); else sharedItems.AddRange(statLines);
             }
         }
 
         return CraftValue.Null();
+    }
+
+    // A stat line shows an object by its name, "name\tvalue" when there is a value; a list alone shows a line per item.
+    private static List<string> StatLines(CraftValue name, CraftValue? value)
+    {
+        if (value != null && !string.IsNullOrEmpty(value.ToText())) return [name.ToText() + "\t" + value.ToText()];
+        return name.Type == "list" ? name.ListItems.Select(item => item.ToText()).ToList() : [name.ToText()];
     }
 
     private static CraftValue ExecuteOutput(List<CraftValue> args)
@@ -270,14 +277,10 @@ public static partial class BuiltinProcs
 
         if (args.Count >= 2)
         {
-            string label = args[1].ToString();
-            string value = args.Count >= 3 ? args[2].ToString() : "";
-            string entry = string.IsNullOrEmpty(value) ? label : label + "\t" + value;
             lock (_statLock)
             {
-                _statPanelContents[panelName].Add(entry);
+                _statPanelContents[panelName].AddRange(StatLines(args[1], args.Count >= 3 ? args[2] : null));
             }
-            OutputCallback?.Invoke($"[stat:{panelName}] {label} = {value}");
         }
 
         return CraftValue.Null();

@@ -87,7 +87,7 @@ namespace codelanguage
                 "fdel" => ExecuteFdel(args),
                 "alert" => ExecuteAlert(args),
                 "prompt" => ExecutePrompt(args),
-                "input" => ExecuteInput(args),
+                "input" => ExecuteInputFiltered(args, namedArguments?.GetValueOrDefault("as")?.ToString(), namedArguments?.GetValueOrDefault("in")), // a built input() as T in L
                 "output" => ExecuteOutput(args),
                 "shell" => ExecuteShell(args),
                 "text2num" => ExecuteText2num(args),
