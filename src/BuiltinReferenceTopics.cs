@@ -25,13 +25,13 @@ internal static class BuiltinReferenceTopics
         ["sqrt"] = new("Returns the square root of a number.", "sqrt(number)", "world << sqrt(81)  // 9", "proc/distance_2d(dx, dy)\n    return sqrt(dx * dx + dy * dy)", "Negative-input behavior can vary by runtime."),
         ["prob"] = new("Succeeds with the requested percentage probability.", "prob(percent)", "if(prob(25))\n    world << \"A rare event!\"", "proc/loot_roll(chance, list/drops)\n    if(prob(chance)) return pick(drops)\n    return null", "The argument is a percentage from 0 through 100."),
         ["pick"] = new("Selects a value from the supplied alternatives.", "pick(value1, value2, ...)", "var/fruit = pick(\"apple\", \"pear\", \"plum\")", "proc/spawn_loot(list/items)\n    if(!items || !items.len) return null\n    return pick(items)", "When passed a list, selection is made from its entries."),
-        ["rgb"] = new("Builds a color string from red, green, and blue channel values.", "rgb(red, green, blue, alpha)", "var/red = rgb(255, 0, 0)\nworld << red", "var/color/team = rgb(35, 120, 220, 255)\nobj/icon_state_color = team", "Channel values are normally in the 0–255 range."),
+        ["rgb"] = new("Builds a color string from red, green, and blue channel values.", "rgb(red, green, blue, alpha)", "var/red = rgb(255, 0, 0)\nworld << red", "obj/lamp\n    color = rgb(35, 120, 220, 255)", "Channel values are normally in the 0–255 range."),
         ["sin"] = new("Returns the sine of an angle in degrees.", "sin(angle)", "world << sin(90)  // 1", "proc/vertical_offset(angle, amplitude)\n    return sin(angle) * amplitude", "DM trigonometric procs use degrees."),
         ["cos"] = new("Returns the cosine of an angle in degrees.", "cos(angle)", "world << cos(0)  // 1", "proc/horizontal_offset(angle, radius)\n    return cos(angle) * radius", "DM trigonometric procs use degrees."),
         ["turn"] = new("Rotates a direction or vector by an angle.", "turn(direction_or_vector, angle)", "world << turn(NORTH, 90)", "var/vector/heading = vector(1, 0)\nheading = turn(heading, 45)\nworld << \"[heading.x], [heading.y]\"", "Vector overloads and rotation conventions are runtime-specific; verify ported geometry."),
         ["text"] = new("Formats text by substituting bracketed expressions.", "text(format, ...)", "var/name = \"Ada\"\nworld << text(\"Hello, [name]!\")", "proc/status_line(mob/player, hp, max_hp)\n    return text(\"[player.name]: [hp]/[max_hp] HP\")", "For simple interpolation, a quoted string with [expression] is also supported."),
-        ["uppertext"] = new("Returns text converted to uppercase.", "uppertext(text)", "world << uppertext(\"hello\")  // HELLO", "proc/normalize_command(raw)\n    return uppertext(trim(raw))", "Case conversion is locale and engine dependent."),
-        ["lowertext"] = new("Returns text converted to lowercase.", "lowertext(text)", "world << lowertext(\"HELLO\")  // hello", "proc/normalize_command(raw)\n    return lowertext(trim(raw))", "Case conversion is locale and engine dependent."),
+        ["uppertext"] = new("Returns text converted to uppercase.", "uppertext(text)", "world << uppertext(\"hello\")  // HELLO", "proc/normalize_command(raw)\n    return uppertext(trimtext(raw))", "Case conversion is locale and engine dependent."),
+        ["lowertext"] = new("Returns text converted to lowercase.", "lowertext(text)", "world << lowertext(\"HELLO\")  // hello", "proc/normalize_command(raw)\n    return lowertext(trimtext(raw))", "Case conversion is locale and engine dependent."),
         ["url_encode"] = new("Escapes text for safe inclusion in a URL component.", "url_encode(text)", "var/query = url_encode(\"blue key\")", "var/url = \"search?term=[url_encode(user_input)]\"\nusr << browse(null, \"window=search;\")", "URL encoding is distinct from HTML encoding."),
         ["url_decode"] = new("Decodes URL-escaped text.", "url_decode(text)", "world << url_decode(\"blue%20key\")", "var/decoded = url_decode(params2list(href)[\"term\"])\nworld << decoded", "Only decode data that is expected to be URL encoded."),
         ["html_encode"] = new("Escapes special characters for safe display in HTML.", "html_encode(text)", "usr << browse(html_encode(user_input))", "var/html = \"<b>[html_encode(title)]</b>\"\nusr << browse(html, \"window=card\")", "Encoding helps prevent user text from being interpreted as markup."),
@@ -131,7 +131,7 @@ internal static class BuiltinReferenceTopics
             var format = split >= 0 ? doc[..split].Trim() : name + "(" + string.Join(", ", signature.Parameters) + ")";
             var sampleArguments = signature.Parameters.Where(static p => p != "...").Select(static p => "/* " + p + " */");
             var expression = name + "(" + string.Join(", ", sampleArguments) + ")";
-            return new(purpose, format, "// Replace each placeholder with a value of the documented kind.\nvar/result = " + expression, $"proc/use_{Slug(name)}()\n    // Check inputs before using this result.\n    var/result = {expression}\n    return result", "Returns " + signature.ReturnType + ". " + doc);
+            return new(purpose, format, "// Replace each placeholder with a value of the documented kind.\nvar/result = " + expression, $"proc/use_{name}()\n    // Check inputs before using this result.\n    var/result = {expression}\n    return result", "Returns " + signature.ReturnType + ". " + doc);
         }
         var normalized = name.ToLowerInvariant();
         var area = normalized is
@@ -151,7 +151,7 @@ internal static class BuiltinReferenceTopics
             $"The {name} built-in provides {area} functionality in the Craft++ runtime.",
             name + "(arguments...)",
             "// Call shape is runtime-specific; confirm the arguments before use.\n// " + name + "(value, ...)",
-            "proc/use_" + Slug(name) + "(value)\n    // This registered name has no editor signature entry.\n    // Confirm accepted arguments and return value in the runtime implementation.\n    return value",
+            "proc/use_" + name + "(value)\n    // This registered name has no editor signature entry.\n    // Confirm accepted arguments and return value in the runtime implementation.\n    return value",
             "The name is registered, but this reference cannot infer a safe signature from the name alone. Argument order, optional values, side effects, and return type are not declared in the editor signature catalog; inspect the runtime implementation before relying on them.");
     }
 

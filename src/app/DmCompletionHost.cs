@@ -239,8 +239,8 @@ namespace codelanguage
 
             if (resolvedType != null)
             {
-                var td = TypeRegistry.Get(resolvedType);
-                if (td != null)
+                // The type's own members, then those it inherits from each parent type
+                for (var td = TypeRegistry.Get(resolvedType); td != null; td = td.ParentPath == null ? null : TypeRegistry.Get(td.ParentPath))
                 {
                     // Add DefaultVars as member var completions
                     foreach (string varName in td.DefaultVars.Keys)

@@ -701,7 +701,7 @@ public static class ReferenceData
             SeeAlso = "color",
             Sections =
             {
-                new Section("Examples", new ContentLine[] { new CodeContentLine("var/c = rgb(255, 0, 0)\nvar/c2 = rgba(255, 0, 0, 128)") }),
+                new Section("Examples", new ContentLine[] { new CodeContentLine("var/c = rgb(255, 0, 0)\nvar/c2 = rgb(255, 0, 0, 128)") }),
                 new Section("Notes", new ContentLine[]
                 {
                     new BulletContentLine("rgb takes 3 or 4 arguments: red, green, blue, optional alpha."),
@@ -1409,7 +1409,8 @@ public static class ReferenceData
 
     private static ReferenceTopic? ResolveTopic(List<ReferenceTopic> all, string key)
     {
-        var topic = all.FirstOrDefault(t =>
+        // The name as written first (rand() is not /generator's Rand(), new is not New()), then by id, alias or title in any case.
+        var topic = all.FirstOrDefault(t => t.Title == key || t.Title == key + "()") ?? all.FirstOrDefault(t =>
             t.Id.Equals(key, StringComparison.OrdinalIgnoreCase) ||
             t.Aliases.Contains(key) ||
             t.Title.Equals(key, StringComparison.OrdinalIgnoreCase));
@@ -1470,7 +1471,7 @@ public static class ReferenceData
         var result = combined
             .GroupBy(t => t.Id, StringComparer.OrdinalIgnoreCase)
             .Select(g => MergeTopics(g))
-            .GroupBy(t => t.Title, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(t => t.Title, StringComparer.Ordinal) // DM names are case-sensitive: rand() and Rand() are two topics
             .Select(g => MergeTopics(g))
             .ToList();
 

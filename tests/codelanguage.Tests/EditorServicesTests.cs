@@ -256,9 +256,12 @@ public class EditorServicesTests
         Assert.Contains("keywords", keyword.Categories);
         Assert.Contains(keyword.Sections, s => s.Lines.OfType<CodeContentLine>().Any(c => c.Code.Contains("do\n")));
         Assert.Null(ReferenceData.GetTopic("no-such-topic"));
-        // The IDE resolves the word under the caret by id, alias, title or name().
-        Assert.Equal(new[] { "builtin-copytext", "type-world", "type-turf", "typeproc-login", "parent-call", null },
-            new[] { "copytext", "world", "turf", "Login", "..", "" }.Select(w => ReferenceData.ResolveTopic(w)?.Id));
+        // The IDE resolves the word under the caret by id, alias, title or name(), in its case first (rand() is not Rand()).
+        Assert.Equal(new[] { "builtin-copytext", "type-world", "type-turf", "typeproc-login", "parent-call", "builtin-rand", "typeproc-rand", null },
+            new[] { "copytext", "world", "turf", "Login", "..", "rand", "Rand", "" }.Select(w => ReferenceData.ResolveTopic(w)?.Id));
+        // Each built-in's examples compile (all but the signature catalog's placeholder calls).
+        foreach (var code in all.Where(t => t.Id.StartsWith("builtin-")).SelectMany(t => t.Sections).SelectMany(s => s.Lines).OfType<CodeContentLine>().Select(c => c.Code).Where(c => !c.Contains("/* ")))
+            Assert.True(Fresh().Compile(code, Path.GetTempPath(), null, "main.dm").Success, code);
     }
 
     [Fact]
@@ -279,6 +282,10 @@ public class EditorServicesTests
         // M. offers the members of the type M was declared with.
         analyzer.Analyze(source + "proc/test()\n    var/mob/M = new\n    for(var/global/obj/door/D in world)\n        M.\n");
         Assert.Equal(("/mob", "/obj/door", null), (analyzer.GetVarType("M"), analyzer.GetVarType("D"), analyzer.GetVarType("locked")));
+
+        // Procs declared by path (/proc/f, mob/verb/f) are offered too, with their parameters' names.
+        analyzer.Analyze("/proc/alpha(x)\nmob/verb/say(msg as text, times = 2)\n");
+        Assert.Equal(new[] { "proc /alpha(x)", "verb /mob/say(msg,times)" }, analyzer.GetUserProcs().Values.Select(s => $"{(s.IsVerb ? "verb" : "proc")} {s.OwnerType}/{s.Name}({string.Join(",", s.Parameters)})"));
 
         var wrong = analyzer.Analyze("proc/greet(who)\n    return 1\nproc/greet()\n    world << \"oops\n    sleep\n");
         Assert.Equal(new[] { "DM0010@3", "DM0030@4", "DM0020@5" }, wrong.Select(d => $"{d.Code}@{d.Line}"));
@@ -354,7 +361,7 @@ public class EditorServicesTests
         var files = new Dictionary<string, string>
         {
             [a] = "world/New()\n    var/mob/M = new /mob\n    M.hello(5)\n",
-            [b] = "mob/proc/hello(n)\n    var/k = n * 2\n    return k\n",
+            [b] = "mob/proc/hello(n)\n    var/k = n * 2\n    switch(n)\n        if(5)\n            return k\n",
             [root] = "#include \"a.dm\"\n#include \"code/b.dm\"\n"
         };
         try
@@ -366,7 +373,7 @@ public class EditorServicesTests
                 var debugger = new DebuggerService(interpreter);
                 var paused = new SemaphoreSlim(0);
                 debugger.StateChanged += (_, s) => { if (!s.IsRunning) paused.Release(); };
-                debugger.ToggleBreakpoint(b, 3);
+                debugger.ToggleBreakpoint(b, 5);
                 debugger.Attach();
                 Assert.True(interpreter.Compile(files[root], dir, files, root).Success);
                 if (builtWorld)
@@ -377,7 +384,7 @@ public class EditorServicesTests
                 var locals = string.Join(" ", debugger.GetLocals().Keys.Where(k => k is not ("callee" or "caller")).Order());
                 debugger.Detach();
                 await run.WaitAsync(TimeSpan.FromSeconds(30));
-                Assert.Equal(($"{b}:3 /mob/hello (b.dm:3), /world/New (a.dm:3)", ". args k n src usr"), (stop, locals));
+                Assert.Equal(($"{b}:5 /mob/hello (b.dm:5), /world/New (a.dm:3)", ". args k n src usr"), (stop, locals));
             }
         }
         finally { Directory.Delete(dir, true); }

@@ -94,7 +94,7 @@ public class LanguageTests
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
-    // Slip 6: for(var/i to N) counts numbers from 1; slip 7: a bare 'name:' label opening a block; a body on the header's line.
+    // Slip 6: for(var/i to N) counts numbers from 1, a continue in a switch goes on with the loop; slip 7: a bare 'name:' label opening a block; a body on the header's line.
     [Fact]
     public async Task ListsLoopsAndSwitch()
     {
@@ -110,6 +110,9 @@ public class LanguageTests
                     continue
                 s += x
             for(var/i to 3)
+                switch(i)
+                    if(2)
+                        continue
                 s += "[i + isnum(i)]"
             for(var/j = 10; j > 0; j -= 4)
                 s += "-"
@@ -147,7 +150,7 @@ public class LanguageTests
                 return count
             world << jump()
             """);
-        Assert.Equal(new[] { "3 b 4", "ac234--- 1", "then 1", "32 c", "onefewmany", "3" }, lines);
+        Assert.Equal(new[] { "3 b 4", "ac24--- 1", "then 1", "32 c", "onefewmany", "3" }, lines);
     }
 
     // Slip 5: a return inside catch; thrown values reach catch; an uncaught throw ends the run with its message.

@@ -124,7 +124,7 @@ namespace codelanguage
                 }
 
                 // proc/verb declaration
-                var match = Regex.Match(trimmed, @"^(proc|verb)\s*/?(\w+)\s*\(([^)]*)\)");
+                var match = Regex.Match(trimmed, @"^/?(?<owner>\w[\w/]*?/)?(proc|verb)\s*/?(\w+)\s*\(([^)]*)\)"); // proc/f(), /proc/f(), mob/verb/f()
                 bool isDeclMatch = match.Success;
                 if (!match.Success)
                 {
@@ -137,9 +137,10 @@ namespace codelanguage
                     string procName = isDeclMatch ? match.Groups[2].Value : match.Groups[1].Value;
                     string paramList = isDeclMatch ? match.Groups[3].Value : match.Groups[2].Value;
                     var parameters = ParseParamList(paramList);
-                    bool isVerb = trimmed.StartsWith("verb");
+                    bool isVerb = isDeclMatch && match.Groups[1].Value == "verb";
+                    var ownerType = match.Groups["owner"].Success ? "/" + match.Groups["owner"].Value.TrimEnd('/') : currentType;
 
-                    string fullName = currentType != null ? $"{currentType}/{procName}" : procName;
+                    string fullName = ownerType != null ? $"{ownerType}/{procName}" : procName;
 
                     // Duplicate proc definition check
                     if (seenProcs.Contains(fullName))
@@ -149,7 +150,7 @@ namespace codelanguage
                             Line = i + 1,
                             Column = line.IndexOf(procName) + 1,
                             Length = procName.Length,
-                            Message = $"Duplicate procedure '{procName}' in type '{currentType ?? "global"}'.",
+                            Message = $"Duplicate procedure '{procName}' in type '{ownerType ?? "global"}'.",
                             Severity = DiagSeverity.Warning,
                             Code = "DM0010"
                         });
@@ -161,17 +162,17 @@ namespace codelanguage
 
                     _procSignatures[fullName] = new ProcSignature
                     {
-                        OwnerType = currentType ?? "",
+                        OwnerType = ownerType ?? "",
                         Name = procName,
                         Parameters = parameters,
                         IsVerb = isVerb
                     };
 
-                    if (currentType != null)
+                    if (ownerType != null)
                     {
-                        if (!_typeProcs.ContainsKey(currentType))
-                            _typeProcs[currentType] = new HashSet<string>();
-                        _typeProcs[currentType].Add(procName);
+                        if (!_typeProcs.ContainsKey(ownerType))
+                            _typeProcs[ownerType] = new HashSet<string>();
+                        _typeProcs[ownerType].Add(procName);
                     }
                 }
             }
@@ -284,7 +285,7 @@ namespace codelanguage
         {
             if (string.IsNullOrWhiteSpace(paramText)) return new List<string>();
             return paramText.Split(',')
-                .Select(p => p.Trim().Split(' ').Last().Trim())
+                .Select(p => Regex.Replace(p, @"=.*|\bas\b.*", "").Trim().Split(' ', '/').Last()) // b = 2, msg as text, mob/M: the name
                 .Where(p => !string.IsNullOrEmpty(p))
                 .ToList();
         }

@@ -3497,8 +3497,9 @@ namespace codelanguage
                 {
                     foreach (var caseStmt in caseClause.Body)
                     {
+                        NotifyLine(caseStmt.Token.File, caseStmt.Token.Line);
                         var result = await ExecuteStmt(caseStmt);
-                        if (result.IsReturn) return result;
+                        if (result.IsReturn || result.IsContinue) return result; // continue goes on with the enclosing loop
                         if (result.IsBreak) return ExecResult.Normal; // break from switch
                     }
                     return ExecResult.Normal; // after executing a matched case, exit
@@ -3510,8 +3511,9 @@ namespace codelanguage
             {
                 foreach (var defaultStmt in stmt.Default)
                 {
+                    NotifyLine(defaultStmt.Token.File, defaultStmt.Token.Line);
                     var result = await ExecuteStmt(defaultStmt);
-                    if (result.IsReturn) return result;
+                    if (result.IsReturn || result.IsContinue) return result;
                     if (result.IsBreak) return ExecResult.Normal;
                 }
             }
