@@ -251,10 +251,12 @@ public class BuildAndRunTests
                 var/list/N = K
                 K += list("z" = 3)
                 world << "[N["z"]] [length(K + list("w" = 4))] [(K + list("w" = 4))["w"]]"
+                var/list/Z = alist("a" = 1, b = 2)
+                world << "[Z["a"]] [Z["b"]] [length(Z)]"
 
             """;
         var (fromSource, fromArtifact) = await RunBothWays(code);
-        var expected = new[] { "if 0 1 1 0 1 0", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4" };
+        var expected = new[] { "if 0 1 1 0 1 0", "dot 5 4 6 7 0 1 0", "3,2,k 2 1,2 1 1 1 2", "3 3 4", "1 2 2" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

@@ -2246,11 +2246,12 @@ namespace codelanguage
             bool hasUserProc = _currentEnv.Has(expr.Callee) && _currentEnv.Get(expr.Callee).RawValue is ProcStmt;
             if (BuiltinProcs.IsBuiltin(expr.Callee) && !hasUserProc)
             {
-                // list() with named args creates an assoc list: list(name="Alice", age=30)
-                if (expr.Callee.Equals("list", StringComparison.OrdinalIgnoreCase)
+                // list() with named args creates an assoc list: list(name="Alice", age=30); alist() alike
+                if ((expr.Callee.Equals("list", StringComparison.OrdinalIgnoreCase) || expr.Callee.Equals("alist", StringComparison.OrdinalIgnoreCase))
                     && expr.Arguments.Any(argument => argument is AssignExpr))
                 {
                     var list = CraftValue.FromList();
+                    list.IsAlist = expr.Callee.Equals("alist", StringComparison.OrdinalIgnoreCase);
                     foreach (var argument in expr.Arguments)
                     {
                         if (argument is AssignExpr assignment)

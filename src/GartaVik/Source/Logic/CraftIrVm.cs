@@ -914,8 +914,9 @@ public sealed class CraftIrVm {
                 var (evaluatedArgs, evaluatedNamedArgs, suppliedArgs) = ReadCallArguments(instruction, argCount);
 
                 if (BuiltinProcs.IsBuiltin(procName) && !_procs.ContainsKey(procName)) { // a proc of the world's own comes first
-                    if (procName.Equals("list", StringComparison.OrdinalIgnoreCase) && evaluatedNamedArgs.Count > 0) {
+                    if ((procName.Equals("list", StringComparison.OrdinalIgnoreCase) || procName.Equals("alist", StringComparison.OrdinalIgnoreCase)) && evaluatedNamedArgs.Count > 0) {
                         var associativeList = CraftValue.FromList(evaluatedArgs.Select(ToCraftValue).ToList());
+                        associativeList.IsAlist = procName.Equals("alist", StringComparison.OrdinalIgnoreCase);
                         foreach (var entry in evaluatedNamedArgs) {
                             associativeList.SetIndex(CraftValue.FromString(entry.Key), ToCraftValue(entry.Value));
                         }
