@@ -755,6 +755,9 @@ namespace codelanguage
                         }
 
                         result = CraftValue.FromString(sb.ToString());
+                        if (args.Count >= 2 && args[1].Type == "/file") { // ExportText(path, file) writes the text to the file
+                            Execute("text2file", new List<CraftValue> { result, args[1] });
+                        }
                         return true;
                     }
                 case "ImportText": {
@@ -763,7 +766,8 @@ namespace codelanguage
                             return true;
                         }
 
-                        foreach (var line in args[^1].ToString().Split('\n')) { // ImportText(path, source) or ImportText(source)
+                        var source = args[^1].Type == "/file" ? Execute("file2text", new List<CraftValue> { args[^1] }) : args[^1]; // the source is text or a file
+                        foreach (var line in source.ToString().Split('\n')) { // ImportText(path, source) or ImportText(source)
                             var t = line.Trim();
                             if (t.Length == 0) {
                                 continue;

@@ -763,7 +763,7 @@ namespace codelanguage
                 return ThrowStatement();
             if (Match(TokenType.Goto))
                 return GotoStatement();
-            if (Match(TokenType.Label))
+            if (Check(TokenType.Label))
                 return LabelStatement();
             // Canonical BYOND labels look like Step_1: at statement head.
             if (Check(TokenType.Identifier) && PeekNextIs(TokenType.Colon) && !IsInlineColonDereference())
@@ -850,11 +850,14 @@ namespace codelanguage
                 if (parenDepth == 1 && _tokens[scanIdx].Type == TokenType.To) { isForTo = true; break; }
                 scanIdx++;
             }
-            if (isForIn)
+            // for(var/mob/M) loops as for(var/mob/M in world)
+            bool inWorld = !isForIn && !isForTo && Check(TokenType.Var)
+                && _tokens.Skip(_current).Take(scanIdx - _current).All(t => t.Type is not (TokenType.Equal or TokenType.Assign or TokenType.Semicolon or TokenType.Comma));
+            if (isForIn || inWorld)
             {
                 int commaScan = _current;
                 bool isKeyValue = false;
-                while (commaScan < _tokens.Count && _tokens[commaScan].Type != TokenType.Eof && _tokens[commaScan].Type != TokenType.In)
+                while (isForIn && commaScan < _tokens.Count && _tokens[commaScan].Type != TokenType.Eof && _tokens[commaScan].Type != TokenType.In)
                 {
                     if (_tokens[commaScan].Type == TokenType.Comma) { isKeyValue = true; break; }
                     commaScan++;
@@ -962,8 +965,8 @@ namespace codelanguage
                 {
                     varName = Consume(TokenType.Identifier, "Expected loop variable name.");
                 }
-                Consume(TokenType.In, "Expected 'in'.");
-                var col = Expression();
+                if (!inWorld) Consume(TokenType.In, "Expected 'in'.");
+                var col = inWorld ? new VariableExpr("world") : Expression();
                 if (col is BinaryExpr { Operator.Type: TokenType.To } range)
                 {
                     return RangeFor(varName, declared, iterPath, range.Left, range.Right, keyword); // for(var/i in 1 to 5 step 2) counts as for(var/i = 1 to 5 step 2)
@@ -1496,6 +1499,8 @@ namespace codelanguage
         private Expr Comparison()
         {
             var expr = Shift();
+            if (expr is CallExpr { Arguments.Count: 0 } bare && _declaredType != null && bare.Callee.Equals("locate", StringComparison.OrdinalIgnoreCase))
+                bare.Arguments.Add(new PathExpr(_declaredType)); // var/obj/item/I = locate() in L finds the declared type
             while (MatchInfix(TokenType.Less, TokenType.Greater, TokenType.LessEqual, TokenType.GreaterEqual, TokenType.LessGreaterEqual, TokenType.In))
             {
                 var op = Previous();

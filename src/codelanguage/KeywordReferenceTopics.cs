@@ -23,12 +23,12 @@ internal static class KeywordReferenceTopics
         ["break"] = new("Exits the innermost loop or switch construct.", "for(var/item in inventory)\n    if(item == wanted) break", "for,while,do,continue", "controlflow"),
         ["continue"] = new("Skips to the next iteration of the current loop.", "for(var/item in inventory)\n    if(!item) continue\n    inspect(item)", "for,while,break", "controlflow"),
         ["spawn"] = new("Schedules a block to run asynchronously after a delay.", "spawn(10)\n    world << \"One second later\"", "sleep,proc,return", "procs"),
-        ["goto"] = new("Transfers control to a named label in the current proc.", "goto finished\nlabel finished\nworld << \"Done\"", "label,proc", "controlflow"),
-        ["label"] = new("Marks a named destination for goto within a procedure.", "label retry\nif(!ready) goto retry", "goto,proc", "controlflow"),
+        ["goto"] = new("Transfers control to a named label in the current proc.", "goto finished\nlabel finished:\nworld << \"Done\"", "label,proc", "controlflow"),
+        ["label"] = new("Marks a named destination for goto within a procedure.", "label retry:\nif(!ready) goto retry", "goto,proc", "controlflow"),
         ["try"] = new("Starts a block whose runtime errors or thrown values may be handled by catch.", "try\n    risky_operation()\ncatch(var/error)\n    world << error", "catch,throw,crash", "controlflow"),
         ["catch"] = new("Handles an exception from the associated try block.", "try\n    risky_operation()\ncatch(var/error)\n    world.log << error", "try,throw", "controlflow"),
         ["throw"] = new("Raises an exception value for a surrounding try/catch block.", "if(!account) throw \"Missing account\"", "try,catch,crash", "controlflow"),
-        ["global"] = new("Declares a global variable or procedure, visible outside a type scope.", "global/var/server_name = \"Example\"\nglobal/proc/server_status()\n    return server_name", "var,proc,static", "variables"),
+        ["global"] = new("Declares a global variable or procedure, visible outside a type scope.", "var/global/server_name = \"Example\"\nproc/server_status()\n    return server_name", "var,proc,static", "variables"),
         ["local"] = new("Declares a local variable in a procedure scope.", "proc/total(items)\n    local/sum = 0\n    for(var/item in items) sum += item\n    return sum", "var,global,tmp,static", "variables"),
         ["tmp"] = new("Marks a variable as temporary for savefile persistence behavior.", "var/tmp/session_cache = list()", "var,global,static,savefile", "variables"),
         ["static"] = new("Declares a value shared at the declaring scope rather than recreated per call or instance.", "proc/next_id()\n    static/id = 0\n    return ++id", "var,global,local", "variables"),
@@ -85,7 +85,7 @@ internal static class KeywordReferenceTopics
             var expression = name switch
             {
                 "if" or "do" or "else" or "for" or "while" or "switch" => "proc/process(values)\n    for(var/value in values)\n        if(isnull(value)) continue\n        if(value == 0) break\n        world << value",
-                "var" or "tmp" or "local" or "const" or "global" or "static" => "global/var/list/registry = list()\nproc/register(key, value)\n    registry[key] = value\n    return registry[key]",
+                "var" or "tmp" or "local" or "const" or "global" or "static" => "var/global/list/registry = list()\nproc/register(key, value)\n    registry[key] = value\n    return registry[key]",
                 "proc" or "verb" or "override" => "mob/player\n    override/proc/Topic(href, list/href_list)\n        ..()\n        return href_list[\"action\"]",
                 _ => "proc/reference_" + Slug(name) + "(value)\n    if(isnull(value)) return null\n    return value",
             };

@@ -382,8 +382,8 @@ public static class ReferenceData
             {
                 new Section("Examples", new ContentLine[]
                 {
-                    new CodeContentLine("var/savefile/S = new/savefile()\nS[\"key\"] << \"value\"\nS.ExportText(\"save.json\")"),
-                    new CodeContentLine("var/savefile/S = new/savefile()\nS.ImportText(\"save.json\")\nvar/value = S[\"key\"]"),
+                    new CodeContentLine("var/savefile/S = new/savefile()\nS[\"key\"] << \"value\"\nS.ExportText(\"/\", file(\"save.txt\"))"),
+                    new CodeContentLine("var/savefile/S = new/savefile()\nS.ImportText(\"/\", file(\"save.txt\"))\nvar/value = S[\"key\"]"),
                 }),
                 new Section("Notes", new ContentLine[]
                 {
@@ -1137,10 +1137,10 @@ public static class ReferenceData
             SeeAlso = "ExportText, ImportText",
             Sections =
             {
-                new Section("Examples", new ContentLine[] { new CodeContentLine("var/savefile/S = new/savefile()\nS[\"player\"] << name\nS[\"score\"] << score\nS.ExportText(\"save.json\")") }),
+                new Section("Examples", new ContentLine[] { new CodeContentLine("var/savefile/S = new/savefile()\nS[\"player\"] << name\nS[\"score\"] << score\nS.ExportText(\"/\", file(\"save.txt\"))") }),
                 new Section("Notes", new ContentLine[]
                 {
-                    new BulletContentLine("Savefiles are exported as JSON."),
+                    new BulletContentLine("ExportText gives the savefile as key = value lines, written to a file when one is given."),
                     new BulletContentLine("Use ImportText() to load."),
                 }),
             },

@@ -664,6 +664,8 @@ namespace codelanguage
             var all = GetAll();
             if (string.IsNullOrEmpty(typePath) || typePath == "/atom" || typePath == "world")
                 return all;
+            if (TypeRegistry.IsSubtypeOf(typePath, "/client")) // clients are not in the world: the clients of its mobs
+                return all.Select(obj => obj.GetVar("client")).Where(client => client != null && TypeRegistry.IsSubtypeOf(client.Type, typePath)).ToList()!;
             return all.Where(obj =>
             {
                 var t = obj.Type;

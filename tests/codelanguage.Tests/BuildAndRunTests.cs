@@ -499,6 +499,29 @@ public class BuildAndRunTests
         Assert.Equal(expected, fromArtifact);
     }
 
+    // A list << text goes to each mob in it (view() << text); for(var/client/C) and for(var/mob/M) loop as `in world`;
+    // "[client]" is its key; var/obj/item/I = locate() in A finds the declared type.
+    [Fact]
+    public async Task ListOutputClientLoopAndLocateOfTheDeclaredTypeMatchFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            /obj/item
+            /mob/Login()
+                var/obj/item/I = new(src)
+                var/list/L = list(src, I, 1)
+                L << "hi"
+                for(var/client/C)
+                    world << "[C] [L.len] [client]"
+                for(var/mob/M)
+                    var/obj/item/F = locate() in M
+                    world << (F == I)
+
+            """);
+        var expected = new[] { "hi", "Guest 3 Guest", "1" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
     [Fact]
     public async Task NewProjectSourceLogsInItsPlayerWithIconInTheBuiltWorld()
     {

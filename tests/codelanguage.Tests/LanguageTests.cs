@@ -94,7 +94,7 @@ public class LanguageTests
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
-    // Slip 6: for(var/i to N) counts numbers from 1; slip 7: a bare 'name:' label opening a block; a body on the header's line.
+    // Slip 6: for(var/i to N) counts numbers from 1; slip 7: a bare 'name:' label opening a block (and 'label: name'); a body on the header's line.
     [Fact]
     public async Task ListsLoopsAndSwitch()
     {
@@ -144,6 +144,7 @@ public class LanguageTests
                 count++
                 if(count < 3)
                     goto again
+                label: done
                 return count
             world << jump()
             """);

@@ -46,11 +46,12 @@ public class TextBuiltinTests
             world << findtext(ref(src), "\\ref\[0x")
             world << (locate(ref(src)) == src)
             world << text("[1 + 1]a[]b[]", 5, "x")
+            world << "[isnull(text2path("/obj/nope"))][text2path("mob")]"
             """);
         Assert.Equal(new[]
         {
             "1", "Bye bye BYE", "ñaxx", "4", "3", "2", "3", "b|c", "233", "97", "☃", "a1b", "2", "ff", "00000101", "aXYdef",
-            "#808080", "#800080", "#808000", "101", "1", "520", "1", "1", "2a5bx",
+            "#808080", "#800080", "#808000", "101", "1", "520", "1", "1", "2a5bx", "1/mob",
         }, lines);
     }
 

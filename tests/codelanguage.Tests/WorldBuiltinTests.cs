@@ -73,7 +73,7 @@ public class WorldBuiltinTests
         }
     }
 
-    // savefile[key] << value and >> var, new /savefile(name) opening that savefile, ImportText(path, source); file << text
+    // savefile[key] << value and >> var, new /savefile(name) opening that savefile, ImportText(path, source) and ExportText(path, file); file << text
     // appends a line and file >> var reads the file; a list item >> var stays a shift. Alike from source and built.
     [Fact]
     public async Task SavefileAndFileOperatorsFromSourceAndBuilt()
@@ -100,10 +100,14 @@ public class WorldBuiltinTests
             "\tF << \"two\"",
             "\tvar/text",
             "\tF >> text",
-            "\tworld << \"[length(text)] [text]\"");
+            "\tworld << \"[length(text)] [text]\"",
+            $"\tvar/G = file(\"{Path.Combine(dir, name).Replace('\\', '/')}.sav.txt\")",
+            "\tT.ExportText(\"/\", G)",
+            "\tS.ImportText(\"/\", G)",
+            "\tworld << S[\"role\"]");
         try
         {
-            var expected = new[] { "ann 2 1 14 mage", "8 one", "two" };
+            var expected = new[] { "ann 2 1 14 mage", "8 one", "two", "mage" };
             Assert.Equal(expected, await Run(Code(names[0])));
             Assert.Equal(expected, await RunBuilt(Code(names[1])));
         }

@@ -14,6 +14,7 @@ namespace codelanguage
             if (args.Count < 1) return CraftValue.FromString("");
             string input = args[0].ToString();
             if (!input.StartsWith("/")) input = "/" + input;
+            if (!input.Contains("/proc/") && !input.Contains("/verb/") && TypeRegistry.Get(input) == null) return CraftValue.Null(); // text naming no type is no path
             return CraftValue.FromString(input);
         }
 

@@ -2754,10 +2754,12 @@ namespace codelanguage
 
         private CraftValue HandleShiftLeft(CraftValue left, CraftValue right)
         {
-            // List << value — append to list (Phase 13 __AA(list, val) support)
+            // list << value sends the value to each mob and client in the list: view() << "text"
             if (left.Type == "list")
             {
-                left.ListItems.Add(right);
+                foreach (var item in left.ListItems.ToList())
+                    if (TypeRegistry.IsSubtypeOf(item.Type, "/mob") || TypeRegistry.IsSubtypeOf(item.Type, "/client"))
+                        HandleShiftLeft(item, right);
                 return left;
             }
 

@@ -815,8 +815,8 @@ namespace codelanguage
 
         public bool ToBool() => IsTruthy();
 
-        // Text of a value embedded in text ("[src] waves."): an atom or datum reads as its name.
-        public string ToText() => RawValue == null && Vars.TryGetValue("name", out CraftValue? name) ? name.ToString() : ToString();
+        // Text of a value embedded in text ("[src] waves."): an atom or datum reads as its name, a client as its key.
+        public string ToText() => RawValue == null && Vars.TryGetValue(Type == "/client" || Type.StartsWith("/client/") ? "key" : "name", out CraftValue? name) ? name.ToString() : ToString();
 
         public override string ToString()
         {

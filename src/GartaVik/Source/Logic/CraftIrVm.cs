@@ -1266,7 +1266,7 @@ public sealed class CraftIrVm {
                     int length = (int)(vector.GetVar("len")?.ToNumber() ?? 2);
                     items = Enumerable.Range(1, length).Select(index => vector.GetIndex(CraftValue.FromNumber(index))).ToList();
                 } else if (collection is CraftValue worldValue && (worldValue.Type == "world" || worldValue.Type == "/world")) {
-                    items = WorldRegistry.GetAll().ToList();
+                    items = WorldRegistry.GetAllOfType(typeFilter).ToList();
                 } else if (collection is CraftValue objVal && objVal.Vars.ContainsKey("contents")) {
                     items = objVal.GetVar("contents")?.ListItems?.ToList() ?? new List<CraftValue>();
                 } else {
@@ -1591,8 +1591,10 @@ public sealed class CraftIrVm {
             case "|": return CraftValue.FromNumber((long)ToDouble(left) | (long)ToDouble(right));
             case "^": return CraftValue.FromNumber((long)ToDouble(left) ^ (long)ToDouble(right));
             case "<<":
-                if (left is CraftValue lstVal && lstVal.Type == "list") {
-                    lstVal.ListItems.Add(ToCraftValue(right));
+                if (left is CraftValue lstVal && lstVal.Type == "list") { // view() << "text": sent to each mob and client in the list
+                    foreach (var item in lstVal.ListItems.ToList())
+                        if (TypeRegistry.IsSubtypeOf(item.Type, "/mob") || TypeRegistry.IsSubtypeOf(item.Type, "/client"))
+                            EvaluateBinary("<<", item, right);
                     return lstVal;
                 }
                 if (left is CraftValue fileVal && BuiltinProcs.TryStoreOutput(fileVal, null, ToCraftValue(right))) {
