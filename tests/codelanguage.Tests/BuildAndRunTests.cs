@@ -508,16 +508,16 @@ public class BuildAndRunTests
             /obj/item
             /mob/Login()
                 var/obj/item/I = new(src)
-                var/list/L = list(src, I, 1)
-                L << "hi"
                 for(var/client/C)
-                    world << "[C] [L.len] [client]"
+                    world << "[C] [client]"
                 for(var/mob/M)
                     var/obj/item/F = locate() in M
                     world << (F == I)
+                var/list/L = list(src, I, new /mob, 1)
+                L << "hi [L.len]"
 
             """);
-        var expected = new[] { "hi", "Guest 3 Guest", "1" };
+        var expected = new[] { "Guest Guest", "1", "hi 4" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

@@ -2754,11 +2754,11 @@ namespace codelanguage
 
         private CraftValue HandleShiftLeft(CraftValue left, CraftValue right)
         {
-            // list << value sends the value to each mob and client in the list: view() << "text"
+            // list << value sends the value to each client in the list and each mob a client plays: view() << "text"
             if (left.Type == "list")
             {
                 foreach (var item in left.ListItems.ToList())
-                    if (TypeRegistry.IsSubtypeOf(item.Type, "/mob") || TypeRegistry.IsSubtypeOf(item.Type, "/client"))
+                    if (TypeRegistry.IsSubtypeOf(item.Type, "/client") || TypeRegistry.IsSubtypeOf(item.GetVar("client")?.Type ?? "", "/client"))
                         HandleShiftLeft(item, right);
                 return left;
             }

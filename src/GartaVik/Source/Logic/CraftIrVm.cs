@@ -1591,9 +1591,9 @@ public sealed class CraftIrVm {
             case "|": return CraftValue.FromNumber((long)ToDouble(left) | (long)ToDouble(right));
             case "^": return CraftValue.FromNumber((long)ToDouble(left) ^ (long)ToDouble(right));
             case "<<":
-                if (left is CraftValue lstVal && lstVal.Type == "list") { // view() << "text": sent to each mob and client in the list
+                if (left is CraftValue lstVal && lstVal.Type == "list") { // view() << "text": sent to each client and each mob a client plays
                     foreach (var item in lstVal.ListItems.ToList())
-                        if (TypeRegistry.IsSubtypeOf(item.Type, "/mob") || TypeRegistry.IsSubtypeOf(item.Type, "/client"))
+                        if (TypeRegistry.IsSubtypeOf(item.Type, "/client") || TypeRegistry.IsSubtypeOf(item.GetVar("client")?.Type ?? "", "/client"))
                             EvaluateBinary("<<", item, right);
                     return lstVal;
                 }
