@@ -501,6 +501,29 @@ public class BuildAndRunTests
         Assert.Equal(expected, fromArtifact);
     }
 
+    // A list << text goes to each mob in it (view() << text); for(var/client/C) and for(var/mob/M) loop as `in world`;
+    // "[client]" is its key; var/obj/item/I = locate() in A finds the declared type.
+    [Fact]
+    public async Task ListOutputClientLoopAndLocateOfTheDeclaredTypeMatchFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            /obj/item
+            /mob/Login()
+                var/obj/item/I = new(src)
+                for(var/client/C)
+                    world << "[C] [client]"
+                for(var/mob/M)
+                    var/obj/item/F = locate() in M
+                    world << (F == I)
+                var/list/L = list(src, I, new /mob, 1)
+                L << "hi [L.len]"
+
+            """);
+        var expected = new[] { "Guest Guest", "1", "hi 4" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
     [Fact]
     public async Task NewProjectSourceLogsInItsPlayerWithIconInTheBuiltWorld()
     {

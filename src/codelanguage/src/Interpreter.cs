@@ -2757,10 +2757,12 @@ namespace codelanguage
 
         private CraftValue HandleShiftLeft(CraftValue left, CraftValue right)
         {
-            // List << value — append to list (Phase 13 __AA(list, val) support)
+            // list << value sends the value to each client in the list and each mob a client plays: view() << "text"
             if (left.Type == "list")
             {
-                left.ListItems.Add(right);
+                foreach (var item in left.ListItems.ToList())
+                    if (TypeRegistry.IsSubtypeOf(item.Type, "/client") || TypeRegistry.IsSubtypeOf(item.GetVar("client")?.Type ?? "", "/client"))
+                        HandleShiftLeft(item, right);
                 return left;
             }
 

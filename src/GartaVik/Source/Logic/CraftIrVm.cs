@@ -1267,7 +1267,7 @@ public sealed class CraftIrVm {
                     int length = (int)(vector.GetVar("len")?.ToNumber() ?? 2);
                     items = Enumerable.Range(1, length).Select(index => vector.GetIndex(CraftValue.FromNumber(index))).ToList();
                 } else if (collection is CraftValue worldValue && (worldValue.Type == "world" || worldValue.Type == "/world")) {
-                    items = WorldRegistry.GetAll().ToList();
+                    items = WorldRegistry.GetAllOfType(typeFilter).ToList();
                 } else if (collection is CraftValue objVal && objVal.Vars.ContainsKey("contents")) {
                     items = objVal.GetVar("contents")?.ListItems?.ToList() ?? new List<CraftValue>();
                 } else {
@@ -1592,8 +1592,10 @@ public sealed class CraftIrVm {
             case "|": return CraftValue.FromNumber((long)ToDouble(left) | (long)ToDouble(right));
             case "^": return CraftValue.FromNumber((long)ToDouble(left) ^ (long)ToDouble(right));
             case "<<":
-                if (left is CraftValue lstVal && lstVal.Type == "list") {
-                    lstVal.ListItems.Add(ToCraftValue(right));
+                if (left is CraftValue lstVal && lstVal.Type == "list") { // view() << "text": sent to each client and each mob a client plays
+                    foreach (var item in lstVal.ListItems.ToList())
+                        if (TypeRegistry.IsSubtypeOf(item.Type, "/client") || TypeRegistry.IsSubtypeOf(item.GetVar("client")?.Type ?? "", "/client"))
+                            EvaluateBinary("<<", item, right);
                     return lstVal;
                 }
                 if (left is CraftValue fileVal && BuiltinProcs.TryStoreOutput(fileVal, null, ToCraftValue(right))) {
