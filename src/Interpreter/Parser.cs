@@ -1683,6 +1683,8 @@ namespace codelanguage
                     string memberName = ConsumeMemberName();
                     if (expr is VariableExpr ve2)
                         expr = new ScopeAccessExpr(ve2.Name, memberName);
+                    else if (expr is PathExpr pe)
+                        expr = new ScopeAccessExpr(pe.Path, memberName);
                     else
                         expr = new ScopeAccessExpr(expr.ToString() ?? "", memberName);
                 }

@@ -294,7 +294,7 @@ public class BuildAndRunTests
     }
 
     // New() takes defaults and named arguments; a bare `new` makes the declared type; ..() from New() and from an
-    // inherited or overriding proc reaches the parent once, with its defaults; initial(O.v); a world's own proc named
+    // inherited or overriding proc reaches the parent once, with its defaults; initial(O.v) and /T::v; a world's own proc named
     // like a builtin; a static var keeps its value between calls; new /obj(loc) places it there, and `in` an atom looks
     // in its contents; new T makes the type held in T; .() calls the running proc again; nameof(x) is x's name.
     [Fact]
@@ -335,7 +335,7 @@ public class BuildAndRunTests
                 var/datum/shape/square/c = new(5)
                 var/datum/shape/tall/d = new(1)
                 var/obj/thing/special/t = new
-                world << "[a.type] [a.w][a.h] [b.w][b.h] [c.w][c.h] [d.grow()] [initial(d.h)] [d.h] [max(1, 2)] [made.len] [t.type]"
+                world << "[a.type] [a.w][a.h] [b.w][b.h] [c.w][c.h] [d.grow()] [initial(d.h)][/datum/shape/tall::h] [d.h] [max(1, 2)] [made.len] [t.type]"
                 tick()
                 world << "[tick()] [tick()]"
                 var/mob/m = new
@@ -346,7 +346,7 @@ public class BuildAndRunTests
                 world << "[v.type] [fact(4)] [nameof(T)]"
 
             """);
-        var expected = new[] { "/datum/shape 34 37 55 20 9 4 own max 1 /obj/thing/special", "2 3", "1 1 0", "/datum/shape/tall 24 T" };
+        var expected = new[] { "/datum/shape 34 37 55 20 99 4 own max 1 /obj/thing/special", "2 3", "1 1 0", "/datum/shape/tall 24 T" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -421,7 +421,7 @@ public class BuildAndRunTests
     // A statement may start with ++ or . on the line after another; for(Init, Test, Inc), for(var/i in 1 to N step S)
     // and switch ranges count; new /list(3) has three slots; ~= ~! <=> %% and text < as in the interpreter; a runtime
     // error in a built world is caught by try/catch; break/continue <label> act on the labelled loop; ^^, a comparison
-    // equal to 1, null unlike "", x / 0 null and A?.proc() skipped for a null A.
+    // equal to 1, null unlike "", x / 0 null and A?.proc() skipped for a null A; calling an undefined proc is a runtime error.
     [Fact]
     public async Task StatementsOperatorsAndRuntimeErrorsMatchFromSourceAndBuilt()
     {
@@ -467,9 +467,11 @@ public class BuildAndRunTests
                 world << s
                 var/datum/d/none
                 world << "[1 ^^ 0][1 ^^ 1] [(1 < 2) == 1][null == ""][isnull(1 / 0)] [D?.m()][isnull(none?.m())]"
+                nosuch(1)
+                world << "after"
 
             """);
-        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 ", "10 101 31" };
+        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 ", "10 101 31", "Runtime error: 'nosuch' is not a callable procedure." };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

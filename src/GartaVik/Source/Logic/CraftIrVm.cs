@@ -954,8 +954,10 @@ public sealed class CraftIrVm {
                     && TryInvokeProc(selfObj.Type, procName, selfObj, ToCraftValue(_globals.GetValueOrDefault("usr")), evaluatedArgs.Select(ToCraftValue).ToList(), out var ownResult)) {
                     // One of src's own procs called without "src."
                     _stack.Push(ownResult);
-                } else {
+                } else if (procName is ".." or ".") {
                     _stack.Push(_null);
+                } else {
+                    throw new RuntimeError($"'{procName}' is not a callable procedure.");
                 }
                 pc++;
                 break;
