@@ -191,8 +191,9 @@ namespace codelanguage {
 			return inverted;
 		}
 
-		// savefile[key] << value stores the value under key; file << text appends the text as a line of the file.
+		// savefile[key] << value stores the value under key; file << text appends the text as a line of the file; target << sound() plays the sound.
 		internal static bool TryStoreOutput(CraftValue target, CraftValue? key, CraftValue value) {
+			if (key == null && TrySoundMethod(value, "Play", new List<CraftValue>(), out _)) return true;
 			if (key != null && TypeRegistry.IsSubtypeOf(target.Type, "/savefile")) { target.SetIndex(key, value); return true; }
 			if (key != null || target.Type != "/file") return false;
 			Execute("text2file", new List<CraftValue> { CraftValue.FromString(value.ToString() + "\n"), target });

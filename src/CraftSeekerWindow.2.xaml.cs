@@ -57,6 +57,7 @@ public partial class CraftSeekerWindow : Window
     private List<string> _statPanelTextCache = new();
     private Task _statRun; // the player's Stat() filling the stat panels
     private Task _localStep = Task.CompletedTask; // local steps run one after another, in the order the keys came
+    private readonly List<MediaPlayer> _soundPlayers = new(); // the world's sounds playing (held, so that none is collected mid-sound)
     private readonly Dictionary<string, (Window Window, WebBrowser Browser, string Html)> _browseWindows = new();
     private double _renderWidth, _renderHeight, _lastRenderWidth, _lastRenderHeight;
     private int _lastRenderVersion = -1, _lastViewSize, _lastPlayerX, _lastPlayerY, _lastPlayerZ, _lastWorldInfoVersion = -1;
@@ -81,7 +82,8 @@ public partial class CraftSeekerWindow : Window
         GameCanvas.Children.Add(_hoverHighlight);
         WorldRegistry.OnObjectChanged += WorldRegistry_ObjectChanged;
         DmSkinSystem.Current.Cloned += RuntimeSkin_Cloned;
-        Closed += (_, _) => { WorldRegistry.OnObjectChanged -= WorldRegistry_ObjectChanged; DmSkinSystem.Current.Cloned -= RuntimeSkin_Cloned; };
+        SoundService.Shared.CueStarted += SoundService_CueStarted;
+        Closed += (_, _) => { WorldRegistry.OnObjectChanged -= WorldRegistry_ObjectChanged; DmSkinSystem.Current.Cloned -= RuntimeSkin_Cloned; SoundService.Shared.CueStarted -= SoundService_CueStarted; _soundPlayers.ForEach(player => player.Close()); };
         lock (_allWindowsLock) _allWindows.Add(new WeakReference<CraftSeekerWindow>(this));
         ResetMainWindowSkin();
         SetupGameLoop();
@@ -415,6 +417,21 @@ public partial class CraftSeekerWindow : Window
             catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
         });
     }
+
+    /// <summary>A sound the world plays (usr << sound(), S.Play()) plays from the world's resources; a repeating one until it is stopped.</summary>
+    private void SoundService_CueStarted(SoundCue cue) => Dispatcher.BeginInvoke(() =>
+    {
+        if (ArtifactPackageInspector.ResolveIconPath(cue.File, _resourcePath, _projectPath) is not { } path) return;
+        var player = new MediaPlayer { Volume = cue.Volume };
+        player.MediaEnded += (_, _) =>
+        {
+            if (cue.Repeat && SoundService.Shared.Active.Contains(cue)) { player.Position = TimeSpan.Zero; player.Play(); }
+            else { player.Close(); _soundPlayers.Remove(player); }
+        };
+        _soundPlayers.Add(player);
+        player.Open(new Uri(System.IO.Path.GetFullPath(path)));
+        player.Play();
+    });
 
     private void RecordMissingIcon(string icon)
     {

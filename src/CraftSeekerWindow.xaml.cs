@@ -439,13 +439,13 @@ public partial class CraftSeekerWindow : Window
             }
             return;
         }
-        CraftValue player = _player;
+        CraftValue target = _player.GetProc(procName) == null && _interpreter.GetClient()?.GetProc(procName) != null ? _interpreter.GetClient() : _player; // a client proc (North(), a client verb) runs on the client
         CraftValue[] args = parts.Length > 1 ? [CraftValue.FromString(parts[1])] : [];
         _ = Task.Run(async () =>
         {
             try
             {
-                await _interpreter.CallProc(player, procName, args).ConfigureAwait(false);
+                await _interpreter.CallProc(target, procName, args).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -238,7 +238,7 @@ public partial class InterfaceEditor
     {
         var rows = bindings.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (rows.Any(row => row.IndexOf('=') is <= 0 || row.EndsWith('=')))
-            throw new FormatException("Macro bindings must be KEY=command entries separated by |, such as W=move_north.");
+            throw new FormatException("Macro bindings must be KEY=command entries separated by |, such as W=North.");
         return string.Join("|", rows);
     }
 

@@ -200,7 +200,7 @@ namespace codelanguage
                     element = CreateTabControl(280, 180, "Tab 1|Tab 2", "Tab 1");
                     break;
                 case "Macro":
-                    element = new Border { Uid = "Macro", Width = 260, Height = 92, Background = System.Windows.Media.Brushes.LemonChiffon, BorderBrush = System.Windows.Media.Brushes.DarkGoldenrod, BorderThickness = new Thickness(1), Tag = "bindings=W=move_north|A=move_west|S=move_south|D=move_east|Up=move_north|Left=move_west|Down=move_south|Right=move_east", Child = new TextBlock { Text = "Macro set\nWASD + arrow movement", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6), Foreground = System.Windows.Media.Brushes.DarkSlateGray } };
+                    element = new Border { Uid = "Macro", Width = 260, Height = 92, Background = System.Windows.Media.Brushes.LemonChiffon, BorderBrush = System.Windows.Media.Brushes.DarkGoldenrod, BorderThickness = new Thickness(1), Tag = "bindings=W=North|A=West|S=South|D=East|Up=North|Left=West|Down=South|Right=East", Child = new TextBlock { Text = "Macro set\nWASD + arrow movement", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6), Foreground = System.Windows.Media.Brushes.DarkSlateGray } };
                     break;
                 default:
                     return;

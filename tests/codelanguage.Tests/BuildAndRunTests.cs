@@ -393,7 +393,7 @@ public class BuildAndRunTests
     }
 
     // The world block's maxx, maxy, view and turf (the turf of a cell with none); a new turf made on a turf takes its
-    // cell, with what stood there.
+    // cell, with what stood there; the player's client.view (the Seeker's view radius) starts as world.view.
     [Fact]
     public async Task WorldBlockSettingsAndANewTurfInItsCellFromSourceAndBuilt()
     {
@@ -411,9 +411,11 @@ public class BuildAndRunTests
                 var/turf/P = new /turf/pad(G)
                 var/turf/Q = locate(2, 1, 1)
                 world << "[world.maxx] [world.maxy] [world.view] [G.type] [Q.type] [Q == P] [O.loc == P] [P.x],[P.y]"
+            /mob/Login()
+                world << client.view
 
             """);
-        var expected = new[] { "7 4 6 /turf/grass /turf/pad 1 1 2,1" };
+        var expected = new[] { "7 4 6 /turf/grass /turf/pad 1 1 2,1", "6" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -501,8 +503,9 @@ public class BuildAndRunTests
         Assert.Equal(expected, fromArtifact);
     }
 
-    // A list << text goes to each mob in it (view() << text); for(var/client/C) and for(var/mob/M) loop as `in world`;
-    // "[client]" is its key; var/obj/item/I = locate() in A finds the declared type.
+    // A list << text goes to each mob in it (view() << text), a sound sent so plays (the sound service has it) and
+    // prints nothing; for(var/client/C) and for(var/mob/M) loop as `in world`; "[client]" is its key;
+    // var/obj/item/I = locate() in A finds the declared type.
     [Fact]
     public async Task ListOutputClientLoopAndLocateOfTheDeclaredTypeMatchFromSourceAndBuilt()
     {
@@ -517,9 +520,13 @@ public class BuildAndRunTests
                     world << (F == I)
                 var/list/L = list(src, I, new /mob, 1)
                 L << "hi [L.len]"
+                L << sound("bell", 0, 0, 9)
+                var/list/P = SoundQuery()
+                var/sound/S = P[P.len]
+                world << "[S.file] [S.channel]"
 
             """);
-        var expected = new[] { "Guest Guest", "1", "hi 4" };
+        var expected = new[] { "Guest Guest", "1", "hi 4", "bell 9" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -570,8 +577,9 @@ public class BuildAndRunTests
     }
 
     // What the Seeker shows of a world opened from source or from its built .cpp in a fresh interpreter: world.name
-    // from the world block; a verb's set name/category/hidden before it first runs (the verbs panel); set src in
-    // view(1) compiles; a verb's settings are not its result.
+    // from the world block; the view radius 5 (world.view's default) of a world that sets none; a verb's set
+    // name/category/hidden before it first runs (the verbs panel); set src in view(1) compiles; a verb's settings are
+    // not its result.
     [Fact]
     public async Task SeekerSeesWorldNameAndVerbSettingsFromSourceAndBuilt()
     {
@@ -581,7 +589,7 @@ public class BuildAndRunTests
         await ForSourceAndBuilt(code, async interpreter =>
         {
             await Run(interpreter);
-            Assert.Equal("Test World", interpreter.GetWorld()!.GetVar("name")!.ToString());
+            Assert.Equal(("Test World", 5.0), (interpreter.GetWorld()!.GetVar("name")!.ToString(), interpreter.GetClient()!.GetVar("view")!.ToNumber()));
             var player = interpreter.GetClient()!.GetVar("mob")!;
             var look = TypeRegistry.Get("/mob/player")!.Verbs["Look"].VerbMetadata;
             Assert.Equal(("Look Around", "Actions", true), (look["name"].ToString(), look["category"].ToString(), look["hidden"].IsTruthy()));

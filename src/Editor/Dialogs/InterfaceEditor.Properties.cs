@@ -331,7 +331,7 @@ public partial class InterfaceEditor
                 AddSkinProperty(element, properties, "items", "File>New|File>Open|Help>About");
                 break;
             case "Macro":
-                AddSkinProperty(element, properties, "bindings", "W=move_north|A=move_west|S=move_south|D=move_east");
+                AddSkinProperty(element, properties, "bindings", "W=North|A=West|S=South|D=East");
                 break;
             case "Grid":
                 AddSkinProperty(element, properties, "cells", "4x4");

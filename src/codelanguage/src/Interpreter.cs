@@ -333,7 +333,7 @@ namespace codelanguage
             // Create client object
             _client = TypeRegistry.Instantiate("/client", null, null);
             _client.SetVar("screen", CraftValue.FromList());
-            _client.SetVar("view", CraftValue.FromNumber(15));
+            _client.SetVar("view", CraftValue.FromNumber(5)); // a view radius, world.view's default
             _client.SetVar("eye", CraftValue.FromNumber(15));
             _globalEnv.Define("client", _client);
 
@@ -955,6 +955,8 @@ namespace codelanguage
             _client.SetVar("ckey", CraftValue.FromString("Guest".ToLowerInvariant()));
             _client.SetVar("mob", mob);
             _client.SetVar("eye", mob);
+            if (GetWorld()?.GetVar("view") is { Type: "num" } worldView)
+                _client.SetVar("view", worldView); // client.view starts as world.view
             mob.SetVar("key", CraftValue.FromString("Guest"));
             mob.SetVar("ckey", CraftValue.FromString("Guest".ToLowerInvariant()));
             mob.SetVar("client", _client);
@@ -2766,6 +2768,9 @@ namespace codelanguage
                 return left;
             }
 
+            if (BuiltinProcs.TryStoreOutput(left, null, right))
+                return left;
+
             // world << "text" → output to the console
             if (left.Type == "world" || left.Type == "/world")
             {
@@ -2796,9 +2801,6 @@ namespace codelanguage
                 TargetOutputCallback?.Invoke(left, text);
                 return left;
             }
-
-            if (BuiltinProcs.TryStoreOutput(left, null, right))
-                return left;
 
             // Arbitrary object << "text" → output to global OutputCallback (DM console)
             if (left.Type.StartsWith("/"))

@@ -464,7 +464,7 @@ proc/Main() {
             using var world = WorldRegistry.Enter(_remoteWorld); // a network session's mirror, else the process's world
             try
             {
-                int viewSize = (int)(_interpreter.GetClient()?.GetVar("view")?.ToNumber() ?? 15);
+                int viewSize = 2 * (int)(_interpreter.GetClient()?.GetVar("view")?.ToNumber() ?? 5) + 1; // client.view is a radius: 5 shows 11x11 tiles
 
                 int playerX = 1, playerY = 1, playerZ = 1;
                 if (_player != null)
