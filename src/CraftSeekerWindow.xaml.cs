@@ -163,10 +163,11 @@ public partial class CraftSeekerWindow : Window
     /// <param name="properties">Control properties.</param>
     /// <param name="foreground">Foreground brush.</param>
     /// <param name="background">Background brush.</param>
+    /// <param name="text">The control's text: the choices the interface designer lists, separated by |.</param>
     /// <returns>A configured combo box.</returns>
-    private static ComboBox CreateRuntimeSelect(IReadOnlyDictionary<string, string> properties, Brush foreground, Brush background)
+    private static ComboBox CreateRuntimeSelect(IReadOnlyDictionary<string, string> properties, Brush foreground, Brush background, string text)
     {
-        string raw = properties.GetValueOrDefault("choices", properties.GetValueOrDefault("items", "Select...|Option 1|Option 2"));
+        string raw = properties.GetValueOrDefault("choices", properties.GetValueOrDefault("items", string.IsNullOrEmpty(text) ? "Select...|Option 1|Option 2" : text));
         string[] choices = (raw.Contains('|') ? raw.Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             : raw.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)).Take(256).ToArray();
         var combo = new ComboBox

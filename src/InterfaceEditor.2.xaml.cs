@@ -52,7 +52,7 @@ namespace codelanguage
                     var tabProperties = ParseSkinProperties(ser.Properties);
                     tabProperties["tabs"] = ser.Text;
                     tabProperties["current-tab"] = ((tc.SelectedItem as TabItem)?.Header?.ToString() ?? "");
-                    ser.Properties = string.Join(";", tabProperties.Select(pair => $"{pair.Key}={pair.Value}"));
+                    ser.Properties = string.Join(";", tabProperties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
                     break;
 
                 case Menu m:
@@ -136,14 +136,15 @@ namespace codelanguage
             if (!ser.Type.Equals("Window", StringComparison.OrdinalIgnoreCase))
             {
                 //also only gets used if the canvas isnt null duh
-                if (VisualTreeHelper.GetParent(element) is Canvas parentCanvas && parentCanvas.Tag is string t && t == "main")
-                    props["parent"] = "main";
+                if (VisualTreeHelper.GetParent(element) is Canvas parentCanvas && parentCanvas.Tag is string t
+                    && (VisualTreeHelper.GetParent(parentCanvas) as Border ?? VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(parentCanvas)) as Border) is { } container)
+                    props["parent"] = container.Name + (t == "right" ? ":right" : ""); // the pane it stands in, under the container's current name
             }
             props.Remove("editor-locked");
             if (IsEditorLocked(element))
                 props["editor-locked"] = "true";
 
-            ser.Properties = string.Join(";", props.Select(pair => $"{pair.Key}={pair.Value}"));
+            ser.Properties = string.Join(";", props.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 
             return ser;
         }
@@ -400,7 +401,7 @@ namespace codelanguage
                  && !ser.Type.Equals("Macro", StringComparison.OrdinalIgnoreCase))
             {
                 props.Remove("editor-locked");
-                installedFrameworkElement.Tag = string.Join(";", props.Select(pair => $"{pair.Key}={pair.Value}"));
+                installedFrameworkElement.Tag = string.Join(";", props.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
                 if (!IsMainWindow(result) && props.TryGetValue("is-visible", out var visibleValue)
                     && bool.TryParse(visibleValue, out var visible) && !visible)
                 {

@@ -228,7 +228,7 @@ public partial class InterfaceEditor
             : throw new FormatException("Window sizes must use WIDTHxHEIGHT, such as 400x300.");
 
     private static void SetSkinProperties(FrameworkElement element, Dictionary<string, string> properties) =>
-        element.Tag = string.Join(";", properties.Select(pair => pair.Key + "=" + pair.Value));
+        element.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 
     /// <summary>A control that lists locked keys is locked in the editor; "none" or an empty list unlocks it.</summary>
     private static void SetLockKeys(UIElement element, string keys) =>

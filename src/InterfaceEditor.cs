@@ -188,7 +188,7 @@ namespace codelanguage
 					}
 				}
 				properties[key] = value;
-				element.Tag = string.Join(";", properties.Select((KeyValuePair<string, string> pair) => pair.Key + "=" + pair.Value));
+				element.Tag = string.Join(";", properties.Select((KeyValuePair<string, string> pair) => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 				var border2 = element as Border;
 				bool flag27 = border2 != null && element.Uid == "Child";
 				if (flag27)

@@ -142,7 +142,7 @@ namespace codelanguage
                 if (key.Equals("is-visible", StringComparison.OrdinalIgnoreCase) && IsMainWindow(element) && !enabled)
                     throw new InvalidOperationException("Main Window is the game window and cannot be hidden as a child control.");
                 properties[key] = enabled ? "true" : "false";
-                element.Tag = string.Join(";", properties.Select(pair => pair.Key + "=" + pair.Value));
+                element.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
                 if (key.Equals("is-checked", StringComparison.OrdinalIgnoreCase))
                 {
                     if (element is CheckBox checkBox) checkBox.IsChecked = enabled;
@@ -153,17 +153,7 @@ namespace codelanguage
             }, false));
         }
 
-        private static Dictionary<string, string> ParseSkinProperties(string? source)
-        {
-            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (string.IsNullOrWhiteSpace(source)) return result;
-            foreach (string part in source.Split(';', StringSplitOptions.RemoveEmptyEntries))
-            {
-                int separator = part.IndexOf('=');
-                if (separator > 0) result[part[..separator].Trim()] = part[(separator + 1)..].Trim();
-            }
-            return result;
-        }
+        private static Dictionary<string, string> ParseSkinProperties(string? source) => DmfInterfaceDocument.ParseProperties(source);
 
         private static void TrySetNumber(string? text, Action<double> setter, bool positive = false)
         {

@@ -43,7 +43,7 @@ else
 DesignCanvas.Children.Add(element); properties.Remove("parent");
 Canvas.SetLeft(element, absolutePosition.X); Canvas.SetTop(element, absolutePosition.Y);
 }
-if (element is FrameworkElement tagged) tagged.Tag = string.Join(";", properties.Select(item => item.Key + "=" + item.Value));
+if (element is FrameworkElement tagged) tagged.Tag = string.Join(";", properties.Select(item => DmfInterfaceDocument.FormatProperty(item.Key, item.Value)));
 _designElementsCache = null;
 RefreshLayerList();
 UpdateSelectionOverlay();
@@ -90,7 +90,7 @@ var parentCanvas = parent == null ? null : GetChildPaneCanvases(parent).FirstOrD
 if (parentCanvas != null && GetContainerDepth(parent!) + 1 > 64)
 {
 properties.Remove("parent");
-if (element is FrameworkElement skippedElement) skippedElement.Tag = string.Join(";", properties.Select(item => item.Key + "=" + item.Value));
+if (element is FrameworkElement skippedElement) skippedElement.Tag = string.Join(";", properties.Select(item => DmfInterfaceDocument.FormatProperty(item.Key, item.Value)));
 pending.Remove(element);
 DiagnosticLog.Write($"Skipped parent relationship deeper than 64 levels for control '{(element as FrameworkElement)?.Name}'.");
 continue;

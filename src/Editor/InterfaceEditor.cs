@@ -25,7 +25,7 @@ public partial class InterfaceEditor : UserControl
 		var actual = horizontal ? grid.ColumnDefinitions[0].ActualWidth : grid.RowDefinitions[0].ActualHeight;
 		if (total <= 0) return;
 		properties["splitter"] = Math.Clamp(actual / total * 100, 10, 90).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-		child.Tag = string.Join(";", properties.Select(pair => pair.Key + "=" + pair.Value));
+		child.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 		var width = GetElementSize(child, FrameworkElement.WidthProperty);
 		var height = GetElementSize(child, FrameworkElement.HeightProperty);
 		foreach (var canvas in GetChildPaneCanvases(child))
@@ -478,7 +478,7 @@ public partial class InterfaceEditor : UserControl
 			item.Visibility = makeVisible ? Visibility.Visible : Visibility.Collapsed;
 			var properties = ParseSkinProperties(item.Tag?.ToString());
 			properties["is-visible"] = makeVisible ? "true" : "false";
-			item.Tag = string.Join(";", properties.Select(pair => pair.Key + "=" + pair.Value));
+			item.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 		}
 		RefreshLayerList();
 		UpdateSelectionCommands();

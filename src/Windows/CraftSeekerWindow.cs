@@ -155,7 +155,7 @@ public partial class CraftSeekerWindow : Window
                     "child" => CreateRuntimeChildPaneGrid(properties, background),
                     "panel" => CreateRuntimeContainer(background),
                     "grid" => CreateRuntimeGrid(properties, background),
-                    "select" => CreateRuntimeSelect(properties, foreground, background),
+                    "select" => CreateRuntimeSelect(properties, foreground, background, element.Text),
                     "image" => CreateRuntimeImage(element.Source,properties),
                     "tab" or "tabs" => CreateRuntimeTabControl(properties.GetValueOrDefault("tabs", text), properties.GetValueOrDefault("current-tab", ""), foreground, background),
                     _ => new TextBlock { Text = text, Foreground = foreground, FontSize = 12, TextWrapping=TextWrapping.Wrap, Margin = new Thickness(5) }

@@ -275,9 +275,10 @@ public sealed class WorldHost : IAsyncDisposable
         }
 
         Log("Rebooting " + Path.GetFileName(path) + " from disk.");
+        bool hosting = Server != null; // a world whose hosting was stopped reboots unhosted
         string summary = await LoadAsync(path).ConfigureAwait(false);
 
-        if (_boundPort > 0)
+        if (hosting && _boundPort > 0)
         {
             try
             {

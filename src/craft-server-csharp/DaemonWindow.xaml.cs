@@ -107,7 +107,7 @@ public partial class DaemonWindow : Window
     async Task OpenWorldAsync(string path)
     {
         _worldPath = path;
-        try { Log(await _host.LoadAsync(path)); }
+        try { await _host.LoadAsync(path); }
         finally
         {
             WorldPathBox.Text = _host.IsWorldLoaded ? Path.GetFileName(_host.WorldPath) : "";

@@ -457,5 +457,12 @@ public class NetworkTests
         Assert.True(await after.LoginAsync("player", "secret1"));
         await Until(() => after.Replication.Objects.Values.Count(obj => obj.ObjectType == "/turf/floor") == 3);
         Assert.DoesNotContain(WorldRegistry.GetAll(), atom => atom.Type == "/turf/floor"); // not in the process's world
+
+        // Once hosting is stopped, a world.Reboot() reloads the world without hosting it again.
+        await host.StopHostingAsync();
+        await host.Interpreter.InvokeProcOnObject(TypeRegistry.Instantiate("/mob/player"), "Restart", new List<CraftValue>());
+        await Until(() => { lock (log) return log.Count(line => line == "Loaded game.cpp (3 atoms).") == 2; });
+        await Task.Delay(300);
+        Assert.Null(host.Server);
     }, MeetingWorld, built: true);
 }

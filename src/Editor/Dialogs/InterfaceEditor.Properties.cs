@@ -46,11 +46,7 @@ public partial class InterfaceEditor
                 .GetValueOrDefault("parent", "");
             _properties.Add(new PropertyItem("Parent", parent_val, val =>
             {
-                var properties = ParseSkinProperties((selected as FrameworkElement).Tag?.ToString());
-                properties["parent"] = val;
-                (selected as FrameworkElement).Tag = string.Join(";",
-                    properties.Select(pair => pair.Key + "=" + pair.Value)
-                );
+                ReparentElement(selected, val);
             }, false));
         }
         switch (selected)
@@ -148,11 +144,7 @@ public partial class InterfaceEditor
                 _properties.Add(new PropertyItem("Options", string.Join("|", combo.Items.Cast<object>().Select(o => o.ToString())),
                     val =>
                     {
-                        combo.Items.Clear();
-                        foreach (var item in val.Split('|'))
-                        {
-                            combo.Items.Add(item.Trim());
-                        }
+                        combo.ItemsSource = val.Split('|').Select(item => item.Trim()).ToArray();
                     }, false));
                 if (selected is FrameworkElement combo_skin)
                 {
@@ -347,8 +339,8 @@ public partial class InterfaceEditor
         _properties.Add(new PropertyItem("Skin properties", element.Tag?.ToString() ?? "",
             val =>
             {
-                element.Tag = val;
                 var parsed = ParseSkinProperties(val);
+                element.Tag = val;
                 element.Visibility = string.Equals(parsed.GetValueOrDefault("is-visible", "true"), "false", StringComparison.OrdinalIgnoreCase)
                     ? Visibility.Collapsed
                     : Visibility.Visible;
@@ -395,7 +387,7 @@ public partial class InterfaceEditor
             var properties = ParseSkinProperties(element.Tag?.ToString());
             properties["anchor1"] = $"{horizontal.Item1:0},{vertical.Item1:0}";
             properties["anchor2"] = $"{horizontal.Item2:0},{vertical.Item2:0}";
-            element.Tag = string.Join(";", properties.Select(pair => pair.Key + "=" + pair.Value));
+            element.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
         }
         UpdatePropertyGrid();
         UpdateSelectionOverlay();
@@ -419,7 +411,7 @@ public partial class InterfaceEditor
             var properties = ParseSkinProperties(element.Tag?.ToString());
             properties["anchor1"] = anchor1;
             properties["anchor2"] = anchor2;
-            element.Tag = string.Join(";", properties.Select(pair => pair.Key + "=" + pair.Value));
+            element.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
         }
         UpdatePropertyGrid();
         UpdateSelectionOverlay();

@@ -253,7 +253,7 @@ namespace codelanguage
                     if (remapped.TryGetValue(parts[0], out string parentId))
                     {
                         values["parent"] = parentId + (parts.Length > 1 ? ":" + parts[1] : string.Empty);
-                        item.Properties = string.Join(";", values.Select(pair => pair.Key + "=" + pair.Value));
+                        item.Properties = string.Join(";", values.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
                     }
                 }
             }
@@ -434,7 +434,7 @@ namespace codelanguage
                     insertedMap.Height = Math.Max(1, mainWindow.Height);
                     mapProperties["anchor1"] = "0,0";
                     mapProperties["anchor2"] = "100,100";
-                    insertedMap.Tag = string.Join(";", mapProperties.Select(pair => pair.Key + "=" + pair.Value));
+                    insertedMap.Tag = string.Join(";", mapProperties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
                 }
                 else if (!hasNewAnchors && !isFullBleed)
                 {
@@ -450,7 +450,7 @@ namespace codelanguage
                         mainWindow.Height);
                     mapProperties["anchor1"] = $"{horizontal.Item1:0},{vertical.Item1:0}";
                     mapProperties["anchor2"] = $"{horizontal.Item2:0},{vertical.Item2:0}";
-                    insertedMap.Tag = string.Join(";", mapProperties.Select(pair => pair.Key + "=" + pair.Value));
+                    insertedMap.Tag = string.Join(";", mapProperties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
                 }
             }
             targetCanvas.Children.Add(element);

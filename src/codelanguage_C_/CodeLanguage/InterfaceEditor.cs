@@ -62,7 +62,7 @@ public partial class InterfaceEditor : UserControl
 			var values = ParseSkinProperties(element.Tag?.ToString());
 			values["anchor1"] = "0,0";
 			values["anchor2"] = "100,100";
-			element.Tag = string.Join(";", values.Select(pair => pair.Key + "=" + pair.Value));
+			element.Tag = string.Join(";", values.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 		}
 
 		UpdatePropertyGrid();
@@ -404,7 +404,7 @@ public partial class InterfaceEditor : UserControl
 		var values = ParseSkinProperties(control.Tag?.ToString());
 		values["tabs"] = string.Join("|", control.Items.OfType<TabItem>().Select(item => item.Header?.ToString() ?? ""));
 		values["current-tab"] = (control.SelectedItem as TabItem)?.Header?.ToString() ?? "";
-		control.Tag = string.Join(";", values.Select(pair => pair.Key + "=" + pair.Value));
+		control.Tag = string.Join(";", values.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 	}
 
 	private static TabControl CreateTabControl(double width, double height, string pageText, string selectedPage = null)
