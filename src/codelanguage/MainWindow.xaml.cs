@@ -57,6 +57,8 @@ namespace codelanguage
                 {
                     _currentDmm = dmmFile;
                 }
+
+                EnsureProjectTypesParsed(); // completion knows the types of every project file, not only the open one
             }
             else
             {

@@ -690,7 +690,7 @@ public class BuildAndRunTests
     }
 
     // The IDE builds a project from a root that only #includes its files (an open buffer as compiled): the 'file'
-    // literals in those files are what the build checks and packs.
+    // literals in those files are what the build checks (in the project folder, then its FILE_DIR folders) and packs.
     [Fact]
     public void ProjectBuildChecksAndPacksTheResourcesOfItsIncludedFiles()
     {
@@ -705,6 +705,15 @@ public class BuildAndRunTests
             const string root = "#include \"code.cc\"\n";
             var missing = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), root, dir);
             Assert.Equal(new[] { "gone.cpi" }, missing.MissingResources);
+
+            // A .dme's FILE_DIR folders are searched too; the Seeker finds the icon in the .rsc by the name the code uses.
+            Directory.CreateDirectory(Path.Combine(dir, "icons"));
+            File.WriteAllText(Path.Combine(dir, "icons", "gone.cpi"), "");
+            File.WriteAllText(Path.Combine(dir, "demo.dme"), "#define FILE_DIR .\n#define FILE_DIR \"icons\"\n" + root);
+            var fromFileDir = CraftBuild.Build(Path.Combine(dir, "demo.dme"), root, dir);
+            Assert.True(fromFileDir.Success, fromFileDir.Output);
+            Assert.True(ArtifactPackageInspector.ExtractArchiveToDirectory(fromFileDir.RscPath!, outside, out _));
+            Assert.NotNull(ArtifactPackageInspector.ResolveIconPath("gone.cpi", outside, null));
 
             var buffers = new Dictionary<string, string> { [Path.GetFullPath(code)] = $"obj/a\n    icon = '{external}'\n" };
             var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), root, dir, null, buffers);

@@ -19,9 +19,12 @@ public static class CraftBuild
             var worldName = Path.GetFileNameWithoutExtension(fullPath);
             var dmbPath = Path.ChangeExtension(fullPath, ".cpp");
             var rscPath = Path.ChangeExtension(fullPath, ".rsc");
-            // The 'file' literals of every included file (a project's root only lists #includes; open buffers as compiled).
+            // The 'file' literals of every included file (a project's root only lists #includes; open buffers as compiled),
+            // found in the project folder, else in the FILE_DIR folders its .dme lists.
+            var project = DmeProject.Load(fullPath);
             var resources = CollectResources(new Preprocessor(source, baseDirectory, null, null,
-                virtualFiles == null ? null : path => virtualFiles.TryGetValue(path, out var text) ? text : null).Process(), baseDirectory);
+                virtualFiles == null ? null : path => virtualFiles.TryGetValue(path, out var text) ? text : null).Process(), baseDirectory,
+                project.Directories.Select(project.Resolve));
             var irModule = statements == null ? CompileIr(source, baseDirectory) : CraftIrCompiler.Compile(statements);
             if (resources.Missing.Count > 0)
                 return new CraftBuildResult
@@ -145,7 +148,7 @@ public static class CraftBuild
         writer.Write(text);
     }
 
-    private static ResourceCollection CollectResources(string source, string baseDirectory)
+    private static ResourceCollection CollectResources(string source, string baseDirectory, IEnumerable<string> fileDirectories)
     {
         var result = new List<ResourceFile>();
         var missing = new List<string>();
@@ -165,13 +168,15 @@ public static class CraftBuild
             if (token.Type != TokenType.StringLiteral && token.Type != TokenType.PathLiteral) continue;
             var value = token.Value.Trim();
             if (!LooksLikeResourcePath(value)) continue;
-            var full = Path.GetFullPath(Path.IsPathRooted(value) ? value : Path.Combine(root, value));
+            // Packed by the name the code gives it, relative to the folder it was found in.
+            var directory = new[] { root }.Concat(fileDirectories).FirstOrDefault(folder => File.Exists(Path.Combine(folder, value))) ?? root;
+            var full = Path.GetFullPath(Path.IsPathRooted(value) ? value : Path.Combine(directory, value));
             if (!File.Exists(full))
             {
                 missing.Add(value);
                 continue;
             }
-            var relative = Path.GetRelativePath(root, full).Replace(Path.DirectorySeparatorChar, '/');
+            var relative = Path.GetRelativePath(directory, full).Replace(Path.DirectorySeparatorChar, '/');
             var package = Path.IsPathRooted(value) || relative == ".." || relative.StartsWith("../", StringComparison.Ordinal)
                 ? "external/" + Path.GetFileName(full)
                 : "resource/" + relative;
