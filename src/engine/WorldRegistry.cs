@@ -759,11 +759,13 @@ namespace codelanguage
             return created;
         }
 
-        /// <summary>A turf made on a turf's cell takes its place (new /turf/T(locate(x,y,z))): what stood there stands on it.</summary>
+        /// <summary>A turf made on a turf's cell takes its place (new /turf/T(locate(x,y,z))): what stood there stands on it,
+        /// and it stands in the replaced turf's area.</summary>
         public static void TakeTurfPlace(CraftValue turf, CraftValue replaced)
         {
-            foreach (var coordinate in new[] { "x", "y", "z" })
+            foreach (var coordinate in new[] { "x", "y", "z", "loc" })
                 turf.SetVar(coordinate, replaced.GetVar(coordinate)!);
+            replaced.SetVar("loc", CraftValue.Null());
             foreach (var item in replaced.GetVar("contents")!.ListItems.ToList())
                 item.SetVar("loc", turf);
             Unregister(replaced);

@@ -392,6 +392,50 @@ public class BuildAndRunTests
         Assert.Equal(expected, fromArtifact);
     }
 
+    // A map's area is one object per area type: each of its turfs' loc, its contents holding them (the map setting them
+    // asks no Enter()), a new turf made on one taking its place there; a mover stepping onto another area's turf is let
+    // out and in by the areas' Exit() and Enter() and seen by their Exited() and Entered().
+    [Fact]
+    public async Task MapAreasHoldTheirTurfsAndSeeMoversCrossFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            #include "map.cpm"
+            turf/floor
+            turf/pad
+            area
+                Exit(O, N)
+                    world << "exit [type]"
+                    return 1
+                Entered(O)
+                    world << "in [type]"
+                Exited(O)
+                    world << "out [type]"
+            area/town
+            area/cave
+            area/wild/Enter(O)
+                world << "enter [type]"
+                return 0
+            /world/New()
+                var/turf/T = locate(1, 1, 1)
+                var/area/town/A = locate(/area/town)
+                var/turf/P = new /turf/pad(locate(1, 2, 1))
+                world << "[T.loc == A] [A.contents.len] [locate(2, 1, 1) in A] [P in A] [T.type]"
+                var/mob/M = new /mob(T)
+                world << "[step(M, EAST)] [step(M, NORTH)] [step(M, EAST)] [M.loc == locate(2, 2, 1)]"
+            """, """
+            "a" = (/area/town,/turf/floor)
+            "b" = (/turf/floor,/area/wild)
+            "c" = (/turf/floor,/area/cave)
+            (1,1,1) = {"
+            acb
+            aab
+            "}
+            """);
+        var expected = new[] { "1 3 1 1 /turf/floor", "exit /area/town", "out /area/town", "in /area/cave", "exit /area/cave", "enter /area/wild", "1 1 0 1" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
     // The world block's maxx, maxy, view and turf (the turf of a cell with none); a new turf made on a turf takes its
     // cell, with what stood there; the player's client.view (the Seeker's view radius) starts as world.view.
     [Fact]

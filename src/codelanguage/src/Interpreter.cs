@@ -358,8 +358,11 @@ namespace codelanguage
             BuiltinProcs.WorldAccessor = () => world;
             WorldRegistry.WorldAccessor = () => world;
             BuiltinProcs.BumpTrigger = (mover, bumped) => TriggerBump(mover, bumped);
-            BuiltinProcs.EnterCheck = (entering, oldLoc, newLoc) => CanEnter(entering, oldLoc, newLoc);
-            BuiltinProcs.ExitCheck = (exiting, oldLoc, newLoc) => CanExit(exiting, oldLoc, newLoc);
+            // A step onto another area's turf also asks the old area's Exit() and the new area's Enter().
+            BuiltinProcs.EnterCheck = (entering, oldLoc, newLoc) => CanEnter(entering, oldLoc, newLoc)
+                && (AreaOf(newLoc) is not { } area || ReferenceEquals(area, AreaOf(oldLoc)) || CanEnter(entering, oldLoc, area));
+            BuiltinProcs.ExitCheck = (exiting, oldLoc, newLoc) => CanExit(exiting, oldLoc, newLoc)
+                && (AreaOf(oldLoc) is not { } area || ReferenceEquals(area, AreaOf(newLoc)) || CanExit(exiting, area, newLoc));
             BuiltinProcs.MovementOverlapProcAction = (obstacle, procName, mover) =>
                 InvokeProcOnObject(obstacle, procName, new List<CraftValue> { mover }).GetAwaiter().GetResult();
             BuiltinProcs.ObjectProcInvoker = (target, procName, args) =>
@@ -371,6 +374,8 @@ namespace codelanguage
                     {
                         mover, newLoc
                     }).GetAwaiter().GetResult();
+                if (AreaOf(oldLoc) is { } oldArea && !ReferenceEquals(oldArea, AreaOf(newLoc)))
+                    InvokeProcOnObject(oldArea, "Exited", new List<CraftValue> { mover, newLoc }).GetAwaiter().GetResult();
 
                 foreach (var overlapPart in oldOverlaps.Where(candidate => !newOverlaps.Contains(candidate)))
                     InvokeProcOnObject(overlapPart, "Uncrossed", new List<CraftValue>
@@ -383,6 +388,8 @@ namespace codelanguage
                     {
                         mover, oldLoc
                     }).GetAwaiter().GetResult();
+                if (AreaOf(newLoc) is { } newArea && !ReferenceEquals(newArea, AreaOf(oldLoc)))
+                    InvokeProcOnObject(newArea, "Entered", new List<CraftValue> { mover, oldLoc }).GetAwaiter().GetResult();
 
                 foreach (var overlapPart in newOverlaps.Where(candidate => !oldOverlaps.Contains(candidate)))
                     InvokeProcOnObject(overlapPart, "Crossed", new List<CraftValue>
@@ -1439,19 +1446,7 @@ namespace codelanguage
             else if (expr.Target is MemberAccessExpr member)
             {
                 var obj = ToCraftValue(Evaluate(member.Object));
-                if (member.MemberName == "loc" &&
-                    (TypeRegistry.IsSubtypeOf(value.Type, "/turf") || TypeRegistry.IsSubtypeOf(value.Type, "/area") || TypeRegistry.IsSubtypeOf(value.Type, "/atom/movable")))
-                {
-                    var oldLoc = obj.GetVar("loc");
-                    obj.SetVar(member.MemberName, value);
-                    if (oldLoc != null && (TypeRegistry.IsSubtypeOf(oldLoc.Type, "/turf") || TypeRegistry.IsSubtypeOf(oldLoc.Type, "/area") || TypeRegistry.IsSubtypeOf(oldLoc.Type, "/atom/movable")))
-                        TriggerExit(obj, oldLoc, value);
-                    TriggerEnter(obj, oldLoc, value);
-                }
-                else
-                {
-                    obj.SetVar(member.MemberName, value);
-                }
+                obj.SetVar(member.MemberName, value); // setting loc moves without asking Exit() or Enter(), as in the built world
             }
             else if (expr.Target is IndexExpr idx)
             {
@@ -2492,6 +2487,10 @@ namespace codelanguage
                 await ExecuteBlock(exitProc.Body, env);
             }
         }
+
+        // The area a turf stands in (its loc), or null.
+        private static CraftValue? AreaOf(CraftValue location) =>
+            location.GetVar("loc") is { } area && TypeRegistry.IsSubtypeOf(area.Type, "/area") ? area : null;
 
         public bool CanEnter(CraftValue entering, CraftValue oldLoc, CraftValue newLoc)
         {

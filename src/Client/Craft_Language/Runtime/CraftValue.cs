@@ -394,7 +394,7 @@ namespace codelanguage
                     newContents.ListItems.Add(this);
                 }
             }
-            if (name == "loc" && IsLocationType(value.Type))
+            if (name == "loc" && IsLocationType(value.Type) && !TypeRegistry.IsSubtypeOf(Type, "/turf")) // a turf keeps its cell in its area
             {
                 double destinationX = value.GetVar("x")?.ToNumber() ?? 0;
                 double destinationY = value.GetVar("y")?.ToNumber() ?? 0;

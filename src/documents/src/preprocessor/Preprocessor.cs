@@ -868,6 +868,7 @@ public class Preprocessor
         sb.AppendLine($"world.maxz = {dmm.MaxZ};");
         sb.AppendLine();
 
+        var areas = new HashSet<string>();
         for (int z = 1; z <= dmm.MaxZ; z++)
         {
             for (int y = 1; y <= dmm.MaxY; y++)
@@ -877,22 +878,32 @@ public class Preprocessor
                     var pos = (x, y, z);
                     if (dmm.Tiles.TryGetValue(pos, out var tileId) && tileId != "0" && !string.IsNullOrEmpty(tileId))
                     {
-                        // The map editor's reader: quoted values whole and unescaped; the cell's turf first, then what stands on it.
+                        // The map editor's reader: quoted values whole and unescaped; the cell's turf first, then its area and what stands on it.
                         var atoms = MapEditorControl.SplitAtoms(tileId).Select(MapEditorControl.ParseAtomDef)
-                            .OrderBy(atom => MapEditorControl.GetAtomCategory(atom.typePath) > 1).ToList();
+                            .OrderBy(atom => MapEditorControl.GetAtomCategory(atom.typePath) != 1).ToList();
                         for (int i = 0; i < atoms.Count; i++)
                         {
                             var (typePath, props) = atoms[i];
                             string varName = $"__craft_map_atom_{x}_{y}_{z}_{i}";
                             // An obj or mob stands on its cell's turf; turfs and areas take the cell itself.
                             string place = MapEditorControl.GetAtomCategory(typePath) > 1 ? $"locate({x}, {y}, {z})" : $"{x}, {y}, {z}";
-                            if (props.Count == 0)
+                            // The map holds one object of each area type, made at its first cell; its cells' turfs stand in it (their loc).
+                            bool isArea = MapEditorControl.GetAtomCategory(typePath) == 0;
+                            if (isArea)
+                            {
+                                varName = "__craft_map_area" + typePath.Replace('/', '_');
+                                place = "";
+                            }
+                            if (props.Count == 0 && !isArea)
                             {
                                 sb.AppendLine($"new {typePath}({place})");
                             }
                             else
                             {
-                                sb.AppendLine($"var/{varName} = new {typePath}({place})");
+                                if (!isArea || areas.Add(typePath))
+                                    sb.AppendLine($"var/{varName} = new {typePath}({place})");
+                                if (isArea)
+                                    sb.AppendLine($"locate({x}, {y}, {z}).loc = {varName}");
                                 foreach (var p in props)
                                 {
                                     // A number (the editor writes numbers bare, as dir=4) stays a number; other values are text.
