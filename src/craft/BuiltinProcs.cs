@@ -147,7 +147,8 @@ namespace codelanguage
             if (args.Count >= 1 && args[0].Type.StartsWith("/", StringComparison.Ordinal))
                 center = args[0];
             else if (args.Count >= 1) distance = args[0].ToNumber();
-            if (args.Count >= 2) center = args[1];
+            if (args.Count >= 2 && center != null) distance = args[1].ToNumber(); // view(Center, Depth)
+            else if (args.Count >= 2) center = args[1];
             center ??= CurrentContext?.UsrAccessor?.Invoke() ?? CraftValue.FromString("usr");
             return CraftValue.FromList(WorldRegistry.View(distance, center));
         }
@@ -192,8 +193,8 @@ namespace codelanguage
 
         private static CraftValue ExecuteHearers(List<CraftValue> args)
         {
-            double distance = args.Count >= 1 ? args[0].ToNumber() : 5;
-            var center = args.Count >= 2 ? args[1] : null;
+            var center = args.FirstOrDefault(arg => arg.Type.StartsWith("/", StringComparison.Ordinal)); // (Depth, Center) in either order
+            double distance = args.FirstOrDefault(arg => !ReferenceEquals(arg, center))?.ToNumber() ?? 5;
             center ??= CurrentContext?.UsrAccessor?.Invoke() ?? CraftValue.FromString("usr");
             return CraftValue.FromList(WorldRegistry.Hearers(distance, center));
         }
@@ -205,7 +206,8 @@ namespace codelanguage
             if (args.Count >= 1 && args[0].Type.StartsWith("/", StringComparison.Ordinal))
                 center = args[0];
             else if (args.Count >= 1) distance = args[0].ToNumber();
-            if (args.Count >= 2) center = args[1];
+            if (args.Count >= 2 && center != null) distance = args[1].ToNumber(); // view(Center, Depth)
+            else if (args.Count >= 2) center = args[1];
             center ??= CurrentContext?.UsrAccessor?.Invoke() ?? CraftValue.FromString("usr");
             return CraftValue.FromList(WorldRegistry.Viewers(distance, center));
         }

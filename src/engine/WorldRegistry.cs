@@ -530,7 +530,7 @@ namespace codelanguage
         }
 
         /// <summary>
-        /// Mobs within a square radius around <paramref name="center"/>, excluding the center itself.
+        /// Mobs within a square radius around <paramref name="center"/>, the center itself included.
         /// </summary>
         public static List<CraftValue> Hearers(double range, CraftValue center)
         {
@@ -560,8 +560,6 @@ namespace codelanguage
                             if (!seen.Add(obj))
                                 continue;
                             if (!TypeRegistry.IsSubtypeOf(obj.Type, "/mob"))
-                                continue;
-                            if (ReferenceEquals(obj, center))
                                 continue;
                             var tx = obj.GetVar("x")?.ToNumber() ?? 0;
                             var ty = obj.GetVar("y")?.ToNumber() ?? 0;

@@ -292,13 +292,14 @@ public class WorldBuiltinTests
             "world << ((goal in oview(5, m)) && !(m in oview(5, m)) && (m in view(5, m)))",
             "world << ((goal in orange(5, m)) && !(m in orange(5, m)))",
             "world << (!(m in oviewers(5, m)) && !(m in obounds(m, 64)) && (goal in obounds(m, 64)))",
+            "world << ((m in hearers(m)) && (m in hearers(m, 0)) && (m in view(m, 0)) && (m in viewers(m, 0)) && !(m in ohearers(m, 0)))",
             "world << (bounds_dist(m, m) < 0)",
             "goal.bound_x = 4",
             "goal.bound_y = 5",
             "var/pixloc/p = pixloc(goal)",
             "var/pixloc/q = bound_pixloc(goal, 5)",
             "world << \"[p.x],[p.step_x],[p.step_y] [q.x],[q.step_x],[q.step_y]\""));
-        Assert.Equal(new[] { "1", "2,2", "0", "1", "2,1", "1", "2,2", "1", "1", "1", "1", "1", "3,4,5 4,3,4" }, output);
+        Assert.Equal(new[] { "1", "2,2", "0", "1", "2,1", "1", "2,2", "1", "1", "1", "1", "1", "1", "3,4,5 4,3,4" }, output);
     }
 
     // An arrow key in local play steps the player as the server does a network step: get_step, then the mob's Move(),

@@ -223,7 +223,7 @@ public static partial class BuiltinProcs
         CraftValue? center = null;
 
         if (args.Count >= 1) { if (args[0].Type.StartsWith("/", StringComparison.Ordinal)) center = args[0]; else distance = (int)args[0].ToNumber(); }
-        if (args.Count >= 2) { center = args[1]; }
+        if (args.Count >= 2) { if (center != null) distance = (int)args[1].ToNumber(); else center = args[1]; }
         center ??= CurrentContext?.UsrAccessor?.Invoke();
 
         double cx = center?.GetVar("x")?.ToNumber() ?? 1;
