@@ -395,11 +395,17 @@ public partial class CraftSeekerWindow : Window
         _hoverHighlight.Visibility = Visibility.Visible;
     }
 
-    /// <summary>A click on the map runs Click() of the topmost atom on that tile; the second click of a double click runs its DblClick().</summary>
+    /// <summary>A click on the map runs client.Click(object, location, control, params) for the topmost atom on that tile (whose default
+    /// runs the atom's Click(location, control, params)); the second click of a double click runs DblClick() so.</summary>
     private void GameCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         GameCanvas.Focus();
-        if (_player == null || !_isConnected || !TryGetRuntimeMapTile(e.GetPosition(GameCanvas), out int tileX, out int tileY)) return;
+        var point = e.GetPosition(GameCanvas);
+        if (_player == null || !_isConnected || !TryGetRuntimeMapTile(point, out int tileX, out int tileY)) return;
+        double scale = _mapImage.Width > 0 && _renderWidth > 0 ? _mapImage.Width / _renderWidth : 1;
+        double pixelX = (point.X - (double.IsFinite(Canvas.GetLeft(_mapImage)) ? Canvas.GetLeft(_mapImage) : 0)) / scale;
+        double pixelY = (point.Y - (double.IsFinite(Canvas.GetTop(_mapImage)) ? Canvas.GetTop(_mapImage) : 0)) / scale;
+        string clickParams = $"left=1;icon-x={(int)pixelX % TileSize + 1};icon-y={TileSize - (int)pixelY % TileSize}";
         int originX = Math.Max(1, _lastPlayerX - _lastViewSize / 2), originY = Math.Max(1, _lastPlayerY - _lastViewSize / 2);
         CraftValue target;
         using (WorldRegistry.Enter(_remoteWorld))
@@ -408,12 +414,13 @@ public partial class CraftSeekerWindow : Window
         string hook = e.ClickCount == 2 ? "DblClick" : "Click";
         if (IsRemoteSession)
         {
-            if (_remoteObjects.FirstOrDefault(pair => ReferenceEquals(pair.Value, target)).Key is int id and > 0) _networkSession.SendProcedureCall(id, hook);
+            if (_remoteObjects.FirstOrDefault(pair => ReferenceEquals(pair.Value, target)).Key is int id and > 0) _networkSession.SendProcedureCall(id, hook, "map", clickParams);
             return;
         }
+        var (player, client) = (_player, _interpreter.GetClient());
         Task.Run(async () =>
         {
-            try { await _interpreter.CallProc(target, hook, []); }
+            try { await _interpreter.InvokeProcOnObject(client, hook, [target, target.GetVar("loc") ?? CraftValue.Null(), CraftValue.FromString("map"), CraftValue.FromString(clickParams)], player); }
             catch (Exception ex) { Dispatcher.Invoke(() => AppendChat("[ERROR] " + ex.Message)); }
         });
     }

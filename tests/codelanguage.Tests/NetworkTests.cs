@@ -199,8 +199,8 @@ public class NetworkTests
         Assert.Equal("Open a world before starting the host.", refused.Message);
     });
 
-    [Fact]
-    public Task PlayerStepsThroughMoveClicksAtomsAndSeesRefusedCalls() => WithHostedWorld(async (host, _) =>
+    [Theory, InlineData(false), InlineData(true)]
+    public Task PlayerStepsThroughMoveClicksAtomsAndSeesRefusedCalls(bool built) => WithHostedWorld(async (host, _) =>
     {
         using var session = new ClientNetworkSession();
         var errors = new List<string>();
@@ -219,10 +219,10 @@ public class NetworkTests
         Assert.Equal((1f, "entered 3"), (me.Y, me.Variables["desc"]));
 
         int lever = session.Replication.Objects.Values.First(obj => obj.ObjectType == "/obj/lever").ObjectId;
-        var click = session.SendProcedureCall(lever, "Click");
+        var click = session.SendProcedureCall(lever, "Click", "map", "left=1");
         session.SendProcedureCall(lever, "DblClick");
         session.SendProcedureCall(lever, "Pull");
-        await Until(() => session.Replication.Rpc.GetResponse(click) != null && session.Replication.GetObject(lever)!.Variables["name"] as string == "pulled by player"
+        await Until(() => session.Replication.Rpc.GetResponse(click) != null && session.Replication.GetObject(lever)!.Variables["name"] as string == "pulled by player on 3 (left=1) in map"
             && session.Replication.GetObject(lever)!.Variables["desc"] as string == "double-clicked by player");
         Assert.True(session.Replication.Rpc.GetResponse(click)!.Success);
         await Until(() => { lock (errors) return errors.Count > 0; });
@@ -234,21 +234,25 @@ public class NetworkTests
                 for(var/tx = 1 to 3)
                     new /turf/floor(tx, 1, 1)
                 new /turf/wall(2, 2, 1)
-                new /obj/lever(3, 2, 1)
+                new /obj/lever(locate(3, 2, 1))
         turf/floor
             Enter(atom/movable/O)
                 O.desc = "entered [x]"
                 return 1
         turf/wall
             density = 1
+        client
+            Click(O, location, control, params)
+                ..()
+                O.name += " in [control]"
         obj/lever
             proc/Pull()
                 del src
-            Click()
-                name = "pulled by [usr.key]"
+            Click(location, control, params)
+                name = "pulled by [usr.key] on [location:x] ([params])"
             DblClick()
                 desc = "double-clicked by [usr.key]"
-        """);
+        """, built);
 
     // WPF runs each handler and timer tick in an execution context of its own: every flow sees the process's one world.
     // A WorldHost (the Daemon) keeps a world of its own, and a Seeker mirrors what it receives into a world of its own,

@@ -2082,7 +2082,7 @@ namespace codelanguage
                     }
                     parentWalker = typeDef?.ParentPath;
                 }
-                if (superProc == null && currentMethod.Equals("Move", StringComparison.OrdinalIgnoreCase)
+                if (superProc == null && (currentMethod.Equals("Move", StringComparison.OrdinalIgnoreCase) || currentMethod is "Click" or "DblClick")
                     && TypeRegistry.IsSubtypeOf(ownerTypePath, "/client") && _currentEnv.Has("src"))
                 {
                     var moveArgs = expr.Arguments.Count > 0
@@ -2513,13 +2513,8 @@ namespace codelanguage
             var currentUsr = usrOverride ?? (_currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null());
 
             var proc = obj.GetProc(procName);
-            // A proc of the loaded IR module (a placeholder without a body that names its owner type) runs there ahead
-            // of a built-in of the same name (world/New()), as a parsed proc with a body does.
-            if (_hasIrCode && _irVm != null && proc is { Body.Count: 0, OwnerType: not null }
-                && _irVm.TryInvokeProc(obj.Type, procName, obj, currentUsr, args, out var ownResult))
-                return ownResult;
             // Built-in object methods first (matrix math, etc.); the procs one runs for this call (Move()'s Enter(), Entered(),
-            // Bump()) see its usr
+            // Bump(), the object's Click() a built client/Click() runs) see its usr
             var callerEnv = _currentEnv;
             if (usrOverride != null)
             {
@@ -2528,6 +2523,11 @@ namespace codelanguage
             }
             try
             {
+                // A proc of the loaded IR module (a placeholder without a body that names its owner type) runs there ahead
+                // of a built-in of the same name (world/New()), as a parsed proc with a body does.
+                if (_hasIrCode && _irVm != null && proc is { Body.Count: 0, OwnerType: not null }
+                    && _irVm.TryInvokeProc(obj.Type, procName, obj, currentUsr, args, out var ownResult))
+                    return ownResult;
                 if (BuiltinProcs.TryInvokeObjectMethod(obj, procName, args, out var builtinMethodResult))
                     return builtinMethodResult;
             }

@@ -940,8 +940,10 @@ public sealed class CraftIrVm {
                     if (argCount == 0 && locals.TryGetValue("args", out var callerArgs)) evaluatedArgs = suppliedArgs = ToCraftValue(callerArgs).ListItems.ToArray<object?>();
                     CallProc(parentKey, evaluatedArgs, evaluatedNamedArgs, suppliedArgs, frame);
                 } else if (procName == ".." && locals.TryGetValue("src", out var mover) && mover is CraftValue moverObj && locals.TryGetValue("__method_name", out var moveName)
-                    && BuiltinProcs.TryMovableMethod(moverObj, ToString(moveName), (argCount == 0 && locals.TryGetValue("args", out var moveArgs) ? ToCraftValue(moveArgs).ListItems : evaluatedArgs.Select(ToCraftValue)).ToList(), out var moved, invokeDefault: true)) {
-                    // ..() from a Move() with no parent proc is the built-in Move, as from source
+                    && (argCount == 0 && locals.TryGetValue("args", out var moveArgs) ? ToCraftValue(moveArgs).ListItems : evaluatedArgs.Select(ToCraftValue)).ToList() is var defaultArgs
+                    && (BuiltinProcs.TryMovableMethod(moverObj, ToString(moveName), defaultArgs, out var moved, invokeDefault: true)
+                        || ToString(moveName) is "Click" or "DblClick" && BuiltinProcs.TryClientMethod(moverObj, ToString(moveName), defaultArgs, out moved, invokeDefault: true))) {
+                    // ..() from a Move() with no parent proc is the built-in Move, from a client's Click() the built-in Click, as from source
                     _stack.Push(moved);
                 } else if (procName == "." && pc is var at && _procs.FirstOrDefault(entry => entry.Value.Start <= at && at < entry.Value.End) is { Key: { } currentProc }) {
                     // .() runs the current proc again on the same src; without arguments it gets this call's.

@@ -347,6 +347,13 @@ namespace codelanguage
             return true;
         }
 
+        if (method is "Click" or "DblClick" && args.Count > 0 && args[0].Type != "null")
+        {
+            // client.Click(object, location, control, params) runs object.Click(location, control, params)
+            result = ObjectProcInvoker?.Invoke(args[0], method, args.Skip(1).ToList()) ?? CraftValue.Null();
+            return true;
+        }
+
         if (method.Equals("Move", StringComparison.OrdinalIgnoreCase) ||
             method.Equals("Center", StringComparison.OrdinalIgnoreCase) ||
             method == "North" || method == "South" || method == "Northeast" || method == "Northwest" ||
