@@ -118,7 +118,7 @@ namespace codelanguage
             {
                 var container = args[1].Type == "list" ? args[1].ListItems.ToArray() :
                     args[1].Type is "world" or "/world" ? WorldRegistry.Contents :
-                    args[1].GetVar("contents")?.ListItems.ToArray() ?? Array.Empty<CraftValue>();
+                    WorldRegistry.ContentsOf(args[1]).ToArray();
                 foreach (var candidate in container)
                 {
                     if (typePath.StartsWith("/", StringComparison.Ordinal))
@@ -142,7 +142,7 @@ namespace codelanguage
 
         private static CraftValue ExecuteView(List<CraftValue> args)
         {
-            double distance = 5;
+            double distance = GetWorldViewRadius();
             CraftValue? center = null;
             if (args.Count >= 1 && args[0].Type.StartsWith("/", StringComparison.Ordinal))
                 center = args[0];
@@ -155,7 +155,7 @@ namespace codelanguage
 
         private static CraftValue ExecuteRange(List<CraftValue> args)
         {
-            double distance = 5;
+            double distance = GetWorldViewRadius();
             CraftValue? center = null;
             double? boxWidth = null, boxHeight = null;
             foreach (var arg in args)
@@ -194,14 +194,14 @@ namespace codelanguage
         private static CraftValue ExecuteHearers(List<CraftValue> args)
         {
             var center = args.FirstOrDefault(arg => arg.Type.StartsWith("/", StringComparison.Ordinal)); // (Depth, Center) in either order
-            double distance = args.FirstOrDefault(arg => !ReferenceEquals(arg, center))?.ToNumber() ?? 5;
+            double distance = args.FirstOrDefault(arg => !ReferenceEquals(arg, center))?.ToNumber() ?? GetWorldViewRadius();
             center ??= CurrentContext?.UsrAccessor?.Invoke() ?? CraftValue.FromString("usr");
             return CraftValue.FromList(WorldRegistry.Hearers(distance, center));
         }
 
         private static CraftValue ExecuteViewers(List<CraftValue> args)
         {
-            double distance = 5;
+            double distance = GetWorldViewRadius();
             CraftValue? center = null;
             if (args.Count >= 1 && args[0].Type.StartsWith("/", StringComparison.Ordinal))
                 center = args[0];

@@ -769,6 +769,15 @@ namespace codelanguage
             Unregister(replaced);
         }
 
+        /// <summary>What an atom holds for in, for-in and locate-in: its contents; an area's also what stands on its turfs.</summary>
+        public static List<CraftValue> ContentsOf(CraftValue atom)
+        {
+            var contents = atom.GetVar("contents") is { Type: "list" } list ? list.ListItems.ToList() : new List<CraftValue>();
+            if (TypeRegistry.IsSubtypeOf(atom.Type, "/area"))
+                contents.AddRange(contents.SelectMany(turf => turf.GetVar("contents")?.ListItems ?? new List<CraftValue>()).ToList());
+            return contents;
+        }
+
         /// <summary>Returns all registered objects as a CraftValue list (world.contents).</summary>
         public static CraftValue GetWorldContents()
         {

@@ -422,6 +422,10 @@ public class BuildAndRunTests
                 world << "[T.loc == A] [A.contents.len] [locate(2, 1, 1) in A] [P in A] [T.type]"
                 var/mob/M = new /mob(T)
                 world << "[step(M, EAST)] [step(M, NORTH)] [step(M, EAST)] [M.loc == locate(2, 2, 1)]"
+                var/area/cave/C = locate(/area/cave)
+                var/mob/L = locate(/mob) in C
+                for(var/mob/W in C)
+                    world << "[M in C] [M in A] [L == M] [W == M]"
             """, """
             "a" = (/area/town,/turf/floor)
             "b" = (/turf/floor,/area/wild)
@@ -431,7 +435,7 @@ public class BuildAndRunTests
             aab
             "}
             """);
-        var expected = new[] { "1 3 1 1 /turf/floor", "exit /area/town", "out /area/town", "in /area/cave", "exit /area/cave", "enter /area/wild", "1 1 0 1" };
+        var expected = new[] { "1 3 1 1 /turf/floor", "exit /area/town", "out /area/town", "in /area/cave", "exit /area/cave", "enter /area/wild", "1 1 0 1", "1 0 1 1" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -455,11 +459,14 @@ public class BuildAndRunTests
                 var/turf/P = new /turf/pad(G)
                 var/turf/Q = locate(2, 1, 1)
                 world << "[world.maxx] [world.maxy] [world.view] [G.type] [Q.type] [Q == P] [O.loc == P] [P.x],[P.y]"
+                var/obj/F = new /obj(locate(7, 1, 1))
+                var/obj/E = new /obj(locate(1, 1, 1))
+                world << "[F in view(E)] [F in orange(E)] [F in viewers(E)]"
             /mob/Login()
                 world << client.view
 
             """);
-        var expected = new[] { "7 4 6 /turf/grass /turf/pad 1 1 2,1", "6" };
+        var expected = new[] { "7 4 6 /turf/grass /turf/pad 1 1 2,1", "1 1 0", "6" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

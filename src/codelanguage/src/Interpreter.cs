@@ -1357,7 +1357,7 @@ namespace codelanguage
                 TokenType.GreaterEqual => CraftValue.FromBool(CompareValues(left, right) >= 0),
                 TokenType.In => CraftValue.FromBool(right.Type == "list"
                     ? right.ListItems.Any(item => IsEqual(left, item)) || right.ListAssociative.ContainsKey(left.ToString())
-                    : right.GetVar("contents") is { Type: "list" } contents && contents.ListItems.Any(item => IsEqual(left, item))), // X in an atom: in its contents
+                    : WorldRegistry.ContentsOf(right).Any(item => IsEqual(left, item))), // X in an atom: in its contents
                 TokenType.And => CraftValue.FromBool(left.IsTruthy() && right.IsTruthy()),
                 TokenType.Or => CraftValue.FromBool(left.IsTruthy() || right.IsTruthy()),
                 TokenType.Ampersand => left.Type == "list" && right.Type == "list"
@@ -3253,12 +3253,7 @@ namespace codelanguage
                     : WorldRegistry.GetAll();
             }
             else if (collection.Type.StartsWith("/") && collection.Vars.ContainsKey("contents"))
-            {
-                var contents = collection.GetVar("contents");
-                items = contents != null && contents.Type == "list"
-                    ? new List<CraftValue>(contents.ListItems)
-                    : new List<CraftValue>();
-            }
+                items = WorldRegistry.ContentsOf(collection);
             else
                 items = new List<CraftValue>();
 

@@ -219,7 +219,7 @@ public static partial class BuiltinProcs
     // View/Range/Step operations
     private static CraftValue ExecuteOhearers(List<CraftValue> args)
     {
-        int distance = 5;
+        int distance = GetWorldViewRadius();
         CraftValue? center = null;
 
         if (args.Count >= 1) { if (args[0].Type.StartsWith("/", StringComparison.Ordinal)) center = args[0]; else distance = (int)args[0].ToNumber(); }

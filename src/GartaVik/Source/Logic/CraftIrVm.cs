@@ -1273,7 +1273,7 @@ public sealed class CraftIrVm {
                 } else if (collection is CraftValue worldValue && (worldValue.Type == "world" || worldValue.Type == "/world")) {
                     items = WorldRegistry.GetAllOfType(typeFilter).ToList();
                 } else if (collection is CraftValue objVal && objVal.Vars.ContainsKey("contents")) {
-                    items = objVal.GetVar("contents")?.ListItems?.ToList() ?? new List<CraftValue>();
+                    items = WorldRegistry.ContentsOf(objVal);
                 } else {
                     items = new List<CraftValue>();
                 }
@@ -1574,7 +1574,7 @@ public sealed class CraftIrVm {
             case "<>": return !IsEqual(left, right);  // DM uses <> as != synonym
             case "in": return right is CraftValue { Type: "list" } inList
                 ? inList.ListItems.Any(item => IsEqual(left, item)) || inList.ListAssociative.ContainsKey(ToString(left))
-                : right is CraftValue { Type: ['/', ..] } holder && holder.GetVar("contents") is { Type: "list" } contents && contents.ListItems.Any(item => IsEqual(left, item)); // X in an atom: in its contents
+                : right is CraftValue { Type: ['/', ..] } holder && WorldRegistry.ContentsOf(holder).Any(item => IsEqual(left, item)); // X in an atom: in its contents
             // Text compares as text, by the Interpreter's rule; ~= ~! <=> as it reads them.
             case "<": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) < 0;
             case ">": return Rules.CompareValues(ToCraftValue(left), ToCraftValue(right)) > 0;
