@@ -227,6 +227,8 @@ public class NetworkTests
         Assert.True(session.Replication.Rpc.GetResponse(click)!.Success);
         await Until(() => { lock (errors) return errors.Count > 0; });
         Assert.Contains("Pull is not a verb", errors.Single());
+        session.SendProcedureCall("West"); // a macro's direction runs client.West(), stepping the mob as locally
+        await Until(() => me.X == 2);
     }, """
         world
             mob = /mob
