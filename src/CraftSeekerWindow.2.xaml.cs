@@ -122,7 +122,7 @@ public partial class CraftSeekerWindow : Window
         Action<string> output = text => { ideOutput?.Invoke(text); Dispatcher.BeginInvoke(() => { AppendChat(text); ChatScroll.ScrollToBottom(); }); };
         ide.OutputCallback = output; // the world's output also goes to the chat pane
         Func<string, string, string, string, string, string> alert = (message, title, button1, button2, button3) => PromptPlayer(message, title, null, button1, button2, button3);
-        ide.AlertCallback ??= alert; // alert() asks the player; the IDE asks input() itself
+        ide.AlertCallback = alert; // alert() asks the player in this Run's Seeker; the IDE asks input() itself
         Closed += (_, _) => { if (ide.OutputCallback == output) ide.OutputCallback = ideOutput; if (ide.AlertCallback == alert) ide.AlertCallback = null; };
     }
 

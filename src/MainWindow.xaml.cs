@@ -715,7 +715,8 @@ browser = Browser(pos=0,480;size=800x120;anchor1=0,80;anchor2=100,100;is-visible
                 if (_loadedEnvironment == null || !_loadedEnvironment.Files.Any(file => string.Equals(Path.GetFullPath(file.Path), normalizedPath, StringComparison.OrdinalIgnoreCase)))
                 {
                     _loadedEnvironment = null;
-                    _currentProjectPath = _currentDmePath = null; // a file opened outside the project runs on its own, not the project's folder
+                    _currentProjectPath = _currentDmePath = null; // a file opened outside the project runs on its own, not the project's folder or map
+                    _currentDmm = null;
                 }
                 var source = File.ReadAllText(filePath);
                 OpenFileInTab(filePath, source);

@@ -659,12 +659,12 @@ namespace codelanguage
 
             // A control without anchors shows none, as a new control's empty ones: an edit must not anchor it to the window.
             var a1 = ctrl.Get("anchor1", "").Split(',');
-            PropAnchor1X.Text = a1.Length > 0 ? a1[0] : "0";
-            PropAnchor1Y.Text = a1.Length > 1 ? a1[1] : "0";
+            PropAnchor1X.Text = a1.Length > 0 ? a1[0] : "";
+            PropAnchor1Y.Text = a1.Length > 1 ? a1[1] : "";
 
             var a2 = ctrl.Get("anchor2", "").Split(',');
-            PropAnchor2X.Text = a2.Length > 0 ? a2[0] : "100";
-            PropAnchor2Y.Text = a2.Length > 1 ? a2[1] : "100";
+            PropAnchor2X.Text = a2.Length > 0 ? a2[0] : "";
+            PropAnchor2Y.Text = a2.Length > 1 ? a2[1] : "";
 
             PropVisible.IsChecked = !ctrl.Get("is-visible", "true").Equals("false", StringComparison.OrdinalIgnoreCase);
 
@@ -707,8 +707,8 @@ namespace codelanguage
             var h = Math.Max(10, TryParse(PropSizeH.Text, _selectedControl.Bounds.Height));
             _selectedControl.Bounds = new Rect(x, y, w, h);
 
-            _selectedControl.Set("anchor1", PropAnchor1X.Text + "," + PropAnchor1Y.Text);
-            _selectedControl.Set("anchor2", PropAnchor2X.Text + "," + PropAnchor2Y.Text);
+            _selectedControl.Set("anchor1", (PropAnchor1X.Text + "," + PropAnchor1Y.Text).Trim(',')); // empty boxes: no anchor
+            _selectedControl.Set("anchor2", (PropAnchor2X.Text + "," + PropAnchor2Y.Text).Trim(','));
             _selectedControl.Set("font-family", PropFontFamily.Text);
             _selectedControl.Set("font-size", PropFontSize.Text);
             _selectedControl.Set("background-color", PropBgColor.Text);

@@ -193,7 +193,7 @@ public partial class CraftSeekerWindow : Window
             catch(Exception ex) { _resourceWarnings.Add($"Could not load interface control '{element.Id}' ({element.Type}): {ex.Message}"); }
             }
             _runtimeCloneBuilder = BuildRuntimeControl; // the windows the world clones later
-            foreach (var element in interfaceDocument.Elements) BuildRuntimeControl(element);
+            foreach (var element in interfaceDocument.Elements.ToArray()) BuildRuntimeControl(element); // the world may winclone meanwhile
             foreach(var runtimeControl in _runtimeAnchoredControls.ToArray())
             {
                 var properties=ParseCpfProperties(runtimeControl.Properties);

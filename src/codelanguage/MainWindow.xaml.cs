@@ -523,7 +523,6 @@ namespace codelanguage
             {
                 var compilationInput = BuildCompilationSource(code, tabFiles);
                 InterpreterResult result = null!;
-                TypeRegistry.Reset(); // the object tree shows the types this compile declares, as each Run does
                 var compileTask = Task.Run(() => _interpreter.Compile(
                     compilationInput.Source,
                     compilationInput.BaseDir,

@@ -352,7 +352,7 @@ public class BuildAndRunTests
     }
 
     // A map's obj stands on its cell's turf (in its contents, found by locate() in it, in world and world.contents); a
-    // quoted map value is read whole and unescaped as the map editor writes it, a bare number (dir=4) stays a number; the
+    // quoted map value is read whole and unescaped as the map editor writes it, a bare number (dir=4) stays a number, a quoted one text; the
     // map's size comes after the world block's maxx.
     [Fact]
     public async Task MapAtomsStandOnTheirTurfsWithTheirValuesFromSourceAndBuilt()
@@ -380,14 +380,14 @@ public class BuildAndRunTests
             "a" = (/turf/floor)
             "b" = (/turf/floor,/obj/coin{dir=4;density=0})
             "s" = (/turf/floor,/obj/sign{name="Old \"Sign\"";desc="a;b"})
-            "t" = (/turf/floor,/obj/sign{desc="1\n2"})
+            "t" = (/turf/floor,/obj/sign{name="007";desc="1\n2"})
             (1,1,1) = {"
             aaa
             aba
             sta
             "}
             """);
-        var expected = new[] { "1 1 1 1 1 3 1 0", "Old \"Sign\"|a;b", "|1", "2" };
+        var expected = new[] { "1 1 1 1 1 3 1 0", "Old \"Sign\"|a;b", "007|1", "2" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -529,7 +529,7 @@ public class BuildAndRunTests
         Assert.Equal(expected, fromArtifact);
     }
 
-    // call(target, name)(args) and call(/proc/name)(args) run the proc; a /proc/name path is a value that map, filter,
+    // call(target, name)(args) and call(/proc/name)(args) run the proc; a /proc/name path (still a path) is a value that map, filter,
     // reduce and sort run (sort sorts the list itself).
     [Fact]
     public async Task CallAndProcPathsMatchFromSourceAndBuilt()
@@ -548,10 +548,10 @@ public class BuildAndRunTests
                 var/p = /proc/twice
                 var/list/S = list(1, 3, 2)
                 world << "[call(N, "add")(2, 3)] [call(/proc/sum)(2, 3)] [call(p)()] [jointext(map(list(1, 2), p), ",")]"
-                world << "[jointext(filter(list(0, 3), /proc/twice), ",")] [reduce(list(1, 2, 3), /proc/sum, 0)] [sort(S, /proc/desc) && jointext(S, ",")]"
+                world << "[jointext(filter(list(0, 3), /proc/twice), ",")] [reduce(list(1, 2, 3), /proc/sum, 0)] [sort(S, /proc/desc) && jointext(S, ",")] [p] [ispath(p)]"
 
             """);
-        var expected = new[] { "5 5 8 2,4", "3 6 3,2,1" };
+        var expected = new[] { "5 5 8 2,4", "3 6 3,2,1 /proc/twice 1" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }
@@ -564,10 +564,13 @@ public class BuildAndRunTests
     {
         var (fromSource, fromArtifact) = await RunBothWays("""
             /obj/item
+            /client/Click(object)
+                world << "clicked [object == mob]"
             /mob/Login()
                 var/obj/item/I = new(src)
                 for(var/client/C)
                     world << "[C] [client]"
+                    C.Click(src)
                 for(var/mob/M)
                     var/obj/item/F = locate() in M
                     world << (F == I)
@@ -579,7 +582,7 @@ public class BuildAndRunTests
                 world << "[S.file] [S.channel]"
 
             """);
-        var expected = new[] { "Guest Guest", "1", "hi 4", "bell 9" };
+        var expected = new[] { "Guest Guest", "clicked 1", "1", "hi 4", "bell 9" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

@@ -1232,10 +1232,6 @@ namespace codelanguage
 
         public object VisitPathExpr(PathExpr expr)
         {
-            // A global proc's /proc/name is the proc itself, which map, filter, reduce, sort and call() run.
-            if (expr.Path.StartsWith("/proc/", StringComparison.Ordinal) && _globalEnv.Has(expr.Path[6..])
-                && _globalEnv.Get(expr.Path[6..]) is { RawValue: ProcStmt } proc)
-                return proc;
             // At runtime, a path expression is just a constant string value.
             return CraftValue.FromString(expr.Path);
         }
@@ -2196,7 +2192,9 @@ namespace codelanguage
                 var args = expr.Arguments.Select(a => ToCraftValue(Evaluate(a))).ToList();
                 if (args.Count < 2) return CraftValue.Null();
                 var target = args[0];
-                if (target.Type == "proc") return InvokeProcValue(target, args[1].ListItems);
+                // call(/proc/name)(args): the path names a global proc
+                if (target.ToString() is ['/', 'p', 'r', 'o', 'c', '/', ..] path && _globalEnv.Has(path[6..]) && _globalEnv.Get(path[6..]) is { RawValue: ProcStmt } pathProc)
+                    return InvokeProcValue(pathProc, args[1].ListItems);
                 var procName = args[1].ToString();
                 var callArgs = new List<CraftValue>();
                 for (int i = 2; i < args.Count; i++)
@@ -2869,7 +2867,9 @@ namespace codelanguage
                 else if (args[1].Type == "text")
                 {
                     var procName = args[1].ToString();
-                    if (_currentEnv.Has(procName))
+                    if (procName is ['/', 'p', 'r', 'o', 'c', '/', .. var globalName]) // a global proc's /proc/name path
+                        proc = _globalEnv.Has(globalName) ? _globalEnv.Get(globalName).RawValue as ProcStmt : null;
+                    else if (_currentEnv.Has(procName))
                         proc = _currentEnv.Get(procName).RawValue as ProcStmt;
                 }
             }

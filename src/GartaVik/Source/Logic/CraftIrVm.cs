@@ -688,16 +688,7 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.LoadPath:
-                // A global proc's /proc/name is the proc, run as a lambda by map, filter, reduce, sort and call().
-                if ((instruction.Operand ?? "").StartsWith("/proc/", StringComparison.Ordinal) && _procs.ContainsKey(instruction.Operand![6..])) {
-                    var pathProc = instruction.Operand[6..];
-                    _stack.Push(new CraftValue("/proc") {
-                        IsLambda = true,
-                        RawValue = (Func<IReadOnlyList<CraftValue>, CraftValue>)(args => { CallProc(pathProc, args.ToArray<object?>()); return ToCraftValue(_stack.Pop()); })
-                    });
-                } else {
-                    _stack.Push(instruction.Operand ?? "");
-                }
+                _stack.Push(instruction.Operand ?? "");
                 pc++;
                 break;
 
@@ -922,7 +913,11 @@ public sealed class CraftIrVm {
                         }
                         _stack.Push(associativeList);
                     } else {
-                    var builtinArgs = evaluatedArgs.Select(a => ToCraftValue(a)).ToList();
+                    // A global proc's /proc/name path is run as a lambda by map, filter, reduce, sort and call().
+                    var builtinArgs = evaluatedArgs.Select(a => ToCraftValue(a) is { Type: "text" } path && procName is "map" or "filter" or "reduce" or "sort" or "call"
+                        && path.ToString() is ['/', 'p', 'r', 'o', 'c', '/', .. var pathProc] && _procs.ContainsKey(pathProc)
+                        ? new CraftValue("/proc") { IsLambda = true, RawValue = (Func<IReadOnlyList<CraftValue>, CraftValue>)(args => { CallProc(pathProc, args.ToArray<object?>()); return ToCraftValue(_stack.Pop()); }) }
+                        : ToCraftValue(a)).ToList();
                     var namedArgs = evaluatedNamedArgs.ToDictionary(
                         pair => pair.Key,
                         pair => ToCraftValue(pair.Value),

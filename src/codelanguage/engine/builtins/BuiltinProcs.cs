@@ -330,7 +330,7 @@ namespace codelanguage
             return false;
 
         var userProc = client.GetProc(method);
-        if (!invokeDefault && userProc != null && userProc.Body.Count > 0)
+        if (!invokeDefault && userProc != null && (userProc.Body.Count > 0 || userProc.OwnerType != null)) // the world's own proc, parsed or built
             return false;
 
         if (method.Equals("Login", StringComparison.OrdinalIgnoreCase))

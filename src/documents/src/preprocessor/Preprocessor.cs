@@ -906,8 +906,8 @@ public class Preprocessor
                                     sb.AppendLine($"locate({x}, {y}, {z}).loc = {varName}");
                                 foreach (var p in props)
                                 {
-                                    // A number (the editor writes numbers bare, as dir=4) stays a number; other values are text.
-                                    if (double.TryParse(p.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number) && double.IsFinite(number))
+                                    // A number (the editor writes numbers bare, as dir=4) stays a number; other values, and quoted ones, are text.
+                                    if (!Regex.IsMatch(tileId, $@"\b{Regex.Escape(p.Key)}\s*=\s*""") && double.TryParse(p.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number) && double.IsFinite(number))
                                     {
                                         sb.AppendLine($"{varName}.{p.Key} = {number.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                                         continue;

@@ -74,7 +74,6 @@ namespace codelanguage
   var compileInput = BuildCompilationSource(editorText, tabTexts);
   string? artifactInput = GetArtifactInput();
   await SaveProjectBuffersAsync(editorText, tabTexts);
-  TypeRegistry.Reset(); // the object tree shows the types this build declares, as each Run does
   var task = Task.Run(() =>
   {
   var result = _interpreter.Compile(
