@@ -402,7 +402,7 @@ namespace codelanguage
         {
             var extensions = new[] { ".cpf", ".cskin", ".dmsk", ".dmf" };
             string? Find(string? directory) => string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory) ? null
-                : Directory.EnumerateFiles(directory, "*", new EnumerationOptions { RecurseSubdirectories = true }) // unreadable folders skipped.Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
+                : Directory.EnumerateFiles(directory, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }).Where(file => extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
                     .OrderBy(file => Path.GetFileName(file).StartsWith("interface.", StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
             return Find(string.IsNullOrWhiteSpace(resourcePath) ? null : Path.Combine(resourcePath, "resource")) ?? Find(projectPath);
         }

@@ -147,6 +147,8 @@ public class EditorServicesTests
         string Changes(string id) => string.Join(";", skin.GetControl(id)!.Changes.OrderBy(kv => kv.Key).Select(kv => $"{kv.Key}={kv.Value}"));
         try
         {
+            File.WriteAllText(Path.Combine(dir, "interface.dm"), "");
+            Assert.Null(DmSkinSystem.FindSkinFile(null, dir)); // a project without a skin file has none
             File.WriteAllText(Path.Combine(dir, "interface.dmf"), "main = Window(size=640x480)\nmsg = Label(pos=0,0;size=100x20;text=Waiting)\npane = Window(title=Pane;pos=10,20;size=300x200)\n");
             // Run_Click registers the project's skin before world/New() and Login() run ...
             skin.Reset();
