@@ -53,15 +53,7 @@ public class HubTests
     // A listing made through the hub's own calls (create, then set its hub password and show it); a world hosted by
     // WorldHost with that hub path and password, as the Daemon hosts it, registers and the Pager's list shows it live.
     [Fact]
-    public async Task ListingMadeOnTheHubShowsTheHostedWorldLive()
-    {
-        TypeRegistry.Reset();
-        var dir = Directory.CreateTempSubdirectory("crafthub").FullName;
-        var saved = (Hub: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA"),
-            Cert: System.Environment.GetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE"));
-        System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", dir);
-        System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", Path.Combine(dir, "game.pfx"));
-        try
+    public Task ListingMadeOnTheHubShowsTheHostedWorldLive() => NetworkTests.WithAccounts(async dir =>
         {
             using var hub = new HubStandIn("http://127.0.0.1:0", dir);
             Assert.True(hub.Accounts.Register("tester", "secret1").Success);
@@ -88,14 +80,7 @@ public class HubTests
             Assert.Equal($"Hub: listed at {hub.Url}.", await answer.Task.WaitAsync(TimeSpan.FromSeconds(15)));
             var game = Assert.Single(await client.ListGamesAsync(hub.Url));
             Assert.Equal(("Live World", host.Server!.Port, true), (game.Title, game.ServerPort, game.IsLive));
-        }
-        finally
-        {
-            System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_HUB_DATA", saved.Hub);
-            System.Environment.SetEnvironmentVariable("CRAFTPLUSPLUS_GAME_CERTIFICATE", saved.Cert);
-            Directory.Delete(dir, true);
-        }
-    }
+        });
 
     [Fact]
     public void SessionStoreSavesLoadsAndClears()

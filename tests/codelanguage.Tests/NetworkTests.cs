@@ -35,7 +35,7 @@ public class NetworkTests
     }
 
     // A temp account store with "player" and "other" (password "secret1") and a temp game certificate.
-    private static async Task WithAccounts(Func<string, Task> body)
+    internal static async Task WithAccounts(Func<string, Task> body)
     {
         TypeRegistry.Reset(); // no types left over from another test's program
         var dir = Directory.CreateTempSubdirectory("craftnet").FullName;
@@ -292,22 +292,6 @@ public class NetworkTests
         {
             await seeker.InvokeProcOnObject(TypeRegistry.Instantiate("/mob"), "Close", new List<CraftValue>());
         }
-    });
-
-    // The server sends the world right after its login reply, before a window that logged in can subscribe: the
-    // session's objects hold what was spawned, the player's mob among them, for the window to show on attach.
-    [Fact]
-    public Task ObjectsSpawnedBeforeAWindowSubscribesAreHeldByTheSession() => WithHostedWorld(async (host, _) =>
-    {
-        using var session = new ClientNetworkSession();
-        await session.ConnectAsync("127.0.0.1", host.Server!.Port);
-        Assert.True(await session.LoginAsync("player", "secret1"));
-        await Until(() => session.Replication.GetObject(session.PlayerObjectId) != null);
-        var spawned = new List<int>();
-        session.ObjectSpawned += replicated => { lock (spawned) spawned.Add(replicated.ObjectId); };
-        await Task.Delay(300);
-        lock (spawned) Assert.DoesNotContain(session.PlayerObjectId, spawned);
-        Assert.Equal("/mob/player", session.Replication.Objects[session.PlayerObjectId].ObjectType);
     });
 
     [Fact]

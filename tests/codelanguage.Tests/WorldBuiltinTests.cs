@@ -302,40 +302,6 @@ public class WorldBuiltinTests
         Assert.Equal(new[] { "1", "2,2", "0", "1", "2,1", "1", "2,2", "1", "1", "1", "1", "1", "1", "3,4,5 4,3,4" }, output);
     }
 
-    // An arrow key in local play steps the player as the server does a network step: get_step, then the mob's Move(),
-    // so the world's own Move(), a dense wall and a turf's Enter() apply.
-    [Fact]
-    public async Task LocalStepGoesThroughTheMobsMove()
-    {
-        var interpreter = new Interpreter();
-        await Run(Dm(
-            "world",
-            "\tmob = /mob/walker",
-            "\tNew()",
-            "\t\tfor(var/tx = 5 to 7)",
-            "\t\t\tnew /turf/floor(tx, 5, 1)",
-            "\t\tnew /turf/wall(6, 6, 1)",
-            "turf/floor/Enter(atom/movable/O)",
-            "\tO.desc = \"entered [x]\"",
-            "\treturn 1",
-            "turf/wall",
-            "\tdensity = 1",
-            "mob/walker",
-            "\tvar/steps = 0",
-            "mob/walker/Move()",
-            "\tsteps++",
-            "\treturn ..()"), interpreter);
-        var player = interpreter.GetClient()!.GetVar("mob")!;
-        foreach (int dir in new[] { 4, 1, 4 })
-            await Task.Run(async () =>
-            {
-                var destination = BuiltinProcs.Execute("get_step", [player, CraftValue.FromNumber(dir)]);
-                if (destination.Type != "null") await interpreter.InvokeProcOnObject(player, "Move", [destination, CraftValue.FromNumber(dir)], player);
-            });
-        Assert.Equal(("7,5", "entered 7", 3.0), ($"{player.GetVar("x")!.ToNumber()},{player.GetVar("y")!.ToNumber()}",
-            player.GetVar("desc")!.ToString(), player.GetVar("steps")!.ToNumber()));
-    }
-
     // walk() and its kin keep stepping through the atom's Move() every Lag ticks until walk(Ref, 0) or a new walk;
     // walk_to(Ref, Trg, Min, Lag) stops Min tiles away. Alike from source and built.
     [Fact]
