@@ -84,6 +84,7 @@ public partial class CraftSeekerWindow : Window
         DmSkinSystem.Current.Cloned += RuntimeSkin_Cloned;
         SoundService.Shared.CueStarted += SoundService_CueStarted;
         Closed += (_, _) => { WorldRegistry.OnObjectChanged -= WorldRegistry_ObjectChanged; DmSkinSystem.Current.Cloned -= RuntimeSkin_Cloned; SoundService.Shared.CueStarted -= SoundService_CueStarted; _soundPlayers.ForEach(player => player.Close()); };
+        Closed += (_, _) => { foreach (var control in DmSkinSystem.Current.GetAllControls()) if (control.Element == RuntimeWindow) control.Element = null; }; // a closed window takes no more winsets
         lock (_allWindowsLock) _allWindows.Add(new WeakReference<CraftSeekerWindow>(this));
         ResetMainWindowSkin();
         SetupGameLoop();
@@ -99,6 +100,7 @@ public partial class CraftSeekerWindow : Window
     public void UseAsHostedClient(Window host)
     {
         _hostWindow = host;
+        foreach (var control in DmSkinSystem.Current.GetAllControls()) if (control.Element == this) control.Element = host; // the skin's main window is now the host
         host.PreviewKeyDown += Window_PreviewKeyDown; // the Seeker's content (and its keys) now live in the host
     }
 

@@ -476,6 +476,11 @@ namespace codelanguage
                         }
                     }
 
+                    if (props.TryGetValue("title", out var title) && ctrl.Element is Window window)
+                    {
+                        window.Title = title;
+                    }
+
                     if (props.TryGetValue("size", out var sz))
                     {
                         var parts = sz.Split('x');

@@ -122,8 +122,22 @@ namespace codelanguage
         private void ReflowRuntimeInterfaceControls()
         {
             if (InterfaceCanvas.ActualWidth <= 0 || InterfaceCanvas.ActualHeight <= 0) return;
-            foreach (var (element, rect, size, anchor) in _runtimeAnchoredControls)
+            foreach (var (element, fileRect, size, fileProperties) in _runtimeAnchoredControls)
             {
+                var (rect, anchor) = (fileRect, fileProperties);
+                // What the world set (winset pos, size, anchor1, anchor2) stands in place of the skin file's rectangle and anchors.
+                foreach (var change in DmSkinSystem.Current.GetAllControls().Where(control => control.Element == element).SelectMany(control => control.Changes.ToArray()))
+                {
+                    var pair = change.Value.Split(',');
+                    if (change.Key.Equals("pos", StringComparison.OrdinalIgnoreCase) && pair.Length == 2
+                        && double.TryParse(pair[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
+                        && double.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
+                        rect = rect with { X = x, Y = y };
+                    else if (change.Key.Equals("size", StringComparison.OrdinalIgnoreCase) && TryParseSize(change.Value, out double width, out double height))
+                        rect = rect with { Width = width, Height = height };
+                    else if (change.Key.Equals("anchor1", StringComparison.OrdinalIgnoreCase) || change.Key.Equals("anchor2", StringComparison.OrdinalIgnoreCase))
+                        anchor += ";" + change.Key + "=" + change.Value;
+                }
                 var parentHost = VisualTreeHelper.GetParent(element) as Canvas;
                 var host = element == GameCanvas && parentHost == RuntimeCanvasLayout ? InterfaceCanvas : parentHost ?? InterfaceCanvas;
                 var parent = new CpfSize(
@@ -480,7 +494,9 @@ namespace codelanguage
 
         private void ApplyMainWindowSkin(CpfControl window)
         {
-            Title = string.IsNullOrWhiteSpace(window.Text) ? Title : window.Text;
+            // The skin state holds the file's values and what the world set since (winset title, size); later winsets reach the bound window.
+            Title = DmSkinSystem.Current.GetControl(window.Id)?.Get("title") is { Length: > 0 } title ? title : string.IsNullOrWhiteSpace(window.Text) ? Title : window.Text;
+            DmSkinSystem.Current.BindElement(window.Id, RuntimeWindow);
             if (window.Width > 0) Width = window.Width;
             if (window.Height > 0) Height = window.Height;
             if (window.Background.Length > 0)
@@ -496,6 +512,7 @@ namespace codelanguage
             }
 
             var properties = ParseCpfProperties(window.Properties);
+            foreach (var change in DmSkinSystem.Current.GetControl(window.Id)?.Changes.ToArray() ?? []) properties[change.Key] = change.Value;
             if (TryParseSize(properties.GetValueOrDefault("min-size"), out double minWidth, out double minHeight))
             {
                 MinWidth = Math.Max(200, minWidth);

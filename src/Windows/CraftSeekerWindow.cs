@@ -45,7 +45,7 @@ public partial class CraftSeekerWindow : Window
 
         var registeredDocument = keepSkinState ? DmSkinSystem.Current.Document : null;
         var skinPath = registeredDocument is null ? DmSkinSystem.FindSkinFile(_resourcePath, _projectPath) : null;
-        if (registeredDocument is null && skinPath is null) return;
+        if (registeredDocument is null && skinPath is null) { DmSkinSystem.Current.BindElement("main", RuntimeWindow); return; } // the default skin's main window
         try
         {
             var interfaceDocument = registeredDocument ?? DmSkinSystem.Current.LoadSkin(skinPath);

@@ -471,6 +471,63 @@ public class BuildAndRunTests
         Assert.Equal(expected, fromArtifact);
     }
 
+    // A world's own Move() runs when called and for step() (the reference's example); ..() in an override declared without
+    // parameters passes on the call's arguments; obj.Move(mob) puts the object in the mob if its Enter() allows, and
+    // Move to a turf takes it out again.
+    [Fact]
+    public async Task WorldsOwnMoveRunsForCallsAndStepsAndMovesIntoAtomsFromSourceAndBuilt()
+    {
+        var (fromSource, fromArtifact) = await RunBothWays("""
+            #include "map.cpm"
+            turf/floor
+            turf/wall
+                density = 1
+            obj/key
+            var/list/moves = list()
+            /proc/record_movement(atom/A, turf/T, D)
+                moves += "[T.x],[T.y]:[D]"
+            mob/player/Move(NewLoc, Dir)
+                if(!..()) return 0
+                record_movement(src, NewLoc, Dir)
+                return 1
+            mob/bare
+                var/n = 0
+                Move()
+                    n++
+                    return ..()
+            mob/shut/Enter(O)
+                return 0
+            /world/New()
+                var/mob/player/M = new (locate(1,1,1))
+                world << "Move [M.Move(locate(2,1,1), EAST)] at [M.x],[M.y]"
+                world << "step [step(M, EAST)] at [M.x],[M.y]"
+                world << "wall [step(M, NORTH)] at [M.x],[M.y]"
+                world << "recorded [jointext(moves, " ")]"
+                var/mob/bare/B = new (locate(1,3,1))
+                world << "bare [B.Move(locate(2,3,1), EAST) > 0] [B.n] [B.x]"
+                var/mob/H = new (locate(4,1,1))
+                var/mob/shut/S = new (locate(5,3,1))
+                var/obj/key/K = locate(/obj/key)
+                world << "shut [K.Move(S)] [K.loc == S] [K.x],[K.y]"
+                world << "get [K.Move(H)] [K.loc == H] [H.contents.len] [K in H]"
+                world << "drop [K.Move(locate(5,1,1)) > 0] [K.loc == H] [H.contents.len] [K.x],[K.y]"
+
+            """, """
+            "a" = (/turf/floor)
+            "w" = (/turf/wall)
+            "k" = (/turf/floor,/obj/key)
+            (1,1,1) = {"
+            aaaaa
+            awwka
+            aaaaa
+            "}
+            """);
+        var expected = new[] { "Move 1 at 2,1", "step 1 at 3,1", "wall 0 at 3,1", "recorded 2,1:4 3,1:4", "bare 1 1 2",
+            "shut 0 0 4,2", "get 1 1 1 1", "drop 1 0 0 5,1" };
+        Assert.Equal(expected, fromSource);
+        Assert.Equal(expected, fromArtifact);
+    }
+
     // A statement may start with ++ or . on the line after another; for(Init, Test, Inc), for(var/i in 1 to N step S)
     // and switch ranges count; new /list(3) has three slots; ~= ~! <=> %% and text < as in the interpreter; a runtime
     // error in a built world is caught by try/catch; break/continue <label> act on the labelled loop; ^^, a comparison

@@ -160,11 +160,11 @@ public class EditorServicesTests
                     winclone(null, "pane", "pane2")
                 mob/Login()
                     winset(src, "msg", "text=Welcome;background-color=#ff0000")
-                    winshow(src, "pane2", 1)
+                    winshow(src, "pane2")
                     ..()
                 """);
             // ... and the Seeker attaching to the run builds that document from the state the world left: a clone as its
-            // template under its own id (a later clone through Cloned), each bound control showing what the world set.
+            // template under its own id (a later clone through Cloned, shown by a winshow without Show), each bound control showing what the world set.
             Assert.Same(registered, skin.Document);
             Assert.Equal(("Welcome", true, "Pane"), (skin.Winget("msg", "text"), skin.Winexists("pane2"), skin.Winget("pane2", "title")));
             var clone = Assert.Single(cloned);

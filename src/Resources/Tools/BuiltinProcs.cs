@@ -407,7 +407,7 @@ namespace codelanguage
 
             int direction = (int)args[1].ToNumber();
             double speed = args.Count >= 3 ? args[2].ToNumber() : 0;
-            if (!TryStep(atom, direction, out _, speed)) return CraftValue.FromNumber(0);
+            if (!StepThroughMove(atom, direction, speed)) return CraftValue.FromNumber(0);
             return CraftValue.FromNumber(1);
         }
 

@@ -2078,8 +2078,8 @@ namespace codelanguage
                 {
                     var moveArgs = expr.Arguments.Count > 0
                         ? expr.Arguments.Select(argument => ToCraftValue(Evaluate(argument))).ToList()
-                        : _currentEnv.Has("__proc_args")
-                            ? _currentEnv.Get("__proc_args").ListItems.ToList()
+                        : _currentEnv.Has("args") // the arguments this call was given
+                            ? _currentEnv.Get("args").ListItems.ToList()
                             : new List<CraftValue>();
                     if (BuiltinProcs.TryClientMethod(_currentEnv.Get("src"), currentMethod, moveArgs, out var clientMoveResult, invokeDefault: true))
                         return clientMoveResult;
@@ -2105,8 +2105,8 @@ namespace codelanguage
                 {
                     var moveArgs = expr.Arguments.Count > 0
                         ? expr.Arguments.Select(argument => ToCraftValue(Evaluate(argument))).ToList()
-                        : _currentEnv.Has("__proc_args")
-                            ? _currentEnv.Get("__proc_args").ListItems.ToList()
+                        : _currentEnv.Has("args") // the arguments this call was given
+                            ? _currentEnv.Get("args").ListItems.ToList()
                             : new List<CraftValue>();
                     if (BuiltinProcs.TryMovableMethod(_currentEnv.Get("src"), currentMethod, moveArgs,
                         out var moveResult, invokeDefault: true))

@@ -295,9 +295,9 @@ public static partial class BuiltinProcs
 
     private static CraftValue ExecuteWinshow(List<CraftValue> args)
     {
-        if (args.Count < 3) return CraftValue.Null();
+        if (args.Count < 2) return CraftValue.Null();
         string windowId = args[1].ToString();
-        bool show = args[2].IsTruthy();
+        bool show = args.Count < 3 || args[2].IsTruthy(); // Show defaults to 1
         DmSkinSystem.Current.Winshow(windowId, show);
         return CraftValue.Null();
     }

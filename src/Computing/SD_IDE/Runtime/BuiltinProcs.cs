@@ -442,6 +442,19 @@ namespace codelanguage
                 result = CraftValue.FromNumber(0);
                 return true;
             }
+            if (!TypeRegistry.IsSubtypeOf(destination.Type, "/turf")) // into an atom (obj.Move(usr)): its Enter() lets it in and it becomes the loc
+            {
+                var oldLoc = atom.GetVar("loc") ?? CraftValue.Null();
+                bool allowed = ReferenceEquals(oldLoc, destination)
+                    || (ExitCheck?.Invoke(atom, oldLoc, destination) ?? true) && (EnterCheck?.Invoke(atom, oldLoc, destination) ?? true);
+                if (allowed)
+                {
+                    atom.SetVar("loc", destination);
+                    MovementCompletedAction?.Invoke(atom, oldLoc, destination, [], []);
+                }
+                result = CraftValue.FromNumber(allowed ? 1 : 0);
+                return true;
+            }
             double x = destination.GetVar("x")?.ToNumber() ?? 0;
             double y = destination.GetVar("y")?.ToNumber() ?? 0;
             double z = destination.GetVar("z")?.ToNumber() ?? 0;

@@ -970,12 +970,14 @@ public sealed class CraftIrVm {
                     var args = evaluatedArgs.Select(a => ToCraftValue(a)).ToList();
                     // Built-in intrinsics (list.Add/Insert, Database.Open/Execute, Team.AddMember)
                     // operate on the runtime value/world and are not ordinary IR procs.
-                    if (BuiltinProcs.TryInvokeObjectMethod(obj, methodName, args, out var intrinsicResult)) {
+                    // A proc of this module's own (a Move() override) runs ahead of the built-in of its name, as from source.
+                    var method = obj.GetProc(methodName);
+                    if (!(method?.OwnerType is { } own && _procs.ContainsKey(own + "/" + methodName))
+                        && BuiltinProcs.TryInvokeObjectMethod(obj, methodName, args, out var intrinsicResult)) {
                         _stack.Push(intrinsicResult);
                         pc++;
                         break;
                     }
-                    var method = obj.GetProc(methodName);
                     if (method != null) {
                         var parameterNames = new HashSet<string>(method.Parameters.Select(parameter => parameter.Value), StringComparer.OrdinalIgnoreCase);
                         var unknownName = evaluatedNamedArgs.Keys.FirstOrDefault(name => !parameterNames.Contains(name));

@@ -278,8 +278,14 @@ namespace codelanguage
             if (args.Count == 0 || turf.Type == "null") return CraftValue.FromNumber(0);
             int dir = (int)ExecuteGetDir(new List<CraftValue> { args[0], turf }).ToNumber();
             double speed = args.Count > speedIndex ? args[speedIndex].ToNumber() : 0;
-            return CraftValue.FromNumber(dir != 0 && TryStep(args[0], dir, out _, speed) ? 1 : 0);
+            return CraftValue.FromNumber(dir != 0 && StepThroughMove(args[0], dir, speed) ? 1 : 0);
         }
+
+        // A step runs the world's own Move() of the atom (parsed or built), as walk() does; else the built-in step.
+        private static bool StepThroughMove(CraftValue atom, int dir, double speed) =>
+            atom.GetProc("Move") is { } move && (move.Body.Count > 0 || move.OwnerType != null) && ObjectProcInvoker is { } invoke
+                ? TryGetWalkMoveArguments(atom, dir, speed, out var moveArguments) && invoke(atom, "Move", moveArguments).ToBool()
+                : TryStep(atom, dir, out _, speed);
 
         private static CraftValue ExecuteIcon(List<CraftValue> args)
         {
