@@ -473,7 +473,7 @@ public class BuildAndRunTests
 
     // A world's own Move() runs when called and for step() (the reference's example); ..() in an override declared without
     // parameters passes on the call's arguments; obj.Move(mob) puts the object in the mob if its Enter() allows, and
-    // Move to a turf takes it out again.
+    // Move to the mob's turf takes it out again.
     [Fact]
     public async Task WorldsOwnMoveRunsForCallsAndStepsAndMovesIntoAtomsFromSourceAndBuilt()
     {
@@ -510,7 +510,7 @@ public class BuildAndRunTests
                 var/obj/key/K = locate(/obj/key)
                 world << "shut [K.Move(S)] [K.loc == S] [K.x],[K.y]"
                 world << "get [K.Move(H)] [K.loc == H] [H.contents.len] [K in H]"
-                world << "drop [K.Move(locate(5,1,1)) > 0] [K.loc == H] [H.contents.len] [K.x],[K.y]"
+                world << "drop [K.Move(H.loc)] [K.loc == H] [H.contents.len] [K.x],[K.y]"
 
             """, """
             "a" = (/turf/floor)
@@ -523,7 +523,7 @@ public class BuildAndRunTests
             "}
             """);
         var expected = new[] { "Move 1 at 2,1", "step 1 at 3,1", "wall 0 at 3,1", "recorded 2,1:4 3,1:4", "bare 1 1 2",
-            "shut 0 0 4,2", "get 1 1 1 1", "drop 1 0 0 5,1" };
+            "shut 0 0 4,2", "get 1 1 1 1", "drop 1 0 0 4,1" };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

@@ -68,7 +68,8 @@ namespace codelanguage
                 lastPixelY = stepPixelY;
             }
 
-            return CraftValue.FromNumber(maxDelta);
+            // Out of a container onto the turf it stands on moves no pixels but is a move all the same.
+            return CraftValue.FromNumber(maxDelta > 0 || ReferenceEquals(currentLoc, destination) ? maxDelta : 1);
         }
 
         private static void InternalStep(CraftValue atom, int dir)
