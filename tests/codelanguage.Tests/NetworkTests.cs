@@ -18,6 +18,9 @@ public class NetworkTests
                 CRASH("boom")
             verb/Spawn()
                 new /obj/crate(usr.x + 1, usr.y, usr.z)
+            verb/Take()
+                var/obj/crate/C = locate() in world
+                C.Move(usr)
             proc/Secret()
                 return 1
         obj/crate
@@ -108,7 +111,7 @@ public class NetworkTests
         Assert.False(await session.LoginAsync("player", "wrong-pw"));
         Assert.True(await session.LoginAsync("player", "secret1"));
         Assert.False(session.Client.IsEncrypted);
-        Assert.Equal(new[] { "Add", "Fail", "Spawn" }, session.RemoteVerbs.Select(verb => verb.Name).Order());
+        Assert.Equal(new[] { "Add", "Fail", "Spawn", "Take" }, session.RemoteVerbs.Select(verb => verb.Name).Order());
         await Until(() => session.ResourceBundle != null && session.Replication.GetObject(session.PlayerObjectId) != null);
         Assert.Equal(bundle, session.ResourceBundle);
         Assert.Equal("/mob/player", session.Replication.GetObject(session.PlayerObjectId)!.ObjectType);
@@ -124,6 +127,8 @@ public class NetworkTests
         Assert.False(replies[2].Success);
         await Until(() => session.Replication.Objects.Values.Any(obj => obj.ObjectType == "/obj/crate"));
         Assert.Equal("crate", session.Replication.Objects.Values.First(obj => obj.ObjectType == "/obj/crate").Variables["name"]);
+        session.SendProcedureCall("Take"); // carried by the player's mob, the crate leaves the map (its x and y are its holder's)
+        await Until(() => session.Replication.Objects.Values.All(obj => obj.ObjectType != "/obj/crate"));
 
         session.Client.Send(new NetworkMessage(MessageType.Chat) { Data = { ["message"] = "hello" } });
         session.SendHeartbeat();
