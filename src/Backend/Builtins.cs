@@ -390,7 +390,7 @@ namespace codelanguage
                 return CraftValue.FromList();
             CraftValue list = args[0];
             int start = args.Count > 1 ? Math.Max(1, (int)args[1].ToNumber()) : 1;
-            int endExclusive = args.Count > 2 ? (int)args[2].ToNumber() : list.ListItems.Count + 1;
+            int endExclusive = args.Count > 2 && (int)args[2].ToNumber() != 0 ? (int)args[2].ToNumber() : list.ListItems.Count + 1;
             endExclusive = Math.Clamp(endExclusive, start, list.ListItems.Count + 1);
             int count = Math.Max(0, Math.Min(endExclusive - start, list.ListItems.Count - (start - 1)));
             if (count == 0)
@@ -408,7 +408,7 @@ namespace codelanguage
             if (args.Count < 2 || args[0].Type != "list")
                 return CraftValue.FromNumber(0);
             int start = args.Count > 2 ? Math.Max(1, (int)args[2].ToNumber()) : 1;
-            int endExclusive = args.Count > 3 ? (int)args[3].ToNumber() : args[0].ListItems.Count + 1;
+            int endExclusive = args.Count > 3 && (int)args[3].ToNumber() != 0 ? (int)args[3].ToNumber() : args[0].ListItems.Count + 1;
             endExclusive = Math.Clamp(endExclusive, start, args[0].ListItems.Count + 1);
             int found = -1;
             for (int i = start - 1; i < endExclusive - 1 && i < args[0].ListItems.Count; i++)
