@@ -833,7 +833,7 @@ namespace codelanguage
             {
                 null => "",
                 bool b => b ? "1" : "0",
-                double d => d == Math.Floor(d) && !double.IsInfinity(d) ? ((long)d).ToString() : d.ToString("G"),
+                double d => d == Math.Floor(d) && !double.IsInfinity(d) ? ((long)d).ToString(System.Globalization.CultureInfo.InvariantCulture) : d.ToString("G", System.Globalization.CultureInfo.InvariantCulture),
                 string s => s,
                 _ => $"<{Type}>"
             };
