@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 
 namespace codelanguage
 {
@@ -80,6 +81,7 @@ namespace codelanguage
         {
             Items.Clear();
             _selectedIndex = -1;
+            _selectedItem = null;
 
             foreach (var item in items)
             {
@@ -212,9 +214,11 @@ namespace codelanguage
     /// <summary>
     /// Extended CompletionItem pre UI
     /// </summary>
-    public class CompletionItemUI : CompletionItem
+    public class CompletionItemUI : CompletionItem, INotifyPropertyChanged
     {
         private bool _isVisible = true;
+
+        public event PropertyChangedEventHandler PropertyChanged;
 
         public CompletionItemUI(CompletionItem item)
             : base(item.Label, item.InsertText, item.Documentation, item.Kind, item.SortOrder)
@@ -224,7 +228,12 @@ namespace codelanguage
         public bool IsVisible
         {
             get => _isVisible;
-            set => _isVisible = value;
+            set
+            {
+                if (_isVisible == value) return;
+                _isVisible = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisible)));
+            }
         }
 
         public string IconChar
