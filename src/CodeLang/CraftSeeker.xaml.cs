@@ -269,7 +269,9 @@ namespace codelanguage
                     && !target.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
                     e.Cancel = true;
-                    if (Uri.TryCreate(target, UriKind.Absolute, out Uri? absolute))
+                    if (Uri.TryCreate(target, UriKind.Absolute, out Uri? absolute) && !absolute.IsFile && !absolute.IsUnc
+                        && MessageBox.Show(this, "Open this link outside the game?\n" + absolute, Title,
+                            MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
                         try { Process.Start(new ProcessStartInfo(absolute.ToString()) { UseShellExecute = true }); }
                         catch { AddBrowserNote("Browser could not open that URL."); }
