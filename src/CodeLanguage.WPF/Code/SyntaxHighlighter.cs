@@ -73,7 +73,7 @@ public class SyntaxHighlighter
                     int endPos = pos + 1;
                     while (endPos < line.Length && line[endPos] != '"')
                     {
-                        if (line[endPos] == '\\') endPos++;
+                        if (line[endPos] == '\\' && endPos + 1 < line.Length) endPos++;
                         endPos++;
                     }
                     if (endPos < line.Length) endPos++; // include closing quote
