@@ -104,7 +104,10 @@ public class IconEditorViewModel : ViewModelBase
     private void RemoveState()
     {
         if (!string.IsNullOrEmpty(_selectedState))
+        {
             _states.Remove(_selectedState);
+            SelectedState = string.Empty;
+        }
     }
 
     private void AddFrame()
