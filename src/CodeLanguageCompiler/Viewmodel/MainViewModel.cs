@@ -71,8 +71,15 @@ public class MainViewModel : ViewModelBase
             return;
         }
 
-        File.WriteAllText(CurrentFilePath, SourceText);
-        StatusText = "Saved to " + CurrentFilePath;
+        try
+        {
+            File.WriteAllText(CurrentFilePath, SourceText);
+            StatusText = "Saved to " + CurrentFilePath;
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"Error saving file: {ex.Message}";
+        }
     }
 
     private void SaveFileAs()
