@@ -355,10 +355,16 @@ namespace codelanguage
         {
             if (_map == null || _map.MaxZ <= 1) return;
 
-            var z = _map.MaxZ;
+            var z = PlaneIndex + 1;
             var keysToRemove = _map.Tiles.Keys.Where(k => k.Item3 == z).ToList();
             foreach (var key in keysToRemove)
             {
+                _map.Tiles.Remove(key);
+            }
+            var keysToShift = _map.Tiles.Keys.Where(k => k.Item3 > z).OrderBy(k => k.Item3).ToList();
+            foreach (var key in keysToShift)
+            {
+                _map.Tiles[(key.Item1, key.Item2, key.Item3 - 1)] = _map.Tiles[key];
                 _map.Tiles.Remove(key);
             }
             _map.MaxZ--;
