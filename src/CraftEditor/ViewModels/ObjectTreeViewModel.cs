@@ -143,17 +143,17 @@ namespace codelanguage
             var allTypes = new HashSet<string>(TypeRegistry.GetAllTypes());
             var childTypes = new HashSet<string>();
 
-            // Find types that are parents of other types
+            // Find types whose parent is a registered type
             foreach (var typePath in allTypes)
             {
                 var def = TypeRegistry.Get(typePath);
-                if (def != null && !string.IsNullOrEmpty(def.ParentPath))
+                if (def != null && !string.IsNullOrEmpty(def.ParentPath) && allTypes.Contains(def.ParentPath))
                 {
-                    childTypes.Add(def.ParentPath);
+                    childTypes.Add(typePath);
                 }
             }
 
-            // Top-level nodes are the types that no other type names as its parent
+            // Top-level nodes are the types whose parent is not a registered type
             foreach (var typePath in allTypes)
             {
                 if (!childTypes.Contains(typePath))
@@ -202,6 +202,19 @@ namespace codelanguage
             if (_showInheritedMembers && !string.IsNullOrEmpty(def.ParentPath) && TypeRegistry.Get(def.ParentPath) != null)
             {
                 node.InheritedFrom = def.ParentPath;
+            }
+
+            // Add child types
+            foreach (var childPath in TypeRegistry.GetAllTypes())
+            {
+                if (TypeRegistry.Get(childPath)?.ParentPath == path)
+                {
+                    var childNode = CreateTypeNode(childPath);
+                    if (childNode != null)
+                    {
+                        node.Children.Add(childNode);
+                    }
+                }
             }
 
             return node;
