@@ -63,7 +63,7 @@ namespace codelanguage
             if (string.IsNullOrWhiteSpace(source))
                 return _diagnostics;
 
-            var lines = source.Split('\n');
+            var lines = source.Replace("\r\n", "\n").Split('\n');
             AnalyzeProcDeclarations(lines);
             AnalyzeTypeDeclarations(lines);
             AnalyzeVarDeclarations(lines);
@@ -108,6 +108,7 @@ namespace codelanguage
         {
             string? currentType = null;
             var seenProcs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            int nested = 0;
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i];
@@ -120,7 +121,11 @@ namespace codelanguage
                 }
                 else if (trimmed == "}")
                 {
-                    currentType = null;
+                    if (nested > 0) nested--; else currentType = null;
+                }
+                else if (currentType != null && trimmed.EndsWith("{") && !trimmed.StartsWith("}"))
+                {
+                    nested++;
                 }
 
                 // proc/verb declaration
@@ -129,7 +134,7 @@ namespace codelanguage
                 if (!match.Success)
                 {
                     // Alternative: /proc/name() {}
-                    match = Regex.Match(trimmed, @"^/?(\w+)\s*\(([^)]*)\)\s*\{");
+                    match = Regex.Match(trimmed, @"^/?(?!(?:if|while|for|switch|spawn|catch)\b)(\w+)\s*\(([^)]*)\)\s*\{");
                 }
 
                 if (match.Success)
@@ -331,7 +336,6 @@ namespace codelanguage
                 ["url_encode"]  = new() { Name = "url_encode", Parameters = new() { "T" }, ReturnType = "text", Documentation = "url_encode(T) — URL-encodes string T." },
                 ["url_decode"]  = new() { Name = "url_decode", Parameters = new() { "T" }, ReturnType = "text", Documentation = "url_decode(T) — URL-decodes string T." },
                 ["ckey"]      = new() { Name = "ckey", Parameters = new() { "key" }, ReturnType = "text", Documentation = "ckey(key) — Returns the canonical key form of a player key (lowercase, no spaces)." },
-                ["cKey"]      = new() { Name = "cKey", Parameters = new() { "key" }, ReturnType = "text", Documentation = "cKey(key) — Returns the canonical key with the first letter capitalized." },
                 ["proper"]    = new() { Name = "proper", Parameters = new() { "T" }, ReturnType = "text", Documentation = "proper(T) — Returns T with words capitalized (proper case)." },
                 ["istype"]    = new() { Name = "istype", Parameters = new() { "Var", "Type" }, ReturnType = "num", Documentation = "istype(Var, Type?) — Returns 1 if Var is an instance of Type (or any type if no Type)." },
                 ["isnull"]    = new() { Name = "isnull", Parameters = new() { "Var" }, ReturnType = "num", Documentation = "isnull(Var) — Returns 1 if Var is null." },
