@@ -152,7 +152,12 @@ public sealed class DmfInterfaceDocument
                     "tab" => "Tabs",
                     "bar" => "Bar",
                     "output" => "Output",
-                    "button" => "Button",
+                    "button" => (values.GetValueOrDefault("button-type") ?? "").ToLowerInvariant() switch
+                    {
+                        "checkbox" => "Checkbox",
+                        "radio" => "Radio",
+                        _ => "Button"
+                    },
                     "select" => "Select",
                     "tabs" => "Tabs",
                     "menu" => "Menu",
