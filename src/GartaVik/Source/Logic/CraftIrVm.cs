@@ -366,7 +366,8 @@ public sealed class CraftIrVm {
         bool topLevelEnded = false;
         int pc = 0;
 
-        // Top-level instructions run against the global environment.
+        // Top-level instructions run against the global environment, one thread at a time with host calls and spawns.
+        Monitor.Enter(_hostCalls);
         _callStack.Push((_globals, 0));
 
         // First pass: execute non-proc top-level instructions
@@ -413,11 +414,14 @@ public sealed class CraftIrVm {
             }
         } finally {
             _callStack.Pop();
+            Monitor.Exit(_hostCalls);
         }
 
         // If there's a Main proc, call it
         if (!foundProcs && _procs.ContainsKey("Main")) {
-            CallProc("Main", Array.Empty<object>());
+            lock (_hostCalls) {
+                CallProc("Main", Array.Empty<object>());
+            }
         }
 
         // Wait for any Spawn threads to complete
@@ -922,7 +926,13 @@ public sealed class CraftIrVm {
                         pair => pair.Key,
                         pair => ToCraftValue(pair.Value),
                         StringComparer.OrdinalIgnoreCase);
-                    _stack.Push(BuiltinProcs.Execute(procName, builtinArgs, namedArgs));
+                    // sleep lets spawned threads and host calls run while this one waits
+                    bool yieldLock = procName == "sleep" && Monitor.IsEntered(_hostCalls);
+                    if (yieldLock) Monitor.Exit(_hostCalls);
+                    CraftValue builtinResult;
+                    try { builtinResult = BuiltinProcs.Execute(procName, builtinArgs, namedArgs); }
+                    finally { if (yieldLock) Monitor.Enter(_hostCalls); }
+                    _stack.Push(builtinResult);
                     }
                 } else if (procName == "stat") {
                     // stat() has no result
@@ -1203,7 +1213,9 @@ public sealed class CraftIrVm {
                             if (delayMs > 0) await Task.Delay(delayMs);
                         }
                         if (spawnStart >= 0 && spawnEnd > spawnStart) {
-                            ExecuteSpawnedRange(spawnStart, spawnEnd, spawnedLocals);
+                            lock (_hostCalls) {
+                                ExecuteSpawnedRange(spawnStart, spawnEnd, spawnedLocals);
+                            }
                         }
                     } catch {
                         // Thread exceptions are silently swallowed, matching DM behavior.
