@@ -201,6 +201,8 @@ namespace codelanguage
                         if (currentBlockType != null && currentBlock.Count > 0)
                         {
                             ProcessBlock(currentBlockType, currentBlock);
+                            if (LoadError != null)
+                                return false;
                         }
                         currentBlockType = null;
                         currentBlock.Clear();
@@ -336,6 +338,14 @@ namespace codelanguage
             }
         }
 
+        private static bool IsWorldBlockKey(string key)
+        {
+            return key.Equals("maxx", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("maxy", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("maxz", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("tick_lag", StringComparison.OrdinalIgnoreCase);
+        }
+
         private void AddIncludedFile(string relativePath)
         {
             string fullPath;
@@ -404,13 +414,39 @@ namespace codelanguage
                         continue;
                     sb.AppendLine($"#define {def}");
                 }
+                foreach (string undef in Undefs)
+                {
+                    sb.AppendLine($"#undef {undef}");
+                }
                 sb.AppendLine();
 
                 foreach (var kvp in Settings.OrderBy(k => k.Key))
                 {
+                    if (IsWorldBlockKey(kvp.Key) || kvp.Key.StartsWith("client.", StringComparison.Ordinal))
+                        continue;
                     sb.AppendLine($"{kvp.Key} = \"{kvp.Value}\"");
                 }
                 sb.AppendLine();
+
+                var worldSettings = Settings.Where(k => IsWorldBlockKey(k.Key)).OrderBy(k => k.Key).ToList();
+                if (worldSettings.Count > 0)
+                {
+                    sb.AppendLine("world {");
+                    foreach (var kvp in worldSettings)
+                        sb.AppendLine($"    {kvp.Key} = \"{kvp.Value}\"");
+                    sb.AppendLine("}");
+                    sb.AppendLine();
+                }
+
+                var clientSettings = Settings.Where(k => k.Key.StartsWith("client.", StringComparison.Ordinal)).OrderBy(k => k.Key).ToList();
+                if (clientSettings.Count > 0)
+                {
+                    sb.AppendLine("client {");
+                    foreach (var kvp in clientSettings)
+                        sb.AppendLine($"    {kvp.Key["client.".Length..]} = \"{kvp.Value}\"");
+                    sb.AppendLine("}");
+                    sb.AppendLine();
+                }
 
                 foreach (var file in Files)
                 {
