@@ -226,12 +226,21 @@ namespace codelanguage
                     break;
 
                 case "Image":
-                    result = new Image
+                    var imageNew = new Image
                     {
                         Width = ser.Width,
                         Height = ser.Height,
                         Stretch = System.Windows.Media.Stretch.Uniform
                     };
+                    if (!string.IsNullOrWhiteSpace(ser.Source))
+                    {
+                        try
+                        {
+                            imageNew.Source = (ImageSource)new ImageSourceConverter().ConvertFromString(ser.Source)!;
+                        }
+                        catch { /* ignore invalid image source */ }
+                    }
+                    result = imageNew;
                     break;
 
                 case "Grid":
