@@ -366,6 +366,7 @@ namespace codelanguage
                 {
                     Match(TokenType.Slash);
                     var segments = new List<string>();
+                    string entryModifier = modifier;
                     do
                     {
                         if (!Match(TokenType.Identifier, TokenType.Mob, TokenType.Turf, TokenType.Obj, TokenType.Datum,
@@ -374,7 +375,10 @@ namespace codelanguage
                             TokenType.Regex, TokenType.Num, TokenType.Text,
                             TokenType.Global, TokenType.Local, TokenType.Tmp, TokenType.Static, TokenType.Const))
                             break;
-                        segments.Add(Previous().Value);
+                        if (segments.Count == 0 && Previous().Type is TokenType.Global or TokenType.Local or TokenType.Tmp or TokenType.Static or TokenType.Const)
+                            entryModifier = Previous().Value;
+                        else
+                            segments.Add(Previous().Value);
                     } while (Match(TokenType.Slash));
                     if (segments.Count == 0) throw new ParseError("Expected variable name in var block.", Peek().Line, Peek().Column);
                     var name = new Token(TokenType.Identifier, segments[segments.Count - 1], Previous().Line, Previous().Column);
@@ -384,7 +388,7 @@ namespace codelanguage
                         initializer = Expression();
                     ConsumeOptionalSemicolon();
                     var vs = new VarStmt(name, initializer, pathOverride, Previous());
-                    vs.Modifier = modifier;
+                    vs.Modifier = entryModifier;
                     decls.Add(vs);
                 }
                 catch (ParseError err)
@@ -439,6 +443,29 @@ namespace codelanguage
                 break;
             }
             if (tokens.Count == 0) throw new ParseError("Expected path.", Peek().Line, Peek().Column);
+
+            // Type-prefixed field declaration: mob/var/speed = 5
+            if (Check(TokenType.Var) && Previous().Type == TokenType.Slash)
+            {
+                Advance();
+                var fieldParts = tokens.Where(p => p != "override").ToList();
+                string fieldPath = !startsWithSlash && _currentClassPath != null && fieldParts.Count > 0 && !IsBuiltinRootSegment(fieldParts[0])
+                    ? _currentClassPath.TrimEnd('/') + "/" + string.Join("/", fieldParts)
+                    : "/" + string.Join("/", fieldParts);
+                var fieldDecl = VarDeclaration();
+                var fieldBody = fieldDecl is BlockStmt fieldBlock ? new List<Stmt>(fieldBlock.Statements) : new List<Stmt> { fieldDecl };
+                var fieldType = TypeRegistry.GetOrCreate(fieldPath);
+                foreach (var fs in fieldBody.OfType<VarStmt>())
+                {
+                    fieldType.DefaultVars[fs.Name.Value] = EvaluateStaticDefaultInitializer(fs.Initializer) ?? CraftValue.Null();
+                    if (fs.Initializer != null) fieldType.DefaultInits[fs.Name.Value] = fs.Initializer;
+                    if (fs.Modifier == "const") fieldType.Constants.Add(fs.Name.Value);
+                }
+                var fieldSlash = fieldPath.LastIndexOf('/');
+                var fieldName = new Token(TokenType.Identifier, fieldPath, Previous().Line, Previous().Column);
+                var fieldParent = fieldSlash > 0 ? new Token(TokenType.Identifier, fieldPath.Substring(0, fieldSlash), fieldName.Line, fieldName.Column) : null;
+                return new ClassStmt(fieldName, fieldParent, fieldBody, Previous());
+            }
 
             // Parse optional parent reference: :parent/path
             List<string> parentPath = null;
