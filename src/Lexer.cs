@@ -197,7 +197,11 @@ public class Lexer(string source, string file = "")
                     if (!tok.IsIndentation && tok.Type == TokenType.LeftBrace)
                         pendingExplicitBlocks.Push(new ExplicitBlockIndent());
                     else if (!tok.IsIndentation && tok.Type == TokenType.RightBrace && pendingExplicitBlocks.Count > 0)
-                        pendingExplicitBlocks.Pop();
+                    {
+                        var closed = pendingExplicitBlocks.Pop();
+                        if (closed.OwnsBaseline && indentStack.Count > 1 && indentStack.Peek() == closed.Baseline)
+                            indentStack.Pop();
+                    }
 
                     if (tok.Type is TokenType.LeftParen or TokenType.LeftBracket or TokenType.QuestionLeftBracket)
                         bracketDepth++;
