@@ -42,6 +42,7 @@ namespace codelanguage
         {
             if (color.StartsWith("#"))
             {
+                if (color.Length == 4) color = $"#{color[1]}{color[1]}{color[2]}{color[2]}{color[3]}{color[3]}";
                 int offset = component == "r" ? 0 : component == "g" ? 2 : 4;
                 int val = Convert.ToInt32(color.Substring(1 + offset, 2), 16);
                 return val / 255.0;
@@ -116,7 +117,7 @@ namespace codelanguage
         {
             lock (_lock)
             {
-                return _lights.AsReadOnly();
+                return _lights.ToList().AsReadOnly();
             }
         }
 
