@@ -23,7 +23,7 @@ public class SavefileService
         if (IsInSaveDirectory(savePath) && File.Exists(savePath))
         {
             try { var doc = JsonDocument.Parse(File.ReadAllText(savePath)); savefile.FromJson(doc.RootElement); }
-            catch { }
+            catch (System.Exception ex) { throw new InvalidDataException("Save file could not be loaded: " + name, ex); }
         }
         _savefiles[name] = savefile;
         return savefile;
