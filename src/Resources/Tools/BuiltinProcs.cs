@@ -122,7 +122,12 @@ namespace codelanguage
             int g = args.Count > 1 ? (int)Math.Clamp(args[1].ToNumber(), 0, 255) : 0;
             int b = args.Count > 2 ? (int)Math.Clamp(args[2].ToNumber(), 0, 255) : 0;
             int alpha = args.Count > 3 ? (int)Math.Clamp(args[3].ToNumber(), 0, 255) : 255;
-            return CraftValue.FromNumber((alpha << 24) | (r << 16) | (g << 8) | b);
+            var result = CraftValue.FromList(null);
+            result.ListItems.Add(CraftValue.FromNumber(r));
+            result.ListItems.Add(CraftValue.FromNumber(g));
+            result.ListItems.Add(CraftValue.FromNumber(b));
+            if (args.Count > 3) result.ListItems.Add(CraftValue.FromNumber(alpha));
+            return result;
         }
 
         /// <summary>
@@ -278,7 +283,7 @@ namespace codelanguage
             var client = args[0];
             if (TypeRegistry.IsSubtypeOf(client.Type, "/client")) {
                 if (args.Count >= 2)
-                    client.SetVar("eye", CraftValue.FromString(args[1].ToString()));
+                    client.SetVar("eye", args[1]);
                 return client.GetVar("eye") ?? CraftValue.FromString("");
             }
             return CraftValue.Null();
