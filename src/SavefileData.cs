@@ -203,43 +203,42 @@ public class SavefileData
         foreach (var kvp in Values)
             sb.AppendLine($"\t{kvp.Key} = {EscapeValue(kvp.Value)}");
         foreach (var child in Children)
-        {
-            sb.AppendLine($"\t{child.Key}");
-            sb.AppendLine("\t\t[list]");
-            foreach (var cv in child.Value.Values)
-                sb.AppendLine($"\t\t\t{cv.Key} = {EscapeValue(cv.Value)}");
-            sb.AppendLine("\t\t[/list]");
-        }
+            AppendSection(sb, child.Key, child.Value);
         sb.AppendLine("[/list]");
         return sb.ToString();
+    }
+
+    private static void AppendSection(System.Text.StringBuilder sb, string path, SavefileData data)
+    {
+        sb.AppendLine($"\t[{path}]");
+        foreach (var cv in data.Values)
+            sb.AppendLine($"\t\t{cv.Key} = {EscapeValue(cv.Value)}");
+        foreach (var child in data.Children)
+            AppendSection(sb, path + "/" + child.Key, child.Value);
     }
 
     public void FromExportText(string text)
     {
         Values.Clear();
         Children.Clear();
-        string? currentSection = null;
+        SavefileData? section = null;
         bool inList = false;
         foreach (var raw in text.Split('\n'))
         {
             var line = raw.Trim();
             if (line == "[list]") { inList = true; continue; }
-            if (line == "[/list]") { inList = false; currentSection = null; continue; }
+            if (line == "[/list]") { inList = false; section = null; continue; }
             if (line.StartsWith("[") && line.EndsWith("]") && inList)
             {
-                currentSection = line[1..^1];
-                if (!Children.ContainsKey(currentSection))
-                    Children[currentSection] = new SavefileData(currentSection);
+                section = this;
+                foreach (var part in line[1..^1].Split('/')) section = section.CreateChild(part);
             }
             else if (inList && line.Contains("=") && !line.StartsWith("[") && !line.StartsWith("/"))
             {
                 int eq = line.IndexOf('=');
                 string key = line[..eq].Trim();
                 string val = line[(eq + 1)..].Trim();
-                if (currentSection != null)
-                    Children[currentSection].Values[key] = UnescapeValue(val);
-                else
-                    Values[key] = UnescapeValue(val);
+                (section ?? this).Values[key] = UnescapeValue(val);
             }
         }
     }
