@@ -57,18 +57,18 @@ public static class ScreenLocLayout
 
         if (horizontal)
         {
-            if (anchor.Contains("EAST", StringComparison.Ordinal) || anchor is "RIGHT") return extent + offset * tile;
+            if (anchor.Contains("EAST", StringComparison.Ordinal) || anchor is "RIGHT") return extent - tile + offset * tile;
             if (anchor.Contains("WEST", StringComparison.Ordinal) || anchor is "LEFT") return offset * tile;
         }
         else
         {
-            if (anchor.Contains("NORTH", StringComparison.Ordinal) || anchor is "TOP") return extent + offset * tile;
+            if (anchor.Contains("NORTH", StringComparison.Ordinal) || anchor is "TOP") return extent - tile + offset * tile;
             if (anchor.Contains("SOUTH", StringComparison.Ordinal) || anchor is "BOTTOM") return offset * tile;
         }
 
         // Remaining right/top and edge anchors are measured from the far edge;
         // all other anchors from the origin.
         if (!(rightTop || edge)) return offset * tile;
-        return extent + offset * tile;
+        return extent - tile + offset * tile;
     }
 }
