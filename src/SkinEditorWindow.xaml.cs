@@ -220,6 +220,7 @@ namespace codelanguage
                     MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Cancel) return;
                 if (result == MessageBoxResult.Yes) FileSave_Click(sender, e);
+                if (result == MessageBoxResult.Yes && _isDirty) return;
             }
             Close();
         }
@@ -826,12 +827,12 @@ namespace codelanguage
                 newX = Math.Max(0, newX);
                 newY = Math.Max(0, newY);
 
+                _dragStartPoint = new Point(_dragStartPoint.X + newX - _selectedControl.Bounds.X, _dragStartPoint.Y + newY - _selectedControl.Bounds.Y);
                 _selectedControl.Bounds = new Rect(newX, newY, _selectedControl.Bounds.Width, _selectedControl.Bounds.Height);
                 UpdateControlElement(_selectedControl);
                 UpdateControlListEntry(_selectedControl);
                 PopulatePropertyPanel(_selectedControl);
 
-                _dragStartPoint = currentPoint;
                 _isDirty = true;
             }
         }
@@ -1081,6 +1082,7 @@ namespace codelanguage
                 ctrl.Set("anchor1", $"{a1x},{a1y}");
                 ctrl.Set("anchor2", $"{a2x},{a2y}");
                 count++;
+                _isDirty = true;
             }
 
             if (_selectedControl != null)
@@ -1092,6 +1094,8 @@ namespace codelanguage
         private void CopyToClipboard(SkinControlViewModel ctrl)
         {
             var sb = new StringBuilder();
+            ctrl.Set("pos", FormattableString.Invariant($"{ctrl.Bounds.X:F0},{ctrl.Bounds.Y:F0}"));
+            ctrl.Set("size", FormattableString.Invariant($"{ctrl.Bounds.Width:F0}x{ctrl.Bounds.Height:F0}"));
             var parts = new List<string>();
             foreach (var kvp in ctrl.Properties)
             {
