@@ -29,6 +29,7 @@ public static class ParticleRuntime
 
     private static readonly Dictionary<CraftValue, CraftValue> Attachments = [];
     private static readonly Dictionary<CraftValue, List<LiveParticle>> Live = [];
+    private static readonly Dictionary<CraftValue, double> SpawnCarry = [];
     private static readonly object Gate = new();
 
     public static void Attach(CraftValue atom, CraftValue particleSet)
@@ -56,6 +57,7 @@ public static class ParticleRuntime
         lock (Gate)
         {
             Live.Remove(atom);
+            SpawnCarry.Remove(atom);
             return Attachments.Remove(atom);
         }
     }
@@ -67,6 +69,7 @@ public static class ParticleRuntime
             foreach (var atom in Attachments.Keys) atom.Vars["particles"] = CraftValue.Null();
             Attachments.Clear();
             Live.Clear();
+            SpawnCarry.Clear();
         }
     }
 
@@ -107,8 +110,10 @@ public static class ParticleRuntime
                 if (particle.Life <= 0) particles.RemoveAt(i);
             }
 
-            int toSpawn = (int)Math.Floor(spawning * seconds);
-            if (toSpawn < 1 && spawning > 0 && particles.Count < maxParticles) toSpawn = 1;
+            SpawnCarry.TryGetValue(atom, out double carry);
+            double due = spawning * seconds + carry;
+            int toSpawn = (int)Math.Floor(due);
+            SpawnCarry[atom] = due - toSpawn;
             while (particles.Count < maxParticles && toSpawn-- > 0)
             {
                 particles.Add(new LiveParticle
