@@ -42,6 +42,11 @@ namespace codelanguage
                     _currentDmm = craftMap;
                     Title = $"Map Editor - {Path.GetFileName(filePath)}";
                 }
+                else
+                {
+                    MessageBox.Show("Failed to load map file.", "Craft++", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    _filePath = "untitled.cpm";
+                }
             }
 
             if (_currentDmm == null)
