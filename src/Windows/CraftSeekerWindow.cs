@@ -192,9 +192,12 @@ public partial class CraftSeekerWindow : Window
             }
             catch(Exception ex) { _resourceWarnings.Add($"Could not load interface control '{element.Id}' ({element.Type}): {ex.Message}"); }
             }
-            _runtimeCloneBuilder = BuildRuntimeControl; // the windows the world clones later
+            _runtimeCloneBuilder = clone => { int firstNew = _runtimeAnchoredControls.Count; BuildRuntimeControl(clone); AttachRuntimeParents(firstNew); }; // the windows the world clones later
             foreach (var element in interfaceDocument.Elements.ToArray()) BuildRuntimeControl(element); // the world may winclone meanwhile
-            foreach(var runtimeControl in _runtimeAnchoredControls.ToArray())
+            AttachRuntimeParents(0);
+            void AttachRuntimeParents(int start)
+            {
+            foreach(var runtimeControl in _runtimeAnchoredControls.Skip(start).ToArray())
             {
                 var properties=ParseCpfProperties(runtimeControl.Properties);
                 if(!properties.TryGetValue("parent",out var parentText)) continue;
@@ -224,6 +227,7 @@ public partial class CraftSeekerWindow : Window
                     }
                     if(!attached) _resourceWarnings.Add($"Control '{runtimeControl.Element.ToolTip}' refers to missing or incompatible parent '{parentText}'; it remains on the main window surface.");
                 }
+            }
             }
             InterfaceCanvas.Width = Math.Max(1,contentWidth); InterfaceCanvas.Height = Math.Max(1,contentHeight);
             RuntimeCanvasLayout.Width=Math.Max(InterfaceCanvas.Width,GameCanvas.Width+Canvas.GetLeft(GameCanvas));
