@@ -106,6 +106,7 @@ namespace codelanguage
                 return;
 
             int startOffset = offset - currentWord.Length;
+            if (_completionWindow != null) return;
             var completionWindow = new CompletionWindow(textArea);
             completionWindow.StartOffset = startOffset;
             completionWindow.EndOffset = offset;
@@ -193,6 +194,7 @@ namespace codelanguage
                 return;
             }
 
+            TrackCompletionWindow(completionWindow);
             completionWindow.Show();
         }
 
@@ -271,6 +273,7 @@ namespace codelanguage
                 completionWindow.Close();
                 return;
             }
+            TrackCompletionWindow(completionWindow);
             completionWindow.Show();
         }
 
@@ -351,6 +354,18 @@ namespace codelanguage
 
         private static readonly DmLiveAnalyzer _analyzer = new DmLiveAnalyzer();
         private static string _lastSource = "";
+
+        private static CompletionWindow? _completionWindow;
+
+        private static void TrackCompletionWindow(CompletionWindow window)
+        {
+            _completionWindow = window;
+            window.Closed += (s, args) =>
+            {
+                if (_completionWindow == window)
+                    _completionWindow = null;
+            };
+        }
     }
 
     /// <summary>
