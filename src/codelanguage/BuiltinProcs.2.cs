@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -296,7 +297,7 @@ namespace codelanguage
                     else
                     {
                         var popIndex = args.Count > 0 ? (int)args[0].ToNumber() - 1 : list.ListItems.Count - 1;
-                        if (popIndex < 0) popIndex += list.ListItems.Count;
+                        if (popIndex < 0) popIndex += list.ListItems.Count + (popIndex == -1 ? 0 : 1);
                         if ((uint)popIndex < list.ListItems.Count) { result = list.ListItems[popIndex]; list.ListItems.RemoveAt(popIndex); }
                         else result = CraftValue.Null();
                     }
@@ -349,6 +350,8 @@ namespace codelanguage
             return CraftValue.FromString($"[browse] window='{windowId}' html_length={html.Length}");
         }
 
+        private static readonly ConcurrentDictionary<System.Threading.Timer, byte> _animationTimers = new();
+
         private static CraftValue ExecuteAnimate(List<CraftValue> args)
         {
             if (args.Count < 2) return CraftValue.Null();
@@ -381,12 +384,16 @@ namespace codelanguage
             var atomId = target.GetVar("name")?.ToString() ?? target.GetVar("ref")?.ToString() ?? target.Type;
             _animatingAtoms[atomId] = (icon, iconState, previousAnimState, DateTime.UtcNow.AddSeconds(duration));
 
-            _ = new System.Threading.Timer(_ =>
+            System.Threading.Timer? timer = null;
+            timer = new System.Threading.Timer(_ =>
             {
+                if (timer is not null && _animationTimers.TryRemove(timer, out byte _)) timer.Dispose();
                 _animatingAtoms.Remove(atomId);
                 target.SetVar("icon_state", CraftValue.FromString(iconState));
                 target.SetVar("anim_state", CraftValue.FromString(previousAnimState ?? string.Empty));
-            }, null, (int)(duration * 1000), Timeout.Infinite);
+            }, null, Timeout.Infinite, Timeout.Infinite);
+            _animationTimers[timer] = 0;
+            timer.Change((int)(duration * 1000), Timeout.Infinite);
             return CraftValue.FromNumber(1);
         }
 
