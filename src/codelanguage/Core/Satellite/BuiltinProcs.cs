@@ -365,7 +365,7 @@ namespace codelanguage
         {
             var img = TypeRegistry.Instantiate("/image");
             if (args.Count >= 1) img.SetVar("icon", CraftValue.FromString(args[0].ToString()));
-            if (args.Count >= 2) img.SetVar("loc", CraftValue.FromString(args[1].ToString()));
+            if (args.Count >= 2) img.SetVar("loc", args[1]);
             if (args.Count >= 3) img.SetVar("icon_state", CraftValue.FromString(args[2].ToString()));
             if (args.Count >= 4) img.SetVar("layer", CraftValue.FromNumber(args[3].ToNumber()));
             if (args.Count >= 5) img.SetVar("dir", CraftValue.FromNumber(args[4].ToNumber()));
@@ -527,7 +527,7 @@ namespace codelanguage
                 {
                     foreach (var item in panel)
                     {
-                        if (item.StartsWith(name + "=") || item.Contains(name))
+                        if (item.StartsWith(name + "=") || item.StartsWith(name + "\t") || item == name)
                         {
                             return CraftValue.FromString(item);
                         }
