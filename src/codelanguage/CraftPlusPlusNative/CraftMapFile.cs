@@ -189,19 +189,20 @@ public class CraftMapFile : CraftFile
                 continue;
             }
 
-            if (TryLoadDefinition(line))
-            {
-                continue;
-            }
-
             try
             {
-                TryLoadCoordinateTile(line);
+                if (TryLoadCoordinateTile(line))
+                {
+                    continue;
+                }
             }
             catch
             {
                 // Ignore malformed lines to keep loading robust.
+                continue;
             }
+
+            TryLoadDefinition(line);
         }
 
         var i = 0;
