@@ -33,11 +33,12 @@ public class LanguageTests
         var printed = new List<string>();
         interpreter.OutputCallback = printed.Add;
         var files = new Dictionary<string, string> { [Path.Combine(BaseDir, "util.dm")] = "#define BONUS 10\nproc/greet(who, mark = \"!\")\n    return \"Hello [who][mark] [BONUS + 1]\"\n" };
-        var compiled = Compile(interpreter, "#include \"util.dm\"\n#ifdef BONUS\nworld << greet(\"Ada\")\n#endif\nworld << greet(\"Bob\", \"?\")\n", files);
+        var compiled = Compile(interpreter, "#include \"util.dm\"\n#ifdef BONUS\nworld << greet(\"Ada\")\n#endif\nworld << greet(\"Bob\", \"?\")\n" +
+            "#define TOTAL BONUS\n#define SUB(a,b) a-b\n#define ONE() 1\nvar/a = 10\nvar/b = 3\nworld << TOTAL + ONE()\nworld << SUB(b,a)\n", files);
         Assert.True(compiled.Success, compiled.Output);
         var output = await interpreter.Execute();
-        Assert.Equal("Hello Ada! 11\nHello Bob? 11", output.Replace("\r", "").TrimEnd('\n'));
-        Assert.Equal(new[] { "Hello Ada! 11", "Hello Bob? 11" }, printed);
+        Assert.Equal("Hello Ada! 11\nHello Bob? 11\n11\n-7", output.Replace("\r", "").TrimEnd('\n'));
+        Assert.Equal(new[] { "Hello Ada! 11", "Hello Bob? 11", "11", "-7" }, printed);
     }
 
     // Slip 3: New(), init(), ..(), .() and the guest mob's New() see the object's own vars;
@@ -68,6 +69,7 @@ public class LanguageTests
                     corners()
                         return sides
             obj/rock
+            obj/rock/var/weight = 3
             turf/lava/Entered(O)
                 return 1
 
@@ -89,8 +91,10 @@ public class LanguageTests
                 twice(n)
                     return n * 2
             world << twice(21)
+            var/obj/rock/r = new(locate(1,1,1), 9, 8)
+            world << "[r.weight] [r.y] [r.z]"
             """);
-        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "11", "square", "4", "42", "guest says hi o/ hey" }, lines);
+        Assert.Equal(new[] { "new square 4", "init 4", "a square with 4", "11", "square", "4", "42", "3 1 1", "guest says hi o/ hey" }, lines);
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
@@ -191,7 +195,12 @@ public class LanguageTests
     [Fact]
     public async Task StringEmbeddingAndOperators()
     {
-        var lines = await Run("""
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // a decimal comma locale
+        string[] lines;
+        try
+        {
+            lines = await Run("""
             var/list/L = list("x" = "ex", "y" = "why")
             var/k = "y"
             var/error = 2
@@ -205,8 +214,11 @@ public class LanguageTests
             world << "[name] [none] [1 || loud()] [5 && 7]"
             if(error && define & 1)
                 world << "mixed"
+            world << "[1.5] [text2num("[2.5]") * 2]"
             """);
-        Assert.Equal(new[] { "why/6 ex [1,2]", "guest 0 1 7", "mixed" }, lines);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(new[] { "why/6 ex [1,2]", "guest 0 1 7", "mixed", "1.5 5" }, lines);
     }
 
     [Fact]

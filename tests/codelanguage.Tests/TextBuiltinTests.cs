@@ -33,6 +33,8 @@ public class TextBuiltinTests
             world << length(trimtext("  hi "))
             world << num2text_radix(255, 16)
             world << num2text_radix(5, 2, 8)
+            world << num2text_radix(-71, 36, 3)
+            world << jointext(rgbarray(255, 128, 0), ",")
             world << splicetext("abcdef", 2, 4, "XY")
             world << gradient("#000000", "#FFFFFF", 0.5)
             world << gradient(list(0, "#FF0000", 1, "#0000FF", "loop"), 1.5)
@@ -50,7 +52,7 @@ public class TextBuiltinTests
             """);
         Assert.Equal(new[]
         {
-            "1", "Bye bye BYE", "ñaxx", "4", "3", "2", "3", "b|c", "233", "97", "☃", "a1b", "2", "ff", "00000101", "aXYdef",
+            "1", "Bye bye BYE", "ñaxx", "4", "3", "2", "3", "b|c", "233", "97", "☃", "a1b", "2", "ff", "00000101", "-01z", "255,128,0", "aXYdef",
             "#808080", "#800080", "#808000", "101", "1", "520", "1", "1", "2a5bx", "1/mob",
         }, lines);
     }
@@ -71,8 +73,12 @@ public class TextBuiltinTests
             world << isnull(N[2][3])
             world << length(listclearnulls(list(null, new /obj, 1, null)))
             world << "[sorttext("a", "b")] [sorttextEx("a", "B")] [istype(L, /list)]"
+            var/list/E = list(1, 2, 3, 4)
+            world << Find(E, 3, 1, 0)
+            Cut(E, 2, 0)
+            world << "[jointext(E, "+")] [L.Pop(-1)] [jointext(L, "+")]"
             """);
-        Assert.Equal(new[] { "2+3", "1+2+3", "12", "a", "23", "1", "2", "1 -1 1" }, lines);
+        Assert.Equal(new[] { "2+3", "1+2+3", "12", "a", "23", "1", "2", "1 -1 1", "3", "1 3 1+2" }, lines);
     }
 
     [Fact]

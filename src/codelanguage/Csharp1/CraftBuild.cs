@@ -25,7 +25,7 @@ public static class CraftBuild
             var resources = CollectResources(new Preprocessor(source, baseDirectory, null, null,
                 virtualFiles == null ? null : path => virtualFiles.TryGetValue(path, out var text) ? text : null).Process(), baseDirectory,
                 project.Directories.Select(project.Resolve));
-            var irModule = statements == null ? CompileIr(source, baseDirectory) : CraftIrCompiler.Compile(statements);
+            var irModule = statements == null ? CompileIr(source, baseDirectory, virtualFiles) : CraftIrCompiler.Compile(statements);
             if (resources.Missing.Count > 0)
                 return new CraftBuildResult
                 {
@@ -103,9 +103,12 @@ public static class CraftBuild
         WriteEntry(archive, "ir/disassembly.txt", irModule.Disassemble());
     }
 
-    private static CraftIrModule CompileIr(string source, string baseDirectory)
+    private static CraftIrModule CompileIr(string source, string baseDirectory, IReadOnlyDictionary<string, string>? virtualFiles)
     {
-        var preprocessed = new Preprocessor(source, baseDirectory).Process();
+        var preprocessed = (virtualFiles == null
+            ? new Preprocessor(source, baseDirectory)
+            : new Preprocessor(source, baseDirectory, null, null,
+                path => virtualFiles.TryGetValue(path, out var text) ? text : null)).Process();
         var tokens = new Lexer(preprocessed).Tokenize();
         var syntaxErrors = SyntaxValidation.ValidateTokens(tokens);
         if (syntaxErrors.Count > 0) throw syntaxErrors[0];
