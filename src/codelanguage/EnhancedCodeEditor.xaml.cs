@@ -480,6 +480,9 @@ namespace codelanguage
 
                 MoveCaret(_caretLine, _caretColumn + 1);
                 _selStartCol++; _selEndCol++;
+                _cachedTokens = null;
+                InvalidateCanvas();
+                FireTextChanged();
                 return;
             }
             InsertText("\t");
@@ -499,6 +502,9 @@ namespace codelanguage
                 if (_caretColumn > 0) MoveCaret(_caretLine, _caretColumn - 1);
                 if (_selStartCol > 0) _selStartCol--;
                 if (_selEndCol > 0) _selEndCol--;
+                _cachedTokens = null;
+                InvalidateCanvas();
+                FireTextChanged();
                 return;
             }
             if (_lines[_caretLine].StartsWith('\t'))
@@ -831,7 +837,7 @@ namespace codelanguage
         public int CaretLine
         {
             get => _caretLine + 1;
-            set { _caretLine = Math.Clamp(value - 1, 0, _lines.Count - 1); }
+            set { _caretLine = Math.Clamp(value - 1, 0, _lines.Count - 1); _caretColumn = Math.Min(_caretColumn, _lines[_caretLine].Length); }
         }
 
         public int CaretColumn
