@@ -162,8 +162,9 @@ public class IconEditorControl : Control
     {
         if (d is IconEditorControl control)
         {
-            control.RenderIconEditor();
+            control._selectionRect = null;
             control.UpdateEditBitmap();
+            control.RenderIconEditor();
         }
     }
 
@@ -173,8 +174,9 @@ public class IconEditorControl : Control
         {
             control.SelectedFrame = 0;
             control.SelectedDir = 0;
-            control.RenderIconEditor();
+            control._selectionRect = null;
             control.UpdateEditBitmap();
+            control.RenderIconEditor();
         }
     }
 
@@ -551,7 +553,7 @@ public class IconEditorControl : Control
         var y = ry;
         var p = 0;
 
-        while (x * x * r2y <= y * y * r2x)
+        while (y >= 0 && x * x * r2y <= y * y * r2x)
         {
             if (cx + x >= 0 && cx + x < w && cy + y >= 0 && cy + y < h) SetPixel(cx + x, cy + y, color, w, h);
             if (cx - x >= 0 && cx - x < w && cy + y >= 0 && cy + y < h) SetPixel(cx - x, cy + y, color, w, h);
@@ -565,7 +567,7 @@ public class IconEditorControl : Control
         x = rx;
         y = 0;
         p = 0;
-        while (x * x * r2y >= y * y * r2x)
+        while (x >= 0 && x * x * r2y >= y * y * r2x)
         {
             if (cx + x >= 0 && cx + x < w && cy + y >= 0 && cy + y < h) SetPixel(cx + x, cy + y, color, w, h);
             if (cx - x >= 0 && cx - x < w && cy + y >= 0 && cy + y < h) SetPixel(cx - x, cy + y, color, w, h);
