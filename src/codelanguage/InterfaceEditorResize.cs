@@ -123,15 +123,15 @@ public partial class InterfaceEditor
             var all=GetAllDesignElements().ToArray(); if(all.Length>0) SelectElement(e.Key==Key.Home?all[0]:all[^1]); e.Handled=true; return;
         }
         if (e.Key==Key.Escape) { ToolboxSearch.Clear(); DesignCanvas.Focus(); e.Handled=true; return; }
-        if (_selectedElement is not null && _selectedElements.All(item=>!IsEditorLocked(item) && !IsMainWindow(item)) && e.Key is Key.Left or Key.Right or Key.Up or Key.Down)
+        if (_selectedElement is not null && _selectedElements.All(item=>!IsEditorLocked(item) && !IsMainWindow(item)) && (e.Key==Key.System?e.SystemKey:e.Key) is Key.Left or Key.Right or Key.Up or Key.Down)
         {
             var amount=(Keyboard.Modifiers&ModifierKeys.Shift)==0?(ChkSnap.IsChecked==true?GridSize:1):GridSize*2;
             if ((Keyboard.Modifiers&ModifierKeys.Alt)==ModifierKeys.Alt)
             {
                 if (_selectedElements.Count!=1) return; SaveHistory();
-                var width=GetElementSize(_selectedElement,WidthProperty); var height=GetElementSize(_selectedElement,HeightProperty);
-                if (e.Key==Key.Left||e.Key==Key.Right) SetControlDimension(_selectedElement,WidthProperty,Math.Max(16,width+(e.Key==Key.Right?amount:-amount)));
-                else SetControlDimension(_selectedElement,HeightProperty,Math.Max(16,height+(e.Key==Key.Down?amount:-amount)));
+                var key=e.Key==Key.System?e.SystemKey:e.Key; var width=GetElementSize(_selectedElement,WidthProperty); var height=GetElementSize(_selectedElement,HeightProperty);
+                if (key==Key.Left||key==Key.Right) SetControlDimension(_selectedElement,WidthProperty,Math.Max(16,width+(key==Key.Right?amount:-amount)));
+                else SetControlDimension(_selectedElement,HeightProperty,Math.Max(16,height+(key==Key.Down?amount:-amount)));
                 UpdatePropertyGrid(); UpdateSelectionOverlay(); MarkDirty(); e.Handled=true; return;
             }
             var dx=e.Key==Key.Left?-amount:e.Key==Key.Right?amount:0;
