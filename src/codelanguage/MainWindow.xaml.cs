@@ -88,7 +88,16 @@ namespace codelanguage
                     compilationInput.VirtualFiles,
                     compilationInput.RootFileName));
                 if (!preParseTask.Wait(TimeSpan.FromSeconds(8)))
+                {
                     AppendOutput("[WARN] Project type pre-parse timed out; type completion may be incomplete.");
+                    _pendingCompilation = preParseTask;
+                    UpdateActionAvailability();
+                    preParseTask.ContinueWith(_ => Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (ReferenceEquals(_pendingCompilation, preParseTask)) _pendingCompilation = null;
+                        UpdateActionAvailability();
+                    })));
+                }
             }
             catch (Exception ex)
             {
@@ -485,7 +494,7 @@ namespace codelanguage
                 return;
             }
 
-            if (_isCompiling) return;
+            if (_isCompiling || _pendingCompilation?.IsCompleted == false) return;
             _isCompiling = true;
             UpdateActionAvailability();
             _outputBuilder.Clear();
@@ -536,6 +545,11 @@ namespace codelanguage
                 else
                 {
                     AppendOutput("[ERROR] Compile timed out during parsing/setup.");
+                    compileTask.ContinueWith(_ => Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (ReferenceEquals(_pendingCompilation, compileTask)) _pendingCompilation = null;
+                        UpdateActionAvailability();
+                    })));
                     return;
                 }
                 ShowBuildDiagnostics(result.ParseErrors, result.Warnings);
@@ -568,7 +582,7 @@ namespace codelanguage
             finally
             {
                     _isCompiling = false;
-                    _pendingCompilation = null;
+                    if (_pendingCompilation?.IsCompleted != false) _pendingCompilation = null;
                 UpdateActionAvailability();
             }
         }
