@@ -84,7 +84,7 @@ public sealed class ConnectionManager
         }
         catch (Exception)
         {
-            connection.Close();
+            Remove(clientId);
             return false;
         }
     }
