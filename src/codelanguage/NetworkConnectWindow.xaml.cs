@@ -68,7 +68,7 @@ namespace codelanguage
 
         private async void LoadGamesButton_Click(object sender, RoutedEventArgs e)
         {
-            if (!LoadHubOnOpen || _loadingGames)
+            if ((!LoadHubOnOpen && e.RoutedEvent == LoadedEvent) || _loadingGames)
             {
                 return;
             }
