@@ -53,7 +53,7 @@ public class Environment
     public CraftValue? GetInitial(string name)
     {
         if (_initialValues.TryGetValue(name, out var initial)) return initial;
-        if (_self != null) return _self.GetInitialVar(name);
+        if (_self != null && _self.Vars.ContainsKey(name)) return _self.GetInitialVar(name);
         return _enclosing?.GetInitial(name);
     }
 
