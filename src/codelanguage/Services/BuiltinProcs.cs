@@ -69,7 +69,7 @@ namespace codelanguage
                 int radix = (int)args[2].ToNumber();
                 if (radix < 2 || radix > 36) return CraftValue.Null();
                 string text;
-                try { text = Convert.ToString((long)n, radix); }
+                try { text = radix is 2 or 8 or 10 or 16 ? Convert.ToString((long)n, radix) : ToRadixText((long)n, radix); }
                 catch { return CraftValue.Null(); }
                 if (minDigits > text.TrimStart('-').Length)
                 {
@@ -86,6 +86,17 @@ namespace codelanguage
             }
 
             return CraftValue.FromString(FormatSignificantNumber(n, 6));
+        }
+
+        private static string ToRadixText(long value, int radix)
+        {
+            if (value == 0) return "0";
+            const string symbols = "0123456789abcdefghijklmnopqrstuvwxyz";
+            var sb = new StringBuilder();
+            ulong u = value < 0 ? (ulong)(-(value + 1)) + 1 : (ulong)value;
+            while (u > 0) { sb.Insert(0, symbols[(int)(u % (ulong)radix)]); u /= (ulong)radix; }
+            if (value < 0) sb.Insert(0, '-');
+            return sb.ToString();
         }
 
         private static string FormatSignificantNumber(double value, int significantFigures)
