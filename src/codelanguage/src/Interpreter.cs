@@ -754,6 +754,8 @@ namespace codelanguage
                 var parser = new Parser(tokens);
                 _statements = parser.Parse();
 
+                ApplyWorldTypes(false);
+
                 if (parser.Errors.Count > 0)
                 {
                     var mappedErrors = parser.Errors.Select(e => MapError(e, preprocessor)).ToList();
@@ -1953,8 +1955,8 @@ namespace codelanguage
                     WorldRegistry.TakeTurfPlace(datum, args[0]); // new /turf/T(turf)
                 else if (isAtomType && args[0].Type.StartsWith("/", StringComparison.Ordinal)) datum.SetVar("loc", args[0]); // new /obj(loc)
                 else if (isAtomType && args.Count >= 1) datum.SetVar("x", args[0]);
-                if (isAtomType && args.Count >= 2) datum.SetVar("y", args[1]);
-                if (isAtomType && args.Count >= 3) datum.SetVar("z", args[2]);
+                if (isAtomType && args.Count >= 2 && !args[0].Type.StartsWith("/", StringComparison.Ordinal)) datum.SetVar("y", args[1]);
+                if (isAtomType && args.Count >= 3 && !args[0].Type.StartsWith("/", StringComparison.Ordinal)) datum.SetVar("z", args[2]);
             }
 
             // Register in world contents
