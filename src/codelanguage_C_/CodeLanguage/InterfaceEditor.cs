@@ -540,7 +540,7 @@ public partial class InterfaceEditor : UserControl
 			!double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y) ||
 			!double.IsFinite(x) || !double.IsFinite(y) || x is < 0 or > 100 || y is < 0 or > 100)
 			throw new FormatException("Anchor must be two percentages between 0 and 100, such as 0,100.");
-		return $"{x:0.##},{y:0.##}";
+		return string.Create(CultureInfo.InvariantCulture, $"{x:0.##},{y:0.##}");
 	}
 
 	private void SetControlDimension(UIElement element, DependencyProperty dimension, double value)
