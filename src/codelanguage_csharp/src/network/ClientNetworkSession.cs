@@ -94,7 +94,7 @@ namespace codelanguage
                 _disconnectLifecycleStarted = false;
             }
             _heartbeatCancellation?.Dispose();
-            _heartbeatCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetime.Token);
+            _heartbeatCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
 
             Connection.IsConnected = true;
             Connection.ConnectedAt = DateTime.UtcNow;
@@ -133,17 +133,17 @@ namespace codelanguage
                 pendingLogin = _pendingLogin;
             }
 
-            if (string.IsNullOrWhiteSpace(hubSessionToken))
-            {
-                Client.SendLoginRequest(username, password ?? string.Empty);
-            }
-            else
-            {
-                Client.SendHubLoginRequest(username, hubSessionToken);
-            }
             NetworkMessage response;
             try
             {
+                if (string.IsNullOrWhiteSpace(hubSessionToken))
+                {
+                    Client.SendLoginRequest(username, password ?? string.Empty);
+                }
+                else
+                {
+                    Client.SendHubLoginRequest(username, hubSessionToken);
+                }
                 var timeout = Task.Delay(60000, cancellationToken);
                 var completed = await Task.WhenAny(pendingLogin.Task, timeout).ConfigureAwait(false);
                 if (completed != pendingLogin.Task)
