@@ -91,7 +91,7 @@ namespace codelanguage
                     _socket = socket;
                     _stream = stream;
                     IsConnected = true;
-                    var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                    var source = new CancellationTokenSource();
                     _receiveCancellation = source;
                     _receiveTask = ReceiveLoopAsync(_receiveCancellation.Token);
                 }
