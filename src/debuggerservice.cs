@@ -169,10 +169,13 @@ namespace codelanguage
         public void SetBreakpointEnabled(string file, int line, bool enabled)
         {
             string key = $"{file}:{line}";
-            if (enabled)
-                _disabledBreakpoints.Remove(key);
-            else
-                _disabledBreakpoints.Add(key);
+            lock (_gate)
+            {
+                if (enabled)
+                    _disabledBreakpoints.Remove(key);
+                else
+                    _disabledBreakpoints.Add(key);
+            }
         }
 
         /// <summary>
@@ -180,8 +183,11 @@ namespace codelanguage
         /// </summary>
         public void ClearAllBreakpoints()
         {
-            _breakpoints.Clear();
-            _disabledBreakpoints.Clear();
+            lock (_gate)
+            {
+                _breakpoints.Clear();
+                _disabledBreakpoints.Clear();
+            }
             StateChanged?.Invoke(this, new DebuggerState { IsRunning = !_paused, IsAttached = _attached, CurrentFile = _currentFile, CurrentLine = _currentLine, Breakpoints = new Dictionary<string, HashSet<int>>() });
         }
 
