@@ -92,6 +92,7 @@ public partial class InterfaceEditor : UserControl
     private string? _filePath;
     private bool _legacyJsonDocument;
     private bool _hasUnsavedChanges;
+    private bool _initialFileLoaded;
     private Window? _closingWindow;
 
     public InterfaceEditor()
@@ -133,8 +134,9 @@ public partial class InterfaceEditor : UserControl
         Loaded += InterfaceEditor_Loaded;
         Loaded += delegate
         {
-            if (!string.IsNullOrWhiteSpace(InitialFilePath) && File.Exists(InitialFilePath))
+            if (!_initialFileLoaded && !string.IsNullOrWhiteSpace(InitialFilePath) && File.Exists(InitialFilePath))
             {
+                _initialFileLoaded = true;
                 _filePath = InitialFilePath;
                 LoadInterfaceFile(InitialFilePath);
             }
