@@ -112,6 +112,7 @@ namespace codelanguage
                 ["anchor2"] = "80,100",
                 ["is-visible"] = "true",
                 ["zoom"] = "0",
+                ["is-default"] = "true",
                 ["scrollbar-x"] = "false",
                 ["scrollbar-y"] = "false",
                 ["icon-size"] = "32",
@@ -135,6 +136,7 @@ namespace codelanguage
                 ["background-color"] = "#000000",
                 ["color"] = "#FFFFFF",
                 ["link-color"] = "#00AAFF",
+                ["is-default"] = "true",
                 ["highlight-color"] = "#FFFF00",
                 ["flashback"] = "false",
                 ["select-color"] = "#1A1A80",
@@ -169,6 +171,7 @@ namespace codelanguage
                 ["font-family"] = "Verdana",
                 ["font-size"] = "13",
                 ["tab-text-color"] = "#FFFFFF",
+                ["is-default"] = "true",
                 ["tab-background-color"] = "#2A2A2A"
             });
 
