@@ -38,7 +38,6 @@ public class Preprocessor
     private readonly string _baseDir;
     private readonly string _fileName;
     private readonly PreprocessorContext _context;
-    private readonly Dictionary<string, Regex> _regexCache = new();
     
     private readonly List<(string File, int Line)> _lineMap = new();
     public IReadOnlyList<(string File, int Line)> LineMap => _lineMap;
@@ -614,16 +613,15 @@ public class Preprocessor
         var result = new StringBuilder(line.Length);
         var outsideQuote = new StringBuilder();
 
-        Regex GetRegex(string key)
-        {
-            if (!_regexCache.TryGetValue(key, out var regex))
+        // Rescans each replacement for further macros, but never re-expands a macro inside its own expansion.
+        string ExpandObjectMacros(string text, HashSet<string> active) =>
+            Regex.Replace(text, @"(?<![A-Za-z0-9_])[A-Za-z_][A-Za-z0-9_]*", m =>
             {
-                regex = new Regex(@"(?<![A-Za-z0-9_])" + Regex.Escape(key) + @"(?![A-Za-z0-9_])",
-                    RegexOptions.Compiled);
-                _regexCache[key] = regex;
-            }
-            return regex;
-        }
+                if (!macros.TryGetValue(m.Value, out var value) || !active.Add(m.Value)) return m.Value;
+                var expanded = ExpandObjectMacros(value, active);
+                active.Remove(m.Value);
+                return expanded;
+            });
 
         void FlushOutside()
         {
@@ -631,7 +629,7 @@ public class Preprocessor
             {
                 string outStr = outsideQuote.ToString();
                 outStr = ExpandParamMacros(outStr, paramMacros);
-                foreach (var pair in macros) outStr = GetRegex(pair.Key).Replace(outStr, pair.Value);
+                outStr = ExpandObjectMacros(outStr, new HashSet<string>());
                 result.Append(outStr);
                 outsideQuote.Clear();
             }
@@ -662,7 +660,7 @@ public class Preprocessor
                     {
                         var interpolateSeg = line.Substring(i + 1, end - i - 1);
                         interpolateSeg = ExpandParamMacros(interpolateSeg, paramMacros);
-                        foreach (var pair in macros) interpolateSeg = GetRegex(pair.Key).Replace(interpolateSeg, pair.Value);
+                        interpolateSeg = ExpandObjectMacros(interpolateSeg, new HashSet<string>());
                         result.Append(interpolateSeg);
                         result.Append(']');
                         i = end;
@@ -703,7 +701,7 @@ public class Preprocessor
                     }
 
                     string argsStr = segment.Substring(openParen + 1, closeParen - openParen - 1);
-                    var args = ParseMacroArguments(argsStr);
+                    var args = parameters.Count == 0 && argsStr.Trim().Length == 0 ? new List<string>() : ParseMacroArguments(argsStr);
 
                     if (args.Count != parameters.Count)
                     {
@@ -742,11 +740,10 @@ public class Preprocessor
                     expanded = Regex.Replace(expanded, @"\s*##\s*", "");
 
                     // 3. Standard replacement
-                    for (int i = 0; i < parameters.Count; i++)
+                    if (parameters.Count > 0)
                     {
-                        string p = parameters[i];
-                        string pattern = @"\b" + Regex.Escape(p) + @"\b";
-                        expanded = Regex.Replace(expanded, pattern, args[i]);
+                        string pattern = @"\b(" + string.Join("|", parameters.Select(Regex.Escape)) + @")\b";
+                        expanded = Regex.Replace(expanded, pattern, m => args[parameters.IndexOf(m.Value)]);
                     }
 
                     segment = segment.Substring(0, idx) + expanded + segment.Substring(closeParen + 1);
