@@ -445,9 +445,9 @@ namespace codelanguage
 
         private static int CountValue(CraftValue value, CraftValue target, HashSet<CraftValue> visited)
         {
-            if (!visited.Add(value))
-                return 0;
             var count = ReferenceEquals(value, target) ? 1 : 0;
+            if (!visited.Add(value))
+                return count;
             foreach (var nested in value.Vars.Values)
             {
                 count += CountValue(nested, target, visited);
