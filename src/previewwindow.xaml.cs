@@ -188,6 +188,7 @@ namespace codelanguage
 
             gameClient.Closed += (_, _) =>
             {
+                _hostedGameClient = null;
                 if (IsVisible)
                     Close();
             };
