@@ -45,6 +45,14 @@ public static partial class BuiltinProcs
             {
                 if (frameArgument > state.FrameCount + 16)
                     continue;
+                var oldFrameCount = state.FrameCount;
+                var relocated = new List<byte[]>();
+                for (var d = 0; d < state.DirectionCount; d++)
+                for (var f = 0; f < frameArgument; f++)
+                    relocated.Add(f < oldFrameCount && d * oldFrameCount + f < state.Frames.Count ? state.Frames[d * oldFrameCount + f] : new byte[checked(state.Width * state.Height * 4)]);
+                state.Frames.Clear();
+                foreach (var relocatedFrame in relocated)
+                    state.Frames.Add(relocatedFrame);
                 state.FrameCount = frameArgument;
                 while (state.Frames.Count < state.DirectionCount * state.FrameCount)
                     state.Frames.Add(new byte[checked(state.Width * state.Height * 4)]);
@@ -348,15 +356,16 @@ public static partial class BuiltinProcs
         if (values.Count < mappedCount) return icon;
         var red = IconColor(values[0]); var green = IconColor(values[1]); var blue = IconColor(values[2]);
         var origin = alphaMode ? IconColor(values[4]) : values.Count >= 4 ? IconColor(values[3]) : ((byte)0, (byte)0, (byte)0, (byte)255);
+        var alphaRow = alphaMode ? IconColor(values[3]) : ((byte)0, (byte)0, (byte)0, (byte)0);
         for (var i = 0; i < pixels.Length; i += 4)
         {
-            var source = new[] { pixels[i], pixels[i + 1], pixels[i + 2] };
+            var source = new[] { pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3] };
             for (var component = 0; component < 3; component++)
             {
                 double result = component == 0 ? origin.Item1 : component == 1 ? origin.Item2 : origin.Item3;
-                for (var channel = 0; channel < 3; channel++)
+                for (var channel = 0; channel < 4; channel++)
                 {
-                    var color = channel == 0 ? red : channel == 1 ? green : blue;
+                    var color = channel == 0 ? red : channel == 1 ? green : channel == 2 ? blue : alphaRow;
                     var target = component == 0 ? color.Item1 : component == 1 ? color.Item2 : color.Item3;
                     result += source[channel] * target / 255.0;
                 }
@@ -365,7 +374,7 @@ public static partial class BuiltinProcs
             if (alphaMode)
             {
                 double alpha = origin.Item4;
-                for (var channel = 0; channel < 3; channel++) alpha += source[channel] * ((channel == 0 ? red : channel == 1 ? green : blue).Item4 / 255.0);
+                for (var channel = 0; channel < 4; channel++) alpha += source[channel] * ((channel == 0 ? red : channel == 1 ? green : channel == 2 ? blue : alphaRow).Item4 / 255.0);
                 pixels[i + 3] = (byte)Math.Clamp(Math.Round(alpha), 0, 255);
             }
         }
