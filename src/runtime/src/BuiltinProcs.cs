@@ -277,7 +277,7 @@ public static partial class BuiltinProcs
             var valueTop = (valueY - 1) * 32 + (value.GetVar("step_y")?.ToNumber() ?? 0) + (value.GetVar("bound_y")?.ToNumber() ?? 0);
             var valueRight = valueLeft + (value.GetVar("bound_width")?.ToNumber() ?? 32);
             var valueBottom = valueTop + (value.GetVar("bound_height")?.ToNumber() ?? 32);
-            if (valueRight >= left && valueLeft <= right && valueBottom >= top && valueTop <= bottom) result.ListItems.Add(value);
+            if (valueRight > left && valueLeft < right && valueBottom > top && valueTop < bottom) result.ListItems.Add(value);
         }
         return result;
     }
