@@ -259,7 +259,8 @@ public class AuthenticationManager
             email = email?.Trim() ?? "";
             if (username.Length is < 3 or > 100 || email.Length > 254)
                 return AdminAccountUpdateResult.Fail("Username or email length is invalid.");
-            if (_usersByUsername.TryGetValue(username, out var existing) && existing.UserId != targetUserId)
+            if ((_usersByUsername.TryGetValue(username, out var existing) && existing.UserId != targetUserId) ||
+                (target.Role != AccountRole.Owner && string.Equals(username, OwnerUsername, StringComparison.OrdinalIgnoreCase)))
                 return AdminAccountUpdateResult.Fail("That username is already in use.");
             if (target.Role == AccountRole.Owner && (!string.Equals(username, OwnerUsername, StringComparison.Ordinal) || !isActive ||
                 role != AccountRole.Owner))
@@ -290,6 +291,7 @@ public class AuthenticationManager
             {
                 user.IsActive = false;
                 PersistUsers();
+                _sessionManager.InvalidateUserSessions(userId);
                 return true;
             }
         }
