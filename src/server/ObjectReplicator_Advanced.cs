@@ -127,6 +127,9 @@ namespace codelanguage
 
             foreach (var obj in visibleObjects)
             {
+                Dictionary<string, object> variables;
+                lock (_objectLock)
+                    variables = new Dictionary<string, object>(obj.Variables);
                 var msg = new NetworkMessage(MessageType.OBJECT_SPAWN)
                 {
                     Data = new Dictionary<string, object>
@@ -139,7 +142,7 @@ namespace codelanguage
                         { "icon", obj.Icon ?? "default.cpi" },
                         { "iconState", obj.IconState ?? "0" },
                         { "direction", obj.Direction },
-                        { "variables", new Dictionary<string, object>(obj.Variables) }
+                        { "variables", variables }
                     }
                 };
 
@@ -159,9 +162,13 @@ namespace codelanguage
             var allClients = _connectionManager.GetConnectedClients();
             var allClientIds = allClients.Select(c => c.ClientId).ToList();
             List<int> interestedClients;
+            Dictionary<string, object> variables;
             lock (_objectLock) // a client hears of changes to an object once it was sent its spawn (GetDeltaUpdates)
+            {
                 interestedClients = _interestManager.GetInterestedClients(obj, allClientIds)
                     .Where(clientId => _clientSyncBaselines.TryGetValue(clientId, out var sent) && sent.ContainsKey(objectId)).ToList();
+                variables = new Dictionary<string, object>(obj.Variables);
+            }
 
             var updateMessage = new NetworkMessage(MessageType.OBJECT_UPDATE)
             {
@@ -172,7 +179,7 @@ namespace codelanguage
                     { "y", obj.Y },
                     { "z", obj.Z },
                     { "direction", obj.Direction },
-                    { "variables", new Dictionary<string, object>(obj.Variables) }
+                    { "variables", variables }
                 }
             };
 
@@ -307,7 +314,8 @@ namespace codelanguage
             if (obj == null)
                 return false;
 
-            obj.Variables[variableName] = value;
+            lock (_objectLock)
+                obj.Variables[variableName] = value;
             MarkDirty(objectId);
             return true;
         }
