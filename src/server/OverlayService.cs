@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace codelanguage
@@ -11,7 +12,8 @@ namespace codelanguage
     /// 
     /// Each atom gets a stable hash key from a global counter the first
     /// time any overlay operation is called on it.  The overlay list is
-    /// stored in an external ConcurrentDictionary.
+    /// stored in an external ConditionalWeakTable keyed by that string
+    /// instance, so both are released together with the atom.
     /// </summary>
     public class OverlayService
     {
@@ -21,8 +23,8 @@ namespace codelanguage
             public HashSet<CraftValue> Set { get; } = new HashSet<CraftValue>();
         }
 
-        private static readonly ConcurrentDictionary<string, OverlaySet> _overlays = new ConcurrentDictionary<string, OverlaySet>();
-        private static readonly ConcurrentDictionary<CraftValue, string> _atomKeys = new ConcurrentDictionary<CraftValue, string>();
+        private static readonly ConditionalWeakTable<string, OverlaySet> _overlays = new ConditionalWeakTable<string, OverlaySet>();
+        private static readonly ConditionalWeakTable<CraftValue, string> _atomKeys = new ConditionalWeakTable<CraftValue, string>();
         private static readonly object _keyLock = new object();
         private static int _nextId;
 
@@ -38,7 +40,7 @@ namespace codelanguage
                 if (_atomKeys.TryGetValue(atom, out var existing))
                     return existing;
                 existing = "ovl_" + Interlocked.Increment(ref _nextId);
-                _atomKeys.TryAdd(atom, existing);
+                _atomKeys.Add(atom, existing);
                 return existing;
             }
         }
@@ -52,7 +54,7 @@ namespace codelanguage
                 return;
 
             var key = GetAtomKey(atom);
-            var set = _overlays.GetOrAdd(key, _ => new OverlaySet());
+            var set = _overlays.GetValue(key, _ => new OverlaySet());
             lock (set)
             {
                 if (set.Set.Add(overlay))
