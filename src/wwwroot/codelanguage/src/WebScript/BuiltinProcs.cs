@@ -323,6 +323,8 @@ namespace codelanguage
                 var app = Application.Current;
                 if (app != null)
                 {
+                    if (app.Dispatcher != null && !app.Dispatcher.CheckAccess())
+                        return app.Dispatcher.Invoke(() => _FindWindow(windowId));
                     foreach (Window wnd in app.Windows)
                     {
                         if (wnd.Name.Equals(windowId, StringComparison.OrdinalIgnoreCase))
