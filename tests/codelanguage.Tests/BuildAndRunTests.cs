@@ -802,6 +802,7 @@ public class BuildAndRunTests
             Assert.Equal(project.Settings.OrderBy(s => s.Key), reloaded.Settings.OrderBy(s => s.Key));
             Assert.Contains("DEBUG", reloaded.Defines);
             Assert.True(reloaded.Save() && reloaded.Load(cpe));
+            Assert.Equal(5, reloaded.MaxX); // the world block is written back
             Assert.Single(reloaded.Defines, d => d.StartsWith("PROJECT_NAME "));
         }
         finally
@@ -813,7 +814,7 @@ public class BuildAndRunTests
     // The IDE builds a project from a root that only #includes its files (an open buffer as compiled): the 'file'
     // literals in those files are what the build checks (in the project folder, then its FILE_DIR folders) and packs.
     [Fact]
-    public void ProjectBuildChecksAndPacksTheResourcesOfItsIncludedFiles()
+    public async Task ProjectBuildChecksAndPacksTheResourcesOfItsIncludedFiles()
     {
         var dir = NewProjectDir();
         var outside = NewProjectDir();
@@ -836,11 +837,15 @@ public class BuildAndRunTests
             Assert.True(ArtifactPackageInspector.ExtractArchiveToDirectory(fromFileDir.RscPath!, outside, out _));
             Assert.NotNull(ArtifactPackageInspector.ResolveIconPath("gone.cpi", outside, null));
 
-            var buffers = new Dictionary<string, string> { [Path.GetFullPath(code)] = $"obj/a\n    icon = '{external}'\n" };
+            var buffers = new Dictionary<string, string> { [Path.GetFullPath(code)] = $"obj/a\n    icon = '{external}'\nworld << \"unsaved\"\n" };
             var built = CraftBuild.Build(Path.Combine(dir, "demo.cpe"), root, dir, null, buffers);
             Assert.True(built.Success, built.Output);
             using var cache = ZipFile.OpenRead(built.RscPath!);
             Assert.Contains(cache.Entries, e => e.FullName == "external/shared.cpi");
+            TypeRegistry.Reset(); // the built world runs the open file's text, not the saved one
+            var world = new Interpreter();
+            Assert.True(world.LoadFromDmb(built.DmbPath!).Success);
+            Assert.Equal(new[] { "unsaved" }, await Run(world));
         }
         finally
         {

@@ -93,6 +93,11 @@ public class EditorServicesTests
             // The Select tool picks the erased cell's first atom: a type, never a "0" atom in the next stroke.
             var picked = MapEditorControl.SplitAtoms(reloaded.Tiles[(2, 1, 1)]).First();
             Assert.Equal("/turf/space,/obj/rock", Paint(reloaded.Tiles[(1, 1, 1)], picked));
+            // A map may also set single cells by their coordinates.
+            File.WriteAllText(map.Path, "\"a\" = (/turf/floor)\n2,1,1 = /turf/wall\n(1,1,1) = {\"\na\n\"}\n");
+            var written = new CraftMapFile(map.Path);
+            Assert.True(written.Load());
+            Assert.Equal(("/turf/floor", "/turf/wall"), (written.Tiles[(1, 1, 1)], written.Tiles[(2, 1, 1)]));
         }
         finally { Directory.Delete(dir, true); }
     }

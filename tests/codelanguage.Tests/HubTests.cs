@@ -15,7 +15,8 @@ public class HubTests
         try
         {
             using var hub = new HubStandIn("http://127.0.0.1:0");
-            Assert.True(hub.Accounts.Register("tester", "secret1").Success);
+            var tester = hub.Accounts.Register("tester", "secret1");
+            Assert.True(tester.Success);
             var client = new HubClient();
             await Assert.ThrowsAsync<InvalidOperationException>(() => client.SignInAsync(hub.Url, "tester", "wrong-pw"));
             var session = await client.SignInAsync(hub.Url, "tester", "secret1");
@@ -42,6 +43,8 @@ public class HubTests
             Assert.Empty(await client.GetChatMessagesAsync(hub.Url, sent.Id));
             Assert.Equal(new[] { "tester" }, await client.PingPresenceAsync(hub.Url, session.SessionToken));
             Assert.Empty(await client.PingPresenceAsync(hub.Url, "bogus"));
+            Assert.True(hub.Accounts.DisableUser(tester.UserId!.Value)); // a disabled account's sessions end with it
+            Assert.Null(await client.ValidateSessionAsync(hub.Url, session.SessionToken));
         }
         finally
         {

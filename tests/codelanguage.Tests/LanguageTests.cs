@@ -98,7 +98,7 @@ public class LanguageTests
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
-    // Slip 6: for(var/i to N) counts numbers from 1, a continue in a switch goes on with the loop; slip 7: a bare 'name:' label opening a block (and 'label: name'); a body on the header's line.
+    // Slip 6: for(var/i to N) counts numbers from 1, a continue in a switch goes on with the loop; slip 7: a bare 'name:' label opening a block (and 'label: name'); a body on the header's line; a '}' ending a body line.
     [Fact]
     public async Task ListsLoopsAndSwitch()
     {
@@ -154,8 +154,11 @@ public class LanguageTests
                 label: done
                 return count
             world << jump()
+            proc/braced() {
+                    world << "braced" }
+            braced()
             """);
-        Assert.Equal(new[] { "3 b 4", "ac24--- 1", "then 1", "32 c", "onefewmany", "3" }, lines);
+        Assert.Equal(new[] { "3 b 4", "ac24--- 1", "then 1", "32 c", "onefewmany", "3", "braced" }, lines);
     }
 
     // Slip 5: a return inside catch; thrown values and runtime errors (an index of null) reach catch; an uncaught throw

@@ -107,7 +107,12 @@ public class NetworkTests
         using var session = new ClientNetworkSession();
         var received = new List<NetworkMessage>();
         session.MessageReceived += message => { lock (received) received.Add(message); };
-        Assert.True(await session.ConnectAsync("127.0.0.1", host.Server!.Port));
+        session.HeartbeatInterval = TimeSpan.FromMilliseconds(100);
+        using (var connecting = new CancellationTokenSource())
+        {
+            Assert.True(await session.ConnectAsync("127.0.0.1", host.Server!.Port, connecting.Token));
+            connecting.Cancel(); // the connection and its heartbeat outlive the token it was opened with
+        }
         Assert.False(await session.LoginAsync("player", "wrong-pw"));
         Assert.True(await session.LoginAsync("player", "secret1"));
         Assert.False(session.Client.IsEncrypted);
@@ -132,7 +137,7 @@ public class NetworkTests
 
         session.Client.Send(new NetworkMessage(MessageType.Chat) { Data = { ["message"] = "hello" } });
         session.SendHeartbeat();
-        await Until(() => { lock (received) return received.Any(m => m.Type == MessageType.Heartbeat) && received.Any(m => m.Type == MessageType.Chat); });
+        await Until(() => { lock (received) return received.Count(m => m.Type == MessageType.Heartbeat) >= 2 && received.Any(m => m.Type == MessageType.Chat); });
         var chat = received.First(m => m.Type == MessageType.Chat);
         Assert.Equal(("player", "hello"), (chat.Data["username"] as string, chat.Data["message"] as string));
         Assert.Equal("player", Assert.Single(host.Server.Connections.GetAuthenticatedClients()).Username);

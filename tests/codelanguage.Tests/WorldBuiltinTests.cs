@@ -294,12 +294,13 @@ public class WorldBuiltinTests
             "world << (!(m in oviewers(5, m)) && !(m in obounds(m, 64)) && (goal in obounds(m, 64)))",
             "world << ((m in hearers(m)) && (m in hearers(m, 0)) && (m in view(m, 0)) && (m in viewers(m, 0)) && !(m in ohearers(m, 0)))",
             "world << (bounds_dist(m, m) < 0)",
+            "world << ((goal in bounds(65, 65, 32, 32, 1)) && !(goal in bounds(97, 65, 32, 32, 1)))",
             "goal.bound_x = 4",
             "goal.bound_y = 5",
             "var/pixloc/p = pixloc(goal)",
             "var/pixloc/q = bound_pixloc(goal, 5)",
             "world << \"[p.x],[p.step_x],[p.step_y] [q.x],[q.step_x],[q.step_y]\""));
-        Assert.Equal(new[] { "1", "2,2", "0", "1", "2,1", "1", "2,2", "1", "1", "1", "1", "1", "1", "3,4,5 4,3,4" }, output);
+        Assert.Equal(new[] { "1", "2,2", "0", "1", "2,1", "1", "2,2", "1", "1", "1", "1", "1", "1", "1", "3,4,5 4,3,4" }, output);
     }
 
     // walk() and its kin keep stepping through the atom's Move() every Lag ticks until walk(Ref, 0) or a new walk;
@@ -392,5 +393,7 @@ public class WorldBuiltinTests
         Assert.Equal(new ScreenPixelPosition(0, 38), ScreenLocLayout.Resolve(withPixels, 320, 240, 32));
         Assert.True(ScreenLocParser.TryParse("1:6,2", out var tilePixels) && tilePixels.MapId == null);
         Assert.Equal(new ScreenPixelPosition(6, 32), ScreenLocLayout.Resolve(tilePixels, 320, 240, 32));
+        Assert.True(ScreenLocParser.TryParse("EAST,NORTH", out var corner));
+        Assert.Equal(new ScreenPixelPosition(288, 208), ScreenLocLayout.Resolve(corner, 320, 240, 32));
     }
 }
