@@ -86,8 +86,8 @@ namespace codelanguage
             }
 
             var frames = elements ?? new List<CpfControl>();
-            if (frames.Count > 10000)
-                throw new FormatException($"Interface previews are limited to {10000:N0} controls.");
+            if (frames.Count > DmfInterfaceDocument.MaximumControlCount)
+                throw new FormatException($"Interface previews are limited to {DmfInterfaceDocument.MaximumControlCount:N0} controls.");
             var framesById = new Dictionary<string, CpfControl>(
                 StringComparer.OrdinalIgnoreCase);
             foreach (var frame in frames)

@@ -44,8 +44,8 @@ namespace codelanguage
                         })
                         .ToList();
                 if (list is null) return;
-                if (list.Count > 10000)
-                    throw new FormatException($"Interface files are limited to {10000:N0} controls.");
+                if (list.Count > DmfInterfaceDocument.MaximumControlCount)
+                    throw new FormatException($"Interface files are limited to {DmfInterfaceDocument.MaximumControlCount:N0} controls.");
 
                 foreach (var item in list.Where(item => item != null))
                 {
@@ -341,8 +341,8 @@ namespace codelanguage
 
                 var snapshot = JsonSerializer.Deserialize<LayoutSnapshot>(json);
                 var list = snapshot?.Elements ?? new List<SerializedElement>();
-                if (list.Count > 10000)
-                    throw new FormatException($"Undo history is limited to {10000:N0} controls per snapshot.");
+                if (list.Count > DmfInterfaceDocument.MaximumControlCount)
+                    throw new FormatException($"Undo history is limited to {DmfInterfaceDocument.MaximumControlCount:N0} controls per snapshot.");
                 double canvasWidth = snapshot?.Width ?? DesignCanvas.Width;
                 double canvasHeight = snapshot?.Height ?? DesignCanvas.Height;
                 ValidateCanvasDimensions(canvasWidth, canvasHeight);

@@ -205,8 +205,8 @@ namespace codelanguage
                 default:
                     return;
             }
-            if (_designElementCount >= 10000)
-                throw new InvalidOperationException($"An interface can contain at most {10000:N0} controls.");
+            if (_designElementCount >= DmfInterfaceDocument.MaximumControlCount)
+                throw new InvalidOperationException($"An interface can contain at most {DmfInterfaceDocument.MaximumControlCount:N0} controls.");
             SaveHistory();
 
             double left = dropPosition?.X ?? 50;

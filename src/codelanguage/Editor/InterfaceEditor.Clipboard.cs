@@ -53,15 +53,15 @@ namespace codelanguage
                 {
                     return;
                 }
-                if (loaded.Count > 10000)
+                if (loaded.Count > DmfInterfaceDocument.MaximumControlCount)
                 {
-                    throw new FormatException($"Clipboard data is limited to {10000:N0} controls.");
+                    throw new FormatException($"Clipboard data is limited to {DmfInterfaceDocument.MaximumControlCount:N0} controls.");
                 }
 
                 int existingControlCount = GetAllDesignElements().Count();
-                if (loaded.Count > 10000 - existingControlCount)
+                if (loaded.Count > DmfInterfaceDocument.MaximumControlCount - existingControlCount)
                 {
-                    throw new FormatException($"Pasting these controls would exceed the {10000:N0}-control interface limit.");
+                    throw new FormatException($"Pasting these controls would exceed the {DmfInterfaceDocument.MaximumControlCount:N0}-control interface limit.");
                 }
                 foreach (SerializedElement serialized in loaded)
                 {
@@ -158,9 +158,9 @@ namespace codelanguage
                 return;
             }
             int existingControlCount = GetAllDesignElements().Count();
-            if (serializedSources.Count > 10000 - existingControlCount)
+            if (serializedSources.Count > DmfInterfaceDocument.MaximumControlCount - existingControlCount)
             {
-                StatusText.Text = $"Duplicating these controls would exceed the {10000:N0}-control interface limit.";
+                StatusText.Text = $"Duplicating these controls would exceed the {DmfInterfaceDocument.MaximumControlCount:N0}-control interface limit.";
                 return;
             }
 
