@@ -26,9 +26,9 @@ namespace codelanguage
             {
                 DiagnosticLog.Write("Interface load started: " + path, null);
                 var info = new FileInfo(path);
-                if (info.Length > MaximumImageDecodePixels)
+                if (info.Length > DmfInterfaceDocument.MaximumDocumentCharacters)
                     throw new FormatException(
-                        $"Interface files are limited to {MaximumImageDecodePixels / 1024 / 1024} MiB.");
+                        $"Interface files are limited to {DmfInterfaceDocument.MaximumDocumentCharacters / 1024 / 1024} MiB.");
 
                 var json = File.ReadAllText(path);
                 bool legacyJson = json.TrimStart().StartsWith("[", StringComparison.Ordinal);
@@ -450,11 +450,11 @@ namespace codelanguage
                 payloadEstimate += 6L * ((control.Id?.Length ?? 0) + (control.Type?.Length ?? 0) +
                                          (control.Text?.Length ?? 0) + (control.Source?.Length ?? 0) +
                                          (control.Background?.Length ?? 0) + (control.Properties?.Length ?? 0));
-                if (payloadEstimate > MaximumImageDecodePixels) break;
+                if (payloadEstimate > DmfInterfaceDocument.MaximumDocumentCharacters) break;
             }
-            if (payloadEstimate > MaximumImageDecodePixels)
+            if (payloadEstimate > DmfInterfaceDocument.MaximumDocumentCharacters)
             {
-                StatusText.Text = $"Clipboard interface data is limited to {MaximumImageDecodePixels / 1024 / 1024} MiB.";
+                StatusText.Text = $"Clipboard interface data is limited to {DmfInterfaceDocument.MaximumDocumentCharacters / 1024 / 1024} MiB.";
                 return false;
             }
 
@@ -463,9 +463,9 @@ namespace codelanguage
                 string json = array
                     ? JsonSerializer.Serialize(controls)
                     : JsonSerializer.Serialize(controls[0]);
-                if (json.Length > MaximumImageDecodePixels)
+                if (json.Length > DmfInterfaceDocument.MaximumDocumentCharacters)
                 {
-                    StatusText.Text = $"Clipboard interface data is limited to {MaximumImageDecodePixels / 1024 / 1024} MiB.";
+                    StatusText.Text = $"Clipboard interface data is limited to {DmfInterfaceDocument.MaximumDocumentCharacters / 1024 / 1024} MiB.";
                     return false;
                 }
                 Clipboard.SetText(json);

@@ -33,9 +33,9 @@ namespace codelanguage
 
             try
             {
-                if (text.Length > 16777216)
+                if (text.Length > DmfInterfaceDocument.MaximumDocumentCharacters)
                 {
-                    throw new FormatException($"Clipboard interface data is limited to {16} MiB.");
+                    throw new FormatException($"Clipboard interface data is limited to {DmfInterfaceDocument.MaximumDocumentCharacters / 1024 / 1024} MiB.");
                 }
 
                 List<SerializedElement> loaded;
