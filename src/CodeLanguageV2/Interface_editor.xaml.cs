@@ -24,7 +24,7 @@ var parts = parentName.Split(':', 2); parentName = parts[0]; if (parts.Length > 
 target = GetAllDesignElements().OfType<Border>().FirstOrDefault(x => string.Equals(x.Name, parentName, StringComparison.OrdinalIgnoreCase));
 if (target == null) throw new InvalidOperationException("Parent must name an existing window or Child container.");
 if (target == element || IsDescendantOf(target, element)) throw new InvalidOperationException("A control cannot be parented to itself or one of its descendants.");
-if (GetContainerDepth(target) + 1 > 64) throw new InvalidOperationException("Interface containers cannot be nested more than 64 levels deep.");
+if (GetContainerDepth(target) + 1 > DmfInterfaceDocument.MaximumContainerDepth) throw new InvalidOperationException($"Interface containers cannot be nested more than {DmfInterfaceDocument.MaximumContainerDepth} levels deep.");
 }
 var oldCanvas = GetElementCanvas(element);
 if (oldCanvas == null) throw new InvalidOperationException("The selected control is not attached to the design surface.");
@@ -87,12 +87,12 @@ var parentParts = parentText.Split(':', 2);
 var parentName = parentParts[0]; var paneName = parentParts.Length > 1 ? parentParts[1] : "left";
 byName.TryGetValue(parentName, out var parent);
 var parentCanvas = parent == null ? null : GetChildPaneCanvases(parent).FirstOrDefault(x => string.Equals(x.Tag?.ToString(), parent.Uid == "Window" ? "main" : paneName, StringComparison.OrdinalIgnoreCase));
-if (parentCanvas != null && GetContainerDepth(parent!) + 1 > 64)
+if (parentCanvas != null && GetContainerDepth(parent!) + 1 > DmfInterfaceDocument.MaximumContainerDepth)
 {
 properties.Remove("parent");
 if (element is FrameworkElement skippedElement) skippedElement.Tag = string.Join(";", properties.Select(item => DmfInterfaceDocument.FormatProperty(item.Key, item.Value)));
 pending.Remove(element);
-DiagnosticLog.Write($"Skipped parent relationship deeper than 64 levels for control '{(element as FrameworkElement)?.Name}'.");
+DiagnosticLog.Write($"Skipped parent relationship deeper than {DmfInterfaceDocument.MaximumContainerDepth} levels for control '{(element as FrameworkElement)?.Name}'.");
 continue;
 }
 if (parentCanvas == null || IsDescendantOf(parent!, element)) continue;
