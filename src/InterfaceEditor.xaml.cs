@@ -75,9 +75,9 @@ namespace codelanguage
             double minWidth = ParseLimit(properties.GetValueOrDefault("min-width"), IsMainWindow(element) ? 400 : 16, 0);
             double minHeight = ParseLimit(properties.GetValueOrDefault("min-height"), IsMainWindow(element) ? 300 : 16, 0);
             double absoluteMinW = IsMainWindow(element) ? 400 : 16, absoluteMinH = IsMainWindow(element) ? 300 : 16;
-            minWidth = Math.Clamp(Math.Max(minWidth, absoluteMinW), absoluteMinW, 100000); minHeight = Math.Clamp(Math.Max(minHeight, absoluteMinH), absoluteMinH, 100000);
-            double maxWidth = ParseLimit(properties.GetValueOrDefault("max-width"), 100000, minWidth), maxHeight = ParseLimit(properties.GetValueOrDefault("max-height"), 100000, minHeight);
-            maxWidth = Math.Clamp(Math.Max(minWidth, maxWidth), minWidth, 100000); maxHeight = Math.Clamp(Math.Max(minHeight, maxHeight), minHeight, 100000);
+            minWidth = Math.Clamp(Math.Max(minWidth, absoluteMinW), absoluteMinW, DmfInterfaceDocument.MaximumCanvasDimension); minHeight = Math.Clamp(Math.Max(minHeight, absoluteMinH), absoluteMinH, DmfInterfaceDocument.MaximumCanvasDimension);
+            double maxWidth = ParseLimit(properties.GetValueOrDefault("max-width"), DmfInterfaceDocument.MaximumCanvasDimension, minWidth), maxHeight = ParseLimit(properties.GetValueOrDefault("max-height"), DmfInterfaceDocument.MaximumCanvasDimension, minHeight);
+            maxWidth = Math.Clamp(Math.Max(minWidth, maxWidth), minWidth, DmfInterfaceDocument.MaximumCanvasDimension); maxHeight = Math.Clamp(Math.Max(minHeight, maxHeight), minHeight, DmfInterfaceDocument.MaximumCanvasDimension);
             double? aspect = null;
             string[] parts = properties.GetValueOrDefault("aspect-ratio", "none").Split(':');
             if (parts.Length == 2 && double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double rw) && double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double rh) && rh > 0 && rw > 0)

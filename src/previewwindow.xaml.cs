@@ -96,8 +96,8 @@ namespace codelanguage
                     throw new FormatException("Interface previews cannot contain an empty control record.");
                 if (!double.IsFinite(frame.Left) || !double.IsFinite(frame.Top) ||
                     !double.IsFinite(frame.Width) || !double.IsFinite(frame.Height) ||
-                    Math.Abs(frame.Left) > 100000 || Math.Abs(frame.Top) > 100000 ||
-                    frame.Width < 0 || frame.Height < 0 || frame.Width > 100000 || frame.Height > 100000)
+                    Math.Abs(frame.Left) > DmfInterfaceDocument.MaximumCanvasDimension || Math.Abs(frame.Top) > DmfInterfaceDocument.MaximumCanvasDimension ||
+                    frame.Width < 0 || frame.Height < 0 || frame.Width > DmfInterfaceDocument.MaximumCanvasDimension || frame.Height > DmfInterfaceDocument.MaximumCanvasDimension)
                     throw new FormatException($"Control '{frame.Id}' has invalid preview geometry.");
                 if (!string.IsNullOrWhiteSpace(frame.Id) && !framesById.TryAdd(frame.Id, frame))
                     throw new FormatException($"Interface preview contains duplicate control name '{frame.Id}'.");
@@ -269,7 +269,7 @@ namespace codelanguage
                 double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out width) &&
                 double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out height) &&
                 double.IsFinite(width) && double.IsFinite(height) &&
-                width > 0 && height > 0 && width <= 100000 && height <= 100000;
+                width > 0 && height > 0 && width <= DmfInterfaceDocument.MaximumCanvasDimension && height <= DmfInterfaceDocument.MaximumCanvasDimension;
         }
     }
 }

@@ -528,7 +528,7 @@ public partial class InterfaceEditor : UserControl
 		return parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out width) &&
 			double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out height) &&
 			double.IsFinite(width) && double.IsFinite(height) &&
-			width >= 200 && height >= 160 && width <= 100000 && height <= 100000;
+			width >= 200 && height >= 160 && width <= DmfInterfaceDocument.MaximumCanvasDimension && height <= DmfInterfaceDocument.MaximumCanvasDimension;
 	}
 
 	private static string ValidateAnchorPair(string value)

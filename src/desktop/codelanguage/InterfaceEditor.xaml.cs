@@ -275,8 +275,8 @@ public partial class InterfaceEditor : UserControl
 
     private void SetDesignCanvasSize(double width, double height)
     {
-        if (!double.IsFinite(width) || !double.IsFinite(height) || width <= 0 || height <= 0 || width > 100000 || height > 100000)
-            throw new ArgumentOutOfRangeException(nameof(width), $"Interface dimensions must be finite and no larger than {100000:0} pixels.");
+        if (!double.IsFinite(width) || !double.IsFinite(height) || width <= 0 || height <= 0 || width > DmfInterfaceDocument.MaximumCanvasDimension || height > DmfInterfaceDocument.MaximumCanvasDimension)
+            throw new ArgumentOutOfRangeException(nameof(width), $"Interface dimensions must be finite and no larger than {DmfInterfaceDocument.MaximumCanvasDimension:0} pixels.");
         DesignCanvas.Width = width;
         DesignCanvas.Height = height;
         DesignSurface.Width = width + RulerWidth;
