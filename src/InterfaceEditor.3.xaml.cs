@@ -108,8 +108,8 @@ namespace codelanguage
                 var mainWindow = new Border
                 {
                     Uid = "Window",
-                    Width = width > 0 ? width : 800,
-                    Height = height > 0 ? height : 600,
+                    Width = width > 0 ? width : DmfInterfaceDocument.CanvasWidth,
+                    Height = height > 0 ? height : DmfInterfaceDocument.CanvasHeight,
                     Background = Brushes.WhiteSmoke,
                     BorderBrush = Brushes.SteelBlue,
                     BorderThickness = new Thickness(0),

@@ -235,7 +235,7 @@ namespace codelanguage
             DesignCanvas.Children.Clear();
             _verticalGuides.Clear();
             _horizontalGuides.Clear();
-            SetDesignCanvasSize(800, 600);
+            SetDesignCanvasSize(DmfInterfaceDocument.CanvasWidth, DmfInterfaceDocument.CanvasHeight);
             _selectedElements.Clear();
             RefreshLayerList();
             _selectedElement = null;

@@ -72,8 +72,8 @@ namespace codelanguage
 
                 var mainWindowModel = list.FirstOrDefault(item =>
                     item != null && item.Type?.Equals("Window", StringComparison.OrdinalIgnoreCase) == true);
-                double canvasWidth = mainWindowModel?.Width > 0 ? mainWindowModel.Width : 800;
-                double canvasHeight = mainWindowModel?.Height > 0 ? mainWindowModel.Height : 600;
+                double canvasWidth = mainWindowModel?.Width > 0 ? mainWindowModel.Width : DmfInterfaceDocument.CanvasWidth;
+                double canvasHeight = mainWindowModel?.Height > 0 ? mainWindowModel.Height : DmfInterfaceDocument.CanvasHeight;
                 if (!double.IsFinite(canvasWidth) || !double.IsFinite(canvasHeight) ||
                     canvasWidth > 100000d || canvasHeight > 100000d)
                     throw new FormatException(
