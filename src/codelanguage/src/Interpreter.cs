@@ -320,7 +320,7 @@ namespace codelanguage
             _globalEnv.Define("LEGACY_MOVEMENT_MODE", CraftValue.FromString("LEGACY_MOVEMENT_MODE"));
             _globalEnv.Define("TILE_MOVEMENT_MODE", CraftValue.FromString("TILE_MOVEMENT_MODE"));
             _globalEnv.Define("PIXEL_MOVEMENT_MODE", CraftValue.FromString("PIXEL_MOVEMENT_MODE"));
-            _globalEnv.Define("TILE_MOVER", CraftValue.FromNumber(2048));
+            _globalEnv.Define("TILE_MOVER", CraftValue.FromNumber(CraftValue.TileMoverAppearanceFlag));
             _globalEnv.Define("TOPDOWN_MAP", CraftValue.FromString("TOPDOWN_MAP"));
             _globalEnv.Define("ISOMETRIC_MAP", CraftValue.FromString("ISOMETRIC_MAP"));
             _globalEnv.Define("SIDE_MAP", CraftValue.FromString("SIDE_MAP"));

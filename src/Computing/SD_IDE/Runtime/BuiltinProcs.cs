@@ -346,7 +346,7 @@ namespace codelanguage
         }
 
         private static bool IsTileLocked(CraftValue atom) =>
-            (((int)(atom.GetVar("appearance_flags")?.ToNumber() ?? 0) & 2048) != 0)
+            (((int)(atom.GetVar("appearance_flags")?.ToNumber() ?? 0) & CraftValue.TileMoverAppearanceFlag) != 0)
             || MovementMode == "TILE_MOVEMENT_MODE" || MovementMode == "TILE";
 
         private static bool IsMob(CraftValue value) => TypeRegistry.IsSubtypeOf(value.Type, "/mob");
