@@ -34,7 +34,7 @@ oldCanvas.Children.Remove(element);
 if (target != null && GetChildPaneCanvases(target).FirstOrDefault(x => string.Equals(x.Tag?.ToString(), target.Uid == "Window" ? "main" : paneName, StringComparison.OrdinalIgnoreCase)) is { } parentCanvas)
 {
 parentCanvas.Children.Add(element);
-properties["parent"] = ((FrameworkElement)target).Name + (paneName.Equals("left", StringComparison.OrdinalIgnoreCase) ? "" : ":" + paneName);
+properties["parent"] = target.Name + (paneName.Equals("left", StringComparison.OrdinalIgnoreCase) ? "" : ":" + paneName);
 var parentOrigin = GetCanvasOrigin(parentCanvas);
 Canvas.SetLeft(element, absolutePosition.X - parentOrigin.X); Canvas.SetTop(element, absolutePosition.Y - parentOrigin.Y);
 }
@@ -71,8 +71,8 @@ void RestoreParentRelationships()
 {
 var elements = GetAllDesignElements();
 var byName = elements.OfType<Border>()
-.Where(x => !string.IsNullOrWhiteSpace(((FrameworkElement)x).Name))
-.GroupBy(x => ((FrameworkElement)x).Name, StringComparer.OrdinalIgnoreCase)
+.Where(x => !string.IsNullOrWhiteSpace(x.Name))
+.GroupBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
 .ToDictionary(x => x.Key, x => x.First(), StringComparer.OrdinalIgnoreCase);
 var pending = elements.Where(x => x is not Border border || border.Uid != "Window").ToList();
 bool restored;
