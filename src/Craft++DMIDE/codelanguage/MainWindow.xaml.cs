@@ -175,7 +175,7 @@ namespace codelanguage
                     }
                 });
 
-                // Step 4: Start the network server
+                // Start the network server
                 var world = _interpreter.GetWorld();
                 _interpreter.TargetOutputCallback = (target, text) => _runNetworkServer?.SendOutput(target, text); // the world's output also goes to the players it reaches
                 if (_runNetworkServer == null || !_runNetworkServer.IsRunning)
@@ -225,7 +225,7 @@ namespace codelanguage
                 if (_runNetworkServer != null && !string.IsNullOrEmpty(rscPath) && File.Exists(rscPath!))
                     _runNetworkServer.ResourceBundlePath = rscPath;
 
-                // Step 5: Launch Craft++ Seeker with this project
+                // Launch Craft++ Seeker with this project
                 AppendOutput($"[{DateTime.Now:HH:mm:ss}] Launching Craft++ Seeker...");
                 SetStatus("Launching Craft++ Seeker...");
                 LaunchCraftSeekerWithProject(rscPath);

@@ -525,7 +525,7 @@ namespace codelanguage
                 var processed = preprocessor.Process();
                 _lineSource = preprocessor;
 
-                // Phase 5: Check for unclosed braces and missing semicolons
+                // Check for unclosed braces and missing semicolons
                 CompileStage = "lexer";
                 var lexer = new Lexer(processed);
                 var tokens = lexer.Tokenize();
@@ -554,7 +554,7 @@ namespace codelanguage
 
                 if (parser.Errors.Count > 0)
                 {
-                    // Phase 5: Return ALL errors, not just the first one
+                    // Return ALL errors, not just the first one
                     var mappedParserErrors = parser.Errors.Select(e => MapError(e, preprocessor)).ToList();
                     _hasCompiledCode = false;
                     return new InterpreterResult
@@ -568,7 +568,7 @@ namespace codelanguage
                     };
                 }
 
-                // Phase 5: Run semantic analysis
+                // Run semantic analysis
                 CompileStage = "semantic";
                 var semanticErrors = SemanticAnalyzer.Analyze(_statements).Select(e => MapError(e, preprocessor)).ToList();
                 if (semanticErrors.Count > 0)
@@ -631,7 +631,7 @@ namespace codelanguage
             return new ParseError(token.Value, line, token.Column, file);
         }
 
-        // ─── Phase 3: File & Line Tracking helpers ───
+        // ─── File & Line Tracking helpers ───
 
         private static ParseError MapError(ParseError error, Preprocessor preprocessor)
         {
@@ -714,7 +714,7 @@ namespace codelanguage
                 var lexer = new Lexer(preprocessor.Process());
                 var tokens = lexer.Tokenize();
 
-                // Phase 5: Brace/paren/bracket balance check
+                // Brace/paren/bracket balance check
                 int braceDepth = 0, parenDepth = 0, bracketDepth = 0;
                 foreach (var t in tokens)
                 {
@@ -770,7 +770,7 @@ namespace codelanguage
                     };
                 }
 
-                // Phase 5: Semantic analysis
+                // Semantic analysis
                 var semanticErrors = SemanticAnalyzer.Analyze(_statements).Select(e => MapError(e, preprocessor)).ToList();
                 if (semanticErrors.Count > 0)
                 {
@@ -3134,7 +3134,7 @@ namespace codelanguage
 
         public Task<ExecResult> VisitClassStmt(ClassStmt stmt)
         {
-            // Phase 8: Check that override procs actually override something
+            // Check that override procs actually override something
             foreach (var method in stmt.Methods)
             {
                 if (method is ProcStmt proc && proc.IsOverride)
@@ -3266,7 +3266,7 @@ namespace codelanguage
             {
                 foreach (var item in items)
                 {
-                    // Phase 3: Type filtering for typed for-in
+                    // Type filtering for typed for-in
                     if (stmt.VarType != null)
                     {
                         var typePath = stmt.VarType.StartsWith("/") ? stmt.VarType : "/" + stmt.VarType;
