@@ -41,8 +41,8 @@ public class LanguageTests
         Assert.Equal(new[] { "Hello Ada! 11", "Hello Bob? 11", "11", "-7" }, printed);
     }
 
-    // Slip 3: New(), init(), ..(), .() and the guest mob's New() see the object's own vars;
-    // slip 4: a method call keeps the caller's proc for a '.' later in the same statement; a bare type line ends with its line.
+    // New(), init(), ..(), .() and the guest mob's New() see the object's own vars;
+    // a method call keeps the caller's proc for a '.' later in the same statement; a bare type line ends with its line.
     [Fact]
     public async Task TypesInheritanceAndObjectProcs()
     {
@@ -98,7 +98,7 @@ public class LanguageTests
         Assert.True(TypeRegistry.Get("/mob")!.Verbs.ContainsKey("wave") && TypeRegistry.Get("/mob/verb") == null); // proc/verb blocks make no type
     }
 
-    // Slip 6: for(var/i to N) counts numbers from 1, a continue in a switch goes on with the loop; slip 7: a bare 'name:' label opening a block (and 'label: name'); a body on the header's line; a '}' ending a body line.
+    // for(var/i to N) counts numbers from 1, a continue in a switch goes on with the loop; a bare 'name:' label opening a block (and 'label: name'); a body on the header's line; a '}' ending a body line.
     [Fact]
     public async Task ListsLoopsAndSwitch()
     {
@@ -161,7 +161,7 @@ public class LanguageTests
         Assert.Equal(new[] { "3 b 4", "ac24--- 1", "then 1", "32 c", "onefewmany", "3", "braced" }, lines);
     }
 
-    // Slip 5: a return inside catch; thrown values and runtime errors (an index of null) reach catch; an uncaught throw
+    // a return inside catch; thrown values and runtime errors (an index of null) reach catch; an uncaught throw
     // ends the run with its message.
     [Fact]
     public async Task TryCatchAndThrow()
@@ -193,8 +193,8 @@ public class LanguageTests
         Assert.Equal(new[] { "caught boom", "no throw", "finished", "runtime caught", "Cannot index a non-list value.", "runtime error: fatal" }, lines);
     }
 
-    // Slip 8: "[L[k]]" embeds an index (and "[L["x"]]" a quoted key; "\[" stays text); slip 1: && and & mix; slip 2: && / || short-circuit and yield the deciding operand;
-    // slip 9: directive words are plain names outside '#'.
+    // "[L[k]]" embeds an index (and "[L["x"]]" a quoted key; "\[" stays text); && and & mix; && / || short-circuit and yield the deciding operand;
+    // directive words are plain names outside '#'.
     [Fact]
     public async Task StringEmbeddingAndOperators()
     {
@@ -253,8 +253,8 @@ public class LanguageTests
         Assert.Equal(line, error.Line);
     }
 
-    // Slip 10: an interpreter built and compiled in another async flow keeps its builtin output; slip 11: a lambda
-    // comparator runs on this interpreter; slip 12: stat() lands in the panels the Seeker reads.
+    // an interpreter built and compiled in another async flow keeps its builtin output; a lambda
+    // comparator runs on this interpreter; stat() lands in the panels the Seeker reads.
     [Fact]
     public async Task BuiltinsUseTheRunningInterpreter()
     {
