@@ -123,7 +123,7 @@ public class TextBuiltinTests
     // arctan(x, y) is the angle of (x, y); ckeyEx keeps case, - and _; a regex datum's Find and Replace keep to Start/End;
     // json_encode writes quotes and non-ASCII text as DM does.
     [Fact]
-    public async Task SlipsArctanCkeyExRegexRangesAndJsonText()
+    public async Task ArctanCkeyExRegexRangesAndJsonText()
     {
         var lines = await Run("""
             world << "[arctan(0, 1)] [arctan(-1, 0)] [arctan(1, 1)]"
@@ -139,7 +139,7 @@ public class TextBuiltinTests
     }
 
     [Fact]
-    public async Task SlipsTurnBrowseAndMatrixInterpolate()
+    public async Task TurnBrowseAndMatrixInterpolate()
     {
         var lines = await Run("""
             world << turn(NORTH, 90) * 100 + turn(EAST, -90) * 10 + turn(NORTH, 45)

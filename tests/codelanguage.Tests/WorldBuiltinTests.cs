@@ -369,7 +369,7 @@ public class WorldBuiltinTests
     }
 
     [Fact]
-    public async Task SlipsSoundArgumentsStatusDatumsAndScreenLoc()
+    public async Task SoundArgumentsStatusDatumsAndScreenLoc()
     {
         var output = await Run(Dm(
             "var/sound/S = sound(\"wbt.ogg\", 1, 0, 3, 50)",
