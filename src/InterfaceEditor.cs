@@ -15,14 +15,14 @@ namespace codelanguage
 {
 	public partial class InterfaceEditor : UserControl
 	{
-		private sealed partial class kf
+		private sealed partial class SkinPropertyEdit
 		{
 			public FrameworkElement element;
 			public string key;
 			public Dictionary<string, string> properties;
-			public InterfaceEditor cgv;
+			public InterfaceEditor editor;
 
-			internal void cgw(string value)
+			internal void Apply(string value)
 			{
 				var childSplitSizes = default(Dictionary<Canvas, CpfSize>);
 				var resizingChild = element as Border;
@@ -34,7 +34,7 @@ namespace codelanguage
 					{
 						double oldWidth = GetElementSize(resizingChild, WidthProperty);
 						double oldHeight = GetElementSize(resizingChild, HeightProperty);
-						childSplitSizes = GetChildPaneCanvases(resizingChild).ToDictionary((Canvas pane) => pane, (Canvas pane) => cgv.GetChildPaneSize(resizingChild, pane.Tag?.ToString() ?? "left", oldWidth, oldHeight));
+						childSplitSizes = GetChildPaneCanvases(resizingChild).ToDictionary((Canvas pane) => pane, (Canvas pane) => editor.GetChildPaneSize(resizingChild, pane.Tag?.ToString() ?? "left", oldWidth, oldHeight));
 					}
 
 				}
@@ -203,7 +203,7 @@ namespace codelanguage
 						{
 							if (childSplitSizes != null && childSplitSizes.TryGetValue(pane, out CpfSize oldSize))
 							{
-								cgv.ReflowAnchoredCanvas(pane, oldSize, cgv.GetChildPaneSize(border2, pane.Tag?.ToString() ?? "left", width, height), null);
+								editor.ReflowAnchoredCanvas(pane, oldSize, editor.GetChildPaneSize(border2, pane.Tag?.ToString() ?? "left", width, height), null);
 							}
 						}
 					}
@@ -211,7 +211,7 @@ namespace codelanguage
 			}
 		}
 
-		private sealed class km
+		private sealed class ChildPaneResize
 		{
 			public Border oldContainer;
 
@@ -219,40 +219,40 @@ namespace codelanguage
 
 			public double childHeight;
 
-			public InterfaceEditor chg;
+			public InterfaceEditor editor;
 
-			public km()
+			public ChildPaneResize()
 			{
 			}
 
-			internal CpfSize chh(Canvas pane)
+			internal CpfSize GetOldPaneSize(Canvas pane)
 			{
-				return chg.GetChildPaneSize(oldContainer, pane.Tag?.ToString() ?? "left", childWidth, childHeight);
+				return editor.GetChildPaneSize(oldContainer, pane.Tag?.ToString() ?? "left", childWidth, childHeight);
 			}
 		}
 
-		private sealed class kq
+		private sealed class SelectionNameFilter
 		{
 			public string[] selectedNames;
 
 			public string primaryName;
 
-			public kq()
+			public SelectionNameFilter()
 			{
 			}
 
-			internal bool chn(UIElement element)
+			internal bool HasSelectedName(UIElement element)
 			{
 				return selectedNames.Contains((element as FrameworkElement)?.Name ?? "", StringComparer.OrdinalIgnoreCase);
 			}
 
-			internal bool cho(UIElement element)
+			internal bool HasPrimaryName(UIElement element)
 			{
 				return string.Equals((element as FrameworkElement)?.Name, primaryName, StringComparison.OrdinalIgnoreCase);
 			}
 		}
 
-		private sealed class ks
+		private sealed class ParentPaneLookup
 		{
 			public string parentName;
 
@@ -260,32 +260,32 @@ namespace codelanguage
 
 			public string paneName;
 
-			public ks()
+			public ParentPaneLookup()
 			{
 			}
 
-			internal bool chr(Border candidate)
+			internal bool IsParentContainer(Border candidate)
 			{
 				return candidate.Uid is "Window" or "Child" or "SubWindow" && string.Equals(candidate.Name, parentName, StringComparison.OrdinalIgnoreCase);
 			}
 
-			internal bool chs(Canvas canvas)
+			internal bool MatchesPane(Canvas canvas)
 			{
 				return !(target.Uid == "Window") || string.Equals(canvas.Tag?.ToString(), paneName, StringComparison.OrdinalIgnoreCase);
 			}
 		}
 
-		private sealed class kt
+		private sealed class ParentPaneFilter
 		{
 			public Border parent;
 
 			public string paneName;
 
-			public kt()
+			public ParentPaneFilter()
 			{
 			}
 
-			internal bool cht(Canvas canvas)
+			internal bool MatchesPane(Canvas canvas)
 			{
 				return !(parent.Uid == "Window") || string.Equals(canvas.Tag?.ToString(), paneName, StringComparison.OrdinalIgnoreCase);
 			}

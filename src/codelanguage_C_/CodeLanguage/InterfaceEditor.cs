@@ -218,7 +218,7 @@ public partial class InterfaceEditor : UserControl
 					break;
 			}
 			var layoutBeforeEdit = CaptureLayout();
-			new kf { element = element, key = trimmedKey, properties = tagValues, cgv = this }.cgw(cleanedValue);
+			new SkinPropertyEdit { element = element, key = trimmedKey, properties = tagValues, editor = this }.Apply(cleanedValue);
 			cleanedValue = tagValues[trimmedKey];
 			SaveHistory(layoutBeforeEdit);
 			switch (trimmedKey)
