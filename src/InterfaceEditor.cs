@@ -26,11 +26,9 @@ namespace codelanguage
 			{
 				var childSplitSizes = default(Dictionary<Canvas, CpfSize>);
 				var resizingChild = element as Border;
-				bool flag = resizingChild != null && element.Uid is "Child" or "SubWindow";
-				if (flag)
+				if (resizingChild != null && element.Uid is "Child" or "SubWindow")
 				{
-					bool flag2 = key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase);
-					if (flag2)
+					if (key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 					{
 						double oldWidth = GetElementSize(resizingChild, WidthProperty);
 						double oldHeight = GetElementSize(resizingChild, HeightProperty);
@@ -39,14 +37,12 @@ namespace codelanguage
 
 				}
 				value = ValidateSkinPropertyValue(key, value);
-				bool flag3 = key.Equals("html-content", StringComparison.OrdinalIgnoreCase);
-				if (flag3)
+				if (key.Equals("html-content", StringComparison.OrdinalIgnoreCase))
 				{
 					value = Uri.EscapeDataString(value);
 				}
 				var tabControl = element as TabControl;
-				bool flag4 = tabControl != null && key.Equals("tabs", StringComparison.OrdinalIgnoreCase);
-				if (flag4)
+				if (tabControl != null && key.Equals("tabs", StringComparison.OrdinalIgnoreCase))
 				{
 					string selected = (tabControl.SelectedItem as TabItem)?.Header?.ToString() ?? "";
 					ConfigureTabPages(tabControl, ParseTabPages(value), selected);
@@ -55,12 +51,10 @@ namespace codelanguage
 				else
 				{
 					var tabControl2 = element as TabControl;
-					bool flag5 = tabControl2 != null && key.Equals("current-tab", StringComparison.OrdinalIgnoreCase);
-					if (flag5)
+					if (tabControl2 != null && key.Equals("current-tab", StringComparison.OrdinalIgnoreCase))
 					{
 						var pageItem = tabControl2.Items.OfType<TabItem>().FirstOrDefault((TabItem item) => string.Equals(item.Header?.ToString(), value.Trim(), StringComparison.OrdinalIgnoreCase));
-						bool flag6 = pageItem == null;
-						if (flag6)
+						if (pageItem == null)
 						{
 							throw new InvalidOperationException("Current tab must match one of the configured page names.");
 						}
@@ -71,30 +65,25 @@ namespace codelanguage
 
 				}
 				var menu = element as Menu;
-				bool flag7 = menu != null && key.Equals("items", StringComparison.OrdinalIgnoreCase);
-				if (flag7)
+				if (menu != null && key.Equals("items", StringComparison.OrdinalIgnoreCase))
 				{
 					value = ValidateMenuTree(value);
 					ConfigureMenu(menu, value);
 				}
 				var border = element as Border;
-				bool flag8 = border != null && element.Uid == "Macro";
-				if (flag8)
+				if (border != null && element.Uid == "Macro")
 				{
 					var text = border.Child as TextBlock;
-					bool flag9 = text != null && key.Equals("bindings", StringComparison.OrdinalIgnoreCase);
-					if (flag9)
+					if (text != null && key.Equals("bindings", StringComparison.OrdinalIgnoreCase))
 					{
 						value = ValidateMacroBindings(value);
 						text.Text = FormatMacroSummary(value);
 					}
 				}
-				bool flag10 = key.Equals("is-checked", StringComparison.OrdinalIgnoreCase);
-				if (flag10)
+				if (key.Equals("is-checked", StringComparison.OrdinalIgnoreCase))
 				{
 					bool checkedState = default(bool);
-					bool flag11 = !bool.TryParse(value, out checkedState);
-					if (flag11)
+					if (!bool.TryParse(value, out checkedState))
 					{
 						throw new FormatException("Enter true or false.");
 					}
@@ -113,20 +102,16 @@ namespace codelanguage
 
 					value = ((!checkedState) ? "false" : "true");
 				}
-				bool flag13 = element is Border && element.Uid is "Child" or "SubWindow";
-				if (flag13)
+				if (element is Border && element.Uid is "Child" or "SubWindow")
 				{
-					bool flag14 = key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase);
-					if (flag14)
+					if (key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 					{
-						bool flag15 = key.Equals("orientation", StringComparison.OrdinalIgnoreCase) && value is not ("horizontal" or "vertical") && !value.Equals("horizontal", StringComparison.OrdinalIgnoreCase) && !value.Equals("vertical", StringComparison.OrdinalIgnoreCase);
-						if (flag15)
+						if (key.Equals("orientation", StringComparison.OrdinalIgnoreCase) && value is not ("horizontal" or "vertical") && !value.Equals("horizontal", StringComparison.OrdinalIgnoreCase) && !value.Equals("vertical", StringComparison.OrdinalIgnoreCase))
 						{
 							throw new FormatException("Orientation must be horizontal or vertical.");
 						}
 
-						bool flag16 = key.Equals("splitter", StringComparison.OrdinalIgnoreCase);
-						if (flag16)
+						if (key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 						{
 							double splitter = default(double);
 							bool flag17 = !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out splitter) || !double.IsFinite(splitter);
@@ -135,8 +120,7 @@ namespace codelanguage
 								flag17 = splitter < 10.0 || splitter > 90.0;
 							}
 
-							bool flag18 = flag17;
-							if (flag18)
+							if (flag17)
 							{
 								throw new FormatException("Split position must be from 10 to 90 percent.");
 							}
@@ -144,41 +128,34 @@ namespace codelanguage
 
 					}
 				}
-				bool flag20 = key.Equals("anchor1", StringComparison.OrdinalIgnoreCase) || key.Equals("anchor2", StringComparison.OrdinalIgnoreCase);
-				if (flag20)
+				if (key.Equals("anchor1", StringComparison.OrdinalIgnoreCase) || key.Equals("anchor2", StringComparison.OrdinalIgnoreCase))
 				{
 					value = ValidateAnchorPair(value);
 				}
-				bool flag21 = key.Equals("min-width", StringComparison.OrdinalIgnoreCase) || key.Equals("max-width", StringComparison.OrdinalIgnoreCase) || key.Equals("min-height", StringComparison.OrdinalIgnoreCase) || key.Equals("max-height", StringComparison.OrdinalIgnoreCase);
-				if (flag21)
+				if (key.Equals("min-width", StringComparison.OrdinalIgnoreCase) || key.Equals("max-width", StringComparison.OrdinalIgnoreCase) || key.Equals("min-height", StringComparison.OrdinalIgnoreCase) || key.Equals("max-height", StringComparison.OrdinalIgnoreCase))
 				{
 					ValidateConstraintRange(properties, key, value);
 				}
-				bool flag22 = key.Equals("min-size", StringComparison.OrdinalIgnoreCase) || key.Equals("max-size", StringComparison.OrdinalIgnoreCase);
-				if (flag22)
+				if (key.Equals("min-size", StringComparison.OrdinalIgnoreCase) || key.Equals("max-size", StringComparison.OrdinalIgnoreCase))
 				{
 					ValidateWindowSizeRange(properties, key, value);
 				}
-				bool flag23 = key.Equals("text-color", StringComparison.OrdinalIgnoreCase);
-				if (flag23)
+				if (key.Equals("text-color", StringComparison.OrdinalIgnoreCase))
 				{
 					ApplyTextColor(element, value);
 				}
 				else
 				{
-					bool flag24 = key.Equals("font-family", StringComparison.OrdinalIgnoreCase);
-					if (flag24)
+					if (key.Equals("font-family", StringComparison.OrdinalIgnoreCase))
 					{
 						ApplyFontFamily(element, value);
 					}
 					else
 					{
-						bool flag25 = key.Equals("font-size", StringComparison.OrdinalIgnoreCase);
-						if (flag25)
+						if (key.Equals("font-size", StringComparison.OrdinalIgnoreCase))
 						{
 							double fontSize = default(double);
-							bool flag26 = !TryParseFontSize(value, out fontSize);
-							if (flag26)
+							if (!TryParseFontSize(value, out fontSize))
 							{
 								throw new FormatException("Font size must be a number from 1 to 512.");
 							}
@@ -190,11 +167,9 @@ namespace codelanguage
 				properties[key] = value;
 				element.Tag = string.Join(";", properties.Select((KeyValuePair<string, string> pair) => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 				var border2 = element as Border;
-				bool flag27 = border2 != null && element.Uid == "Child";
-				if (flag27)
+				if (border2 != null && element.Uid == "Child")
 				{
-					bool flag28 = key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase);
-					if (flag28)
+					if (key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 					{
 						ConfigureChildSplit(border2, properties);
 						double width = GetElementSize(border2, WidthProperty);
