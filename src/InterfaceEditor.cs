@@ -82,8 +82,7 @@ namespace codelanguage
 				}
 				if (key.Equals("is-checked", StringComparison.OrdinalIgnoreCase))
 				{
-					bool checkedState = default(bool);
-					if (!bool.TryParse(value, out checkedState))
+					if (!bool.TryParse(value, out bool checkedState))
 					{
 						throw new FormatException("Enter true or false.");
 					}
@@ -113,8 +112,7 @@ namespace codelanguage
 
 						if (key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 						{
-							double splitter = default(double);
-							bool flag17 = !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out splitter) || !double.IsFinite(splitter);
+							bool flag17 = !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double splitter) || !double.IsFinite(splitter);
 							if (!flag17)
 							{
 								flag17 = splitter < 10.0 || splitter > 90.0;
@@ -154,8 +152,7 @@ namespace codelanguage
 					{
 						if (key.Equals("font-size", StringComparison.OrdinalIgnoreCase))
 						{
-							double fontSize = default(double);
-							if (!TryParseFontSize(value, out fontSize))
+							if (!TryParseFontSize(value, out double fontSize))
 							{
 								throw new FormatException("Font size must be a number from 1 to 512.");
 							}
