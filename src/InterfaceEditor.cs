@@ -99,7 +99,7 @@ namespace codelanguage
 						radioButton.IsChecked = checkedState;
 					}
 
-					value = ((!checkedState) ? "false" : "true");
+					value = checkedState ? "true" : "false";
 				}
 				if (element is Border && element.Uid is "Child" or "SubWindow")
 				{
