@@ -32,7 +32,7 @@ namespace codelanguage
 					{
 						double oldWidth = GetElementSize(resizingChild, WidthProperty);
 						double oldHeight = GetElementSize(resizingChild, HeightProperty);
-						childSplitSizes = GetChildPaneCanvases(resizingChild).ToDictionary((Canvas pane) => pane, (Canvas pane) => editor.GetChildPaneSize(resizingChild, pane.Tag?.ToString() ?? "left", oldWidth, oldHeight));
+						childSplitSizes = GetChildPaneCanvases(resizingChild).ToDictionary(pane => pane, pane => editor.GetChildPaneSize(resizingChild, pane.Tag?.ToString() ?? "left", oldWidth, oldHeight));
 					}
 
 				}
@@ -46,14 +46,14 @@ namespace codelanguage
 				{
 					string selected = (tabControl.SelectedItem as TabItem)?.Header?.ToString() ?? "";
 					ConfigureTabPages(tabControl, ParseTabPages(value), selected);
-					value = string.Join("|", tabControl.Items.OfType<TabItem>().Select((TabItem item) => item.Header?.ToString() ?? ""));
+					value = string.Join("|", tabControl.Items.OfType<TabItem>().Select(item => item.Header?.ToString() ?? ""));
 				}
 				else
 				{
 					var tabControl2 = element as TabControl;
 					if (tabControl2 != null && key.Equals("current-tab", StringComparison.OrdinalIgnoreCase))
 					{
-						var pageItem = tabControl2.Items.OfType<TabItem>().FirstOrDefault((TabItem item) => string.Equals(item.Header?.ToString(), value.Trim(), StringComparison.OrdinalIgnoreCase));
+						var pageItem = tabControl2.Items.OfType<TabItem>().FirstOrDefault(item => string.Equals(item.Header?.ToString(), value.Trim(), StringComparison.OrdinalIgnoreCase));
 						if (pageItem == null)
 						{
 							throw new InvalidOperationException("Current tab must match one of the configured page names.");
@@ -162,7 +162,7 @@ namespace codelanguage
 					}
 				}
 				properties[key] = value;
-				element.Tag = string.Join(";", properties.Select((KeyValuePair<string, string> pair) => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
+				element.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
 				var border2 = element as Border;
 				if (border2 != null && element.Uid == "Child")
 				{
