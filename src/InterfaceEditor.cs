@@ -50,16 +50,16 @@ namespace codelanguage
 				}
 				else
 				{
-					var tabControl2 = element as TabControl;
-					if (tabControl2 != null && key.Equals("current-tab", StringComparison.OrdinalIgnoreCase))
+					var currentTabControl = element as TabControl;
+					if (currentTabControl != null && key.Equals("current-tab", StringComparison.OrdinalIgnoreCase))
 					{
-						var pageItem = tabControl2.Items.OfType<TabItem>().FirstOrDefault(item => string.Equals(item.Header?.ToString(), value.Trim(), StringComparison.OrdinalIgnoreCase));
+						var pageItem = currentTabControl.Items.OfType<TabItem>().FirstOrDefault(item => string.Equals(item.Header?.ToString(), value.Trim(), StringComparison.OrdinalIgnoreCase));
 						if (pageItem == null)
 						{
 							throw new InvalidOperationException("Current tab must match one of the configured page names.");
 						}
 
-						tabControl2.SelectedItem = pageItem;
+						currentTabControl.SelectedItem = pageItem;
 						value = pageItem.Header?.ToString() ?? "";
 					}
 
@@ -112,13 +112,13 @@ namespace codelanguage
 
 						if (key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 						{
-							bool flag17 = !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double splitter) || !double.IsFinite(splitter);
-							if (!flag17)
+							bool invalidSplitter = !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double splitter) || !double.IsFinite(splitter);
+							if (!invalidSplitter)
 							{
-								flag17 = splitter < 10.0 || splitter > 90.0;
+								invalidSplitter = splitter < 10.0 || splitter > 90.0;
 							}
 
-							if (flag17)
+							if (invalidSplitter)
 							{
 								throw new FormatException("Split position must be from 10 to 90 percent.");
 							}
@@ -163,19 +163,19 @@ namespace codelanguage
 				}
 				properties[key] = value;
 				element.Tag = string.Join(";", properties.Select(pair => DmfInterfaceDocument.FormatProperty(pair.Key, pair.Value)));
-				var border2 = element as Border;
-				if (border2 != null && element.Uid == "Child")
+				var childContainer = element as Border;
+				if (childContainer != null && element.Uid == "Child")
 				{
 					if (key.Equals("orientation", StringComparison.OrdinalIgnoreCase) || key.Equals("splitter", StringComparison.OrdinalIgnoreCase))
 					{
-						ConfigureChildSplit(border2, properties);
-						double width = GetElementSize(border2, WidthProperty);
-						double height = GetElementSize(border2, HeightProperty);
-						foreach (Canvas pane in GetChildPaneCanvases(border2))
+						ConfigureChildSplit(childContainer, properties);
+						double width = GetElementSize(childContainer, WidthProperty);
+						double height = GetElementSize(childContainer, HeightProperty);
+						foreach (Canvas pane in GetChildPaneCanvases(childContainer))
 						{
 							if (childSplitSizes != null && childSplitSizes.TryGetValue(pane, out CpfSize oldSize))
 							{
-								editor.ReflowAnchoredCanvas(pane, oldSize, editor.GetChildPaneSize(border2, pane.Tag?.ToString() ?? "left", width, height), null);
+								editor.ReflowAnchoredCanvas(pane, oldSize, editor.GetChildPaneSize(childContainer, pane.Tag?.ToString() ?? "left", width, height), null);
 							}
 						}
 					}
