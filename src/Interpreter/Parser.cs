@@ -42,7 +42,7 @@ namespace codelanguage
                 catch (ParseError err)
                 {
                     Errors.Add(err);
-                    try { Synchronize(); } catch (ParseError err2) { Errors.Add(err2); }
+                    try { Synchronize(); } catch (ParseError syncErr) { Errors.Add(syncErr); }
                 }
                 // Safety valve: if an error left the parser on a token that can't
                 // begin a new declaration, synchronization refuses to advance and
@@ -334,8 +334,8 @@ namespace codelanguage
                         throw new ParseError("Expected identifier in var declaration path.", Peek().Line, Peek().Column);
                 } while (Match(TokenType.Slash));
                 if (segments.Count == 0) throw new ParseError("Expected variable name.", Peek().Line, Peek().Column);
-                var name2 = segments[segments.Count - 1];
-                name = new Token(TokenType.Identifier, name2, Previous().Line, Previous().Column);
+                var varName = segments[segments.Count - 1];
+                name = new Token(TokenType.Identifier, varName, Previous().Line, Previous().Column);
                 if (segments.Count > 1)
                     pathOverride = "/" + string.Join("/", segments.GetRange(0, segments.Count - 1));
             }
@@ -588,41 +588,41 @@ namespace codelanguage
                 if (fullPath == null) return new BlockStmt(body, Previous()); // Parse() lays these procs out at top level
 
                 // Parent from :parent/path, otherwise from the path itself (e.g. /mob/player -> parent /mob)
-                Token parent3 = null;
+                Token parent = null;
                 if (parentPath != null && parentPath.Count > 0)
                 {
-                    string parentPathStr3 = (parentAbsolute ? "/" : "") + string.Join("/", parentPath);
-                    if (!parentPathStr3.StartsWith("/")) parentPathStr3 = "/" + parentPathStr3;
-                    parent3 = new Token(TokenType.Identifier, parentPathStr3, name.Line, name.Column);
+                    string parentPathStr = (parentAbsolute ? "/" : "") + string.Join("/", parentPath);
+                    if (!parentPathStr.StartsWith("/")) parentPathStr = "/" + parentPathStr;
+                    parent = new Token(TokenType.Identifier, parentPathStr, name.Line, name.Column);
                 }
                 else
                 {
                     var lastSlash = fullPath.LastIndexOf('/');
                     if (lastSlash > 0)
-                        parent3 = new Token(TokenType.Identifier, fullPath.Substring(0, lastSlash), name.Line, name.Column);
+                        parent = new Token(TokenType.Identifier, fullPath.Substring(0, lastSlash), name.Line, name.Column);
                 }
-                var classStmt = new ClassStmt(name, parent3, body, Previous());
-                var typeDef3 = TypeRegistry.Get(fullPath);
-                if (typeDef3 == null)
+                var classStmt = new ClassStmt(name, parent, body, Previous());
+                var typeDef = TypeRegistry.Get(fullPath);
+                if (typeDef == null)
                 {
-                    string parentPath3 = parent3?.Value;
-                    if (!string.IsNullOrEmpty(parentPath3))
-                        TypeRegistry.GetOrCreate(parentPath3);
-                    typeDef3 = new TypeDefinition(fullPath, parentPath3);
-                    TypeRegistry.Register(typeDef3);
+                    string parentTypePath = parent?.Value;
+                    if (!string.IsNullOrEmpty(parentTypePath))
+                        TypeRegistry.GetOrCreate(parentTypePath);
+                    typeDef = new TypeDefinition(fullPath, parentTypePath);
+                    TypeRegistry.Register(typeDef);
                 }
-                else if (typeDef3.ParentPath == null && parent3 != null)
-                    typeDef3.ParentPath = parent3.Value;
-                if (parent3 != null) TypeRegistry.GetOrCreate(parent3.Value);
+                else if (typeDef.ParentPath == null && parent != null)
+                    typeDef.ParentPath = parent.Value;
+                if (parent != null) TypeRegistry.GetOrCreate(parent.Value);
                 foreach (var bodyStmt in body)
                 {
-                    if (bodyStmt is ProcStmt p) typeDef3.Procs[p.Name.Value] = p;
+                    if (bodyStmt is ProcStmt p) typeDef.Procs[p.Name.Value] = p;
                     else if (bodyStmt is VarStmt vs)
                     {
-                        typeDef3.DefaultVars[vs.Name.Value] = EvaluateStaticDefaultInitializer(vs.Initializer) ?? CraftValue.Null();
+                        typeDef.DefaultVars[vs.Name.Value] = EvaluateStaticDefaultInitializer(vs.Initializer) ?? CraftValue.Null();
                         if (vs.Initializer != null)
-                            typeDef3.DefaultInits[vs.Name.Value] = vs.Initializer;
-                        if (vs.Modifier == "const") typeDef3.Constants.Add(vs.Name.Value);
+                            typeDef.DefaultInits[vs.Name.Value] = vs.Initializer;
+                        if (vs.Modifier == "const") typeDef.Constants.Add(vs.Name.Value);
                     }
                 }
                 return classStmt;
@@ -768,17 +768,17 @@ namespace codelanguage
                 return ReturnStatement();
             if (Match(TokenType.Break))
             {
-                string label2 = null;
+                string label = null;
                 if (Check(TokenType.Identifier) && Peek().Line == Previous().Line && !PeekNextIs(TokenType.Colon))
-                    label2 = Advance().Value;
-                return new BreakStmt(label2, Previous());
+                    label = Advance().Value;
+                return new BreakStmt(label, Previous());
             }
             if (Match(TokenType.Continue))
             {
-                string label2 = null;
+                string label = null;
                 if (Check(TokenType.Identifier) && Peek().Line == Previous().Line && !PeekNextIs(TokenType.Colon))
-                    label2 = Advance().Value;
-                return new ContinueStmt(label2, Previous());
+                    label = Advance().Value;
+                return new ContinueStmt(label, Previous());
             }
             if (Match(TokenType.Spawn))
                 return SpawnStatement();
@@ -955,10 +955,10 @@ namespace codelanguage
                         valueName = Consume(TokenType.Identifier, "Expected value variable name.");
                     }
                     Consume(TokenType.In, "Expected 'in'.");
-                    var col2 = Expression();
+                    var collection = Expression();
                     Consume(TokenType.RightParen, "Expected ')' after collection.");
-                    var body2 = ParseBody();
-                    return new ForInKeyValueStmt(keyName, valueName, keyPath, valuePath, col2, body2, keyword);
+                    var pairBody = ParseBody();
+                    return new ForInKeyValueStmt(keyName, valueName, keyPath, valuePath, collection, pairBody, keyword);
                 }
                 string? iterPath = null;
                 Token varName;
@@ -1043,11 +1043,11 @@ namespace codelanguage
                 return RangeFor(varName, hadDecl, path, start, Expression(), keyword);
             }
             // for(Init; Test; Inc) or DM's for(Init, Test, Inc)
-            Stmt init2 = null;
+            Stmt init = null;
             if (!Check(TokenType.Semicolon))
             {
                 _forHeader = true;
-                try { init2 = Match(TokenType.Var) ? VarDeclaration() : ExpressionStatement(); }
+                try { init = Match(TokenType.Var) ? VarDeclaration() : ExpressionStatement(); }
                 finally { _forHeader = false; }
             }
             else
@@ -1062,7 +1062,7 @@ namespace codelanguage
                 increment = Expression();
             Consume(TokenType.RightParen, "Expected ')' after for clauses.");
             var cBody = ParseBody();
-            return new ForStmt(init2, condition, increment, cBody, keyword);
+            return new ForStmt(init, condition, increment, cBody, keyword);
         }
 
         private Stmt ReturnStatement()
@@ -1616,30 +1616,30 @@ namespace codelanguage
         // for(var/i = start to end step S) counts from start to end, up or down by the step's sign.
         private Stmt RangeFor(Token varName, bool hadDecl, string? path, Expr start, Expr end, Token keyword)
         {
-            Expr step2 = new LiteralExpr(1);
+            Expr step = new LiteralExpr(1);
             bool hasStep = false;
             if (Check(TokenType.Identifier) && Peek().Value.Equals("step", StringComparison.OrdinalIgnoreCase))
             {
                 hasStep = true;
                 Consume(TokenType.Identifier, "Expected 'step' identifier.");
-                step2 = Expression();
+                step = Expression();
             }
             Consume(TokenType.RightParen, "Expected ')' after for range.");
             var varExpr = new VariableExpr(varName.Value);
             Stmt init = hadDecl
                 ? (Stmt)new VarStmt(varName, start, path, varName)
                 : new ExpressionStmt(new AssignExpr(varExpr, start), varName);
-            var condition2 = hasStep
+            var condition = hasStep
                 ? (Expr)new TernaryExpr(
-                    new BinaryExpr(step2, new Token(TokenType.Greater, ">", step2 == null ? varName.Line : varName.Line, varName.Column), new LiteralExpr(0)),
+                    new BinaryExpr(step, new Token(TokenType.Greater, ">", step == null ? varName.Line : varName.Line, varName.Column), new LiteralExpr(0)),
                     new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end),
                     new BinaryExpr(varExpr, new Token(TokenType.GreaterEqual, ">=", varName.Line, varName.Column), end))
                 : new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end);
-            var increment2 = hasStep
-                ? (Expr)new CompoundAssignExpr(varExpr, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), step2)
+            var increment = hasStep
+                ? (Expr)new CompoundAssignExpr(varExpr, new Token(TokenType.PlusEqual, "+=", varName.Line, varName.Column), step)
                 : new PostfixExpr(varExpr, new Token(TokenType.PlusPlus, "++", varName.Line, varName.Column));
-            var body2 = ParseBody();
-            return new ForStmt(init, condition2, increment2, body2, keyword);
+            var body = ParseBody();
+            return new ForStmt(init, condition, increment, body, keyword);
         }
 
         private Expr Postfix()
@@ -1708,8 +1708,8 @@ namespace codelanguage
                 else if (Match(TokenType.ColonColon))
                 {
                     string memberName = ConsumeMemberName();
-                    if (expr is VariableExpr ve2)
-                        expr = new ScopeAccessExpr(ve2.Name, memberName);
+                    if (expr is VariableExpr varExpr)
+                        expr = new ScopeAccessExpr(varExpr.Name, memberName);
                     else if (expr is PathExpr pe)
                         expr = new ScopeAccessExpr(pe.Path, memberName);
                     else
