@@ -1660,8 +1660,8 @@ namespace codelanguage
                 currentValue = ToCraftValue(Evaluate(member.Object)).GetVar(member.MemberName) ?? CraftValue.Null();
             else throw new RuntimeError("Invalid prefix target.");
 
-            var original2 = currentValue.ToNumber();
-            CraftValue? newValue2 = null;
+            var original = currentValue.ToNumber();
+            CraftValue? newValue = null;
 
             if (currentValue.Type == "list")
             {
@@ -1669,7 +1669,7 @@ namespace codelanguage
                 {
                     if (currentValue.ListItems.Count > 0)
                         currentValue.ListItems.RemoveAt(currentValue.ListItems.Count - 1);
-                    newValue2 = currentValue;
+                    newValue = currentValue;
                 }
                 else if (expr.Operator.Type == TokenType.PlusPlus)
                 {
@@ -1678,18 +1678,18 @@ namespace codelanguage
                         var last = currentValue.ListItems[^1];
                         currentValue.ListItems.Add(last);
                     }
-                    newValue2 = currentValue;
+                    newValue = currentValue;
                 }
             }
             else
             {
                 var updated = expr.Operator.Type == TokenType.PlusPlus
-                    ? original2 + 1
-                    : original2 - 1;
-                newValue2 = CraftValue.FromNumber(updated);
+                    ? original + 1
+                    : original - 1;
+                newValue = CraftValue.FromNumber(updated);
             }
 
-            var result = newValue2 ?? currentValue;
+            var result = newValue ?? currentValue;
 
             if (expr.Target is VariableExpr t)
                 _currentEnv.Set(t.Name, result);
@@ -2287,7 +2287,7 @@ namespace codelanguage
                     : throw new RuntimeError($"'{expr.Callee}' is not a callable procedure.");
 
             // Evaluate args with named-argument support
-            var args2 = new List<CraftValue>();
+            var positionalArgs = new List<CraftValue>();
             var namedArgs = new Dictionary<string, CraftValue>(StringComparer.OrdinalIgnoreCase);
             foreach (var a in expr.Arguments)
             {
@@ -2302,7 +2302,7 @@ namespace codelanguage
                         if (packedArguments.ListAssociative.TryGetValue(key, out var namedArg))
                             namedArgs[key] = namedArg;
                         else
-                            args2.Add(packedArgument);
+                            positionalArgs.Add(packedArgument);
                     }
                     continue;
                 }
@@ -2313,22 +2313,22 @@ namespace codelanguage
                 }
                 else
                 {
-                    args2.Add(ToCraftValue(Evaluate(a)));
+                    positionalArgs.Add(ToCraftValue(Evaluate(a)));
                 }
             }
             ValidateNamedArguments(proc, namedArgs);
 
             // Create new environment — does NOT chain the caller's local variables,
             // matching DM semantics where procs are isolated (globals aside).
-            var env2 = new Environment(_globalEnv);
-            if (_currentEnv.Has("src")) env2.Define("src", _currentEnv.Get("src"));
-            if (_currentEnv.Has("usr")) env2.Define("usr", _currentEnv.Get("usr"));
-            env2.Define(".", CraftValue.Null());
+            var procEnv = new Environment(_globalEnv);
+            if (_currentEnv.Has("src")) procEnv.Define("src", _currentEnv.Get("src"));
+            if (_currentEnv.Has("usr")) procEnv.Define("usr", _currentEnv.Get("usr"));
+            procEnv.Define(".", CraftValue.Null());
 
-            var procArgs = new List<CraftValue>(args2);
+            var procArgs = new List<CraftValue>(positionalArgs);
             foreach (var val in namedArgs.Values)
                 procArgs.Add(val);
-            env2.Define("args", CraftValue.FromList(procArgs));
+            procEnv.Define("args", CraftValue.FromList(procArgs));
             var callee = TypeRegistry.Instantiate("/callee", null, null);
             callee.SetVar("name", CraftValue.FromString(expr.Callee));
             callee.SetVar("owner", CraftValue.FromString("/proc"));
@@ -2341,8 +2341,8 @@ namespace codelanguage
             callee.SetVar("usr", _currentEnv.Has("usr") ? _currentEnv.Get("usr") : CraftValue.Null());
             callee.SetVar("caller", _currentEnv.Has("callee") ? _currentEnv.Get("callee") : CraftValue.Null());
             callee.SetVar("type", CraftValue.FromString("/callee"));
-            env2.Define("callee", callee);
-            env2.Define("caller", _currentEnv.Has("callee") ? _currentEnv.Get("callee") : CraftValue.Null());
+            procEnv.Define("callee", callee);
+            procEnv.Define("caller", _currentEnv.Has("callee") ? _currentEnv.Get("callee") : CraftValue.Null());
 
             var namedBoundArgs = new List<CraftValue>();
             int argIdx = 0;
@@ -2352,16 +2352,16 @@ namespace codelanguage
                 CraftValue val;
                 if (namedArgs.TryGetValue(paramName, out var na))
                     val = na;
-                else if (argIdx < args2.Count)
-                    val = args2[argIdx++];
+                else if (argIdx < positionalArgs.Count)
+                    val = positionalArgs[argIdx++];
                 else if (i < proc.ParameterDefaults.Count && proc.ParameterDefaults[i] != null)
                     val = ToCraftValue(Evaluate(proc.ParameterDefaults[i]!));
                 else
                     val = CraftValue.Null();
-                env2.Define(paramName, val);
+                procEnv.Define(paramName, val);
                 namedBoundArgs.Add(val);
             }
-            env2.Define("__proc_args", CraftValue.FromList(namedBoundArgs));
+            procEnv.Define("__proc_args", CraftValue.FromList(namedBoundArgs));
 
             // Track current proc for '.'
             var parentProc = _currentProc;
@@ -2370,14 +2370,14 @@ namespace codelanguage
             ExecResult result;
             try
             {
-                result = ExecuteBlock(proc.Body, env2).GetAwaiter().GetResult();
+                result = ExecuteBlock(proc.Body, procEnv).GetAwaiter().GetResult();
             }
             finally
             {
                 _currentProc = parentProc;
             }
 
-            return result.IsReturn ? result.ReturnValue! : env2.Get(".");
+            return result.IsReturn ? result.ReturnValue! : procEnv.Get(".");
         }
 
         private List<CraftValue> EvaluateExpandedArguments(
