@@ -182,13 +182,13 @@ namespace codelanguage
             var steps = new Dictionary<(int x, int y), ((int x, int y) parent, int dir)>();
             queue.Enqueue(start);
             steps[start] = (start, 0);
-            (int x, int y)? target2 = null;
+            (int x, int y)? destination = null;
             while (queue.Count > 0)
             {
                 var current = queue.Dequeue();
                 if (Math.Max(Math.Abs(current.x - toX), Math.Abs(current.y - toY)) >= maxStep)
                 {
-                    target2 = current;
+                    destination = current;
                     break;
                 }
 
@@ -213,8 +213,8 @@ namespace codelanguage
                 }
             }
 
-            if (target2 is null) return CraftValue.Null();
-            var z = target2.Value;
+            if (destination is null) return CraftValue.Null();
+            var z = destination.Value;
             while (steps[z].parent != start)
             {
                 z = steps[z].parent;
