@@ -275,11 +275,11 @@ namespace codelanguage
                 list.ListItems.Add(CraftValue.FromString(text));
                 return list;
             }
-            int pos2 = 0;
-            while (pos2 <= bytes.Length)
+            int bytePos = 0;
+            while (bytePos <= bytes.Length)
             {
                 int found = -1;
-                for (int i = pos2; i + sepBytes.Length <= bytes.Length; i++)
+                for (int i = bytePos; i + sepBytes.Length <= bytes.Length; i++)
                 {
                     bool ok = true;
                     for (int j = 0; j < sepBytes.Length; j++) if (bytes[i + j] != sepBytes[j]) { ok = false; break; }
@@ -287,9 +287,9 @@ namespace codelanguage
                 }
                 while (found >= 0 && found < startByte)
                 {
-                    pos2 = found + sepBytes.Length;
+                    bytePos = found + sepBytes.Length;
                     found = -1;
-                    for (int i = pos2; i + sepBytes.Length <= bytes.Length; i++)
+                    for (int i = bytePos; i + sepBytes.Length <= bytes.Length; i++)
                     {
                         bool ok = true;
                         for (int j = 0; j < sepBytes.Length; j++) if (bytes[i + j] != sepBytes[j]) { ok = false; break; }
@@ -298,13 +298,13 @@ namespace codelanguage
                 }
                 if (found < 0 || found + sepBytes.Length > endByte)
                 {
-                    list.ListItems.Add(CraftValue.FromString(Encoding.UTF8.GetString(bytes[pos2..])));
+                    list.ListItems.Add(CraftValue.FromString(Encoding.UTF8.GetString(bytes[bytePos..])));
                     break;
                 }
-                list.ListItems.Add(CraftValue.FromString(Encoding.UTF8.GetString(bytes[pos2..found])));
+                list.ListItems.Add(CraftValue.FromString(Encoding.UTF8.GetString(bytes[bytePos..found])));
                 if (keepSeparators) list.ListItems.Add(CraftValue.FromString(sep));
-                pos2 = found + sepBytes.Length;
-                if (pos2 == bytes.Length)
+                bytePos = found + sepBytes.Length;
+                if (bytePos == bytes.Length)
                 {
                     list.ListItems.Add(CraftValue.FromString(""));
                     break;
