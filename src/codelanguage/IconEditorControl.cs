@@ -378,9 +378,9 @@ public class IconEditorControl : Control
         {
             DrawPixel(x, y);
         }
-        else if (_startPoint is Point sp2)
+        else if (_startPoint is Point start)
         {
-            DrawShape(sp2, point, commit: false);
+            DrawShape(start, point, commit: false);
         }
     }
 
