@@ -85,12 +85,12 @@ namespace codelanguage
                     ser.Text = pb.Minimum.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + pb.Maximum.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     break;
 
-                case TextBlock tb2:
+                case TextBlock textBlock:
                     // distinguish Output vs Label
-                    ser.Type = string.Equals(tb2.Uid, "Output", StringComparison.OrdinalIgnoreCase) ||
-                               string.Equals(tb2.Name, "Output", StringComparison.OrdinalIgnoreCase)
+                    ser.Type = string.Equals(textBlock.Uid, "Output", StringComparison.OrdinalIgnoreCase) ||
+                               string.Equals(textBlock.Name, "Output", StringComparison.OrdinalIgnoreCase)
                         ? "Output" : "Label";
-                    ser.Text = tb2.Text;
+                    ser.Text = textBlock.Text;
                     break;
 
                 case Image im:
@@ -98,9 +98,9 @@ namespace codelanguage
                     ser.Source = im.Source?.ToString();
                     break;
 
-                case TextBox tb3:
+                case TextBox textBox:
                     ser.Type = "Input";
-                    ser.Text = tb3.Text;
+                    ser.Text = textBox.Text;
                     break;
 
                 case Grid g2:
