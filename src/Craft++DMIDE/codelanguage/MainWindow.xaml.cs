@@ -62,11 +62,11 @@ namespace codelanguage
 
                 SetStatus("Compiling " + projectName + "...");
                 var editorText = CodeEditor.Text;
-                var tabTexts2 = _openTabs.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Text);
+                var compileTabTexts = _openTabs.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Text);
                 if (_activeTab != null)
                     _activeTab.Text = editorText;
-                await SaveProjectBuffersAsync(editorText, tabTexts2);
-                var compileInput = BuildCompilationSource(editorText, tabTexts2);
+                await SaveProjectBuffersAsync(editorText, compileTabTexts);
+                var compileInput = BuildCompilationSource(editorText, compileTabTexts);
                 var src = compileInput.Source;
                 var baseDir = compileInput.BaseDir;
 
