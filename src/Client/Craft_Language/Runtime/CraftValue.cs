@@ -374,7 +374,7 @@ namespace codelanguage
             }
             else if (IsClientType() && name.Equals("ckey", StringComparison.OrdinalIgnoreCase))
             {
-                CraftValue mob = Vars.TryGetValue("mob", out CraftValue? currentMob2) ? currentMob2 : CraftValue.Null();
+                CraftValue mob = Vars.TryGetValue("mob", out CraftValue? currentMob) ? currentMob : CraftValue.Null();
                 if (IsMobValue(mob)) mob.SetVar("ckey", value);
             }
             else if (IsMobType() && name.Equals("client", StringComparison.OrdinalIgnoreCase))
