@@ -684,7 +684,7 @@ namespace codelanguage
                     if (Check(TokenType.Identifier) && Peek().Line == Previous().EndLine)
                     {
                         // [path] name
-                        paramType = (hasSlashBefore ? "/" : "/") + string.Join("/", typeSegments);
+                        paramType = "/" + string.Join("/", typeSegments);
                         paramName = Advance();
                     }
                     else
@@ -1631,7 +1631,7 @@ namespace codelanguage
                 : new ExpressionStmt(new AssignExpr(varExpr, start), varName);
             var condition = hasStep
                 ? (Expr)new TernaryExpr(
-                    new BinaryExpr(step, new Token(TokenType.Greater, ">", step == null ? varName.Line : varName.Line, varName.Column), new LiteralExpr(0)),
+                    new BinaryExpr(step, new Token(TokenType.Greater, ">", varName.Line, varName.Column), new LiteralExpr(0)),
                     new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end),
                     new BinaryExpr(varExpr, new Token(TokenType.GreaterEqual, ">=", varName.Line, varName.Column), end))
                 : new BinaryExpr(varExpr, new Token(TokenType.LessEqual, "<=", varName.Line, varName.Column), end);
