@@ -251,7 +251,7 @@ namespace codelanguage
         public RpcResponse Invoke(long callId, string procName, params object[] args)
         {
             var response = Invoke(procName, args);
-            response.CallId = response.CallId == 0 && procName == null ? callId : callId;
+            response.CallId = callId;
             return response;
         }
 
