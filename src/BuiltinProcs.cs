@@ -623,7 +623,7 @@ namespace codelanguage
                 }
 
                 process.WaitForExit();
-                return CraftValue.FromNumber((double)process.ExitCode);
+                return CraftValue.FromNumber(process.ExitCode);
             }
             catch {
                 return CraftValue.Null();
