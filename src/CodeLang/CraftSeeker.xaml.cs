@@ -505,7 +505,7 @@ namespace codelanguage
             {
                 try
                 {
-                    var brush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)(object)
+                    var brush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)
                         System.Windows.Media.ColorConverter.ConvertFromString(window.Background));
                     Background = brush;
                     SeekerRoot.Background = brush;
