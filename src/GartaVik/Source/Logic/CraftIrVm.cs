@@ -697,7 +697,7 @@ public sealed class CraftIrVm {
                 break;
 
             case CraftIrOpCode.Unary: {
-                var val = _stack.Count > 0 ? _stack.Pop() : (object)0;
+                var val = _stack.Count > 0 ? _stack.Pop() : 0;
                 switch (instruction.Operand) {
                     case "-":
                         if (val is CraftValue negVector && TypeRegistry.IsSubtypeOf(negVector.Type, "/vector")) {
@@ -1179,7 +1179,7 @@ public sealed class CraftIrVm {
             }
 
             case CraftIrOpCode.JumpIfFalse: {
-                var cond = _stack.Count > 0 ? _stack.Pop() : (object)false;
+                var cond = _stack.Count > 0 ? _stack.Pop() : false;
                 if (!IsTruthy(cond)) {
                     var labelName = instruction.Operand ?? "";
                     if (FindLabel(labelName) is var jumpTarget && jumpTarget >= 0) {
@@ -1198,7 +1198,7 @@ public sealed class CraftIrVm {
                 break;
 
             case CraftIrOpCode.Spawn: {
-                var delayVal = _stack.Count > 0 ? _stack.Pop() : (object)0;
+                var delayVal = _stack.Count > 0 ? _stack.Pop() : 0;
                 double delaySeconds = ToDouble(delayVal);
 
                 var spawnTargets = (instruction.Operand ?? "|").Split('|', 2);
