@@ -1627,7 +1627,7 @@ namespace codelanguage
             Consume(TokenType.RightParen, "Expected ')' after for range.");
             var varExpr = new VariableExpr(varName.Value);
             Stmt init = hadDecl
-                ? (Stmt)new VarStmt(varName, start, path, varName)
+                ? new VarStmt(varName, start, path, varName)
                 : new ExpressionStmt(new AssignExpr(varExpr, start), varName);
             var condition = hasStep
                 ? (Expr)new TernaryExpr(
