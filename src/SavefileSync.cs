@@ -32,7 +32,7 @@ public static class SavefileSync
     {
         return v.Type switch
         {
-            "text" => (object)v.ToString(),
+            "text" => v.ToString(),
             "num" => v.ToNumber(),
             "null" => null,
             "list" when v.ListAssociative.Count > 0 => v.ListAssociative.ToDictionary(
