@@ -79,7 +79,7 @@ public partial class InterfaceEditor
         var width=GetElementSize(_selectedElement,WidthProperty); var height=GetElementSize(_selectedElement,HeightProperty);
         foreach (var item in _properties)
         {
-            var value=item.Name switch { "Left"=>left.ToString("F0"),"Top"=>top.ToString("F0"),"Width"=>width.ToString("F0"),"Height"=>height.ToString("F0"),"screen_loc"=>$"{left:0},{DesignCanvas.Height-top-height:0}",_=>(string?)null };
+            var value=item.Name switch { "Left"=>left.ToString("F0"),"Top"=>top.ToString("F0"),"Width"=>width.ToString("F0"),"Height"=>height.ToString("F0"),"screen_loc"=>$"{left:0},{DesignCanvas.Height-top-height:0}",_=>null };
             if (value is not null) item.RefreshValue(value);
         }
     }
