@@ -340,7 +340,7 @@ namespace codelanguage
                 {
                     ["targetObjectId"] = targetObjectId,
                     ["procName"] = procName,
-                    ["args"] = args.Select(a => (object)a).ToList()
+                    ["args"] = args.Select(a => a).ToList()
                 }
             };
         }
@@ -431,7 +431,7 @@ namespace codelanguage
                     ["callId"] = callId,
                     ["targetObjectId"] = targetObjectId,
                     ["procName"] = procName,
-                    ["args"] = args.Select(a => (object)a).ToList()
+                    ["args"] = args.Select(a => a).ToList()
                 }
             };
         }
