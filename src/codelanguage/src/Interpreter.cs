@@ -831,8 +831,8 @@ namespace codelanguage
                     vm.SetGlobal("usr", _globalEnv.Get("usr"));
                     vm.SetGlobal("src", _globalEnv.Get("src"));
                     vm.SetGlobal("null", CraftValue.Null());
-                    vm.SetGlobal("TRUE", (object)true);
-                    vm.SetGlobal("FALSE", (object)false);
+                    vm.SetGlobal("TRUE", true);
+                    vm.SetGlobal("FALSE", false);
                     foreach (var name in IrKeyAndDirectionGlobals)
                         vm.SetGlobal(name, _globalEnv.Get(name));
                     foreach (var name in IrOptionalDirectionGlobals)
