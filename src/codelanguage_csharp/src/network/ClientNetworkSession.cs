@@ -282,7 +282,7 @@ namespace codelanguage
             {
                 if (_disconnectLifecycleTask == null)
                 {
-                    _disconnectLifecycleTask = Task.Run((Func<Task>)RunDisconnectLifecycleAsync);
+                    _disconnectLifecycleTask = Task.Run(RunDisconnectLifecycleAsync);
                 }
                 return _disconnectLifecycleTask;
             }
