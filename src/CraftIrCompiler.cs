@@ -151,7 +151,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public int VisitCompoundAssignExpr(CompoundAssignExpr expr)
     {
         EmitStoreOperands(expr.Target);
-        EmitLoadTarget(expr.Target);
+        EmitLoadTarget(expr.Target, operandsOnStack: true);
         expr.Value.Accept(this);
         Emit(CraftIrOpCode.Binary, expr.Operator.Value);
         EmitStoreTarget(expr.Target);
@@ -161,7 +161,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public int VisitPostfixExpr(PostfixExpr expr)
     {
         EmitStoreOperands(expr.Target);
-        EmitLoadTarget(expr.Target);
+        EmitLoadTarget(expr.Target, operandsOnStack: true);
         Emit(CraftIrOpCode.Unary, expr.Operator.Value);
         EmitStoreTarget(expr.Target);
         // x++ yields the value before the step.
@@ -173,7 +173,7 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
     public int VisitPrefixExpr(PrefixExpr expr)
     {
         EmitStoreOperands(expr.Target);
-        EmitLoadTarget(expr.Target);
+        EmitLoadTarget(expr.Target, operandsOnStack: true);
         Emit(CraftIrOpCode.Unary, expr.Operator.Value);
         EmitStoreTarget(expr.Target);
         return 1;
@@ -355,7 +355,8 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
         return 1;
     }
 
-    private void EmitLoadTarget(Expr target)
+    // With operandsOnStack, EmitStoreOperands has just pushed the target's object (and index): they are copied, not evaluated again.
+    private void EmitLoadTarget(Expr target, bool operandsOnStack = false)
     {
         switch (target)
         {
@@ -363,12 +364,13 @@ public sealed class CraftIrCompiler : IExprVisitor<int>, IStmtVisitor<object?>
                 Emit(CraftIrOpCode.LoadVar, variable.Name);
                 break;
             case MemberAccessExpr member:
-                member.Object.Accept(this);
+                if (operandsOnStack) Emit(CraftIrOpCode.Dup);
+                else member.Object.Accept(this);
                 Emit(CraftIrOpCode.LoadMember, member.MemberName);
                 break;
             case IndexExpr index:
-                index.Target.Accept(this);
-                index.Index.Accept(this);
+                if (operandsOnStack) Emit(CraftIrOpCode.Dup, null, 2);
+                else { index.Target.Accept(this); index.Index.Accept(this); }
                 Emit(CraftIrOpCode.LoadIndex);
                 break;
             default:

@@ -1149,8 +1149,9 @@ public sealed class CraftIrVm {
                 pc++;
                 break;
 
-            case CraftIrOpCode.Dup:
-                if (_stack.Count > 0) _stack.Push(_stack.Peek());
+            case CraftIrOpCode.Dup: // Dup [2] copies the top two (an indexed target's list and index)
+                if (instruction.Argument == 2 && _stack.Count > 1) { var top = _stack.Pop(); var under = _stack.Peek(); _stack.Push(top); _stack.Push(under); _stack.Push(top); }
+                else if (_stack.Count > 0) _stack.Push(_stack.Peek());
                 pc++;
                 break;
 

@@ -531,7 +531,8 @@ public class BuildAndRunTests
     // A statement may start with ++ or . on the line after another; for(Init, Test, Inc), for(var/i in 1 to N step S)
     // and switch ranges count; new /list(3) has three slots; ~= ~! <=> %% and text < as in the interpreter; a runtime
     // error in a built world is caught by try/catch; break/continue <label> act on the labelled loop; ^^, a comparison
-    // equal to 1, null unlike "", x / 0 null and A?.proc() skipped for a null A; calling an undefined proc is a runtime error.
+    // equal to 1, null unlike "", x / 0 null and A?.proc() skipped for a null A; += and ++ evaluate their target's list, index
+    // or object once; calling an undefined proc is a runtime error.
     [Fact]
     public async Task StatementsOperatorsAndRuntimeErrorsMatchFromSourceAndBuilt()
     {
@@ -552,6 +553,11 @@ public class BuildAndRunTests
             /datum/d/proc/m()
                 . = 1
                 . += 2
+            var/calls = 0
+            /datum/d/var/v = 0
+            /datum/d/proc/self()
+                calls++
+                return src
             /world/New()
                 var/n = 1
                 n++
@@ -577,11 +583,17 @@ public class BuildAndRunTests
                 world << s
                 var/datum/d/none
                 world << "[1 ^^ 0][1 ^^ 1] [(1 < 2) == 1][null == ""][isnull(1 / 0)] [D?.m()][isnull(none?.m())]"
+                var/list/C = list(1, 2, 3)
+                var/k = 1
+                C[k++] += 10
+                D.self().v += 5
+                D.self().v++
+                world << "[C[1]] [C[2]] [k] [D.v] [calls]"
                 nosuch(1)
                 world << "after"
 
             """);
-        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 ", "10 101 31", "Runtime error: 'nosuch' is not a callable procedure." };
+        var expected = new[] { "3 123-10-6-2 lowmidhigh 3 3", "1 0 -1 1 1 caught added", "11 21 ", "10 101 31", "11 2 2 6 2", "Runtime error: 'nosuch' is not a callable procedure." };
         Assert.Equal(expected, fromSource);
         Assert.Equal(expected, fromArtifact);
     }

@@ -1519,6 +1519,7 @@ namespace codelanguage
         {
             var value = ToCraftValue(Evaluate(expr.Value));
             CraftValue oldValue;
+            CraftValue? obj = null, key = null; // a member's object or an index's list and key, evaluated once for the read and the store
 
             if (TryPointerTarget(expr.Target, out var pointer))
             {
@@ -1530,12 +1531,12 @@ namespace codelanguage
             }
             else if (expr.Target is MemberAccessExpr member)
             {
-                oldValue = ToCraftValue(Evaluate(member.Object)).GetVar(member.MemberName) ?? CraftValue.Null();
+                oldValue = (obj = ToCraftValue(Evaluate(member.Object))).GetVar(member.MemberName) ?? CraftValue.Null();
             }
             else if (expr.Target is IndexExpr idx)
             {
-                var obj = ToCraftValue(Evaluate(idx.Target));
-                var key = ToCraftValue(Evaluate(idx.Index));
+                obj = ToCraftValue(Evaluate(idx.Target));
+                key = ToCraftValue(Evaluate(idx.Index));
                 oldValue = obj.GetIndex(key);
             }
             else
@@ -1585,14 +1586,11 @@ namespace codelanguage
             }
             else if (expr.Target is MemberAccessExpr updateMember)
             {
-                var obj = ToCraftValue(Evaluate(updateMember.Object));
-                obj.SetVar(updateMember.MemberName, result);
+                obj!.SetVar(updateMember.MemberName, result);
             }
-            else if (expr.Target is IndexExpr updateIdx)
+            else if (expr.Target is IndexExpr)
             {
-                var obj = ToCraftValue(Evaluate(updateIdx.Target));
-                var key = ToCraftValue(Evaluate(updateIdx.Index));
-                obj.SetIndex(key, result);
+                obj!.SetIndex(key!, result);
             }
 
             return result;
@@ -1602,10 +1600,11 @@ namespace codelanguage
         {
             // Get current value
             CraftValue currentValue;
+            CraftValue? owner = null; // a member's object, evaluated once for the read and the store
             if (expr.Target is VariableExpr target)
                 currentValue = _currentEnv.Get(target.Name);
             else if (expr.Target is MemberAccessExpr member)
-                currentValue = ToCraftValue(Evaluate(member.Object)).GetVar(member.MemberName) ?? CraftValue.Null();
+                currentValue = (owner = ToCraftValue(Evaluate(member.Object))).GetVar(member.MemberName) ?? CraftValue.Null();
             else throw new RuntimeError("Invalid postfix target.");
 
             var original = currentValue.ToNumber();
@@ -1645,7 +1644,7 @@ namespace codelanguage
             if (expr.Target is VariableExpr t)
                 _currentEnv.Set(t.Name, resultValue);
             else if (expr.Target is MemberAccessExpr m)
-                ToCraftValue(Evaluate(m.Object)).SetVar(m.MemberName, resultValue);
+                owner!.SetVar(m.MemberName, resultValue);
 
             return CraftValue.FromNumber(original);
         }
@@ -1654,10 +1653,11 @@ namespace codelanguage
         {
             // Same logic as postfix but returns new value
             CraftValue currentValue;
+            CraftValue? owner = null;
             if (expr.Target is VariableExpr target)
                 currentValue = _currentEnv.Get(target.Name);
             else if (expr.Target is MemberAccessExpr member)
-                currentValue = ToCraftValue(Evaluate(member.Object)).GetVar(member.MemberName) ?? CraftValue.Null();
+                currentValue = (owner = ToCraftValue(Evaluate(member.Object))).GetVar(member.MemberName) ?? CraftValue.Null();
             else throw new RuntimeError("Invalid prefix target.");
 
             var original = currentValue.ToNumber();
@@ -1694,7 +1694,7 @@ namespace codelanguage
             if (expr.Target is VariableExpr t)
                 _currentEnv.Set(t.Name, result);
             else if (expr.Target is MemberAccessExpr m)
-                ToCraftValue(Evaluate(m.Object)).SetVar(m.MemberName, result);
+                owner!.SetVar(m.MemberName, result);
 
             return result;
         }
