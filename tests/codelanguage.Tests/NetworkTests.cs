@@ -367,6 +367,16 @@ public class NetworkTests
         await joined.ConnectAsync("127.0.0.1", port);
         Assert.False(await joined.LoginWithHubSessionAsync("someone", token));
         Assert.True(await joined.LoginWithHubSessionAsync("player", hub.Accounts.Login("player", "secret1").SessionToken));
+        // A hub with a store of its own, where "visitor" has the id of this server's "other": the player keeps its own key.
+        using var elsewhere = new HubStandIn("http://127.0.0.1:0", Path.Combine(dir, "elsewhere"));
+        foreach (var key in new[] { "first", "visitor" })
+            elsewhere.Accounts.Register(key, "secret1");
+        host.Server.HubUrl = elsewhere.Url;
+        using var visitor = new ClientNetworkSession();
+        await visitor.ConnectAsync("127.0.0.1", port);
+        Assert.True(await visitor.LoginWithHubSessionAsync("visitor", elsewhere.Accounts.Login("visitor", "secret1").SessionToken));
+        Assert.Equal(["player", "visitor"], host.Server.Connections.GetAuthenticatedClients().Select(player => player.Username).Order());
+        host.Server.HubUrl = hub.Url;
         await host.StopHostingAsync();
         Assert.Equal(0, (await client.ListGamesAsync(hub.Url)).Single().ServerPort);
     });
