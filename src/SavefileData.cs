@@ -248,7 +248,7 @@ public class SavefileData
         return value switch
         {
             string s => $"\"{s}\"",
-            bool b => b ? "1" : "0",
+            bool b => b ? "true" : "false", // apart from the numbers 1 and 0
             _ => value?.ToString() ?? "0"
         };
     }
@@ -258,8 +258,8 @@ public class SavefileData
         value = value.Trim();
         if (value.StartsWith("\"") && value.EndsWith("\""))
             return value[1..^1];
-        if (value == "1") return true;
-        if (value == "0") return false;
+        if (value == "true") return true;
+        if (value == "false") return false;
         if (int.TryParse(value, out var i)) return i;
         if (float.TryParse(value, out var f)) return f;
         return value;

@@ -63,6 +63,11 @@ public class WorldBuiltinTests
                 "world << E.Read(\"stats/hp\")",
                 "world << isnull(E.Read(\"other/hp\"))"));
             Assert.Equal(new[] { "42", "42", "ann", "9", "1" }, output);
+            // Exported as text and imported again, the number 1 stays a number.
+            var exported = new SavefileData();
+            exported.Set("lives", 1);
+            exported.FromExportText(exported.ToExportText());
+            Assert.Equal(1, exported.Get("lives"));
         }
         finally
         {
