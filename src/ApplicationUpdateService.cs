@@ -271,14 +271,14 @@ public sealed class ApplicationUpdateService
         {
             try
             {
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                cts.CancelAfter(TimeSpan.FromSeconds(5));
-
                 UpdateCheckResult? newestResult = null;
                 foreach (var candidate in FeedCandidates())
                 {
                     try
                     {
+                        // Each feed has its own five seconds: one that stalls leaves the next its full time.
+                        using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                        cts.CancelAfter(TimeSpan.FromSeconds(5));
                         using var request = new HttpRequestMessage(HttpMethod.Get, candidate);
                         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
 
