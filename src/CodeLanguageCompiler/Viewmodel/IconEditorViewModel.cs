@@ -98,6 +98,7 @@ public class IconEditorViewModel : ViewModelBase
 
     private void AddState()
     {
+        _iconFile?.AddState("new_state"); // the icon file holds the state its frames are added to
         _states.Add("new_state");
     }
 
