@@ -25,9 +25,14 @@ public partial class DaemonWindow : Window
         Closed += (_, _) => { _host.Logged -= Log; _host.HubStatusChanged -= ShowHubStatus; _host.DisposeAsync().AsTask().GetAwaiter().GetResult(); };
     }
 
-    public void QueueWorld(string path) => Loaded += async (_, _) =>
+    // With a port (--daemon world port, as startup(File, Port) starts it) the world is hosted on it once it is open.
+    public void QueueWorld(string path, int port = 0) => Loaded += async (_, _) =>
     {
-        try { await OpenWorldAsync(path); }
+        try
+        {
+            await OpenWorldAsync(path);
+            if (port > 0) { PortBox.Text = port.ToString(); StartButton_Click(this, new RoutedEventArgs()); }
+        }
         catch (Exception ex) { Log(ex.Message); }
     };
 

@@ -88,7 +88,7 @@ public partial class App : System.Windows.Application
                 var daemonWindow = new DaemonWindow();
                 var daemonIndex = Array.FindIndex(e.Args, arg => string.Equals(arg, "--daemon", StringComparison.OrdinalIgnoreCase));
                 if (daemonIndex >= 0 && daemonIndex + 1 < e.Args.Length && !e.Args[daemonIndex + 1].StartsWith("--", StringComparison.Ordinal))
-                    daemonWindow.QueueWorld(e.Args[daemonIndex + 1]);
+                    daemonWindow.QueueWorld(e.Args[daemonIndex + 1], daemonIndex + 2 < e.Args.Length && int.TryParse(e.Args[daemonIndex + 2], out var port) ? port : 0);
                 MainWindow = daemonWindow;
                 ShutdownMode = ShutdownMode.OnMainWindowClose;
                 daemonWindow.Loaded += async (_, _) => await ApplicationUpdateCoordinator.CheckAndApplyAsync(daemonWindow, "Daemon", "--daemon");

@@ -599,9 +599,11 @@ namespace codelanguage
         var start = new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = false };
         start.ArgumentList.Add("--daemon");
         start.ArgumentList.Add(path);
+        int port = args.Count > 1 ? (int)args[1].ToNumber() : 0;
+        if (port > 0) start.ArgumentList.Add(port.ToString(System.Globalization.CultureInfo.InvariantCulture)); // the new world is hosted on it
         var process = System.Diagnostics.Process.Start(start);
         if (process == null) return CraftValue.Null();
-        string address = $"127.0.0.1:{(args.Count > 1 ? (int)args[1].ToNumber() : 0)}#{process.Id}";
+        string address = $"127.0.0.1:{port}#{process.Id}";
         lock (_startedWorlds) _startedWorlds[address] = process;
         return CraftValue.FromString(address);
     }
